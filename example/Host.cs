@@ -1,0 +1,170 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
+using RoR2;
+using UnityEngine;
+using Object = UnityEngine.Object;
+using Random = UnityEngine.Random;
+
+namespace Example
+{
+    // The host's part of the game: it starts the stand-in game afresh, loads the plug-in as
+    // BepInEx does, starts a run with players on a stage, and carries out the example's lines.
+    public sealed class Host
+    {
+        // Output gets each line of the log and the chat.
+        public Host(int players = 2, int seed = 0, string configPath = null, Action<string> output = null)
+        {
+            Engine.Reset();
+            BepInEx.Logging.Logger.LogWritten += (level, line) => output?.Invoke(line);
+            UnityEngine.Debug.logMessageReceived += line => output?.Invoke($"[Game] {line}");
+            Chat.onChatChanged += line => output?.Invoke($"[Chat] {line}");
+            Chat.Clear();
+            Chainloader.PluginInfos.Clear();
+            GameContent.Load();
+            Random.InitState(seed);
+            Paths.ConfigPath = configPath ?? Path.Combine(Directory.GetCurrentDirectory(), "config");
+            new GameObject("RoR2Application").AddComponent<RoR2Application>();
+            Chainloader.Start(typeof(RandomEvents.RandomEvents).Assembly);
+            new GameObject("Run").AddComponent<Run>();
+            new GameObject("Stage").AddComponent<Stage>();
+            for (int i = 0; i < players; i++)
+            {
+                GameObject bodyPrefab = BodyCatalog.FindBodyPrefab(GameContent.survivorBodies[i % GameContent.survivorBodies.Length]);
+                Spawn(GameContent.MasterPrefab(bodyPrefab, true), TeamIndex.Player, new Vector3(2f * i, 0f, 0f));
+            }
+            Engine.Step();
+        }
+
+        // The living bodies, numbered from 1 in the order status lists them.
+        public List<CharacterBody> Bodies => CharacterBody.readOnlyInstancesList.Where(body => body).ToList();
+
+        private static CharacterBody Spawn(GameObject masterPrefab, TeamIndex team, Vector3 position)
+        {
+            var master = Object.Instantiate(masterPrefab).GetComponent<CharacterMaster>();
+            master.teamIndex = team;
+            return master.SpawnBody(position, Quaternion.identity);
+        }
+
+        // Monsters appear 10 to 20 m from the first player, on the floor.
+        public List<CharacterBody> Spawn(string bodyName, int count = 1)
+        {
+            GameObject bodyPrefab = BodyCatalog.FindBodyPrefab(bodyName) ?? throw new ArgumentException($"No body is named {bodyName}.");
+            Vector3 center = Bodies.FirstOrDefault(body => body.isPlayerControlled)?.transform.position ?? Vector3.zero;
+            var spawned = new List<CharacterBody>();
+            for (int i = 0; i < count; i++)
+            {
+                Vector3 offset = Quaternion.AngleAxis(Random.Range(0f, 360f), Vector3.up) * Vector3.forward * Random.Range(10f, 20f);
+                spawned.Add(Spawn(GameContent.MasterPrefab(bodyPrefab, false), TeamIndex.Monster, center + offset));
+            }
+            Engine.Step();
+            return spawned;
+        }
+
+        public void Hit(CharacterBody attacker, CharacterBody victim, float damage)
+        {
+            victim.healthComponent.TakeDamage(new DamageInfo { attacker = attacker.gameObject, damage = damage, position = victim.corePosition });
+        }
+
+        // A line of the example: an example line, or else a console command. Returns what the line
+        // prints; the log and chat print on their own.
+        public string Execute(string line)
+        {
+            string[] words = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            string result = "";
+            try
+            {
+                result = words.Length == 0 ? "" : RunLine(words, line);
+            }
+            catch (Exception e) when (e is ArgumentException || e is FormatException || e is IndexOutOfRangeException)
+            {
+                result = e.Message;
+            }
+            Engine.Step();
+            return result;
+        }
+
+        private string RunLine(string[] words, string line)
+        {
+            switch (words[0])
+            {
+                case "wait":
+                    Engine.Run(Number(words[1]));
+                    return "";
+                case "spawn":
+                    int count = words.Length > 2 ? int.Parse(words[2]) : 1;
+                    return $"Spawned {Spawn(words[1], count).Count} {words[1]}.";
+                case "hit":
+                    Hit(Body(words[1]), Body(words[2]), Number(words[3]));
+                    return "";
+                case "move":
+                    Body(words[1]).transform.position = new Vector3(Number(words[2]), Number(words[3]), Number(words[4]));
+                    return "";
+                case "use":
+                    CharacterBody user = Body(words[1]);
+                    return user.equipmentSlot.ExecuteIfReady() ? $"{user.name} fired its equipment." : $"{user.name} has nothing to fire.";
+                case "teleporter":
+                    return StartTeleporter();
+                case "status":
+                    return Status();
+                default:
+                    RoR2.Console.Submit(line);
+                    return "";
+            }
+        }
+
+        private static float Number(string word) => float.Parse(word, CultureInfo.InvariantCulture);
+
+        // A body by its number in status, or by its name.
+        private CharacterBody Body(string word)
+        {
+            List<CharacterBody> bodies = Bodies;
+            if (int.TryParse(word, out int number))
+            {
+                return number >= 1 && number <= bodies.Count ? bodies[number - 1] : throw new ArgumentException($"There is no body {number}.");
+            }
+            return bodies.FirstOrDefault(body => BodyCatalog.GetBodyName(body.bodyIndex) == word) ?? throw new ArgumentException($"There is no {word}.");
+        }
+
+        // A player starts the teleporter where the first player stands.
+        private string StartTeleporter()
+        {
+            if (TeleporterInteraction.instance)
+            {
+                return "The teleporter is already started.";
+            }
+            var teleporter = new GameObject("Teleporter");
+            teleporter.transform.position = Bodies.FirstOrDefault(body => body.isPlayerControlled)?.transform.position ?? Vector3.zero;
+            teleporter.AddComponent<HoldoutZoneController>();
+            teleporter.AddComponent<TeleporterInteraction>();
+            return "The teleporter is charging.";
+        }
+
+        public string Status()
+        {
+            var lines = new List<string>();
+            List<CharacterBody> bodies = Bodies;
+            for (int i = 0; i < bodies.Count; i++)
+            {
+                CharacterBody body = bodies[i];
+                Inventory inventory = body.inventory;
+                string items = inventory ? string.Join(", ", inventory.itemAcquisitionOrder.Select(item => $"{ItemCatalog.GetItemDef(item).name} x{inventory.GetItemCountEffective(item)}")) : "";
+                string buffs = string.Join(", ", Enumerable.Range(0, body.activeBuffsListCount).Select(j => body.activeBuffsList[j]).Select(buff => $"{BuffCatalog.GetBuffDef(buff).name} x{body.GetBuffCount(buff)}"));
+                string equipment = inventory ? EquipmentCatalog.GetEquipmentDef(inventory.currentEquipmentIndex)?.name : null;
+                lines.Add(FormattableString.Invariant($"{i + 1} {BodyCatalog.GetBodyName(body.bodyIndex)} {body.teamComponent.teamIndex} health {body.healthComponent.health:0}/{body.healthComponent.fullHealth:0} scale {body.currentScale:0.00} at {body.transform.position}") +
+                          FormattableString.Invariant($" speed {body.moveSpeed:0.0} attack speed {body.attackSpeed:0.00}; items: {Or(items)}; buffs: {Or(buffs)}; equipment: {Or(equipment)}"));
+            }
+            if (TeleporterInteraction.instance)
+            {
+                lines.Add(FormattableString.Invariant($"teleporter: {TeleporterInteraction.instance.holdoutZoneController.charge:0%} charged"));
+            }
+            return string.Join(Environment.NewLine, lines);
+        }
+
+        private static string Or(string text) => string.IsNullOrEmpty(text) ? "none" : text;
+    }
+}

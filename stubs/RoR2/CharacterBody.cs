@@ -1,0 +1,169 @@
+// Stand-in for the game's CharacterBody: a character's stats, recalculated from its base values
+// when marked dirty (through the RecalculateStats hook), its buff counts, and the parts it is made
+// of. Start announces it through onBodyStartGlobal.
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using UnityEngine;
+
+namespace RoR2
+{
+    public class CharacterBody : MonoBehaviour
+    {
+        private static readonly List<CharacterBody> instances = new List<CharacterBody>();
+
+        public static List<CharacterBody> instancesList => instances;
+
+        public static ReadOnlyCollection<CharacterBody> readOnlyInstancesList { get; } = instances.AsReadOnly();
+
+        public static event Action<CharacterBody> onBodyStartGlobal;
+
+        public BodyIndex bodyIndex = BodyIndex.None;
+        public float baseMaxHealth = 100f;
+        public float levelMaxHealth = 30f;
+        public float baseDamage = 12f;
+        public float levelDamage = 2.4f;
+        public float baseMoveSpeed = 7f;
+        public float baseAttackSpeed = 1f;
+        public float baseArmor;
+        public HurtBox mainHurtBox;
+
+        private int[] buffs = new int[0];
+        public BuffIndex[] activeBuffsList = new BuffIndex[0];
+        public int activeBuffsListCount;
+        private bool statsDirty;
+
+        public float level { get; set; } = 1f;
+        public float maxHealth { get; set; }
+        public float damage { get; set; }
+        public float moveSpeed { get; set; }
+        public float attackSpeed { get; set; }
+        public float armor { get; set; }
+        public float currentScale { get; set; } = 1f;
+
+        public CharacterMaster master { get; internal set; }
+        public Inventory inventory => master ? master.inventory : null;
+        public bool isPlayerControlled => master && master.playerCharacterMasterController;
+        public HealthComponent healthComponent { get; private set; }
+        public TeamComponent teamComponent { get; private set; }
+        public SkillLocator skillLocator { get; private set; }
+        public EquipmentSlot equipmentSlot { get; private set; }
+        public Vector3 corePosition => transform.position + Vector3.up;
+
+        private void Awake()
+        {
+            healthComponent = GetComponent<HealthComponent>();
+            teamComponent = GetComponent<TeamComponent>();
+            skillLocator = GetComponent<SkillLocator>();
+            equipmentSlot = GetComponent<EquipmentSlot>();
+            buffs = new int[BuffCatalog.buffCount];
+        }
+
+        private void OnEnable() => instances.Add(this);
+
+        private void OnDisable() => instances.Remove(this);
+
+        private void Start()
+        {
+            RecalculateStats();
+            healthComponent.health = maxHealth;
+            onBodyStartGlobal?.Invoke(this);
+        }
+
+        private void FixedUpdate()
+        {
+            if (statsDirty)
+            {
+                RecalculateStats();
+            }
+        }
+
+        public void MarkAllStatsDirty() => statsDirty = true;
+
+        public void RecalculateStats() => On.RoR2.CharacterBody.recalculateStats.Chain<On.RoR2.CharacterBody.orig_RecalculateStats>(RecalculateStatsFromBase, (hook, next) => self => hook(next, self))(this);
+
+        // Health follows a change of the maximum, so a body keeps the damage it has taken.
+        private static void RecalculateStatsFromBase(CharacterBody self)
+        {
+            self.statsDirty = false;
+            float oldMaxHealth = self.maxHealth;
+            self.maxHealth = self.baseMaxHealth + self.levelMaxHealth * (self.level - 1f);
+            self.damage = self.baseDamage + self.levelDamage * (self.level - 1f);
+            self.moveSpeed = self.baseMoveSpeed;
+            self.attackSpeed = self.baseAttackSpeed;
+            self.armor = self.baseArmor;
+            Inventory inventory = self.inventory;
+            if (inventory)
+            {
+                int scaleStacks = inventory.GetItemCountEffective(DLC4Content.Items.BoostCharacterScale) - inventory.GetItemCountEffective(DLC4Content.Items.ReduceCharacterScale);
+                self.currentScale = Mathf.Max(0f, 1f + scaleStacks / 100f);
+            }
+            if (self.skillLocator)
+            {
+                foreach (GenericSkill skill in self.skillLocator.allSkills)
+                {
+                    skill.cooldownScale = 1f;
+                }
+            }
+            if (oldMaxHealth > 0f && self.healthComponent.alive)
+            {
+                self.healthComponent.health = Mathf.Clamp(self.healthComponent.health + self.maxHealth - oldMaxHealth, 1f, self.maxHealth);
+            }
+        }
+
+        public int GetBuffCount(BuffDef buffDef) => GetBuffCount(buffDef.buffIndex);
+
+        public int GetBuffCount(BuffIndex buffIndex) => buffIndex >= 0 && (int)buffIndex < buffs.Length ? buffs[(int)buffIndex] : 0;
+
+        public bool HasBuff(BuffDef buffDef) => GetBuffCount(buffDef) > 0;
+
+        public void AddBuff(BuffDef buffDef) => SetBuffCount(buffDef.buffIndex, GetBuffCount(buffDef.buffIndex) + 1);
+
+        public void RemoveBuff(BuffDef buffDef) => SetBuffCount(buffDef.buffIndex, Math.Max(0, GetBuffCount(buffDef.buffIndex) - 1));
+
+        // activeBuffsList holds the buffs with a count above zero, in index order.
+        public void SetBuffCount(BuffIndex buffIndex, int count)
+        {
+            bool wasActive = buffs[(int)buffIndex] > 0;
+            buffs[(int)buffIndex] = count;
+            if (wasActive != count > 0)
+            {
+                var active = new List<BuffIndex>();
+                for (int i = 0; i < buffs.Length; i++)
+                {
+                    if (buffs[i] > 0)
+                    {
+                        active.Add((BuffIndex)i);
+                    }
+                }
+                activeBuffsList = active.ToArray();
+                activeBuffsListCount = active.Count;
+            }
+            MarkAllStatsDirty();
+        }
+    }
+
+    public class SkillLocator : MonoBehaviour
+    {
+        public GenericSkill primary;
+        public GenericSkill secondary;
+        public GenericSkill utility;
+        public GenericSkill special;
+
+        public GenericSkill secondaryBonusStockSkill => secondary;
+        public GenericSkill utilityBonusStockSkill => utility;
+        public GenericSkill specialBonusStockSkill => special;
+
+        internal IEnumerable<GenericSkill> allSkills => new[] { primary, secondary, utility, special };
+    }
+
+    public class GenericSkill : MonoBehaviour
+    {
+        public float cooldownScale = 1f;
+    }
+
+    public class HurtBox : MonoBehaviour
+    {
+        public HealthComponent healthComponent;
+    }
+}

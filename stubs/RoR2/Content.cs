@@ -1,0 +1,200 @@
+// Stand-in for the game's content: a def for every item, buff and equipment of the content
+// classes the mod names, made by GameContent.Load and listed in the catalogues, plus the body and
+// master prefabs (blank placeholders with the parts a character needs).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+
+namespace RoR2
+{
+    public enum ItemIndex
+    {
+        None = -1
+    }
+
+    public enum BuffIndex
+    {
+        None = -1
+    }
+
+    public enum EquipmentIndex
+    {
+        None = -1
+    }
+
+    public class ItemDef : ScriptableObject
+    {
+        public ItemIndex itemIndex = ItemIndex.None;
+    }
+
+    public class BuffDef : ScriptableObject
+    {
+        public BuffIndex buffIndex = BuffIndex.None;
+    }
+
+    public class EquipmentDef : ScriptableObject
+    {
+        public EquipmentIndex equipmentIndex = EquipmentIndex.None;
+    }
+
+    public static class RoR2Content
+    {
+        public static class Buffs
+        {
+            public static BuffDef Slow50;
+            public static BuffDef Slow60;
+            public static BuffDef Slow80;
+        }
+    }
+
+    public static class DLC4Content
+    {
+        public static class Items
+        {
+            public static ItemDef BoostCharacterScale;
+            public static ItemDef ReduceCharacterScale;
+        }
+    }
+
+    public static class ItemCatalog
+    {
+        internal static readonly List<ItemDef> itemDefs = new List<ItemDef>();
+
+        public static int itemCount => itemDefs.Count;
+
+        public static ItemDef GetItemDef(ItemIndex index) => index >= 0 && (int)index < itemDefs.Count ? itemDefs[(int)index] : null;
+    }
+
+    public static class BuffCatalog
+    {
+        internal static readonly List<BuffDef> buffDefs = new List<BuffDef>();
+
+        public static int buffCount => buffDefs.Count;
+
+        public static BuffDef GetBuffDef(BuffIndex index) => index >= 0 && (int)index < buffDefs.Count ? buffDefs[(int)index] : null;
+    }
+
+    public static class EquipmentCatalog
+    {
+        internal static readonly List<EquipmentDef> equipmentDefs = new List<EquipmentDef>();
+
+        public static EquipmentDef GetEquipmentDef(EquipmentIndex index) => index >= 0 && (int)index < equipmentDefs.Count ? equipmentDefs[(int)index] : null;
+    }
+
+    public enum BodyIndex
+    {
+        None = -1
+    }
+
+    public static class BodyCatalog
+    {
+        internal static readonly List<GameObject> bodyPrefabs = new List<GameObject>();
+
+        public static int bodyCount => bodyPrefabs.Count;
+
+        public static GameObject GetBodyPrefab(BodyIndex index) => index >= 0 && (int)index < bodyPrefabs.Count ? bodyPrefabs[(int)index] : null;
+
+        public static string GetBodyName(BodyIndex index) => GetBodyPrefab(index)?.name;
+
+        public static BodyIndex FindBodyIndex(string bodyName) => (BodyIndex)bodyPrefabs.FindIndex(prefab => prefab.name == bodyName);
+
+        public static GameObject FindBodyPrefab(string bodyName) => GetBodyPrefab(FindBodyIndex(bodyName));
+    }
+
+    public static class GameContent
+    {
+        // The survivors the example's players take, in order, then the monsters and allies the
+        // mod names.
+        public static readonly string[] survivorBodies = { "CommandoBody", "HuntressBody", "EngiBody", "MageBody" };
+
+        private static readonly string[] otherBodies =
+        {
+            "BeetleBody", "BeetleGuardBody", "BeetleQueen2Body", "LemurianBody", "LemurianBruiserBody", "WispBody",
+            "GreaterWispBody", "LunarWispBody", "LunarGolemBody", "LunarExploderBody", "GolemBody", "TitanBody",
+            "ImpBody", "ImpBossBody", "JellyfishBody", "VagrantBody", "HermitCrabBody", "ClayBruiserBody", "ClayBossBody",
+            "NullifierBody", "VoidInfestorBody", "VoidMegaCrabBody", "RoboBallMiniBody", "RoboBallBossBody",
+            "SuperRoboBallBossBody", "MinorConstructBody", "MegaConstructBody", "UrchinTurretBody", "MiniLynxBody",
+            "VengefulSpiritFollowerBody", "AffixEarthHealerBody", "HereticBody", "EngiTurretBody", "EngiWalkerTurretBody",
+            "BackupDroneBody", "EquipmentDroneBody", "DroneCommanderBody", "DTGunnerDroneBody", "DTHaulerDroneBody",
+            "CopycatDroneBody"
+        };
+
+        private static readonly Dictionary<(string, GameObject), GameObject> masterPrefabs = new Dictionary<(string, GameObject), GameObject>();
+
+        private static readonly Type[] holders = { typeof(RoR2Content), typeof(DLC4Content) };
+
+        public static void Load()
+        {
+            if (BodyCatalog.bodyPrefabs.Count > 0)
+            {
+                return;
+            }
+            foreach (FieldInfo field in holders.SelectMany(holder => holder.GetNestedTypes()).SelectMany(type => type.GetFields(BindingFlags.Public | BindingFlags.Static)))
+            {
+                var def = (ScriptableObject)ScriptableObject.CreateInstance(field.FieldType);
+                def.name = field.Name;
+                switch (def)
+                {
+                    case ItemDef item:
+                        item.itemIndex = (ItemIndex)ItemCatalog.itemDefs.Count;
+                        ItemCatalog.itemDefs.Add(item);
+                        break;
+                    case BuffDef buff:
+                        buff.buffIndex = (BuffIndex)BuffCatalog.buffDefs.Count;
+                        BuffCatalog.buffDefs.Add(buff);
+                        break;
+                    case EquipmentDef equipment:
+                        equipment.equipmentIndex = (EquipmentIndex)EquipmentCatalog.equipmentDefs.Count;
+                        EquipmentCatalog.equipmentDefs.Add(equipment);
+                        break;
+                }
+                field.SetValue(null, def);
+            }
+            foreach (string bodyName in survivorBodies.Concat(otherBodies))
+            {
+                BodyCatalog.bodyPrefabs.Add(MakeBodyPrefab(bodyName, (BodyIndex)BodyCatalog.bodyPrefabs.Count));
+            }
+        }
+
+        private static GameObject MakeBodyPrefab(string bodyName, BodyIndex index)
+        {
+            GameObject prefab = GameObject.CreatePrefab(bodyName);
+            var body = prefab.AddComponent<CharacterBody>();
+            body.bodyIndex = index;
+            var health = prefab.AddComponent<HealthComponent>();
+            prefab.AddComponent<TeamComponent>();
+            prefab.AddComponent<EquipmentSlot>();
+            var skills = prefab.AddComponent<SkillLocator>();
+            skills.primary = prefab.AddComponent<GenericSkill>();
+            skills.secondary = prefab.AddComponent<GenericSkill>();
+            skills.utility = prefab.AddComponent<GenericSkill>();
+            skills.special = prefab.AddComponent<GenericSkill>();
+            GameObject hurtBoxObject = GameObject.CreatePrefab("HurtBox");
+            hurtBoxObject.transform.parent = prefab.transform;
+            body.mainHurtBox = hurtBoxObject.AddComponent<HurtBox>();
+            body.mainHurtBox.healthComponent = health;
+            return prefab;
+        }
+
+        // The master a body is spawned from: monsters and allies get one each, players share the
+        // player master with its controller.
+        public static GameObject MasterPrefab(GameObject bodyPrefab, bool player)
+        {
+            string masterName = player ? "PlayerMaster" : bodyPrefab.name.Replace("Body", "Master");
+            if (masterPrefabs.TryGetValue((masterName, bodyPrefab), out GameObject existing))
+            {
+                return existing;
+            }
+            GameObject prefab = masterPrefabs[(masterName, bodyPrefab)] = GameObject.CreatePrefab(masterName);
+            prefab.AddComponent<CharacterMaster>().bodyPrefab = bodyPrefab;
+            prefab.AddComponent<Inventory>();
+            if (player)
+            {
+                prefab.AddComponent<PlayerCharacterMasterController>();
+            }
+            return prefab;
+        }
+    }
+}

@@ -1,0 +1,57 @@
+// Stand-in for the game's effects and the odds and ends around them. Effects are a renderer's
+// job, so SpawnEffect shows nothing here; InstanceTracker lists the live components of a kind.
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+namespace RoR2
+{
+    public class EffectData
+    {
+        public Vector3 origin;
+        public Quaternion rotation = Quaternion.identity;
+        public float genericFloat;
+        public HurtBox hurtBox;
+
+        public void SetHurtBoxReference(HurtBox hurtBox) => this.hurtBox = hurtBox;
+    }
+
+    public static class EffectManager
+    {
+        public static void SpawnEffect(GameObject effectPrefab, EffectData effectData, bool transmit)
+        {
+        }
+    }
+
+    public static class Util
+    {
+        public static Quaternion QuaternionSafeLookRotation(Vector3 forward) => forward == Vector3.zero ? Quaternion.identity : Quaternion.LookRotation(forward);
+    }
+
+    public static class InstanceTracker
+    {
+        public static List<T> GetInstancesList<T>() where T : MonoBehaviour => Object.FindObjectsOfType<T>().Where(instance => instance.enabled).ToList();
+    }
+
+    public class EquipmentSlot : MonoBehaviour
+    {
+        public CharacterBody characterBody => GetComponent<CharacterBody>();
+
+        // Fires the body's equipment. The game's own equipment actions are not rebuilt here, so
+        // only an action that a hook puts in their place does anything.
+        public bool ExecuteIfReady()
+        {
+            EquipmentDef equipment = characterBody.inventory ? EquipmentCatalog.GetEquipmentDef(characterBody.inventory.currentEquipmentIndex) : null;
+            return equipment != null && PerformEquipmentAction(equipment);
+        }
+
+        public bool PerformEquipmentAction(EquipmentDef equipmentDef) => false;
+    }
+}
+
+namespace RoR2.Projectile
+{
+    public class ProjectileController : MonoBehaviour
+    {
+    }
+}

@@ -1,0 +1,131 @@
+// Stand-in for the game's health and damage: HealthComponent takes damage (barrier, then shield,
+// then health), heals, and kills its body at zero; GlobalEventManager tells the listeners of each
+// hit and each death.
+using System;
+using UnityEngine;
+
+namespace RoR2
+{
+    public class HealthComponent : MonoBehaviour
+    {
+        public float health;
+        public float shield;
+        public float barrier;
+
+        public CharacterBody body { get; private set; }
+        public float fullHealth => body.maxHealth;
+        public float fullShield => 0f;
+        public float combinedHealth => health + shield + barrier;
+        public float fullCombinedHealth => fullHealth + fullShield;
+        public bool alive => health > 0f;
+
+        public float Networkhealth
+        {
+            get => health;
+            set => health = value;
+        }
+
+        private void Awake() => body = GetComponent<CharacterBody>();
+
+        // Returns how much was healed; the dead and full health heal nothing.
+        public float Heal(float amount, ProcChainMask procChainMask, bool nonRegen = true)
+        {
+            if (!alive || amount <= 0f)
+            {
+                return 0f;
+            }
+            float healed = Mathf.Min(amount, fullHealth - health);
+            health += healed;
+            return healed;
+        }
+
+        public void TakeDamage(DamageInfo damageInfo)
+        {
+            if (!alive || damageInfo.rejected)
+            {
+                return;
+            }
+            float remaining = damageInfo.damage;
+            float fromBarrier = Mathf.Min(barrier, remaining);
+            barrier -= fromBarrier;
+            remaining -= fromBarrier;
+            float fromShield = Mathf.Min(shield, remaining);
+            shield -= fromShield;
+            remaining -= fromShield;
+            float fromHealth = Mathf.Min(health, remaining);
+            health -= fromHealth;
+            var report = new DamageReport(damageInfo, this, fromBarrier + fromShield + fromHealth);
+            GlobalEventManager.ServerDamageDealt(report);
+            if (!alive)
+            {
+                GlobalEventManager.ServerCharacterDeath(report);
+                if (body.master)
+                {
+                    body.master.OnBodyDeath(body);
+                }
+                Destroy(gameObject);
+            }
+        }
+    }
+
+    public struct ProcChainMask
+    {
+        public uint mask;
+    }
+
+    public class DamageInfo
+    {
+        public GameObject attacker;
+        public GameObject inflictor;
+        public float damage;
+        public bool crit;
+        public Vector3 position;
+        public Vector3 force;
+        public float procCoefficient = 1f;
+        public ProcChainMask procChainMask;
+        public bool rejected;
+    }
+
+    public class DamageReport
+    {
+        public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt)
+        {
+            this.damageInfo = damageInfo;
+            this.victim = victim;
+            this.damageDealt = damageDealt;
+            attacker = damageInfo.attacker;
+            attackerBody = attacker ? attacker.GetComponent<CharacterBody>() : null;
+            attackerMaster = attackerBody ? attackerBody.master : null;
+            attackerTeamIndex = attackerBody ? attackerBody.teamComponent.teamIndex : TeamIndex.None;
+            victimBody = victim.body;
+            victimMaster = victimBody.master;
+            victimTeamIndex = victimBody.teamComponent.teamIndex;
+        }
+
+        public readonly DamageInfo damageInfo;
+        public readonly HealthComponent victim;
+        public readonly float damageDealt;
+        public readonly GameObject attacker;
+        public readonly CharacterBody attackerBody;
+        public readonly CharacterMaster attackerMaster;
+        public readonly TeamIndex attackerTeamIndex;
+        public readonly CharacterBody victimBody;
+        public readonly CharacterMaster victimMaster;
+        public readonly TeamIndex victimTeamIndex;
+    }
+
+    public class GlobalEventManager
+    {
+        public static event Action<DamageReport> onServerDamageDealt;
+        public static event Action<DamageReport> onCharacterDeathGlobal;
+        public static event Action<DamageReport> onCharacterDeathServer;
+
+        internal static void ServerDamageDealt(DamageReport report) => onServerDamageDealt?.Invoke(report);
+
+        internal static void ServerCharacterDeath(DamageReport report)
+        {
+            onCharacterDeathServer?.Invoke(report);
+            onCharacterDeathGlobal?.Invoke(report);
+        }
+    }
+}

@@ -1,0 +1,73 @@
+// Stand-in for the game's run: the Run and its Stage (each the one instance while it exists),
+// RoR2Application's update events, and the teleporter whose holdout zone charges while a living
+// player stands in it.
+using System;
+using System.Linq;
+using UnityEngine;
+
+namespace RoR2
+{
+    public class RoR2Application : MonoBehaviour
+    {
+        public static event Action onFixedUpdate;
+        public static event Action onUpdate;
+
+        private void FixedUpdate() => onFixedUpdate?.Invoke();
+
+        private void Update() => onUpdate?.Invoke();
+    }
+
+    public class Run : MonoBehaviour
+    {
+        public static Run instance { get; private set; }
+
+        public float fixedTime;
+
+        private void Awake() => instance = this;
+
+        private void FixedUpdate() => fixedTime += Time.fixedDeltaTime;
+    }
+
+    public class Stage : MonoBehaviour
+    {
+        public static Stage instance { get; private set; }
+
+        private void Awake() => instance = this;
+    }
+
+    public class TeleporterInteraction : MonoBehaviour
+    {
+        public static TeleporterInteraction instance { get; private set; }
+
+        public HoldoutZoneController holdoutZoneController { get; private set; }
+
+        public bool isCharging => holdoutZoneController.enabled && !isCharged;
+
+        public bool isCharged => holdoutZoneController.charge >= 1f;
+
+        private void Awake()
+        {
+            instance = this;
+            holdoutZoneController = GetComponent<HoldoutZoneController>();
+        }
+    }
+
+    // Charges only while enabled, and only while a living player stands within its radius.
+    public class HoldoutZoneController : MonoBehaviour
+    {
+        public float currentRadius = 60f;
+        public float chargeDuration = 90f;
+        public float charge;
+
+        private void FixedUpdate()
+        {
+            bool playerInside = PlayerCharacterMasterController.instances
+                .Select(player => player.master.GetBody())
+                .Any(body => body && body.healthComponent.alive && Vector3.Distance(body.transform.position, transform.position) <= currentRadius);
+            if (playerInside)
+            {
+                charge = Mathf.Min(1f, charge + Time.fixedDeltaTime / chargeDuration);
+            }
+        }
+    }
+}

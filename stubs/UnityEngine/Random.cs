@@ -1,0 +1,17 @@
+// Stand-in for Unity's Random: one seeded generator for the whole program.
+namespace UnityEngine
+{
+    public static class Random
+    {
+        private static System.Random generator = new System.Random(0);
+
+        public static void InitState(int seed) => generator = new System.Random(seed);
+
+        public static float value => (float)generator.NextDouble();
+
+        // Like Unity: the float range includes max, the int range leaves it out.
+        public static float Range(float min, float max) => min + (max - min) * value;
+
+        public static int Range(int min, int max) => max <= min ? min : generator.Next(min, max);
+    }
+}
