@@ -180,7 +180,7 @@ namespace RandomEvents
         // why there is none.
         private static AbstractEvent FindEvent(ConCommandArgs args)
         {
-            if (instance == null || args.Count != 1)
+            if (args.Count != 1)
             {
                 Log.LogWarning($"Usage: {args.commandName} <id|name>");
                 return null;
@@ -240,7 +240,7 @@ namespace RandomEvents
         [ConCommand(commandName = "stop_event", helpText = "Stops a running event. Argument: the event's id or name, or all.")]
         private static void CCStopEvent(ConCommandArgs args)
         {
-            if (args.Count == 1 && args[0].Equals("all", StringComparison.OrdinalIgnoreCase) && instance != null)
+            if (args.Count == 1 && args[0].Equals("all", StringComparison.OrdinalIgnoreCase))
             {
                 if (instance.m_activeEvents.Count == 0)
                 {
