@@ -50,11 +50,13 @@ namespace Example
             return master.SpawnBody(position, Quaternion.identity);
         }
 
+        private Vector3 FirstPlayerPosition => Bodies.FirstOrDefault(body => body.isPlayerControlled)?.transform.position ?? Vector3.zero;
+
         // Monsters appear 10 to 20 m from the first player, on the floor.
         public List<CharacterBody> Spawn(string bodyName, int count = 1)
         {
             GameObject bodyPrefab = BodyCatalog.FindBodyPrefab(bodyName) ?? throw new ArgumentException($"No body is named {bodyName}.");
-            Vector3 center = Bodies.FirstOrDefault(body => body.isPlayerControlled)?.transform.position ?? Vector3.zero;
+            Vector3 center = FirstPlayerPosition;
             var spawned = new List<CharacterBody>();
             for (int i = 0; i < count; i++)
             {
@@ -138,7 +140,7 @@ namespace Example
                 return "The teleporter is already started.";
             }
             var teleporter = new GameObject("Teleporter");
-            teleporter.transform.position = Bodies.FirstOrDefault(body => body.isPlayerControlled)?.transform.position ?? Vector3.zero;
+            teleporter.transform.position = FirstPlayerPosition;
             teleporter.AddComponent<HoldoutZoneController>();
             teleporter.AddComponent<TeleporterInteraction>();
             return "The teleporter is charging.";

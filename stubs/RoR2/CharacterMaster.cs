@@ -98,7 +98,7 @@ namespace RoR2
             return body;
         }
 
-        internal void OnBodyDeath(CharacterBody deadBody)
+        internal void OnBodyDeath()
         {
             if (!playerCharacterMasterController)
             {

@@ -96,7 +96,6 @@ namespace RoR2
                 return;
             }
             MethodInfo command = AppDomain.CurrentDomain.GetAssemblies()
-                .Where(assembly => assembly.GetReferencedAssemblies().Any(name => name.Name == typeof(Console).Assembly.GetName().Name))
                 .SelectMany(Commands)
                 .FirstOrDefault(method => method.GetCustomAttribute<ConCommandAttribute>().commandName == words[0]);
             if (command == null)
@@ -114,11 +113,13 @@ namespace RoR2
             }
         }
 
+        // Found once per assembly; only assemblies that build on the game can hold commands.
         private static List<MethodInfo> Commands(Assembly assembly)
         {
             if (!commandsByAssembly.TryGetValue(assembly, out List<MethodInfo> commands))
             {
-                commands = commandsByAssembly[assembly] = assembly.GetTypes()
+                bool buildsOnGame = assembly.GetReferencedAssemblies().Any(name => name.Name == typeof(Console).Assembly.GetName().Name);
+                commands = commandsByAssembly[assembly] = !buildsOnGame ? new List<MethodInfo>() : assembly.GetTypes()
                     .SelectMany(type => type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
                     .Where(method => method.GetCustomAttribute<ConCommandAttribute>() != null)
                     .ToList();

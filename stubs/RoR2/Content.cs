@@ -62,8 +62,6 @@ namespace RoR2
     {
         internal static readonly List<ItemDef> itemDefs = new List<ItemDef>();
 
-        public static int itemCount => itemDefs.Count;
-
         public static ItemDef GetItemDef(ItemIndex index) => index >= 0 && (int)index < itemDefs.Count ? itemDefs[(int)index] : null;
     }
 
@@ -91,8 +89,6 @@ namespace RoR2
     public static class BodyCatalog
     {
         internal static readonly List<GameObject> bodyPrefabs = new List<GameObject>();
-
-        public static int bodyCount => bodyPrefabs.Count;
 
         public static GameObject GetBodyPrefab(BodyIndex index) => index >= 0 && (int)index < bodyPrefabs.Count ? bodyPrefabs[(int)index] : null;
 

@@ -61,7 +61,7 @@ namespace RoR2
                 GlobalEventManager.ServerCharacterDeath(report);
                 if (body.master)
                 {
-                    body.master.OnBodyDeath(body);
+                    body.master.OnBodyDeath();
                 }
                 Destroy(gameObject);
             }
