@@ -27,6 +27,7 @@ namespace Example
             Chainloader.PluginInfos.Clear();
             GameContent.Load();
             Random.InitState(seed);
+            RoR2Application.rng.ResetSeed((ulong)seed);
             Paths.ConfigPath = configPath ?? Path.Combine(Directory.GetCurrentDirectory(), "config");
             new GameObject("RoR2Application").AddComponent<RoR2Application>();
             Chainloader.Start(typeof(RandomEvents.RandomEvents).Assembly);
@@ -67,9 +68,12 @@ namespace Example
             return spawned;
         }
 
+        // An attack that lands, as the game tells of it.
         public void Hit(CharacterBody attacker, CharacterBody victim, float damage)
         {
-            victim.healthComponent.TakeDamage(new DamageInfo { attacker = attacker.gameObject, damage = damage, position = victim.corePosition });
+            var damageInfo = new DamageInfo { attacker = attacker.gameObject, damage = damage, position = victim.corePosition };
+            victim.healthComponent.TakeDamage(damageInfo);
+            GlobalEventManager.instance.OnHitEnemy(damageInfo, victim.gameObject);
         }
 
         // A line of the example: an example line, or else a console command. Returns what the line

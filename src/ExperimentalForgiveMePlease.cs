@@ -6,7 +6,6 @@ using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;
 using UnityEngine.ResourceManagement.AsyncOperations;
-using static RandomEvents.ExperimentalSixShooter;
 
 namespace RandomEvents
 {

@@ -1,15 +1,11 @@
-using R2API;
 using RoR2;
-using RoR2.Networking;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;
 using UnityEngine.ResourceManagement.AsyncOperations;
-using RewiredConsts;
 using static RoR2.GlobalEventManager;
-using static RandomEvents.ExperimentalSixShooter;
 
 namespace RandomEvents
 {

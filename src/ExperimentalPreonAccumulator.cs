@@ -1,6 +1,5 @@
 using BepInEx;
 
-using R2API;
 
 using RoR2;
 using RoR2.Projectile;
@@ -13,7 +12,6 @@ using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;
 using UnityEngine.ResourceManagement.AsyncOperations;
-using UnityEngine.SceneManagement;
 
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
@@ -78,7 +76,7 @@ namespace RandomEvents
             }
 
             // The poison orb is fired in place of the sphere.
-            var orb = Instantiate(PoisonOrb.WaitForCompletion(), position, rotation);
+            var orb = Object.Instantiate(PoisonOrb.WaitForCompletion(), position, rotation);
 
             // Without gravity the orb flies straight at OrbSpeed.
             if (orb.TryGetComponent<Rigidbody>(out var rigidbody))
@@ -147,7 +145,7 @@ namespace RandomEvents
 
             // The still bomb uses ImplosionDamage and ImplosionRadius, smaller than the hunting
             // bombs.
-            var explosionPrefab = Instantiate(StillBomb.WaitForCompletion(), position, Quaternion.identity);
+            var explosionPrefab = Object.Instantiate(StillBomb.WaitForCompletion(), position, Quaternion.identity);
             if (explosionPrefab.TryGetComponent<ProjectileImpactExplosion>(out var explosion))
             {
                 explosion.lifetime = 6.833333f;
@@ -205,7 +203,7 @@ namespace RandomEvents
         /// </summary>
         static GameObject LaunchBomb(CharacterBody owner, Vector3 position, Vector3 direction, CharacterBody target)
         {
-            var bombPrefab = Instantiate(Bomb.WaitForCompletion(), position, Util.QuaternionSafeLookRotation(direction));
+            var bombPrefab = Object.Instantiate(Bomb.WaitForCompletion(), position, Util.QuaternionSafeLookRotation(direction));
             // The bomb's own target search is turned off, so the target comes only from Hunter.
             if (bombPrefab.TryGetComponent<ProjectileSphereTargetFinder>(out var targetFinder))
                 targetFinder.enabled = false;

@@ -1,6 +1,11 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using RoR2;
+using RoR2.CharacterAI;
+using UnityEngine;
+using UnityEngine.Networking;
+using Object = UnityEngine.Object;
 
 namespace RandomEvents
 {
@@ -21,6 +26,46 @@ namespace RandomEvents
         public static float ItemScale(Inventory inventory)
         {
             return 1f + (inventory.GetItemCountEffective(DLC4Content.Items.BoostCharacterScale) - inventory.GetItemCountEffective(DLC4Content.Items.ReduceCharacterScale)) / 100f;
+        }
+
+        // A boss fight lasts while a living boss is about.
+        public static bool IsBossFight()
+        {
+            return CharacterBody.readOnlyInstancesList.Any(body => body && body.isBoss && body.healthComponent.alive);
+        }
+
+        // Only an object with a network identity reaches the clients when the server spawns it.
+        public static bool CanSpawnOnClients(GameObject prefab)
+        {
+            return prefab.GetComponent<NetworkIdentity>() != null;
+        }
+
+        // A master with the given body and its AI off, or null when the prefab makes no master.
+        // beforeSpawn runs before the body appears, so that what it gives is there from the start;
+        // without exactPosition the body stands on the ground below the position.
+        public static CharacterMaster SpawnWithoutAI(GameObject masterPrefab, GameObject bodyPrefab, Vector3 position, Quaternion rotation, TeamIndex team, Action<CharacterMaster> beforeSpawn, bool exactPosition)
+        {
+            GameObject masterObject = Object.Instantiate(masterPrefab);
+            CharacterMaster master = masterObject.GetComponent<CharacterMaster>();
+            if (master == null)
+            {
+                Object.Destroy(masterObject);
+                return null;
+            }
+            foreach (BaseAI ai in master.GetComponents<BaseAI>())
+            {
+                ai.enabled = false;
+            }
+            master.bodyPrefab = bodyPrefab;
+            master.teamIndex = team;
+            beforeSpawn?.Invoke(master);
+            if (!exactPosition && Physics.Raycast(position + Vector3.up, Vector3.down, out RaycastHit hit, float.PositiveInfinity, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+            {
+                position = hit.point;
+            }
+            master.SpawnBody(position, rotation);
+            NetworkServer.Spawn(master.gameObject);
+            return master;
         }
     }
 }

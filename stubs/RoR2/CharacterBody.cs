@@ -1,6 +1,6 @@
 // Stand-in for the game's CharacterBody: a character's stats, recalculated from its base values
 // when marked dirty (through the RecalculateStats hook), its buff counts, and the parts it is made
-// of. Start announces it through onBodyStartGlobal.
+// of. Start announces it through onBodyStartGlobal. CharacterMotor moves it.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -27,11 +27,31 @@ namespace RoR2
         public float baseAttackSpeed = 1f;
         public float baseArmor;
         public HurtBox mainHurtBox;
+        public HurtBoxGroup hurtBoxGroup;
+        public bool isBoss;
+        public bool isChampion;
+        public float radius = 1f;
+        public float crit;
+        public float critMultiplier = 2f;
+        public BodyFlags bodyFlags;
+        public HullClassification hullClassification;
 
         private int[] buffs = new int[0];
         public BuffIndex[] activeBuffsList = new BuffIndex[0];
         public int activeBuffsListCount;
         private bool statsDirty;
+        private readonly List<(BuffDef buff, float timeLeft)> timedBuffs = new List<(BuffDef, float)>();
+
+        [Flags]
+        public enum BodyFlags
+        {
+            None = 0
+        }
+
+        public static class CommonAssets
+        {
+            public static readonly GameObject knockbackFinEffect = GameObject.CreatePrefab("KnockbackFinEffect");
+        }
 
         public float level { get; set; } = 1f;
         public float maxHealth { get; set; }
@@ -40,6 +60,7 @@ namespace RoR2
         public float attackSpeed { get; set; }
         public float armor { get; set; }
         public float currentScale { get; set; } = 1f;
+        public float desiredScale { get; private set; } = 1f;
 
         public CharacterMaster master { get; internal set; }
         public Inventory inventory => master ? master.inventory : null;
@@ -48,7 +69,11 @@ namespace RoR2
         public TeamComponent teamComponent { get; private set; }
         public SkillLocator skillLocator { get; private set; }
         public EquipmentSlot equipmentSlot { get; private set; }
+        public CharacterMotor characterMotor { get; private set; }
+        public Rigidbody rigidbody { get; private set; }
+        public ModelLocator modelLocator { get; private set; }
         public Vector3 corePosition => transform.position + Vector3.up;
+        public Vector3 footPosition => transform.position;
 
         private void Awake()
         {
@@ -56,6 +81,9 @@ namespace RoR2
             teamComponent = GetComponent<TeamComponent>();
             skillLocator = GetComponent<SkillLocator>();
             equipmentSlot = GetComponent<EquipmentSlot>();
+            characterMotor = GetComponent<CharacterMotor>();
+            rigidbody = GetComponent<Rigidbody>();
+            modelLocator = GetComponent<ModelLocator>();
             buffs = new int[BuffCatalog.buffCount];
         }
 
@@ -72,6 +100,16 @@ namespace RoR2
 
         private void FixedUpdate()
         {
+            for (int i = timedBuffs.Count - 1; i >= 0; i--)
+            {
+                (BuffDef buff, float timeLeft) = timedBuffs[i];
+                timedBuffs[i] = (buff, timeLeft - Time.fixedDeltaTime);
+                if (timeLeft - Time.fixedDeltaTime <= 0f)
+                {
+                    timedBuffs.RemoveAt(i);
+                    RemoveBuff(buff);
+                }
+            }
             if (statsDirty)
             {
                 RecalculateStats();
@@ -96,7 +134,7 @@ namespace RoR2
             if (inventory)
             {
                 int scaleStacks = inventory.GetItemCountEffective(DLC4Content.Items.BoostCharacterScale) - inventory.GetItemCountEffective(DLC4Content.Items.ReduceCharacterScale);
-                self.currentScale = Mathf.Max(0f, 1f + scaleStacks / 100f);
+                self.currentScale = self.desiredScale = Mathf.Max(0f, 1f + scaleStacks / 100f);
             }
             if (self.skillLocator)
             {
@@ -116,6 +154,14 @@ namespace RoR2
         public int GetBuffCount(BuffIndex buffIndex) => buffIndex >= 0 && (int)buffIndex < buffs.Length ? buffs[(int)buffIndex] : 0;
 
         public bool HasBuff(BuffDef buffDef) => GetBuffCount(buffDef) > 0;
+
+        public void AddTimedBuff(BuffDef buffDef, float duration)
+        {
+            AddBuff(buffDef);
+            timedBuffs.Add((buffDef, duration));
+        }
+
+        public bool RollCrit() => UnityEngine.Random.Range(0f, 100f) < crit;
 
         public void AddBuff(BuffDef buffDef) => SetBuffCount(buffDef.buffIndex, GetBuffCount(buffDef.buffIndex) + 1);
 
@@ -165,5 +211,80 @@ namespace RoR2
     public class HurtBox : MonoBehaviour
     {
         public HealthComponent healthComponent;
+    }
+
+    public class HurtBoxGroup : MonoBehaviour
+    {
+        public HurtBox[] hurtBoxes = new HurtBox[0];
+    }
+
+    public class ModelLocator : MonoBehaviour
+    {
+        public Transform modelTransform;
+    }
+
+    public enum HullClassification
+    {
+        Human,
+        Golem,
+        BeetleQueen
+    }
+
+    // Moves its body by its velocity, pulled down by gravity times the scale, and stops it on the
+    // floor at y = 0, where the ground soon stops it sliding. Forces change the velocity by their
+    // size over the mass.
+    public class CharacterMotor : MonoBehaviour
+    {
+        public float mass = 100f;
+        public float gravityScale = 1f;
+        public Vector3 velocity;
+
+        public KinematicCharacterController.KinematicCharacterMotor Motor { get; private set; }
+
+        public bool isGrounded => transform.position.y <= 0f && velocity.y <= 0f;
+
+        private void Awake() => Motor = GetComponent<KinematicCharacterController.KinematicCharacterMotor>();
+
+        public void ApplyForce(Vector3 force, bool alwaysApply = false, bool disableAirControlUntilCollision = false)
+        {
+            velocity += force / mass;
+        }
+
+        private void FixedUpdate()
+        {
+            if (!isGrounded)
+            {
+                velocity += Vector3.down * 9.81f * gravityScale * Time.fixedDeltaTime;
+            }
+            Vector3 position = transform.position + velocity * Time.fixedDeltaTime;
+            if (position.y <= 0f)
+            {
+                position.y = 0f;
+                velocity.y = Mathf.Max(0f, velocity.y);
+                velocity = Vector3.MoveTowards(velocity, Vector3.zero, 20f * Time.fixedDeltaTime);
+            }
+            transform.position = position;
+        }
+    }
+
+    // Values of the knock-up that the mod copies; these are the stand-in's own.
+    public static class KnockbackFinUtil
+    {
+        public const float StunDuration = 1f;
+        public const float humanLaunchEffectScale = 1f;
+        public const float golemLaunchEffectScale = 2f;
+        public const float queenLaunchEffectScale = 3f;
+        public const float victimMassMultiplier = 20f;
+        public const float bossImpulseModifier = 0.5f;
+        public const float championImpulseModifier = 0.5f;
+        public const float juggleModifier01 = 0.5f;
+        public const float knockBackardsRatio = 0.5f;
+    }
+}
+
+namespace KinematicCharacterController
+{
+    public class KinematicCharacterMotor : UnityEngine.MonoBehaviour
+    {
     }
 }

@@ -69,6 +69,7 @@ namespace RoR2
     {
         public GameObject bodyPrefab;
         public TeamIndex teamIndex = TeamIndex.Monster;
+        public uint money;
 
         private CharacterBody body;
 
@@ -115,35 +116,76 @@ namespace RoR2
 
         public CharacterMaster master => GetComponent<CharacterMaster>();
 
+        // The example hosts every player's client, so each is connected.
+        public bool isConnected => true;
+
         private void OnEnable() => all.Add(this);
 
         private void OnDisable() => all.Remove(this);
     }
 
+    // The equipment in a slot, its charges, and when the next charge is ready (never while full).
+    public struct EquipmentState
+    {
+        public EquipmentIndex equipmentIndex;
+        public byte charges;
+        public float chargeFinishTime;
+    }
+
+    // Items are permanent or channeled (given for a while by an effect); both count.
     public class Inventory : MonoBehaviour
     {
         private readonly Dictionary<ItemIndex, int> permanentStacks = new Dictionary<ItemIndex, int>();
+        private readonly Dictionary<ItemIndex, int> channeledStacks = new Dictionary<ItemIndex, int>();
 
         public readonly List<ItemIndex> itemAcquisitionOrder = new List<ItemIndex>();
 
-        public EquipmentIndex currentEquipmentIndex { get; private set; } = EquipmentIndex.None;
+        public EquipmentState currentEquipmentState { get; private set; } = new EquipmentState { equipmentIndex = EquipmentIndex.None, chargeFinishTime = float.PositiveInfinity };
+
+        public EquipmentIndex currentEquipmentIndex => currentEquipmentState.equipmentIndex;
 
         public event Action onInventoryChanged;
 
         public int GetItemCountEffective(ItemDef itemDef) => GetItemCountEffective(itemDef.itemIndex);
 
-        public int GetItemCountEffective(ItemIndex itemIndex) => permanentStacks.TryGetValue(itemIndex, out int count) ? count : 0;
+        public int GetItemCountEffective(ItemIndex itemIndex) => Count(permanentStacks, itemIndex) + Count(channeledStacks, itemIndex);
+
+        private static int Count(Dictionary<ItemIndex, int> stacks, ItemIndex itemIndex) => stacks.TryGetValue(itemIndex, out int count) ? count : 0;
+
+        public void SetEquipment(EquipmentState equipmentState)
+        {
+            currentEquipmentState = equipmentState;
+            onInventoryChanged?.Invoke();
+        }
+
+        public byte GetEquipmentSlotMaxCharges() => 1;
+
+        public void RemoveItemPermanent(ItemDef itemDef, int count = 1) => Change(permanentStacks, itemDef.itemIndex, -count);
+
+        public void GiveItemChanneled(ItemIndex itemIndex, int count) => Change(channeledStacks, itemIndex, count);
+
+        public void RemoveItemChanneled(ItemIndex itemIndex, int count) => Change(channeledStacks, itemIndex, -count);
+
+        // A count never goes below zero; an item no longer held leaves the acquisition order.
+        private void Change(Dictionary<ItemIndex, int> stacks, ItemIndex itemIndex, int count)
+        {
+            stacks[itemIndex] = Math.Max(0, Count(stacks, itemIndex) + count);
+            if (GetItemCountEffective(itemIndex) > 0 && !itemAcquisitionOrder.Contains(itemIndex))
+            {
+                itemAcquisitionOrder.Add(itemIndex);
+            }
+            else if (GetItemCountEffective(itemIndex) == 0)
+            {
+                itemAcquisitionOrder.Remove(itemIndex);
+            }
+            onInventoryChanged?.Invoke();
+        }
 
         public void GiveItemPermanent(ItemDef itemDef, int count = 1) => GiveItemPermanent(itemDef.itemIndex, count);
 
         public void GiveItemPermanent(ItemIndex itemIndex, int count = 1)
         {
-            if (!itemAcquisitionOrder.Contains(itemIndex))
-            {
-                itemAcquisitionOrder.Add(itemIndex);
-            }
-            permanentStacks[itemIndex] = GetItemCountEffective(itemIndex) + count;
-            onInventoryChanged?.Invoke();
+            Change(permanentStacks, itemIndex, count);
         }
     }
 }

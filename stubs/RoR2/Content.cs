@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
+using UnityEngine.Networking;
 
 namespace RoR2
 {
@@ -37,6 +38,18 @@ namespace RoR2
     public class EquipmentDef : ScriptableObject
     {
         public EquipmentIndex equipmentIndex = EquipmentIndex.None;
+        public string nameToken;
+        public float cooldown = 60f;
+        public ExpansionDef requiredExpansion;
+    }
+
+    // An expansion; the content of one is set to require it.
+    public class ExpansionDef : ScriptableObject
+    {
+    }
+
+    public class ArtifactDef : ScriptableObject
+    {
     }
 
     public static class RoR2Content
@@ -46,15 +59,96 @@ namespace RoR2
             public static BuffDef Slow50;
             public static BuffDef Slow60;
             public static BuffDef Slow80;
+            public static BuffDef LifeSteal;
+            public static BuffDef NoCooldowns;
+            public static BuffDef TonicBuff;
+            public static BuffDef Immune;
+        }
+
+        public static class Items
+        {
+            public static ItemDef BoostDamage;
+            public static ItemDef BoostHp;
+            public static ItemDef HealthDecay;
+        }
+
+        public static class Equipment
+        {
+            public static EquipmentDef Lightning;
+            public static EquipmentDef CommandMissile;
+            public static EquipmentDef Scanner;
+            public static EquipmentDef LifestealOnHit;
+            public static EquipmentDef DeathProjectile;
+            public static EquipmentDef GoldGat;
+            public static EquipmentDef Saw;
+            public static EquipmentDef Fruit;
+            public static EquipmentDef Blackhole;
+            public static EquipmentDef BFG;
+            public static EquipmentDef PassiveHealing;
+            public static EquipmentDef Meteor;
+        }
+
+        public static class Artifacts
+        {
+            public static ArtifactDef Enigma;
+        }
+    }
+
+    public static class DLC1Content
+    {
+        public static ExpansionDef DLC1;
+
+        public static class Items
+        {
+            public static ItemDef MoveSpeedOnKill;
+        }
+
+        public static class Buffs
+        {
+            public static BuffDef KillMoveSpeed;
+        }
+
+        public static class Equipment
+        {
+            public static EquipmentDef Molotov;
+        }
+    }
+
+    public static class DLC2Content
+    {
+        public static ExpansionDef DLC2;
+
+        public static class Buffs
+        {
+            public static BuffDef KnockUpHitEnemies;
+            public static BuffDef KnockUpHitEnemiesJuggleCount;
+        }
+    }
+
+    public static class DLC3Content
+    {
+        public static ExpansionDef DLC3;
+
+        public static class Buffs
+        {
+            public static BuffDef HealNovaRegen;
         }
     }
 
     public static class DLC4Content
     {
+        public static ExpansionDef DLC4;
+
         public static class Items
         {
             public static ItemDef BoostCharacterScale;
             public static ItemDef ReduceCharacterScale;
+            public static ItemDef Doppelganger;
+        }
+
+        public static class Buffs
+        {
+            public static BuffDef MinorArmorBuff;
         }
     }
 
@@ -119,7 +213,9 @@ namespace RoR2
 
         private static readonly Dictionary<(string, GameObject), GameObject> masterPrefabs = new Dictionary<(string, GameObject), GameObject>();
 
-        private static readonly Type[] holders = { typeof(RoR2Content), typeof(DLC4Content) };
+        private static readonly Type[] holders = { typeof(RoR2Content), typeof(DLC1Content), typeof(DLC2Content), typeof(DLC3Content), typeof(DLC4Content) };
+
+        public static readonly List<ExpansionDef> expansions = new List<ExpansionDef>();
 
         public static void Load()
         {
@@ -127,26 +223,21 @@ namespace RoR2
             {
                 return;
             }
-            foreach (FieldInfo field in holders.SelectMany(holder => holder.GetNestedTypes()).SelectMany(type => type.GetFields(BindingFlags.Public | BindingFlags.Static)))
+            // An expansion's content requires it.
+            foreach (Type holder in holders)
             {
-                var def = (ScriptableObject)ScriptableObject.CreateInstance(field.FieldType);
-                def.name = field.Name;
-                switch (def)
+                FieldInfo expansionField = holder.GetFields(BindingFlags.Public | BindingFlags.Static).FirstOrDefault(field => field.FieldType == typeof(ExpansionDef));
+                var expansion = expansionField == null ? null : ScriptableObject.CreateInstance<ExpansionDef>();
+                if (expansion != null)
                 {
-                    case ItemDef item:
-                        item.itemIndex = (ItemIndex)ItemCatalog.itemDefs.Count;
-                        ItemCatalog.itemDefs.Add(item);
-                        break;
-                    case BuffDef buff:
-                        buff.buffIndex = (BuffIndex)BuffCatalog.buffDefs.Count;
-                        BuffCatalog.buffDefs.Add(buff);
-                        break;
-                    case EquipmentDef equipment:
-                        equipment.equipmentIndex = (EquipmentIndex)EquipmentCatalog.equipmentDefs.Count;
-                        EquipmentCatalog.equipmentDefs.Add(equipment);
-                        break;
+                    expansion.name = expansionField.Name;
+                    expansionField.SetValue(null, expansion);
+                    expansions.Add(expansion);
                 }
-                field.SetValue(null, def);
+                foreach (FieldInfo field in holder.GetNestedTypes().SelectMany(type => type.GetFields(BindingFlags.Public | BindingFlags.Static)))
+                {
+                    Define(field, expansion);
+                }
             }
             foreach (string bodyName in survivorBodies.Concat(otherBodies))
             {
@@ -154,14 +245,70 @@ namespace RoR2
             }
         }
 
+        private static void Define(FieldInfo field, ExpansionDef expansion)
+        {
+            var def = (ScriptableObject)ScriptableObject.CreateInstance(field.FieldType);
+            def.name = field.Name;
+            switch (def)
+            {
+                case ItemDef item:
+                    item.itemIndex = (ItemIndex)ItemCatalog.itemDefs.Count;
+                    ItemCatalog.itemDefs.Add(item);
+                    break;
+                case BuffDef buff:
+                    buff.buffIndex = (BuffIndex)BuffCatalog.buffDefs.Count;
+                    BuffCatalog.buffDefs.Add(buff);
+                    break;
+                case EquipmentDef equipment:
+                    equipment.nameToken = equipment.name;
+                    equipment.requiredExpansion = expansion;
+                    equipment.equipmentIndex = (EquipmentIndex)EquipmentCatalog.equipmentDefs.Count;
+                    EquipmentCatalog.equipmentDefs.Add(equipment);
+                    break;
+            }
+            field.SetValue(null, def);
+        }
+
+        // A placeholder asset by its file name: a body or master gets a character's parts (a
+        // master's body is the asset at the same path with Body for Master), a projectile the
+        // parts of one that flies and explodes; anything else is blank.
+        public static GameObject PlaceholderPrefab(string path, string name)
+        {
+            if (name.EndsWith("Body"))
+            {
+                GameObject body = MakeBodyPrefab(name, (BodyIndex)BodyCatalog.bodyPrefabs.Count);
+                BodyCatalog.bodyPrefabs.Add(body);
+                return body;
+            }
+            if (name.EndsWith("Master"))
+            {
+                return MasterPrefab(UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>(path.Replace("Master", "Body")).WaitForCompletion(), false);
+            }
+            GameObject prefab = GameObject.CreatePrefab(name);
+            if (name.Contains("Projectile"))
+            {
+                prefab.AddComponent<NetworkIdentity>();
+                prefab.AddComponent<Projectile.ProjectileController>();
+                prefab.AddComponent<Projectile.ProjectileDamage>();
+                prefab.AddComponent<TeamFilter>();
+                prefab.AddComponent<Rigidbody>().useGravity = false;
+                prefab.AddComponent<Projectile.ProjectileSimple>();
+                prefab.AddComponent<Projectile.ProjectileImpactExplosion>();
+            }
+            return prefab;
+        }
+
         private static GameObject MakeBodyPrefab(string bodyName, BodyIndex index)
         {
             GameObject prefab = GameObject.CreatePrefab(bodyName);
+            prefab.AddComponent<NetworkIdentity>();
             var body = prefab.AddComponent<CharacterBody>();
             body.bodyIndex = index;
             var health = prefab.AddComponent<HealthComponent>();
             prefab.AddComponent<TeamComponent>();
             prefab.AddComponent<EquipmentSlot>();
+            prefab.AddComponent<CharacterMotor>();
+            prefab.AddComponent<CharacterDeathBehavior>();
             var skills = prefab.AddComponent<SkillLocator>();
             skills.primary = prefab.AddComponent<GenericSkill>();
             skills.secondary = prefab.AddComponent<GenericSkill>();
@@ -184,6 +331,7 @@ namespace RoR2
                 return existing;
             }
             GameObject prefab = masterPrefabs[(masterName, bodyPrefab)] = GameObject.CreatePrefab(masterName);
+            prefab.AddComponent<NetworkIdentity>();
             prefab.AddComponent<CharacterMaster>().bodyPrefab = bodyPrefab;
             prefab.AddComponent<Inventory>();
             if (player)

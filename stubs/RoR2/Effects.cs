@@ -1,5 +1,6 @@
 // Stand-in for the game's effects and the odds and ends around them. Effects are a renderer's
-// job, so SpawnEffect shows nothing here; InstanceTracker lists the live components of a kind.
+// job, so SpawnEffect shows nothing here; InstanceTracker lists the live components of a kind;
+// the equipment slot fires the equipment.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -11,9 +12,44 @@ namespace RoR2
         public Vector3 origin;
         public Quaternion rotation = Quaternion.identity;
         public float genericFloat;
+        public float scale = 1f;
         public HurtBox hurtBox;
+        public GameObject networkedObject;
 
         public void SetHurtBoxReference(HurtBox hurtBox) => this.hurtBox = hurtBox;
+
+        public void SetNetworkedObjectReference(GameObject networkedObject) => this.networkedObject = networkedObject;
+    }
+
+    // The game's older resources by path: blank placeholders, as Addressables gives.
+    public static class LegacyResourcesAPI
+    {
+        public static T Load<T>(string path) where T : Object => UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<T>(path).WaitForCompletion();
+    }
+
+    public struct LayerIndex
+    {
+        public int intVal;
+
+        public LayerMask mask => new LayerMask { value = 1 << intVal };
+
+        public static readonly LayerIndex world = new LayerIndex { intVal = 11 };
+        public static readonly LayerIndex entityPrecise = new LayerIndex { intVal = 22 };
+        public static readonly LayerIndex noCollision = new LayerIndex { intVal = 20 };
+    }
+
+    public class TeamFilter : MonoBehaviour
+    {
+        public TeamIndex teamIndex = TeamIndex.None;
+    }
+
+    // The healing woodsprite: it follows the body it is sent to.
+    public class HealingFollowerController : MonoBehaviour
+    {
+        public GameObject ownerBodyObject;
+        public GameObject targetBodyObject;
+
+        public void AssignNewTarget(GameObject target) => targetBodyObject = target;
     }
 
     public static class EffectManager
@@ -33,25 +69,76 @@ namespace RoR2
         public static List<T> GetInstancesList<T>() where T : MonoBehaviour => Object.FindObjectsOfType<T>().Where(instance => instance.enabled).ToList();
     }
 
+    public struct UserTargetInfo
+    {
+        public HurtBox hurtBox;
+    }
+
+    // Fires the body's equipment when it has a charge: an action that counts spends one, and a
+    // spent slot recharges one charge per cooldown. Of the game's own equipment actions only the
+    // few the mod keeps are rebuilt (see StockAction); the others do nothing.
     public class EquipmentSlot : MonoBehaviour
     {
+        public float subcooldownTimer;
+        public bool equipmentDisabled;
+        public UserTargetInfo currentTarget;
+
         public CharacterBody characterBody => GetComponent<CharacterBody>();
 
-        // Fires the body's equipment. The game's own equipment actions are not rebuilt here, so
-        // only an action that a hook puts in their place does anything.
         public bool ExecuteIfReady()
         {
-            EquipmentDef equipment = characterBody.inventory ? EquipmentCatalog.GetEquipmentDef(characterBody.inventory.currentEquipmentIndex) : null;
-            return equipment != null && PerformEquipmentAction(equipment);
+            Inventory inventory = characterBody.inventory;
+            EquipmentDef equipment = inventory ? EquipmentCatalog.GetEquipmentDef(inventory.currentEquipmentIndex) : null;
+            if (equipment == null || inventory.currentEquipmentState.charges == 0 || subcooldownTimer > 0f || !PerformEquipmentAction(equipment))
+            {
+                return false;
+            }
+            EquipmentState state = inventory.currentEquipmentState;
+            state.charges--;
+            if (float.IsPositiveInfinity(state.chargeFinishTime))
+            {
+                state.chargeFinishTime = Time.fixedTime + equipment.cooldown;
+            }
+            inventory.SetEquipment(state);
+            return true;
         }
 
-        public bool PerformEquipmentAction(EquipmentDef equipmentDef) => false;
+        private void FixedUpdate()
+        {
+            subcooldownTimer = Mathf.Max(0f, subcooldownTimer - Time.fixedDeltaTime);
+            Inventory inventory = characterBody.inventory;
+            EquipmentState state = inventory ? inventory.currentEquipmentState : default;
+            if (inventory && Time.fixedTime >= state.chargeFinishTime)
+            {
+                state.charges++;
+                EquipmentDef equipment = EquipmentCatalog.GetEquipmentDef(state.equipmentIndex);
+                state.chargeFinishTime = state.charges < inventory.GetEquipmentSlotMaxCharges() && equipment != null ? state.chargeFinishTime + equipment.cooldown : float.PositiveInfinity;
+                inventory.SetEquipment(state);
+            }
+        }
+
+        public bool PerformEquipmentAction(EquipmentDef equipmentDef) => On.RoR2.EquipmentSlot.performEquipmentAction.Chain<On.RoR2.EquipmentSlot.orig_PerformEquipmentAction>(StockAction, (hook, next) => (self, def) => hook(next, self, def))(this, equipmentDef);
+
+        private static bool StockAction(EquipmentSlot self, EquipmentDef equipmentDef) => false;
+
+        // The body looks along its forward direction.
+        public Ray GetAimRay() => new Ray(characterBody.corePosition, transform.forward);
+
+        // The target is the living enemy (or, for an equipment that helps, the other player)
+        // nearest the aim line.
+        public void UpdateTargets(EquipmentIndex targetingEquipmentIndex, bool userShouldAnticipateTarget)
+        {
+            Ray aim = GetAimRay();
+            bool ally = targetingEquipmentIndex == RoR2Content.Equipment.PassiveHealing.equipmentIndex;
+            CharacterBody target = CharacterBody.readOnlyInstancesList
+                .Where(body => body && body != characterBody && body.healthComponent.alive && body.mainHurtBox && (body.teamComponent.teamIndex == characterBody.teamComponent.teamIndex) == ally)
+                .OrderBy(body => Vector3.Angle(aim.direction, body.corePosition - aim.origin))
+                .FirstOrDefault();
+            currentTarget = new UserTargetInfo { hurtBox = target ? target.mainHurtBox : null };
+        }
+
+        public void InvalidateCurrentTarget() => currentTarget = default;
     }
 }
 
-namespace RoR2.Projectile
-{
-    public class ProjectileController : MonoBehaviour
-    {
-    }
-}
+

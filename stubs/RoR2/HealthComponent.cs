@@ -1,7 +1,9 @@
 // Stand-in for the game's health and damage: HealthComponent takes damage (barrier, then shield,
 // then health), heals, and kills its body at zero; GlobalEventManager tells the listeners of each
-// hit and each death.
+// hit and each death; blast attacks, damage over time, stuns and the sphere search for hurt boxes.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace RoR2
@@ -25,7 +27,17 @@ namespace RoR2
             set => health = value;
         }
 
+        // Set before a death, so that the body leaves no model behind.
+        public bool NetworkdestroyModelOnDeath { get; set; }
+
         private void Awake() => body = GetComponent<CharacterBody>();
+
+        public float HealFraction(float fraction, ProcChainMask procChainMask) => Heal(fraction * fullHealth, procChainMask);
+
+        public void Suicide(GameObject killerOverride = null, GameObject inflictorOverride = null, DamageTypeCombo damageType = default)
+        {
+            TakeDamage(new DamageInfo { attacker = killerOverride, inflictor = inflictorOverride, damage = combinedHealth, damageType = damageType | DamageType.BypassArmor, position = transform.position });
+        }
 
         // Returns how much was healed; the dead and full health heal nothing.
         public float Heal(float amount, ProcChainMask procChainMask, bool nonRegen = true)
@@ -39,7 +51,12 @@ namespace RoR2
             return healed;
         }
 
-        public void TakeDamage(DamageInfo damageInfo)
+        public void TakeDamage(DamageInfo damageInfo) => On.RoR2.HealthComponent.takeDamage.Chain<On.RoR2.HealthComponent.orig_TakeDamage>(TakeDamagePlain, (hook, next) => (self, info) => hook(next, self, info))(this, damageInfo);
+
+        // The force pushes the body's motor.
+        private static void TakeDamagePlain(HealthComponent self, DamageInfo damageInfo) => self.TakeDamageFromInfo(damageInfo);
+
+        private void TakeDamageFromInfo(DamageInfo damageInfo)
         {
             if (!alive || damageInfo.rejected)
             {
@@ -54,6 +71,10 @@ namespace RoR2
             remaining -= fromShield;
             float fromHealth = Mathf.Min(health, remaining);
             health -= fromHealth;
+            if (body.characterMotor)
+            {
+                body.characterMotor.ApplyForce(damageInfo.force);
+            }
             var report = new DamageReport(damageInfo, this, fromBarrier + fromShield + fromHealth);
             GlobalEventManager.ServerDamageDealt(report);
             if (!alive)
@@ -63,7 +84,14 @@ namespace RoR2
                 {
                     body.master.OnBodyDeath();
                 }
-                Destroy(gameObject);
+                if (TryGetComponent(out CharacterDeathBehavior deathBehavior))
+                {
+                    deathBehavior.OnDeath();
+                }
+                else
+                {
+                    Destroy(gameObject);
+                }
             }
         }
     }
@@ -71,6 +99,60 @@ namespace RoR2
     public struct ProcChainMask
     {
         public uint mask;
+
+        public void AddProc(ProcType procType) => mask |= 1u << (int)procType;
+    }
+
+    public enum ProcType
+    {
+    }
+
+    [Flags]
+    public enum DamageType : uint
+    {
+        Generic = 0,
+        BypassArmor = 1 << 1,
+        Shock5s = 1 << 24,
+        BypassOneShotProtection = 1 << 28,
+        BypassBlock = 1 << 30,
+        Silent = 1u << 31
+    }
+
+    [Flags]
+    public enum DamageTypeExtended : uint
+    {
+        Generic = 0
+    }
+
+    public enum DamageSource
+    {
+        NoneSpecified = 0,
+        Equipment = 1 << 5
+    }
+
+    public struct DamageTypeCombo
+    {
+        public DamageTypeCombo(DamageType damageType, DamageTypeExtended damageTypeExtended, DamageSource damageSource)
+        {
+            this.damageType = damageType;
+            this.damageTypeExtended = damageTypeExtended;
+            this.damageSource = damageSource;
+        }
+
+        public DamageType damageType;
+        public DamageTypeExtended damageTypeExtended;
+        public DamageSource damageSource;
+
+        public static implicit operator DamageTypeCombo(DamageType damageType) => new DamageTypeCombo(damageType, DamageTypeExtended.Generic, DamageSource.NoneSpecified);
+
+        public static DamageTypeCombo operator |(DamageTypeCombo combo, DamageType damageType) => new DamageTypeCombo(combo.damageType | damageType, combo.damageTypeExtended, combo.damageSource);
+    }
+
+    public enum DamageColorIndex
+    {
+        Default,
+        Bleed = 2,
+        Item = 3
     }
 
     public class DamageInfo
@@ -84,6 +166,9 @@ namespace RoR2
         public float procCoefficient = 1f;
         public ProcChainMask procChainMask;
         public bool rejected;
+        public DamageTypeCombo damageType;
+        public DamageColorIndex damageColorIndex;
+        public HurtBox inflictedHurtbox;
     }
 
     public class DamageReport
@@ -114,8 +199,18 @@ namespace RoR2
         public readonly TeamIndex victimTeamIndex;
     }
 
+    // The game raises OnHitEnemy and OnHitAll after an attack hits; the on-hit effects of items
+    // are not rebuilt, so only the hooks act.
     public class GlobalEventManager
     {
+        public static readonly GlobalEventManager instance = new GlobalEventManager();
+
+        public void OnHitEnemy(DamageInfo damageInfo, GameObject victim) => On.RoR2.GlobalEventManager.onHitEnemy.Chain<On.RoR2.GlobalEventManager.orig_OnHitEnemy>((self, info, hit) => { }, (hook, next) => (self, info, hit) => hook(next, self, info, hit))(this, damageInfo, victim);
+
+        public void OnHitAll(DamageInfo damageInfo, GameObject hitObject)
+        {
+        }
+
         public static event Action<DamageReport> onServerDamageDealt;
         public static event Action<DamageReport> onCharacterDeathGlobal;
         public static event Action<DamageReport> onCharacterDeathServer;
@@ -127,5 +222,190 @@ namespace RoR2
             onCharacterDeathServer?.Invoke(report);
             onCharacterDeathGlobal?.Invoke(report);
         }
+    }
+}
+
+namespace RoR2
+{
+    // What happens at a body's death: its object goes, at once.
+    public class CharacterDeathBehavior : MonoBehaviour
+    {
+        public void OnDeath() => On.RoR2.CharacterDeathBehavior.onDeath.Chain<On.RoR2.CharacterDeathBehavior.orig_OnDeath>(self => Destroy(self.gameObject), (hook, next) => self => hook(next, self))(this);
+    }
+
+    public enum AttackerFiltering
+    {
+        Default,
+        AlwaysHit,
+        NeverHitSelf
+    }
+
+    // Hurts every living body of another team whose centre lies within the radius, each by the
+    // full base damage (the falloff model is kept, not applied), pushed away from the centre.
+    public class BlastAttack
+    {
+        public enum FalloffModel
+        {
+            None,
+            Linear,
+            SweetSpot,
+            Exponential
+        }
+
+        public GameObject attacker;
+        public GameObject inflictor;
+        public TeamIndex teamIndex;
+        public Vector3 position;
+        public float radius;
+        public float baseDamage;
+        public float baseForce;
+        public Vector3 bonusForce;
+        public bool crit;
+        public float procCoefficient;
+        public ProcChainMask procChainMask;
+        public FalloffModel falloffModel;
+        public AttackerFiltering attackerFiltering;
+        public DamageColorIndex damageColorIndex;
+        public DamageTypeCombo damageType;
+
+        public int Fire()
+        {
+            List<CharacterBody> victims = CharacterBody.readOnlyInstancesList
+                .Where(body => body && body.healthComponent.alive && body.teamComponent.teamIndex != teamIndex && (body.corePosition - position).magnitude <= radius)
+                .Where(body => attackerFiltering != AttackerFiltering.NeverHitSelf || body.gameObject != attacker)
+                .ToList();
+            foreach (CharacterBody body in victims)
+            {
+                var damageInfo = new DamageInfo
+                {
+                    attacker = attacker,
+                    inflictor = inflictor,
+                    damage = baseDamage,
+                    crit = crit,
+                    position = body.corePosition,
+                    force = (body.corePosition - position).normalized * baseForce + bonusForce,
+                    procCoefficient = procCoefficient,
+                    procChainMask = procChainMask,
+                    damageType = damageType,
+                    damageColorIndex = damageColorIndex
+                };
+                body.healthComponent.TakeDamage(damageInfo);
+                GlobalEventManager.instance.OnHitEnemy(damageInfo, body.gameObject);
+                GlobalEventManager.instance.OnHitAll(damageInfo, body.gameObject);
+            }
+            return victims.Count;
+        }
+    }
+
+    // Damage over time: each inflicted stack hurts its victim by its attacker's damage a second
+    // until it runs out.
+    public class DotController : MonoBehaviour
+    {
+        public enum DotIndex
+        {
+            None = -1,
+            Bleed,
+            SuperBleed = 6
+        }
+
+        private readonly List<(DotIndex dot, GameObject attacker, float timeLeft)> stacks = new List<(DotIndex, GameObject, float)>();
+
+        public int GetStackCount(DotIndex dotIndex) => stacks.Count(stack => stack.dot == dotIndex);
+
+        public static void InflictDot(GameObject victimObject, GameObject attackerObject, HurtBox hitHurtBox, ProcChainMask procChainMask, DotIndex dotIndex, float duration)
+        {
+            if (victimObject && victimObject.GetComponent<HealthComponent>() && attackerObject)
+            {
+                victimObject.EnsureComponent<DotController>().stacks.Add((dotIndex, attackerObject, duration));
+            }
+        }
+
+        private void FixedUpdate()
+        {
+            HealthComponent health = GetComponent<HealthComponent>();
+            for (int i = stacks.Count - 1; i >= 0; i--)
+            {
+                (DotIndex dot, GameObject attacker, float timeLeft) = stacks[i];
+                CharacterBody attackerBody = attacker ? attacker.GetComponent<CharacterBody>() : null;
+                if (attackerBody && health.alive)
+                {
+                    health.TakeDamage(new DamageInfo { attacker = attacker, damage = attackerBody.damage * Time.fixedDeltaTime, position = health.transform.position, procCoefficient = 0f });
+                }
+                timeLeft -= Time.fixedDeltaTime;
+                if (timeLeft <= 0f || !attackerBody)
+                {
+                    stacks.RemoveAt(i);
+                }
+                else
+                {
+                    stacks[i] = (dot, attacker, timeLeft);
+                }
+            }
+        }
+    }
+
+    // Stuns its body: for as long as the stun lasts, the body's skills and motor are off.
+    public class SetStateOnHurt : MonoBehaviour
+    {
+        public float stunTimeLeft;
+
+        public void OverrideStun(float duration) => stunTimeLeft = Mathf.Max(stunTimeLeft, duration);
+
+        private void FixedUpdate() => stunTimeLeft = Mathf.Max(0f, stunTimeLeft - Time.fixedDeltaTime);
+    }
+
+    public struct TeamMask
+    {
+        public uint mask;
+
+        public bool HasTeam(TeamIndex teamIndex) => teamIndex >= 0 && (mask & (1u << (int)teamIndex)) != 0;
+
+        // Every team but this one and the neutral one.
+        public static TeamMask GetEnemyTeams(TeamIndex teamIndex)
+        {
+            var result = new TeamMask();
+            for (TeamIndex team = TeamIndex.Player; team < TeamIndex.Count; team++)
+            {
+                if (team != teamIndex)
+                {
+                    result.mask |= 1u << (int)team;
+                }
+            }
+            return result;
+        }
+    }
+
+    // The hurt boxes of the living bodies within the radius of the origin.
+    public class SphereSearch
+    {
+        public Vector3 origin;
+        public float radius;
+        public LayerMask mask;
+        public QueryTriggerInteraction queryTriggerInteraction;
+
+        private List<HurtBox> candidates = new List<HurtBox>();
+
+        public SphereSearch RefreshCandidates()
+        {
+            candidates = CharacterBody.readOnlyInstancesList
+                .Where(body => body && body.mainHurtBox && (body.corePosition - origin).magnitude <= radius + body.radius)
+                .Select(body => body.mainHurtBox)
+                .ToList();
+            return this;
+        }
+
+        public SphereSearch FilterCandidatesByHurtBoxTeam(TeamMask teamMask)
+        {
+            candidates = candidates.Where(hurtBox => teamMask.HasTeam(hurtBox.healthComponent.body.teamComponent.teamIndex)).ToList();
+            return this;
+        }
+
+        public SphereSearch FilterCandidatesByDistinctHurtBoxEntities()
+        {
+            candidates = candidates.GroupBy(hurtBox => hurtBox.healthComponent).Select(group => group.First()).ToList();
+            return this;
+        }
+
+        public HurtBox[] GetHurtBoxes() => candidates.ToArray();
     }
 }

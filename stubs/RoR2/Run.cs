@@ -1,7 +1,9 @@
 // Stand-in for the game's run: the Run and its Stage (each the one instance while it exists),
-// RoR2Application's update events, and the teleporter whose holdout zone charges while a living
+// RoR2Application's update events and random numbers, the enabled expansions and artifacts, the
+// out-of-map zone, and the teleporter whose holdout zone charges while a living
 // player stands in it.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
@@ -11,6 +13,8 @@ namespace RoR2
     {
         public static event Action onFixedUpdate;
         public static event Action onUpdate;
+
+        public static readonly Xoroshiro128Plus rng = new Xoroshiro128Plus(0UL);
 
         private void FixedUpdate() => onFixedUpdate?.Invoke();
 
@@ -23,9 +27,42 @@ namespace RoR2
 
         public float fixedTime;
 
+        // Every expansion is on unless the host turns one off.
+        public readonly HashSet<ExpansionDef> enabledExpansions = new HashSet<ExpansionDef>(GameContent.expansions);
+
         private void Awake() => instance = this;
 
+        public bool IsExpansionEnabled(ExpansionDef expansionDef) => enabledExpansions.Contains(expansionDef);
+
         private void FixedUpdate() => fixedTime += Time.fixedDeltaTime;
+    }
+
+    public static class RunArtifactManager
+    {
+        public static readonly List<ArtifactDef> enabledArtifacts = new List<ArtifactDef>();
+
+        public static IEnumerable<ArtifactDef> enabledArtifactsEnumerable => enabledArtifacts;
+    }
+
+    // The game's random numbers; the sequence here comes from System.Random with the seed.
+    public class Xoroshiro128Plus
+    {
+        private System.Random generator;
+
+        public Xoroshiro128Plus(ulong seed) => ResetSeed(seed);
+
+        public void ResetSeed(ulong seed) => generator = new System.Random((int)seed);
+
+        public int RangeInt(int minInclusive, int maxExclusive) => generator.Next(minInclusive, maxExclusive);
+    }
+
+    // The zone that brings a body that fell out of the map back onto it; one not eligible is left
+    // to fall.
+    public class MapZone : MonoBehaviour
+    {
+        public bool CharacterEligibleForTeleport(CharacterBody characterBody) => On.RoR2.MapZone.characterEligibleForTeleport.Chain<On.RoR2.MapZone.orig_CharacterEligibleForTeleport>(EligibleForTeleport, (hook, next) => (self, body) => hook(next, self, body))(this, characterBody);
+
+        private static bool EligibleForTeleport(MapZone self, CharacterBody characterBody) => characterBody;
     }
 
     public class Stage : MonoBehaviour

@@ -13,5 +13,20 @@ namespace UnityEngine
         public static float Range(float min, float max) => min + (max - min) * value;
 
         public static int Range(int min, int max) => max <= min ? min : generator.Next(min, max);
+
+        // A point on the unit sphere, from a random direction in the cube, rejected outside the ball.
+        public static Vector3 onUnitSphere
+        {
+            get
+            {
+                Vector3 v;
+                do
+                {
+                    v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f));
+                }
+                while (v.sqrMagnitude > 1f || v.sqrMagnitude < 1e-6f);
+                return v.normalized;
+            }
+        }
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for Unity's Addressables: every key loads at once, as a blank placeholder asset made
-// from the path (a prefab named after the file, or an empty asset of the asked type), and the same
+// from the path (a prefab named after the file, with the parts its kind needs, or an empty asset
+// of the asked type), and the same
 // key always gives the same asset.
 using System;
 using System.Collections.Generic;
@@ -17,7 +18,7 @@ namespace UnityEngine.AddressableAssets
             if (!assets.TryGetValue((key, typeof(T)), out object asset))
             {
                 string name = Path.GetFileNameWithoutExtension(key.ToString());
-                Object placeholder = typeof(T) == typeof(GameObject) ? GameObject.CreatePrefab(name) : (Object)ScriptableObject.CreateInstance(typeof(T));
+                Object placeholder = typeof(T) == typeof(GameObject) ? RoR2.GameContent.PlaceholderPrefab(key.ToString(), name) : (Object)ScriptableObject.CreateInstance(typeof(T));
                 placeholder.name = name;
                 assets[(key, typeof(T))] = asset = placeholder;
             }

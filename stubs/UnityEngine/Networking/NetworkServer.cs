@@ -5,5 +5,17 @@ namespace UnityEngine.Networking
     public static class NetworkServer
     {
         public static bool active = true;
+
+        public static void Spawn(GameObject obj)
+        {
+        }
+    }
+}
+
+namespace UnityEngine.Networking
+{
+    // Marks an object that the network knows, so that spawning it reaches the clients.
+    public class NetworkIdentity : MonoBehaviour
+    {
     }
 }
