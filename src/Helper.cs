@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using RoR2;
+using UnityEngine;
 
 namespace RandomEvents
 {
@@ -14,6 +15,26 @@ namespace RandomEvents
                 .Select(player => player.master ? player.master.GetBody() : null)
                 .Where(body => body && body.healthComponent && body.healthComponent.alive)
                 .ToList();
+        }
+
+        // A boss is alive: callers check the teleporter's charge apart from this.
+        public static bool IsBossFight()
+        {
+            return CharacterBody.readOnlyInstancesList.Any(body => body && body.isBoss && body.healthComponent.alive);
+        }
+
+        // Commando's damage at the level of the strongest living player, or 0 when there is no
+        // player or no Commando.
+        public static float CommandoDamageAtPlayerLevel()
+        {
+            GameObject prefab = BodyCatalog.FindBodyPrefab("CommandoBody");
+            List<CharacterBody> players = GetLivingPlayerBodies();
+            if (!prefab || players.Count == 0)
+            {
+                return 0f;
+            }
+            CharacterBody commando = prefab.GetComponent<CharacterBody>();
+            return commando.baseDamage + commando.levelDamage * (players.Max(body => body.level) - 1f);
         }
 
         // Each growth item adds a hundredth of the body's size and each shrink item takes one

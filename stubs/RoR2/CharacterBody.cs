@@ -27,6 +27,7 @@ namespace RoR2
         public float baseAttackSpeed = 1f;
         public float baseArmor;
         public HurtBox mainHurtBox;
+        public float radius = 1f;
 
         private int[] buffs = new int[0];
         public BuffIndex[] activeBuffsList = new BuffIndex[0];
@@ -48,7 +49,12 @@ namespace RoR2
         public TeamComponent teamComponent { get; private set; }
         public SkillLocator skillLocator { get; private set; }
         public EquipmentSlot equipmentSlot { get; private set; }
+        public CharacterMotor characterMotor { get; private set; }
+        public Rigidbody rigidbody { get; private set; }
         public Vector3 corePosition => transform.position + Vector3.up;
+        public Vector3 footPosition => transform.position;
+        public float bestFitRadius => radius;
+        public bool isBoss => master && master.isBoss;
 
         private void Awake()
         {
@@ -56,6 +62,8 @@ namespace RoR2
             teamComponent = GetComponent<TeamComponent>();
             skillLocator = GetComponent<SkillLocator>();
             equipmentSlot = GetComponent<EquipmentSlot>();
+            characterMotor = GetComponent<CharacterMotor>();
+            rigidbody = GetComponent<Rigidbody>();
             buffs = new int[BuffCatalog.buffCount];
         }
 
@@ -79,6 +87,9 @@ namespace RoR2
         }
 
         public void MarkAllStatsDirty() => statsDirty = true;
+
+        // Players have no user names here, so a body goes by its body's name.
+        public string GetUserName() => BodyCatalog.GetBodyName(bodyIndex);
 
         public void RecalculateStats() => On.RoR2.CharacterBody.recalculateStats.Chain<On.RoR2.CharacterBody.orig_RecalculateStats>(RecalculateStatsFromBase, (hook, next) => self => hook(next, self))(this);
 
@@ -140,6 +151,41 @@ namespace RoR2
                 activeBuffsListCount = active.Count;
             }
             MarkAllStatsDirty();
+        }
+    }
+
+    public interface IPhysMotor
+    {
+        float mass { get; }
+    }
+
+    // Moves its body by its velocity, under gravity while in the air, and stops it on landing on
+    // the floor.
+    public class CharacterMotor : MonoBehaviour, IPhysMotor
+    {
+        public float mass = 100f;
+        public Vector3 velocity;
+
+        float IPhysMotor.mass => mass;
+
+        public bool isGrounded => transform.position.y <= 0f && velocity.y <= 0f;
+
+        public void ApplyForce(Vector3 force, bool alwaysApply = false, bool disableAirControlUntilCollision = false) => velocity += force / mass;
+
+        private void FixedUpdate()
+        {
+            if (velocity == Vector3.zero && isGrounded)
+            {
+                return;
+            }
+            velocity += Physics.gravity * Time.fixedDeltaTime;
+            Vector3 position = transform.position + velocity * Time.fixedDeltaTime;
+            if (position.y <= 0f)
+            {
+                position.y = 0f;
+                velocity = Vector3.zero;
+            }
+            transform.position = position;
         }
     }
 

@@ -42,6 +42,8 @@ namespace RoR2
             }
         }
 
+        public static TeamIndex GetObjectTeam(GameObject gameObject) => gameObject && gameObject.TryGetComponent(out TeamComponent teamComponent) ? teamComponent.teamIndex : TeamIndex.None;
+
         public static ReadOnlyCollection<TeamComponent> GetTeamMembers(TeamIndex teamIndex) => teamIndex >= 0 && teamIndex < TeamIndex.Count ? members[(int)teamIndex].AsReadOnly() : noMembers;
 
         private void OnEnable() => Join();
@@ -69,6 +71,7 @@ namespace RoR2
     {
         public GameObject bodyPrefab;
         public TeamIndex teamIndex = TeamIndex.Monster;
+        public bool isBoss;
 
         private CharacterBody body;
 

@@ -46,6 +46,8 @@ namespace RoR2
             public static BuffDef Slow50;
             public static BuffDef Slow60;
             public static BuffDef Slow80;
+            public static BuffDef Immune;
+            public static BuffDef HiddenInvincibility;
         }
     }
 
@@ -55,6 +57,12 @@ namespace RoR2
         {
             public static ItemDef BoostCharacterScale;
             public static ItemDef ReduceCharacterScale;
+        }
+
+        public static class Buffs
+        {
+            public static BuffDef WakeTarget;
+            public static BuffDef Brutal;
         }
     }
 
@@ -162,6 +170,7 @@ namespace RoR2
             var health = prefab.AddComponent<HealthComponent>();
             prefab.AddComponent<TeamComponent>();
             prefab.AddComponent<EquipmentSlot>();
+            prefab.AddComponent<CharacterMotor>();
             var skills = prefab.AddComponent<SkillLocator>();
             skills.primary = prefab.AddComponent<GenericSkill>();
             skills.secondary = prefab.AddComponent<GenericSkill>();

@@ -11,9 +11,13 @@ namespace RoR2
         public Vector3 origin;
         public Quaternion rotation = Quaternion.identity;
         public float genericFloat;
+        public float scale = 1f;
         public HurtBox hurtBox;
+        public GameObject networkedObject;
 
         public void SetHurtBoxReference(HurtBox hurtBox) => this.hurtBox = hurtBox;
+
+        public void SetNetworkedObjectReference(GameObject networkedObject) => this.networkedObject = networkedObject;
     }
 
     public static class EffectManager
@@ -52,6 +56,32 @@ namespace RoR2
 namespace RoR2.Projectile
 {
     public class ProjectileController : MonoBehaviour
+    {
+        public GameObject owner;
+    }
+
+    public class ProjectileDamage : MonoBehaviour
+    {
+        public float damage;
+    }
+
+    public class ProjectileDotZone : MonoBehaviour
+    {
+    }
+
+    public class ProjectileOverlapAttack : MonoBehaviour
+    {
+    }
+
+    public class ProjectileImpactExplosion : MonoBehaviour
+    {
+    }
+
+    public class ProjectileStickOnImpact : MonoBehaviour
+    {
+    }
+
+    public class ProjectileSimple : MonoBehaviour
     {
     }
 }

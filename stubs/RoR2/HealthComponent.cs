@@ -11,6 +11,7 @@ namespace RoR2
         public float health;
         public float shield;
         public float barrier;
+        public bool godMode;
 
         public CharacterBody body { get; private set; }
         public float fullHealth => body.maxHealth;
@@ -39,9 +40,22 @@ namespace RoR2
             return healed;
         }
 
-        public void TakeDamage(DamageInfo damageInfo)
+        public void TakeDamage(DamageInfo damageInfo) => On.RoR2.HealthComponent.takeDamage.Chain<On.RoR2.HealthComponent.orig_TakeDamage>(TakeDamagePlain, (hook, next) => (self, info) => hook(next, self, info))(this, damageInfo);
+
+        // A push: a body's motor changes speed by the force over its mass.
+        public void TakeDamageForce(Vector3 force, bool alwaysApply = false, bool disableAirControlUntilCollision = false)
         {
-            if (!alive || damageInfo.rejected)
+            if (body.characterMotor)
+            {
+                body.characterMotor.ApplyForce(force, alwaysApply, disableAirControlUntilCollision);
+            }
+        }
+
+        private static void TakeDamagePlain(HealthComponent self, DamageInfo damageInfo) => self.TakeDamageFromInfo(damageInfo);
+
+        private void TakeDamageFromInfo(DamageInfo damageInfo)
+        {
+            if (!alive || damageInfo.rejected || godMode)
             {
                 return;
             }
@@ -54,6 +68,10 @@ namespace RoR2
             remaining -= fromShield;
             float fromHealth = Mathf.Min(health, remaining);
             health -= fromHealth;
+            if (damageInfo.force != Vector3.zero)
+            {
+                TakeDamageForce(damageInfo.force);
+            }
             var report = new DamageReport(damageInfo, this, fromBarrier + fromShield + fromHealth);
             GlobalEventManager.ServerDamageDealt(report);
             if (!alive)
@@ -84,6 +102,74 @@ namespace RoR2
         public float procCoefficient = 1f;
         public ProcChainMask procChainMask;
         public bool rejected;
+        public DamageTypeCombo damageType;
+        public DamageColorIndex damageColorIndex;
+        public DotController.DotIndex dotIndex = DotController.DotIndex.None;
+        public PhysForceFlags physForceFlags;
+    }
+
+    [Flags]
+    public enum DamageType : ulong
+    {
+        Generic = 0,
+        BypassArmor = 1 << 1,
+        BypassBlock = 1 << 2,
+        BypassOneShotProtection = 1 << 3,
+        DoT = 1 << 4
+    }
+
+    public enum DamageTypeExtended : ulong
+    {
+        Generic = 0
+    }
+
+    public enum DamageSource
+    {
+        NoneSpecified = 0
+    }
+
+    public enum DamageColorIndex
+    {
+        Default,
+        Item
+    }
+
+    public struct DamageTypeCombo
+    {
+        public DamageType damageType;
+        public DamageTypeExtended damageTypeExtended;
+        public DamageSource damageSource;
+
+        public DamageTypeCombo(DamageType damageType, DamageTypeExtended damageTypeExtended, DamageSource damageSource)
+        {
+            this.damageType = damageType;
+            this.damageTypeExtended = damageTypeExtended;
+            this.damageSource = damageSource;
+        }
+
+        public static implicit operator DamageTypeCombo(DamageType damageType) => new DamageTypeCombo(damageType, DamageTypeExtended.Generic, DamageSource.NoneSpecified);
+    }
+
+    public class DotController
+    {
+        public enum DotIndex
+        {
+            None = -1
+        }
+    }
+
+    [Flags]
+    public enum PhysForceFlags
+    {
+        None = 0,
+        IgnoreMass = 1,
+        SimplifiedMassCoefficient = 2
+    }
+
+    public static class PhysForceInfo
+    {
+        // Heavy bodies count as lighter than they are, so a push still moves them.
+        public static float GetSimplifiedMassCoefficient(float mass) => Mathf.Min(mass, 100f);
     }
 
     public class DamageReport

@@ -12,9 +12,25 @@ namespace RoR2
         public static event Action onFixedUpdate;
         public static event Action onUpdate;
 
+        public static Xoroshiro128Plus rng = new Xoroshiro128Plus(0UL);
+
         private void FixedUpdate() => onFixedUpdate?.Invoke();
 
         private void Update() => onUpdate?.Invoke();
+    }
+
+    // A seeded generator of its own.
+    public class Xoroshiro128Plus
+    {
+        private readonly System.Random generator;
+
+        public Xoroshiro128Plus(ulong seed)
+        {
+            generator = new System.Random((int)seed);
+        }
+
+        // From min up to, not including, max.
+        public int RangeInt(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : generator.Next(minInclusive, maxExclusive);
     }
 
     public class Run : MonoBehaviour
@@ -40,6 +56,9 @@ namespace RoR2
         public static TeleporterInteraction instance { get; private set; }
 
         public HoldoutZoneController holdoutZoneController { get; private set; }
+
+        // The example's teleporter starts charging when it starts, so it never waits idle.
+        public bool isIdleToCharging => false;
 
         public bool isCharging => holdoutZoneController.enabled && !isCharged;
 

@@ -58,5 +58,28 @@ namespace UnityEngine
     {
         internal bool awoken;
         internal bool started;
+
+        // Runs the routine up to its first yield now, and on from there in the frames that follow
+        // (see Engine); it ends with its game object.
+        public Coroutine StartCoroutine(System.Collections.IEnumerator routine)
+        {
+            Engine.StartCoroutine(this, routine);
+            return new Coroutine();
+        }
+    }
+
+    public sealed class Coroutine
+    {
+    }
+
+    // A coroutine that yields one resumes once that many seconds have passed.
+    public sealed class WaitForSeconds
+    {
+        internal readonly float seconds;
+
+        public WaitForSeconds(float seconds)
+        {
+            this.seconds = seconds;
+        }
     }
 }

@@ -2,6 +2,7 @@
 // frame runs Start, FixedUpdate and Update on the live behaviours and then the destroys that are
 // due. Exceptions from messages are logged and kept, and the loop goes on, as in Unity.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -14,6 +15,7 @@ namespace UnityEngine
         private static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         private static readonly List<(Object obj, float time)> pendingDestroys = new List<(Object, float)>();
         private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
+        private static readonly List<(MonoBehaviour owner, IEnumerator routine, float resumeAt)> coroutines = new List<(MonoBehaviour, IEnumerator, float)>();
 
         public static readonly List<Exception> exceptions = new List<Exception>();
 
@@ -39,6 +41,7 @@ namespace UnityEngine
                     }
                 }
             }
+            ResumeCoroutines();
             DestroyDue();
         }
 
@@ -59,6 +62,7 @@ namespace UnityEngine
                 DestroyNow(go);
             }
             pendingDestroys.Clear();
+            coroutines.Clear();
             exceptions.Clear();
             Time.time = 0f;
             foreach (FieldInfo field in typeof(Engine).Assembly.GetTypes().SelectMany(type => type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)))
@@ -92,6 +96,39 @@ namespace UnityEngine
             if (behaviour.awoken && !behaviour.destroyed)
             {
                 Send(behaviour, behaviour.enabled ? "OnEnable" : "OnDisable");
+            }
+        }
+
+        internal static void StartCoroutine(MonoBehaviour owner, IEnumerator routine) => Resume(owner, routine);
+
+        // The routines that are due, as they stood at the start of the frame; one started or
+        // resumed now waits at least for the next frame.
+        private static void ResumeCoroutines()
+        {
+            List<(MonoBehaviour owner, IEnumerator routine, float resumeAt)> due = coroutines.Where(entry => entry.resumeAt <= Time.time).ToList();
+            coroutines.RemoveAll(entry => entry.resumeAt <= Time.time);
+            foreach ((MonoBehaviour owner, IEnumerator routine, float _) in due)
+            {
+                if (owner && owner.gameObject)
+                {
+                    Resume(owner, routine);
+                }
+            }
+        }
+
+        private static void Resume(MonoBehaviour owner, IEnumerator routine)
+        {
+            try
+            {
+                if (routine.MoveNext())
+                {
+                    float wait = routine.Current is WaitForSeconds seconds ? seconds.seconds : 0f;
+                    coroutines.Add((owner, routine, Time.time + Mathf.Max(wait, Time.fixedDeltaTime / 2f)));
+                }
+            }
+            catch (Exception e)
+            {
+                Debug.LogException(e);
             }
         }
 

@@ -13,5 +13,16 @@ namespace UnityEngine
         public static float Range(float min, float max) => min + (max - min) * value;
 
         public static int Range(int min, int max) => max <= min ? min : generator.Next(min, max);
+
+        // A point spread evenly over the disc of radius 1.
+        public static Vector2 insideUnitCircle
+        {
+            get
+            {
+                float angle = Range(0f, 2f * (float)System.Math.PI);
+                float distance = (float)System.Math.Sqrt(value);
+                return new Vector2(distance * (float)System.Math.Cos(angle), distance * (float)System.Math.Sin(angle));
+            }
+        }
     }
 }

@@ -19,6 +19,10 @@ namespace UnityEngine.AddressableAssets
                 string name = Path.GetFileNameWithoutExtension(key.ToString());
                 Object placeholder = typeof(T) == typeof(GameObject) ? GameObject.CreatePrefab(name) : (Object)ScriptableObject.CreateInstance(typeof(T));
                 placeholder.name = name;
+                if (placeholder is GameObject prefab)
+                {
+                    RoR2.GamePrefabs.Fill(prefab);
+                }
                 assets[(key, typeof(T))] = asset = placeholder;
             }
             return new AsyncOperationHandle<T>((T)asset);
@@ -36,6 +40,9 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         }
 
         public T Result { get; }
+
+        // A default handle, one no load started, is not valid.
+        public bool IsValid() => Result != null;
 
         public T WaitForCompletion() => Result;
     }

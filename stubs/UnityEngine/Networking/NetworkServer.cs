@@ -5,5 +5,10 @@ namespace UnityEngine.Networking
     public static class NetworkServer
     {
         public static bool active = true;
+
+        // The server's copy is the only one, so there is nothing to send.
+        public static void Spawn(GameObject obj)
+        {
+        }
     }
 }
