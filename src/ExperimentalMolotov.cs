@@ -1,7 +1,5 @@
 using BepInEx;
 
-using R2API;
-
 using RoR2;
 using RoR2.Audio;
 using RoR2.Projectile;
@@ -14,7 +12,6 @@ using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;
 using UnityEngine.ResourceManagement.AsyncOperations;
-using UnityEngine.SceneManagement;
 
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;

@@ -21,6 +21,26 @@ namespace RandomEvents
                 .ToList();
         }
 
+        // A boss is alive: callers check the teleporter's charge apart from this.
+        public static bool IsBossFight()
+        {
+            return CharacterBody.readOnlyInstancesList.Any(body => body && body.isBoss && body.healthComponent.alive);
+        }
+
+        // Commando's damage at the level of the strongest living player, or 0 when there is no
+        // player or no Commando.
+        public static float CommandoDamageAtPlayerLevel()
+        {
+            GameObject prefab = BodyCatalog.FindBodyPrefab("CommandoBody");
+            List<CharacterBody> players = GetLivingPlayerBodies();
+            if (!prefab || players.Count == 0)
+            {
+                return 0f;
+            }
+            CharacterBody commando = prefab.GetComponent<CharacterBody>();
+            return commando.baseDamage + commando.levelDamage * (players.Max(body => body.level) - 1f);
+        }
+
         // Each growth item adds a hundredth of the body's size and each shrink item takes one
         // away, so 0 or less means the items shrank the body to nothing.
         public static float ItemScale(Inventory inventory)
@@ -28,10 +48,11 @@ namespace RandomEvents
             return 1f + (inventory.GetItemCountEffective(DLC4Content.Items.BoostCharacterScale) - inventory.GetItemCountEffective(DLC4Content.Items.ReduceCharacterScale)) / 100f;
         }
 
-        // A boss fight lasts while a living boss is about.
-        public static bool IsBossFight()
+        // The shrink items to add so that the item scale comes down to the target (none when it
+        // is there already).
+        public static int ShrinkStacks(Inventory inventory, float targetScale)
         {
-            return CharacterBody.readOnlyInstancesList.Any(body => body && body.isBoss && body.healthComponent.alive);
+            return Math.Max(0, Mathf.RoundToInt((ItemScale(inventory) - targetScale) * 100f));
         }
 
         // Only an object with a network identity reaches the clients when the server spawns it.

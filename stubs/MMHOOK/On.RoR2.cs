@@ -34,6 +34,14 @@ namespace On.RoR2
         public static event hook_CharacterEligibleForTeleport CharacterEligibleForTeleport { add => characterEligibleForTeleport.Add(value); remove => characterEligibleForTeleport.Remove(value); }
     }
 
+    public static class GrandParentSunController
+    {
+        public delegate void orig_ServerFixedUpdate(global::RoR2.GrandParentSunController self);
+        public delegate void hook_ServerFixedUpdate(orig_ServerFixedUpdate orig, global::RoR2.GrandParentSunController self);
+        internal static readonly HookList<hook_ServerFixedUpdate> serverFixedUpdate = new HookList<hook_ServerFixedUpdate>();
+        public static event hook_ServerFixedUpdate ServerFixedUpdate { add => serverFixedUpdate.Add(value); remove => serverFixedUpdate.Remove(value); }
+    }
+
     public static class HealthComponent
     {
         public delegate void orig_TakeDamage(global::RoR2.HealthComponent self, global::RoR2.DamageInfo damageInfo);

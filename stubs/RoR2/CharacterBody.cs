@@ -28,7 +28,6 @@ namespace RoR2
         public float baseArmor;
         public HurtBox mainHurtBox;
         public HurtBoxGroup hurtBoxGroup;
-        public bool isBoss;
         public bool isChampion;
         public float radius = 1f;
         public float crit;
@@ -72,8 +71,11 @@ namespace RoR2
         public CharacterMotor characterMotor { get; private set; }
         public Rigidbody rigidbody { get; private set; }
         public ModelLocator modelLocator { get; private set; }
+        public InputBankTest inputBank { get; private set; }
         public Vector3 corePosition => transform.position + Vector3.up;
         public Vector3 footPosition => transform.position;
+        public float bestFitRadius => radius;
+        public bool isBoss => master && master.isBoss;
 
         private void Awake()
         {
@@ -84,6 +86,7 @@ namespace RoR2
             characterMotor = GetComponent<CharacterMotor>();
             rigidbody = GetComponent<Rigidbody>();
             modelLocator = GetComponent<ModelLocator>();
+            inputBank = GetComponent<InputBankTest>();
             buffs = new int[BuffCatalog.buffCount];
         }
 
@@ -117,6 +120,9 @@ namespace RoR2
         }
 
         public void MarkAllStatsDirty() => statsDirty = true;
+
+        // Players have no user names here, so a body goes by its body's name.
+        public string GetUserName() => BodyCatalog.GetBodyName(bodyIndex);
 
         public void RecalculateStats() => On.RoR2.CharacterBody.recalculateStats.Chain<On.RoR2.CharacterBody.orig_RecalculateStats>(RecalculateStatsFromBase, (hook, next) => self => hook(next, self))(this);
 
@@ -189,6 +195,50 @@ namespace RoR2
         }
     }
 
+    public interface IPhysMotor
+    {
+        float mass { get; }
+
+        void ApplyForceImpulse(ref PhysForceInfo forceInfo);
+    }
+
+    // Moves its body by its velocity, under gravity (times the scale) while in the air, and stops
+    // it on landing on the floor.
+    public class CharacterMotor : MonoBehaviour, IPhysMotor
+    {
+        public float mass = 100f;
+        public float gravityScale = 1f;
+        public Vector3 velocity;
+
+        float IPhysMotor.mass => mass;
+
+        public void ApplyForceImpulse(ref PhysForceInfo forceInfo) => ApplyForce(forceInfo.force);
+
+        public KinematicCharacterController.KinematicCharacterMotor Motor { get; private set; }
+
+        public bool isGrounded => transform.position.y <= 0f && velocity.y <= 0f;
+
+        private void Awake() => Motor = GetComponent<KinematicCharacterController.KinematicCharacterMotor>();
+
+        public void ApplyForce(Vector3 force, bool alwaysApply = false, bool disableAirControlUntilCollision = false) => velocity += force / mass;
+
+        private void FixedUpdate()
+        {
+            if (velocity == Vector3.zero && isGrounded)
+            {
+                return;
+            }
+            velocity += Physics.gravity * gravityScale * Time.fixedDeltaTime;
+            Vector3 position = transform.position + velocity * Time.fixedDeltaTime;
+            if (position.y <= 0f)
+            {
+                position.y = 0f;
+                velocity = Vector3.zero;
+            }
+            transform.position = position;
+        }
+    }
+
     public class SkillLocator : MonoBehaviour
     {
         public GenericSkill primary;
@@ -213,6 +263,35 @@ namespace RoR2
         public HealthComponent healthComponent;
     }
 
+    // What the body's player or AI asks it to do.
+    public class InputBankTest : MonoBehaviour
+    {
+        public Vector3 moveVector;
+        public ButtonState skill1;
+        public ButtonState skill2;
+        public ButtonState skill3;
+        public ButtonState skill4;
+
+        public struct ButtonState
+        {
+            public bool down;
+
+            public void PushState(bool newState) => down = newState;
+        }
+    }
+
+    public static class TeleportHelper
+    {
+        public static void TeleportBody(CharacterBody body, Vector3 targetFootPosition)
+        {
+            body.transform.position = targetFootPosition;
+            if (body.characterMotor)
+            {
+                body.characterMotor.velocity = Vector3.zero;
+            }
+        }
+    }
+
     public class HurtBoxGroup : MonoBehaviour
     {
         public HurtBox[] hurtBoxes = new HurtBox[0];
@@ -228,43 +307,6 @@ namespace RoR2
         Human,
         Golem,
         BeetleQueen
-    }
-
-    // Moves its body by its velocity, pulled down by gravity times the scale, and stops it on the
-    // floor at y = 0, where the ground soon stops it sliding. Forces change the velocity by their
-    // size over the mass.
-    public class CharacterMotor : MonoBehaviour
-    {
-        public float mass = 100f;
-        public float gravityScale = 1f;
-        public Vector3 velocity;
-
-        public KinematicCharacterController.KinematicCharacterMotor Motor { get; private set; }
-
-        public bool isGrounded => transform.position.y <= 0f && velocity.y <= 0f;
-
-        private void Awake() => Motor = GetComponent<KinematicCharacterController.KinematicCharacterMotor>();
-
-        public void ApplyForce(Vector3 force, bool alwaysApply = false, bool disableAirControlUntilCollision = false)
-        {
-            velocity += force / mass;
-        }
-
-        private void FixedUpdate()
-        {
-            if (!isGrounded)
-            {
-                velocity += Vector3.down * 9.81f * gravityScale * Time.fixedDeltaTime;
-            }
-            Vector3 position = transform.position + velocity * Time.fixedDeltaTime;
-            if (position.y <= 0f)
-            {
-                position.y = 0f;
-                velocity.y = Mathf.Max(0f, velocity.y);
-                velocity = Vector3.MoveTowards(velocity, Vector3.zero, 20f * Time.fixedDeltaTime);
-            }
-            transform.position = position;
-        }
     }
 
     // Values of the knock-up that the mod copies; these are the stand-in's own.

@@ -42,6 +42,8 @@ namespace RoR2
             }
         }
 
+        public static TeamIndex GetObjectTeam(GameObject gameObject) => gameObject && gameObject.TryGetComponent(out TeamComponent teamComponent) ? teamComponent.teamIndex : TeamIndex.None;
+
         public static ReadOnlyCollection<TeamComponent> GetTeamMembers(TeamIndex teamIndex) => teamIndex >= 0 && teamIndex < TeamIndex.Count ? members[(int)teamIndex].AsReadOnly() : noMembers;
 
         private void OnEnable() => Join();
@@ -65,11 +67,17 @@ namespace RoR2
         }
     }
 
+    public enum DeployableSlot
+    {
+        DeathProjectile
+    }
+
     public class CharacterMaster : MonoBehaviour
     {
         public GameObject bodyPrefab;
         public TeamIndex teamIndex = TeamIndex.Monster;
         public uint money;
+        public bool isBoss;
 
         private CharacterBody body;
 
@@ -90,6 +98,9 @@ namespace RoR2
         }
 
         public CharacterBody GetBody() => body;
+
+        // Nothing here deploys through a master, so no slot is ever full.
+        public bool IsDeployableLimited(DeployableSlot slot) => false;
 
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
         {

@@ -63,6 +63,10 @@ namespace RoR2
             public static BuffDef NoCooldowns;
             public static BuffDef TonicBuff;
             public static BuffDef Immune;
+            public static BuffDef HiddenInvincibility;
+            public static BuffDef Entangle;
+            public static BuffDef Cloak;
+            public static BuffDef Intangible;
         }
 
         public static class Items
@@ -122,6 +126,7 @@ namespace RoR2
         {
             public static BuffDef KnockUpHitEnemies;
             public static BuffDef KnockUpHitEnemiesJuggleCount;
+            public static BuffDef DisableAllSkills;
         }
     }
 
@@ -132,6 +137,7 @@ namespace RoR2
         public static class Buffs
         {
             public static BuffDef HealNovaRegen;
+            public static BuffDef NoGravity;
         }
     }
 
@@ -149,6 +155,8 @@ namespace RoR2
         public static class Buffs
         {
             public static BuffDef MinorArmorBuff;
+            public static BuffDef WakeTarget;
+            public static BuffDef Brutal;
         }
     }
 

@@ -27,22 +27,6 @@ namespace RoR2
         public static T Load<T>(string path) where T : Object => UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<T>(path).WaitForCompletion();
     }
 
-    public struct LayerIndex
-    {
-        public int intVal;
-
-        public LayerMask mask => new LayerMask { value = 1 << intVal };
-
-        public static readonly LayerIndex world = new LayerIndex { intVal = 11 };
-        public static readonly LayerIndex entityPrecise = new LayerIndex { intVal = 22 };
-        public static readonly LayerIndex noCollision = new LayerIndex { intVal = 20 };
-    }
-
-    public class TeamFilter : MonoBehaviour
-    {
-        public TeamIndex teamIndex = TeamIndex.None;
-    }
-
     // The healing woodsprite: it follows the body it is sent to.
     public class HealingFollowerController : MonoBehaviour
     {
@@ -140,5 +124,3 @@ namespace RoR2
         public void InvalidateCurrentTarget() => currentTarget = default;
     }
 }
-
-

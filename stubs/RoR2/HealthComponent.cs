@@ -13,6 +13,7 @@ namespace RoR2
         public float health;
         public float shield;
         public float barrier;
+        public bool godMode;
 
         public CharacterBody body { get; private set; }
         public float fullHealth => body.maxHealth;
@@ -31,6 +32,9 @@ namespace RoR2
         public bool NetworkdestroyModelOnDeath { get; set; }
 
         private void Awake() => body = GetComponent<CharacterBody>();
+
+        // Nothing here is immune to pushes.
+        public bool IsImmuneToPhysicsForces() => false;
 
         public float HealFraction(float fraction, ProcChainMask procChainMask) => Heal(fraction * fullHealth, procChainMask);
 
@@ -53,12 +57,20 @@ namespace RoR2
 
         public void TakeDamage(DamageInfo damageInfo) => On.RoR2.HealthComponent.takeDamage.Chain<On.RoR2.HealthComponent.orig_TakeDamage>(TakeDamagePlain, (hook, next) => (self, info) => hook(next, self, info))(this, damageInfo);
 
-        // The force pushes the body's motor.
+        // A push: a body's motor changes speed by the force over its mass.
+        public void TakeDamageForce(Vector3 force, bool alwaysApply = false, bool disableAirControlUntilCollision = false)
+        {
+            if (body.characterMotor)
+            {
+                body.characterMotor.ApplyForce(force, alwaysApply, disableAirControlUntilCollision);
+            }
+        }
+
         private static void TakeDamagePlain(HealthComponent self, DamageInfo damageInfo) => self.TakeDamageFromInfo(damageInfo);
 
         private void TakeDamageFromInfo(DamageInfo damageInfo)
         {
-            if (!alive || damageInfo.rejected)
+            if (!alive || damageInfo.rejected || godMode)
             {
                 return;
             }
@@ -71,9 +83,9 @@ namespace RoR2
             remaining -= fromShield;
             float fromHealth = Mathf.Min(health, remaining);
             health -= fromHealth;
-            if (body.characterMotor)
+            if (damageInfo.force != Vector3.zero)
             {
-                body.characterMotor.ApplyForce(damageInfo.force);
+                TakeDamageForce(damageInfo.force);
             }
             var report = new DamageReport(damageInfo, this, fromBarrier + fromShield + fromHealth);
             GlobalEventManager.ServerDamageDealt(report);
@@ -108,18 +120,19 @@ namespace RoR2
     }
 
     [Flags]
-    public enum DamageType : uint
+    public enum DamageType : ulong
     {
         Generic = 0,
         BypassArmor = 1 << 1,
+        BypassBlock = 1 << 2,
+        BypassOneShotProtection = 1 << 3,
+        DoT = 1 << 4,
         Shock5s = 1 << 24,
-        BypassOneShotProtection = 1 << 28,
-        BypassBlock = 1 << 30,
-        Silent = 1u << 31
+        Silent = 1UL << 31
     }
 
     [Flags]
-    public enum DamageTypeExtended : uint
+    public enum DamageTypeExtended : ulong
     {
         Generic = 0
     }
@@ -169,6 +182,26 @@ namespace RoR2
         public DamageTypeCombo damageType;
         public DamageColorIndex damageColorIndex;
         public HurtBox inflictedHurtbox;
+        public DotController.DotIndex dotIndex = DotController.DotIndex.None;
+        public PhysForceFlags physForceFlags;
+    }
+
+    [Flags]
+    public enum PhysForceFlags
+    {
+        None = 0,
+        IgnoreMass = 1,
+        SimplifiedMassCoefficient = 2
+    }
+
+    public struct PhysForceInfo
+    {
+        public Vector3 force;
+
+        public static PhysForceInfo Create() => new PhysForceInfo();
+
+        // Heavy bodies count as lighter than they are, so a push still moves them.
+        public static float GetSimplifiedMassCoefficient(float mass) => Mathf.Min(mass, 100f);
     }
 
     public class DamageReport
@@ -305,8 +338,11 @@ namespace RoR2
         {
             None = -1,
             Bleed,
-            SuperBleed = 6
+            SuperBleed = 6,
+            StrongerBurn = 7
         }
+
+        public static void InflictDot(ref InflictDotInfo info) => InflictDot(info.victimObject, info.attackerObject, info.hitHurtBox, default, info.dotIndex, info.duration > 0f ? info.duration : 1f);
 
         private readonly List<(DotIndex dot, GameObject attacker, float timeLeft)> stacks = new List<(DotIndex, GameObject, float)>();
 
@@ -342,6 +378,22 @@ namespace RoR2
                 }
             }
         }
+    }
+
+    public struct InflictDotInfo
+    {
+        public GameObject attackerObject;
+        public GameObject victimObject;
+        public DotController.DotIndex dotIndex;
+        public float duration;
+        public float damageMultiplier;
+        public float? totalDamage;
+        public HurtBox hitHurtBox;
+    }
+
+    public static class PhysicsExtensions
+    {
+        public static void AddForceWithInfo(this Rigidbody rigidbody, PhysForceInfo info) => rigidbody.AddForce(info.force);
     }
 
     // Stuns its body: for as long as the stun lasts, the body's skills and motor are off.

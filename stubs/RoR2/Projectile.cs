@@ -140,6 +140,18 @@ namespace RoR2.Projectile
         public float lifetime;
     }
 
+    public class DeathProjectile : MonoBehaviour
+    {
+    }
+
+    public class ProjectileDotZone : MonoBehaviour
+    {
+    }
+
+    public class ProjectileStickOnImpact : MonoBehaviour
+    {
+    }
+
     public class ProjectileSphereTargetFinder : MonoBehaviour
     {
     }
@@ -148,9 +160,24 @@ namespace RoR2.Projectile
     {
     }
 
+    public struct FireProjectileInfo
+    {
+        public GameObject projectilePrefab;
+        public GameObject owner;
+        public Vector3 position;
+        public Quaternion rotation;
+        public float damage;
+        public float force;
+        public bool crit;
+        public bool useSpeedOverride;
+        public float speedOverride;
+    }
+
     public class ProjectileManager
     {
         public static readonly ProjectileManager instance = new ProjectileManager();
+
+        public void FireProjectile(FireProjectileInfo info) => FireProjectileWithoutDamageType(info.projectilePrefab, info.position, info.rotation, info.owner, info.damage, info.force, info.crit, DamageColorIndex.Default, null, info.useSpeedOverride ? info.speedOverride : -1f);
 
         public void FireProjectileWithoutDamageType(GameObject prefab, Vector3 position, Quaternion rotation, GameObject owner, float damage, float force, bool crit, DamageColorIndex damageColorIndex = DamageColorIndex.Default, GameObject target = null, float speedOverride = -1f)
         {

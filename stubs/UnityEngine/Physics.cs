@@ -1,4 +1,4 @@
-// Stand-in for Unity's physics: rays and sphere casts against one flat floor at y = 0, overlap
+// Stand-in for Unity's physics: rays, lines and sphere casts against one flat floor at y = 0, overlap
 // tests against the sphere colliders of the scene, rigidbodies that move by their velocity (and
 // fall when they use gravity) and stop on the floor, and renderers with their bounds.
 using System.Linq;
@@ -17,6 +17,8 @@ namespace UnityEngine
         public int value;
 
         public static implicit operator int(LayerMask mask) => mask.value;
+
+        public static implicit operator LayerMask(int value) => new LayerMask { value = value };
     }
 
     public struct Ray
@@ -36,6 +38,7 @@ namespace UnityEngine
         public Vector3 point;
         public Vector3 normal;
         public float distance;
+        public Collider collider;
     }
 
     public struct Bounds
@@ -63,9 +66,17 @@ namespace UnityEngine
 
     public static class Physics
     {
+        public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
+
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             return SphereCast(origin, 0f, direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
+        }
+
+        // The floor is the one thing a ray can hit.
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        {
+            return Raycast(ray.origin, ray.direction, out RaycastHit hit, maxDistance, layerMask, queryTriggerInteraction) ? new[] { hit } : new RaycastHit[0];
         }
 
         // The sphere meets the floor when its centre comes down to its radius.
@@ -83,6 +94,9 @@ namespace UnityEngine
             hitInfo.point = origin + direction * hitInfo.distance + Vector3.down * radius;
             return true;
         }
+
+        // True when the line passes through the floor.
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => (start.y < 0f) != (end.y < 0f);
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
@@ -127,6 +141,8 @@ namespace UnityEngine
         public bool isKinematic;
         public float mass = 1f;
 
+        public void AddForce(Vector3 force) => velocity += force / mass;
+
         private void FixedUpdate()
         {
             if (isKinematic)
@@ -135,7 +151,7 @@ namespace UnityEngine
             }
             if (useGravity)
             {
-                velocity += Vector3.down * 9.81f * Time.fixedDeltaTime;
+                velocity += Physics.gravity * Time.fixedDeltaTime;
             }
             Vector3 position = transform.position + velocity * Time.fixedDeltaTime;
             if (position.y < 0f)

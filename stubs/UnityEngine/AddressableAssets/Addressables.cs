@@ -20,6 +20,10 @@ namespace UnityEngine.AddressableAssets
                 string name = Path.GetFileNameWithoutExtension(key.ToString());
                 Object placeholder = typeof(T) == typeof(GameObject) ? RoR2.GameContent.PlaceholderPrefab(key.ToString(), name) : (Object)ScriptableObject.CreateInstance(typeof(T));
                 placeholder.name = name;
+                if (placeholder is GameObject prefab)
+                {
+                    RoR2.GamePrefabs.Fill(prefab);
+                }
                 assets[(key, typeof(T))] = asset = placeholder;
             }
             return new AsyncOperationHandle<T>((T)asset);
@@ -37,6 +41,9 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         }
 
         public T Result { get; }
+
+        // A default handle, one no load started, is not valid.
+        public bool IsValid() => Result != null;
 
         public T WaitForCompletion() => Result;
     }

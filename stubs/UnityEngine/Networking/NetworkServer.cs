@@ -6,6 +6,7 @@ namespace UnityEngine.Networking
     {
         public static bool active = true;
 
+        // The server's copy is the only one, so there is nothing to send.
         public static void Spawn(GameObject obj)
         {
         }
