@@ -161,6 +161,11 @@ namespace Example
                 string items = inventory ? string.Join(", ", inventory.itemAcquisitionOrder.Select(item => $"{ItemCatalog.GetItemDef(item).name} x{inventory.GetItemCountEffective(item)}")) : "";
                 string buffs = string.Join(", ", Enumerable.Range(0, body.activeBuffsListCount).Select(j => body.activeBuffsList[j]).Select(buff => $"{BuffCatalog.GetBuffDef(buff).name} x{body.GetBuffCount(buff)}"));
                 string equipment = inventory ? EquipmentCatalog.GetEquipmentDef(inventory.currentEquipmentIndex)?.name : null;
+                if (equipment != null)
+                {
+                    EquipmentState state = inventory.currentEquipmentState;
+                    equipment += float.IsPositiveInfinity(state.chargeFinishTime) ? $" ({state.charges} charges)" : FormattableString.Invariant($" ({state.charges} charges, next in {state.chargeFinishTime - Time.fixedTime:0.0} s)");
+                }
                 lines.Add(FormattableString.Invariant($"{i + 1} {BodyCatalog.GetBodyName(body.bodyIndex)} {body.teamComponent.teamIndex} health {body.healthComponent.health:0}/{body.healthComponent.fullHealth:0} scale {body.currentScale:0.00} at {body.transform.position}") +
                           FormattableString.Invariant($" speed {body.moveSpeed:0.0} attack speed {body.attackSpeed:0.00}; items: {Or(items)}; buffs: {Or(buffs)}; equipment: {Or(equipment)}"));
             }

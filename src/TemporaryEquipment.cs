@@ -1,10 +1,12 @@
+using System.Linq;
 using RoR2;
 using UnityEngine;
 
 namespace RandomEvents
 {
     // Replaces the body's equipment for as long as it lives: the new one comes fully charged,
-    // recharges in cooldownScale of its usual time, and the original goes back on destroy.
+    // recharges in cooldownScale of its usual time, and the original goes back on destroy, unless a
+// newer one has taken over.
     public class TemporaryEquipment : MonoBehaviour
     {
         public float cooldownScale = 1f;
@@ -23,9 +25,11 @@ namespace RandomEvents
             {
                 return;
             }
+            // One that is still on its way out hands on the original it keeps.
             if (temporary == EquipmentIndex.None)
             {
-                original = inventory.currentEquipmentState;
+                TemporaryEquipment older = GetComponents<TemporaryEquipment>().FirstOrDefault(other => other != this);
+                original = older ? older.original : inventory.currentEquipmentState;
             }
             temporary = equipmentIndex;
             EquipmentState state = inventory.currentEquipmentState;
@@ -57,7 +61,7 @@ namespace RandomEvents
 
         private void OnDestroy()
         {
-            if (inventory && temporary != EquipmentIndex.None)
+            if (inventory && temporary != EquipmentIndex.None && GetComponents<TemporaryEquipment>().All(other => other == this))
             {
                 inventory.SetEquipment(original);
             }

@@ -278,8 +278,8 @@ namespace RoR2
         }
 
         // A placeholder asset by its file name: a body or master gets a character's parts (a
-        // master's body is the asset at the same path with Body for Master), a projectile the
-        // parts of one that flies and explodes; anything else is blank.
+        // master's body is the asset at the same path with Body for Master); anything else is
+        // blank, and gets the parts of GamePrefabs.
         public static GameObject PlaceholderPrefab(string path, string name)
         {
             if (name.EndsWith("Body"))
@@ -292,18 +292,7 @@ namespace RoR2
             {
                 return MasterPrefab(UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>(path.Replace("Master", "Body")).WaitForCompletion(), false);
             }
-            GameObject prefab = GameObject.CreatePrefab(name);
-            if (name.Contains("Projectile"))
-            {
-                prefab.AddComponent<NetworkIdentity>();
-                prefab.AddComponent<Projectile.ProjectileController>();
-                prefab.AddComponent<Projectile.ProjectileDamage>();
-                prefab.AddComponent<TeamFilter>();
-                prefab.AddComponent<Rigidbody>().useGravity = false;
-                prefab.AddComponent<Projectile.ProjectileSimple>();
-                prefab.AddComponent<Projectile.ProjectileImpactExplosion>();
-            }
-            return prefab;
+            return GameObject.CreatePrefab(name);
         }
 
         private static GameObject MakeBodyPrefab(string bodyName, BodyIndex index)
@@ -322,8 +311,12 @@ namespace RoR2
             skills.secondary = prefab.AddComponent<GenericSkill>();
             skills.utility = prefab.AddComponent<GenericSkill>();
             skills.special = prefab.AddComponent<GenericSkill>();
+            // The hurt box sits at the body's core, where rays and searches find it.
             GameObject hurtBoxObject = GameObject.CreatePrefab("HurtBox");
+            hurtBoxObject.layer = LayerIndex.entityPrecise.intVal;
+            hurtBoxObject.transform.position = Vector3.up;
             hurtBoxObject.transform.parent = prefab.transform;
+            hurtBoxObject.AddComponent<SphereCollider>().radius = body.radius;
             body.mainHurtBox = hurtBoxObject.AddComponent<HurtBox>();
             body.mainHurtBox.healthComponent = health;
             return prefab;

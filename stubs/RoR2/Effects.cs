@@ -3,7 +3,10 @@
 // the equipment slot fires the equipment.
 using System.Collections.Generic;
 using System.Linq;
+using EntityStates.GoldGat;
+using RoR2.Projectile;
 using UnityEngine;
+using UnityEngine.AddressableAssets;
 
 namespace RoR2
 {
@@ -27,13 +30,33 @@ namespace RoR2
         public static T Load<T>(string path) where T : Object => UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<T>(path).WaitForCompletion();
     }
 
-    // The healing woodsprite: it follows the body it is sent to.
+    // The healing woodsprite: it stays with the body it is sent to and heals it a little every
+    // second; it goes with its owner, or when the owner no longer holds it.
     public class HealingFollowerController : MonoBehaviour
     {
         public GameObject ownerBodyObject;
         public GameObject targetBodyObject;
 
+        private float healTimer;
+
         public void AssignNewTarget(GameObject target) => targetBodyObject = target;
+
+        private void FixedUpdate()
+        {
+            Inventory inventory = ownerBodyObject ? ownerBodyObject.GetComponent<CharacterBody>().inventory : null;
+            if (!inventory || inventory.currentEquipmentIndex != RoR2Content.Equipment.PassiveHealing.equipmentIndex)
+            {
+                Destroy(gameObject);
+                return;
+            }
+            healTimer -= Time.fixedDeltaTime;
+            if (healTimer <= 0f && targetBodyObject && targetBodyObject.TryGetComponent(out HealthComponent health))
+            {
+                healTimer = 1f;
+                transform.position = targetBodyObject.transform.position;
+                health.HealFraction(0.01f, default);
+            }
+        }
     }
 
     public static class EffectManager
@@ -103,7 +126,55 @@ namespace RoR2
 
         public bool PerformEquipmentAction(EquipmentDef equipmentDef) => On.RoR2.EquipmentSlot.performEquipmentAction.Chain<On.RoR2.EquipmentSlot.orig_PerformEquipmentAction>(StockAction, (hook, next) => (self, def) => hook(next, self, def))(this, equipmentDef);
 
-        private static bool StockAction(EquipmentSlot self, EquipmentDef equipmentDef) => false;
+        // Of the game's actions, the ones the mod keeps: the BFG fires its sphere, the gold gun is
+        // switched on or off, and the woodsprite is sent to the targeted ally.
+        private static bool StockAction(EquipmentSlot self, EquipmentDef equipmentDef)
+        {
+            CharacterBody body = self.characterBody;
+            Ray aim = self.GetAimRay();
+            if (equipmentDef == RoR2Content.Equipment.BFG)
+            {
+                ProjectileManager.instance.FireProjectile(new FireProjectileInfo
+                {
+                    projectilePrefab = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/BFG/BeamSphere.prefab").WaitForCompletion(),
+                    owner = body.gameObject,
+                    position = aim.origin,
+                    rotation = Util.QuaternionSafeLookRotation(aim.direction),
+                    damage = body.damage * 2f,
+                    useSpeedOverride = true,
+                    speedOverride = 20f
+                });
+                return true;
+            }
+            if (equipmentDef == RoR2Content.Equipment.GoldGat)
+            {
+                GoldGatGun gun = Object.FindObjectsOfType<GoldGatGun>().FirstOrDefault(candidate => candidate.owner == body);
+                if (gun)
+                {
+                    gun.firing = !gun.firing;
+                }
+                else
+                {
+                    new GameObject("GoldGat").AddComponent<GoldGatGun>().owner = body;
+                }
+                return true;
+            }
+            if (equipmentDef == RoR2Content.Equipment.PassiveHealing)
+            {
+                self.UpdateTargets(equipmentDef.equipmentIndex, false);
+                HurtBox ally = self.currentTarget.hurtBox;
+                if (!ally)
+                {
+                    return false;
+                }
+                HealingFollowerController follower = Object.FindObjectsOfType<HealingFollowerController>().FirstOrDefault(candidate => candidate.ownerBodyObject == body.gameObject)
+                    ?? new GameObject("HealingFollower").AddComponent<HealingFollowerController>();
+                follower.ownerBodyObject = body.gameObject;
+                follower.AssignNewTarget(ally.healthComponent.gameObject);
+                return true;
+            }
+            return false;
+        }
 
         // The body looks along its forward direction.
         public Ray GetAimRay() => new Ray(characterBody.corePosition, transform.forward);

@@ -53,6 +53,42 @@ namespace EntityStates.GoldGat
     }
 }
 
+namespace EntityStates.GoldGat
+{
+    // The gold gun that the equipment switches on: while firing, its state machine (which the hits
+    // name as their inflictor) fires a bullet every tenth of a second. It goes with its owner, or
+    // when the owner no longer holds the gun.
+    public class GoldGatGun : MonoBehaviour
+    {
+        public CharacterBody owner;
+        public bool firing = true;
+
+        private EntityStateMachine stateMachine;
+        private float timer;
+
+        private void Start()
+        {
+            stateMachine = gameObject.AddComponent<EntityStateMachine>();
+            stateMachine.state = new GoldGatFire { body = owner, bodyMaster = owner ? owner.master : null, gunObject = gameObject };
+        }
+
+        private void FixedUpdate()
+        {
+            if (!owner || !owner.inventory || owner.inventory.currentEquipmentIndex != RoR2Content.Equipment.GoldGat.equipmentIndex)
+            {
+                Destroy(gameObject);
+                return;
+            }
+            timer -= Time.fixedDeltaTime;
+            if (firing && timer <= 0f)
+            {
+                timer = 0.1f;
+                ((GoldGatFire)stateMachine.state).FireBullet();
+            }
+        }
+    }
+}
+
 namespace EntityStates.SolusMine
 {
     public class Detonate : EntityState

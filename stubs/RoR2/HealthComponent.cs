@@ -66,6 +66,18 @@ namespace RoR2
             }
         }
 
+        // With HealthDecay stacks, all of the health runs out over as many seconds. That is no
+        // attack, so the hooks on TakeDamage do not see it.
+        private void FixedUpdate()
+        {
+            Inventory inventory = body.inventory;
+            int decay = alive && inventory ? inventory.GetItemCountEffective(RoR2Content.Items.HealthDecay) : 0;
+            if (decay > 0)
+            {
+                TakeDamageFromInfo(new DamageInfo { damage = fullHealth / decay * Time.fixedDeltaTime, position = transform.position, damageType = DamageType.BypassArmor });
+            }
+        }
+
         private static void TakeDamagePlain(HealthComponent self, DamageInfo damageInfo) => self.TakeDamageFromInfo(damageInfo);
 
         private void TakeDamageFromInfo(DamageInfo damageInfo)

@@ -28,22 +28,33 @@ namespace RoR2.Projectile
         public Transform target;
     }
 
+    // A rigidbody gets the speed once, at the start, and then flies on its own (falling if it uses
+    // gravity); a target makes it turn and go on at the speed toward it.
     public class ProjectileSimple : MonoBehaviour
     {
         public float desiredForwardSpeed;
 
-        private void FixedUpdate()
+        private void Start()
         {
-            Transform target = TryGetComponent(out ProjectileTargetComponent targetComponent) ? targetComponent.target : null;
-            if (target)
-            {
-                transform.rotation = Util.QuaternionSafeLookRotation(target.position - transform.position);
-            }
             if (TryGetComponent(out Rigidbody rigidbody))
             {
                 rigidbody.velocity = transform.forward * desiredForwardSpeed;
             }
-            else
+        }
+
+        private void FixedUpdate()
+        {
+            Transform target = TryGetComponent(out ProjectileTargetComponent targetComponent) ? targetComponent.target : null;
+            bool hasRigidbody = TryGetComponent(out Rigidbody rigidbody);
+            if (target)
+            {
+                transform.rotation = Util.QuaternionSafeLookRotation(target.position - transform.position);
+                if (hasRigidbody)
+                {
+                    rigidbody.velocity = transform.forward * desiredForwardSpeed;
+                }
+            }
+            if (!hasRigidbody)
             {
                 transform.position += transform.forward * desiredForwardSpeed * Time.fixedDeltaTime;
             }

@@ -82,8 +82,45 @@ namespace RoR2
     // The parts a placeholder prefab gets, by its file name, where the plug-in reaches for them.
     internal static class GamePrefabs
     {
+        // A projectile that flies and explodes, or with an overlap attack instead, one that hurts
+        // what it passes through.
+        private static Action<GameObject> Projectile(bool overlap) => prefab =>
+        {
+            prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
+            prefab.AddComponent<Projectile.ProjectileController>();
+            prefab.AddComponent<Projectile.ProjectileDamage>();
+            prefab.AddComponent<TeamFilter>();
+            prefab.AddComponent<Rigidbody>().useGravity = false;
+            prefab.AddComponent<Projectile.ProjectileSimple>();
+            if (overlap)
+            {
+                prefab.AddComponent<Projectile.ProjectileOverlapAttack>();
+                prefab.AddComponent<Projectile.BoomerangProjectile>();
+            }
+            else
+            {
+                prefab.AddComponent<Projectile.ProjectileImpactExplosion>();
+            }
+        };
+
         private static readonly Dictionary<string, Action<GameObject>> parts = new Dictionary<string, Action<GameObject>>
         {
+            ["BeamSphere"] = Projectile(false),
+            ["ElectricOrbProjectile"] = Projectile(false),
+            ["MolotovSingleProjectile"] = prefab =>
+            {
+                Projectile(false)(prefab);
+                prefab.GetComponent<Rigidbody>().useGravity = true;
+            },
+            ["PoisonOrbProjectile"] = Projectile(false),
+            ["VoidJailerDeathBombProjectile"] = prefab =>
+            {
+                Projectile(false)(prefab);
+                prefab.AddComponent<Projectile.ProjectileSphereTargetFinder>();
+                prefab.AddComponent<Projectile.ProjectileTargetComponent>();
+            },
+            ["VoidJailerDeathBombProjectileStill"] = Projectile(false),
+            ["Sawmerang"] = Projectile(true),
             ["GrandParentSun"] = prefab =>
             {
                 prefab.AddComponent<GrandParentSunController>().buffApplyEffect = GameObject.CreatePrefab("GrandParentSunBuffApply");

@@ -19,9 +19,11 @@ namespace UnityEngine
 
         public static readonly List<Exception> exceptions = new List<Exception>();
 
-        // One fixed step and one frame.
+        // One fixed step and one frame. What the host destroyed between frames, as in the Update
+        // of the frame before, is gone before this one starts.
         public static void Step()
         {
+            DestroyDue();
             Time.time += Time.fixedDeltaTime;
             foreach (MonoBehaviour behaviour in behaviours.ToList())
             {

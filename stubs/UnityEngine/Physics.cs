@@ -1,6 +1,7 @@
 // Stand-in for Unity's physics: rays, lines and sphere casts against one flat floor at y = 0, overlap
-// tests against the sphere colliders of the scene, rigidbodies that move by their velocity (and
+// and ray tests against the floor and the sphere colliders of the scene, rigidbodies that move by their velocity (and
 // fall when they use gravity) and stop on the floor, and renderers with their bounds.
+using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine
@@ -73,10 +74,28 @@ namespace UnityEngine
             return SphereCast(origin, 0f, direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
         }
 
-        // The floor is the one thing a ray can hit.
+        // The floor and the sphere colliders of the masked layers that the ray passes through.
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
-            return Raycast(ray.origin, ray.direction, out RaycastHit hit, maxDistance, layerMask, queryTriggerInteraction) ? new[] { hit } : new RaycastHit[0];
+            var hits = new List<RaycastHit>();
+            if (Raycast(ray.origin, ray.direction, out RaycastHit floorHit, maxDistance, layerMask, queryTriggerInteraction))
+            {
+                floorHit.collider = Floor;
+                hits.Add(floorHit);
+            }
+            foreach (SphereCollider sphere in Spheres(layerMask, queryTriggerInteraction))
+            {
+                Vector3 toCenter = sphere.transform.position - ray.origin;
+                float along = Vector3.Dot(toCenter, ray.direction);
+                float inside = sphere.radius * sphere.radius - (toCenter - ray.direction * along).sqrMagnitude;
+                float distance = along - Mathf.Sqrt(Mathf.Max(0f, inside));
+                if (inside >= 0f && distance >= 0f && distance <= maxDistance)
+                {
+                    Vector3 point = ray.origin + ray.direction * distance;
+                    hits.Add(new RaycastHit { point = point, normal = (point - sphere.transform.position).normalized, distance = distance, collider = sphere });
+                }
+            }
+            return hits.ToArray();
         }
 
         // The sphere meets the floor when its centre comes down to its radius.
@@ -98,21 +117,33 @@ namespace UnityEngine
         // True when the line passes through the floor.
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => (start.y < 0f) != (end.y < 0f);
 
+        // The floor when the sphere reaches below it, and the sphere colliders of the masked layers
+        // that it touches.
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
-            return Object.FindObjectsOfType<SphereCollider>()
-                .Where(collider => collider.enabled && (layerMask & (1 << collider.gameObject.layer)) != 0 && !(collider.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore))
-                .Where(collider => (collider.transform.position - position).magnitude <= radius + collider.radius)
-                .ToArray<Collider>();
+            IEnumerable<Collider> spheres = Spheres(layerMask, queryTriggerInteraction).Where(collider => (collider.transform.position - position).magnitude <= radius + collider.radius);
+            return (position.y < radius ? spheres.Prepend(Floor) : spheres).ToArray();
         }
 
-        // Two spheres: the way out for the first and how far it has to go.
+        // The way out for the first sphere, from the floor straight up, or from another sphere.
         public static bool ComputePenetration(Collider colliderA, Vector3 positionA, Quaternion rotationA, Collider colliderB, Vector3 positionB, Quaternion rotationB, out Vector3 direction, out float distance)
         {
             Vector3 offset = positionA - positionB;
-            distance = Radius(colliderA) + Radius(colliderB) - offset.magnitude;
-            direction = offset.sqrMagnitude > 0f ? offset.normalized : Vector3.up;
+            bool floor = colliderB == Floor;
+            distance = floor ? Radius(colliderA) - positionA.y : Radius(colliderA) + Radius(colliderB) - offset.magnitude;
+            direction = floor || offset.sqrMagnitude == 0f ? Vector3.up : offset.normalized;
             return distance > 0f;
+        }
+
+        private static Collider floor;
+
+        // The floor as a collider, made again after the scene is cleared.
+        private static Collider Floor => floor ? floor : floor = new GameObject("Floor").AddComponent<Collider>();
+
+        private static IEnumerable<SphereCollider> Spheres(int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        {
+            return Object.FindObjectsOfType<SphereCollider>()
+                .Where(collider => collider.enabled && (layerMask & (1 << collider.gameObject.layer)) != 0 && !(collider.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore));
         }
 
         private static float Radius(Collider collider) => collider is SphereCollider sphere ? sphere.radius : collider is CapsuleCollider capsule ? capsule.radius : 0f;

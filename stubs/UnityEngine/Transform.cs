@@ -1,5 +1,5 @@
-// Stand-in for Unity's Transform: a world position and rotation, and the parent and children
-// that make up a game object's hierarchy.
+// Stand-in for Unity's Transform: a position (which follows the parent's) and rotation, and the
+// parent and children that make up a game object's hierarchy.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -10,7 +10,15 @@ namespace UnityEngine
         private Transform parentTransform;
         internal readonly List<Transform> children = new List<Transform>();
 
-        public Vector3 position { get; set; }
+        private Vector3 offset;
+
+        // A child keeps its offset from its parent, so it moves along with it (its rotation stays
+        // its own).
+        public Vector3 position
+        {
+            get => parentTransform != null ? parentTransform.position + offset : offset;
+            set => offset = parentTransform != null ? value - parentTransform.position : value;
+        }
 
         public Quaternion rotation { get; set; } = Quaternion.identity;
 
@@ -21,9 +29,11 @@ namespace UnityEngine
             get => parentTransform;
             set
             {
+                Vector3 world = position;
                 parentTransform?.children.Remove(this);
                 parentTransform = value;
                 value?.children.Add(this);
+                position = world;
             }
         }
 
