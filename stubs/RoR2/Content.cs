@@ -1,4 +1,4 @@
-// Stand-in for the game's content: a def for every item, buff and equipment of the content
+// Stand-in for the game's content: a def for every item, buff, equipment, artifact and expansion of the content
 // classes the mod names, made by GameContent.Load and listed in the catalogues, plus the body and
 // master prefabs (blank placeholders with the parts a character needs).
 using System;

@@ -44,7 +44,12 @@ namespace RoR2
         // Every expansion is on unless the host turns one off.
         public readonly HashSet<ExpansionDef> enabledExpansions = new HashSet<ExpansionDef>(GameContent.expansions);
 
-        private void Awake() => instance = this;
+        // A run starts with no artifact on.
+        private void Awake()
+        {
+            instance = this;
+            RunArtifactManager.enabledArtifacts.Clear();
+        }
 
         public bool IsExpansionEnabled(ExpansionDef expansionDef) => enabledExpansions.Contains(expansionDef);
 
