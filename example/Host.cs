@@ -31,7 +31,9 @@ namespace Example
             new GameObject("RoR2Application").AddComponent<RoR2Application>();
             Chainloader.Start(typeof(RandomEvents.RandomEvents).Assembly);
             new GameObject("Run").AddComponent<Run>();
-            new GameObject("Stage").AddComponent<Stage>();
+            GameObject stage = new GameObject("Stage");
+            stage.AddComponent<Stage>();
+            stage.AddComponent<DirectorCore>();
             for (int i = 0; i < players; i++)
             {
                 GameObject bodyPrefab = BodyCatalog.FindBodyPrefab(GameContent.survivorBodies[i % GameContent.survivorBodies.Length]);
@@ -157,12 +159,29 @@ namespace Example
                 string items = inventory ? string.Join(", ", inventory.itemAcquisitionOrder.Select(item => $"{ItemCatalog.GetItemDef(item).name} x{inventory.GetItemCountEffective(item)}")) : "";
                 string buffs = string.Join(", ", Enumerable.Range(0, body.activeBuffsListCount).Select(j => body.activeBuffsList[j]).Select(buff => $"{BuffCatalog.GetBuffDef(buff).name} x{body.GetBuffCount(buff)}"));
                 string equipment = inventory ? EquipmentCatalog.GetEquipmentDef(inventory.currentEquipmentIndex)?.name : null;
+                EntityStates.EntityState state = body.GetComponent<EntityStateMachine>()?.state;
+                DotController dots = body.GetComponent<DotController>();
+                string condition = (state is EntityStates.FrozenState ? "; frozen" : "") + (dots && dots.HasDotActive(DotController.DotIndex.StrongerBurn) ? "; burning" : "");
                 lines.Add(FormattableString.Invariant($"{i + 1} {BodyCatalog.GetBodyName(body.bodyIndex)} {body.teamComponent.teamIndex} health {body.healthComponent.health:0}/{body.healthComponent.fullHealth:0} scale {body.currentScale:0.00} at {body.transform.position}") +
-                          FormattableString.Invariant($" speed {body.moveSpeed:0.0} attack speed {body.attackSpeed:0.00}; items: {Or(items)}; buffs: {Or(buffs)}; equipment: {Or(equipment)}"));
+                          FormattableString.Invariant($" speed {body.moveSpeed:0.0} attack speed {body.attackSpeed:0.00}; items: {Or(items)}; buffs: {Or(buffs)}; equipment: {Or(equipment)}{condition}"));
             }
             if (TeleporterInteraction.instance)
             {
                 lines.Add(FormattableString.Invariant($"teleporter: {TeleporterInteraction.instance.holdoutZoneController.charge:0%} charged"));
+            }
+            // The things in the world that players use or keep to: interactables, zones, and what
+            // a body owns.
+            foreach (PurchaseInteraction interactable in Object.FindObjectsOfType<PurchaseInteraction>())
+            {
+                lines.Add(FormattableString.Invariant($"{interactable.gameObject.name} at {interactable.transform.position}: {(interactable.available ? "available" : "used")}"));
+            }
+            foreach (SphereZone zone in Object.FindObjectsOfType<SphereZone>())
+            {
+                lines.Add(FormattableString.Invariant($"{zone.gameObject.name} at {zone.transform.position}: radius {zone.radius:0.0}"));
+            }
+            foreach (GenericOwnership owned in Object.FindObjectsOfType<GenericOwnership>().Where(owned => owned.ownerObject && owned.ownerObject.GetComponent<CharacterBody>()))
+            {
+                lines.Add(FormattableString.Invariant($"{owned.gameObject.name} at {owned.transform.position}: owned by {BodyCatalog.GetBodyName(owned.ownerObject.GetComponent<CharacterBody>().bodyIndex)}"));
             }
             return string.Join(Environment.NewLine, lines);
         }

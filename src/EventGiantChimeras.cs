@@ -1,5 +1,4 @@
 using BepInEx.Configuration;
-using R2API;
 using RoR2;
 using System.Collections.Generic;
 using UnityEngine;
@@ -7,7 +6,6 @@ using System;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;
 using UnityEngine.ResourceManagement.AsyncOperations;
-using UnityEngine.SceneManagement;
 
 #pragma warning disable CS1591, CS0067
 namespace RandomEvents

@@ -1,7 +1,5 @@
 using BepInEx.Configuration;
 using Mono.Cecil.Cil;
-using MonoMod.Cil;
-using R2API;
 using RoR2;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,4 @@
 using BepInEx.Configuration;
-using R2API;
 using RoR2;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,7 +1,6 @@
 using BepInEx.Configuration;
 using RoR2;
 using RoR2.Projectile;
-using RoR2.Stats;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;

@@ -1,7 +1,13 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using RoR2;
+using RoR2.CharacterAI;
+using RoR2.Navigation;
 using UnityEngine;
+using UnityEngine.Networking;
+using Object = UnityEngine.Object;
+using Random = UnityEngine.Random;
 
 namespace RandomEvents
 {
@@ -15,6 +21,16 @@ namespace RandomEvents
                 .Select(player => player.master ? player.master.GetBody() : null)
                 .Where(body => body && body.healthComponent && body.healthComponent.alive)
                 .ToList();
+        }
+
+        // The events' own world damage: it has no attacker, and armor and blocks do not stop it.
+        public static DamageTypeCombo HazardDamageType => DamageType.BypassArmor | DamageType.BypassBlock;
+
+        // Damage from the world rather than from a character.
+        public static bool IsHazard(DamageInfo damageInfo)
+        {
+            DamageType hazard = HazardDamageType.damageType;
+            return damageInfo.attacker == null && (damageInfo.damageType.damageType & hazard) == hazard;
         }
 
         // A boss is alive: callers check the teleporter's charge apart from this.
@@ -35,6 +51,111 @@ namespace RandomEvents
             }
             CharacterBody commando = prefab.GetComponent<CharacterBody>();
             return commando.baseDamage + commando.levelDamage * (players.Max(body => body.level) - 1f);
+        }
+
+        // Bodies on the players' side: the player team, and minions whose owners lead up to a
+        // player, whatever team they are on now.
+        public static bool IsPlayersSide(CharacterBody body)
+        {
+            if (body.teamComponent.teamIndex == TeamIndex.Player)
+            {
+                return true;
+            }
+            CharacterMaster master = body.master;
+            // The depth limit keeps a cycle of owners from looping.
+            for (int depth = 0; master && depth < 10; depth++)
+            {
+                if (master.playerCharacterMasterController)
+                {
+                    return true;
+                }
+                master = master.minionOwnership ? master.minionOwnership.ownerMaster : null;
+            }
+            return false;
+        }
+
+        // Whether clients can be sent a copy of the prefab.
+        public static bool CanSpawnOnClients(GameObject prefab)
+        {
+            return prefab && prefab.GetComponent<NetworkIdentity>();
+        }
+
+        // The zone the players must hold: the Simulacrum's safe ward or the charging teleporter's
+        // zone, with its radius.
+        public static bool TryGetArena(out Vector3 center, out float radius)
+        {
+            HoldoutZoneController zone = Run.instance is InfiniteTowerRun towerRun && towerRun.safeWardController
+                ? towerRun.safeWardController.holdoutZoneController
+                : TeleporterInteraction.instance && TeleporterInteraction.instance.isCharging ? TeleporterInteraction.instance.holdoutZoneController : null;
+            center = zone ? zone.transform.position : Vector3.zero;
+            radius = zone ? zone.currentRadius : 0f;
+            return zone;
+        }
+
+        // A spot on the ground between min and max metres from the position, or null.
+        public static Vector3? FindGroundPositionNear(Vector3 position, float min, float max)
+        {
+            Vector3 offset = Quaternion.AngleAxis(Random.Range(0f, 360f), Vector3.up) * Vector3.forward * Random.Range(min, max);
+            return Physics.Raycast(position + offset + Vector3.up * 10f, Vector3.down, out RaycastHit hit, 50f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore) ? hit.point : (Vector3?)null;
+        }
+
+        // One spot per living player: in the held zone when there is one, else near the player.
+        // Spots keep minSpacing apart and pass the filter; a player with no such spot gets none.
+        public static IEnumerable<Vector3> FindSpotsInZoneOrNearPlayers(float minSpacing, float minPlayerDistance, float maxPlayerDistance, HullMask hull, Func<Vector3, bool> filter)
+        {
+            bool inZone = TryGetArena(out Vector3 center, out float radius);
+            var spots = new List<Vector3>();
+            foreach (CharacterBody player in GetLivingPlayerBodies())
+            {
+                for (int attempt = 0; attempt < 10; attempt++)
+                {
+                    Vector3? spot = inZone ? FindGroundPositionNear(center, 0f, radius) : FindGroundPositionNear(player.footPosition, minPlayerDistance, maxPlayerDistance);
+                    if (spot.HasValue && spots.All(other => Vector3.Distance(other, spot.Value) >= minSpacing) && (filter == null || filter(spot.Value)))
+                    {
+                        spots.Add(spot.Value);
+                        break;
+                    }
+                }
+            }
+            return spots;
+        }
+
+        // Copies of the prefab on the ground between the distances from the center, each set up
+        // before it is spawned.
+        public static List<GameObject> ApproximatePlacement(GameObject prefab, Vector3 center, float minDistance, float maxDistance, int count, MapNodeGroup.GraphType graphType, HullClassification hull, bool firstFlag, NodeFlags requiredFlags, NodeFlags forbiddenFlags, bool secondFlag, Action<GameObject> setup)
+        {
+            var placed = new List<GameObject>();
+            for (int i = 0; i < count; i++)
+            {
+                Vector3? spot = FindGroundPositionNear(center, minDistance, maxDistance);
+                if (spot.HasValue)
+                {
+                    GameObject instance = Object.Instantiate(prefab, spot.Value, Quaternion.identity);
+                    setup?.Invoke(instance);
+                    NetworkServer.Spawn(instance);
+                    placed.Add(instance);
+                }
+            }
+            return placed;
+        }
+
+        // A master and its body with no AI. beforeSpawn sets the master up, its items for
+        // example, before the body comes.
+        public static CharacterMaster SpawnWithoutAI(GameObject masterPrefab, GameObject bodyPrefab, Vector3 position, Quaternion rotation, TeamIndex team, Action<CharacterMaster> beforeSpawn, bool flag)
+        {
+            CharacterMaster master = Object.Instantiate(masterPrefab).GetComponent<CharacterMaster>();
+            if (!master)
+            {
+                return null;
+            }
+            foreach (BaseAI ai in master.AiComponents)
+            {
+                Object.Destroy(ai);
+            }
+            master.teamIndex = team;
+            master.bodyPrefab = bodyPrefab;
+            beforeSpawn?.Invoke(master);
+            return master.SpawnBody(position, rotation) ? master : null;
         }
 
         // Each growth item adds a hundredth of the body's size and each shrink item takes one

@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using UnityEngine;
 
 namespace RoR2
@@ -28,6 +29,17 @@ namespace RoR2
         public float baseArmor;
         public HurtBox mainHurtBox;
         public float radius = 1f;
+        public float crit;
+        public bool isDrone;
+        public BodyFlags bodyFlags;
+
+        [Flags]
+        public enum BodyFlags : uint
+        {
+            None = 0
+        }
+
+        private readonly List<(BuffDef buff, float end)> timedBuffs = new List<(BuffDef, float)>();
 
         private int[] buffs = new int[0];
         public BuffIndex[] activeBuffsList = new BuffIndex[0];
@@ -55,6 +67,17 @@ namespace RoR2
         public Vector3 footPosition => transform.position;
         public float bestFitRadius => radius;
         public bool isBoss => master && master.isBoss;
+        public bool IsDrone => isDrone;
+
+        // A roll against the body's crit chance, in percent.
+        public bool RollCrit() => UnityEngine.Random.value * 100f < crit;
+
+        // One more stack of the buff, which comes off again once the time is up.
+        public void AddTimedBuff(BuffDef buffDef, float duration)
+        {
+            AddBuff(buffDef);
+            timedBuffs.Add((buffDef, Time.fixedTime + duration));
+        }
 
         private void Awake()
         {
@@ -76,10 +99,19 @@ namespace RoR2
             RecalculateStats();
             healthComponent.health = maxHealth;
             onBodyStartGlobal?.Invoke(this);
+            if (master)
+            {
+                master.BodyStarted(this);
+            }
         }
 
         private void FixedUpdate()
         {
+            foreach ((BuffDef buff, float end) in timedBuffs.Where(entry => entry.end <= Time.fixedTime).ToList())
+            {
+                timedBuffs.Remove((buff, end));
+                RemoveBuff(buff);
+            }
             if (statsDirty)
             {
                 RecalculateStats();
@@ -172,20 +204,24 @@ namespace RoR2
 
         public void ApplyForce(Vector3 force, bool alwaysApply = false, bool disableAirControlUntilCollision = false) => velocity += force / mass;
 
+        // An exact step of the arc; a landing puts the body where the arc meets the floor.
         private void FixedUpdate()
         {
             if (velocity == Vector3.zero && isGrounded)
             {
                 return;
             }
-            velocity += Physics.gravity * Time.fixedDeltaTime;
-            Vector3 position = transform.position + velocity * Time.fixedDeltaTime;
-            if (position.y <= 0f)
+            float dt = Time.fixedDeltaTime;
+            Vector3 from = transform.position;
+            Vector3 to = from + velocity * dt + Physics.gravity * (0.5f * dt * dt);
+            velocity += Physics.gravity * dt;
+            if (to.y <= 0f)
             {
-                position.y = 0f;
+                to = from.y > 0f ? Vector3.Lerp(from, to, from.y / (from.y - to.y)) : to;
+                to.y = 0f;
                 velocity = Vector3.zero;
             }
-            transform.position = position;
+            transform.position = to;
         }
     }
 

@@ -69,6 +69,10 @@ namespace RoR2
 
     public class CharacterMaster : MonoBehaviour
     {
+        private static readonly List<CharacterMaster> all = new List<CharacterMaster>();
+
+        public static ReadOnlyCollection<CharacterMaster> readOnlyInstancesList { get; } = all.AsReadOnly();
+
         public GameObject bodyPrefab;
         public TeamIndex teamIndex = TeamIndex.Monster;
         public bool isBoss;
@@ -77,11 +81,18 @@ namespace RoR2
 
         public Inventory inventory { get; private set; }
         public PlayerCharacterMasterController playerCharacterMasterController { get; private set; }
+        public MinionOwnership minionOwnership { get; private set; }
+        public CharacterAI.BaseAI[] AiComponents => GetComponents<CharacterAI.BaseAI>();
+
+        private void OnEnable() => all.Add(this);
+
+        private void OnDisable() => all.Remove(this);
 
         private void Awake()
         {
             inventory = GetComponent<Inventory>();
             playerCharacterMasterController = GetComponent<PlayerCharacterMasterController>();
+            minionOwnership = GetComponent<MinionOwnership>();
             inventory.onInventoryChanged += () =>
             {
                 if (body)
@@ -91,7 +102,19 @@ namespace RoR2
             };
         }
 
+        public event Action<CharacterBody> onBodyStart;
+
         public CharacterBody GetBody() => body;
+
+        internal void BodyStarted(CharacterBody started) => onBodyStart?.Invoke(started);
+
+        public void DestroyBody()
+        {
+            if (body)
+            {
+                Destroy(body.gameObject);
+            }
+        }
 
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
         {
@@ -110,6 +133,12 @@ namespace RoR2
         }
     }
 
+    // A minion's master is owned by the master it serves.
+    public class MinionOwnership : MonoBehaviour
+    {
+        public CharacterMaster ownerMaster;
+    }
+
     public class PlayerCharacterMasterController : MonoBehaviour
     {
         private static readonly List<PlayerCharacterMasterController> all = new List<PlayerCharacterMasterController>();
@@ -123,6 +152,11 @@ namespace RoR2
         private void OnDisable() => all.Remove(this);
     }
 
+    public struct EquipmentLocation
+    {
+        public byte slot;
+    }
+
     public class Inventory : MonoBehaviour
     {
         private readonly Dictionary<ItemIndex, int> permanentStacks = new Dictionary<ItemIndex, int>();
@@ -130,6 +164,25 @@ namespace RoR2
         public readonly List<ItemIndex> itemAcquisitionOrder = new List<ItemIndex>();
 
         public EquipmentIndex currentEquipmentIndex { get; private set; } = EquipmentIndex.None;
+
+        public byte activeEquipmentSlot => 0;
+
+        public EquipmentLocation activeEquipmentLocation => new EquipmentLocation { slot = activeEquipmentSlot };
+
+        // One equipment slot: the location only names it.
+        public void SetEquipmentIndex(EquipmentIndex newEquipmentIndex, EquipmentLocation location)
+        {
+            currentEquipmentIndex = newEquipmentIndex;
+            onInventoryChanged?.Invoke();
+        }
+
+        public void AddItemsFrom(Inventory other)
+        {
+            foreach (ItemIndex item in other.itemAcquisitionOrder)
+            {
+                GiveItemPermanent(item, other.GetItemCountEffective(item));
+            }
+        }
 
         public event Action onInventoryChanged;
 

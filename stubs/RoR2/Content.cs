@@ -39,15 +39,90 @@ namespace RoR2
         public EquipmentIndex equipmentIndex = EquipmentIndex.None;
     }
 
+    // Every expansion is enabled in the example's run.
+    public class ExpansionDef : ScriptableObject
+    {
+    }
+
+    // A kind of drone and the master it is made from.
+    public class DroneDef : ScriptableObject
+    {
+        public GameObject masterPrefab;
+
+        public bool CheckRequiredExpansionEnabled(ExpansionDef[] extraExpansions) => true;
+    }
+
+    public static class DroneCatalog
+    {
+        internal static readonly List<DroneDef> droneDefs = new List<DroneDef>();
+
+        public static IEnumerable<DroneDef> allDroneDefs => droneDefs;
+    }
+
     public static class RoR2Content
     {
+        public static class Items
+        {
+            public static ItemDef FlatHealth;
+        }
+
+        public static class Equipment
+        {
+            public static EquipmentDef BFG;
+            public static EquipmentDef Blackhole;
+            public static EquipmentDef CommandMissile;
+            public static EquipmentDef DeathProjectile;
+            public static EquipmentDef Fruit;
+            public static EquipmentDef GoldGat;
+            public static EquipmentDef LifestealOnHit;
+            public static EquipmentDef Lightning;
+            public static EquipmentDef Meteor;
+            public static EquipmentDef PassiveHealing;
+            public static EquipmentDef Saw;
+            public static EquipmentDef Scanner;
+        }
+
+        public static class DroneDefs
+        {
+            public static DroneDef EquipmentDrone;
+            public static DroneDef Turret1;
+        }
+
         public static class Buffs
         {
+            public static BuffDef AttackSpeedOnCrit;
+            public static BuffDef Cloak;
+            public static BuffDef VoidFogMild;
             public static BuffDef Slow50;
             public static BuffDef Slow60;
             public static BuffDef Slow80;
             public static BuffDef Immune;
             public static BuffDef HiddenInvincibility;
+            public static BuffDef LunarDetonationCharge;
+        }
+    }
+
+    public static class DLC1Content
+    {
+        public static ExpansionDef DLC1;
+
+        public static class Buffs
+        {
+            public static BuffDef KillMoveSpeed;
+            public static BuffDef VoidSurvivorCorruptMode;
+        }
+
+        public static class Equipment
+        {
+            public static EquipmentDef Molotov;
+        }
+    }
+
+    public static class DLC3Content
+    {
+        public static class Buffs
+        {
+            public static BuffDef Slow10Stacking;
         }
     }
 
@@ -122,12 +197,12 @@ namespace RoR2
             "SuperRoboBallBossBody", "MinorConstructBody", "MegaConstructBody", "UrchinTurretBody", "MiniLynxBody",
             "VengefulSpiritFollowerBody", "AffixEarthHealerBody", "HereticBody", "EngiTurretBody", "EngiWalkerTurretBody",
             "BackupDroneBody", "EquipmentDroneBody", "DroneCommanderBody", "DTGunnerDroneBody", "DTHaulerDroneBody",
-            "CopycatDroneBody"
+            "CopycatDroneBody", "TitanGoldBody"
         };
 
         private static readonly Dictionary<(string, GameObject), GameObject> masterPrefabs = new Dictionary<(string, GameObject), GameObject>();
 
-        private static readonly Type[] holders = { typeof(RoR2Content), typeof(DLC4Content) };
+        private static readonly Type[] holders = { typeof(RoR2Content), typeof(DLC1Content), typeof(DLC3Content), typeof(DLC4Content) };
 
         public static void Load()
         {
@@ -135,7 +210,7 @@ namespace RoR2
             {
                 return;
             }
-            foreach (FieldInfo field in holders.SelectMany(holder => holder.GetNestedTypes()).SelectMany(type => type.GetFields(BindingFlags.Public | BindingFlags.Static)))
+            foreach (FieldInfo field in holders.Concat(holders.SelectMany(holder => holder.GetNestedTypes())).SelectMany(type => type.GetFields(BindingFlags.Public | BindingFlags.Static)))
             {
                 var def = (ScriptableObject)ScriptableObject.CreateInstance(field.FieldType);
                 def.name = field.Name;
@@ -160,6 +235,14 @@ namespace RoR2
             {
                 BodyCatalog.bodyPrefabs.Add(MakeBodyPrefab(bodyName, (BodyIndex)BodyCatalog.bodyPrefabs.Count));
             }
+            // A drone kind has a master when its body is one of the bodies above.
+            foreach (FieldInfo field in typeof(RoR2Content.DroneDefs).GetFields())
+            {
+                var drone = (DroneDef)field.GetValue(null);
+                GameObject body = BodyCatalog.FindBodyPrefab(drone.name + "Body");
+                drone.masterPrefab = body ? MasterPrefab(body, false) : null;
+                DroneCatalog.droneDefs.Add(drone);
+            }
         }
 
         private static GameObject MakeBodyPrefab(string bodyName, BodyIndex index)
@@ -171,6 +254,10 @@ namespace RoR2
             prefab.AddComponent<TeamComponent>();
             prefab.AddComponent<EquipmentSlot>();
             prefab.AddComponent<CharacterMotor>();
+            prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
+            prefab.AddComponent<Interactor>();
+            prefab.AddComponent<EntityStateMachine>().customName = "Body";
+            body.isDrone = bodyName.Contains("Drone");
             var skills = prefab.AddComponent<SkillLocator>();
             skills.primary = prefab.AddComponent<GenericSkill>();
             skills.secondary = prefab.AddComponent<GenericSkill>();
@@ -195,9 +282,14 @@ namespace RoR2
             GameObject prefab = masterPrefabs[(masterName, bodyPrefab)] = GameObject.CreatePrefab(masterName);
             prefab.AddComponent<CharacterMaster>().bodyPrefab = bodyPrefab;
             prefab.AddComponent<Inventory>();
+            prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
             if (player)
             {
                 prefab.AddComponent<PlayerCharacterMasterController>();
+            }
+            else
+            {
+                prefab.AddComponent<CharacterAI.BaseAI>();
             }
             return prefab;
         }

@@ -63,6 +63,10 @@ namespace RoR2.Projectile
     public class ProjectileDamage : MonoBehaviour
     {
         public float damage;
+        public bool crit;
+        public float force;
+        public DamageColorIndex damageColorIndex;
+        public DamageTypeCombo damageType;
     }
 
     public class ProjectileDotZone : MonoBehaviour

@@ -2,6 +2,8 @@
 // then health), heals, and kills its body at zero; GlobalEventManager tells the listeners of each
 // hit and each death.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace RoR2
@@ -12,6 +14,8 @@ namespace RoR2
         public float shield;
         public float barrier;
         public bool godMode;
+        // A frozen body is executed once a hit leaves it below 30% health.
+        public bool isInFrozenState;
 
         public CharacterBody body { get; private set; }
         public float fullHealth => body.maxHealth;
@@ -19,6 +23,12 @@ namespace RoR2
         public float combinedHealth => health + shield + barrier;
         public float fullCombinedHealth => fullHealth + fullShield;
         public bool alive => health > 0f;
+        public float combinedHealthFraction => combinedHealth / fullCombinedHealth;
+
+        public static class AssetReferences
+        {
+            public static readonly GameObject damageRejectedPrefab = GameObject.CreatePrefab("DamageRejected");
+        }
 
         public float Networkhealth
         {
@@ -68,6 +78,10 @@ namespace RoR2
             remaining -= fromShield;
             float fromHealth = Mathf.Min(health, remaining);
             health -= fromHealth;
+            if (isInFrozenState && health < fullHealth * 0.3f)
+            {
+                health = 0f;
+            }
             if (damageInfo.force != Vector3.zero)
             {
                 TakeDamageForce(damageInfo.force);
@@ -80,6 +94,10 @@ namespace RoR2
                 if (body.master)
                 {
                     body.master.OnBodyDeath();
+                }
+                if (body.IsDrone)
+                {
+                    EntityStates.Drone.DeathState.Fall(body);
                 }
                 Destroy(gameObject);
             }
@@ -131,7 +149,8 @@ namespace RoR2
     public enum DamageColorIndex
     {
         Default,
-        Item
+        Item,
+        Void
     }
 
     public struct DamageTypeCombo
@@ -150,12 +169,60 @@ namespace RoR2
         public static implicit operator DamageTypeCombo(DamageType damageType) => new DamageTypeCombo(damageType, DamageTypeExtended.Generic, DamageSource.NoneSpecified);
     }
 
-    public class DotController
+    // The damage over time on one body: each dot deals its damage per second until it runs out.
+    public class DotController : MonoBehaviour
     {
         public enum DotIndex
         {
-            None = -1
+            None = -1,
+            StrongerBurn
         }
+
+        private const float TickInterval = 0.2f;
+
+        private readonly List<(DotIndex dot, GameObject attacker, float damagePerSecond, float end)> dots = new List<(DotIndex, GameObject, float, float)>();
+        private float tickTimer;
+
+        public static void InflictDot(ref InflictDotInfo inflictDotInfo)
+        {
+            if (!inflictDotInfo.victimObject)
+            {
+                return;
+            }
+            CharacterBody attacker = inflictDotInfo.attackerObject ? inflictDotInfo.attackerObject.GetComponent<CharacterBody>() : null;
+            float damagePerSecond = inflictDotInfo.damageMultiplier * (attacker ? attacker.damage : 0f);
+            inflictDotInfo.victimObject.EnsureComponent<DotController>().dots.Add((inflictDotInfo.dotIndex, inflictDotInfo.attackerObject, damagePerSecond, Time.fixedTime + inflictDotInfo.duration));
+        }
+
+        public bool HasDotActive(DotIndex dotIndex) => dots.Any(entry => entry.dot == dotIndex && entry.end > Time.fixedTime);
+
+        private void FixedUpdate()
+        {
+            dots.RemoveAll(entry => entry.end <= Time.fixedTime);
+            tickTimer -= Time.fixedDeltaTime;
+            if (tickTimer > 0f)
+            {
+                return;
+            }
+            tickTimer = TickInterval;
+            HealthComponent health = GetComponent<HealthComponent>();
+            foreach ((DotIndex dot, GameObject attacker, float damagePerSecond, float _) in dots.ToList())
+            {
+                if (damagePerSecond > 0f && health)
+                {
+                    health.TakeDamage(new DamageInfo { damage = damagePerSecond * TickInterval, attacker = attacker, dotIndex = dot, damageType = DamageType.DoT, position = transform.position });
+                }
+            }
+        }
+    }
+
+    public struct InflictDotInfo
+    {
+        public GameObject victimObject;
+        public GameObject attackerObject;
+        public DotController.DotIndex dotIndex;
+        public float duration;
+        public float damageMultiplier;
     }
 
     [Flags]

@@ -1,6 +1,8 @@
 // Stand-in for odds and ends of the game: in RoR2.Artifacts and RoR2.CharacterAI, the team
 // inventory that the monsters share under the artifact that gives them items (none while the
 // artifact is off) and the AI of a monster's master; and the EnsureComponent extension.
+using System.Linq;
+
 namespace RoR2.Artifacts
 {
     public static class MonsterTeamGainsItemsArtifactManager
@@ -11,8 +13,39 @@ namespace RoR2.Artifacts
 
 namespace RoR2.CharacterAI
 {
+    // Keeps its master's body on an enemy: the nearest living body of another team, until that
+    // one dies or its attention runs out.
     public class BaseAI : UnityEngine.MonoBehaviour
     {
+        public class Target
+        {
+            public UnityEngine.GameObject gameObject;
+            public HurtBox bestHurtBox;
+        }
+
+        public Target currentEnemy = new Target();
+        public float enemyAttention;
+        public float enemyAttentionDuration = 5f;
+
+        public CharacterBody body => GetComponent<CharacterMaster>().GetBody();
+
+        private void FixedUpdate()
+        {
+            CharacterBody self = body;
+            enemyAttention -= UnityEngine.Time.fixedDeltaTime;
+            CharacterBody enemy = currentEnemy.gameObject ? currentEnemy.gameObject.GetComponent<CharacterBody>() : null;
+            if (!self || (enemy && enemy.healthComponent.alive && enemyAttention > 0f))
+            {
+                return;
+            }
+            enemy = CharacterBody.readOnlyInstancesList
+                .Where(other => other && other.healthComponent.alive && other.teamComponent.teamIndex != self.teamComponent.teamIndex && other.teamComponent.teamIndex != TeamIndex.Neutral)
+                .OrderBy(other => UnityEngine.Vector3.Distance(other.corePosition, self.corePosition))
+                .FirstOrDefault();
+            currentEnemy.gameObject = enemy ? enemy.gameObject : null;
+            currentEnemy.bestHurtBox = enemy ? enemy.mainHurtBox : null;
+            enemyAttention = enemyAttentionDuration;
+        }
     }
 }
 

@@ -29,6 +29,10 @@ namespace RoR2
             generator = new System.Random((int)seed);
         }
 
+        public float nextNormalizedFloat => (float)generator.NextDouble();
+
+        public float RangeFloat(float minInclusive, float maxExclusive) => minInclusive + (maxExclusive - minInclusive) * nextNormalizedFloat;
+
         // From min up to, not including, max.
         public int RangeInt(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : generator.Next(minInclusive, maxExclusive);
     }
@@ -42,6 +46,38 @@ namespace RoR2
         private void Awake() => instance = this;
 
         private void FixedUpdate() => fixedTime += Time.fixedDeltaTime;
+
+        // The example's run has every expansion.
+        public bool IsExpansionEnabled(ExpansionDef expansionDef) => true;
+    }
+
+    // The Simulacrum: its enemies share an inventory, and its safe ward holds the zone the
+    // players keep to.
+    public class InfiniteTowerRun : Run
+    {
+        public Inventory enemyInventory;
+        public InfiniteTowerSafeWardController safeWardController;
+    }
+
+    public class InfiniteTowerSafeWardController : MonoBehaviour
+    {
+        public IZone safeZone => holdoutZoneController;
+        public HoldoutZoneController holdoutZoneController => GetComponent<HoldoutZoneController>();
+    }
+
+    // Void Fields: its monsters share an inventory.
+    public class ArenaMissionController : MonoBehaviour
+    {
+        public static ArenaMissionController instance { get; private set; }
+
+        public Inventory inventory;
+
+        private void Awake() => instance = this;
+    }
+
+    public interface IZone
+    {
+        bool IsInBounds(Vector3 position);
     }
 
     public class Stage : MonoBehaviour
@@ -72,11 +108,13 @@ namespace RoR2
     }
 
     // Charges only while enabled, and only while a living player stands within its radius.
-    public class HoldoutZoneController : MonoBehaviour
+    public class HoldoutZoneController : MonoBehaviour, IZone
     {
         public float currentRadius = 60f;
         public float chargeDuration = 90f;
         public float charge;
+
+        public bool IsInBounds(Vector3 position) => Vector3.Distance(position, transform.position) <= currentRadius;
 
         private void FixedUpdate()
         {

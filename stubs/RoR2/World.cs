@@ -1,6 +1,7 @@
 // Stand-in for the game's objects in the world: the layers rays are cast against, team filters,
 // ownership, the Grandparent's sun (it burns the bodies of other teams in its reach until it has no
-// owner), oil puddles, and the parts that the placeholder prefabs of some asset paths carry.
+// owner), oil puddles, body attachments and tethers, friendly fire, interactables, sphere zones,
+// team levels, and the parts that the placeholder prefabs of some asset paths carry.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -29,6 +30,110 @@ namespace RoR2
 
     public class OilController : MonoBehaviour
     {
+    }
+
+    // What a character uses interactables with.
+    public class Interactor : MonoBehaviour
+    {
+    }
+
+    public enum CostTypeIndex
+    {
+        None,
+        Money
+    }
+
+    // Bought once. The example's players use what they come within reach of, so a living player
+    // that comes within reach buys it.
+    public class PurchaseInteraction : MonoBehaviour
+    {
+        public class PurchaseEvent : UnityEngine.Events.UnityEvent<Interactor>
+        {
+        }
+
+        public CostTypeIndex costType = CostTypeIndex.Money;
+        public int cost = 25;
+        public bool available = true;
+        public float reach = 3f;
+        public PurchaseEvent onPurchase = new PurchaseEvent();
+
+        // Each copy has listeners of its own, as Unity copies a serialized event.
+        private void Awake() => onPurchase = new PurchaseEvent();
+
+        private void FixedUpdate()
+        {
+            CharacterBody buyer = available && cost == 0 ? PlayerCharacterMasterController.instances.Select(player => player.master.GetBody())
+                .FirstOrDefault(body => body && body.healthComponent.alive && Vector3.Distance(body.footPosition, transform.position) <= reach) : null;
+            if (buyer)
+            {
+                available = false;
+                onPurchase.Invoke(buyer.GetComponent<Interactor>());
+            }
+        }
+    }
+
+    // A sphere whose radius the server sets.
+    public class SphereZone : MonoBehaviour, IZone
+    {
+        public float radius;
+
+        public float Networkradius
+        {
+            get => radius;
+            set => radius = value;
+        }
+
+        public bool IsInBounds(Vector3 position) => Vector3.Distance(position, transform.position) <= radius;
+    }
+
+    // Each team's level.
+    public class TeamManager : MonoBehaviour
+    {
+        public static TeamManager instance { get; private set; }
+
+        private readonly uint[] levels = { 1, 1, 1, 1, 1 };
+
+        private void Awake() => instance = this;
+
+        public uint GetTeamLevel(TeamIndex teamIndex) => teamIndex >= 0 && teamIndex < TeamIndex.Count ? levels[(int)teamIndex] : 0;
+    }
+
+    // Follows the body it is attached to.
+    public class NetworkedBodyAttachment : MonoBehaviour
+    {
+        public GameObject attachedBodyObject;
+
+        public void AttachToGameObjectAndSpawn(GameObject newAttachedBodyObject, string attachedBodyChildName)
+        {
+            attachedBodyObject = newAttachedBodyObject;
+            transform.parent = newAttachedBodyObject.transform;
+        }
+
+        private void FixedUpdate()
+        {
+            if (attachedBodyObject)
+            {
+                transform.position = attachedBodyObject.transform.position;
+            }
+        }
+    }
+
+    // Draws a tether from its object to each afflicted body.
+    public class SharedSufferingTetherManager : MonoBehaviour
+    {
+        public readonly List<CharacterBody> afflicted = new List<CharacterBody>();
+
+        public void SetAfflicted(List<CharacterBody> bodies)
+        {
+            afflicted.Clear();
+            afflicted.AddRange(bodies);
+        }
+    }
+
+    // Friendly fire is off: a direct hit only lands on another team.
+    public static class FriendlyFireManager
+    {
+        public static bool ShouldDirectHitProceed(HealthComponent victim, TeamIndex attackerTeamIndex) => victim.body.teamComponent.teamIndex != attackerTeamIndex;
     }
 
     public class GrandParentSunController : MonoBehaviour
@@ -80,6 +185,23 @@ namespace RoR2
                 prefab.AddComponent<GenericOwnership>();
                 prefab.AddComponent<TeamFilter>();
             },
+            ["SharedSufferingTetherOrigin"] = prefab =>
+            {
+                prefab.AddComponent<NetworkedBodyAttachment>();
+                prefab.AddComponent<SharedSufferingTetherManager>();
+            },
+            ["GoldshoresBeacon"] = prefab =>
+            {
+                prefab.AddComponent<PurchaseInteraction>();
+                prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
+            },
+            ["DreadFogSafeZone"] = prefab => prefab.AddComponent<SphereZone>(),
+            ["CaptainSupplyDrop"] = prefab =>
+            {
+                prefab.AddComponent<TeamFilter>();
+                prefab.AddComponent<GenericOwnership>();
+                prefab.AddComponent<Projectile.ProjectileDamage>();
+            },
             ["MolotovProjectileDotZone"] = prefab =>
             {
                 prefab.AddComponent<Projectile.ProjectileController>();
@@ -89,12 +211,21 @@ namespace RoR2
             },
         };
 
+        // The parts go by the start of the name, so that the kinds of one prefab ("X, Kind") share
+        // them.
         internal static void Fill(GameObject prefab)
         {
-            if (parts.TryGetValue(prefab.name, out Action<GameObject> fill))
+            foreach (KeyValuePair<string, Action<GameObject>> entry in parts.Where(entry => prefab.name.StartsWith(entry.Key)))
             {
-                fill(prefab);
+                entry.Value(prefab);
             }
+        }
+
+        // A body's or a master's path gives the game's own prefab of that name.
+        internal static GameObject Find(string name)
+        {
+            GameObject body = BodyCatalog.FindBodyPrefab(name.EndsWith("Master") ? name.Substring(0, name.Length - "Master".Length) + "Body" : name);
+            return !body ? null : name.EndsWith("Master") ? GameContent.MasterPrefab(body, false) : body;
         }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for Unity's Addressables: every key loads at once, as a blank placeholder asset made
-// from the path (a prefab named after the file, or an empty asset of the asked type), and the same
-// key always gives the same asset.
+// from the path (a prefab named after the file, with the parts the game's prefab of that name has
+// where the plug-in reaches for them, or an empty asset of the asked type), and the same key always
+// gives the same asset. A body's or master's path gives the game's own prefab.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,11 +18,15 @@ namespace UnityEngine.AddressableAssets
             if (!assets.TryGetValue((key, typeof(T)), out object asset))
             {
                 string name = Path.GetFileNameWithoutExtension(key.ToString());
-                Object placeholder = typeof(T) == typeof(GameObject) ? GameObject.CreatePrefab(name) : (Object)ScriptableObject.CreateInstance(typeof(T));
-                placeholder.name = name;
-                if (placeholder is GameObject prefab)
+                Object placeholder = typeof(T) == typeof(GameObject) ? RoR2.GamePrefabs.Find(name) : null;
+                if (!placeholder)
                 {
-                    RoR2.GamePrefabs.Fill(prefab);
+                    placeholder = typeof(T) == typeof(GameObject) ? GameObject.CreatePrefab(name) : (Object)ScriptableObject.CreateInstance(typeof(T));
+                    placeholder.name = name;
+                    if (placeholder is GameObject prefab)
+                    {
+                        RoR2.GamePrefabs.Fill(prefab);
+                    }
                 }
                 assets[(key, typeof(T))] = asset = placeholder;
             }

@@ -12,3 +12,11 @@ namespace UnityEngine.Networking
         }
     }
 }
+
+namespace UnityEngine.Networking
+{
+    // Marks an object that the server can spawn on clients.
+    public class NetworkIdentity : Component
+    {
+    }
+}

@@ -1,0 +1,177 @@
+// Stand-in for the game's spawning: spawn cards name the master they make, the director core
+// spawns a card's master and body at a spot its placement rule picks on the floor, MasterSummon
+// makes a minion with a copy of its summoner's items, and the legacy resources give the spawn cards
+// by path. RoR2.Navigation holds the node graph's names, which the flat floor here has no use for.
+using System;
+using UnityEngine;
+
+namespace RoR2
+{
+    public enum HullClassification
+    {
+        Human,
+        Golem,
+        BeetleQueen
+    }
+
+    public enum HullMask
+    {
+        None = 0,
+        Human = 1,
+        Golem = 2,
+        BeetleQueen = 4
+    }
+
+    public class SpawnCard : ScriptableObject
+    {
+        public GameObject prefab;
+
+        public struct SpawnResult
+        {
+            public bool success;
+            public GameObject spawnedInstance;
+        }
+    }
+
+    public class CharacterSpawnCard : SpawnCard
+    {
+    }
+
+    public class DirectorPlacementRule
+    {
+        public enum PlacementMode
+        {
+            Direct,
+            Approximate
+        }
+
+        public PlacementMode placementMode;
+        public float minDistance;
+        public float maxDistance;
+        public Vector3 position;
+
+        // A spot on the floor between the least and the most distance from the position.
+        internal Vector3 PickSpot()
+        {
+            if (placementMode == PlacementMode.Direct)
+            {
+                return position;
+            }
+            Vector3 offset = Quaternion.AngleAxis(UnityEngine.Random.Range(0f, 360f), Vector3.up) * Vector3.forward * UnityEngine.Random.Range(minDistance, maxDistance);
+            return new Vector3(position.x + offset.x, 0f, position.z + offset.z);
+        }
+    }
+
+    public class DirectorSpawnRequest
+    {
+        public SpawnCard spawnCard;
+        public DirectorPlacementRule placementRule;
+        public Xoroshiro128Plus rng;
+        public bool ignoreTeamMemberLimit;
+        public TeamIndex? teamIndexOverride;
+        public Action<SpawnCard.SpawnResult> onSpawnedServer;
+
+        public DirectorSpawnRequest(SpawnCard spawnCard, DirectorPlacementRule placementRule, Xoroshiro128Plus rng)
+        {
+            this.spawnCard = spawnCard;
+            this.placementRule = placementRule;
+            this.rng = rng;
+        }
+    }
+
+    public class DirectorCore : MonoBehaviour
+    {
+        public static DirectorCore instance { get; private set; }
+
+        private void Awake() => instance = this;
+
+        // Makes the card's master and its body, and tells the request how it went.
+        public GameObject TrySpawnObject(DirectorSpawnRequest request)
+        {
+            GameObject prefab = request.spawnCard ? request.spawnCard.prefab : null;
+            var master = prefab ? Instantiate(prefab).GetComponent<CharacterMaster>() : null;
+            if (master)
+            {
+                master.teamIndex = request.teamIndexOverride ?? master.teamIndex;
+                master.SpawnBody(request.placementRule.PickSpot(), Quaternion.identity);
+            }
+            request.onSpawnedServer?.Invoke(new SpawnCard.SpawnResult { success = master, spawnedInstance = master ? master.gameObject : null });
+            return master ? master.gameObject : null;
+        }
+    }
+
+    // A minion of the summoner's team, owned by its master, with a copy of the items given.
+    public class MasterSummon
+    {
+        public GameObject masterPrefab;
+        public Vector3 position;
+        public Quaternion rotation;
+        public GameObject summonerBodyObject;
+        public Inventory inventoryToCopy;
+        public bool ignoreTeamMemberLimit;
+        public bool useAmbientLevel;
+        public bool enablePrintController;
+
+        public CharacterMaster Perform()
+        {
+            CharacterBody summoner = summonerBodyObject ? summonerBodyObject.GetComponent<CharacterBody>() : null;
+            if (!masterPrefab || !summoner)
+            {
+                return null;
+            }
+            var master = UnityEngine.Object.Instantiate(masterPrefab).GetComponent<CharacterMaster>();
+            master.teamIndex = summoner.teamComponent.teamIndex;
+            master.gameObject.AddComponent<MinionOwnership>().ownerMaster = summoner.master;
+            if (inventoryToCopy)
+            {
+                master.inventory.AddItemsFrom(inventoryToCopy);
+            }
+            master.SpawnBody(position, rotation);
+            return master;
+        }
+    }
+
+    public static class LegacyResourcesAPI
+    {
+        // A character spawn card "csc<Name>" makes the master of "<Name>Body", an ally's card
+        // ("...Ally") that of the same body.
+        public static T Load<T>(string path) where T : UnityEngine.Object
+        {
+            string name = System.IO.Path.GetFileName(path);
+            if (typeof(T) != typeof(CharacterSpawnCard) || !name.StartsWith("csc"))
+            {
+                return null;
+            }
+            string bodyName = name.Substring(3);
+            bodyName = (bodyName.EndsWith("Ally") ? bodyName.Substring(0, bodyName.Length - 4) : bodyName) + "Body";
+            GameObject body = BodyCatalog.FindBodyPrefab(bodyName);
+            if (!body)
+            {
+                return null;
+            }
+            var card = ScriptableObject.CreateInstance<CharacterSpawnCard>();
+            card.name = name;
+            card.prefab = GameContent.MasterPrefab(body, false);
+            return card as T;
+        }
+    }
+}
+
+namespace RoR2.Navigation
+{
+    public class MapNodeGroup
+    {
+        public enum GraphType
+        {
+            Ground,
+            Air
+        }
+    }
+
+    [Flags]
+    public enum NodeFlags
+    {
+        None = 0,
+        NoCharacterSpawn = 1
+    }
+}
