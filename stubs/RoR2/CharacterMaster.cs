@@ -81,7 +81,7 @@ namespace RoR2
 
         public Inventory inventory { get; private set; }
         public PlayerCharacterMasterController playerCharacterMasterController { get; private set; }
-        public MinionOwnership minionOwnership { get; private set; }
+        public MinionOwnership minionOwnership => GetComponent<MinionOwnership>();
         public CharacterAI.BaseAI[] AiComponents => GetComponents<CharacterAI.BaseAI>();
 
         private void OnEnable() => all.Add(this);
@@ -92,7 +92,6 @@ namespace RoR2
         {
             inventory = GetComponent<Inventory>();
             playerCharacterMasterController = GetComponent<PlayerCharacterMasterController>();
-            minionOwnership = GetComponent<MinionOwnership>();
             inventory.onInventoryChanged += () =>
             {
                 if (body)
