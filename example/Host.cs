@@ -169,8 +169,8 @@ namespace Example
             {
                 lines.Add(FormattableString.Invariant($"teleporter: {TeleporterInteraction.instance.holdoutZoneController.charge:0%} charged"));
             }
-            // The things in the world that players use or keep to: interactables, zones, and what
-            // a body owns.
+            // The things in the world that players use or keep to: interactables, zones, tethers
+            // and what a body owns.
             foreach (PurchaseInteraction interactable in Object.FindObjectsOfType<PurchaseInteraction>())
             {
                 lines.Add(FormattableString.Invariant($"{interactable.gameObject.name} at {interactable.transform.position}: {(interactable.available ? "available" : "used")}"));
@@ -178,6 +178,11 @@ namespace Example
             foreach (SphereZone zone in Object.FindObjectsOfType<SphereZone>())
             {
                 lines.Add(FormattableString.Invariant($"{zone.gameObject.name} at {zone.transform.position}: radius {zone.radius:0.0}"));
+            }
+            foreach (SharedSufferingTetherManager tethers in Object.FindObjectsOfType<SharedSufferingTetherManager>().Where(tethers => tethers.afflicted.Count > 0))
+            {
+                string from = BodyCatalog.GetBodyName(tethers.GetComponentInParent<CharacterBody>().bodyIndex);
+                lines.Add($"{from} tethered to {string.Join(", ", tethers.afflicted.Where(body => body).Select(body => BodyCatalog.GetBodyName(body.bodyIndex)))}");
             }
             foreach (GenericOwnership owned in Object.FindObjectsOfType<GenericOwnership>().Where(owned => owned.ownerObject && owned.ownerObject.GetComponent<CharacterBody>()))
             {

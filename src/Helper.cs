@@ -140,7 +140,7 @@ namespace RandomEvents
         }
 
         // A master and its body with no AI. beforeSpawn sets the master up, its items for
-        // example, before the body comes.
+        // example, before the body comes. The callers differ on flag; nothing here reads it.
         public static CharacterMaster SpawnWithoutAI(GameObject masterPrefab, GameObject bodyPrefab, Vector3 position, Quaternion rotation, TeamIndex team, Action<CharacterMaster> beforeSpawn, bool flag)
         {
             CharacterMaster master = Object.Instantiate(masterPrefab).GetComponent<CharacterMaster>();

@@ -99,6 +99,8 @@ namespace RandomEvents.Tests
             CharacterBody beetle = game.Host.Spawn("BeetleBody").Single();
             CharacterBody[] players = game.Host.Bodies.Where(body => body.isPlayerControlled).ToArray();
             game.Run("start_event LinkedSouls");
+            // The players are shown linked: three of them need two tethers.
+            Assert.Equal(2, Object.FindObjectsOfType<SharedSufferingTetherManager>().Sum(tethers => tethers.afflicted.Count));
             game.Host.Hit(beetle, players[0], 30f);
             Assert.All(players, player => Assert.Equal(90f, player.healthComponent.health));
             players[0].healthComponent.TakeDamage(new DamageInfo { damage = 30f, damageType = Helper.HazardDamageType });
