@@ -31,7 +31,7 @@ namespace Example
             new GameObject("RoR2Application").AddComponent<RoR2Application>();
             Chainloader.Start(typeof(RandomEvents.RandomEvents).Assembly);
             new GameObject("Run").AddComponent<Run>();
-            new GameObject("Stage").AddComponent<Stage>();
+            new GameObject("Stage").AddComponent<Stage>().gameObject.AddComponent<CombatDirector>();
             for (int i = 0; i < players; i++)
             {
                 GameObject bodyPrefab = BodyCatalog.FindBodyPrefab(GameContent.survivorBodies[i % GameContent.survivorBodies.Length]);
@@ -158,13 +158,31 @@ namespace Example
                 string buffs = string.Join(", ", Enumerable.Range(0, body.activeBuffsListCount).Select(j => body.activeBuffsList[j]).Select(buff => $"{BuffCatalog.GetBuffDef(buff).name} x{body.GetBuffCount(buff)}"));
                 string equipment = inventory ? EquipmentCatalog.GetEquipmentDef(inventory.currentEquipmentIndex)?.name : null;
                 lines.Add(FormattableString.Invariant($"{i + 1} {BodyCatalog.GetBodyName(body.bodyIndex)} {body.teamComponent.teamIndex} health {body.healthComponent.health:0}/{body.healthComponent.fullHealth:0} scale {body.currentScale:0.00} at {body.transform.position}") +
-                          FormattableString.Invariant($" speed {body.moveSpeed:0.0} attack speed {body.attackSpeed:0.00}; items: {Or(items)}; buffs: {Or(buffs)}; equipment: {Or(equipment)}"));
+                          FormattableString.Invariant($" speed {body.moveSpeed:0.0} attack speed {body.attackSpeed:0.00}; items: {Or(items)}; buffs: {Or(buffs)}; equipment: {Or(equipment)}") + Parts(body));
+            }
+            foreach (CombatDirector director in Object.FindObjectsOfType<CombatDirector>())
+            {
+                lines.Add(FormattableString.Invariant($"combat director: {director.monsterCredit:0} credits"));
             }
             if (TeleporterInteraction.instance)
             {
                 lines.Add(FormattableString.Invariant($"teleporter: {TeleporterInteraction.instance.holdoutZoneController.charge:0%} charged"));
             }
             return string.Join(Environment.NewLine, lines);
+        }
+
+        // Shield, armor, motion and attachments, where a body has them.
+        private static string Parts(CharacterBody body)
+        {
+            string parts = FormattableString.Invariant($"; damage {body.damage:0.0}");
+            parts += body.healthComponent.fullShield > 0f ? FormattableString.Invariant($"; shield {body.healthComponent.shield:0}/{body.healthComponent.fullShield:0}") : "";
+            parts += body.armor != 0f ? FormattableString.Invariant($"; armor {body.armor:0}") : "";
+            if (body.characterMotor)
+            {
+                parts += FormattableString.Invariant($"; gravity {body.characterMotor.gravityScale:0.00}{(body.characterMotor.isFlying ? ", flying" : "")}");
+            }
+            string attached = string.Join(", ", body.GetComponentsInChildren<NetworkedBodyAttachment>().Select(attachment => attachment.name.Replace("(Clone)", "")));
+            return parts + (attached.Length > 0 ? $"; attached: {attached}" : "");
         }
 
         private static string Or(string text) => string.IsNullOrEmpty(text) ? "none" : text;

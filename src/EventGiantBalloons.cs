@@ -3,11 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Networking;
 using RoR2;
-using HGCSharpUtils;
-using UnityEngine.Rendering.PostProcessing;
-using R2API.Networking.Interfaces;
 using System.Linq;
-using RoR2.Navigation;
 
 namespace RandomEvents
 {

@@ -1,5 +1,4 @@
 using BepInEx.Configuration;
-using Events;
 using RoR2;
 using System.Collections.Generic;
 using UnityEngine;

@@ -3,8 +3,6 @@ using System.Linq;
 using BepInEx.Configuration;
 using RoR2;
 using RoR2.CharacterAI;
-using RoR2.CharacterSpeech;
-using RoR2.UI;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.ResourceManagement.AsyncOperations;

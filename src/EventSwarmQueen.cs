@@ -9,7 +9,7 @@ using UnityEngine.ResourceManagement.AsyncOperations;
 namespace RandomEvents;
 
 // every monster that spawns brings an armed swarm along
-public class EventSwarmQueen : AbstractEvent
+public partial class EventSwarmQueen : AbstractEvent
 {
     // how far from the spawner the swarm appears
     private const float SpreadRadius = 3f;
@@ -126,7 +126,4 @@ public class EventSwarmQueen : AbstractEvent
 
     // how many swarms each kind of body brought along this run
     private readonly Dictionary<BodyIndex, int> swarmsPerBody = new Dictionary<BodyIndex, int>();
-
-    // a monster brought along by this event; it brings no swarm of its own
-    public class SwarmMember : MonoBehaviour { }
 }

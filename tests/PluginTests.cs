@@ -51,7 +51,11 @@ namespace RandomEvents.Tests
         [Fact]
         public void OnlyEnabledEventsThatAreNotRunningArePicked()
         {
-            using Game game = Game.Started(config: "[Main]\nTime Between Events = 10\nEvent Duration = 15\n[TimeWarp]\nSectionEnabled = false\n");
+            using Game game = Game.Started();
+            // Every event but Vampires is disabled, TimeWarp among them.
+            string disabled = string.Concat(game.Plugin.m_events.Where(ev => ev.GetEventConfigName() != "Vampires").Select(ev => $"[{ev.GetEventConfigName()}]\nSectionEnabled = false\n"));
+            File.WriteAllText(game.ConfigPath, "[Main]\nTime Between Events = 10\nEvent Duration = 15\n" + disabled);
+            game.Start();
             game.Run("wait 10");
             Assert.True(game.Event("Vampires").IsActive());
             game.Run("wait 10");

@@ -1,9 +1,10 @@
 // Stand-in for the game's CharacterBody: a character's stats, recalculated from its base values
-// when marked dirty (through the RecalculateStats hook), its buff counts, and the parts it is made
-// of. Start announces it through onBodyStartGlobal.
+// when marked dirty (through the RecalculateStats hook), its buff counts and timed buffs, and the
+// parts it is made of (its motor among them). Start announces it through onBodyStartGlobal.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using UnityEngine;
 
 namespace RoR2
@@ -26,15 +27,19 @@ namespace RoR2
         public float baseMoveSpeed = 7f;
         public float baseAttackSpeed = 1f;
         public float baseArmor;
+        public float critChance;
         public HurtBox mainHurtBox;
+        public HullClassification hullClassification;
 
         private int[] buffs = new int[0];
         public BuffIndex[] activeBuffsList = new BuffIndex[0];
         public int activeBuffsListCount;
         private bool statsDirty;
+        private readonly List<(BuffDef buff, float endTime)> timedBuffs = new List<(BuffDef, float)>();
 
         public float level { get; set; } = 1f;
         public float maxHealth { get; set; }
+        public float maxShield { get; set; }
         public float damage { get; set; }
         public float moveSpeed { get; set; }
         public float attackSpeed { get; set; }
@@ -48,7 +53,14 @@ namespace RoR2
         public TeamComponent teamComponent { get; private set; }
         public SkillLocator skillLocator { get; private set; }
         public EquipmentSlot equipmentSlot { get; private set; }
+        public CharacterMotor characterMotor { get; private set; }
         public Vector3 corePosition => transform.position + Vector3.up;
+        public Vector3 footPosition => transform.position;
+
+        // A body stands two metres tall and one wide at scale 1, and grows with its scale.
+        public float radius => 0.5f * currentScale;
+        public float height => 2f * currentScale;
+        public float bestFitRadius => Mathf.Max(radius, height / 2f);
 
         private void Awake()
         {
@@ -56,6 +68,7 @@ namespace RoR2
             teamComponent = GetComponent<TeamComponent>();
             skillLocator = GetComponent<SkillLocator>();
             equipmentSlot = GetComponent<EquipmentSlot>();
+            characterMotor = GetComponent<CharacterMotor>();
             buffs = new int[BuffCatalog.buffCount];
         }
 
@@ -72,6 +85,11 @@ namespace RoR2
 
         private void FixedUpdate()
         {
+            foreach ((BuffDef buff, float endTime) in timedBuffs.Where(timed => timed.endTime <= Time.fixedTime).ToList())
+            {
+                timedBuffs.Remove((buff, endTime));
+                RemoveBuff(buff);
+            }
             if (statsDirty)
             {
                 RecalculateStats();
@@ -82,11 +100,12 @@ namespace RoR2
 
         public void RecalculateStats() => On.RoR2.CharacterBody.recalculateStats.Chain<On.RoR2.CharacterBody.orig_RecalculateStats>(RecalculateStatsFromBase, (hook, next) => self => hook(next, self))(this);
 
-        // Health follows a change of the maximum, so a body keeps the damage it has taken.
+        // Each BoostHp adds a tenth of the base health and CutHp divides it by one more than its
+        // count; the shield buff adds as much shield as the body has health. Health and shield
+        // stay as they are unless the new maximum is lower.
         private static void RecalculateStatsFromBase(CharacterBody self)
         {
             self.statsDirty = false;
-            float oldMaxHealth = self.maxHealth;
             self.maxHealth = self.baseMaxHealth + self.levelMaxHealth * (self.level - 1f);
             self.damage = self.baseDamage + self.levelDamage * (self.level - 1f);
             self.moveSpeed = self.baseMoveSpeed;
@@ -95,6 +114,7 @@ namespace RoR2
             Inventory inventory = self.inventory;
             if (inventory)
             {
+                self.maxHealth *= (1f + inventory.GetItemCountEffective(RoR2Content.Items.BoostHp) / 10f) / (1f + inventory.GetItemCountEffective(RoR2Content.Items.CutHp));
                 int scaleStacks = inventory.GetItemCountEffective(DLC4Content.Items.BoostCharacterScale) - inventory.GetItemCountEffective(DLC4Content.Items.ReduceCharacterScale);
                 self.currentScale = Mathf.Max(0f, 1f + scaleStacks / 100f);
             }
@@ -105,11 +125,12 @@ namespace RoR2
                     skill.cooldownScale = 1f;
                 }
             }
-            if (oldMaxHealth > 0f && self.healthComponent.alive)
-            {
-                self.healthComponent.health = Mathf.Clamp(self.healthComponent.health + self.maxHealth - oldMaxHealth, 1f, self.maxHealth);
-            }
+            self.maxShield = self.HasBuff(RoR2Content.Buffs.EngiShield) ? self.maxHealth : 0f;
+            self.healthComponent.health = Mathf.Min(self.healthComponent.health, self.maxHealth);
+            self.healthComponent.shield = Mathf.Min(self.healthComponent.shield, self.maxShield);
         }
+
+        public bool RollCrit() => UnityEngine.Random.Range(0f, 100f) < critChance;
 
         public int GetBuffCount(BuffDef buffDef) => GetBuffCount(buffDef.buffIndex);
 
@@ -118,6 +139,13 @@ namespace RoR2
         public bool HasBuff(BuffDef buffDef) => GetBuffCount(buffDef) > 0;
 
         public void AddBuff(BuffDef buffDef) => SetBuffCount(buffDef.buffIndex, GetBuffCount(buffDef.buffIndex) + 1);
+
+        // The buff is taken off again once the duration has passed.
+        public void AddTimedBuff(BuffDef buffDef, float duration)
+        {
+            AddBuff(buffDef);
+            timedBuffs.Add((buffDef, Time.fixedTime + duration));
+        }
 
         public void RemoveBuff(BuffDef buffDef) => SetBuffCount(buffDef.buffIndex, Math.Max(0, GetBuffCount(buffDef.buffIndex) - 1));
 
@@ -141,6 +169,20 @@ namespace RoR2
             }
             MarkAllStatsDirty();
         }
+    }
+
+    public enum HullClassification
+    {
+        Human,
+        Golem,
+        BeetleQueen
+    }
+
+    // Moves a body on the ground or, for a flyer, in the air; gravityScale scales its gravity.
+    public class CharacterMotor : MonoBehaviour
+    {
+        public bool isFlying;
+        public float gravityScale = 1f;
     }
 
     public class SkillLocator : MonoBehaviour

@@ -65,20 +65,41 @@ namespace RoR2
         }
     }
 
+    public static class MasterCatalog
+    {
+        public enum MasterIndex
+        {
+            none = -1
+        }
+    }
+
     public class CharacterMaster : MonoBehaviour
     {
+        private static readonly List<CharacterMaster> instances = new List<CharacterMaster>();
+
+        public static ReadOnlyCollection<CharacterMaster> readOnlyInstancesList { get; } = instances.AsReadOnly();
+
         public GameObject bodyPrefab;
         public TeamIndex teamIndex = TeamIndex.Monster;
+        public MasterCatalog.MasterIndex masterIndex = MasterCatalog.MasterIndex.none;
+        // Set for the bosses of a boss fight.
+        public bool isBoss;
 
         private CharacterBody body;
 
         public Inventory inventory { get; private set; }
         public PlayerCharacterMasterController playerCharacterMasterController { get; private set; }
+        public MinionOwnership minionOwnership { get; private set; }
+
+        private void OnEnable() => instances.Add(this);
+
+        private void OnDisable() => instances.Remove(this);
 
         private void Awake()
         {
             inventory = GetComponent<Inventory>();
             playerCharacterMasterController = GetComponent<PlayerCharacterMasterController>();
+            minionOwnership = GetComponent<MinionOwnership>();
             inventory.onInventoryChanged += () =>
             {
                 if (body)
@@ -105,6 +126,17 @@ namespace RoR2
                 Destroy(gameObject);
             }
         }
+    }
+
+    // The master that owns a minion (a drone, a turret), or null for a master of its own.
+    public class MinionOwnership : MonoBehaviour
+    {
+        public CharacterMaster ownerMaster;
+    }
+
+    // Marks a master that an item or skill placed (a turret, a ward).
+    public class Deployable : MonoBehaviour
+    {
     }
 
     public class PlayerCharacterMasterController : MonoBehaviour
@@ -134,6 +166,8 @@ namespace RoR2
 
         public int GetItemCountEffective(ItemIndex itemIndex) => permanentStacks.TryGetValue(itemIndex, out int count) ? count : 0;
 
+        public int GetItemCountPermanent(ItemDef itemDef) => GetItemCountEffective(itemDef.itemIndex);
+
         public void GiveItemPermanent(ItemDef itemDef, int count = 1) => GiveItemPermanent(itemDef.itemIndex, count);
 
         public void GiveItemPermanent(ItemIndex itemIndex, int count = 1)
@@ -143,7 +177,15 @@ namespace RoR2
                 itemAcquisitionOrder.Add(itemIndex);
             }
             permanentStacks[itemIndex] = GetItemCountEffective(itemIndex) + count;
+            // An item whose count falls to nothing leaves the inventory.
+            if (permanentStacks[itemIndex] <= 0)
+            {
+                permanentStacks.Remove(itemIndex);
+                itemAcquisitionOrder.Remove(itemIndex);
+            }
             onInventoryChanged?.Invoke();
         }
+
+        public void RemoveItemPermanent(ItemDef itemDef, int count = 1) => GiveItemPermanent(itemDef.itemIndex, -Math.Min(count, GetItemCountEffective(itemDef)));
     }
 }

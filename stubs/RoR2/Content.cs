@@ -39,22 +39,69 @@ namespace RoR2
         public EquipmentIndex equipmentIndex = EquipmentIndex.None;
     }
 
+    // A DLC; the run says which are enabled.
+    public class ExpansionDef : ScriptableObject
+    {
+    }
+
     public static class RoR2Content
     {
+        public static class Items
+        {
+            public static ItemDef BoostHp;
+            public static ItemDef CutHp;
+        }
+
         public static class Buffs
         {
             public static BuffDef Slow50;
             public static BuffDef Slow60;
             public static BuffDef Slow80;
+            public static BuffDef OnFire;
+            public static BuffDef EngiShield;
+        }
+    }
+
+    public static class DLC1Content
+    {
+        public static class Buffs
+        {
+            public static BuffDef PermanentDebuff;
+        }
+    }
+
+    public static class DLC2Content
+    {
+        public static class Buffs
+        {
+            public static BuffDef BeadArmor;
+        }
+    }
+
+    public static class DLC3Content
+    {
+        public static class Buffs
+        {
+            public static BuffDef SolusWingInvulnerability;
+            public static BuffDef Slow10Stacking;
         }
     }
 
     public static class DLC4Content
     {
+        public static ExpansionDef DLC4;
+
         public static class Items
         {
             public static ItemDef BoostCharacterScale;
             public static ItemDef ReduceCharacterScale;
+            public static ItemDef VengefulSpirit;
+            public static ItemDef VengefulSpiritRageMode;
+        }
+
+        public static class Buffs
+        {
+            public static BuffDef TeamInvisibility;
         }
     }
 
@@ -99,6 +146,12 @@ namespace RoR2
         public static GameObject FindBodyPrefab(string bodyName) => GetBodyPrefab(FindBodyIndex(bodyName));
     }
 
+    // Loads the game's resources by their old paths, as Addressables does by key.
+    public static class LegacyResourcesAPI
+    {
+        public static T Load<T>(string path) => UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<T>(path).WaitForCompletion();
+    }
+
     public static class GameContent
     {
         // The survivors the example's players take, in order, then the monsters and allies the
@@ -119,7 +172,15 @@ namespace RoR2
 
         private static readonly Dictionary<(string, GameObject), GameObject> masterPrefabs = new Dictionary<(string, GameObject), GameObject>();
 
-        private static readonly Type[] holders = { typeof(RoR2Content), typeof(DLC4Content) };
+        // Bodies of the golem and the beetle queen hull; the others have the human hull.
+        private static readonly string[] golemHullBodies = { "BeetleGuardBody", "LemurianBruiserBody", "GolemBody", "LunarGolemBody", "ClayBruiserBody", "NullifierBody", "GreaterWispBody" };
+        private static readonly string[] queenHullBodies = { "BeetleQueen2Body", "TitanBody", "VagrantBody", "ImpBossBody", "ClayBossBody", "VoidMegaCrabBody", "RoboBallBossBody", "SuperRoboBallBossBody", "MegaConstructBody" };
+        private static readonly string[] flyingBodies = { "WispBody", "GreaterWispBody", "LunarWispBody", "JellyfishBody", "VagrantBody", "RoboBallMiniBody", "RoboBallBossBody", "SuperRoboBallBossBody" };
+
+        private static readonly Type[] holders = { typeof(RoR2Content), typeof(DLC1Content), typeof(DLC2Content), typeof(DLC3Content), typeof(DLC4Content) };
+
+        // The expansions the content holders name; a run enables them all.
+        internal static readonly List<ExpansionDef> expansionDefs = new List<ExpansionDef>();
 
         public static void Load()
         {
@@ -127,7 +188,7 @@ namespace RoR2
             {
                 return;
             }
-            foreach (FieldInfo field in holders.SelectMany(holder => holder.GetNestedTypes()).SelectMany(type => type.GetFields(BindingFlags.Public | BindingFlags.Static)))
+            foreach (FieldInfo field in holders.SelectMany(holder => holder.GetNestedTypes().Prepend(holder)).SelectMany(type => type.GetFields(BindingFlags.Public | BindingFlags.Static)))
             {
                 var def = (ScriptableObject)ScriptableObject.CreateInstance(field.FieldType);
                 def.name = field.Name;
@@ -145,9 +206,13 @@ namespace RoR2
                         equipment.equipmentIndex = (EquipmentIndex)EquipmentCatalog.equipmentDefs.Count;
                         EquipmentCatalog.equipmentDefs.Add(equipment);
                         break;
+                    case ExpansionDef expansion:
+                        expansionDefs.Add(expansion);
+                        break;
                 }
                 field.SetValue(null, def);
             }
+            UnityEngine.AddressableAssets.Addressables.prefabBuilders.Add(AddPrefabParts);
             foreach (string bodyName in survivorBodies.Concat(otherBodies))
             {
                 BodyCatalog.bodyPrefabs.Add(MakeBodyPrefab(bodyName, (BodyIndex)BodyCatalog.bodyPrefabs.Count));
@@ -162,6 +227,8 @@ namespace RoR2
             var health = prefab.AddComponent<HealthComponent>();
             prefab.AddComponent<TeamComponent>();
             prefab.AddComponent<EquipmentSlot>();
+            prefab.AddComponent<CharacterMotor>().isFlying = flyingBodies.Contains(bodyName);
+            body.hullClassification = golemHullBodies.Contains(bodyName) ? HullClassification.Golem : queenHullBodies.Contains(bodyName) ? HullClassification.BeetleQueen : HullClassification.Human;
             var skills = prefab.AddComponent<SkillLocator>();
             skills.primary = prefab.AddComponent<GenericSkill>();
             skills.secondary = prefab.AddComponent<GenericSkill>();
@@ -174,6 +241,25 @@ namespace RoR2
             return prefab;
         }
 
+        // The parts of the networked objects the mod loads by path: the Fuel Array and the Milky
+        // Chrysalis wings, each attached to a body.
+        private static void AddPrefabParts(GameObject prefab)
+        {
+            switch (prefab.name)
+            {
+                case "QuestVolatileBatteryAttachment":
+                    prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
+                    prefab.AddComponent<NetworkedBodyAttachment>();
+                    prefab.AddComponent<EntityStateMachine>().initialStateType = typeof(EntityStates.QuestVolatileBattery.Monitor);
+                    break;
+                case "JetpackController":
+                    prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
+                    prefab.AddComponent<NetworkedBodyAttachment>();
+                    prefab.AddComponent<JetpackController>();
+                    break;
+            }
+        }
+
         // The master a body is spawned from: monsters and allies get one each, players share the
         // player master with its controller.
         public static GameObject MasterPrefab(GameObject bodyPrefab, bool player)
@@ -184,8 +270,11 @@ namespace RoR2
                 return existing;
             }
             GameObject prefab = masterPrefabs[(masterName, bodyPrefab)] = GameObject.CreatePrefab(masterName);
-            prefab.AddComponent<CharacterMaster>().bodyPrefab = bodyPrefab;
+            var master = prefab.AddComponent<CharacterMaster>();
+            master.bodyPrefab = bodyPrefab;
+            master.masterIndex = (MasterCatalog.MasterIndex)(masterPrefabs.Count - 1);
             prefab.AddComponent<Inventory>();
+            prefab.AddComponent<MinionOwnership>();
             if (player)
             {
                 prefab.AddComponent<PlayerCharacterMasterController>();

@@ -1,5 +1,7 @@
-// Stand-in for the game's effects and the odds and ends around them. Effects are a renderer's
-// job, so SpawnEffect shows nothing here; InstanceTracker lists the live components of a kind.
+// Stand-in for the game's effects and the odds and ends around them. Effects and sounds are a
+// renderer's and a sound engine's job, so SpawnEffect and EmitSoundServer show nothing here;
+// InstanceTracker lists the live components of a kind. Projectiles carry their owner, team,
+// damage, velocity and the parts that steer them.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -12,6 +14,7 @@ namespace RoR2
         public Quaternion rotation = Quaternion.identity;
         public float genericFloat;
         public HurtBox hurtBox;
+        public float scale = 1f;
 
         public void SetHurtBoxReference(HurtBox hurtBox) => this.hurtBox = hurtBox;
     }
@@ -21,6 +24,18 @@ namespace RoR2
         public static void SpawnEffect(GameObject effectPrefab, EffectData effectData, bool transmit)
         {
         }
+    }
+
+    public static class EntitySoundManager
+    {
+        public static void EmitSoundServer(Audio.NetworkSoundEventIndex soundIndex, GameObject gameObject)
+        {
+        }
+    }
+
+    public class TeamFilter : MonoBehaviour
+    {
+        public TeamIndex teamIndex = TeamIndex.None;
     }
 
     public static class Util
@@ -53,5 +68,60 @@ namespace RoR2.Projectile
 {
     public class ProjectileController : MonoBehaviour
     {
+        public GameObject owner;
+
+        public GameObject Networkowner
+        {
+            get => owner;
+            set => owner = value;
+        }
+    }
+
+    public class ProjectileDamage : MonoBehaviour
+    {
+        public float damage;
+        public bool crit;
+    }
+
+    public class ProjectileTargetComponent : MonoBehaviour
+    {
+        public Transform target;
+    }
+
+    public class MissileController : MonoBehaviour
+    {
+    }
+
+    public class ProjectileSteerTowardTarget : MonoBehaviour
+    {
+    }
+
+    public class ProjectileDirectionalTargetFinder : MonoBehaviour
+    {
+    }
+
+    public class ProjectileSphereTargetFinder : MonoBehaviour
+    {
+    }
+
+    public class ProjectileWightSphereTargetFinder : MonoBehaviour
+    {
+    }
+
+    public class ProjectileColliderTargetFinder : MonoBehaviour
+    {
+    }
+}
+
+namespace RoR2.Audio
+{
+    public enum NetworkSoundEventIndex
+    {
+        Invalid = -1
+    }
+
+    public class NetworkSoundEventDef : ScriptableObject
+    {
+        public NetworkSoundEventIndex index = NetworkSoundEventIndex.Invalid;
     }
 }

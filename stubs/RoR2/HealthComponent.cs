@@ -1,6 +1,6 @@
 // Stand-in for the game's health and damage: HealthComponent takes damage (barrier, then shield,
-// then health), heals, and kills its body at zero; GlobalEventManager tells the listeners of each
-// hit and each death.
+// then health, through the TakeDamage hook), heals, and kills its body at zero; GlobalEventManager
+// tells the listeners of each hit and each death.
 using System;
 using UnityEngine;
 
@@ -14,10 +14,11 @@ namespace RoR2
 
         public CharacterBody body { get; private set; }
         public float fullHealth => body.maxHealth;
-        public float fullShield => 0f;
+        public float fullShield => body.maxShield;
         public float combinedHealth => health + shield + barrier;
         public float fullCombinedHealth => fullHealth + fullShield;
         public bool alive => health > 0f;
+        public GameObject lastHitAttacker { get; private set; }
 
         public float Networkhealth
         {
@@ -25,7 +26,15 @@ namespace RoR2
             set => health = value;
         }
 
+        public float Networkshield
+        {
+            get => shield;
+            set => shield = value;
+        }
+
         private void Awake() => body = GetComponent<CharacterBody>();
+
+        public void RechargeShieldFull() => shield = fullShield;
 
         // Returns how much was healed; the dead and full health heal nothing.
         public float Heal(float amount, ProcChainMask procChainMask, bool nonRegen = true)
@@ -39,12 +48,17 @@ namespace RoR2
             return healed;
         }
 
-        public void TakeDamage(DamageInfo damageInfo)
+        public void TakeDamage(DamageInfo damageInfo) => On.RoR2.HealthComponent.takeDamage.Chain<On.RoR2.HealthComponent.orig_TakeDamage>(TakeDamageUnhooked, (hook, next) => (self, info) => hook(next, self, info))(this, damageInfo);
+
+        private static void TakeDamageUnhooked(HealthComponent self, DamageInfo damageInfo) => self.ApplyDamage(damageInfo);
+
+        private void ApplyDamage(DamageInfo damageInfo)
         {
             if (!alive || damageInfo.rejected)
             {
                 return;
             }
+            lastHitAttacker = damageInfo.attacker;
             float remaining = damageInfo.damage;
             float fromBarrier = Mathf.Min(barrier, remaining);
             barrier -= fromBarrier;
@@ -84,6 +98,25 @@ namespace RoR2
         public float procCoefficient = 1f;
         public ProcChainMask procChainMask;
         public bool rejected;
+        public DamageTypeCombo damageType;
+        public DamageColorIndex damageColorIndex;
+    }
+
+    [Flags]
+    public enum DamageType
+    {
+        Generic = 0,
+        BypassBlock = 1
+    }
+
+    public struct DamageTypeCombo
+    {
+        public DamageType damageType;
+    }
+
+    public enum DamageColorIndex
+    {
+        Default
     }
 
     public class DamageReport
@@ -116,6 +149,12 @@ namespace RoR2
 
     public class GlobalEventManager
     {
+        // Assets the game loads at start; the wisp soul is not among the stand-in's bodies.
+        public static class CommonAssets
+        {
+            public static CharacterMaster wispSoulMasterPrefabMasterComponent;
+        }
+
         public static event Action<DamageReport> onServerDamageDealt;
         public static event Action<DamageReport> onCharacterDeathGlobal;
         public static event Action<DamageReport> onCharacterDeathServer;

@@ -1,7 +1,9 @@
-// Stand-in for the game's run: the Run and its Stage (each the one instance while it exists),
-// RoR2Application's update events, and the teleporter whose holdout zone charges while a living
+// Stand-in for the game's run: the Run (with every expansion enabled) and its Stage (each the one
+// instance while it exists), the Simulacrum's run and its wave credits, RoR2Application's update
+// events and seeded random numbers, and the teleporter whose holdout zone charges while a living
 // player stands in it.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
@@ -11,6 +13,10 @@ namespace RoR2
     {
         public static event Action onFixedUpdate;
         public static event Action onUpdate;
+
+        public static Xoroshiro128Plus rng;
+
+        private void Awake() => rng = new Xoroshiro128Plus((ulong)UnityEngine.Random.Range(0, int.MaxValue));
 
         private void FixedUpdate() => onFixedUpdate?.Invoke();
 
@@ -22,10 +28,38 @@ namespace RoR2
         public static Run instance { get; private set; }
 
         public float fixedTime;
+        public float difficultyCoefficient = 1f;
+
+        public readonly HashSet<ExpansionDef> enabledExpansions = new HashSet<ExpansionDef>(GameContent.expansionDefs);
 
         private void Awake() => instance = this;
 
+        public bool IsExpansionEnabled(ExpansionDef expansionDef) => enabledExpansions.Contains(expansionDef);
+
         private void FixedUpdate() => fixedTime += Time.fixedDeltaTime;
+    }
+
+    public class InfiniteTowerRun : Run
+    {
+        public InfiniteTowerWaveController waveController;
+    }
+
+    public class InfiniteTowerWaveController : MonoBehaviour
+    {
+        public float totalWaveCredits;
+        public float creditsPerSecond;
+    }
+
+    public class Xoroshiro128Plus
+    {
+        private readonly System.Random generator;
+
+        public Xoroshiro128Plus(ulong seed)
+        {
+            generator = new System.Random((int)seed);
+        }
+
+        public float nextNormalizedFloat => (float)generator.NextDouble();
     }
 
     public class Stage : MonoBehaviour
@@ -40,6 +74,9 @@ namespace RoR2
         public static TeleporterInteraction instance { get; private set; }
 
         public HoldoutZoneController holdoutZoneController { get; private set; }
+
+        // Between a player's activation and the start of the charge.
+        public bool isIdleToCharging { get; set; }
 
         public bool isCharging => holdoutZoneController.enabled && !isCharged;
 

@@ -14,7 +14,11 @@ namespace UnityEngine
 
         public Quaternion rotation { get; set; } = Quaternion.identity;
 
-        public Vector3 forward => rotation * Vector3.forward;
+        public Vector3 forward
+        {
+            get => rotation * Vector3.forward;
+            set => rotation = Quaternion.LookRotation(value);
+        }
 
         public Transform parent
         {

@@ -1,6 +1,7 @@
 // Stand-in for Unity's Addressables: every key loads at once, as a blank placeholder asset made
-// from the path (a prefab named after the file, or an empty asset of the asked type), and the same
-// key always gives the same asset.
+// from the path (a prefab named after the file, given the parts that the game's stand-in adds to
+// prefabs of that name, or an empty asset of the asked type), and the same key always gives the
+// same asset.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -12,6 +13,8 @@ namespace UnityEngine.AddressableAssets
     {
         private static readonly Dictionary<(object, Type), object> assets = new Dictionary<(object, Type), object>();
 
+        internal static readonly List<Action<GameObject>> prefabBuilders = new List<Action<GameObject>>();
+
         public static AsyncOperationHandle<T> LoadAssetAsync<T>(object key)
         {
             if (!assets.TryGetValue((key, typeof(T)), out object asset))
@@ -19,6 +22,10 @@ namespace UnityEngine.AddressableAssets
                 string name = Path.GetFileNameWithoutExtension(key.ToString());
                 Object placeholder = typeof(T) == typeof(GameObject) ? GameObject.CreatePrefab(name) : (Object)ScriptableObject.CreateInstance(typeof(T));
                 placeholder.name = name;
+                if (placeholder is GameObject prefab)
+                {
+                    prefabBuilders.ForEach(build => build(prefab));
+                }
                 assets[(key, typeof(T))] = asset = placeholder;
             }
             return new AsyncOperationHandle<T>((T)asset);

@@ -1,9 +1,14 @@
 // Stand-in for UNet's server side. The example is the server and hosts every player's client,
-// so the server is always active and a spawned object needs no sending.
+// so the server is always active and a spawned object needs no sending. A NetworkIdentity marks a
+// prefab that the clients know how to spawn.
 namespace UnityEngine.Networking
 {
     public static class NetworkServer
     {
         public static bool active = true;
+    }
+
+    public class NetworkIdentity : Component
+    {
     }
 }

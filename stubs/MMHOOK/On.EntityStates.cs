@@ -1,0 +1,12 @@
+// Stand-in for MMHOOK's On.EntityStates hooks: for each entity state method the mod hooks, its
+// orig_ and hook_ delegates and the event that subscribes a hook (see HookList).
+namespace On.EntityStates.QuestVolatileBattery
+{
+    public static class CountDown
+    {
+        public delegate void orig_OnEnter(global::EntityStates.QuestVolatileBattery.CountDown self);
+        public delegate void hook_OnEnter(orig_OnEnter orig, global::EntityStates.QuestVolatileBattery.CountDown self);
+        internal static readonly HookList<hook_OnEnter> onEnter = new HookList<hook_OnEnter>();
+        public static event hook_OnEnter OnEnter { add => onEnter.Add(value); remove => onEnter.Remove(value); }
+    }
+}
