@@ -48,9 +48,7 @@ namespace RoR2
             return healed;
         }
 
-        public void TakeDamage(DamageInfo damageInfo) => On.RoR2.HealthComponent.takeDamage.Chain<On.RoR2.HealthComponent.orig_TakeDamage>(TakeDamageUnhooked, (hook, next) => (self, info) => hook(next, self, info))(this, damageInfo);
-
-        private static void TakeDamageUnhooked(HealthComponent self, DamageInfo damageInfo) => self.ApplyDamage(damageInfo);
+        public void TakeDamage(DamageInfo damageInfo) => On.RoR2.HealthComponent.takeDamage.Chain<On.RoR2.HealthComponent.orig_TakeDamage>((self, info) => self.ApplyDamage(info), (hook, next) => (self, info) => hook(next, self, info))(this, damageInfo);
 
         private void ApplyDamage(DamageInfo damageInfo)
         {
