@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
 using RoR2;
@@ -16,8 +17,9 @@ namespace Example
     // BepInEx does, starts a run with players on a stage, and carries out the example's lines.
     public sealed class Host
     {
-        // Output gets each line of the log and the chat.
-        public Host(int players = 2, int seed = 0, string configPath = null, Action<string> output = null)
+        // Output gets each line of the log and the chat. With names the stand-in plug-ins of other
+        // mods to load beside this one.
+        public Host(int players = 2, int seed = 0, string configPath = null, Action<string> output = null, IEnumerable<string> with = null)
         {
             Engine.Reset();
             BepInEx.Logging.Logger.LogWritten += (level, line) => output?.Invoke(line);
@@ -29,7 +31,13 @@ namespace Example
             Random.InitState(seed);
             Paths.ConfigPath = configPath ?? Path.Combine(Directory.GetCurrentDirectory(), "config");
             new GameObject("RoR2Application").AddComponent<RoR2Application>();
-            Chainloader.Start(typeof(RandomEvents.RandomEvents).Assembly);
+            List<string> mods = with?.ToList() ?? new List<string>();
+            List<Type> others = typeof(BaseUnityPlugin).Assembly.GetTypes().Where(type => type.GetCustomAttribute<BepInPlugin>() is BepInPlugin plugin && mods.Remove(plugin.Name)).ToList();
+            if (mods.Count > 0)
+            {
+                throw new ArgumentException($"No stand-in plug-in is named {string.Join(", ", mods)}.");
+            }
+            Chainloader.Start(others.Append(typeof(RandomEvents.RandomEvents)));
             new GameObject("Run").AddComponent<Run>();
             new GameObject("Stage").AddComponent<Stage>();
             for (int i = 0; i < players; i++)

@@ -13,6 +13,8 @@ namespace RandomEvents
     // The plug-in: it makes the events, and during a run starts one every so often, picked by
     // weight among those that may run now, announces it and stops it again after a while.
     [BepInPlugin(GUID, "RandomEvents", "1.0.0")]
+    [BepInDependency("com.KingEnderBrine.InLobbyConfig", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("iHarbHD.DebugToolkit", BepInDependency.DependencyFlags.SoftDependency)]
     public class RandomEvents : BaseUnityPlugin
     {
         public const string GUID = "RandomEvents";
@@ -49,6 +51,11 @@ namespace RandomEvents
             }
             EventStatusLog.Hook();
             Slowdown.Hook();
+            DebugToolkitAutoComplete.Register(m_events);
+            if (ModCompatibilityInLobbyConfig.enabled)
+            {
+                ModCompatibilityInLobbyConfig.CreateFromBepInExConfigFile(Config, "Random Events");
+            }
             Language.AddLanguageFolder(Path.Combine(Path.GetDirectoryName(typeof(RandomEvents).Assembly.Location), "Language"));
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Example;
 using RandomEvents;
 using UnityEngine;
@@ -21,18 +22,20 @@ namespace RandomEvents.Tests
 
         public string ConfigPath => Path.Combine(ConfigFolder, "RandomEvents.cfg");
 
-        public Game Start(int players = 2, string config = null)
+        public Game Start(int players = 2, string config = null, params string[] with)
         {
+            // The plug-in looks for InLobbyConfig once a process; each test is a start of its own.
+            typeof(ModCompatibilityInLobbyConfig).GetField("_enabled", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             if (config != null)
             {
                 Directory.CreateDirectory(ConfigFolder);
                 File.WriteAllText(ConfigPath, config);
             }
-            Host = new Host(players, 0, ConfigFolder, Output.Add);
+            Host = new Host(players, 0, ConfigFolder, Output.Add, with);
             return this;
         }
 
-        public static Game Started(int players = 2, string config = null) => new Game().Start(players, config);
+        public static Game Started(int players = 2, string config = null, params string[] with) => new Game().Start(players, config, with);
 
         public RandomEvents Plugin => RandomEvents.instance;
 

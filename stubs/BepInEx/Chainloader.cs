@@ -1,6 +1,7 @@
-// Stand-in for BepInEx's chainloader: it finds the plug-in classes of the given assemblies (as
-// BepInEx does in its plugins folder), lists them all in PluginInfos, then makes each one on a
-// manager object, so that its Awake runs.
+// Stand-in for BepInEx's chainloader: it takes the given plug-in classes (those BepInEx finds in
+// its plugins folder), lists them all in PluginInfos, then makes each one on a manager object, so
+// that its Awake runs, those that depend on another loaded plug-in after the others.
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -12,10 +13,9 @@ namespace BepInEx.Bootstrap
     {
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
 
-        public static void Start(params Assembly[] assemblies)
+        public static void Start(IEnumerable<Type> plugins)
         {
-            var found = assemblies.SelectMany(assembly => assembly.GetTypes())
-                .Where(type => typeof(BaseUnityPlugin).IsAssignableFrom(type) && !type.IsAbstract && type.GetCustomAttribute<BepInPlugin>() != null)
+            var found = plugins
                 .Select(type => (type, info: new PluginInfo { Metadata = type.GetCustomAttribute<BepInPlugin>() }))
                 .ToList();
             foreach (var (_, info) in found)
@@ -23,7 +23,7 @@ namespace BepInEx.Bootstrap
                 PluginInfos[info.Metadata.GUID] = info;
             }
             var manager = new GameObject("BepInEx_Manager");
-            foreach (var (type, info) in found)
+            foreach (var (type, info) in found.OrderBy(plugin => plugin.type.GetCustomAttributes<BepInDependency>().Any(dependency => PluginInfos.ContainsKey(dependency.DependencyGUID))))
             {
                 info.Instance = (BaseUnityPlugin)manager.AddComponent(type);
             }

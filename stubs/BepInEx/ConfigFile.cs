@@ -1,7 +1,8 @@
 // Stand-in for BepInEx's config file: Bind makes a typed entry whose value is read from the .cfg
 // file if it holds one, and the file is written again whenever an entry is bound or set. Values
-// the file holds for entries nobody bound are kept.
+// the file holds for entries nobody bound are kept. The bound entries can be listed.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -10,7 +11,7 @@ using System.Text;
 
 namespace BepInEx.Configuration
 {
-    public class ConfigFile
+    public class ConfigFile : IEnumerable<KeyValuePair<ConfigDefinition, ConfigEntryBase>>
     {
         private readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
         private readonly Dictionary<(string, string), string> fileValues = new Dictionary<(string, string), string>();
@@ -29,6 +30,10 @@ namespace BepInEx.Configuration
         }
 
         public string ConfigFilePath { get; }
+
+        public IEnumerator<KeyValuePair<ConfigDefinition, ConfigEntryBase>> GetEnumerator() => entries.Select(entry => new KeyValuePair<ConfigDefinition, ConfigEntryBase>(entry.Definition, entry)).GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {

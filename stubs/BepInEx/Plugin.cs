@@ -1,4 +1,4 @@
-// Stand-in for BepInEx's plug-in side: the BepInPlugin attribute, the BaseUnityPlugin base with
+// Stand-in for BepInEx's plug-in side: the BepInPlugin and BepInDependency attributes, the BaseUnityPlugin base with
 // its Logger and Config, the plug-in info and the folder its config files go to.
 using System;
 using System.IO;
@@ -22,6 +22,26 @@ namespace BepInEx
         public string GUID { get; }
         public string Name { get; }
         public string Version { get; }
+    }
+
+    // Names a plug-in that must be made before this one; a soft one may be missing.
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class BepInDependency : Attribute
+    {
+        public enum DependencyFlags
+        {
+            HardDependency = 1,
+            SoftDependency = 2
+        }
+
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
+        {
+            this.DependencyGUID = DependencyGUID;
+            this.Flags = Flags;
+        }
+
+        public string DependencyGUID { get; }
+        public DependencyFlags Flags { get; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
