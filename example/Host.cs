@@ -35,8 +35,13 @@ namespace Example
             for (int i = 0; i < players; i++)
             {
                 GameObject bodyPrefab = BodyCatalog.FindBodyPrefab(GameContent.survivorBodies[i % GameContent.survivorBodies.Length]);
-                Spawn(GameContent.MasterPrefab(bodyPrefab, true), TeamIndex.Player, new Vector3(2f * i, 0f, 0f));
+                CharacterBody player = Spawn(GameContent.MasterPrefab(bodyPrefab, true), TeamIndex.Player, new Vector3(2f * i, 0f, 0f));
+                player.master.playerCharacterMasterController.networkUser.userName = $"Player {i + 1}";
             }
+            // The stage's teleporter waits, idle, until a player starts it.
+            var teleporter = new GameObject("Teleporter");
+            teleporter.AddComponent<HoldoutZoneController>().enabled = false;
+            teleporter.AddComponent<TeleporterInteraction>();
             Engine.Step();
         }
 
@@ -106,6 +111,8 @@ namespace Example
                 case "move":
                     Body(words[1]).transform.position = new Vector3(Number(words[2]), Number(words[3]), Number(words[4]));
                     return "";
+                case "give":
+                    return Give(Body(words[1]), words[2], words.Length > 3 ? int.Parse(words[3]) : 1);
                 case "use":
                     CharacterBody user = Body(words[1]);
                     return user.equipmentSlot.ExecuteIfReady() ? $"{user.name} fired its equipment." : $"{user.name} has nothing to fire.";
@@ -132,17 +139,28 @@ namespace Example
             return bodies.FirstOrDefault(body => BodyCatalog.GetBodyName(body.bodyIndex) == word) ?? throw new ArgumentException($"There is no {word}.");
         }
 
-        // A player starts the teleporter where the first player stands.
+        // A player picks up items: they become its own.
+        private static string Give(CharacterBody body, string itemName, int count)
+        {
+            ItemIndex item = ItemCatalog.FindItemIndex(itemName);
+            if (item == ItemIndex.None || !body.inventory)
+            {
+                throw new ArgumentException(item == ItemIndex.None ? $"No item is named {itemName}." : $"{body.name} has no inventory.");
+            }
+            body.inventory.GiveItemPermanent(item, count);
+            return $"{body.name} picked up {count} {itemName}.";
+        }
+
+        // A player starts the teleporter, which stands where the first player stands.
         private string StartTeleporter()
         {
-            if (TeleporterInteraction.instance)
+            TeleporterInteraction teleporter = TeleporterInteraction.instance;
+            if (teleporter.holdoutZoneController.enabled)
             {
                 return "The teleporter is already started.";
             }
-            var teleporter = new GameObject("Teleporter");
             teleporter.transform.position = FirstPlayerPosition;
-            teleporter.AddComponent<HoldoutZoneController>();
-            teleporter.AddComponent<TeleporterInteraction>();
+            teleporter.holdoutZoneController.enabled = true;
             return "The teleporter is charging.";
         }
 
@@ -157,12 +175,13 @@ namespace Example
                 string items = inventory ? string.Join(", ", inventory.itemAcquisitionOrder.Select(item => $"{ItemCatalog.GetItemDef(item).name} x{inventory.GetItemCountEffective(item)}")) : "";
                 string buffs = string.Join(", ", Enumerable.Range(0, body.activeBuffsListCount).Select(j => body.activeBuffsList[j]).Select(buff => $"{BuffCatalog.GetBuffDef(buff).name} x{body.GetBuffCount(buff)}"));
                 string equipment = inventory ? EquipmentCatalog.GetEquipmentDef(inventory.currentEquipmentIndex)?.name : null;
-                lines.Add(FormattableString.Invariant($"{i + 1} {BodyCatalog.GetBodyName(body.bodyIndex)} {body.teamComponent.teamIndex} health {body.healthComponent.health:0}/{body.healthComponent.fullHealth:0} scale {body.currentScale:0.00} at {body.transform.position}") +
+                string player = body.isPlayerControlled ? $" ({body.master.playerCharacterMasterController.GetDisplayName()})" : "";
+                lines.Add(FormattableString.Invariant($"{i + 1} {BodyCatalog.GetBodyName(body.bodyIndex)}{player} {body.teamComponent.teamIndex} health {body.healthComponent.health:0}/{body.healthComponent.fullHealth:0} scale {body.currentScale:0.00} at {body.transform.position}") +
                           FormattableString.Invariant($" speed {body.moveSpeed:0.0} attack speed {body.attackSpeed:0.00}; items: {Or(items)}; buffs: {Or(buffs)}; equipment: {Or(equipment)}"));
             }
             if (TeleporterInteraction.instance)
             {
-                lines.Add(FormattableString.Invariant($"teleporter: {TeleporterInteraction.instance.holdoutZoneController.charge:0%} charged"));
+                lines.Add(TeleporterInteraction.instance.holdoutZoneController.enabled ? FormattableString.Invariant($"teleporter: {TeleporterInteraction.instance.holdoutZoneController.charge:0%} charged") : "teleporter: idle");
             }
             return string.Join(Environment.NewLine, lines);
         }

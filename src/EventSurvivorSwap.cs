@@ -2,7 +2,6 @@ using BepInEx.Configuration;
 using HG;
 using RoR2;
 using RoR2.ExpansionManagement;
-using RoR2.Networking;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;

@@ -16,6 +16,19 @@ namespace RandomEvents
                 .ToList();
         }
 
+        // A boss fight lasts while a boss lives.
+        public static bool IsBossFight()
+        {
+            return CharacterBody.readOnlyInstancesList.Any(body => body && body.master && body.master.isBoss && body.healthComponent.alive);
+        }
+
+        // A Void Fields cell is a holdout zone of the arena's mission, while it charges.
+        public static bool TryGetVoidFieldsCell(out HoldoutZoneController cell)
+        {
+            cell = ArenaMissionController.instance ? ArenaMissionController.instance.GetComponent<HoldoutZoneController>() : null;
+            return cell && cell.enabled;
+        }
+
         // Each growth item adds a hundredth of the body's size and each shrink item takes one
         // away, so 0 or less means the items shrank the body to nothing.
         public static float ItemScale(Inventory inventory)

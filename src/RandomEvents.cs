@@ -49,6 +49,8 @@ namespace RandomEvents
             }
             EventStatusLog.Hook();
             Slowdown.Hook();
+            HereticTransformation.Hook();
+            ItemHandIn.Hook();
             Language.AddLanguageFolder(Path.Combine(Path.GetDirectoryName(typeof(RandomEvents).Assembly.Location), "Language"));
         }
 

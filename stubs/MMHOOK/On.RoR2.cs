@@ -9,4 +9,34 @@ namespace On.RoR2
         internal static readonly HookList<hook_RecalculateStats> recalculateStats = new HookList<hook_RecalculateStats>();
         public static event hook_RecalculateStats RecalculateStats { add => recalculateStats.Add(value); remove => recalculateStats.Remove(value); }
     }
+
+    public static class CharacterMaster
+    {
+        public delegate void orig_RestoreOriginalBodyPrefab(global::RoR2.CharacterMaster self);
+        public delegate void hook_RestoreOriginalBodyPrefab(orig_RestoreOriginalBodyPrefab orig, global::RoR2.CharacterMaster self);
+        internal static readonly HookList<hook_RestoreOriginalBodyPrefab> restoreOriginalBodyPrefab = new HookList<hook_RestoreOriginalBodyPrefab>();
+        public static event hook_RestoreOriginalBodyPrefab RestoreOriginalBodyPrefab { add => restoreOriginalBodyPrefab.Add(value); remove => restoreOriginalBodyPrefab.Remove(value); }
+    }
+}
+
+namespace On.RoR2.Artifacts
+{
+    public static class EnigmaArtifactManager
+    {
+        public delegate void orig_OnPlayerCharacterBodyStartServer(global::RoR2.CharacterBody characterBody);
+        public delegate void hook_OnPlayerCharacterBodyStartServer(orig_OnPlayerCharacterBodyStartServer orig, global::RoR2.CharacterBody characterBody);
+        internal static readonly HookList<hook_OnPlayerCharacterBodyStartServer> onPlayerCharacterBodyStartServer = new HookList<hook_OnPlayerCharacterBodyStartServer>();
+        public static event hook_OnPlayerCharacterBodyStartServer OnPlayerCharacterBodyStartServer { add => onPlayerCharacterBodyStartServer.Add(value); remove => onPlayerCharacterBodyStartServer.Remove(value); }
+    }
+}
+
+namespace On.RoR2.Items
+{
+    public static class ContagiousItemManager
+    {
+        public delegate bool orig_StepInventoryInfection(global::RoR2.Inventory inventory, global::RoR2.ItemIndex originalItem, int limit, bool isForced);
+        public delegate bool hook_StepInventoryInfection(orig_StepInventoryInfection orig, global::RoR2.Inventory inventory, global::RoR2.ItemIndex originalItem, int limit, bool isForced);
+        internal static readonly HookList<hook_StepInventoryInfection> stepInventoryInfection = new HookList<hook_StepInventoryInfection>();
+        public static event hook_StepInventoryInfection StepInventoryInfection { add => stepInventoryInfection.Add(value); remove => stepInventoryInfection.Remove(value); }
+    }
 }

@@ -19,6 +19,7 @@ namespace RoR2
         public static event Action<CharacterBody> onBodyStartGlobal;
 
         public BodyIndex bodyIndex = BodyIndex.None;
+        public string baseNameToken = "";
         public float baseMaxHealth = 100f;
         public float levelMaxHealth = 30f;
         public float baseDamage = 12f;

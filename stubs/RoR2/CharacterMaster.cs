@@ -1,6 +1,7 @@
-// Stand-in for the game's masters: a CharacterMaster owns a team, an inventory and the body it
-// spawns from its body prefab; a player's master also has a PlayerCharacterMasterController.
-// A monster's master goes when its body dies; a player's stays.
+// Stand-in for the game's masters: a CharacterMaster owns a team, an inventory, a loadout and the
+// body it spawns from its body prefab; a player's master also has a PlayerCharacterMasterController.
+// A monster's master goes when its body dies; a player's stays. An inventory keeps permanent,
+// temporary and channeled (lent) stacks apart; an item's effective count is their sum.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -69,11 +70,16 @@ namespace RoR2
     {
         public GameObject bodyPrefab;
         public TeamIndex teamIndex = TeamIndex.Monster;
+        public bool isBoss;
 
         private CharacterBody body;
 
         public Inventory inventory { get; private set; }
         public PlayerCharacterMasterController playerCharacterMasterController { get; private set; }
+        public Loadout loadout { get; } = new Loadout();
+
+        // The body the master goes back to once a body handling config (a transformation) ends.
+        public GameObject originalBodyPrefab { get; private set; }
 
         private void Awake()
         {
@@ -81,6 +87,7 @@ namespace RoR2
             playerCharacterMasterController = GetComponent<PlayerCharacterMasterController>();
             inventory.onInventoryChanged += () =>
             {
+                UpdateMoneyBasedItems();
                 if (body)
                 {
                     body.MarkAllStatsDirty();
@@ -88,7 +95,40 @@ namespace RoR2
             };
         }
 
+        // No item of the stand-in depends on money, so there is nothing to update.
+        public void UpdateMoneyBasedItems()
+        {
+        }
+
         public CharacterBody GetBody() => body;
+
+        public void SetLoadoutServer(Loadout newLoadout) => newLoadout.Copy(loadout);
+
+        public void SetBaseBodyHandlingConfig(BodyHandlingConfig config, GameObject baseBodyPrefab, bool keepBody) => originalBodyPrefab = baseBodyPrefab;
+
+        public void PushBodyHandlingConfig(BodyHandlingConfig config, GameObject newBodyPrefab, bool keepBody) => bodyPrefab = newBodyPrefab;
+
+        public void RestoreOriginalBodyPrefab() => On.RoR2.CharacterMaster.restoreOriginalBodyPrefab.Chain<On.RoR2.CharacterMaster.orig_RestoreOriginalBodyPrefab>(RestoreOriginalBodyPrefabPlain, (hook, next) => self => hook(next, self))(this);
+
+        private static void RestoreOriginalBodyPrefabPlain(CharacterMaster self)
+        {
+            if (self.originalBodyPrefab)
+            {
+                self.bodyPrefab = self.originalBodyPrefab;
+            }
+        }
+
+        // The old body goes and a new one starts from the body prefab, after the master went back
+        // to its original body.
+        public CharacterBody Respawn(Vector3 position, Quaternion rotation, bool wasRevivedMidStage)
+        {
+            if (body)
+            {
+                Destroy(body.gameObject);
+            }
+            RestoreOriginalBodyPrefab();
+            return SpawnBody(position, rotation);
+        }
 
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
         {
@@ -115,6 +155,13 @@ namespace RoR2
 
         public CharacterMaster master => GetComponent<CharacterMaster>();
 
+        public NetworkUser networkUser => GetComponent<NetworkUser>();
+
+        // A player is connected while it has a network user.
+        public bool isConnected => networkUser;
+
+        public string GetDisplayName() => networkUser ? networkUser.userName : "";
+
         private void OnEnable() => all.Add(this);
 
         private void OnDisable() => all.Remove(this);
@@ -123,6 +170,8 @@ namespace RoR2
     public class Inventory : MonoBehaviour
     {
         private readonly Dictionary<ItemIndex, int> permanentStacks = new Dictionary<ItemIndex, int>();
+        private readonly Dictionary<ItemIndex, int> tempStacks = new Dictionary<ItemIndex, int>();
+        private readonly Dictionary<ItemIndex, int> channeledStacks = new Dictionary<ItemIndex, int>();
 
         public readonly List<ItemIndex> itemAcquisitionOrder = new List<ItemIndex>();
 
@@ -132,17 +181,50 @@ namespace RoR2
 
         public int GetItemCountEffective(ItemDef itemDef) => GetItemCountEffective(itemDef.itemIndex);
 
-        public int GetItemCountEffective(ItemIndex itemIndex) => permanentStacks.TryGetValue(itemIndex, out int count) ? count : 0;
+        // Negative channeled stacks cancel the others, down to none.
+        public int GetItemCountEffective(ItemIndex itemIndex) => Math.Max(0, Count(permanentStacks, itemIndex) + Count(tempStacks, itemIndex) + Count(channeledStacks, itemIndex));
+
+        public int GetItemCountPermanent(ItemDef itemDef) => Count(permanentStacks, itemDef.itemIndex);
+
+        public int GetItemCountTemp(ItemIndex itemIndex) => Count(tempStacks, itemIndex);
+
+        public int GetItemCountChanneled(ItemDef itemDef) => GetItemCountChanneled(itemDef.itemIndex);
+
+        public int GetItemCountChanneled(ItemIndex itemIndex) => Count(channeledStacks, itemIndex);
+
+        // The array is indexed by ItemIndex and must hold every item of the catalogue.
+        public void WriteAllPermanentItemStacks(int[] stacks)
+        {
+            Array.Clear(stacks, 0, stacks.Length);
+            foreach (KeyValuePair<ItemIndex, int> stack in permanentStacks)
+            {
+                stacks[(int)stack.Key] = stack.Value;
+            }
+        }
 
         public void GiveItemPermanent(ItemDef itemDef, int count = 1) => GiveItemPermanent(itemDef.itemIndex, count);
 
-        public void GiveItemPermanent(ItemIndex itemIndex, int count = 1)
+        public void GiveItemPermanent(ItemIndex itemIndex, int count = 1) => Add(permanentStacks, itemIndex, count);
+
+        public void RemoveItemPermanent(ItemDef itemDef, int count = 1) => Add(permanentStacks, itemDef.itemIndex, -Math.Min(count, GetItemCountPermanent(itemDef)));
+
+        // A negative count lends negative stacks, which take from the effective count.
+        public void GiveItemChanneled(ItemIndex itemIndex, int count) => Add(channeledStacks, itemIndex, count);
+
+        private static int Count(Dictionary<ItemIndex, int> stacks, ItemIndex itemIndex) => stacks.TryGetValue(itemIndex, out int count) ? count : 0;
+
+        // The acquisition order holds the items with an effective count, in the order they came.
+        private void Add(Dictionary<ItemIndex, int> stacks, ItemIndex itemIndex, int count)
         {
-            if (!itemAcquisitionOrder.Contains(itemIndex))
+            stacks[itemIndex] = Count(stacks, itemIndex) + count;
+            if (GetItemCountEffective(itemIndex) <= 0)
+            {
+                itemAcquisitionOrder.Remove(itemIndex);
+            }
+            else if (!itemAcquisitionOrder.Contains(itemIndex))
             {
                 itemAcquisitionOrder.Add(itemIndex);
             }
-            permanentStacks[itemIndex] = GetItemCountEffective(itemIndex) + count;
             onInventoryChanged?.Invoke();
         }
     }

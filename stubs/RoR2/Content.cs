@@ -1,6 +1,7 @@
 // Stand-in for the game's content: a def for every item, buff and equipment of the content
-// classes the mod names, made by GameContent.Load and listed in the catalogues, plus the body and
-// master prefabs (blank placeholders with the parts a character needs).
+// classes the mod names, made by GameContent.Load and listed in the catalogues (items take
+// placeholder tiers in turn), plus the body and master prefabs (blank placeholders with the parts
+// a character needs) and a survivor for each body the players may take.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -24,9 +25,43 @@ namespace RoR2
         None = -1
     }
 
+    public enum ItemTier
+    {
+        Tier1,
+        Tier2,
+        Tier3,
+        Boss,
+        NoTier,
+        VoidTier1,
+        VoidTier2,
+        VoidTier3,
+        VoidBoss,
+        FoodTier,
+        AssignedAtRuntime
+    }
+
+    public enum ItemTag
+    {
+        AIBlacklist,
+        InteractableRelated,
+        OnStageBeginEffect,
+        WorldUnique
+    }
+
     public class ItemDef : ScriptableObject
     {
         public ItemIndex itemIndex = ItemIndex.None;
+        public ItemTier tier = ItemTier.NoTier;
+        public ItemTag[] tags = new ItemTag[0];
+        public bool hidden;
+
+        public bool DoesNotContainTag(ItemTag tag) => !tags.Contains(tag);
+    }
+
+    public class ItemTierDef : ScriptableObject
+    {
+        public ItemTier tier;
+        public bool canRestack = true;
     }
 
     public class BuffDef : ScriptableObject
@@ -41,6 +76,23 @@ namespace RoR2
 
     public static class RoR2Content
     {
+        public static class Items
+        {
+            public static ItemDef Feather;
+            public static ItemDef Missile;
+            public static ItemDef StickyBomb;
+            public static ItemDef BleedOnHit;
+            public static ItemDef ChainLightning;
+            public static ItemDef BeetleGland;
+            public static ItemDef EquipmentMagazine;
+            public static ItemDef RoboBallBuddy;
+            public static ItemDef CaptainDefenseMatrix;
+            public static ItemDef LunarPrimaryReplacement;
+            public static ItemDef LunarSecondaryReplacement;
+            public static ItemDef LunarUtilityReplacement;
+            public static ItemDef LunarSpecialReplacement;
+        }
+
         public static class Buffs
         {
             public static BuffDef Slow50;
@@ -56,13 +108,55 @@ namespace RoR2
             public static ItemDef BoostCharacterScale;
             public static ItemDef ReduceCharacterScale;
         }
+
+        public static class Buffs
+        {
+            public static BuffDef MinorArmorBuff;
+        }
+    }
+
+    public static class DLC1Content
+    {
+        public static class Items
+        {
+            public static ItemDef LunarSun;
+        }
+    }
+
+    public static class DLC2Content
+    {
+        public static class Items
+        {
+            public static ItemDef ExtraStatsOnLevelUp;
+        }
+    }
+
+    public static class DLC3Content
+    {
+        public static class Items
+        {
+            public static ItemDef ExtraEquipment;
+        }
     }
 
     public static class ItemCatalog
     {
         internal static readonly List<ItemDef> itemDefs = new List<ItemDef>();
 
+        public static IEnumerable<ItemDef> allItemDefs => itemDefs;
+
+        public static int itemCount => itemDefs.Count;
+
         public static ItemDef GetItemDef(ItemIndex index) => index >= 0 && (int)index < itemDefs.Count ? itemDefs[(int)index] : null;
+
+        public static ItemIndex FindItemIndex(string itemName) => (ItemIndex)itemDefs.FindIndex(item => item.name == itemName);
+    }
+
+    public static class ItemTierCatalog
+    {
+        internal static readonly List<ItemTierDef> itemTierDefs = new List<ItemTierDef>();
+
+        public static IEnumerable<ItemTierDef> allItemTierDefs => itemTierDefs;
     }
 
     public static class BuffCatalog
@@ -97,6 +191,8 @@ namespace RoR2
         public static BodyIndex FindBodyIndex(string bodyName) => (BodyIndex)bodyPrefabs.FindIndex(prefab => prefab.name == bodyName);
 
         public static GameObject FindBodyPrefab(string bodyName) => GetBodyPrefab(FindBodyIndex(bodyName));
+
+        public static BodyIndex FindBodyIndex(GameObject bodyPrefab) => bodyPrefab && bodyPrefab.TryGetComponent(out CharacterBody body) ? body.bodyIndex : BodyIndex.None;
     }
 
     public static class GameContent
@@ -119,7 +215,11 @@ namespace RoR2
 
         private static readonly Dictionary<(string, GameObject), GameObject> masterPrefabs = new Dictionary<(string, GameObject), GameObject>();
 
-        private static readonly Type[] holders = { typeof(RoR2Content), typeof(DLC4Content) };
+        private static readonly Type[] holders = { typeof(RoR2Content), typeof(DLC4Content), typeof(DLC1Content), typeof(DLC2Content), typeof(DLC3Content) };
+
+        // The stand-in knows no item's real tier: the items take these tiers in turn, in the
+        // order they are made.
+        private static readonly ItemTier[] placeholderTiers = { ItemTier.Tier1, ItemTier.Tier2, ItemTier.Tier3, ItemTier.Boss };
 
         public static void Load()
         {
@@ -135,6 +235,7 @@ namespace RoR2
                 {
                     case ItemDef item:
                         item.itemIndex = (ItemIndex)ItemCatalog.itemDefs.Count;
+                        item.tier = placeholderTiers[ItemCatalog.itemDefs.Count % placeholderTiers.Length];
                         ItemCatalog.itemDefs.Add(item);
                         break;
                     case BuffDef buff:
@@ -148,9 +249,19 @@ namespace RoR2
                 }
                 field.SetValue(null, def);
             }
+            foreach (ItemTier tier in placeholderTiers)
+            {
+                ItemTierDef tierDef = ScriptableObject.CreateInstance<ItemTierDef>();
+                tierDef.tier = tier;
+                ItemTierCatalog.itemTierDefs.Add(tierDef);
+            }
             foreach (string bodyName in survivorBodies.Concat(otherBodies))
             {
                 BodyCatalog.bodyPrefabs.Add(MakeBodyPrefab(bodyName, (BodyIndex)BodyCatalog.bodyPrefabs.Count));
+            }
+            foreach (string bodyName in survivorBodies)
+            {
+                SurvivorCatalog.survivorDefs.Add(new SurvivorDef { bodyPrefab = BodyCatalog.FindBodyPrefab(bodyName) });
             }
         }
 
@@ -159,6 +270,7 @@ namespace RoR2
             GameObject prefab = GameObject.CreatePrefab(bodyName);
             var body = prefab.AddComponent<CharacterBody>();
             body.bodyIndex = index;
+            body.baseNameToken = bodyName;
             var health = prefab.AddComponent<HealthComponent>();
             prefab.AddComponent<TeamComponent>();
             prefab.AddComponent<EquipmentSlot>();
@@ -189,6 +301,7 @@ namespace RoR2
             if (player)
             {
                 prefab.AddComponent<PlayerCharacterMasterController>();
+                prefab.AddComponent<NetworkUser>();
             }
             return prefab;
         }

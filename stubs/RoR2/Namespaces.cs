@@ -1,11 +1,29 @@
 // Stand-in for odds and ends of the game: in RoR2.Artifacts and RoR2.CharacterAI, the team
 // inventory that the monsters share under the artifact that gives them items (none while the
-// artifact is off) and the AI of a monster's master; and the EnsureComponent extension.
+// artifact is off), the Enigma artifact's start of a player body (the artifact is never on here)
+// and the AI of a monster's master; in RoR2.Items, the void items' infection of their pure
+// counterparts (no item has a void counterpart here); and the EnsureComponent extension.
 namespace RoR2.Artifacts
 {
     public static class MonsterTeamGainsItemsArtifactManager
     {
         public static Inventory monsterTeamInventory;
+    }
+
+    public static class EnigmaArtifactManager
+    {
+        public static void OnPlayerCharacterBodyStartServer(CharacterBody characterBody) => On.RoR2.Artifacts.EnigmaArtifactManager.onPlayerCharacterBodyStartServer.Chain<On.RoR2.Artifacts.EnigmaArtifactManager.orig_OnPlayerCharacterBodyStartServer>(body => { }, (hook, next) => body => hook(next, body))(characterBody);
+    }
+}
+
+namespace RoR2.Items
+{
+    public static class ContagiousItemManager
+    {
+        public static ItemIndex GetTransformedItemIndex(ItemIndex itemIndex) => ItemIndex.None;
+
+        // Turns up to limit stacks of the item into its void counterpart; true if any turned.
+        public static bool StepInventoryInfection(Inventory inventory, ItemIndex originalItem, int limit, bool isForced) => On.RoR2.Items.ContagiousItemManager.stepInventoryInfection.Chain<On.RoR2.Items.ContagiousItemManager.orig_StepInventoryInfection>((inv, item, max, forced) => GetTransformedItemIndex(item) != ItemIndex.None, (hook, next) => (inv, item, max, forced) => hook(next, inv, item, max, forced))(inventory, originalItem, limit, isForced);
     }
 }
 

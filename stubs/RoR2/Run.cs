@@ -1,7 +1,9 @@
-// Stand-in for the game's run: the Run and its Stage (each the one instance while it exists),
-// RoR2Application's update events, and the teleporter whose holdout zone charges while a living
-// player stands in it.
+// Stand-in for the game's run: the Run (with every expansion enabled and every item available)
+// and its Stage (each the one instance while it exists), RoR2Application's update events and
+// random generator, the teleporter whose holdout zone charges while it is enabled and a living
+// player stands in it, and the Void Fields mission whose cells are such zones.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
@@ -12,9 +14,19 @@ namespace RoR2
         public static event Action onFixedUpdate;
         public static event Action onUpdate;
 
+        public static Xoroshiro128Plus rng { get; } = new Xoroshiro128Plus();
+
         private void FixedUpdate() => onFixedUpdate?.Invoke();
 
         private void Update() => onUpdate?.Invoke();
+    }
+
+    // Draws from the program's one seeded generator.
+    public class Xoroshiro128Plus
+    {
+        public float nextNormalizedFloat => UnityEngine.Random.value;
+
+        public int RangeInt(int minInclusive, int maxExclusive) => UnityEngine.Random.Range(minInclusive, maxExclusive);
     }
 
     public class Run : MonoBehaviour
@@ -23,14 +35,29 @@ namespace RoR2
 
         public float fixedTime;
 
-        private void Awake() => instance = this;
+        public readonly HashSet<ItemIndex> availableItems = new HashSet<ItemIndex>();
+
+        private void Awake()
+        {
+            instance = this;
+            availableItems.UnionWith(ItemCatalog.allItemDefs.Select(item => item.itemIndex));
+        }
+
+        public bool IsExpansionEnabled(ExpansionManagement.ExpansionDef expansionDef) => true;
 
         private void FixedUpdate() => fixedTime += Time.fixedDeltaTime;
+    }
+
+    // The Simulacrum's run.
+    public class InfiniteTowerRun : Run
+    {
     }
 
     public class Stage : MonoBehaviour
     {
         public static Stage instance { get; private set; }
+
+        public bool completed;
 
         private void Awake() => instance = this;
     }
@@ -45,11 +72,22 @@ namespace RoR2
 
         public bool isCharged => holdoutZoneController.charge >= 1f;
 
+        // The stand-in's teleporter goes from idle straight to charging.
+        public bool isIdleToCharging => false;
+
         private void Awake()
         {
             instance = this;
             holdoutZoneController = GetComponent<HoldoutZoneController>();
         }
+    }
+
+    // Void Fields: its cells are holdout zones on the mission's object, charged one at a time.
+    public class ArenaMissionController : MonoBehaviour
+    {
+        public static ArenaMissionController instance { get; private set; }
+
+        private void Awake() => instance = this;
     }
 
     // Charges only while enabled, and only while a living player stands within its radius.
