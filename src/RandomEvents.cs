@@ -51,6 +51,8 @@ namespace RandomEvents
             }
             EventStatusLog.Hook();
             Slowdown.Hook();
+            HereticTransformation.Hook();
+            ItemHandIn.Hook();
             DebugToolkitAutoComplete.Register(m_events);
             if (ModCompatibilityInLobbyConfig.enabled)
             {

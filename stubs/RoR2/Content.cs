@@ -1,9 +1,11 @@
 // Stand-in for the game's content: a def for every item, buff and equipment of the content
-// classes the mod names, made by GameContent.Load and listed in the catalogues, plus the body and
-// master prefabs (blank placeholders with the parts a character needs).
+// classes the mod names, made by GameContent.Load and listed in the catalogues (items take
+// placeholder tiers in turn), plus the body and master prefabs (blank placeholders with the parts
+// a character needs) and a survivor for each body the players may take.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using RoR2.ExpansionManagement;
 using System.Reflection;
 using UnityEngine;
 
@@ -24,9 +26,43 @@ namespace RoR2
         None = -1
     }
 
+    public enum ItemTier
+    {
+        Tier1,
+        Tier2,
+        Tier3,
+        Boss,
+        NoTier,
+        VoidTier1,
+        VoidTier2,
+        VoidTier3,
+        VoidBoss,
+        FoodTier,
+        AssignedAtRuntime
+    }
+
+    public enum ItemTag
+    {
+        AIBlacklist,
+        InteractableRelated,
+        OnStageBeginEffect,
+        WorldUnique
+    }
+
     public class ItemDef : ScriptableObject
     {
         public ItemIndex itemIndex = ItemIndex.None;
+        public ItemTier tier = ItemTier.NoTier;
+        public ItemTag[] tags = new ItemTag[0];
+        public bool hidden;
+
+        public bool DoesNotContainTag(ItemTag tag) => !tags.Contains(tag);
+    }
+
+    public class ItemTierDef : ScriptableObject
+    {
+        public ItemTier tier;
+        public bool canRestack = true;
     }
 
     public class BuffDef : ScriptableObject
@@ -39,17 +75,25 @@ namespace RoR2
         public EquipmentIndex equipmentIndex = EquipmentIndex.None;
     }
 
-    // A DLC; the run says which are enabled.
-    public class ExpansionDef : ScriptableObject
-    {
-    }
-
     public static class RoR2Content
     {
         public static class Items
         {
             public static ItemDef BoostHp;
             public static ItemDef CutHp;
+            public static ItemDef Feather;
+            public static ItemDef Missile;
+            public static ItemDef StickyBomb;
+            public static ItemDef BleedOnHit;
+            public static ItemDef ChainLightning;
+            public static ItemDef BeetleGland;
+            public static ItemDef EquipmentMagazine;
+            public static ItemDef RoboBallBuddy;
+            public static ItemDef CaptainDefenseMatrix;
+            public static ItemDef LunarPrimaryReplacement;
+            public static ItemDef LunarSecondaryReplacement;
+            public static ItemDef LunarUtilityReplacement;
+            public static ItemDef LunarSpecialReplacement;
         }
 
         public static class Buffs
@@ -64,6 +108,11 @@ namespace RoR2
 
     public static class DLC1Content
     {
+        public static class Items
+        {
+            public static ItemDef LunarSun;
+        }
+
         public static class Buffs
         {
             public static BuffDef PermanentDebuff;
@@ -72,6 +121,11 @@ namespace RoR2
 
     public static class DLC2Content
     {
+        public static class Items
+        {
+            public static ItemDef ExtraStatsOnLevelUp;
+        }
+
         public static class Buffs
         {
             public static BuffDef BeadArmor;
@@ -80,6 +134,11 @@ namespace RoR2
 
     public static class DLC3Content
     {
+        public static class Items
+        {
+            public static ItemDef ExtraEquipment;
+        }
+
         public static class Buffs
         {
             public static BuffDef SolusWingInvulnerability;
@@ -102,6 +161,7 @@ namespace RoR2
         public static class Buffs
         {
             public static BuffDef TeamInvisibility;
+            public static BuffDef MinorArmorBuff;
         }
     }
 
@@ -109,7 +169,20 @@ namespace RoR2
     {
         internal static readonly List<ItemDef> itemDefs = new List<ItemDef>();
 
+        public static IEnumerable<ItemDef> allItemDefs => itemDefs;
+
+        public static int itemCount => itemDefs.Count;
+
         public static ItemDef GetItemDef(ItemIndex index) => index >= 0 && (int)index < itemDefs.Count ? itemDefs[(int)index] : null;
+
+        public static ItemIndex FindItemIndex(string itemName) => (ItemIndex)itemDefs.FindIndex(item => item.name == itemName);
+    }
+
+    public static class ItemTierCatalog
+    {
+        internal static readonly List<ItemTierDef> itemTierDefs = new List<ItemTierDef>();
+
+        public static IEnumerable<ItemTierDef> allItemTierDefs => itemTierDefs;
     }
 
     public static class BuffCatalog
@@ -144,6 +217,8 @@ namespace RoR2
         public static BodyIndex FindBodyIndex(string bodyName) => (BodyIndex)bodyPrefabs.FindIndex(prefab => prefab.name == bodyName);
 
         public static GameObject FindBodyPrefab(string bodyName) => GetBodyPrefab(FindBodyIndex(bodyName));
+
+        public static BodyIndex FindBodyIndex(GameObject bodyPrefab) => bodyPrefab && bodyPrefab.TryGetComponent(out CharacterBody body) ? body.bodyIndex : BodyIndex.None;
     }
 
     // Loads the game's resources by their old paths, as Addressables does by key.
@@ -182,6 +257,10 @@ namespace RoR2
         // The expansions the content holders name; a run enables them all.
         internal static readonly List<ExpansionDef> expansionDefs = new List<ExpansionDef>();
 
+        // The stand-in knows no item's real tier: the items take these tiers in turn, in the
+        // order they are made.
+        private static readonly ItemTier[] placeholderTiers = { ItemTier.Tier1, ItemTier.Tier2, ItemTier.Tier3, ItemTier.Boss };
+
         public static void Load()
         {
             if (BodyCatalog.bodyPrefabs.Count > 0)
@@ -196,6 +275,7 @@ namespace RoR2
                 {
                     case ItemDef item:
                         item.itemIndex = (ItemIndex)ItemCatalog.itemDefs.Count;
+                        item.tier = placeholderTiers[ItemCatalog.itemDefs.Count % placeholderTiers.Length];
                         ItemCatalog.itemDefs.Add(item);
                         break;
                     case BuffDef buff:
@@ -213,9 +293,19 @@ namespace RoR2
                 field.SetValue(null, def);
             }
             UnityEngine.AddressableAssets.Addressables.prefabBuilders.Add(AddPrefabParts);
+            foreach (ItemTier tier in placeholderTiers)
+            {
+                ItemTierDef tierDef = ScriptableObject.CreateInstance<ItemTierDef>();
+                tierDef.tier = tier;
+                ItemTierCatalog.itemTierDefs.Add(tierDef);
+            }
             foreach (string bodyName in survivorBodies.Concat(otherBodies))
             {
                 BodyCatalog.bodyPrefabs.Add(MakeBodyPrefab(bodyName, (BodyIndex)BodyCatalog.bodyPrefabs.Count));
+            }
+            foreach (string bodyName in survivorBodies)
+            {
+                SurvivorCatalog.survivorDefs.Add(new SurvivorDef { bodyPrefab = BodyCatalog.FindBodyPrefab(bodyName) });
             }
         }
 
@@ -224,6 +314,7 @@ namespace RoR2
             GameObject prefab = GameObject.CreatePrefab(bodyName);
             var body = prefab.AddComponent<CharacterBody>();
             body.bodyIndex = index;
+            body.baseNameToken = bodyName;
             var health = prefab.AddComponent<HealthComponent>();
             prefab.AddComponent<TeamComponent>();
             prefab.AddComponent<EquipmentSlot>();
@@ -278,6 +369,7 @@ namespace RoR2
             if (player)
             {
                 prefab.AddComponent<PlayerCharacterMasterController>();
+                prefab.AddComponent<NetworkUser>();
             }
             return prefab;
         }

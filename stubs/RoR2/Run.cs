@@ -1,10 +1,12 @@
-// Stand-in for the game's run: the Run (with every expansion enabled) and its Stage (each the one
-// instance while it exists), the Simulacrum's run and its wave credits, RoR2Application's update
-// events and seeded random numbers, and the teleporter whose holdout zone charges while a living
-// player stands in it.
+// Stand-in for the game's run: the Run (with every expansion enabled and every item available)
+// and its Stage (each the one instance while it exists), the Simulacrum's run and its wave
+// credits, RoR2Application's update events and random generator, the teleporter whose holdout
+// zone charges while it is enabled and a living player stands in it, and the Void Fields mission
+// whose cells are such zones.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using RoR2.ExpansionManagement;
 using UnityEngine;
 
 namespace RoR2
@@ -14,13 +16,19 @@ namespace RoR2
         public static event Action onFixedUpdate;
         public static event Action onUpdate;
 
-        public static Xoroshiro128Plus rng;
-
-        private void Awake() => rng = new Xoroshiro128Plus((ulong)UnityEngine.Random.Range(0, int.MaxValue));
+        public static Xoroshiro128Plus rng { get; } = new Xoroshiro128Plus();
 
         private void FixedUpdate() => onFixedUpdate?.Invoke();
 
         private void Update() => onUpdate?.Invoke();
+    }
+
+    // Draws from the program's one seeded generator.
+    public class Xoroshiro128Plus
+    {
+        public float nextNormalizedFloat => UnityEngine.Random.value;
+
+        public int RangeInt(int minInclusive, int maxExclusive) => UnityEngine.Random.Range(minInclusive, maxExclusive);
     }
 
     public class Run : MonoBehaviour
@@ -32,13 +40,20 @@ namespace RoR2
 
         public readonly HashSet<ExpansionDef> enabledExpansions = new HashSet<ExpansionDef>(GameContent.expansionDefs);
 
-        private void Awake() => instance = this;
+        public readonly HashSet<ItemIndex> availableItems = new HashSet<ItemIndex>();
+
+        private void Awake()
+        {
+            instance = this;
+            availableItems.UnionWith(ItemCatalog.allItemDefs.Select(item => item.itemIndex));
+        }
 
         public bool IsExpansionEnabled(ExpansionDef expansionDef) => enabledExpansions.Contains(expansionDef);
 
         private void FixedUpdate() => fixedTime += Time.fixedDeltaTime;
     }
 
+    // The Simulacrum's run.
     public class InfiniteTowerRun : Run
     {
         public InfiniteTowerWaveController waveController;
@@ -50,21 +65,11 @@ namespace RoR2
         public float creditsPerSecond;
     }
 
-    public class Xoroshiro128Plus
-    {
-        private readonly System.Random generator;
-
-        public Xoroshiro128Plus(ulong seed)
-        {
-            generator = new System.Random((int)seed);
-        }
-
-        public float nextNormalizedFloat => (float)generator.NextDouble();
-    }
-
     public class Stage : MonoBehaviour
     {
         public static Stage instance { get; private set; }
+
+        public bool completed;
 
         private void Awake() => instance = this;
     }
@@ -75,18 +80,26 @@ namespace RoR2
 
         public HoldoutZoneController holdoutZoneController { get; private set; }
 
-        // Between a player's activation and the start of the charge.
-        public bool isIdleToCharging { get; set; }
-
         public bool isCharging => holdoutZoneController.enabled && !isCharged;
 
         public bool isCharged => holdoutZoneController.charge >= 1f;
+
+        // The stand-in's teleporter goes from idle straight to charging.
+        public bool isIdleToCharging => false;
 
         private void Awake()
         {
             instance = this;
             holdoutZoneController = GetComponent<HoldoutZoneController>();
         }
+    }
+
+    // Void Fields: its cells are holdout zones on the mission's object, charged one at a time.
+    public class ArenaMissionController : MonoBehaviour
+    {
+        public static ArenaMissionController instance { get; private set; }
+
+        private void Awake() => instance = this;
     }
 
     // Charges only while enabled, and only while a living player stands within its radius.
