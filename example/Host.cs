@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
 using RoR2;
@@ -16,8 +17,9 @@ namespace Example
     // BepInEx does, starts a run with players on a stage, and carries out the example's lines.
     public sealed class Host
     {
-        // Output gets each line of the log and the chat.
-        public Host(int players = 2, int seed = 0, string configPath = null, Action<string> output = null)
+        // Output gets each line of the log and the chat. With names the stand-in plug-ins of other
+        // mods to load beside this one.
+        public Host(int players = 2, int seed = 0, string configPath = null, Action<string> output = null, IEnumerable<string> with = null)
         {
             Engine.Reset();
             BepInEx.Logging.Logger.LogWritten += (level, line) => output?.Invoke(line);
@@ -29,16 +31,28 @@ namespace Example
             Random.InitState(seed);
             Paths.ConfigPath = configPath ?? Path.Combine(Directory.GetCurrentDirectory(), "config");
             new GameObject("RoR2Application").AddComponent<RoR2Application>();
-            Chainloader.Start(typeof(RandomEvents.RandomEvents).Assembly);
+            List<string> mods = with?.ToList() ?? new List<string>();
+            List<Type> others = typeof(BaseUnityPlugin).Assembly.GetTypes().Where(type => type.GetCustomAttribute<BepInPlugin>() is BepInPlugin plugin && mods.Remove(plugin.Name)).ToList();
+            if (mods.Count > 0)
+            {
+                throw new ArgumentException($"No stand-in plug-in is named {string.Join(", ", mods)}.");
+            }
+            Chainloader.Start(others.Append(typeof(RandomEvents.RandomEvents)));
             new GameObject("Run").AddComponent<Run>();
             GameObject stage = new GameObject("Stage");
             stage.AddComponent<Stage>();
+            stage.AddComponent<CombatDirector>();
             stage.AddComponent<DirectorCore>();
             for (int i = 0; i < players; i++)
             {
                 GameObject bodyPrefab = BodyCatalog.FindBodyPrefab(GameContent.survivorBodies[i % GameContent.survivorBodies.Length]);
-                Spawn(GameContent.MasterPrefab(bodyPrefab, true), TeamIndex.Player, new Vector3(2f * i, 0f, 0f));
+                CharacterBody player = Spawn(GameContent.MasterPrefab(bodyPrefab, true), TeamIndex.Player, new Vector3(2f * i, 0f, 0f));
+                player.master.playerCharacterMasterController.networkUser.userName = $"Player {i + 1}";
             }
+            // The stage's teleporter waits, idle, until a player starts it.
+            var teleporter = new GameObject("Teleporter");
+            teleporter.AddComponent<HoldoutZoneController>().enabled = false;
+            teleporter.AddComponent<TeleporterInteraction>();
             Engine.Step();
         }
 
@@ -108,6 +122,8 @@ namespace Example
                 case "move":
                     Body(words[1]).transform.position = new Vector3(Number(words[2]), Number(words[3]), Number(words[4]));
                     return "";
+                case "give":
+                    return Give(Body(words[1]), words[2], words.Length > 3 ? int.Parse(words[3]) : 1);
                 case "use":
                     CharacterBody user = Body(words[1]);
                     return user.equipmentSlot.ExecuteIfReady() ? $"{user.name} fired its equipment." : $"{user.name} has nothing to fire.";
@@ -134,17 +150,28 @@ namespace Example
             return bodies.FirstOrDefault(body => BodyCatalog.GetBodyName(body.bodyIndex) == word) ?? throw new ArgumentException($"There is no {word}.");
         }
 
-        // A player starts the teleporter where the first player stands.
+        // A player picks up items: they become its own.
+        private static string Give(CharacterBody body, string itemName, int count)
+        {
+            ItemIndex item = ItemCatalog.FindItemIndex(itemName);
+            if (item == ItemIndex.None || !body.inventory)
+            {
+                throw new ArgumentException(item == ItemIndex.None ? $"No item is named {itemName}." : $"{body.name} has no inventory.");
+            }
+            body.inventory.GiveItemPermanent(item, count);
+            return $"{body.name} picked up {count} {itemName}.";
+        }
+
+        // A player starts the teleporter, which stands where the first player stands.
         private string StartTeleporter()
         {
-            if (TeleporterInteraction.instance)
+            TeleporterInteraction teleporter = TeleporterInteraction.instance;
+            if (teleporter.holdoutZoneController.enabled)
             {
                 return "The teleporter is already started.";
             }
-            var teleporter = new GameObject("Teleporter");
             teleporter.transform.position = FirstPlayerPosition;
-            teleporter.AddComponent<HoldoutZoneController>();
-            teleporter.AddComponent<TeleporterInteraction>();
+            teleporter.holdoutZoneController.enabled = true;
             return "The teleporter is charging.";
         }
 
@@ -159,15 +186,17 @@ namespace Example
                 string items = inventory ? string.Join(", ", inventory.itemAcquisitionOrder.Select(item => $"{ItemCatalog.GetItemDef(item).name} x{inventory.GetItemCountEffective(item)}")) : "";
                 string buffs = string.Join(", ", Enumerable.Range(0, body.activeBuffsListCount).Select(j => body.activeBuffsList[j]).Select(buff => $"{BuffCatalog.GetBuffDef(buff).name} x{body.GetBuffCount(buff)}"));
                 string equipment = inventory ? EquipmentCatalog.GetEquipmentDef(inventory.currentEquipmentIndex)?.name : null;
-                EntityStates.EntityState state = body.GetComponent<EntityStateMachine>()?.state;
-                DotController dots = body.GetComponent<DotController>();
-                string condition = (state is EntityStates.FrozenState ? "; frozen" : "") + (dots && dots.HasDotActive(DotController.DotIndex.StrongerBurn) ? "; burning" : "");
-                lines.Add(FormattableString.Invariant($"{i + 1} {BodyCatalog.GetBodyName(body.bodyIndex)} {body.teamComponent.teamIndex} health {body.healthComponent.health:0}/{body.healthComponent.fullHealth:0} scale {body.currentScale:0.00} at {body.transform.position}") +
-                          FormattableString.Invariant($" speed {body.moveSpeed:0.0} attack speed {body.attackSpeed:0.00}; items: {Or(items)}; buffs: {Or(buffs)}; equipment: {Or(equipment)}{condition}"));
+                string player = body.isPlayerControlled ? $" ({body.master.playerCharacterMasterController.GetDisplayName()})" : "";
+                lines.Add(FormattableString.Invariant($"{i + 1} {BodyCatalog.GetBodyName(body.bodyIndex)}{player} {body.teamComponent.teamIndex} health {body.healthComponent.health:0}/{body.healthComponent.fullHealth:0} scale {body.currentScale:0.00} at {body.transform.position}") +
+                          FormattableString.Invariant($" speed {body.moveSpeed:0.0} attack speed {body.attackSpeed:0.00}; items: {Or(items)}; buffs: {Or(buffs)}; equipment: {Or(equipment)}") + Parts(body));
+            }
+            foreach (CombatDirector director in Object.FindObjectsOfType<CombatDirector>())
+            {
+                lines.Add(FormattableString.Invariant($"combat director: {director.monsterCredit:0} credits"));
             }
             if (TeleporterInteraction.instance)
             {
-                lines.Add(FormattableString.Invariant($"teleporter: {TeleporterInteraction.instance.holdoutZoneController.charge:0%} charged"));
+                lines.Add(TeleporterInteraction.instance.holdoutZoneController.enabled ? FormattableString.Invariant($"teleporter: {TeleporterInteraction.instance.holdoutZoneController.charge:0%} charged") : "teleporter: idle");
             }
             // The things in the world that players use or keep to: interactables, zones, tethers
             // and what a body owns.
@@ -189,6 +218,22 @@ namespace Example
                 lines.Add(FormattableString.Invariant($"{owned.gameObject.name} at {owned.transform.position}: owned by {BodyCatalog.GetBodyName(owned.ownerObject.GetComponent<CharacterBody>().bodyIndex)}"));
             }
             return string.Join(Environment.NewLine, lines);
+        }
+
+        // Shield, armor, motion, attachments, a freeze and a burn, where a body has them.
+        private static string Parts(CharacterBody body)
+        {
+            string parts = FormattableString.Invariant($"; damage {body.damage:0.0}");
+            parts += body.healthComponent.fullShield > 0f ? FormattableString.Invariant($"; shield {body.healthComponent.shield:0}/{body.healthComponent.fullShield:0}") : "";
+            parts += body.armor != 0f ? FormattableString.Invariant($"; armor {body.armor:0}") : "";
+            if (body.characterMotor)
+            {
+                parts += FormattableString.Invariant($"; gravity {body.characterMotor.gravityScale:0.00}{(body.characterMotor.isFlying ? ", flying" : "")}");
+            }
+            string attached = string.Join(", ", body.GetComponentsInChildren<NetworkedBodyAttachment>().Select(attachment => attachment.name.Replace("(Clone)", "")));
+            parts += body.GetComponent<EntityStateMachine>()?.state is EntityStates.FrozenState ? "; frozen" : "";
+            parts += body.GetComponent<DotController>() is DotController dots && dots.HasDotActive(DotController.DotIndex.StrongerBurn) ? "; burning" : "";
+            return parts + (attached.Length > 0 ? $"; attached: {attached}" : "");
         }
 
         private static string Or(string text) => string.IsNullOrEmpty(text) ? "none" : text;

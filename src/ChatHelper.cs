@@ -1,22 +1,23 @@
+using System.Linq;
 using RoR2;
 
 namespace RandomEvents
 {
-    // The events' chat lines: a string of the plug-in's language file, sent to everyone.
+    // The chat lines of the events.
     public static class ChatHelper
     {
-        // The arguments go in as the string's format values.
+        // Broadcasts the language string of the token with the arguments filled in.
         public static void SendEventMessage(string token, params object[] args)
         {
-            Chat.SendBroadcastChat(new Chat.SimpleChatMessage { baseToken = "{0}", paramTokens = new[] { Language.GetStringFormatted(token, args) } });
+            Chat.SendBroadcastChat(new Chat.SimpleChatMessage { baseToken = token, paramTokens = args.Select(arg => arg.ToString()).ToArray() });
         }
 
-        // The player's name, or the body's for one no player controls.
+        // A player's name as the chat shows players; any other body goes by its own name.
         public static string GetColoredPlayerName(CharacterBody body)
         {
-            return $"<color=#{PlayerColor}>{body.GetUserName()}</color>";
+            PlayerCharacterMasterController player = body.master ? body.master.playerCharacterMasterController : null;
+            string name = player ? player.GetDisplayName() : Language.GetString(body.baseNameToken);
+            return $"<color=#f4c05a>{name}</color>";
         }
-
-        private const string PlayerColor = "f0c040";
     }
 }

@@ -23,6 +23,36 @@ namespace RandomEvents
                 .ToList();
         }
 
+        // A boss of a boss fight is alive.
+        public static bool IsBossFight()
+        {
+            return CharacterMaster.readOnlyInstancesList.Any(master => master.isBoss && master.GetBody() && master.GetBody().healthComponent.alive);
+        }
+
+        // Players, and the minions and allies of a player, whatever team they are on now.
+        public static bool IsPlayersSide(CharacterBody body)
+        {
+            CharacterMaster owner = body.master;
+            while (owner && owner.minionOwnership.ownerMaster)
+            {
+                owner = owner.minionOwnership.ownerMaster;
+            }
+            return body.teamComponent.teamIndex == TeamIndex.Player || (owner && owner.playerCharacterMasterController);
+        }
+
+        // Only a prefab that the clients know can be spawned on the server and reach them.
+        public static bool CanSpawnOnClients(GameObject prefab)
+        {
+            return prefab.GetComponent<NetworkIdentity>() != null;
+        }
+
+        // A Void Fields cell is a holdout zone of the arena's mission, while it charges.
+        public static bool TryGetVoidFieldsCell(out HoldoutZoneController cell)
+        {
+            cell = ArenaMissionController.instance ? ArenaMissionController.instance.GetComponent<HoldoutZoneController>() : null;
+            return cell && cell.enabled;
+        }
+
         // The events' own world damage: it has no attacker, and armor and blocks do not stop it.
         public static DamageTypeCombo HazardDamageType => DamageType.BypassArmor | DamageType.BypassBlock;
 
@@ -31,12 +61,6 @@ namespace RandomEvents
         {
             DamageType hazard = HazardDamageType.damageType;
             return damageInfo.attacker == null && (damageInfo.damageType.damageType & hazard) == hazard;
-        }
-
-        // A boss is alive: callers check the teleporter's charge apart from this.
-        public static bool IsBossFight()
-        {
-            return CharacterBody.readOnlyInstancesList.Any(body => body && body.isBoss && body.healthComponent.alive);
         }
 
         // Commando's damage at the level of the strongest living player, or 0 when there is no
@@ -53,39 +77,13 @@ namespace RandomEvents
             return commando.baseDamage + commando.levelDamage * (players.Max(body => body.level) - 1f);
         }
 
-        // Bodies on the players' side: the player team, and minions whose owners lead up to a
-        // player, whatever team they are on now.
-        public static bool IsPlayersSide(CharacterBody body)
-        {
-            if (body.teamComponent.teamIndex == TeamIndex.Player)
-            {
-                return true;
-            }
-            CharacterMaster master = body.master;
-            // The depth limit keeps a cycle of owners from looping.
-            for (int depth = 0; master && depth < 10; depth++)
-            {
-                if (master.playerCharacterMasterController)
-                {
-                    return true;
-                }
-                master = master.minionOwnership ? master.minionOwnership.ownerMaster : null;
-            }
-            return false;
-        }
-
-        // Whether clients can be sent a copy of the prefab.
-        public static bool CanSpawnOnClients(GameObject prefab)
-        {
-            return prefab && prefab.GetComponent<NetworkIdentity>();
-        }
-
-        // The zone the players must hold: the Simulacrum's safe ward or the charging teleporter's
-        // zone, with its radius.
+        // The zone the players must hold: the Simulacrum's safe ward, a charging Void Fields cell
+        // or the charging teleporter's zone, with its radius.
         public static bool TryGetArena(out Vector3 center, out float radius)
         {
             HoldoutZoneController zone = Run.instance is InfiniteTowerRun towerRun && towerRun.safeWardController
                 ? towerRun.safeWardController.holdoutZoneController
+                : TryGetVoidFieldsCell(out HoldoutZoneController cell) ? cell
                 : TeleporterInteraction.instance && TeleporterInteraction.instance.isCharging ? TeleporterInteraction.instance.holdoutZoneController : null;
             center = zone ? zone.transform.position : Vector3.zero;
             radius = zone ? zone.currentRadius : 0f;
@@ -163,6 +161,13 @@ namespace RandomEvents
         public static float ItemScale(Inventory inventory)
         {
             return 1f + (inventory.GetItemCountEffective(DLC4Content.Items.BoostCharacterScale) - inventory.GetItemCountEffective(DLC4Content.Items.ReduceCharacterScale)) / 100f;
+        }
+
+        // The shrink items to add so that the items' size comes down to the target, none when it
+        // is already there or below.
+        public static int ShrinkStacks(Inventory inventory, float targetScale)
+        {
+            return Mathf.Max(0, Mathf.RoundToInt((ItemScale(inventory) - targetScale) * 100f));
         }
     }
 }

@@ -33,7 +33,7 @@ namespace RandomEvents.Tests
             Assert.Same(second, Carrier(game));
             second.transform.position += new Vector3(0f, 0f, 600f);
             game.Run("wait 15");
-            Assert.True(game.Said("The bomb exploded on <color=#f0c040>" + second.GetUserName()));
+            Assert.True(game.Said("The bomb exploded on " + ChatHelper.GetColoredPlayerName(second)));
             Assert.False(second.healthComponent.alive);
             Assert.Equal(2, Helper.GetLivingPlayerBodies().Count);
             game.Run("stop_event HotPotato");
@@ -66,13 +66,13 @@ namespace RandomEvents.Tests
             Assert.Equal(-17f, beetle.transform.position.x, 2);
             beetle.healthComponent.TakeDamage(new DamageInfo { attacker = player.gameObject, damage = 10f, force = new Vector3(-1000f, 0f, 0f) });
             game.Run("wait 1");
-            // Just outside both bodies: radii 1 and 1 and a gap of 0.5.
-            Assert.Equal(-2.5f, beetle.transform.position.x, 2);
+            // Just outside both bodies: radii of 0.5 and a gap of 0.5.
+            Assert.Equal(-1.5f, beetle.transform.position.x, 2);
             Assert.Equal(0f, beetle.transform.position.y);
             game.Run("stop_event HuggingTime");
             game.Host.Hit(player, beetle, 10f);
             game.Run("wait 1");
-            Assert.Equal(-2.5f, beetle.transform.position.x, 2);
+            Assert.Equal(-1.5f, beetle.transform.position.x, 2);
         }
 
         [Fact]

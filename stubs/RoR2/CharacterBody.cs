@@ -1,6 +1,7 @@
 // Stand-in for the game's CharacterBody: a character's stats, recalculated from its base values
-// when marked dirty (through the RecalculateStats hook), its buff counts, and the parts it is made
-// of. Start announces it through onBodyStartGlobal.
+// when marked dirty (through the RecalculateStats hook), its buff counts and timed buffs, and the
+// parts it is made of (its motor among them). Start announces it through onBodyStartGlobal and to
+// its master.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -20,6 +21,7 @@ namespace RoR2
         public static event Action<CharacterBody> onBodyStartGlobal;
 
         public BodyIndex bodyIndex = BodyIndex.None;
+        public string baseNameToken = "";
         public float baseMaxHealth = 100f;
         public float levelMaxHealth = 30f;
         public float baseDamage = 12f;
@@ -27,9 +29,9 @@ namespace RoR2
         public float baseMoveSpeed = 7f;
         public float baseAttackSpeed = 1f;
         public float baseArmor;
+        public float critChance;
         public HurtBox mainHurtBox;
-        public float radius = 1f;
-        public float crit;
+        public HullClassification hullClassification;
         public bool isDrone;
         public BodyFlags bodyFlags;
 
@@ -39,15 +41,15 @@ namespace RoR2
             None = 0
         }
 
-        private readonly List<(BuffDef buff, float end)> timedBuffs = new List<(BuffDef, float)>();
-
         private int[] buffs = new int[0];
         public BuffIndex[] activeBuffsList = new BuffIndex[0];
         public int activeBuffsListCount;
         private bool statsDirty;
+        private readonly List<(BuffDef buff, float endTime)> timedBuffs = new List<(BuffDef, float)>();
 
         public float level { get; set; } = 1f;
         public float maxHealth { get; set; }
+        public float maxShield { get; set; }
         public float damage { get; set; }
         public float moveSpeed { get; set; }
         public float attackSpeed { get; set; }
@@ -63,21 +65,15 @@ namespace RoR2
         public EquipmentSlot equipmentSlot { get; private set; }
         public CharacterMotor characterMotor { get; private set; }
         public Rigidbody rigidbody { get; private set; }
-        public Vector3 corePosition => transform.position + Vector3.up;
-        public Vector3 footPosition => transform.position;
-        public float bestFitRadius => radius;
         public bool isBoss => master && master.isBoss;
         public bool IsDrone => isDrone;
+        public Vector3 corePosition => transform.position + Vector3.up;
+        public Vector3 footPosition => transform.position;
 
-        // A roll against the body's crit chance, in percent.
-        public bool RollCrit() => UnityEngine.Random.value * 100f < crit;
-
-        // One more stack of the buff, which comes off again once the time is up.
-        public void AddTimedBuff(BuffDef buffDef, float duration)
-        {
-            AddBuff(buffDef);
-            timedBuffs.Add((buffDef, Time.fixedTime + duration));
-        }
+        // A body stands two metres tall and one wide at scale 1, and grows with its scale.
+        public float radius => 0.5f * currentScale;
+        public float height => 2f * currentScale;
+        public float bestFitRadius => Mathf.Max(radius, height / 2f);
 
         private void Awake()
         {
@@ -107,9 +103,9 @@ namespace RoR2
 
         private void FixedUpdate()
         {
-            foreach ((BuffDef buff, float end) in timedBuffs.Where(entry => entry.end <= Time.fixedTime).ToList())
+            foreach ((BuffDef buff, float endTime) in timedBuffs.Where(timed => timed.endTime <= Time.fixedTime).ToList())
             {
-                timedBuffs.Remove((buff, end));
+                timedBuffs.Remove((buff, endTime));
                 RemoveBuff(buff);
             }
             if (statsDirty)
@@ -120,16 +116,14 @@ namespace RoR2
 
         public void MarkAllStatsDirty() => statsDirty = true;
 
-        // Players have no user names here, so a body goes by its body's name.
-        public string GetUserName() => BodyCatalog.GetBodyName(bodyIndex);
-
         public void RecalculateStats() => On.RoR2.CharacterBody.recalculateStats.Chain<On.RoR2.CharacterBody.orig_RecalculateStats>(RecalculateStatsFromBase, (hook, next) => self => hook(next, self))(this);
 
-        // Health follows a change of the maximum, so a body keeps the damage it has taken.
+        // Each BoostHp adds a tenth of the base health and CutHp divides it by one more than its
+        // count; the shield buff adds as much shield as the body has health. Health and shield
+        // stay as they are unless the new maximum is lower.
         private static void RecalculateStatsFromBase(CharacterBody self)
         {
             self.statsDirty = false;
-            float oldMaxHealth = self.maxHealth;
             self.maxHealth = self.baseMaxHealth + self.levelMaxHealth * (self.level - 1f);
             self.damage = self.baseDamage + self.levelDamage * (self.level - 1f);
             self.moveSpeed = self.baseMoveSpeed;
@@ -138,6 +132,7 @@ namespace RoR2
             Inventory inventory = self.inventory;
             if (inventory)
             {
+                self.maxHealth *= (1f + inventory.GetItemCountEffective(RoR2Content.Items.BoostHp) / 10f) / (1f + inventory.GetItemCountEffective(RoR2Content.Items.CutHp));
                 int scaleStacks = inventory.GetItemCountEffective(DLC4Content.Items.BoostCharacterScale) - inventory.GetItemCountEffective(DLC4Content.Items.ReduceCharacterScale);
                 self.currentScale = Mathf.Max(0f, 1f + scaleStacks / 100f);
             }
@@ -148,11 +143,12 @@ namespace RoR2
                     skill.cooldownScale = 1f;
                 }
             }
-            if (oldMaxHealth > 0f && self.healthComponent.alive)
-            {
-                self.healthComponent.health = Mathf.Clamp(self.healthComponent.health + self.maxHealth - oldMaxHealth, 1f, self.maxHealth);
-            }
+            self.maxShield = self.HasBuff(RoR2Content.Buffs.EngiShield) ? self.maxHealth : 0f;
+            self.healthComponent.health = Mathf.Min(self.healthComponent.health, self.maxHealth);
+            self.healthComponent.shield = Mathf.Min(self.healthComponent.shield, self.maxShield);
         }
+
+        public bool RollCrit() => UnityEngine.Random.Range(0f, 100f) < critChance;
 
         public int GetBuffCount(BuffDef buffDef) => GetBuffCount(buffDef.buffIndex);
 
@@ -161,6 +157,13 @@ namespace RoR2
         public bool HasBuff(BuffDef buffDef) => GetBuffCount(buffDef) > 0;
 
         public void AddBuff(BuffDef buffDef) => SetBuffCount(buffDef.buffIndex, GetBuffCount(buffDef.buffIndex) + 1);
+
+        // The buff is taken off again once the duration has passed.
+        public void AddTimedBuff(BuffDef buffDef, float duration)
+        {
+            AddBuff(buffDef);
+            timedBuffs.Add((buffDef, Time.fixedTime + duration));
+        }
 
         public void RemoveBuff(BuffDef buffDef) => SetBuffCount(buffDef.buffIndex, Math.Max(0, GetBuffCount(buffDef.buffIndex) - 1));
 
@@ -186,35 +189,46 @@ namespace RoR2
         }
     }
 
+    public enum HullClassification
+    {
+        Human,
+        Golem,
+        BeetleQueen
+    }
+
     public interface IPhysMotor
     {
         float mass { get; }
     }
 
-    // Moves its body by its velocity, under gravity while in the air, and stops it on landing on
-    // the floor.
+    // Moves a body on the ground or, for a flyer, in the air; gravityScale scales its gravity.
+    // A walker moves by its velocity while in the air, under gravity, and stops on landing on the
+    // floor.
     public class CharacterMotor : MonoBehaviour, IPhysMotor
     {
+        public bool isFlying;
+        public float gravityScale = 1f;
         public float mass = 100f;
         public Vector3 velocity;
 
         float IPhysMotor.mass => mass;
 
-        public bool isGrounded => transform.position.y <= 0f && velocity.y <= 0f;
+        public bool isGrounded => !isFlying && transform.position.y <= 0f && velocity.y <= 0f;
 
         public void ApplyForce(Vector3 force, bool alwaysApply = false, bool disableAirControlUntilCollision = false) => velocity += force / mass;
 
         // An exact step of the arc; a landing puts the body where the arc meets the floor.
         private void FixedUpdate()
         {
-            if (velocity == Vector3.zero && isGrounded)
+            if (isFlying || (velocity == Vector3.zero && isGrounded))
             {
                 return;
             }
             float dt = Time.fixedDeltaTime;
+            Vector3 gravity = Physics.gravity * gravityScale;
             Vector3 from = transform.position;
-            Vector3 to = from + velocity * dt + Physics.gravity * (0.5f * dt * dt);
-            velocity += Physics.gravity * dt;
+            Vector3 to = from + velocity * dt + gravity * (0.5f * dt * dt);
+            velocity += gravity * dt;
             if (to.y <= 0f)
             {
                 to = from.y > 0f ? Vector3.Lerp(from, to, from.y / (from.y - to.y)) : to;

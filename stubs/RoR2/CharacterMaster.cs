@@ -1,9 +1,11 @@
-// Stand-in for the game's masters: a CharacterMaster owns a team, an inventory and the body it
-// spawns from its body prefab; a player's master also has a PlayerCharacterMasterController.
-// A monster's master goes when its body dies; a player's stays.
+// Stand-in for the game's masters: a CharacterMaster owns a team, an inventory, a loadout and the
+// body it spawns from its body prefab; a player's master also has a PlayerCharacterMasterController.
+// A monster's master goes when its body dies; a player's stays. An inventory keeps permanent,
+// temporary and channeled (lent) stacks apart; an item's effective count is their sum.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using UnityEngine;
 
 namespace RoR2
@@ -67,38 +69,59 @@ namespace RoR2
         }
     }
 
+    public static class MasterCatalog
+    {
+        public enum MasterIndex
+        {
+            none = -1
+        }
+    }
+
     public class CharacterMaster : MonoBehaviour
     {
-        private static readonly List<CharacterMaster> all = new List<CharacterMaster>();
+        private static readonly List<CharacterMaster> instances = new List<CharacterMaster>();
 
-        public static ReadOnlyCollection<CharacterMaster> readOnlyInstancesList { get; } = all.AsReadOnly();
+        public static ReadOnlyCollection<CharacterMaster> readOnlyInstancesList { get; } = instances.AsReadOnly();
 
         public GameObject bodyPrefab;
         public TeamIndex teamIndex = TeamIndex.Monster;
+        public MasterCatalog.MasterIndex masterIndex = MasterCatalog.MasterIndex.none;
+        // Set for the bosses of a boss fight.
         public bool isBoss;
 
         private CharacterBody body;
 
         public Inventory inventory { get; private set; }
         public PlayerCharacterMasterController playerCharacterMasterController { get; private set; }
-        public MinionOwnership minionOwnership => GetComponent<MinionOwnership>();
+        public MinionOwnership minionOwnership { get; private set; }
         public CharacterAI.BaseAI[] AiComponents => GetComponents<CharacterAI.BaseAI>();
 
-        private void OnEnable() => all.Add(this);
+        private void OnEnable() => instances.Add(this);
 
-        private void OnDisable() => all.Remove(this);
+        private void OnDisable() => instances.Remove(this);
+        public Loadout loadout { get; } = new Loadout();
+
+        // The body the master goes back to once a body handling config (a transformation) ends.
+        public GameObject originalBodyPrefab { get; private set; }
 
         private void Awake()
         {
             inventory = GetComponent<Inventory>();
             playerCharacterMasterController = GetComponent<PlayerCharacterMasterController>();
+            minionOwnership = GetComponent<MinionOwnership>();
             inventory.onInventoryChanged += () =>
             {
+                UpdateMoneyBasedItems();
                 if (body)
                 {
                     body.MarkAllStatsDirty();
                 }
             };
+        }
+
+        // No item of the stand-in depends on money, so there is nothing to update.
+        public void UpdateMoneyBasedItems()
+        {
         }
 
         public event Action<CharacterBody> onBodyStart;
@@ -113,6 +136,34 @@ namespace RoR2
             {
                 Destroy(body.gameObject);
             }
+        }
+
+        public void SetLoadoutServer(Loadout newLoadout) => newLoadout.Copy(loadout);
+
+        public void SetBaseBodyHandlingConfig(BodyHandlingConfig config, GameObject baseBodyPrefab, bool keepBody) => originalBodyPrefab = baseBodyPrefab;
+
+        public void PushBodyHandlingConfig(BodyHandlingConfig config, GameObject newBodyPrefab, bool keepBody) => bodyPrefab = newBodyPrefab;
+
+        public void RestoreOriginalBodyPrefab() => On.RoR2.CharacterMaster.restoreOriginalBodyPrefab.Chain<On.RoR2.CharacterMaster.orig_RestoreOriginalBodyPrefab>(RestoreOriginalBodyPrefabPlain, (hook, next) => self => hook(next, self))(this);
+
+        private static void RestoreOriginalBodyPrefabPlain(CharacterMaster self)
+        {
+            if (self.originalBodyPrefab)
+            {
+                self.bodyPrefab = self.originalBodyPrefab;
+            }
+        }
+
+        // The old body goes and a new one starts from the body prefab, after the master went back
+        // to its original body.
+        public CharacterBody Respawn(Vector3 position, Quaternion rotation, bool wasRevivedMidStage)
+        {
+            if (body)
+            {
+                Destroy(body.gameObject);
+            }
+            RestoreOriginalBodyPrefab();
+            return SpawnBody(position, rotation);
         }
 
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
@@ -132,10 +183,15 @@ namespace RoR2
         }
     }
 
-    // A minion's master is owned by the master it serves.
+    // The master that owns a minion (a drone, a turret), or null for a master of its own.
     public class MinionOwnership : MonoBehaviour
     {
         public CharacterMaster ownerMaster;
+    }
+
+    // Marks a master that an item or skill placed (a turret, a ward).
+    public class Deployable : MonoBehaviour
+    {
     }
 
     public class PlayerCharacterMasterController : MonoBehaviour
@@ -145,6 +201,13 @@ namespace RoR2
         public static ReadOnlyCollection<PlayerCharacterMasterController> instances { get; } = all.AsReadOnly();
 
         public CharacterMaster master => GetComponent<CharacterMaster>();
+
+        public NetworkUser networkUser => GetComponent<NetworkUser>();
+
+        // A player is connected while it has a network user.
+        public bool isConnected => networkUser;
+
+        public string GetDisplayName() => networkUser ? networkUser.userName : "";
 
         private void OnEnable() => all.Add(this);
 
@@ -159,6 +222,8 @@ namespace RoR2
     public class Inventory : MonoBehaviour
     {
         private readonly Dictionary<ItemIndex, int> permanentStacks = new Dictionary<ItemIndex, int>();
+        private readonly Dictionary<ItemIndex, int> tempStacks = new Dictionary<ItemIndex, int>();
+        private readonly Dictionary<ItemIndex, int> channeledStacks = new Dictionary<ItemIndex, int>();
 
         public readonly List<ItemIndex> itemAcquisitionOrder = new List<ItemIndex>();
 
@@ -177,9 +242,9 @@ namespace RoR2
 
         public void AddItemsFrom(Inventory other)
         {
-            foreach (ItemIndex item in other.itemAcquisitionOrder)
+            foreach (KeyValuePair<ItemIndex, int> stack in other.permanentStacks.ToList())
             {
-                GiveItemPermanent(item, other.GetItemCountEffective(item));
+                GiveItemPermanent(stack.Key, stack.Value);
             }
         }
 
@@ -187,17 +252,50 @@ namespace RoR2
 
         public int GetItemCountEffective(ItemDef itemDef) => GetItemCountEffective(itemDef.itemIndex);
 
-        public int GetItemCountEffective(ItemIndex itemIndex) => permanentStacks.TryGetValue(itemIndex, out int count) ? count : 0;
+        // Negative channeled stacks cancel the others, down to none.
+        public int GetItemCountEffective(ItemIndex itemIndex) => Math.Max(0, Count(permanentStacks, itemIndex) + Count(tempStacks, itemIndex) + Count(channeledStacks, itemIndex));
+
+        public int GetItemCountPermanent(ItemDef itemDef) => Count(permanentStacks, itemDef.itemIndex);
+
+        public int GetItemCountTemp(ItemIndex itemIndex) => Count(tempStacks, itemIndex);
+
+        public int GetItemCountChanneled(ItemDef itemDef) => GetItemCountChanneled(itemDef.itemIndex);
+
+        public int GetItemCountChanneled(ItemIndex itemIndex) => Count(channeledStacks, itemIndex);
+
+        // The array is indexed by ItemIndex and must hold every item of the catalogue.
+        public void WriteAllPermanentItemStacks(int[] stacks)
+        {
+            Array.Clear(stacks, 0, stacks.Length);
+            foreach (KeyValuePair<ItemIndex, int> stack in permanentStacks)
+            {
+                stacks[(int)stack.Key] = stack.Value;
+            }
+        }
 
         public void GiveItemPermanent(ItemDef itemDef, int count = 1) => GiveItemPermanent(itemDef.itemIndex, count);
 
-        public void GiveItemPermanent(ItemIndex itemIndex, int count = 1)
+        public void GiveItemPermanent(ItemIndex itemIndex, int count = 1) => Add(permanentStacks, itemIndex, count);
+
+        public void RemoveItemPermanent(ItemDef itemDef, int count = 1) => Add(permanentStacks, itemDef.itemIndex, -Math.Min(count, GetItemCountPermanent(itemDef)));
+
+        // A negative count lends negative stacks, which take from the effective count.
+        public void GiveItemChanneled(ItemIndex itemIndex, int count) => Add(channeledStacks, itemIndex, count);
+
+        private static int Count(Dictionary<ItemIndex, int> stacks, ItemIndex itemIndex) => stacks.TryGetValue(itemIndex, out int count) ? count : 0;
+
+        // The acquisition order holds the items with an effective count, in the order they came.
+        private void Add(Dictionary<ItemIndex, int> stacks, ItemIndex itemIndex, int count)
         {
-            if (!itemAcquisitionOrder.Contains(itemIndex))
+            stacks[itemIndex] = Count(stacks, itemIndex) + count;
+            if (GetItemCountEffective(itemIndex) <= 0)
+            {
+                itemAcquisitionOrder.Remove(itemIndex);
+            }
+            else if (!itemAcquisitionOrder.Contains(itemIndex))
             {
                 itemAcquisitionOrder.Add(itemIndex);
             }
-            permanentStacks[itemIndex] = GetItemCountEffective(itemIndex) + count;
             onInventoryChanged?.Invoke();
         }
     }

@@ -1,9 +1,12 @@
 // Stand-in for the game's content: a def for every item, buff and equipment of the content
-// classes the mod names, made by GameContent.Load and listed in the catalogues, plus the body and
-// master prefabs (blank placeholders with the parts a character needs).
+// classes the mod names, made by GameContent.Load and listed in the catalogues (items take
+// placeholder tiers in turn), plus the body and master prefabs (blank placeholders with the parts
+// a character needs), a survivor for each body the players may take, the drone kinds, and the
+// parts of the prefabs the mod loads by path.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using RoR2.ExpansionManagement;
 using System.Reflection;
 using UnityEngine;
 
@@ -24,9 +27,43 @@ namespace RoR2
         None = -1
     }
 
+    public enum ItemTier
+    {
+        Tier1,
+        Tier2,
+        Tier3,
+        Boss,
+        NoTier,
+        VoidTier1,
+        VoidTier2,
+        VoidTier3,
+        VoidBoss,
+        FoodTier,
+        AssignedAtRuntime
+    }
+
+    public enum ItemTag
+    {
+        AIBlacklist,
+        InteractableRelated,
+        OnStageBeginEffect,
+        WorldUnique
+    }
+
     public class ItemDef : ScriptableObject
     {
         public ItemIndex itemIndex = ItemIndex.None;
+        public ItemTier tier = ItemTier.NoTier;
+        public ItemTag[] tags = new ItemTag[0];
+        public bool hidden;
+
+        public bool DoesNotContainTag(ItemTag tag) => !tags.Contains(tag);
+    }
+
+    public class ItemTierDef : ScriptableObject
+    {
+        public ItemTier tier;
+        public bool canRestack = true;
     }
 
     public class BuffDef : ScriptableObject
@@ -37,11 +74,6 @@ namespace RoR2
     public class EquipmentDef : ScriptableObject
     {
         public EquipmentIndex equipmentIndex = EquipmentIndex.None;
-    }
-
-    // Every expansion is enabled in the example's run.
-    public class ExpansionDef : ScriptableObject
-    {
     }
 
     // A kind of drone and the master it is made from.
@@ -63,6 +95,21 @@ namespace RoR2
     {
         public static class Items
         {
+            public static ItemDef BoostHp;
+            public static ItemDef CutHp;
+            public static ItemDef Feather;
+            public static ItemDef Missile;
+            public static ItemDef StickyBomb;
+            public static ItemDef BleedOnHit;
+            public static ItemDef ChainLightning;
+            public static ItemDef BeetleGland;
+            public static ItemDef EquipmentMagazine;
+            public static ItemDef RoboBallBuddy;
+            public static ItemDef CaptainDefenseMatrix;
+            public static ItemDef LunarPrimaryReplacement;
+            public static ItemDef LunarSecondaryReplacement;
+            public static ItemDef LunarUtilityReplacement;
+            public static ItemDef LunarSpecialReplacement;
             public static ItemDef FlatHealth;
         }
 
@@ -90,15 +137,17 @@ namespace RoR2
 
         public static class Buffs
         {
-            public static BuffDef AttackSpeedOnCrit;
-            public static BuffDef Cloak;
-            public static BuffDef VoidFogMild;
             public static BuffDef Slow50;
             public static BuffDef Slow60;
             public static BuffDef Slow80;
+            public static BuffDef OnFire;
+            public static BuffDef EngiShield;
             public static BuffDef Immune;
             public static BuffDef HiddenInvincibility;
             public static BuffDef LunarDetonationCharge;
+            public static BuffDef AttackSpeedOnCrit;
+            public static BuffDef Cloak;
+            public static BuffDef VoidFogMild;
         }
     }
 
@@ -106,8 +155,14 @@ namespace RoR2
     {
         public static ExpansionDef DLC1;
 
+        public static class Items
+        {
+            public static ItemDef LunarSun;
+        }
+
         public static class Buffs
         {
+            public static BuffDef PermanentDebuff;
             public static BuffDef KillMoveSpeed;
             public static BuffDef VoidSurvivorCorruptMode;
         }
@@ -118,24 +173,49 @@ namespace RoR2
         }
     }
 
-    public static class DLC3Content
+    public static class DLC2Content
     {
+        public static class Items
+        {
+            public static ItemDef ExtraStatsOnLevelUp;
+        }
+
         public static class Buffs
         {
+            public static BuffDef BeadArmor;
+        }
+    }
+
+    public static class DLC3Content
+    {
+        public static class Items
+        {
+            public static ItemDef ExtraEquipment;
+        }
+
+        public static class Buffs
+        {
+            public static BuffDef SolusWingInvulnerability;
             public static BuffDef Slow10Stacking;
         }
     }
 
     public static class DLC4Content
     {
+        public static ExpansionDef DLC4;
+
         public static class Items
         {
             public static ItemDef BoostCharacterScale;
             public static ItemDef ReduceCharacterScale;
+            public static ItemDef VengefulSpirit;
+            public static ItemDef VengefulSpiritRageMode;
         }
 
         public static class Buffs
         {
+            public static BuffDef TeamInvisibility;
+            public static BuffDef MinorArmorBuff;
             public static BuffDef WakeTarget;
             public static BuffDef Brutal;
         }
@@ -145,7 +225,20 @@ namespace RoR2
     {
         internal static readonly List<ItemDef> itemDefs = new List<ItemDef>();
 
+        public static IEnumerable<ItemDef> allItemDefs => itemDefs;
+
+        public static int itemCount => itemDefs.Count;
+
         public static ItemDef GetItemDef(ItemIndex index) => index >= 0 && (int)index < itemDefs.Count ? itemDefs[(int)index] : null;
+
+        public static ItemIndex FindItemIndex(string itemName) => (ItemIndex)itemDefs.FindIndex(item => item.name == itemName);
+    }
+
+    public static class ItemTierCatalog
+    {
+        internal static readonly List<ItemTierDef> itemTierDefs = new List<ItemTierDef>();
+
+        public static IEnumerable<ItemTierDef> allItemTierDefs => itemTierDefs;
     }
 
     public static class BuffCatalog
@@ -180,6 +273,14 @@ namespace RoR2
         public static BodyIndex FindBodyIndex(string bodyName) => (BodyIndex)bodyPrefabs.FindIndex(prefab => prefab.name == bodyName);
 
         public static GameObject FindBodyPrefab(string bodyName) => GetBodyPrefab(FindBodyIndex(bodyName));
+
+        public static BodyIndex FindBodyIndex(GameObject bodyPrefab) => bodyPrefab && bodyPrefab.TryGetComponent(out CharacterBody body) ? body.bodyIndex : BodyIndex.None;
+    }
+
+    // Loads the game's resources by their old paths, as Addressables does by key.
+    public static class LegacyResourcesAPI
+    {
+        public static T Load<T>(string path) => UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<T>(path).WaitForCompletion();
     }
 
     public static class GameContent
@@ -202,7 +303,19 @@ namespace RoR2
 
         private static readonly Dictionary<(string, GameObject), GameObject> masterPrefabs = new Dictionary<(string, GameObject), GameObject>();
 
-        private static readonly Type[] holders = { typeof(RoR2Content), typeof(DLC1Content), typeof(DLC3Content), typeof(DLC4Content) };
+        // Bodies of the golem and the beetle queen hull; the others have the human hull.
+        private static readonly string[] golemHullBodies = { "BeetleGuardBody", "LemurianBruiserBody", "GolemBody", "LunarGolemBody", "ClayBruiserBody", "NullifierBody", "GreaterWispBody" };
+        private static readonly string[] queenHullBodies = { "BeetleQueen2Body", "TitanBody", "VagrantBody", "ImpBossBody", "ClayBossBody", "VoidMegaCrabBody", "RoboBallBossBody", "SuperRoboBallBossBody", "MegaConstructBody" };
+        private static readonly string[] flyingBodies = { "WispBody", "GreaterWispBody", "LunarWispBody", "JellyfishBody", "VagrantBody", "RoboBallMiniBody", "RoboBallBossBody", "SuperRoboBallBossBody" };
+
+        private static readonly Type[] holders = { typeof(RoR2Content), typeof(DLC1Content), typeof(DLC2Content), typeof(DLC3Content), typeof(DLC4Content) };
+
+        // The expansions the content holders name; a run enables them all.
+        internal static readonly List<ExpansionDef> expansionDefs = new List<ExpansionDef>();
+
+        // The stand-in knows no item's real tier: the items take these tiers in turn, in the
+        // order they are made.
+        private static readonly ItemTier[] placeholderTiers = { ItemTier.Tier1, ItemTier.Tier2, ItemTier.Tier3, ItemTier.Boss };
 
         public static void Load()
         {
@@ -210,7 +323,7 @@ namespace RoR2
             {
                 return;
             }
-            foreach (FieldInfo field in holders.Concat(holders.SelectMany(holder => holder.GetNestedTypes())).SelectMany(type => type.GetFields(BindingFlags.Public | BindingFlags.Static)))
+            foreach (FieldInfo field in holders.SelectMany(holder => holder.GetNestedTypes().Prepend(holder)).SelectMany(type => type.GetFields(BindingFlags.Public | BindingFlags.Static)))
             {
                 var def = (ScriptableObject)ScriptableObject.CreateInstance(field.FieldType);
                 def.name = field.Name;
@@ -218,6 +331,7 @@ namespace RoR2
                 {
                     case ItemDef item:
                         item.itemIndex = (ItemIndex)ItemCatalog.itemDefs.Count;
+                        item.tier = placeholderTiers[ItemCatalog.itemDefs.Count % placeholderTiers.Length];
                         ItemCatalog.itemDefs.Add(item);
                         break;
                     case BuffDef buff:
@@ -228,12 +342,27 @@ namespace RoR2
                         equipment.equipmentIndex = (EquipmentIndex)EquipmentCatalog.equipmentDefs.Count;
                         EquipmentCatalog.equipmentDefs.Add(equipment);
                         break;
+                    case ExpansionDef expansion:
+                        expansionDefs.Add(expansion);
+                        break;
                 }
                 field.SetValue(null, def);
+            }
+            UnityEngine.AddressableAssets.Addressables.prefabBuilders.Add(AddPrefabParts);
+            UnityEngine.AddressableAssets.Addressables.assetFinders.Add(FindGameAsset);
+            foreach (ItemTier tier in placeholderTiers)
+            {
+                ItemTierDef tierDef = ScriptableObject.CreateInstance<ItemTierDef>();
+                tierDef.tier = tier;
+                ItemTierCatalog.itemTierDefs.Add(tierDef);
             }
             foreach (string bodyName in survivorBodies.Concat(otherBodies))
             {
                 BodyCatalog.bodyPrefabs.Add(MakeBodyPrefab(bodyName, (BodyIndex)BodyCatalog.bodyPrefabs.Count));
+            }
+            foreach (string bodyName in survivorBodies)
+            {
+                SurvivorCatalog.survivorDefs.Add(new SurvivorDef { bodyPrefab = BodyCatalog.FindBodyPrefab(bodyName) });
             }
             // A drone kind has a master when its body is one of the bodies above.
             foreach (FieldInfo field in typeof(RoR2Content.DroneDefs).GetFields())
@@ -250,14 +379,18 @@ namespace RoR2
             GameObject prefab = GameObject.CreatePrefab(bodyName);
             var body = prefab.AddComponent<CharacterBody>();
             body.bodyIndex = index;
+            body.baseNameToken = bodyName;
             var health = prefab.AddComponent<HealthComponent>();
             prefab.AddComponent<TeamComponent>();
             prefab.AddComponent<EquipmentSlot>();
-            prefab.AddComponent<CharacterMotor>();
+            prefab.AddComponent<CharacterMotor>().isFlying = flyingBodies.Contains(bodyName);
             prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
             prefab.AddComponent<Interactor>();
-            prefab.AddComponent<EntityStateMachine>().customName = "Body";
+            var stateMachine = prefab.AddComponent<EntityStateMachine>();
+            stateMachine.customName = "Body";
+            stateMachine.initialStateType = stateMachine.mainStateType = typeof(EntityStates.EntityState);
             body.isDrone = bodyName.Contains("Drone");
+            body.hullClassification = golemHullBodies.Contains(bodyName) ? HullClassification.Golem : queenHullBodies.Contains(bodyName) ? HullClassification.BeetleQueen : HullClassification.Human;
             var skills = prefab.AddComponent<SkillLocator>();
             skills.primary = prefab.AddComponent<GenericSkill>();
             skills.secondary = prefab.AddComponent<GenericSkill>();
@@ -270,6 +403,77 @@ namespace RoR2
             return prefab;
         }
 
+        // The parts of the networked objects the mod loads by path: the Fuel Array and the Milky
+        // Chrysalis wings, each attached to a body; the Grandparent's sun; the tether origin of
+        // Shared Suffering; the Halcyon beacon; the dread fog zone; the Molotov's fire pool; and
+        // the Captain's supply drops, whose kinds ("CaptainSupplyDrop, Kind") share their parts.
+        private static void AddPrefabParts(GameObject prefab)
+        {
+            switch (prefab.name)
+            {
+                case "GrandParentSun":
+                    prefab.AddComponent<GrandParentSunController>().buffApplyEffect = GameObject.CreatePrefab("GrandParentSunBuffApply");
+                    prefab.AddComponent<GenericOwnership>();
+                    prefab.AddComponent<TeamFilter>();
+                    break;
+                case "SharedSufferingTetherOrigin":
+                    prefab.AddComponent<NetworkedBodyAttachment>();
+                    prefab.AddComponent<SharedSufferingTetherManager>();
+                    break;
+                case "GoldshoresBeacon":
+                    prefab.AddComponent<PurchaseInteraction>();
+                    prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
+                    break;
+                case "DreadFogSafeZone":
+                    prefab.AddComponent<SphereZone>();
+                    break;
+                case "MolotovProjectileDotZone":
+                    prefab.AddComponent<Projectile.ProjectileController>();
+                    prefab.AddComponent<Projectile.ProjectileDamage>().damage = 1f;
+                    prefab.AddComponent<Projectile.ProjectileDotZone>();
+                    prefab.AddComponent<TeamFilter>();
+                    break;
+                case string name when name.StartsWith("CaptainSupplyDrop"):
+                    prefab.AddComponent<TeamFilter>();
+                    prefab.AddComponent<GenericOwnership>();
+                    prefab.AddComponent<Projectile.ProjectileDamage>();
+                    break;
+                case "QuestVolatileBatteryAttachment":
+                    prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
+                    prefab.AddComponent<NetworkedBodyAttachment>();
+                    prefab.AddComponent<EntityStateMachine>().initialStateType = typeof(EntityStates.QuestVolatileBattery.Monitor);
+                    break;
+                case "JetpackController":
+                    prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
+                    prefab.AddComponent<NetworkedBodyAttachment>();
+                    prefab.AddComponent<JetpackController>();
+                    break;
+            }
+        }
+
+        // The game's own asset of that name: a body's or master's prefab, or the spawn card
+        // "csc<Name>" of the master of "<Name>Body" (an ally's card, "...Ally", that of the same
+        // body).
+        private static UnityEngine.Object FindGameAsset(string name, Type type)
+        {
+            if (type == typeof(CharacterSpawnCard) && name.StartsWith("csc"))
+            {
+                string bodyName = name.Substring(3);
+                GameObject cardBody = BodyCatalog.FindBodyPrefab((bodyName.EndsWith("Ally") ? bodyName.Substring(0, bodyName.Length - 4) : bodyName) + "Body");
+                if (!cardBody)
+                {
+                    return null;
+                }
+                var card = ScriptableObject.CreateInstance<CharacterSpawnCard>();
+                card.name = name;
+                card.prefab = MasterPrefab(cardBody, false);
+                return card;
+            }
+            bool master = name.EndsWith("Master");
+            GameObject body = type == typeof(GameObject) ? BodyCatalog.FindBodyPrefab(master ? name.Substring(0, name.Length - "Master".Length) + "Body" : name) : null;
+            return !body ? null : master ? MasterPrefab(body, false) : body;
+        }
+
         // The master a body is spawned from: monsters and allies get one each, players share the
         // player master with its controller.
         public static GameObject MasterPrefab(GameObject bodyPrefab, bool player)
@@ -280,12 +484,16 @@ namespace RoR2
                 return existing;
             }
             GameObject prefab = masterPrefabs[(masterName, bodyPrefab)] = GameObject.CreatePrefab(masterName);
-            prefab.AddComponent<CharacterMaster>().bodyPrefab = bodyPrefab;
+            var master = prefab.AddComponent<CharacterMaster>();
+            master.bodyPrefab = bodyPrefab;
+            master.masterIndex = (MasterCatalog.MasterIndex)(masterPrefabs.Count - 1);
             prefab.AddComponent<Inventory>();
+            prefab.AddComponent<MinionOwnership>();
             prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
             if (player)
             {
                 prefab.AddComponent<PlayerCharacterMasterController>();
+                prefab.AddComponent<NetworkUser>();
             }
             else
             {

@@ -1,19 +1,12 @@
 // Stand-in for the game's spawning: spawn cards name the master they make, the director core
-// spawns a card's master and body at a spot its placement rule picks on the floor, MasterSummon
-// makes a minion with a copy of its summoner's items, and the legacy resources give the spawn cards
-// by path. RoR2.Navigation holds the node graph's names, which the flat floor here has no use for.
+// spawns a card's master and body at a spot its placement rule picks on the floor, and MasterSummon
+// makes a minion with a copy of its summoner's items. RoR2.Navigation holds the node graph's
+// names, which the flat floor here has no use for.
 using System;
 using UnityEngine;
 
 namespace RoR2
 {
-    public enum HullClassification
-    {
-        Human,
-        Golem,
-        BeetleQueen
-    }
-
     public enum HullMask
     {
         None = 0,
@@ -121,38 +114,13 @@ namespace RoR2
             }
             var master = UnityEngine.Object.Instantiate(masterPrefab).GetComponent<CharacterMaster>();
             master.teamIndex = summoner.teamComponent.teamIndex;
-            master.gameObject.AddComponent<MinionOwnership>().ownerMaster = summoner.master;
+            master.minionOwnership.ownerMaster = summoner.master;
             if (inventoryToCopy)
             {
                 master.inventory.AddItemsFrom(inventoryToCopy);
             }
             master.SpawnBody(position, rotation);
             return master;
-        }
-    }
-
-    public static class LegacyResourcesAPI
-    {
-        // A character spawn card "csc<Name>" makes the master of "<Name>Body", an ally's card
-        // ("...Ally") that of the same body.
-        public static T Load<T>(string path) where T : UnityEngine.Object
-        {
-            string name = System.IO.Path.GetFileName(path);
-            if (typeof(T) != typeof(CharacterSpawnCard) || !name.StartsWith("csc"))
-            {
-                return null;
-            }
-            string bodyName = name.Substring(3);
-            bodyName = (bodyName.EndsWith("Ally") ? bodyName.Substring(0, bodyName.Length - 4) : bodyName) + "Body";
-            GameObject body = BodyCatalog.FindBodyPrefab(bodyName);
-            if (!body)
-            {
-                return null;
-            }
-            var card = ScriptableObject.CreateInstance<CharacterSpawnCard>();
-            card.name = name;
-            card.prefab = GameContent.MasterPrefab(body, false);
-            return card as T;
         }
     }
 }

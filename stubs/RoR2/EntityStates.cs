@@ -1,48 +1,42 @@
-// Stand-in for the game's entity states: a state machine on an object holds the state it is in
-// and steps it; a freeze holds its body frozen for its duration, then the machine goes back to its
-// main state; a drone that dies falls in its death state and leaves a broken drone to repair
-// unless one was spawned already.
+// Stand-in for the game's entity states: an EntityStateMachine runs one EntityState at a time
+// (entered, stepped each fixed update, left for the next), and the states of the Fuel Array
+// attachment: Monitor waits until its carrier is at half health or less, then CountDown (through
+// its OnEnter hook) blows up after three seconds, hurting every body within reach, and is gone; a
+// freeze holds its body frozen for its duration, then the machine goes back to its main state; a
+// drone that dies falls in its death state and leaves a broken drone to repair unless one was
+// spawned already.
+using System;
+using System.Linq;
+using RoR2;
 using UnityEngine;
 
 namespace RoR2
 {
     public class EntityStateMachine : MonoBehaviour
     {
+        public Type initialStateType;
+        public Type mainStateType;
         public string customName;
-        public EntityStates.EntityState state;
 
-        public static EntityStateMachine FindByCustomName(GameObject gameObject, string customName)
-        {
-            foreach (EntityStateMachine machine in gameObject.GetComponents<EntityStateMachine>())
-            {
-                if (machine.customName == customName)
-                {
-                    return machine;
-                }
-            }
-            return null;
-        }
+        public EntityStates.EntityState state { get; private set; }
 
-        public void SetNextStateToMain() => SetState(new EntityStates.EntityState());
+        public static EntityStateMachine FindByCustomName(GameObject gameObject, string customName) => gameObject.GetComponents<EntityStateMachine>().FirstOrDefault(machine => machine.customName == customName);
 
-        public void SetInterruptState(EntityStates.EntityState newState, EntityStates.InterruptPriority priority) => SetState(newState);
+        public void SetNextStateToMain() => SetNextState((EntityStates.EntityState)Activator.CreateInstance(mainStateType));
 
-        internal void SetState(EntityStates.EntityState newState)
+        // The state comes in at once, whatever the current one is doing.
+        public void SetInterruptState(EntityStates.EntityState newNextState, EntityStates.InterruptPriority interruptPriority) => SetNextState(newNextState);
+
+        private void Start() => SetNextState((EntityStates.EntityState)Activator.CreateInstance(initialStateType));
+
+        private void FixedUpdate() => state?.FixedUpdate();
+
+        public void SetNextState(EntityStates.EntityState next)
         {
             state?.OnExit();
-            state = newState;
-            state.outer = this;
-            state.age = 0f;
-            state.OnEnter();
-        }
-
-        private void FixedUpdate()
-        {
-            if (state != null)
-            {
-                state.age += Time.fixedDeltaTime;
-                state.FixedUpdate();
-            }
+            state = next;
+            next.outer = this;
+            next.OnEnter();
         }
     }
 }
@@ -59,24 +53,84 @@ namespace EntityStates
 
     public class EntityState
     {
-        public RoR2.EntityStateMachine outer;
-        public float age;
+        public EntityStateMachine outer;
+        protected float fixedAge;
 
-        public RoR2.CharacterBody characterBody => outer ? outer.GetComponent<RoR2.CharacterBody>() : null;
+        public CharacterBody characterBody => outer ? outer.GetComponent<CharacterBody>() : null;
 
         public virtual void OnEnter()
         {
         }
 
+        public virtual void FixedUpdate() => fixedAge += Time.fixedDeltaTime;
+
         public virtual void OnExit()
         {
         }
+    }
+}
 
-        public virtual void FixedUpdate()
+namespace EntityStates.QuestVolatileBattery
+{
+    public class QuestVolatileBatteryBaseState : EntityState
+    {
+        public NetworkedBodyAttachment networkedBodyAttachment;
+
+        public override void OnEnter() => networkedBodyAttachment = outer.GetComponent<NetworkedBodyAttachment>();
+    }
+
+    public class Monitor : QuestVolatileBatteryBaseState
+    {
+        public override void FixedUpdate()
         {
+            base.FixedUpdate();
+            HealthComponent health = networkedBodyAttachment.attachedBody ? networkedBodyAttachment.attachedBody.healthComponent : null;
+            if (health && health.alive && health.combinedHealth <= health.fullCombinedHealth / 2f)
+            {
+                outer.SetNextState(new CountDown());
+            }
         }
     }
 
+    public class CountDown : QuestVolatileBatteryBaseState
+    {
+        public const float duration = 3f;
+        public const float blastRadius = 15f;
+
+        public override void OnEnter() => On.EntityStates.QuestVolatileBattery.CountDown.onEnter.Chain<On.EntityStates.QuestVolatileBattery.CountDown.orig_OnEnter>(self => self.EnterUnhooked(), (hook, next) => self => hook(next, self))(this);
+
+        private void EnterUnhooked() => base.OnEnter();
+
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            if (fixedAge >= duration)
+            {
+                Detonate();
+                UnityEngine.Object.Destroy(outer.gameObject);
+            }
+        }
+
+        // The blast deals the carrier's full health to each body within reach, the carrier last.
+        private void Detonate()
+        {
+            CharacterBody carrier = networkedBodyAttachment.attachedBody;
+            if (!carrier)
+            {
+                return;
+            }
+            float damage = carrier.healthComponent.fullCombinedHealth;
+            foreach (CharacterBody body in CharacterBody.readOnlyInstancesList.Where(body => body != carrier && Vector3.Distance(body.corePosition, carrier.corePosition) <= blastRadius).Append(carrier).ToList())
+            {
+                body.healthComponent.TakeDamage(new DamageInfo { attacker = carrier.gameObject, inflictor = outer.gameObject, damage = damage, position = carrier.corePosition });
+            }
+        }
+    }
+}
+
+namespace EntityStates
+{
+    // Holds its body frozen, open to execution, until the freeze is over.
     public class FrozenState : EntityState
     {
         public float freezeDuration;
@@ -87,7 +141,8 @@ namespace EntityStates
 
         public override void FixedUpdate()
         {
-            if (age >= freezeDuration)
+            base.FixedUpdate();
+            if (fixedAge >= freezeDuration)
             {
                 outer.SetNextStateToMain();
             }
@@ -95,13 +150,6 @@ namespace EntityStates
     }
 
     public class MidasTouchFrozenState : FrozenState
-    {
-    }
-}
-
-namespace EntityStates.QuestVolatileBattery
-{
-    public class CountDown : EntityState
     {
     }
 }
@@ -118,15 +166,15 @@ namespace EntityStates.Drone
 
         // The drone's fall: the hooks of OnEnter run, then it lands and leaves a broken drone
         // that can be repaired, unless one was spawned already.
-        internal static void Fall(RoR2.CharacterBody body)
+        internal static void Fall(CharacterBody body)
         {
-            var state = new DeathState { outer = body.GetComponent<RoR2.EntityStateMachine>() };
+            var state = new DeathState { outer = body.GetComponent<EntityStateMachine>() };
             On.EntityStates.Drone.DeathState.onEnter.Chain<On.EntityStates.Drone.DeathState.orig_OnEnter>(self => self.OnEnterPlain(), (hook, next) => self => hook(next, self))(state);
             if (!state.spawnedRepairObject)
             {
-                var broken = new GameObject(RoR2.BodyCatalog.GetBodyName(body.bodyIndex).Replace("Body", "Broken"));
+                var broken = new GameObject(BodyCatalog.GetBodyName(body.bodyIndex).Replace("Body", "Broken"));
                 broken.transform.position = body.footPosition;
-                broken.AddComponent<RoR2.PurchaseInteraction>();
+                broken.AddComponent<PurchaseInteraction>();
             }
         }
     }

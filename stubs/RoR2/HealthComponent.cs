@@ -1,6 +1,6 @@
 // Stand-in for the game's health and damage: HealthComponent takes damage (barrier, then shield,
-// then health), heals, and kills its body at zero; GlobalEventManager tells the listeners of each
-// hit and each death.
+// then health, through the TakeDamage hook), heals, and kills its body at zero; GlobalEventManager
+// tells the listeners of each hit and each death.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,11 +19,12 @@ namespace RoR2
 
         public CharacterBody body { get; private set; }
         public float fullHealth => body.maxHealth;
-        public float fullShield => 0f;
+        public float fullShield => body.maxShield;
         public float combinedHealth => health + shield + barrier;
         public float fullCombinedHealth => fullHealth + fullShield;
         public bool alive => health > 0f;
         public float combinedHealthFraction => combinedHealth / fullCombinedHealth;
+        public GameObject lastHitAttacker { get; private set; }
 
         public static class AssetReferences
         {
@@ -36,7 +37,15 @@ namespace RoR2
             set => health = value;
         }
 
+        public float Networkshield
+        {
+            get => shield;
+            set => shield = value;
+        }
+
         private void Awake() => body = GetComponent<CharacterBody>();
+
+        public void RechargeShieldFull() => shield = fullShield;
 
         // Returns how much was healed; the dead and full health heal nothing.
         public float Heal(float amount, ProcChainMask procChainMask, bool nonRegen = true)
@@ -50,7 +59,7 @@ namespace RoR2
             return healed;
         }
 
-        public void TakeDamage(DamageInfo damageInfo) => On.RoR2.HealthComponent.takeDamage.Chain<On.RoR2.HealthComponent.orig_TakeDamage>(TakeDamagePlain, (hook, next) => (self, info) => hook(next, self, info))(this, damageInfo);
+        public void TakeDamage(DamageInfo damageInfo) => On.RoR2.HealthComponent.takeDamage.Chain<On.RoR2.HealthComponent.orig_TakeDamage>((self, info) => self.ApplyDamage(info), (hook, next) => (self, info) => hook(next, self, info))(this, damageInfo);
 
         // A push: a body's motor changes speed by the force over its mass.
         public void TakeDamageForce(Vector3 force, bool alwaysApply = false, bool disableAirControlUntilCollision = false)
@@ -61,14 +70,13 @@ namespace RoR2
             }
         }
 
-        private static void TakeDamagePlain(HealthComponent self, DamageInfo damageInfo) => self.TakeDamageFromInfo(damageInfo);
-
-        private void TakeDamageFromInfo(DamageInfo damageInfo)
+        private void ApplyDamage(DamageInfo damageInfo)
         {
             if (!alive || damageInfo.rejected || godMode)
             {
                 return;
             }
+            lastHitAttacker = damageInfo.attacker;
             float remaining = damageInfo.damage;
             float fromBarrier = Mathf.Min(barrier, remaining);
             barrier -= fromBarrier;
@@ -130,8 +138,8 @@ namespace RoR2
     public enum DamageType : ulong
     {
         Generic = 0,
+        BypassBlock = 1,
         BypassArmor = 1 << 1,
-        BypassBlock = 1 << 2,
         BypassOneShotProtection = 1 << 3,
         DoT = 1 << 4
     }
@@ -144,13 +152,6 @@ namespace RoR2
     public enum DamageSource
     {
         NoneSpecified = 0
-    }
-
-    public enum DamageColorIndex
-    {
-        Default,
-        Item,
-        Void
     }
 
     public struct DamageTypeCombo
@@ -169,6 +170,12 @@ namespace RoR2
         public static implicit operator DamageTypeCombo(DamageType damageType) => new DamageTypeCombo(damageType, DamageTypeExtended.Generic, DamageSource.NoneSpecified);
     }
 
+    public enum DamageColorIndex
+    {
+        Default,
+        Item,
+        Void
+    }
     // The damage over time on one body: each dot deals its damage per second until it runs out.
     public class DotController : MonoBehaviour
     {
@@ -239,6 +246,7 @@ namespace RoR2
         public static float GetSimplifiedMassCoefficient(float mass) => Mathf.Min(mass, 100f);
     }
 
+
     public class DamageReport
     {
         public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt)
@@ -269,6 +277,12 @@ namespace RoR2
 
     public class GlobalEventManager
     {
+        // Assets the game loads at start; the wisp soul is not among the stand-in's bodies.
+        public static class CommonAssets
+        {
+            public static CharacterMaster wispSoulMasterPrefabMasterComponent;
+        }
+
         public static event Action<DamageReport> onServerDamageDealt;
         public static event Action<DamageReport> onCharacterDeathGlobal;
         public static event Action<DamageReport> onCharacterDeathServer;

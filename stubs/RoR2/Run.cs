@@ -1,8 +1,12 @@
-// Stand-in for the game's run: the Run and its Stage (each the one instance while it exists),
-// RoR2Application's update events, and the teleporter whose holdout zone charges while a living
-// player stands in it.
+// Stand-in for the game's run: the Run (with every expansion enabled and every item available)
+// and its Stage (each the one instance while it exists), the Simulacrum's run and its wave
+// credits, RoR2Application's update events and random generator, the teleporter whose holdout
+// zone charges while it is enabled and a living player stands in it, and the Void Fields mission
+// whose cells are such zones.
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using RoR2.ExpansionManagement;
 using UnityEngine;
 
 namespace RoR2
@@ -12,29 +16,21 @@ namespace RoR2
         public static event Action onFixedUpdate;
         public static event Action onUpdate;
 
-        public static Xoroshiro128Plus rng = new Xoroshiro128Plus(0UL);
+        public static Xoroshiro128Plus rng { get; } = new Xoroshiro128Plus();
 
         private void FixedUpdate() => onFixedUpdate?.Invoke();
 
         private void Update() => onUpdate?.Invoke();
     }
 
-    // A seeded generator of its own.
+    // Draws from the program's one seeded generator.
     public class Xoroshiro128Plus
     {
-        private readonly System.Random generator;
+        public float nextNormalizedFloat => UnityEngine.Random.value;
 
-        public Xoroshiro128Plus(ulong seed)
-        {
-            generator = new System.Random((int)seed);
-        }
+        public int RangeInt(int minInclusive, int maxExclusive) => UnityEngine.Random.Range(minInclusive, maxExclusive);
 
-        public float nextNormalizedFloat => (float)generator.NextDouble();
-
-        public float RangeFloat(float minInclusive, float maxExclusive) => minInclusive + (maxExclusive - minInclusive) * nextNormalizedFloat;
-
-        // From min up to, not including, max.
-        public int RangeInt(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : generator.Next(minInclusive, maxExclusive);
+        public float RangeFloat(float minInclusive, float maxExclusive) => UnityEngine.Random.Range(minInclusive, maxExclusive);
     }
 
     public class Run : MonoBehaviour
@@ -42,19 +38,28 @@ namespace RoR2
         public static Run instance { get; private set; }
 
         public float fixedTime;
+        public float difficultyCoefficient = 1f;
 
-        private void Awake() => instance = this;
+        public readonly HashSet<ExpansionDef> enabledExpansions = new HashSet<ExpansionDef>(GameContent.expansionDefs);
+
+        public readonly HashSet<ItemIndex> availableItems = new HashSet<ItemIndex>();
+
+        private void Awake()
+        {
+            instance = this;
+            availableItems.UnionWith(ItemCatalog.allItemDefs.Select(item => item.itemIndex));
+        }
+
+        public bool IsExpansionEnabled(ExpansionDef expansionDef) => enabledExpansions.Contains(expansionDef);
 
         private void FixedUpdate() => fixedTime += Time.fixedDeltaTime;
-
-        // The example's run has every expansion.
-        public bool IsExpansionEnabled(ExpansionDef expansionDef) => true;
     }
 
-    // The Simulacrum: its enemies share an inventory, and its safe ward holds the zone the
+    // The Simulacrum's run: its enemies share an inventory, and its safe ward holds the zone the
     // players keep to.
     public class InfiniteTowerRun : Run
     {
+        public InfiniteTowerWaveController waveController;
         public Inventory enemyInventory;
         public InfiniteTowerSafeWardController safeWardController;
     }
@@ -65,24 +70,22 @@ namespace RoR2
         public HoldoutZoneController holdoutZoneController => GetComponent<HoldoutZoneController>();
     }
 
-    // Void Fields: its monsters share an inventory.
-    public class ArenaMissionController : MonoBehaviour
-    {
-        public static ArenaMissionController instance { get; private set; }
-
-        public Inventory inventory;
-
-        private void Awake() => instance = this;
-    }
-
     public interface IZone
     {
         bool IsInBounds(Vector3 position);
     }
 
+    public class InfiniteTowerWaveController : MonoBehaviour
+    {
+        public float totalWaveCredits;
+        public float creditsPerSecond;
+    }
+
     public class Stage : MonoBehaviour
     {
         public static Stage instance { get; private set; }
+
+        public bool completed;
 
         private void Awake() => instance = this;
     }
@@ -93,18 +96,29 @@ namespace RoR2
 
         public HoldoutZoneController holdoutZoneController { get; private set; }
 
-        // The example's teleporter starts charging when it starts, so it never waits idle.
-        public bool isIdleToCharging => false;
-
         public bool isCharging => holdoutZoneController.enabled && !isCharged;
 
         public bool isCharged => holdoutZoneController.charge >= 1f;
+
+        // The stand-in's teleporter goes from idle straight to charging.
+        public bool isIdleToCharging => false;
 
         private void Awake()
         {
             instance = this;
             holdoutZoneController = GetComponent<HoldoutZoneController>();
         }
+    }
+
+    // Void Fields: its cells are holdout zones on the mission's object, charged one at a time;
+    // its monsters share an inventory.
+    public class ArenaMissionController : MonoBehaviour
+    {
+        public static ArenaMissionController instance { get; private set; }
+
+        public Inventory inventory;
+
+        private void Awake() => instance = this;
     }
 
     // Charges only while enabled, and only while a living player stands within its radius.

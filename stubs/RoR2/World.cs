@@ -1,7 +1,6 @@
 // Stand-in for the game's objects in the world: the layers rays are cast against, team filters,
 // ownership, the Grandparent's sun (it burns the bodies of other teams in its reach until it has no
-// owner), oil puddles, body attachments and tethers, friendly fire, interactables, sphere zones,
-// team levels, and the parts that the placeholder prefabs of some asset paths carry.
+// owner), oil puddles, tethers, friendly fire, interactables, sphere zones and team levels.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,11 +15,6 @@ namespace RoR2
         public int intVal;
 
         public LayerMask mask => 1 << intVal;
-    }
-
-    public class TeamFilter : MonoBehaviour
-    {
-        public TeamIndex teamIndex = TeamIndex.None;
     }
 
     public class GenericOwnership : MonoBehaviour
@@ -98,26 +92,6 @@ namespace RoR2
         public uint GetTeamLevel(TeamIndex teamIndex) => teamIndex >= 0 && teamIndex < TeamIndex.Count ? levels[(int)teamIndex] : 0;
     }
 
-    // Follows the body it is attached to.
-    public class NetworkedBodyAttachment : MonoBehaviour
-    {
-        public GameObject attachedBodyObject;
-
-        public void AttachToGameObjectAndSpawn(GameObject newAttachedBodyObject, string attachedBodyChildName)
-        {
-            attachedBodyObject = newAttachedBodyObject;
-            transform.parent = newAttachedBodyObject.transform;
-        }
-
-        private void FixedUpdate()
-        {
-            if (attachedBodyObject)
-            {
-                transform.position = attachedBodyObject.transform.position;
-            }
-        }
-    }
-
     // Draws a tether from its object to each afflicted body.
     public class SharedSufferingTetherManager : MonoBehaviour
     {
@@ -171,61 +145,6 @@ namespace RoR2
                     body.healthComponent.TakeDamage(new DamageInfo { damage = self.burnDamage, inflictor = self.gameObject, position = body.corePosition });
                 }
             }
-        }
-    }
-
-    // The parts a placeholder prefab gets, by its file name, where the plug-in reaches for them.
-    internal static class GamePrefabs
-    {
-        private static readonly Dictionary<string, Action<GameObject>> parts = new Dictionary<string, Action<GameObject>>
-        {
-            ["GrandParentSun"] = prefab =>
-            {
-                prefab.AddComponent<GrandParentSunController>().buffApplyEffect = GameObject.CreatePrefab("GrandParentSunBuffApply");
-                prefab.AddComponent<GenericOwnership>();
-                prefab.AddComponent<TeamFilter>();
-            },
-            ["SharedSufferingTetherOrigin"] = prefab =>
-            {
-                prefab.AddComponent<NetworkedBodyAttachment>();
-                prefab.AddComponent<SharedSufferingTetherManager>();
-            },
-            ["GoldshoresBeacon"] = prefab =>
-            {
-                prefab.AddComponent<PurchaseInteraction>();
-                prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
-            },
-            ["DreadFogSafeZone"] = prefab => prefab.AddComponent<SphereZone>(),
-            ["CaptainSupplyDrop"] = prefab =>
-            {
-                prefab.AddComponent<TeamFilter>();
-                prefab.AddComponent<GenericOwnership>();
-                prefab.AddComponent<Projectile.ProjectileDamage>();
-            },
-            ["MolotovProjectileDotZone"] = prefab =>
-            {
-                prefab.AddComponent<Projectile.ProjectileController>();
-                prefab.AddComponent<Projectile.ProjectileDamage>().damage = 1f;
-                prefab.AddComponent<Projectile.ProjectileDotZone>();
-                prefab.AddComponent<TeamFilter>();
-            },
-        };
-
-        // The parts go by the start of the name, so that the kinds of one prefab ("X, Kind") share
-        // them.
-        internal static void Fill(GameObject prefab)
-        {
-            foreach (KeyValuePair<string, Action<GameObject>> entry in parts.Where(entry => prefab.name.StartsWith(entry.Key)))
-            {
-                entry.Value(prefab);
-            }
-        }
-
-        // A body's or a master's path gives the game's own prefab of that name.
-        internal static GameObject Find(string name)
-        {
-            GameObject body = BodyCatalog.FindBodyPrefab(name.EndsWith("Master") ? name.Substring(0, name.Length - "Master".Length) + "Body" : name);
-            return !body ? null : name.EndsWith("Master") ? GameContent.MasterPrefab(body, false) : body;
         }
     }
 }

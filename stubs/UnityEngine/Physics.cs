@@ -1,5 +1,5 @@
 // Stand-in for Unity's physics: the world is one flat floor at y = 0, which rays and lines hit
-// from above; gravity; and the collider and rigidbody parts of an object.
+// from above; gravity; and the collider part of an object.
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction
@@ -53,12 +53,5 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled = true;
-    }
-
-    public class Rigidbody : Component
-    {
-        public float mass = 1f;
-        public bool isKinematic;
-        public Vector3 velocity;
     }
 }

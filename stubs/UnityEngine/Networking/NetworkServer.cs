@@ -1,5 +1,6 @@
 // Stand-in for UNet's server side. The example is the server and hosts every player's client,
-// so the server is always active and a spawned object needs no sending.
+// so the server is always active and a spawned object needs no sending. A NetworkIdentity marks a
+// prefab that the clients know how to spawn.
 namespace UnityEngine.Networking
 {
     public static class NetworkServer
@@ -11,11 +12,7 @@ namespace UnityEngine.Networking
         {
         }
     }
-}
 
-namespace UnityEngine.Networking
-{
-    // Marks an object that the server can spawn on clients.
     public class NetworkIdentity : Component
     {
     }
