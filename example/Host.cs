@@ -38,7 +38,7 @@ namespace Example
                 throw new ArgumentException($"No stand-in plug-in is named {string.Join(", ", mods)}.");
             }
             Chainloader.Start(others.Append(typeof(RandomEvents.RandomEvents)));
-            new GameObject("Run").AddComponent<Run>();
+            new GameObject("Run").AddComponent<Run>().gameObject.AddComponent<TeamManager>();
             GameObject stage = new GameObject("Stage");
             stage.AddComponent<Stage>();
             stage.AddComponent<CombatDirector>();

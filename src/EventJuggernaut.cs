@@ -1,5 +1,6 @@
 using BepInEx.Configuration;
 using Mono.Cecil.Cil;
+using MonoMod.Cil;
 using RoR2;
 using System.Collections.Generic;
 using System.Linq;

@@ -150,11 +150,12 @@ namespace RandomEvents.Tests
             Assert.Equal(5f, chimera.currentScale);
             Assert.IsType<EntityStates.FrozenState>(chimera.GetComponent<EntityStateMachine>().state);
             Assert.True(chimera.GetComponent<DotController>().HasDotActive(DotController.DotIndex.StrongerBurn));
-            // Frozen, it is not executed at low health.
-            game.Host.Hit(player, chimera, 80f);
+            // Three times an Imp's health; frozen, it is not executed at low health.
+            Assert.Equal(300f, chimera.healthComponent.fullHealth);
+            game.Host.Hit(player, chimera, 250f);
             Assert.True(chimera.healthComponent.alive);
             player.transform.position = chimera.transform.position + new Vector3(300f, 0f, 0f);
-            game.Host.Hit(player, chimera, 80f);
+            game.Host.Hit(player, chimera, 50f);
             game.Run("wait 0.1");
             EventHotPotato.MiniNuke nuke = Object.FindObjectsOfType<EventHotPotato.MiniNuke>().Single();
             Assert.Equal(chimera.transform.position, nuke.groundZero);

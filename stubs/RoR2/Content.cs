@@ -81,6 +81,7 @@ namespace RoR2
     {
         public GameObject masterPrefab;
 
+        // No drone kind here needs an expansion.
         public bool CheckRequiredExpansionEnabled(ExpansionDef[] extraExpansions) => true;
     }
 
