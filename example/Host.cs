@@ -6,6 +6,7 @@ using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
 using RoR2;
+using RoR2.Projectile;
 using UnityEngine;
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
@@ -16,8 +17,9 @@ namespace Example
     // BepInEx does, starts a run with players on a stage, and carries out the example's lines.
     public sealed class Host
     {
-        // Output gets each line of the log and the chat.
-        public Host(int players = 2, int seed = 0, string configPath = null, Action<string> output = null)
+        // Output gets each line of the log and the chat. With names the stand-in plug-ins of those
+        // mods (each in the namespace of its name) are loaded beside this one.
+        public Host(int players = 2, int seed = 0, string configPath = null, Action<string> output = null, IEnumerable<string> with = null)
         {
             Engine.Reset();
             BepInEx.Logging.Logger.LogWritten += (level, line) => output?.Invoke(line);
@@ -29,9 +31,14 @@ namespace Example
             Random.InitState(seed);
             Paths.ConfigPath = configPath ?? Path.Combine(Directory.GetCurrentDirectory(), "config");
             new GameObject("RoR2Application").AddComponent<RoR2Application>();
-            Chainloader.Start(typeof(RandomEvents.RandomEvents).Assembly);
+            Chainloader.Start(typeof(Chainloader).Assembly.GetTypes().Where(type => (with ?? Enumerable.Empty<string>()).Contains(type.Namespace))
+                .Prepend(typeof(RandomEvents.RandomEvents)).ToArray());
             new GameObject("Run").AddComponent<Run>();
-            new GameObject("Stage").AddComponent<Stage>();
+            var stage = new GameObject("Stage");
+            stage.AddComponent<Stage>();
+            stage.AddComponent<ClassicStageInfo>();
+            // The director waits for the example's director line.
+            stage.AddComponent<CombatDirector>().enabled = false;
             for (int i = 0; i < players; i++)
             {
                 GameObject bodyPrefab = BodyCatalog.FindBodyPrefab(GameContent.survivorBodies[i % GameContent.survivorBodies.Length]);
@@ -109,6 +116,9 @@ namespace Example
                 case "use":
                     CharacterBody user = Body(words[1]);
                     return user.equipmentSlot.ExecuteIfReady() ? $"{user.name} fired its equipment." : $"{user.name} has nothing to fire.";
+                case "director":
+                    Object.FindObjectsOfType<CombatDirector>().Single().enabled = true;
+                    return "The combat director spends its credits on the monster pool.";
                 case "teleporter":
                     return StartTeleporter();
                 case "status":
@@ -159,6 +169,17 @@ namespace Example
                 string equipment = inventory ? EquipmentCatalog.GetEquipmentDef(inventory.currentEquipmentIndex)?.name : null;
                 lines.Add(FormattableString.Invariant($"{i + 1} {BodyCatalog.GetBodyName(body.bodyIndex)} {body.teamComponent.teamIndex} health {body.healthComponent.health:0}/{body.healthComponent.fullHealth:0} scale {body.currentScale:0.00} at {body.transform.position}") +
                           FormattableString.Invariant($" speed {body.moveSpeed:0.0} attack speed {body.attackSpeed:0.00}; items: {Or(items)}; buffs: {Or(buffs)}; equipment: {Or(equipment)}"));
+            }
+            lines.Add("monster pool: " + string.Join(", ", Enumerable.Range(0, ClassicStageInfo.instance.monsterSelection.Count).Select(i => ClassicStageInfo.instance.monsterSelection.GetChoice(i).value.spawnCard.name)));
+            List<ProjectileController> projectiles = InstanceTracker.GetInstancesList<ProjectileController>();
+            if (projectiles.Count > 0)
+            {
+                lines.Add("projectiles: " + string.Join(", ", projectiles.GroupBy(projectile => projectile.name).Select(group => $"{group.Key} x{group.Count()}")));
+            }
+            List<GenericPickupController> pickups = InstanceTracker.GetInstancesList<GenericPickupController>();
+            if (pickups.Count > 0)
+            {
+                lines.Add("pickups: " + string.Join(", ", pickups.Select(pickup => FormattableString.Invariant($"{ItemCatalog.GetItemDef(PickupCatalog.GetPickupDef(pickup.pickup.pickupIndex).itemIndex).name} at {pickup.transform.position}"))));
             }
             if (TeleporterInteraction.instance)
             {

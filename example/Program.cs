@@ -11,6 +11,7 @@ namespace Example
         {
             int players = 2;
             int seed = 0;
+            string[] with = new string[0];
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
                 switch (args[i])
@@ -21,12 +22,15 @@ namespace Example
                     case "--seed":
                         seed = int.Parse(args[i + 1]);
                         break;
+                    case "--with":
+                        with = args[i + 1].Split(',');
+                        break;
                     default:
-                        System.Console.Error.WriteLine($"Unknown option {args[i]}. Options: --players N, --seed N.");
+                        System.Console.Error.WriteLine($"Unknown option {args[i]}. Options: --players N, --seed N, --with Mod,Mod.");
                         return 1;
                 }
             }
-            var host = new Host(players, seed, output: System.Console.WriteLine);
+            var host = new Host(players, seed, output: System.Console.WriteLine, with: with);
             string input;
             while ((input = System.Console.ReadLine()) != null)
             {

@@ -1,11 +1,8 @@
 using BepInEx.Configuration;
-using R2API.Networking.Interfaces;
 using RoR2;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static RandomEvents.EventBubblebuble.SyncEventEnter;
-using static RandomEvents.EventBubblebuble.SyncEventExit;
 using UnityEngine;
 using UnityEngine.Networking;
 

@@ -4,9 +4,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Networking;
 using RoR2;
-using HGCSharpUtils;
-using UnityEngine.Rendering.PostProcessing;
-using R2API.Networking.Interfaces;
 using System.Linq;
 
 namespace RandomEvents

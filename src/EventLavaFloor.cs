@@ -1,5 +1,4 @@
 using BepInEx.Configuration;
-using R2API;
 using RoR2;
 using System;
 using System.Collections.Generic;

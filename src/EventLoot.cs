@@ -1,4 +1,3 @@
-using R2API;
 using RoR2;
 using System;
 using System.Collections.Generic;
@@ -113,7 +112,7 @@ namespace RandomEvents
             markers.Add(marker);
         }
 
-        public static List<(GenericPickupController, float)> GetPickups(AbstractEvent owner)
+        public static List<(GenericPickupController go, float time)> GetPickups(AbstractEvent owner)
         {
             List<(GenericPickupController, float)> result = [];
             foreach (EventLootMarker marker in markers)

@@ -48,6 +48,8 @@ namespace RandomEvents
                 m_events.Add(ev);
             }
             EventStatusLog.Hook();
+            EventLoot.Hook();
+            MonsterPool.Hook();
             Slowdown.Hook();
             Language.AddLanguageFolder(Path.Combine(Path.GetDirectoryName(typeof(RandomEvents).Assembly.Location), "Language"));
         }

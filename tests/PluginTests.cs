@@ -51,7 +51,9 @@ namespace RandomEvents.Tests
         [Fact]
         public void OnlyEnabledEventsThatAreNotRunningArePicked()
         {
-            using Game game = Game.Started(config: "[Main]\nTime Between Events = 10\nEvent Duration = 15\n[TimeWarp]\nSectionEnabled = false\n");
+            // Every event but Vampires is turned off, TimeWarp among them.
+            using Game game = Game.Started();
+            game.Start(config: "[Main]\nTime Between Events = 10\nEvent Duration = 15\n" + string.Concat(game.Plugin.m_events.Where(ev => ev.GetEventConfigName() != "Vampires").Select(ev => $"[{ev.GetEventConfigName()}]\nSectionEnabled = false\n")));
             game.Run("wait 10");
             Assert.True(game.Event("Vampires").IsActive());
             game.Run("wait 10");

@@ -1,6 +1,7 @@
-// Stand-in for BepInEx's chainloader: it finds the plug-in classes of the given assemblies (as
+// Stand-in for BepInEx's chainloader: it finds the plug-in classes among the given types (as
 // BepInEx does in its plugins folder), lists them all in PluginInfos, then makes each one on a
 // manager object, so that its Awake runs.
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -12,9 +13,9 @@ namespace BepInEx.Bootstrap
     {
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
 
-        public static void Start(params Assembly[] assemblies)
+        public static void Start(params Type[] types)
         {
-            var found = assemblies.SelectMany(assembly => assembly.GetTypes())
+            var found = types
                 .Where(type => typeof(BaseUnityPlugin).IsAssignableFrom(type) && !type.IsAbstract && type.GetCustomAttribute<BepInPlugin>() != null)
                 .Select(type => (type, info: new PluginInfo { Metadata = type.GetCustomAttribute<BepInPlugin>() }))
                 .ToList();

@@ -10,3 +10,102 @@ namespace On.RoR2
         public static event hook_RecalculateStats RecalculateStats { add => recalculateStats.Add(value); remove => recalculateStats.Remove(value); }
     }
 }
+
+namespace On.RoR2
+{
+    public static class HealthComponent
+    {
+        public delegate void orig_TakeDamage(global::RoR2.HealthComponent self, global::RoR2.DamageInfo damageInfo);
+        public delegate void hook_TakeDamage(orig_TakeDamage orig, global::RoR2.HealthComponent self, global::RoR2.DamageInfo damageInfo);
+        internal static readonly HookList<hook_TakeDamage> takeDamage = new HookList<hook_TakeDamage>();
+        public static event hook_TakeDamage TakeDamage { add => takeDamage.Add(value); remove => takeDamage.Remove(value); }
+    }
+
+    public static class GlobalEventManager
+    {
+        public delegate void orig_OnCharacterHitGroundServer(global::RoR2.GlobalEventManager self, global::RoR2.CharacterBody body, global::RoR2.CharacterMotor.HitGroundInfo hitGroundInfo);
+        public delegate void hook_OnCharacterHitGroundServer(orig_OnCharacterHitGroundServer orig, global::RoR2.GlobalEventManager self, global::RoR2.CharacterBody body, global::RoR2.CharacterMotor.HitGroundInfo hitGroundInfo);
+        internal static readonly HookList<hook_OnCharacterHitGroundServer> onCharacterHitGroundServer = new HookList<hook_OnCharacterHitGroundServer>();
+        public static event hook_OnCharacterHitGroundServer OnCharacterHitGroundServer { add => onCharacterHitGroundServer.Add(value); remove => onCharacterHitGroundServer.Remove(value); }
+    }
+
+    public static class Inventory
+    {
+        public static class ItemTransformation
+        {
+            public delegate bool orig_TryTransform(ref global::RoR2.Inventory.ItemTransformation self, global::RoR2.Inventory inventory, out global::RoR2.Inventory.ItemTransformation.TryTransformResult result);
+            public delegate bool hook_TryTransform(orig_TryTransform orig, ref global::RoR2.Inventory.ItemTransformation self, global::RoR2.Inventory inventory, out global::RoR2.Inventory.ItemTransformation.TryTransformResult result);
+            internal static readonly HookList<hook_TryTransform> tryTransform = new HookList<hook_TryTransform>();
+            public static event hook_TryTransform TryTransform { add => tryTransform.Add(value); remove => tryTransform.Remove(value); }
+        }
+    }
+
+    public static class CombatDirector
+    {
+        public delegate void orig_SetNextSpawnAsBoss(global::RoR2.CombatDirector self);
+        public delegate void hook_SetNextSpawnAsBoss(orig_SetNextSpawnAsBoss orig, global::RoR2.CombatDirector self);
+        internal static readonly HookList<hook_SetNextSpawnAsBoss> setNextSpawnAsBoss = new HookList<hook_SetNextSpawnAsBoss>();
+        public static event hook_SetNextSpawnAsBoss SetNextSpawnAsBoss { add => setNextSpawnAsBoss.Add(value); remove => setNextSpawnAsBoss.Remove(value); }
+
+        public static class DirectorMoneyWave
+        {
+            public delegate float orig_Update(global::RoR2.CombatDirector.DirectorMoneyWave self, float deltaTime, float difficultyCoefficient);
+            public delegate float hook_Update(orig_Update orig, global::RoR2.CombatDirector.DirectorMoneyWave self, float deltaTime, float difficultyCoefficient);
+            internal static readonly HookList<hook_Update> update = new HookList<hook_Update>();
+            public static event hook_Update Update { add => update.Add(value); remove => update.Remove(value); }
+        }
+    }
+
+    public static class PickupDropletController
+    {
+        public delegate void orig_CreatePickup(global::RoR2.PickupDropletController self);
+        public delegate void hook_CreatePickup(orig_CreatePickup orig, global::RoR2.PickupDropletController self);
+        internal static readonly HookList<hook_CreatePickup> createPickup = new HookList<hook_CreatePickup>();
+        public static event hook_CreatePickup CreatePickup { add => createPickup.Add(value); remove => createPickup.Remove(value); }
+    }
+
+    public static class PickupPickerController
+    {
+        public delegate void orig_SetOptionsFromPickupForCommandArtifact_UniquePickup(global::RoR2.PickupPickerController self, global::RoR2.UniquePickup pickup);
+        public delegate void hook_SetOptionsFromPickupForCommandArtifact_UniquePickup(orig_SetOptionsFromPickupForCommandArtifact_UniquePickup orig, global::RoR2.PickupPickerController self, global::RoR2.UniquePickup pickup);
+        internal static readonly HookList<hook_SetOptionsFromPickupForCommandArtifact_UniquePickup> setOptionsFromPickupForCommandArtifact = new HookList<hook_SetOptionsFromPickupForCommandArtifact_UniquePickup>();
+        public static event hook_SetOptionsFromPickupForCommandArtifact_UniquePickup SetOptionsFromPickupForCommandArtifact_UniquePickup { add => setOptionsFromPickupForCommandArtifact.Add(value); remove => setOptionsFromPickupForCommandArtifact.Remove(value); }
+
+        public delegate void orig_CreatePickup_UniquePickup(global::RoR2.PickupPickerController self, global::RoR2.UniquePickup pickup);
+        public delegate void hook_CreatePickup_UniquePickup(orig_CreatePickup_UniquePickup orig, global::RoR2.PickupPickerController self, global::RoR2.UniquePickup pickup);
+        internal static readonly HookList<hook_CreatePickup_UniquePickup> createPickup = new HookList<hook_CreatePickup_UniquePickup>();
+        public static event hook_CreatePickup_UniquePickup CreatePickup_UniquePickup { add => createPickup.Add(value); remove => createPickup.Remove(value); }
+    }
+
+    public static class GenericPickupController
+    {
+        public delegate global::RoR2.GenericPickupController orig_CreatePickup(ref global::RoR2.GenericPickupController.CreatePickupInfo createPickupInfo);
+        public delegate global::RoR2.GenericPickupController hook_CreatePickup(orig_CreatePickup orig, ref global::RoR2.GenericPickupController.CreatePickupInfo createPickupInfo);
+        internal static readonly HookList<hook_CreatePickup> createPickup = new HookList<hook_CreatePickup>();
+        public static event hook_CreatePickup CreatePickup { add => createPickup.Add(value); remove => createPickup.Remove(value); }
+
+        public delegate void orig_AttemptGrant(global::RoR2.GenericPickupController self, global::RoR2.CharacterBody body);
+        public delegate void hook_AttemptGrant(orig_AttemptGrant orig, global::RoR2.GenericPickupController self, global::RoR2.CharacterBody body);
+        internal static readonly HookList<hook_AttemptGrant> attemptGrant = new HookList<hook_AttemptGrant>();
+        public static event hook_AttemptGrant AttemptGrant { add => attemptGrant.Add(value); remove => attemptGrant.Remove(value); }
+    }
+
+    public static class GrandParentSunController
+    {
+        public delegate void orig_ServerFixedUpdate(global::RoR2.GrandParentSunController self);
+        public delegate void hook_ServerFixedUpdate(orig_ServerFixedUpdate orig, global::RoR2.GrandParentSunController self);
+        internal static readonly HookList<hook_ServerFixedUpdate> serverFixedUpdate = new HookList<hook_ServerFixedUpdate>();
+        public static event hook_ServerFixedUpdate ServerFixedUpdate { add => serverFixedUpdate.Add(value); remove => serverFixedUpdate.Remove(value); }
+    }
+}
+
+namespace On.RoR2.CharacterAI
+{
+    public static class BaseAI
+    {
+        public delegate void orig_UpdateBodyInputs(global::RoR2.CharacterAI.BaseAI self);
+        public delegate void hook_UpdateBodyInputs(orig_UpdateBodyInputs orig, global::RoR2.CharacterAI.BaseAI self);
+        internal static readonly HookList<hook_UpdateBodyInputs> updateBodyInputs = new HookList<hook_UpdateBodyInputs>();
+        public static event hook_UpdateBodyInputs UpdateBodyInputs { add => updateBodyInputs.Add(value); remove => updateBodyInputs.Remove(value); }
+    }
+}

@@ -4,12 +4,34 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using UnityEngine;
 
 namespace RoR2
 {
+    public enum HullClassification
+    {
+        Human,
+        Golem,
+        BeetleQueen
+    }
+
     public class CharacterBody : MonoBehaviour
     {
+        [Flags]
+        public enum BodyFlags
+        {
+            None = 0,
+            IgnoreFallDamage = 1,
+            Mechanical = 2
+        }
+
+        // Prefabs that many bodies' effects share; blank placeholders here.
+        public static class CommonAssets
+        {
+            public static GameObject knockbackFinEffect;
+        }
+
         private static readonly List<CharacterBody> instances = new List<CharacterBody>();
 
         public static List<CharacterBody> instancesList => instances;
@@ -27,11 +49,16 @@ namespace RoR2
         public float baseAttackSpeed = 1f;
         public float baseArmor;
         public HurtBox mainHurtBox;
+        public BodyFlags bodyFlags;
+        public HullClassification hullClassification;
+        public float bestFitRadius = 1f;
+        public bool isBoss;
 
         private int[] buffs = new int[0];
         public BuffIndex[] activeBuffsList = new BuffIndex[0];
         public int activeBuffsListCount;
         private bool statsDirty;
+        private readonly List<(BuffIndex buff, float end)> timedBuffs = new List<(BuffIndex, float)>();
 
         public float level { get; set; } = 1f;
         public float maxHealth { get; set; }
@@ -48,7 +75,9 @@ namespace RoR2
         public TeamComponent teamComponent { get; private set; }
         public SkillLocator skillLocator { get; private set; }
         public EquipmentSlot equipmentSlot { get; private set; }
+        public CharacterMotor characterMotor { get; private set; }
         public Vector3 corePosition => transform.position + Vector3.up;
+        public Vector3 footPosition => transform.position;
 
         private void Awake()
         {
@@ -56,6 +85,7 @@ namespace RoR2
             teamComponent = GetComponent<TeamComponent>();
             skillLocator = GetComponent<SkillLocator>();
             equipmentSlot = GetComponent<EquipmentSlot>();
+            characterMotor = GetComponent<CharacterMotor>();
             buffs = new int[BuffCatalog.buffCount];
         }
 
@@ -72,6 +102,11 @@ namespace RoR2
 
         private void FixedUpdate()
         {
+            foreach ((BuffIndex buff, float end) in timedBuffs.Where(timed => timed.end <= Time.time).ToList())
+            {
+                timedBuffs.Remove((buff, end));
+                SetBuffCount(buff, Math.Max(0, GetBuffCount(buff) - 1));
+            }
             if (statsDirty)
             {
                 RecalculateStats();
@@ -88,6 +123,8 @@ namespace RoR2
             self.statsDirty = false;
             float oldMaxHealth = self.maxHealth;
             self.maxHealth = self.baseMaxHealth + self.levelMaxHealth * (self.level - 1f);
+            // Each BoostHp adds a tenth of that, and each curse stack divides by one hundredth more.
+            self.maxHealth *= (1f + (self.inventory ? self.inventory.GetItemCountEffective(RoR2Content.Items.BoostHp) : 0) / 10f) / (1f + self.GetBuffCount(RoR2Content.Buffs.PermanentCurse) / 100f);
             self.damage = self.baseDamage + self.levelDamage * (self.level - 1f);
             self.moveSpeed = self.baseMoveSpeed;
             self.attackSpeed = self.baseAttackSpeed;
@@ -120,6 +157,17 @@ namespace RoR2
         public void AddBuff(BuffDef buffDef) => SetBuffCount(buffDef.buffIndex, GetBuffCount(buffDef.buffIndex) + 1);
 
         public void RemoveBuff(BuffDef buffDef) => SetBuffCount(buffDef.buffIndex, Math.Max(0, GetBuffCount(buffDef.buffIndex) - 1));
+
+        // Each timed stack goes on its own when its time is up.
+        public void AddTimedBuff(BuffDef buffDef, float duration)
+        {
+            AddBuff(buffDef);
+            timedBuffs.Add((buffDef.buffIndex, Time.time + duration));
+        }
+
+        public void AddUnmanagedBuff(BuffDef buffDef, int count) => SetBuffCount(buffDef.buffIndex, GetBuffCount(buffDef.buffIndex) + count);
+
+        public void RemoveUnmanagedBuff(BuffDef buffDef, int count) => SetBuffCount(buffDef.buffIndex, Math.Max(0, GetBuffCount(buffDef.buffIndex) - count));
 
         // activeBuffsList holds the buffs with a count above zero, in index order.
         public void SetBuffCount(BuffIndex buffIndex, int count)
@@ -165,5 +213,13 @@ namespace RoR2
     public class HurtBox : MonoBehaviour
     {
         public HealthComponent healthComponent;
+    }
+
+    // The size of the launch effect for each hull.
+    public static class KnockbackFinUtil
+    {
+        public static float humanLaunchEffectScale = 1f;
+        public static float golemLaunchEffectScale = 2f;
+        public static float queenLaunchEffectScale = 3f;
     }
 }

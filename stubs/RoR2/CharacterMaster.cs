@@ -123,16 +123,21 @@ namespace RoR2
     public class Inventory : MonoBehaviour
     {
         private readonly Dictionary<ItemIndex, int> permanentStacks = new Dictionary<ItemIndex, int>();
+        private readonly Dictionary<ItemIndex, int> tempStacks = new Dictionary<ItemIndex, int>();
 
         public readonly List<ItemIndex> itemAcquisitionOrder = new List<ItemIndex>();
 
         public EquipmentIndex currentEquipmentIndex { get; private set; } = EquipmentIndex.None;
 
+        public EquipmentLocation activeEquipmentLocation { get; private set; }
+
         public event Action onInventoryChanged;
 
         public int GetItemCountEffective(ItemDef itemDef) => GetItemCountEffective(itemDef.itemIndex);
 
-        public int GetItemCountEffective(ItemIndex itemIndex) => permanentStacks.TryGetValue(itemIndex, out int count) ? count : 0;
+        public int GetItemCountEffective(ItemIndex itemIndex) => GetItemCountPermanent(itemIndex) + (tempStacks.TryGetValue(itemIndex, out int count) ? count : 0);
+
+        public int GetItemCountPermanent(ItemIndex itemIndex) => permanentStacks.TryGetValue(itemIndex, out int count) ? count : 0;
 
         public void GiveItemPermanent(ItemDef itemDef, int count = 1) => GiveItemPermanent(itemDef.itemIndex, count);
 
@@ -142,8 +147,73 @@ namespace RoR2
             {
                 itemAcquisitionOrder.Add(itemIndex);
             }
-            permanentStacks[itemIndex] = GetItemCountEffective(itemIndex) + count;
+            permanentStacks[itemIndex] = GetItemCountPermanent(itemIndex) + count;
             onInventoryChanged?.Invoke();
         }
+
+        public void RemoveItemPermanent(ItemIndex itemIndex, int count = 1) => Remove(permanentStacks, itemIndex, count);
+
+        internal void GiveItemTemp(ItemIndex itemIndex, int count)
+        {
+            if (!itemAcquisitionOrder.Contains(itemIndex))
+            {
+                itemAcquisitionOrder.Add(itemIndex);
+            }
+            tempStacks[itemIndex] = (tempStacks.TryGetValue(itemIndex, out int held) ? held : 0) + count;
+            onInventoryChanged?.Invoke();
+        }
+
+        public void RemoveItemTemp(ItemIndex itemIndex, int count) => Remove(tempStacks, itemIndex, count);
+
+        // An item whose stacks are all gone leaves the acquisition order.
+        private void Remove(Dictionary<ItemIndex, int> stacks, ItemIndex itemIndex, int count)
+        {
+            stacks[itemIndex] = Math.Max(0, (stacks.TryGetValue(itemIndex, out int held) ? held : 0) - count);
+            if (GetItemCountEffective(itemIndex) == 0)
+            {
+                itemAcquisitionOrder.Remove(itemIndex);
+            }
+            onInventoryChanged?.Invoke();
+        }
+
+        public void SetEquipmentIndex(EquipmentIndex equipmentIndex, ref EquipmentLocation location)
+        {
+            currentEquipmentIndex = equipmentIndex;
+            activeEquipmentLocation = location;
+            onInventoryChanged?.Invoke();
+        }
+
+        // ItemTransformation turns one item into another, such as a broken one.
+        public struct ItemTransformation
+        {
+            public ItemIndex originalItemIndex;
+            public ItemIndex newItemIndex;
+
+            public struct TryTransformResult
+            {
+                public int count;
+            }
+
+            public bool TryTransform(Inventory inventory, out TryTransformResult result) => On.RoR2.Inventory.ItemTransformation.tryTransform.Chain<On.RoR2.Inventory.ItemTransformation.orig_TryTransform>(PlainTryTransform, (hook, next) => (ref ItemTransformation self, Inventory inv, out TryTransformResult r) => hook(next, ref self, inv, out r))(ref this, inventory, out result);
+
+            // Every stack of the original item becomes the new one.
+            private static bool PlainTryTransform(ref ItemTransformation self, Inventory inventory, out TryTransformResult result)
+            {
+                result = new TryTransformResult { count = inventory.GetItemCountPermanent(self.originalItemIndex) };
+                if (result.count == 0)
+                {
+                    return false;
+                }
+                inventory.RemoveItemPermanent(self.originalItemIndex, result.count);
+                inventory.GiveItemPermanent(self.newItemIndex, result.count);
+                return true;
+            }
+        }
+    }
+
+    // Where an equipment sits: the stand-in has one slot.
+    public struct EquipmentLocation
+    {
+        public int slot;
     }
 }

@@ -24,9 +24,31 @@ namespace RoR2
         None = -1
     }
 
+    public enum ItemTier
+    {
+        Tier1,
+        Tier2,
+        Tier3,
+        NoTier,
+        AssignedAtRuntime,
+        FoodTier
+    }
+
+    public enum ItemTag
+    {
+        Any,
+        OnKillEffect
+    }
+
     public class ItemDef : ScriptableObject
     {
         public ItemIndex itemIndex = ItemIndex.None;
+        public ItemTier tier = ItemTier.NoTier;
+        public bool hidden;
+        public ItemTag[] tags = new ItemTag[0];
+        public ExpansionDef requiredExpansion;
+
+        public bool ContainsTag(ItemTag tag) => Array.IndexOf(tags, tag) >= 0;
     }
 
     public class BuffDef : ScriptableObject
@@ -37,30 +59,119 @@ namespace RoR2
     public class EquipmentDef : ScriptableObject
     {
         public EquipmentIndex equipmentIndex = EquipmentIndex.None;
+        public BuffDef passiveBuffDef;
+    }
+
+    // An elite kind: its aspect is an equipment whose passive buff marks the elite.
+    public class EliteDef : ScriptableObject
+    {
+        public EquipmentDef eliteEquipmentDef;
+
+        public bool IsAvailable() => true;
+    }
+
+    public class ExpansionDef : ScriptableObject
+    {
+    }
+
+    // How a tier's items are picked up; the stand-in's tiers all use the plain way.
+    public class ItemTierDef : ScriptableObject
+    {
+        public enum PickupRules
+        {
+            Default,
+            ConfirmFirst
+        }
+
+        public ItemTier tier;
+        public PickupRules pickupRules;
+    }
+
+    public static class ItemTierCatalog
+    {
+        internal static readonly List<ItemTierDef> itemTierDefs = new List<ItemTierDef>();
+
+        public static ItemTierDef GetItemTierDef(ItemTier tier) => itemTierDefs.Find(def => def.tier == tier);
+    }
+
+    public static class EliteCatalog
+    {
+        internal static readonly List<EliteDef> eliteDefs = new List<EliteDef>();
+
+        public static EliteDef GetEliteDefFromEquipmentIndex(EquipmentIndex index) => eliteDefs.Find(elite => elite.eliteEquipmentDef.equipmentIndex == index);
     }
 
     public static class RoR2Content
     {
+        public static class Items
+        {
+            public static ItemDef Feather;
+            public static ItemDef HeadHunter;
+            public static ItemDef BoostHp;
+            public static ItemDef BarrierOnKill;
+        }
+
         public static class Buffs
         {
             public static BuffDef Slow50;
             public static BuffDef Slow60;
             public static BuffDef Slow80;
+            public static BuffDef PermanentCurse;
+            public static BuffDef OnFire;
+        }
+
+        public static class Elites
+        {
+            public static EliteDef Lunar;
+        }
+    }
+
+    public static class DLC1Content
+    {
+        public static class Items
+        {
+            public static ItemDef FragileDamageBonus;
+        }
+
+        public static class Buffs
+        {
+            public static BuffDef PermanentDebuff;
+        }
+
+        public static class Elites
+        {
+            public static EliteDef Void;
+        }
+    }
+
+    public static class DLC2Content
+    {
+        public static class Items
+        {
+            public static ItemDef KnockBackHitEnemies;
         }
     }
 
     public static class DLC4Content
     {
+        public static ExpansionDef DLC4;
+
         public static class Items
         {
             public static ItemDef BoostCharacterScale;
             public static ItemDef ReduceCharacterScale;
+            public static ItemDef RechargeableJump;
+            public static ItemDef KnockBackHitEnemiesNoCooldown;
+            public static ItemDef BarrierEnemiesOnKill;
+            public static ItemDef RoamingItemDisable;
         }
     }
 
     public static class ItemCatalog
     {
         internal static readonly List<ItemDef> itemDefs = new List<ItemDef>();
+
+        public static IEnumerable<ItemDef> allItemDefs => itemDefs;
 
         public static ItemDef GetItemDef(ItemIndex index) => index >= 0 && (int)index < itemDefs.Count ? itemDefs[(int)index] : null;
     }
@@ -119,7 +230,20 @@ namespace RoR2
 
         private static readonly Dictionary<(string, GameObject), GameObject> masterPrefabs = new Dictionary<(string, GameObject), GameObject>();
 
-        private static readonly Type[] holders = { typeof(RoR2Content), typeof(DLC4Content) };
+        private static readonly Type[] holders = { typeof(RoR2Content), typeof(DLC1Content), typeof(DLC2Content), typeof(DLC4Content) };
+
+        // The items that drop from chests, by tier; the others have no tier.
+        private static readonly Dictionary<string, ItemTier> itemTiers = new Dictionary<string, ItemTier>
+        {
+            ["Feather"] = ItemTier.Tier1, ["BarrierOnKill"] = ItemTier.Tier1, ["FragileDamageBonus"] = ItemTier.Tier1,
+            ["KnockBackHitEnemies"] = ItemTier.Tier2, ["HeadHunter"] = ItemTier.Tier3
+        };
+
+        // The stage's monsters: body, director cost, and whether it walks (else it flies).
+        internal static readonly (string body, int cost, bool walks)[] stageMonsters =
+        {
+            ("BeetleBody", 10, true), ("LemurianBody", 11, true), ("GolemBody", 40, true), ("WispBody", 10, false), ("JellyfishBody", 12, false)
+        };
 
         public static void Load()
         {
@@ -127,7 +251,7 @@ namespace RoR2
             {
                 return;
             }
-            foreach (FieldInfo field in holders.SelectMany(holder => holder.GetNestedTypes()).SelectMany(type => type.GetFields(BindingFlags.Public | BindingFlags.Static)))
+            foreach (FieldInfo field in holders.Concat(holders.SelectMany(holder => holder.GetNestedTypes())).SelectMany(type => type.GetFields(BindingFlags.Public | BindingFlags.Static)))
             {
                 var def = (ScriptableObject)ScriptableObject.CreateInstance(field.FieldType);
                 def.name = field.Name;
@@ -135,7 +259,9 @@ namespace RoR2
                 {
                     case ItemDef item:
                         item.itemIndex = (ItemIndex)ItemCatalog.itemDefs.Count;
+                        item.tier = itemTiers.TryGetValue(item.name, out ItemTier tier) ? tier : ItemTier.NoTier;
                         ItemCatalog.itemDefs.Add(item);
+                        PickupCatalog.pickupDefs.Add(new PickupDef { pickupIndex = new PickupIndex(PickupCatalog.pickupDefs.Count), itemIndex = item.itemIndex });
                         break;
                     case BuffDef buff:
                         buff.buffIndex = (BuffIndex)BuffCatalog.buffDefs.Count;
@@ -145,13 +271,36 @@ namespace RoR2
                         equipment.equipmentIndex = (EquipmentIndex)EquipmentCatalog.equipmentDefs.Count;
                         EquipmentCatalog.equipmentDefs.Add(equipment);
                         break;
+                    case EliteDef elite:
+                        elite.eliteEquipmentDef = AddDef<EquipmentDef>("Affix" + field.Name);
+                        elite.eliteEquipmentDef.equipmentIndex = (EquipmentIndex)EquipmentCatalog.equipmentDefs.Count;
+                        EquipmentCatalog.equipmentDefs.Add(elite.eliteEquipmentDef);
+                        elite.eliteEquipmentDef.passiveBuffDef = AddDef<BuffDef>("Affix" + field.Name);
+                        elite.eliteEquipmentDef.passiveBuffDef.buffIndex = (BuffIndex)BuffCatalog.buffDefs.Count;
+                        BuffCatalog.buffDefs.Add(elite.eliteEquipmentDef.passiveBuffDef);
+                        EliteCatalog.eliteDefs.Add(elite);
+                        break;
                 }
                 field.SetValue(null, def);
             }
+            foreach (ItemTier tier in new[] { ItemTier.Tier1, ItemTier.Tier2, ItemTier.Tier3 })
+            {
+                ItemTierDef tierDef = AddDef<ItemTierDef>(tier.ToString());
+                tierDef.tier = tier;
+                ItemTierCatalog.itemTierDefs.Add(tierDef);
+            }
+            CombatDirector.eliteTiers = new[] { new CombatDirector.EliteTierDef { costMultiplier = CombatDirector.baseEliteCostMultiplier, eliteTypes = EliteCatalog.eliteDefs.ToArray() } };
             foreach (string bodyName in survivorBodies.Concat(otherBodies))
             {
                 BodyCatalog.bodyPrefabs.Add(MakeBodyPrefab(bodyName, (BodyIndex)BodyCatalog.bodyPrefabs.Count));
             }
+        }
+
+        private static T AddDef<T>(string name) where T : ScriptableObject
+        {
+            T def = ScriptableObject.CreateInstance<T>();
+            def.name = name;
+            return def;
         }
 
         private static GameObject MakeBodyPrefab(string bodyName, BodyIndex index)
@@ -162,6 +311,8 @@ namespace RoR2
             var health = prefab.AddComponent<HealthComponent>();
             prefab.AddComponent<TeamComponent>();
             prefab.AddComponent<EquipmentSlot>();
+            prefab.AddComponent<CharacterMotor>();
+            prefab.AddComponent<InputBankTest>();
             var skills = prefab.AddComponent<SkillLocator>();
             skills.primary = prefab.AddComponent<GenericSkill>();
             skills.secondary = prefab.AddComponent<GenericSkill>();
@@ -189,6 +340,10 @@ namespace RoR2
             if (player)
             {
                 prefab.AddComponent<PlayerCharacterMasterController>();
+            }
+            else
+            {
+                prefab.AddComponent<CharacterAI.BaseAI>();
             }
             return prefab;
         }

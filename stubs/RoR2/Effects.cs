@@ -11,6 +11,7 @@ namespace RoR2
         public Vector3 origin;
         public Quaternion rotation = Quaternion.identity;
         public float genericFloat;
+        public float scale = 1f;
         public HurtBox hurtBox;
 
         public void SetHurtBoxReference(HurtBox hurtBox) => this.hurtBox = hurtBox;
@@ -26,6 +27,44 @@ namespace RoR2
     public static class Util
     {
         public static Quaternion QuaternionSafeLookRotation(Vector3 forward) => forward == Vector3.zero ? Quaternion.identity : Quaternion.LookRotation(forward);
+    }
+
+    // Visual item flights: an item-taken orb for an item that left or reached an inventory.
+    public class PurchaseInteraction : MonoBehaviour
+    {
+        public static void CreateItemTakenOrb(Vector3 effectOrigin, GameObject targetObject, ItemIndex itemIndex)
+        {
+        }
+    }
+
+    public struct LayerIndex
+    {
+        public static readonly LayerIndex world = new LayerIndex { mask = 1 };
+
+        public int mask;
+    }
+
+    public class TeamFilter : MonoBehaviour
+    {
+        public TeamIndex teamIndex;
+    }
+
+    public class GenericOwnership : MonoBehaviour
+    {
+        public GameObject ownerObject;
+    }
+
+    // A sun that burns the bodies it sees; the burning itself is a game rule left out here, so
+    // only the hooks of its server update act.
+    public class GrandParentSunController : MonoBehaviour
+    {
+        public float cycleInterval = 1f;
+        public float maxDistance = 100f;
+        public GameObject buffApplyEffect;
+
+        private void FixedUpdate() => ServerFixedUpdate();
+
+        public void ServerFixedUpdate() => On.RoR2.GrandParentSunController.serverFixedUpdate.Chain<On.RoR2.GrandParentSunController.orig_ServerFixedUpdate>(self => { }, (hook, next) => self => hook(next, self))(this);
     }
 
     public static class InstanceTracker
@@ -53,5 +92,52 @@ namespace RoR2.Projectile
 {
     public class ProjectileController : MonoBehaviour
     {
+        public GameObject owner;
+        public bool cannotBeDeleted;
+    }
+
+    public class ProjectileDamage : MonoBehaviour
+    {
+        public float damage;
+        public bool crit;
+    }
+
+    public class ProjectileDotZone : MonoBehaviour
+    {
+    }
+
+    public class ProjectileOverlapAttack : MonoBehaviour
+    {
+    }
+
+    public class OilController : MonoBehaviour
+    {
+    }
+}
+
+namespace RoR2.Orbs
+{
+    // Orbs fly an effect to a target and then arrive; here they arrive at once.
+    public abstract class Orb
+    {
+        public Vector3 origin;
+        public HurtBox target;
+
+        public abstract void OnArrival();
+    }
+
+    public class ItemTransferOrb : Orb
+    {
+        public ItemIndex itemIndex;
+        public System.Action<ItemTransferOrb> onArrival;
+
+        public override void OnArrival() => onArrival?.Invoke(this);
+    }
+
+    public class OrbManager
+    {
+        public static OrbManager instance { get; } = new OrbManager();
+
+        public void AddOrb(Orb orb) => orb.OnArrival();
     }
 }

@@ -39,7 +39,18 @@ namespace RoR2
             return healed;
         }
 
-        public void TakeDamage(DamageInfo damageInfo)
+        public void TakeDamage(DamageInfo damageInfo) => On.RoR2.HealthComponent.takeDamage.Chain<On.RoR2.HealthComponent.orig_TakeDamage>((self, info) => self.ApplyDamage(info), (hook, next) => (self, info) => hook(next, self, info))(this, damageInfo);
+
+        // A push moves the body through its motor; a body without one stays put.
+        public void TakeDamageForce(PhysForceInfo info)
+        {
+            if (body.characterMotor)
+            {
+                body.characterMotor.velocity += info.force;
+            }
+        }
+
+        private void ApplyDamage(DamageInfo damageInfo)
         {
             if (!alive || damageInfo.rejected)
             {
@@ -73,6 +84,37 @@ namespace RoR2
         public uint mask;
     }
 
+    public struct PhysForceInfo
+    {
+        public Vector3 force;
+        public bool massIsOne;
+        public bool ignoreGroundStick;
+        public bool respectKnockupImmune;
+
+        public static PhysForceInfo Create() => new PhysForceInfo();
+    }
+
+    [Flags]
+    public enum DamageType : ulong
+    {
+        Generic = 0,
+        BypassArmor = 1,
+        BypassBlock = 2
+    }
+
+    public struct DamageTypeCombo
+    {
+        public DamageType damageType;
+
+        public static implicit operator DamageTypeCombo(DamageType damageType) => new DamageTypeCombo { damageType = damageType };
+    }
+
+    public enum DamageColorIndex
+    {
+        Default,
+        Item
+    }
+
     public class DamageInfo
     {
         public GameObject attacker;
@@ -84,6 +126,8 @@ namespace RoR2
         public float procCoefficient = 1f;
         public ProcChainMask procChainMask;
         public bool rejected;
+        public DamageTypeCombo damageType;
+        public DamageColorIndex damageColorIndex;
     }
 
     public class DamageReport
@@ -116,6 +160,11 @@ namespace RoR2
 
     public class GlobalEventManager
     {
+        public static GlobalEventManager instance { get; } = new GlobalEventManager();
+
+        // A body has landed; the game's own landing rules are not rebuilt, so only hooks act.
+        public void OnCharacterHitGroundServer(CharacterBody body, CharacterMotor.HitGroundInfo hitGroundInfo) => On.RoR2.GlobalEventManager.onCharacterHitGroundServer.Chain<On.RoR2.GlobalEventManager.orig_OnCharacterHitGroundServer>((self, b, info) => { }, (hook, next) => (self, b, info) => hook(next, self, b, info))(this, body, hitGroundInfo);
+
         public static event Action<DamageReport> onServerDamageDealt;
         public static event Action<DamageReport> onCharacterDeathGlobal;
         public static event Action<DamageReport> onCharacterDeathServer;

@@ -11,8 +11,17 @@ namespace RoR2.Artifacts
 
 namespace RoR2.CharacterAI
 {
+    // The AI sets its body's inputs each fixed step; its own choices are not rebuilt here, so only
+    // the hooks of UpdateBodyInputs set any.
     public class BaseAI : UnityEngine.MonoBehaviour
     {
+        public CharacterBody body => GetComponent<CharacterMaster>().GetBody();
+
+        public InputBankTest bodyInputBank => body ? body.GetComponent<InputBankTest>() : null;
+
+        private void FixedUpdate() => UpdateBodyInputs();
+
+        public void UpdateBodyInputs() => On.RoR2.CharacterAI.BaseAI.updateBodyInputs.Chain<On.RoR2.CharacterAI.BaseAI.orig_UpdateBodyInputs>(self => { }, (hook, next) => self => hook(next, self))(this);
     }
 }
 

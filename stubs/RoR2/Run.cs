@@ -2,6 +2,7 @@
 // RoR2Application's update events, and the teleporter whose holdout zone charges while a living
 // player stands in it.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
@@ -12,20 +13,68 @@ namespace RoR2
         public static event Action onFixedUpdate;
         public static event Action onUpdate;
 
+        public static Xoroshiro128Plus rng { get; } = new Xoroshiro128Plus();
+
         private void FixedUpdate() => onFixedUpdate?.Invoke();
 
         private void Update() => onUpdate?.Invoke();
     }
 
+    // The game's random number generator, drawing on the one seeded Random here.
+    public class Xoroshiro128Plus
+    {
+        public float nextNormalizedFloat => UnityEngine.Random.value;
+
+        public int RangeInt(int minInclusive, int maxExclusive) => UnityEngine.Random.Range(minInclusive, maxExclusive);
+
+        public float RangeFloat(float min, float max) => UnityEngine.Random.Range(min, max);
+    }
+
+    // Every item is available, and every expansion is enabled unless a test turns it off.
     public class Run : MonoBehaviour
     {
         public static Run instance { get; private set; }
 
         public float fixedTime;
+        public float ambientLevel = 1f;
+        public readonly HashSet<ExpansionDef> disabledExpansions = new HashSet<ExpansionDef>();
+        public readonly HashSet<ItemIndex> availableItems = new HashSet<ItemIndex>();
 
-        private void Awake() => instance = this;
+        // Small chests drop from these tiers, the commoner the likelier.
+        public readonly WeightedSelection<List<PickupIndex>> smallChestDropTierSelector = new WeightedSelection<List<PickupIndex>>();
+
+        private void Awake()
+        {
+            instance = this;
+            availableItems.UnionWith(ItemCatalog.allItemDefs.Select(item => item.itemIndex));
+            foreach ((ItemTier tier, float weight) in new[] { (ItemTier.Tier1, 0.8f), (ItemTier.Tier2, 0.2f), (ItemTier.Tier3, 0.01f) })
+            {
+                smallChestDropTierSelector.AddChoice(ItemCatalog.allItemDefs.Where(item => item.tier == tier).Select(item => PickupCatalog.FindPickupIndex(item.itemIndex)).ToList(), weight);
+            }
+        }
+
+        public bool IsExpansionEnabled(ExpansionDef expansionDef) => !disabledExpansions.Contains(expansionDef);
 
         private void FixedUpdate() => fixedTime += Time.fixedDeltaTime;
+    }
+
+    // The Simulacrum's run: waves of monsters paid from the wave's credits, around a safe ward.
+    public class InfiniteTowerRun : Run
+    {
+        public InfiniteTowerWaveController waveController;
+        public InfiniteTowerSafeWardController safeWardController;
+    }
+
+    public class InfiniteTowerWaveController : MonoBehaviour
+    {
+        public float totalWaveCredits;
+        public float creditsPerSecond;
+    }
+
+    public class InfiniteTowerSafeWardController : MonoBehaviour
+    {
+        public HoldoutZoneController holdoutZoneController;
+        public HoldoutZoneController safeZone => holdoutZoneController;
     }
 
     public class Stage : MonoBehaviour
@@ -49,6 +98,10 @@ namespace RoR2
         {
             instance = this;
             holdoutZoneController = GetComponent<HoldoutZoneController>();
+            foreach (CombatDirector director in CombatDirector.instancesList)
+            {
+                director.SetNextSpawnAsBoss();
+            }
         }
     }
 
@@ -58,6 +111,8 @@ namespace RoR2
         public float currentRadius = 60f;
         public float chargeDuration = 90f;
         public float charge;
+
+        public bool IsInBounds(Vector3 position) => Vector3.Distance(position, transform.position) <= currentRadius;
 
         private void FixedUpdate()
         {

@@ -13,5 +13,16 @@ namespace UnityEngine
         public static float Range(float min, float max) => min + (max - min) * value;
 
         public static int Range(int min, int max) => max <= min ? min : generator.Next(min, max);
+
+        // Uniform over the disc of radius 1.
+        public static Vector2 insideUnitCircle
+        {
+            get
+            {
+                double angle = generator.NextDouble() * 2.0 * System.Math.PI;
+                double radius = System.Math.Sqrt(generator.NextDouble());
+                return new Vector2((float)(radius * System.Math.Cos(angle)), (float)(radius * System.Math.Sin(angle)));
+            }
+        }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for Unity's Addressables: every key loads at once, as a blank placeholder asset made
-// from the path (a prefab named after the file, or an empty asset of the asked type), and the same
-// key always gives the same asset.
+// from the path (a prefab named after the file, with a ProjectileController when the name says it
+// is a projectile, or an empty asset of the asked type), and the same key always gives the same
+// asset.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -18,6 +19,10 @@ namespace UnityEngine.AddressableAssets
             {
                 string name = Path.GetFileNameWithoutExtension(key.ToString());
                 Object placeholder = typeof(T) == typeof(GameObject) ? GameObject.CreatePrefab(name) : (Object)ScriptableObject.CreateInstance(typeof(T));
+                if (placeholder is GameObject prefab && name.Contains("Projectile"))
+                {
+                    prefab.AddComponent<RoR2.Projectile.ProjectileController>();
+                }
                 placeholder.name = name;
                 assets[(key, typeof(T))] = asset = placeholder;
             }
@@ -38,5 +43,8 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public T Result { get; }
 
         public T WaitForCompletion() => Result;
+
+        // A handle that was never loaded holds nothing.
+        public bool IsValid() => Result != null;
     }
 }

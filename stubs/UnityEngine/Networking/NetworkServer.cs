@@ -5,5 +5,10 @@ namespace UnityEngine.Networking
     public static class NetworkServer
     {
         public static bool active = true;
+
+        // Every client is hosted here, so there is no one to send the object to.
+        public static void Spawn(GameObject obj)
+        {
+        }
     }
 }

@@ -1,0 +1,164 @@
+// Stand-in for the game's monster spawning: the stage's monster pool (ClassicStageInfo, a weighted
+// selection of director cards) and a CombatDirector that earns credits through its money wave and
+// spends them on cards drawn from that pool, spawning each monster near a living player. The
+// teleporter's start asks it for a boss, drawn from the pool at that moment.
+using System.Collections.Generic;
+using System.Linq;
+using RoR2.Navigation;
+using UnityEngine;
+
+namespace RoR2
+{
+    public class WeightedSelection<T>
+    {
+        public struct ChoiceInfo
+        {
+            public T value;
+            public float weight;
+        }
+
+        private readonly List<ChoiceInfo> choices;
+
+        public WeightedSelection(int capacity = 8)
+        {
+            choices = new List<ChoiceInfo>(capacity);
+        }
+
+        public int Count => choices.Count;
+
+        public float totalWeight => choices.Sum(choice => choice.weight);
+
+        public void AddChoice(T value, float weight) => choices.Add(new ChoiceInfo { value = value, weight = weight });
+
+        public void AddChoice(ChoiceInfo choice) => choices.Add(choice);
+
+        public ChoiceInfo GetChoice(int i) => choices[i];
+
+        // The choice found at that fraction (0 to 1) of the total weight.
+        public T Evaluate(float normalizedIndex)
+        {
+            float roll = normalizedIndex * totalWeight;
+            foreach (ChoiceInfo choice in choices)
+            {
+                if (roll < choice.weight)
+                {
+                    return choice.value;
+                }
+                roll -= choice.weight;
+            }
+            return choices[choices.Count - 1].value;
+        }
+    }
+
+    public class SpawnCard : ScriptableObject
+    {
+        public GameObject prefab;
+        public int directorCreditCost;
+        public MapNodeGroup.GraphType nodeGraphType;
+    }
+
+    public class DirectorCard
+    {
+        public SpawnCard spawnCard;
+
+        public int cost => spawnCard.directorCreditCost;
+    }
+
+    // The stage's monster pool, made from the stand-in content's stage monsters.
+    public class ClassicStageInfo : MonoBehaviour
+    {
+        public static ClassicStageInfo instance { get; private set; }
+
+        public WeightedSelection<DirectorCard> monsterSelection;
+
+        private void Awake()
+        {
+            instance = this;
+            monsterSelection = new WeightedSelection<DirectorCard>();
+            foreach ((string body, int cost, bool walks) in GameContent.stageMonsters)
+            {
+                var card = ScriptableObject.CreateInstance<SpawnCard>();
+                card.name = "csc" + body.Replace("Body", "");
+                card.prefab = GameContent.MasterPrefab(BodyCatalog.FindBodyPrefab(body), false);
+                card.directorCreditCost = cost;
+                card.nodeGraphType = walks ? MapNodeGroup.GraphType.Ground : MapNodeGroup.GraphType.Air;
+                monsterSelection.AddChoice(new DirectorCard { spawnCard = card }, 1f);
+            }
+        }
+    }
+
+    public class CombatDirector : MonoBehaviour
+    {
+        public const float baseEliteCostMultiplier = 6f;
+
+        public static EliteTierDef[] eliteTiers;
+
+        private static readonly List<CombatDirector> instances = new List<CombatDirector>();
+
+        public class EliteTierDef
+        {
+            public float costMultiplier;
+            public EliteDef[] eliteTypes;
+        }
+
+        // Credits earned over time.
+        public class DirectorMoneyWave
+        {
+            public float creditsPerSecond = 2f;
+
+            public float Update(float deltaTime, float difficultyCoefficient) => On.RoR2.CombatDirector.DirectorMoneyWave.update.Chain<On.RoR2.CombatDirector.DirectorMoneyWave.orig_Update>((self, time, difficulty) => self.creditsPerSecond * time * difficulty, (hook, next) => (self, time, difficulty) => hook(next, self, time, difficulty))(this, deltaTime, difficultyCoefficient);
+        }
+
+        public float monsterCredit;
+        private readonly DirectorMoneyWave moneyWave = new DirectorMoneyWave();
+        private DirectorCard nextCard;
+        private DirectorCard bossCard;
+
+        public static List<CombatDirector> instancesList => instances;
+
+        private void OnEnable() => instances.Add(this);
+
+        private void OnDisable() => instances.Remove(this);
+
+        // The card drawn from the pool is spawned once the credits pay for it, and the next one
+        // is drawn then; a boss card goes first.
+        private void FixedUpdate()
+        {
+            monsterCredit += moneyWave.Update(Time.fixedDeltaTime, 1f);
+            WeightedSelection<DirectorCard> pool = ClassicStageInfo.instance ? ClassicStageInfo.instance.monsterSelection : null;
+            nextCard ??= pool != null && pool.Count > 0 ? pool.Evaluate(Random.value) : null;
+            DirectorCard card = bossCard ?? nextCard;
+            CharacterBody player = PlayerCharacterMasterController.instances.Select(p => p.master.GetBody()).FirstOrDefault(body => body && body.healthComponent.alive);
+            if (card == null || monsterCredit < card.cost || !player)
+            {
+                return;
+            }
+            monsterCredit -= card.cost;
+            var master = Instantiate(card.spawnCard.prefab).GetComponent<CharacterMaster>();
+            Vector3 offset = Quaternion.AngleAxis(Random.Range(0f, 360f), Vector3.up) * Vector3.forward * Random.Range(10f, 20f);
+            master.SpawnBody(player.transform.position + offset, Quaternion.identity).isBoss = card == bossCard;
+            if (card == bossCard)
+            {
+                bossCard = null;
+            }
+            else
+            {
+                nextCard = null;
+            }
+        }
+
+        public void SetNextSpawnAsBoss() => On.RoR2.CombatDirector.setNextSpawnAsBoss.Chain<On.RoR2.CombatDirector.orig_SetNextSpawnAsBoss>(self => self.bossCard = ClassicStageInfo.instance.monsterSelection.Evaluate(Random.value), (hook, next) => self => hook(next, self))(this);
+    }
+}
+
+namespace RoR2.Navigation
+{
+    public static class MapNodeGroup
+    {
+        public enum GraphType
+        {
+            Ground,
+            Air
+        }
+    }
+}
