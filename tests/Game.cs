@@ -21,18 +21,21 @@ namespace RandomEvents.Tests
 
         public string ConfigPath => Path.Combine(ConfigFolder, "RandomEvents.cfg");
 
-        public Game Start(int players = 2, string config = null)
+        // With names the stand-in plug-ins of those mods are loaded too.
+        public Game Start(int players = 2, string config = null, params string[] with)
         {
             if (config != null)
             {
                 Directory.CreateDirectory(ConfigFolder);
                 File.WriteAllText(ConfigPath, config);
             }
-            Host = new Host(players, 0, ConfigFolder, Output.Add);
+            // The plug-in remembers whether ShareSuite is loaded, which a new process would not.
+            typeof(ModCompatibilityShareSuite).GetField("_enabled", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+            Host = new Host(players, 0, ConfigFolder, Output.Add, with);
             return this;
         }
 
-        public static Game Started(int players = 2, string config = null) => new Game().Start(players, config);
+        public static Game Started(int players = 2, string config = null, params string[] with) => new Game().Start(players, config, with);
 
         public RandomEvents Plugin => RandomEvents.instance;
 

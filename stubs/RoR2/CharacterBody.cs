@@ -1,6 +1,7 @@
 // Stand-in for the game's CharacterBody: a character's stats, recalculated from its base values
-// when marked dirty (through the RecalculateStats hook), its buff counts, and the parts it is made
-// of. Start announces it through onBodyStartGlobal.
+// when marked dirty (through the RecalculateStats hook; BoostHp raises and curse stacks lower the
+// maximum health), its buff counts (timed ones go when due), and the parts it is made of. Start
+// announces it through onBodyStartGlobal.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

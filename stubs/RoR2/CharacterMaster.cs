@@ -1,6 +1,7 @@
-// Stand-in for the game's masters: a CharacterMaster owns a team, an inventory and the body it
-// spawns from its body prefab; a player's master also has a PlayerCharacterMasterController.
-// A monster's master goes when its body dies; a player's stays.
+// Stand-in for the game's masters: a CharacterMaster owns a team, an inventory (permanent and
+// temporary item stacks, and an equipment) and the body it spawns from its body prefab; a
+// player's master also has a PlayerCharacterMasterController, a monster's an AI. A monster's
+// master goes when its body dies; a player's stays.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

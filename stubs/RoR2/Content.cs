@@ -1,6 +1,8 @@
-// Stand-in for the game's content: a def for every item, buff and equipment of the content
-// classes the mod names, made by GameContent.Load and listed in the catalogues, plus the body and
-// master prefabs (blank placeholders with the parts a character needs).
+// Stand-in for the game's content: a def for every item, buff, equipment, elite and expansion of
+// the content classes the mod names, made by GameContent.Load and listed in the catalogues (an
+// elite brings its aspect equipment and buff, an item its pickup; a few items have a chest tier),
+// plus the body and master prefabs (blank placeholders with the parts a character needs) and the
+// stage's monsters.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,6 @@
 // Stand-in for the game's effects and the odds and ends around them. Effects are a renderer's
-// job, so SpawnEffect shows nothing here; InstanceTracker lists the live components of a kind.
+// job, so SpawnEffect and the item-taken orb show nothing here, and orbs arrive at once;
+// InstanceTracker lists the live components of a kind; projectile parts hold their settings.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;

@@ -1,6 +1,6 @@
 // Stand-in for the game's health and damage: HealthComponent takes damage (barrier, then shield,
-// then health), heals, and kills its body at zero; GlobalEventManager tells the listeners of each
-// hit and each death.
+// then health, through the TakeDamage hook), heals, pushes its body, and kills it at zero;
+// GlobalEventManager tells the listeners of each hit, each death and each landing.
 using System;
 using UnityEngine;
 

@@ -1,6 +1,7 @@
-// Stand-in for the game's run: the Run and its Stage (each the one instance while it exists),
-// RoR2Application's update events, and the teleporter whose holdout zone charges while a living
-// player stands in it.
+// Stand-in for the game's run: the Run (its items, expansions and chest tiers) and its Stage (each
+// the one instance while it exists), the Simulacrum's run, RoR2Application's update events and
+// random numbers, and the teleporter whose holdout zone charges while a living player stands in
+// it, and whose start asks the combat directors for a boss.
 using System;
 using System.Collections.Generic;
 using System.Linq;
