@@ -11,7 +11,7 @@ namespace Example
         {
             int players = 2;
             int seed = 0;
-            string[] with = new string[0];
+            string[] with = null;
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
                 switch (args[i])
@@ -26,7 +26,7 @@ namespace Example
                         with = args[i + 1].Split(',');
                         break;
                     default:
-                        System.Console.Error.WriteLine($"Unknown option {args[i]}. Options: --players N, --seed N, --with Mod,Mod.");
+                        System.Console.Error.WriteLine($"Unknown option {args[i]}. Options: --players N, --seed N, --with DebugToolkit,InLobbyConfig,ShareSuite.");
                         return 1;
                 }
             }

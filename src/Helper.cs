@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using RoR2;
 using UnityEngine;
+using UnityEngine.Networking;
 
 namespace RandomEvents
 {
@@ -20,16 +21,34 @@ namespace RandomEvents
         // The mod's own world-hazard damage, which has no attacker: it ignores armor and block.
         public static readonly DamageTypeCombo HazardDamageType = DamageType.BypassArmor | DamageType.BypassBlock;
 
-        // Players and the bodies on their team.
-        public static bool IsPlayersSide(CharacterBody body)
-        {
-            return body.isPlayerControlled || body.teamComponent.teamIndex == TeamIndex.Player;
-        }
-
-        // A boss is alive.
+        // A boss of a boss fight is alive.
         public static bool IsBossFight()
         {
-            return CharacterBody.readOnlyInstancesList.Any(body => body && body.isBoss && body.healthComponent.alive);
+            return CharacterMaster.readOnlyInstancesList.Any(master => master.isBoss && master.GetBody() && master.GetBody().healthComponent.alive);
+        }
+
+        // Players, and the minions and allies of a player, whatever team they are on now.
+        public static bool IsPlayersSide(CharacterBody body)
+        {
+            CharacterMaster owner = body.master;
+            while (owner && owner.minionOwnership.ownerMaster)
+            {
+                owner = owner.minionOwnership.ownerMaster;
+            }
+            return body.teamComponent.teamIndex == TeamIndex.Player || (owner && owner.playerCharacterMasterController);
+        }
+
+        // Only a prefab that the clients know can be spawned on the server and reach them.
+        public static bool CanSpawnOnClients(GameObject prefab)
+        {
+            return prefab.GetComponent<NetworkIdentity>() != null;
+        }
+
+        // A Void Fields cell is a holdout zone of the arena's mission, while it charges.
+        public static bool TryGetVoidFieldsCell(out HoldoutZoneController cell)
+        {
+            cell = ArenaMissionController.instance ? ArenaMissionController.instance.GetComponent<HoldoutZoneController>() : null;
+            return cell && cell.enabled;
         }
 
         // A spot on the ground between min and max metres from the position, or null when the
@@ -45,6 +64,13 @@ namespace RandomEvents
         public static float ItemScale(Inventory inventory)
         {
             return 1f + (inventory.GetItemCountEffective(DLC4Content.Items.BoostCharacterScale) - inventory.GetItemCountEffective(DLC4Content.Items.ReduceCharacterScale)) / 100f;
+        }
+
+        // The shrink items to add so that the items' size comes down to the target, none when it
+        // is already there or below.
+        public static int ShrinkStacks(Inventory inventory, float targetScale)
+        {
+            return Mathf.Max(0, Mathf.RoundToInt((ItemScale(inventory) - targetScale) * 100f));
         }
     }
 }

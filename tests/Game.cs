@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Example;
 using RandomEvents;
 using UnityEngine;
@@ -21,16 +22,16 @@ namespace RandomEvents.Tests
 
         public string ConfigPath => Path.Combine(ConfigFolder, "RandomEvents.cfg");
 
-        // With names the stand-in plug-ins of those mods are loaded too.
         public Game Start(int players = 2, string config = null, params string[] with)
         {
+            // The plug-in looks for InLobbyConfig and ShareSuite once a process; each test is a start of its own.
+            typeof(ModCompatibilityInLobbyConfig).GetField("_enabled", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            typeof(ModCompatibilityShareSuite).GetField("_enabled", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             if (config != null)
             {
                 Directory.CreateDirectory(ConfigFolder);
                 File.WriteAllText(ConfigPath, config);
             }
-            // The plug-in remembers whether ShareSuite is loaded, which a new process would not.
-            typeof(ModCompatibilityShareSuite).GetField("_enabled", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
             Host = new Host(players, 0, ConfigFolder, Output.Add, with);
             return this;
         }

@@ -87,10 +87,11 @@ namespace RandomEvents.Tests
             CharacterBody late = game.Host.Spawn("LemurianBody").Single();
             Assert.All(new[] { beetle, late }, monster => Assert.NotNull(EliteCatalog.GetEliteDefFromEquipmentIndex(monster.inventory.currentEquipmentIndex)));
             Assert.Equal(1, Count(player, RoR2Content.Items.HeadHunter));
-            // 52 steps at 2 credits a second, three quarters of it.
-            game.Run("director");
+            // 51 steps at a credit a second, three quarters of it.
+            CombatDirector director = Object.FindObjectsOfType<CombatDirector>().Single();
+            float credits = director.monsterCredit;
             game.Run("wait 1");
-            Assert.InRange(Object.FindObjectsOfType<CombatDirector>().Single().monsterCredit, 1.5f, 1.6f);
+            Assert.Equal(0.765f, director.monsterCredit - credits, 3);
             game.Run("stop_event EliteSurge");
             Assert.Equal(0, Count(player, RoR2Content.Items.HeadHunter));
         }
@@ -201,12 +202,16 @@ namespace RandomEvents.Tests
         [Fact]
         public void SafeItemsLeaveOutTheUnsafeItemsWhateverTheirCase()
         {
-            using Game game = Game.Started(config: "[Main]\nUnsafe Items = feather, BARRIERONKILL,,FragileDamageBonus,KnockBackHitEnemies\n");
+            using Game game = Game.Started();
+            List<string> safe = SafeItems.Get().Select(item => ItemCatalog.GetItemDef(item).name).ToList();
+            string kept = safe.Last();
+            string others = string.Join(",", safe.Where(name => name != kept).Select((name, i) => i % 2 == 0 ? name.ToUpperInvariant() : $" {name} "));
+            game.Start(config: $"[Main]\nUnsafe Items = {others},,\n");
             game.Run("start_event ItemRush");
             game.Run("wait 5");
             Assert.NotEmpty(Pickups());
-            Assert.All(Pickups(), pickup => Assert.Equal("HeadHunter", PickupItem(pickup)));
-            game.Start(config: "[Main]\nUnsafe Items = feather,BarrierOnKill,FragileDamageBonus,KnockBackHitEnemies,HeadHunter\n");
+            Assert.All(Pickups(), pickup => Assert.Equal(kept, PickupItem(pickup)));
+            game.Start(config: $"[Main]\nUnsafe Items = {others},{kept.ToLowerInvariant()}\n");
             game.Run("start_event ItemRush");
             Assert.True(game.Said("ItemRush cannot start: it needs: At least one item is not in the setting Unsafe Items.."));
         }
@@ -215,7 +220,7 @@ namespace RandomEvents.Tests
         public void ConditionsRefuseWithoutTheExpansionOrTheMonsters()
         {
             using Game game = Game.Started();
-            Run.instance.disabledExpansions.Add(DLC4Content.DLC4);
+            Run.instance.enabledExpansions.Remove(DLC4Content.DLC4);
             game.Run("start_event CursedSpoils");
             game.Run("start_event Ossification");
             Assert.True(game.Said("CursedSpoils cannot start: it needs: Hallowed Concepts is enabled.."));
@@ -246,8 +251,8 @@ namespace RandomEvents.Tests
             Assert.Equal(new[] { "cscBeetle" }, Pool());
             game.Run("director");
             game.Run("teleporter");
-            game.Run("wait 6");
-            CharacterBody boss = Assert.Single(game.Host.Bodies, body => body.isBoss);
+            game.Run("wait 10");
+            CharacterBody boss = Assert.Single(game.Host.Bodies, body => body.master.isBoss);
             Assert.Equal("WispBody", BodyCatalog.GetBodyName(boss.bodyIndex));
             Assert.Equal(new[] { "cscBeetle" }, Pool());
         }

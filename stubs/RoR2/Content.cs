@@ -1,11 +1,12 @@
-// Stand-in for the game's content: a def for every item, buff, equipment, elite and expansion of
-// the content classes the mod names, made by GameContent.Load and listed in the catalogues (an
-// elite brings its aspect equipment and buff, an item its pickup; a few items have a chest tier),
-// plus the body and master prefabs (blank placeholders with the parts a character needs) and the
-// stage's monsters.
+// Stand-in for the game's content: a def for every item, buff, equipment and elite of the content
+// classes the mod names, made by GameContent.Load and listed in the catalogues (items take
+// placeholder tiers in turn, and each has its pickup; an elite brings its aspect equipment and
+// buff), plus the body and master prefabs (blank placeholders with the parts a character needs),
+// a survivor for each body the players may take, and the stage's monsters.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using RoR2.ExpansionManagement;
 using System.Reflection;
 using UnityEngine;
 
@@ -31,14 +32,22 @@ namespace RoR2
         Tier1,
         Tier2,
         Tier3,
+        Boss,
         NoTier,
-        AssignedAtRuntime,
-        FoodTier
+        VoidTier1,
+        VoidTier2,
+        VoidTier3,
+        VoidBoss,
+        FoodTier,
+        AssignedAtRuntime
     }
 
     public enum ItemTag
     {
-        Any,
+        AIBlacklist,
+        InteractableRelated,
+        OnStageBeginEffect,
+        WorldUnique,
         OnKillEffect
     }
 
@@ -46,11 +55,27 @@ namespace RoR2
     {
         public ItemIndex itemIndex = ItemIndex.None;
         public ItemTier tier = ItemTier.NoTier;
-        public bool hidden;
         public ItemTag[] tags = new ItemTag[0];
+        public bool hidden;
         public ExpansionDef requiredExpansion;
 
-        public bool ContainsTag(ItemTag tag) => Array.IndexOf(tags, tag) >= 0;
+        public bool DoesNotContainTag(ItemTag tag) => !tags.Contains(tag);
+
+        public bool ContainsTag(ItemTag tag) => tags.Contains(tag);
+    }
+
+    // How a tier's items are picked up; the stand-in's tiers all use the plain way.
+    public class ItemTierDef : ScriptableObject
+    {
+        public enum PickupRules
+        {
+            Default,
+            ConfirmFirst
+        }
+
+        public ItemTier tier;
+        public bool canRestack = true;
+        public PickupRules pickupRules;
     }
 
     public class BuffDef : ScriptableObject
@@ -72,30 +97,6 @@ namespace RoR2
         public bool IsAvailable() => true;
     }
 
-    public class ExpansionDef : ScriptableObject
-    {
-    }
-
-    // How a tier's items are picked up; the stand-in's tiers all use the plain way.
-    public class ItemTierDef : ScriptableObject
-    {
-        public enum PickupRules
-        {
-            Default,
-            ConfirmFirst
-        }
-
-        public ItemTier tier;
-        public PickupRules pickupRules;
-    }
-
-    public static class ItemTierCatalog
-    {
-        internal static readonly List<ItemTierDef> itemTierDefs = new List<ItemTierDef>();
-
-        public static ItemTierDef GetItemTierDef(ItemTier tier) => itemTierDefs.Find(def => def.tier == tier);
-    }
-
     public static class EliteCatalog
     {
         internal static readonly List<EliteDef> eliteDefs = new List<EliteDef>();
@@ -107,9 +108,22 @@ namespace RoR2
     {
         public static class Items
         {
-            public static ItemDef Feather;
-            public static ItemDef HeadHunter;
             public static ItemDef BoostHp;
+            public static ItemDef CutHp;
+            public static ItemDef Feather;
+            public static ItemDef Missile;
+            public static ItemDef StickyBomb;
+            public static ItemDef BleedOnHit;
+            public static ItemDef ChainLightning;
+            public static ItemDef BeetleGland;
+            public static ItemDef EquipmentMagazine;
+            public static ItemDef RoboBallBuddy;
+            public static ItemDef CaptainDefenseMatrix;
+            public static ItemDef LunarPrimaryReplacement;
+            public static ItemDef LunarSecondaryReplacement;
+            public static ItemDef LunarUtilityReplacement;
+            public static ItemDef LunarSpecialReplacement;
+            public static ItemDef HeadHunter;
             public static ItemDef BarrierOnKill;
         }
 
@@ -118,8 +132,9 @@ namespace RoR2
             public static BuffDef Slow50;
             public static BuffDef Slow60;
             public static BuffDef Slow80;
-            public static BuffDef PermanentCurse;
             public static BuffDef OnFire;
+            public static BuffDef EngiShield;
+            public static BuffDef PermanentCurse;
         }
 
         public static class Elites
@@ -132,6 +147,7 @@ namespace RoR2
     {
         public static class Items
         {
+            public static ItemDef LunarSun;
             public static ItemDef FragileDamageBonus;
         }
 
@@ -150,7 +166,27 @@ namespace RoR2
     {
         public static class Items
         {
+            public static ItemDef ExtraStatsOnLevelUp;
             public static ItemDef KnockBackHitEnemies;
+        }
+
+        public static class Buffs
+        {
+            public static BuffDef BeadArmor;
+        }
+    }
+
+    public static class DLC3Content
+    {
+        public static class Items
+        {
+            public static ItemDef ExtraEquipment;
+        }
+
+        public static class Buffs
+        {
+            public static BuffDef SolusWingInvulnerability;
+            public static BuffDef Slow10Stacking;
         }
     }
 
@@ -162,10 +198,18 @@ namespace RoR2
         {
             public static ItemDef BoostCharacterScale;
             public static ItemDef ReduceCharacterScale;
+            public static ItemDef VengefulSpirit;
+            public static ItemDef VengefulSpiritRageMode;
             public static ItemDef RechargeableJump;
             public static ItemDef KnockBackHitEnemiesNoCooldown;
             public static ItemDef BarrierEnemiesOnKill;
             public static ItemDef RoamingItemDisable;
+        }
+
+        public static class Buffs
+        {
+            public static BuffDef TeamInvisibility;
+            public static BuffDef MinorArmorBuff;
         }
     }
 
@@ -175,7 +219,20 @@ namespace RoR2
 
         public static IEnumerable<ItemDef> allItemDefs => itemDefs;
 
+        public static int itemCount => itemDefs.Count;
+
         public static ItemDef GetItemDef(ItemIndex index) => index >= 0 && (int)index < itemDefs.Count ? itemDefs[(int)index] : null;
+
+        public static ItemIndex FindItemIndex(string itemName) => (ItemIndex)itemDefs.FindIndex(item => item.name == itemName);
+    }
+
+    public static class ItemTierCatalog
+    {
+        internal static readonly List<ItemTierDef> itemTierDefs = new List<ItemTierDef>();
+
+        public static IEnumerable<ItemTierDef> allItemTierDefs => itemTierDefs;
+
+        public static ItemTierDef GetItemTierDef(ItemTier tier) => itemTierDefs.Find(def => def.tier == tier);
     }
 
     public static class BuffCatalog
@@ -210,6 +267,14 @@ namespace RoR2
         public static BodyIndex FindBodyIndex(string bodyName) => (BodyIndex)bodyPrefabs.FindIndex(prefab => prefab.name == bodyName);
 
         public static GameObject FindBodyPrefab(string bodyName) => GetBodyPrefab(FindBodyIndex(bodyName));
+
+        public static BodyIndex FindBodyIndex(GameObject bodyPrefab) => bodyPrefab && bodyPrefab.TryGetComponent(out CharacterBody body) ? body.bodyIndex : BodyIndex.None;
+    }
+
+    // Loads the game's resources by their old paths, as Addressables does by key.
+    public static class LegacyResourcesAPI
+    {
+        public static T Load<T>(string path) => UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<T>(path).WaitForCompletion();
     }
 
     public static class GameContent
@@ -232,14 +297,19 @@ namespace RoR2
 
         private static readonly Dictionary<(string, GameObject), GameObject> masterPrefabs = new Dictionary<(string, GameObject), GameObject>();
 
-        private static readonly Type[] holders = { typeof(RoR2Content), typeof(DLC1Content), typeof(DLC2Content), typeof(DLC4Content) };
+        // Bodies of the golem and the beetle queen hull; the others have the human hull.
+        private static readonly string[] golemHullBodies = { "BeetleGuardBody", "LemurianBruiserBody", "GolemBody", "LunarGolemBody", "ClayBruiserBody", "NullifierBody", "GreaterWispBody" };
+        private static readonly string[] queenHullBodies = { "BeetleQueen2Body", "TitanBody", "VagrantBody", "ImpBossBody", "ClayBossBody", "VoidMegaCrabBody", "RoboBallBossBody", "SuperRoboBallBossBody", "MegaConstructBody" };
+        private static readonly string[] flyingBodies = { "WispBody", "GreaterWispBody", "LunarWispBody", "JellyfishBody", "VagrantBody", "RoboBallMiniBody", "RoboBallBossBody", "SuperRoboBallBossBody" };
 
-        // The items that drop from chests, by tier; the others have no tier.
-        private static readonly Dictionary<string, ItemTier> itemTiers = new Dictionary<string, ItemTier>
-        {
-            ["Feather"] = ItemTier.Tier1, ["BarrierOnKill"] = ItemTier.Tier1, ["FragileDamageBonus"] = ItemTier.Tier1,
-            ["KnockBackHitEnemies"] = ItemTier.Tier2, ["HeadHunter"] = ItemTier.Tier3
-        };
+        private static readonly Type[] holders = { typeof(RoR2Content), typeof(DLC1Content), typeof(DLC2Content), typeof(DLC3Content), typeof(DLC4Content) };
+
+        // The expansions the content holders name; a run enables them all.
+        internal static readonly List<ExpansionDef> expansionDefs = new List<ExpansionDef>();
+
+        // The stand-in knows no item's real tier: the items take these tiers in turn, in the
+        // order they are made.
+        private static readonly ItemTier[] placeholderTiers = { ItemTier.Tier1, ItemTier.Tier2, ItemTier.Tier3, ItemTier.Boss };
 
         // The stage's monsters: body, director cost, and whether it walks (else it flies).
         internal static readonly (string body, int cost, bool walks)[] stageMonsters =
@@ -253,7 +323,7 @@ namespace RoR2
             {
                 return;
             }
-            foreach (FieldInfo field in holders.Concat(holders.SelectMany(holder => holder.GetNestedTypes())).SelectMany(type => type.GetFields(BindingFlags.Public | BindingFlags.Static)))
+            foreach (FieldInfo field in holders.SelectMany(holder => holder.GetNestedTypes().Prepend(holder)).SelectMany(type => type.GetFields(BindingFlags.Public | BindingFlags.Static)))
             {
                 var def = (ScriptableObject)ScriptableObject.CreateInstance(field.FieldType);
                 def.name = field.Name;
@@ -261,7 +331,7 @@ namespace RoR2
                 {
                     case ItemDef item:
                         item.itemIndex = (ItemIndex)ItemCatalog.itemDefs.Count;
-                        item.tier = itemTiers.TryGetValue(item.name, out ItemTier tier) ? tier : ItemTier.NoTier;
+                        item.tier = placeholderTiers[ItemCatalog.itemDefs.Count % placeholderTiers.Length];
                         ItemCatalog.itemDefs.Add(item);
                         PickupCatalog.pickupDefs.Add(new PickupDef { pickupIndex = new PickupIndex(PickupCatalog.pickupDefs.Count), itemIndex = item.itemIndex });
                         break;
@@ -272,6 +342,9 @@ namespace RoR2
                     case EquipmentDef equipment:
                         equipment.equipmentIndex = (EquipmentIndex)EquipmentCatalog.equipmentDefs.Count;
                         EquipmentCatalog.equipmentDefs.Add(equipment);
+                        break;
+                    case ExpansionDef expansion:
+                        expansionDefs.Add(expansion);
                         break;
                     case EliteDef elite:
                         elite.eliteEquipmentDef = AddDef<EquipmentDef>("Affix" + field.Name);
@@ -285,16 +358,21 @@ namespace RoR2
                 }
                 field.SetValue(null, def);
             }
-            foreach (ItemTier tier in new[] { ItemTier.Tier1, ItemTier.Tier2, ItemTier.Tier3 })
+            CombatDirector.eliteTiers = new[] { new CombatDirector.EliteTierDef { costMultiplier = CombatDirector.baseEliteCostMultiplier, eliteTypes = EliteCatalog.eliteDefs.ToArray() } };
+            UnityEngine.AddressableAssets.Addressables.prefabBuilders.Add(AddPrefabParts);
+            foreach (ItemTier tier in placeholderTiers)
             {
-                ItemTierDef tierDef = AddDef<ItemTierDef>(tier.ToString());
+                ItemTierDef tierDef = ScriptableObject.CreateInstance<ItemTierDef>();
                 tierDef.tier = tier;
                 ItemTierCatalog.itemTierDefs.Add(tierDef);
             }
-            CombatDirector.eliteTiers = new[] { new CombatDirector.EliteTierDef { costMultiplier = CombatDirector.baseEliteCostMultiplier, eliteTypes = EliteCatalog.eliteDefs.ToArray() } };
             foreach (string bodyName in survivorBodies.Concat(otherBodies))
             {
                 BodyCatalog.bodyPrefabs.Add(MakeBodyPrefab(bodyName, (BodyIndex)BodyCatalog.bodyPrefabs.Count));
+            }
+            foreach (string bodyName in survivorBodies)
+            {
+                SurvivorCatalog.survivorDefs.Add(new SurvivorDef { bodyPrefab = BodyCatalog.FindBodyPrefab(bodyName) });
             }
         }
 
@@ -310,11 +388,13 @@ namespace RoR2
             GameObject prefab = GameObject.CreatePrefab(bodyName);
             var body = prefab.AddComponent<CharacterBody>();
             body.bodyIndex = index;
+            body.baseNameToken = bodyName;
             var health = prefab.AddComponent<HealthComponent>();
             prefab.AddComponent<TeamComponent>();
             prefab.AddComponent<EquipmentSlot>();
-            prefab.AddComponent<CharacterMotor>();
+            prefab.AddComponent<CharacterMotor>().isFlying = flyingBodies.Contains(bodyName);
             prefab.AddComponent<InputBankTest>();
+            body.hullClassification = golemHullBodies.Contains(bodyName) ? HullClassification.Golem : queenHullBodies.Contains(bodyName) ? HullClassification.BeetleQueen : HullClassification.Human;
             var skills = prefab.AddComponent<SkillLocator>();
             skills.primary = prefab.AddComponent<GenericSkill>();
             skills.secondary = prefab.AddComponent<GenericSkill>();
@@ -327,6 +407,29 @@ namespace RoR2
             return prefab;
         }
 
+        // The parts of the networked objects the mod loads by path: the Fuel Array and the Milky
+        // Chrysalis wings, each attached to a body; and a projectile's controller.
+        private static void AddPrefabParts(GameObject prefab)
+        {
+            if (prefab.name.Contains("Projectile"))
+            {
+                prefab.AddComponent<Projectile.ProjectileController>();
+            }
+            switch (prefab.name)
+            {
+                case "QuestVolatileBatteryAttachment":
+                    prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
+                    prefab.AddComponent<NetworkedBodyAttachment>();
+                    prefab.AddComponent<EntityStateMachine>().initialStateType = typeof(EntityStates.QuestVolatileBattery.Monitor);
+                    break;
+                case "JetpackController":
+                    prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
+                    prefab.AddComponent<NetworkedBodyAttachment>();
+                    prefab.AddComponent<JetpackController>();
+                    break;
+            }
+        }
+
         // The master a body is spawned from: monsters and allies get one each, players share the
         // player master with its controller.
         public static GameObject MasterPrefab(GameObject bodyPrefab, bool player)
@@ -337,11 +440,15 @@ namespace RoR2
                 return existing;
             }
             GameObject prefab = masterPrefabs[(masterName, bodyPrefab)] = GameObject.CreatePrefab(masterName);
-            prefab.AddComponent<CharacterMaster>().bodyPrefab = bodyPrefab;
+            var master = prefab.AddComponent<CharacterMaster>();
+            master.bodyPrefab = bodyPrefab;
+            master.masterIndex = (MasterCatalog.MasterIndex)(masterPrefabs.Count - 1);
             prefab.AddComponent<Inventory>();
+            prefab.AddComponent<MinionOwnership>();
             if (player)
             {
                 prefab.AddComponent<PlayerCharacterMasterController>();
+                prefab.AddComponent<NetworkUser>();
             }
             else
             {

@@ -1,6 +1,8 @@
-// Stand-in for the game's effects and the odds and ends around them. Effects are a renderer's
-// job, so SpawnEffect and the item-taken orb show nothing here, and orbs arrive at once;
-// InstanceTracker lists the live components of a kind; projectile parts hold their settings.
+// Stand-in for the game's effects and the odds and ends around them. Effects and sounds are a
+// renderer's and a sound engine's job, so SpawnEffect and EmitSoundServer show nothing here;
+// InstanceTracker lists the live components of a kind. Projectiles carry their owner, team,
+// damage, velocity and the parts that steer them. The item-taken orb and the sun's burning are
+// left out too.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -12,8 +14,8 @@ namespace RoR2
         public Vector3 origin;
         public Quaternion rotation = Quaternion.identity;
         public float genericFloat;
-        public float scale = 1f;
         public HurtBox hurtBox;
+        public float scale = 1f;
 
         public void SetHurtBoxReference(HurtBox hurtBox) => this.hurtBox = hurtBox;
     }
@@ -25,12 +27,23 @@ namespace RoR2
         }
     }
 
+    public static class EntitySoundManager
+    {
+        public static void EmitSoundServer(Audio.NetworkSoundEventIndex soundIndex, GameObject gameObject)
+        {
+        }
+    }
+
+    public class TeamFilter : MonoBehaviour
+    {
+        public TeamIndex teamIndex = TeamIndex.None;
+    }
+
     public static class Util
     {
         public static Quaternion QuaternionSafeLookRotation(Vector3 forward) => forward == Vector3.zero ? Quaternion.identity : Quaternion.LookRotation(forward);
     }
 
-    // Visual item flights: an item-taken orb for an item that left or reached an inventory.
     public class PurchaseInteraction : MonoBehaviour
     {
         public static void CreateItemTakenOrb(Vector3 effectOrigin, GameObject targetObject, ItemIndex itemIndex)
@@ -45,18 +58,12 @@ namespace RoR2
         public int mask;
     }
 
-    public class TeamFilter : MonoBehaviour
-    {
-        public TeamIndex teamIndex;
-    }
-
     public class GenericOwnership : MonoBehaviour
     {
         public GameObject ownerObject;
     }
 
-    // A sun that burns the bodies it sees; the burning itself is a game rule left out here, so
-    // only the hooks of its server update act.
+    // A sun that burns the bodies it sees; only the hooks of its server update act here.
     public class GrandParentSunController : MonoBehaviour
     {
         public float cycleInterval = 1f;
@@ -95,6 +102,12 @@ namespace RoR2.Projectile
     {
         public GameObject owner;
         public bool cannotBeDeleted;
+
+        public GameObject Networkowner
+        {
+            get => owner;
+            set => owner = value;
+        }
     }
 
     public class ProjectileDamage : MonoBehaviour
@@ -114,31 +127,46 @@ namespace RoR2.Projectile
     public class OilController : MonoBehaviour
     {
     }
+
+    public class ProjectileTargetComponent : MonoBehaviour
+    {
+        public Transform target;
+    }
+
+    public class MissileController : MonoBehaviour
+    {
+    }
+
+    public class ProjectileSteerTowardTarget : MonoBehaviour
+    {
+    }
+
+    public class ProjectileDirectionalTargetFinder : MonoBehaviour
+    {
+    }
+
+    public class ProjectileSphereTargetFinder : MonoBehaviour
+    {
+    }
+
+    public class ProjectileWightSphereTargetFinder : MonoBehaviour
+    {
+    }
+
+    public class ProjectileColliderTargetFinder : MonoBehaviour
+    {
+    }
 }
 
-namespace RoR2.Orbs
+namespace RoR2.Audio
 {
-    // Orbs fly an effect to a target and then arrive; here they arrive at once.
-    public abstract class Orb
+    public enum NetworkSoundEventIndex
     {
-        public Vector3 origin;
-        public HurtBox target;
-
-        public abstract void OnArrival();
+        Invalid = -1
     }
 
-    public class ItemTransferOrb : Orb
+    public class NetworkSoundEventDef : ScriptableObject
     {
-        public ItemIndex itemIndex;
-        public System.Action<ItemTransferOrb> onArrival;
-
-        public override void OnArrival() => onArrival?.Invoke(this);
-    }
-
-    public class OrbManager
-    {
-        public static OrbManager instance { get; } = new OrbManager();
-
-        public void AddOrb(Orb orb) => orb.OnArrival();
+        public NetworkSoundEventIndex index = NetworkSoundEventIndex.Invalid;
     }
 }

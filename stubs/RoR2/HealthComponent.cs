@@ -14,10 +14,11 @@ namespace RoR2
 
         public CharacterBody body { get; private set; }
         public float fullHealth => body.maxHealth;
-        public float fullShield => 0f;
+        public float fullShield => body.maxShield;
         public float combinedHealth => health + shield + barrier;
         public float fullCombinedHealth => fullHealth + fullShield;
         public bool alive => health > 0f;
+        public GameObject lastHitAttacker { get; private set; }
 
         public float Networkhealth
         {
@@ -25,7 +26,15 @@ namespace RoR2
             set => health = value;
         }
 
+        public float Networkshield
+        {
+            get => shield;
+            set => shield = value;
+        }
+
         private void Awake() => body = GetComponent<CharacterBody>();
+
+        public void RechargeShieldFull() => shield = fullShield;
 
         // Returns how much was healed; the dead and full health heal nothing.
         public float Heal(float amount, ProcChainMask procChainMask, bool nonRegen = true)
@@ -56,6 +65,7 @@ namespace RoR2
             {
                 return;
             }
+            lastHitAttacker = damageInfo.attacker;
             float remaining = damageInfo.damage;
             float fromBarrier = Mathf.Min(barrier, remaining);
             barrier -= fromBarrier;
@@ -164,6 +174,12 @@ namespace RoR2
 
         // A body has landed; the game's own landing rules are not rebuilt, so only hooks act.
         public void OnCharacterHitGroundServer(CharacterBody body, CharacterMotor.HitGroundInfo hitGroundInfo) => On.RoR2.GlobalEventManager.onCharacterHitGroundServer.Chain<On.RoR2.GlobalEventManager.orig_OnCharacterHitGroundServer>((self, b, info) => { }, (hook, next) => (self, b, info) => hook(next, self, b, info))(this, body, hitGroundInfo);
+
+        // Assets the game loads at start; the wisp soul is not among the stand-in's bodies.
+        public static class CommonAssets
+        {
+            public static CharacterMaster wispSoulMasterPrefabMasterComponent;
+        }
 
         public static event Action<DamageReport> onServerDamageDealt;
         public static event Action<DamageReport> onCharacterDeathGlobal;

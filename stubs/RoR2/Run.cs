@@ -1,10 +1,13 @@
-// Stand-in for the game's run: the Run (its items, expansions and chest tiers) and its Stage (each
-// the one instance while it exists), the Simulacrum's run, RoR2Application's update events and
-// random numbers, and the teleporter whose holdout zone charges while a living player stands in
-// it, and whose start asks the combat directors for a boss.
+// Stand-in for the game's run: the Run (with every expansion enabled and every item available)
+// and its Stage (each the one instance while it exists), the Simulacrum's run and its wave
+// credits, RoR2Application's update events and random generator, the teleporter whose holdout
+// zone charges while it is enabled and a living player stands in it (its start asks the combat
+// directors for a boss), and the Void Fields mission whose cells are such zones. Small chests drop
+// from the run's tiers, the commoner the likelier.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using RoR2.ExpansionManagement;
 using UnityEngine;
 
 namespace RoR2
@@ -21,7 +24,7 @@ namespace RoR2
         private void Update() => onUpdate?.Invoke();
     }
 
-    // The game's random number generator, drawing on the one seeded Random here.
+    // Draws from the program's one seeded generator.
     public class Xoroshiro128Plus
     {
         public float nextNormalizedFloat => UnityEngine.Random.value;
@@ -31,17 +34,19 @@ namespace RoR2
         public float RangeFloat(float min, float max) => UnityEngine.Random.Range(min, max);
     }
 
-    // Every item is available, and every expansion is enabled unless a test turns it off.
     public class Run : MonoBehaviour
     {
         public static Run instance { get; private set; }
 
         public float fixedTime;
-        public float ambientLevel = 1f;
-        public readonly HashSet<ExpansionDef> disabledExpansions = new HashSet<ExpansionDef>();
+        public float difficultyCoefficient = 1f;
+
+        public readonly HashSet<ExpansionDef> enabledExpansions = new HashSet<ExpansionDef>(GameContent.expansionDefs);
+
         public readonly HashSet<ItemIndex> availableItems = new HashSet<ItemIndex>();
 
-        // Small chests drop from these tiers, the commoner the likelier.
+        public float ambientLevel = 1f;
+
         public readonly WeightedSelection<List<PickupIndex>> smallChestDropTierSelector = new WeightedSelection<List<PickupIndex>>();
 
         private void Awake()
@@ -54,16 +59,23 @@ namespace RoR2
             }
         }
 
-        public bool IsExpansionEnabled(ExpansionDef expansionDef) => !disabledExpansions.Contains(expansionDef);
+        public bool IsExpansionEnabled(ExpansionDef expansionDef) => enabledExpansions.Contains(expansionDef);
 
         private void FixedUpdate() => fixedTime += Time.fixedDeltaTime;
     }
 
-    // The Simulacrum's run: waves of monsters paid from the wave's credits, around a safe ward.
+    // The Simulacrum's run.
     public class InfiniteTowerRun : Run
     {
         public InfiniteTowerWaveController waveController;
         public InfiniteTowerSafeWardController safeWardController;
+    }
+
+    public class InfiniteTowerSafeWardController : MonoBehaviour
+    {
+        public HoldoutZoneController holdoutZoneController;
+
+        public HoldoutZoneController safeZone => holdoutZoneController;
     }
 
     public class InfiniteTowerWaveController : MonoBehaviour
@@ -72,15 +84,11 @@ namespace RoR2
         public float creditsPerSecond;
     }
 
-    public class InfiniteTowerSafeWardController : MonoBehaviour
-    {
-        public HoldoutZoneController holdoutZoneController;
-        public HoldoutZoneController safeZone => holdoutZoneController;
-    }
-
     public class Stage : MonoBehaviour
     {
         public static Stage instance { get; private set; }
+
+        public bool completed;
 
         private void Awake() => instance = this;
     }
@@ -95,15 +103,36 @@ namespace RoR2
 
         public bool isCharged => holdoutZoneController.charge >= 1f;
 
+        // The stand-in's teleporter goes from idle straight to charging.
+        public bool isIdleToCharging => false;
+
+        private bool bossAsked;
+
         private void Awake()
         {
             instance = this;
             holdoutZoneController = GetComponent<HoldoutZoneController>();
-            foreach (CombatDirector director in CombatDirector.instancesList)
+        }
+
+        private void FixedUpdate()
+        {
+            if (isCharging && !bossAsked)
             {
-                director.SetNextSpawnAsBoss();
+                bossAsked = true;
+                foreach (CombatDirector director in CombatDirector.instancesList)
+                {
+                    director.SetNextSpawnAsBoss();
+                }
             }
         }
+    }
+
+    // Void Fields: its cells are holdout zones on the mission's object, charged one at a time.
+    public class ArenaMissionController : MonoBehaviour
+    {
+        public static ArenaMissionController instance { get; private set; }
+
+        private void Awake() => instance = this;
     }
 
     // Charges only while enabled, and only while a living player stands within its radius.

@@ -1,5 +1,6 @@
 // Stand-in for UNet's server side. The example is the server and hosts every player's client,
-// so the server is always active and a spawned object needs no sending.
+// so the server is always active and a spawned object needs no sending. A NetworkIdentity marks a
+// prefab that the clients know how to spawn.
 namespace UnityEngine.Networking
 {
     public static class NetworkServer
@@ -10,5 +11,9 @@ namespace UnityEngine.Networking
         public static void Spawn(GameObject obj)
         {
         }
+    }
+
+    public class NetworkIdentity : Component
+    {
     }
 }

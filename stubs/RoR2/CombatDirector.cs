@@ -1,7 +1,8 @@
 // Stand-in for the game's monster spawning: the stage's monster pool (ClassicStageInfo, a weighted
-// selection of director cards) and a CombatDirector that earns credits through its money wave and
-// spends them on cards drawn from that pool, spawning each monster near a living player. The
-// teleporter's start asks it for a boss, drawn from the pool at that moment.
+// selection of director cards) and the combat director. Each fixed update its money waves earn it
+// credits (through the DirectorMoneyWave.Update hook), a credit a second at difficulty 1; once it
+// spawns monsters, it spends them on the card drawn from the pool, spawning each monster near a
+// living player. The teleporter's start asks it for a boss, drawn from the pool at that moment.
 using System.Collections.Generic;
 using System.Linq;
 using RoR2.Navigation;
@@ -95,36 +96,42 @@ namespace RoR2
 
         private static readonly List<CombatDirector> instances = new List<CombatDirector>();
 
+        public float monsterCredit;
+        public DirectorMoneyWave[] moneyWaves = { new DirectorMoneyWave() };
+        // Off until the host lets the director spawn: it only earns credits.
+        public bool spawnsMonsters;
+        private DirectorCard nextCard;
+        private DirectorCard bossCard;
+
+        public static List<CombatDirector> instancesList => instances;
+
         public class EliteTierDef
         {
             public float costMultiplier;
             public EliteDef[] eliteTypes;
         }
 
-        // Credits earned over time.
-        public class DirectorMoneyWave
-        {
-            public float creditsPerSecond = 2f;
-
-            public float Update(float deltaTime, float difficultyCoefficient) => On.RoR2.CombatDirector.DirectorMoneyWave.update.Chain<On.RoR2.CombatDirector.DirectorMoneyWave.orig_Update>((self, time, difficulty) => self.creditsPerSecond * time * difficulty, (hook, next) => (self, time, difficulty) => hook(next, self, time, difficulty))(this, deltaTime, difficultyCoefficient);
-        }
-
-        public float monsterCredit;
-        private readonly DirectorMoneyWave moneyWave = new DirectorMoneyWave();
-        private DirectorCard nextCard;
-        private DirectorCard bossCard;
-
-        public static List<CombatDirector> instancesList => instances;
-
         private void OnEnable() => instances.Add(this);
 
         private void OnDisable() => instances.Remove(this);
 
-        // The card drawn from the pool is spawned once the credits pay for it, and the next one
-        // is drawn then; a boss card goes first.
         private void FixedUpdate()
         {
-            monsterCredit += moneyWave.Update(Time.fixedDeltaTime, 1f);
+            float difficulty = Run.instance ? Run.instance.difficultyCoefficient : 1f;
+            foreach (DirectorMoneyWave wave in moneyWaves)
+            {
+                monsterCredit += wave.Update(Time.fixedDeltaTime, difficulty);
+            }
+            if (spawnsMonsters)
+            {
+                Spend();
+            }
+        }
+
+        // The card drawn from the pool is spawned once the credits pay for it, and the next one
+        // is drawn then; a boss card goes first.
+        private void Spend()
+        {
             WeightedSelection<DirectorCard> pool = ClassicStageInfo.instance ? ClassicStageInfo.instance.monsterSelection : null;
             nextCard ??= pool != null && pool.Count > 0 ? pool.Evaluate(Random.value) : null;
             DirectorCard card = bossCard ?? nextCard;
@@ -135,8 +142,9 @@ namespace RoR2
             }
             monsterCredit -= card.cost;
             var master = Instantiate(card.spawnCard.prefab).GetComponent<CharacterMaster>();
+            master.isBoss = card == bossCard;
             Vector3 offset = Quaternion.AngleAxis(Random.Range(0f, 360f), Vector3.up) * Vector3.forward * Random.Range(10f, 20f);
-            master.SpawnBody(player.transform.position + offset, Quaternion.identity).isBoss = card == bossCard;
+            master.SpawnBody(player.transform.position + offset, Quaternion.identity);
             if (card == bossCard)
             {
                 bossCard = null;
@@ -148,6 +156,13 @@ namespace RoR2
         }
 
         public void SetNextSpawnAsBoss() => On.RoR2.CombatDirector.setNextSpawnAsBoss.Chain<On.RoR2.CombatDirector.orig_SetNextSpawnAsBoss>(self => self.bossCard = ClassicStageInfo.instance.monsterSelection.Evaluate(Random.value), (hook, next) => self => hook(next, self))(this);
+
+        public class DirectorMoneyWave
+        {
+            public float multiplier = 1f;
+
+            public float Update(float deltaTime, float difficultyCoefficient) => On.RoR2.CombatDirector.DirectorMoneyWave.update.Chain<On.RoR2.CombatDirector.DirectorMoneyWave.orig_Update>((self, time, difficulty) => time * self.multiplier * difficulty, (hook, next) => (self, time, difficulty) => hook(next, self, time, difficulty))(this, deltaTime, difficultyCoefficient);
+        }
     }
 }
 
