@@ -189,9 +189,8 @@ namespace RandomEvents.Tests
             player.inventory.GiveItemPermanent(item, 2);
             Assert.Equal(3, player.inventory.GetItemCountEffective(item));
             // A plain drop of another item, picked up during the event, is the player's to keep.
-            ItemDef otherDef = ItemCatalog.allItemDefs.First(def => def.itemIndex != item && def.tier == ItemTier.Tier1);
-            ItemIndex other = otherDef.itemIndex;
-            DropPlainly(otherDef, player.transform.position);
+            ItemDef other = ItemCatalog.allItemDefs.First(def => def.itemIndex != item && def.tier == ItemTier.Tier1);
+            DropPlainly(other, player.transform.position);
             game.Run("wait 1");
             Assert.Equal(1, player.inventory.GetItemCountEffective(other));
             game.Run("stop_event ItemRush");
