@@ -7,6 +7,7 @@ using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
 using RoR2;
+using RoR2.Projectile;
 using UnityEngine;
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
@@ -39,8 +40,9 @@ namespace Example
             }
             Chainloader.Start(others.Append(typeof(RandomEvents.RandomEvents)));
             new GameObject("Run").AddComponent<Run>().gameObject.AddComponent<TeamManager>();
-            GameObject stage = new GameObject("Stage");
+            var stage = new GameObject("Stage");
             stage.AddComponent<Stage>();
+            stage.AddComponent<ClassicStageInfo>();
             stage.AddComponent<CombatDirector>();
             stage.AddComponent<DirectorCore>();
             for (int i = 0; i < players; i++)
@@ -127,6 +129,9 @@ namespace Example
                 case "use":
                     CharacterBody user = Body(words[1]);
                     return user.equipmentSlot.ExecuteIfReady() ? $"{user.name} fired its equipment." : $"{user.name} has nothing to fire.";
+                case "director":
+                    Object.FindObjectsOfType<CombatDirector>().Single().spawnsMonsters = true;
+                    return "The combat director spends its credits on the monster pool.";
                 case "teleporter":
                     return StartTeleporter();
                 case "status":
@@ -193,6 +198,17 @@ namespace Example
             foreach (CombatDirector director in Object.FindObjectsOfType<CombatDirector>())
             {
                 lines.Add(FormattableString.Invariant($"combat director: {director.monsterCredit:0} credits"));
+            }
+            lines.Add("monster pool: " + string.Join(", ", Enumerable.Range(0, ClassicStageInfo.instance.monsterSelection.Count).Select(i => ClassicStageInfo.instance.monsterSelection.GetChoice(i).value.spawnCard.name)));
+            List<ProjectileController> projectiles = InstanceTracker.GetInstancesList<ProjectileController>();
+            if (projectiles.Count > 0)
+            {
+                lines.Add("projectiles: " + string.Join(", ", projectiles.GroupBy(projectile => projectile.name).Select(group => $"{group.Key} x{group.Count()}")));
+            }
+            List<GenericPickupController> pickups = InstanceTracker.GetInstancesList<GenericPickupController>();
+            if (pickups.Count > 0)
+            {
+                lines.Add("pickups: " + string.Join(", ", pickups.Select(pickup => FormattableString.Invariant($"{ItemCatalog.GetItemDef(PickupCatalog.GetPickupDef(pickup.pickup.pickupIndex).itemIndex).name} at {pickup.transform.position}"))));
             }
             if (TeleporterInteraction.instance)
             {

@@ -23,6 +23,9 @@ namespace RandomEvents
                 .ToList();
         }
 
+        // The mod's own world-hazard damage, which has no attacker: it ignores armor and block.
+        public static readonly DamageTypeCombo HazardDamageType = DamageType.BypassArmor | DamageType.BypassBlock;
+
         // A boss of a boss fight is alive.
         public static bool IsBossFight()
         {
@@ -53,8 +56,13 @@ namespace RandomEvents
             return cell && cell.enabled;
         }
 
-        // The events' own world damage: it has no attacker, and armor and blocks do not stop it.
-        public static DamageTypeCombo HazardDamageType => DamageType.BypassArmor | DamageType.BypassBlock;
+        // A spot on the ground between min and max metres from the position, or null when the
+        // floor below the spot tried is out of reach.
+        public static Vector3? FindGroundPositionNear(Vector3 position, float min, float max)
+        {
+            Vector3 offset = Quaternion.AngleAxis(Random.Range(0f, 360f), Vector3.up) * Vector3.forward * Random.Range(min, max);
+            return Physics.Raycast(position + offset + Vector3.up * 10f, Vector3.down, out RaycastHit hit, 30f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore) ? hit.point : null;
+        }
 
         // Damage from the world rather than from a character.
         public static bool IsHazard(DamageInfo damageInfo)
@@ -88,13 +96,6 @@ namespace RandomEvents
             center = zone ? zone.transform.position : Vector3.zero;
             radius = zone ? zone.currentRadius : 0f;
             return zone;
-        }
-
-        // A spot on the ground between min and max metres from the position, or null.
-        public static Vector3? FindGroundPositionNear(Vector3 position, float min, float max)
-        {
-            Vector3 offset = Quaternion.AngleAxis(Random.Range(0f, 360f), Vector3.up) * Vector3.forward * Random.Range(min, max);
-            return Physics.Raycast(position + offset + Vector3.up * 10f, Vector3.down, out RaycastHit hit, 50f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore) ? hit.point : (Vector3?)null;
         }
 
         // One spot per living player: in the held zone when there is one, else near the player.

@@ -50,6 +50,8 @@ namespace RandomEvents
                 m_events.Add(ev);
             }
             EventStatusLog.Hook();
+            EventLoot.Hook();
+            MonsterPool.Hook();
             Slowdown.Hook();
             HereticTransformation.Hook();
             ItemHandIn.Hook();

@@ -1,7 +1,9 @@
 // Stand-in for the game's CharacterBody: a character's stats, recalculated from its base values
 // when marked dirty (through the RecalculateStats hook), its buff counts and timed buffs, and the
 // parts it is made of (its motor among them). Start announces it through onBodyStartGlobal and to
-// its master.
+// its master. The
+// motor moves the body on a flat floor at y = 0: it falls, lands (telling GlobalEventManager), and
+// jumps when its InputBankTest asks, once more in the air for each Feather.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -20,6 +22,20 @@ namespace RoR2
 
         public static event Action<CharacterBody> onBodyStartGlobal;
 
+        [Flags]
+        public enum BodyFlags
+        {
+            None = 0,
+            IgnoreFallDamage = 1,
+            Mechanical = 2
+        }
+
+        // Prefabs that many bodies' effects share; blank placeholders here.
+        public static class CommonAssets
+        {
+            public static GameObject knockbackFinEffect;
+        }
+
         public BodyIndex bodyIndex = BodyIndex.None;
         public string baseNameToken = "";
         public float baseMaxHealth = 100f;
@@ -32,14 +48,8 @@ namespace RoR2
         public float critChance;
         public HurtBox mainHurtBox;
         public HullClassification hullClassification;
-        public bool isDrone;
         public BodyFlags bodyFlags;
-
-        [Flags]
-        public enum BodyFlags : uint
-        {
-            None = 0
-        }
+        public bool isDrone;
 
         private int[] buffs = new int[0];
         public BuffIndex[] activeBuffsList = new BuffIndex[0];
@@ -118,12 +128,14 @@ namespace RoR2
 
         public void RecalculateStats() => On.RoR2.CharacterBody.recalculateStats.Chain<On.RoR2.CharacterBody.orig_RecalculateStats>(RecalculateStatsFromBase, (hook, next) => self => hook(next, self))(this);
 
-        // Each FlatHealth adds 25 health, each BoostHp a tenth of the base health, and CutHp divides
-        // it by one more than its count; the shield buff adds as much shield as the body has
-        // health. Health and shield stay as they are unless the new maximum is lower.
+        // Each FlatHealth adds 25 health, each BoostHp a tenth of the base health, and CutHp
+        // divides it by one more than its count; the shield buff adds as much shield as the body
+        // has health. A higher maximum health adds its gain to a living body's health; health and
+        // shield stay as they are otherwise, unless the new maximum is lower.
         private static void RecalculateStatsFromBase(CharacterBody self)
         {
             self.statsDirty = false;
+            float oldMaxHealth = self.maxHealth;
             self.maxHealth = self.baseMaxHealth + self.levelMaxHealth * (self.level - 1f);
             self.damage = self.baseDamage + self.levelDamage * (self.level - 1f);
             self.moveSpeed = self.baseMoveSpeed;
@@ -134,6 +146,8 @@ namespace RoR2
             {
                 self.maxHealth += 25f * inventory.GetItemCountEffective(RoR2Content.Items.FlatHealth);
                 self.maxHealth *= (1f + inventory.GetItemCountEffective(RoR2Content.Items.BoostHp) / 10f) / (1f + inventory.GetItemCountEffective(RoR2Content.Items.CutHp));
+                // Each curse stack divides by one hundredth more.
+                self.maxHealth /= 1f + self.GetBuffCount(RoR2Content.Buffs.PermanentCurse) / 100f;
                 int scaleStacks = inventory.GetItemCountEffective(DLC4Content.Items.BoostCharacterScale) - inventory.GetItemCountEffective(DLC4Content.Items.ReduceCharacterScale);
                 self.currentScale = Mathf.Max(0f, 1f + scaleStacks / 100f);
             }
@@ -145,6 +159,10 @@ namespace RoR2
                 }
             }
             self.maxShield = self.HasBuff(RoR2Content.Buffs.EngiShield) ? self.maxHealth : 0f;
+            if (oldMaxHealth > 0f && self.maxHealth > oldMaxHealth && self.healthComponent.alive)
+            {
+                self.healthComponent.health += self.maxHealth - oldMaxHealth;
+            }
             self.healthComponent.health = Mathf.Min(self.healthComponent.health, self.maxHealth);
             self.healthComponent.shield = Mathf.Min(self.healthComponent.shield, self.maxShield);
         }
@@ -167,6 +185,10 @@ namespace RoR2
         }
 
         public void RemoveBuff(BuffDef buffDef) => SetBuffCount(buffDef.buffIndex, Math.Max(0, GetBuffCount(buffDef.buffIndex) - 1));
+
+        public void AddUnmanagedBuff(BuffDef buffDef, int count) => SetBuffCount(buffDef.buffIndex, GetBuffCount(buffDef.buffIndex) + count);
+
+        public void RemoveUnmanagedBuff(BuffDef buffDef, int count) => SetBuffCount(buffDef.buffIndex, Math.Max(0, GetBuffCount(buffDef.buffIndex) - count));
 
         // activeBuffsList holds the buffs with a count above zero, in index order.
         public void SetBuffCount(BuffIndex buffIndex, int count)
@@ -202,42 +224,86 @@ namespace RoR2
         float mass { get; }
     }
 
-    // Moves a body on the ground or, for a flyer, in the air; gravityScale scales its gravity.
-    // A walker moves by its velocity while in the air, under gravity, and stops on landing on the
-    // floor.
+    // Moves a body on the ground or, for a flyer, in the air; gravityScale scales its gravity. A
+    // push changes its velocity by the force over its mass.
     public class CharacterMotor : MonoBehaviour, IPhysMotor
     {
+        private const float JumpSpeed = 12f;
+
+        public struct HitGroundInfo
+        {
+            public Vector3 velocity;
+            public Vector3 position;
+        }
+
         public bool isFlying;
         public float gravityScale = 1f;
         public float mass = 100f;
         public Vector3 velocity;
+        private int jumpCount;
+        private CharacterBody body;
+        private InputBankTest inputBank;
+
+        // The example is the server and hosts every client, so it moves every body.
+        public bool hasEffectiveAuthority => true;
+
+        public bool isGrounded => transform.position.y <= 0f && velocity.y <= 0f;
 
         float IPhysMotor.mass => mass;
 
-        public bool isGrounded => !isFlying && transform.position.y <= 0f && velocity.y <= 0f;
-
         public void ApplyForce(Vector3 force, bool alwaysApply = false, bool disableAirControlUntilCollision = false) => velocity += force / mass;
 
-        // An exact step of the arc; a landing puts the body where the arc meets the floor.
+        private void Awake()
+        {
+            body = GetComponent<CharacterBody>();
+            inputBank = GetComponent<InputBankTest>();
+        }
+
+        // A flyer stays at its height. Each step follows the arc exactly, and a landing puts the
+        // body where the arc meets the floor.
         private void FixedUpdate()
         {
-            if (isFlying || (velocity == Vector3.zero && isGrounded))
+            if (inputBank && inputBank.jump.down)
             {
+                inputBank.jump.down = false;
+                if (isGrounded || jumpCount <= (body.inventory ? body.inventory.GetItemCountEffective(RoR2Content.Items.Feather) : 0))
+                {
+                    velocity.y = JumpSpeed;
+                    jumpCount++;
+                }
+            }
+            if (isGrounded || isFlying && velocity == Vector3.zero)
+            {
+                velocity = Vector3.zero;
+                jumpCount = 0;
                 return;
             }
             float dt = Time.fixedDeltaTime;
             Vector3 gravity = Physics.gravity * gravityScale;
             Vector3 from = transform.position;
-            Vector3 to = from + velocity * dt + gravity * (0.5f * dt * dt);
+            Vector3 position = from + velocity * dt + gravity * (0.5f * dt * dt);
             velocity += gravity * dt;
-            if (to.y <= 0f)
+            if (position.y > 0f)
             {
-                to = from.y > 0f ? Vector3.Lerp(from, to, from.y / (from.y - to.y)) : to;
-                to.y = 0f;
-                velocity = Vector3.zero;
+                transform.position = position;
+                return;
             }
-            transform.position = to;
+            position = from.y > 0f ? Vector3.Lerp(from, position, from.y / (from.y - position.y)) : position;
+            transform.position = new Vector3(position.x, 0f, position.z);
+            var hitGroundInfo = new HitGroundInfo { velocity = velocity, position = transform.position };
+            velocity = Vector3.zero;
+            GlobalEventManager.instance.OnCharacterHitGroundServer(body, hitGroundInfo);
         }
+    }
+
+    public class InputBankTest : MonoBehaviour
+    {
+        public struct ButtonState
+        {
+            public bool down;
+        }
+
+        public ButtonState jump;
     }
 
     public class SkillLocator : MonoBehaviour
@@ -262,5 +328,13 @@ namespace RoR2
     public class HurtBox : MonoBehaviour
     {
         public HealthComponent healthComponent;
+    }
+
+    // The size of the launch effect for each hull.
+    public static class KnockbackFinUtil
+    {
+        public static float humanLaunchEffectScale = 1f;
+        public static float golemLaunchEffectScale = 2f;
+        public static float queenLaunchEffectScale = 3f;
     }
 }

@@ -1,7 +1,8 @@
 // Stand-in for the game's masters: a CharacterMaster owns a team, an inventory, a loadout and the
 // body it spawns from its body prefab; a player's master also has a PlayerCharacterMasterController.
 // A monster's master goes when its body dies; a player's stays. An inventory keeps permanent,
-// temporary and channeled (lent) stacks apart; an item's effective count is their sum.
+// temporary and channeled (lent) stacks apart; an item's effective count is their sum. It also
+// holds one equipment.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -214,11 +215,6 @@ namespace RoR2
         private void OnDisable() => all.Remove(this);
     }
 
-    public struct EquipmentLocation
-    {
-        public byte slot;
-    }
-
     public class Inventory : MonoBehaviour
     {
         private readonly Dictionary<ItemIndex, int> permanentStacks = new Dictionary<ItemIndex, int>();
@@ -229,16 +225,7 @@ namespace RoR2
 
         public EquipmentIndex currentEquipmentIndex { get; private set; } = EquipmentIndex.None;
 
-        public byte activeEquipmentSlot => 0;
-
-        public EquipmentLocation activeEquipmentLocation => new EquipmentLocation { slot = activeEquipmentSlot };
-
-        // One equipment slot: the location only names it.
-        public void SetEquipmentIndex(EquipmentIndex newEquipmentIndex, EquipmentLocation location)
-        {
-            currentEquipmentIndex = newEquipmentIndex;
-            onInventoryChanged?.Invoke();
-        }
+        public EquipmentLocation activeEquipmentLocation { get; private set; }
 
         public void AddItemsFrom(Inventory other)
         {
@@ -256,6 +243,8 @@ namespace RoR2
         public int GetItemCountEffective(ItemIndex itemIndex) => Math.Max(0, Count(permanentStacks, itemIndex) + Count(tempStacks, itemIndex) + Count(channeledStacks, itemIndex));
 
         public int GetItemCountPermanent(ItemDef itemDef) => Count(permanentStacks, itemDef.itemIndex);
+
+        public int GetItemCountPermanent(ItemIndex itemIndex) => Count(permanentStacks, itemIndex);
 
         public int GetItemCountTemp(ItemIndex itemIndex) => Count(tempStacks, itemIndex);
 
@@ -277,7 +266,22 @@ namespace RoR2
 
         public void GiveItemPermanent(ItemIndex itemIndex, int count = 1) => Add(permanentStacks, itemIndex, count);
 
-        public void RemoveItemPermanent(ItemDef itemDef, int count = 1) => Add(permanentStacks, itemDef.itemIndex, -Math.Min(count, GetItemCountPermanent(itemDef)));
+        public void RemoveItemPermanent(ItemDef itemDef, int count = 1) => RemoveItemPermanent(itemDef.itemIndex, count);
+
+        public void RemoveItemPermanent(ItemIndex itemIndex, int count = 1) => Add(permanentStacks, itemIndex, -Math.Min(count, GetItemCountPermanent(itemIndex)));
+
+        internal void GiveItemTemp(ItemIndex itemIndex, int count) => Add(tempStacks, itemIndex, count);
+
+        public void RemoveItemTemp(ItemIndex itemIndex, int count) => Add(tempStacks, itemIndex, -Math.Min(count, GetItemCountTemp(itemIndex)));
+
+        public void SetEquipmentIndex(EquipmentIndex equipmentIndex, EquipmentLocation location) => SetEquipmentIndex(equipmentIndex, ref location);
+
+        public void SetEquipmentIndex(EquipmentIndex equipmentIndex, ref EquipmentLocation location)
+        {
+            currentEquipmentIndex = equipmentIndex;
+            activeEquipmentLocation = location;
+            onInventoryChanged?.Invoke();
+        }
 
         // A negative count lends negative stacks, which take from the effective count.
         public void GiveItemChanneled(ItemIndex itemIndex, int count) => Add(channeledStacks, itemIndex, count);
@@ -298,5 +302,38 @@ namespace RoR2
             }
             onInventoryChanged?.Invoke();
         }
+
+        // ItemTransformation turns one item into another, such as a broken one.
+        public struct ItemTransformation
+        {
+            public ItemIndex originalItemIndex;
+            public ItemIndex newItemIndex;
+
+            public struct TryTransformResult
+            {
+                public int count;
+            }
+
+            public bool TryTransform(Inventory inventory, out TryTransformResult result) => On.RoR2.Inventory.ItemTransformation.tryTransform.Chain<On.RoR2.Inventory.ItemTransformation.orig_TryTransform>(PlainTryTransform, (hook, next) => (ref ItemTransformation self, Inventory inv, out TryTransformResult r) => hook(next, ref self, inv, out r))(ref this, inventory, out result);
+
+            // Every stack of the original item becomes the new one.
+            private static bool PlainTryTransform(ref ItemTransformation self, Inventory inventory, out TryTransformResult result)
+            {
+                result = new TryTransformResult { count = inventory.GetItemCountPermanent(self.originalItemIndex) };
+                if (result.count == 0)
+                {
+                    return false;
+                }
+                inventory.RemoveItemPermanent(self.originalItemIndex, result.count);
+                inventory.GiveItemPermanent(self.newItemIndex, result.count);
+                return true;
+            }
+        }
+    }
+
+    // Where an equipment sits: the stand-in has one slot.
+    public struct EquipmentLocation
+    {
+        public int slot;
     }
 }

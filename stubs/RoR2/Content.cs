@@ -1,7 +1,8 @@
-// Stand-in for the game's content: a def for every item, buff and equipment of the content
+// Stand-in for the game's content: a def for every item, buff, equipment and elite of the content
 // classes the mod names, made by GameContent.Load and listed in the catalogues (items take
-// placeholder tiers in turn), plus the body and master prefabs (blank placeholders with the parts
-// a character needs), a survivor for each body the players may take, the drone kinds, and the
+// placeholder tiers in turn, and each has its pickup; an elite brings its aspect equipment and
+// buff), plus the body and master prefabs (blank placeholders with the parts a character needs),
+// a survivor for each body the players may take, the stage's monsters, the drone kinds, and the
 // parts of the prefabs the mod loads by path.
 using System;
 using System.Collections.Generic;
@@ -47,7 +48,8 @@ namespace RoR2
         AIBlacklist,
         InteractableRelated,
         OnStageBeginEffect,
-        WorldUnique
+        WorldUnique,
+        OnKillEffect
     }
 
     public class ItemDef : ScriptableObject
@@ -56,14 +58,25 @@ namespace RoR2
         public ItemTier tier = ItemTier.NoTier;
         public ItemTag[] tags = new ItemTag[0];
         public bool hidden;
+        public ExpansionDef requiredExpansion;
 
         public bool DoesNotContainTag(ItemTag tag) => !tags.Contains(tag);
+
+        public bool ContainsTag(ItemTag tag) => tags.Contains(tag);
     }
 
+    // How a tier's items are picked up; the stand-in's tiers all use the plain way.
     public class ItemTierDef : ScriptableObject
     {
+        public enum PickupRules
+        {
+            Default,
+            ConfirmFirst
+        }
+
         public ItemTier tier;
         public bool canRestack = true;
+        public PickupRules pickupRules;
     }
 
     public class BuffDef : ScriptableObject
@@ -74,6 +87,22 @@ namespace RoR2
     public class EquipmentDef : ScriptableObject
     {
         public EquipmentIndex equipmentIndex = EquipmentIndex.None;
+        public BuffDef passiveBuffDef;
+    }
+
+    // An elite kind: its aspect is an equipment whose passive buff marks the elite.
+    public class EliteDef : ScriptableObject
+    {
+        public EquipmentDef eliteEquipmentDef;
+
+        public bool IsAvailable() => true;
+    }
+
+    public static class EliteCatalog
+    {
+        internal static readonly List<EliteDef> eliteDefs = new List<EliteDef>();
+
+        public static EliteDef GetEliteDefFromEquipmentIndex(EquipmentIndex index) => eliteDefs.Find(elite => elite.eliteEquipmentDef.equipmentIndex == index);
     }
 
     // A kind of drone and the master it is made from.
@@ -111,6 +140,8 @@ namespace RoR2
             public static ItemDef LunarSecondaryReplacement;
             public static ItemDef LunarUtilityReplacement;
             public static ItemDef LunarSpecialReplacement;
+            public static ItemDef HeadHunter;
+            public static ItemDef BarrierOnKill;
             public static ItemDef FlatHealth;
         }
 
@@ -149,6 +180,12 @@ namespace RoR2
             public static BuffDef AttackSpeedOnCrit;
             public static BuffDef Cloak;
             public static BuffDef VoidFogMild;
+            public static BuffDef PermanentCurse;
+        }
+
+        public static class Elites
+        {
+            public static EliteDef Lunar;
         }
     }
 
@@ -159,6 +196,7 @@ namespace RoR2
         public static class Items
         {
             public static ItemDef LunarSun;
+            public static ItemDef FragileDamageBonus;
         }
 
         public static class Buffs
@@ -172,6 +210,11 @@ namespace RoR2
         {
             public static EquipmentDef Molotov;
         }
+
+        public static class Elites
+        {
+            public static EliteDef Void;
+        }
     }
 
     public static class DLC2Content
@@ -179,6 +222,7 @@ namespace RoR2
         public static class Items
         {
             public static ItemDef ExtraStatsOnLevelUp;
+            public static ItemDef KnockBackHitEnemies;
         }
 
         public static class Buffs
@@ -211,6 +255,10 @@ namespace RoR2
             public static ItemDef ReduceCharacterScale;
             public static ItemDef VengefulSpirit;
             public static ItemDef VengefulSpiritRageMode;
+            public static ItemDef RechargeableJump;
+            public static ItemDef KnockBackHitEnemiesNoCooldown;
+            public static ItemDef BarrierEnemiesOnKill;
+            public static ItemDef RoamingItemDisable;
         }
 
         public static class Buffs
@@ -240,6 +288,8 @@ namespace RoR2
         internal static readonly List<ItemTierDef> itemTierDefs = new List<ItemTierDef>();
 
         public static IEnumerable<ItemTierDef> allItemTierDefs => itemTierDefs;
+
+        public static ItemTierDef GetItemTierDef(ItemTier tier) => itemTierDefs.Find(def => def.tier == tier);
     }
 
     public static class BuffCatalog
@@ -318,6 +368,12 @@ namespace RoR2
         // order they are made.
         private static readonly ItemTier[] placeholderTiers = { ItemTier.Tier1, ItemTier.Tier2, ItemTier.Tier3, ItemTier.Boss };
 
+        // The stage's monsters: body, director cost, and whether it walks (else it flies).
+        internal static readonly (string body, int cost, bool walks)[] stageMonsters =
+        {
+            ("BeetleBody", 10, true), ("LemurianBody", 11, true), ("GolemBody", 40, true), ("WispBody", 10, false), ("JellyfishBody", 12, false)
+        };
+
         public static void Load()
         {
             if (BodyCatalog.bodyPrefabs.Count > 0)
@@ -334,6 +390,7 @@ namespace RoR2
                         item.itemIndex = (ItemIndex)ItemCatalog.itemDefs.Count;
                         item.tier = placeholderTiers[ItemCatalog.itemDefs.Count % placeholderTiers.Length];
                         ItemCatalog.itemDefs.Add(item);
+                        PickupCatalog.pickupDefs.Add(new PickupDef { pickupIndex = new PickupIndex(PickupCatalog.pickupDefs.Count), itemIndex = item.itemIndex });
                         break;
                     case BuffDef buff:
                         buff.buffIndex = (BuffIndex)BuffCatalog.buffDefs.Count;
@@ -346,9 +403,19 @@ namespace RoR2
                     case ExpansionDef expansion:
                         expansionDefs.Add(expansion);
                         break;
+                    case EliteDef elite:
+                        elite.eliteEquipmentDef = AddDef<EquipmentDef>("Affix" + field.Name);
+                        elite.eliteEquipmentDef.equipmentIndex = (EquipmentIndex)EquipmentCatalog.equipmentDefs.Count;
+                        EquipmentCatalog.equipmentDefs.Add(elite.eliteEquipmentDef);
+                        elite.eliteEquipmentDef.passiveBuffDef = AddDef<BuffDef>("Affix" + field.Name);
+                        elite.eliteEquipmentDef.passiveBuffDef.buffIndex = (BuffIndex)BuffCatalog.buffDefs.Count;
+                        BuffCatalog.buffDefs.Add(elite.eliteEquipmentDef.passiveBuffDef);
+                        EliteCatalog.eliteDefs.Add(elite);
+                        break;
                 }
                 field.SetValue(null, def);
             }
+            CombatDirector.eliteTiers = new[] { new CombatDirector.EliteTierDef { costMultiplier = CombatDirector.baseEliteCostMultiplier, eliteTypes = EliteCatalog.eliteDefs.ToArray() } };
             UnityEngine.AddressableAssets.Addressables.prefabBuilders.Add(AddPrefabParts);
             UnityEngine.AddressableAssets.Addressables.assetFinders.Add(FindGameAsset);
             foreach (ItemTier tier in placeholderTiers)
@@ -375,6 +442,13 @@ namespace RoR2
             }
         }
 
+        private static T AddDef<T>(string name) where T : ScriptableObject
+        {
+            T def = ScriptableObject.CreateInstance<T>();
+            def.name = name;
+            return def;
+        }
+
         private static GameObject MakeBodyPrefab(string bodyName, BodyIndex index)
         {
             GameObject prefab = GameObject.CreatePrefab(bodyName);
@@ -385,6 +459,7 @@ namespace RoR2
             prefab.AddComponent<TeamComponent>();
             prefab.AddComponent<EquipmentSlot>();
             prefab.AddComponent<CharacterMotor>().isFlying = flyingBodies.Contains(bodyName);
+            prefab.AddComponent<InputBankTest>();
             prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
             prefab.AddComponent<Interactor>();
             var stateMachine = prefab.AddComponent<EntityStateMachine>();
@@ -405,11 +480,16 @@ namespace RoR2
         }
 
         // The parts of the networked objects the mod loads by path: the Fuel Array and the Milky
-        // Chrysalis wings, each attached to a body; the Grandparent's sun; the tether origin of
-        // Shared Suffering; the Halcyon beacon; the dread fog zone; the Molotov's fire pool; and
-        // the Captain's supply drops, whose kinds ("CaptainSupplyDrop, Kind") share their parts.
+        // Chrysalis wings, each attached to a body; a projectile's controller; the Grandparent's
+        // sun; the tether origin of Shared Suffering; the Halcyon beacon; the dread fog zone; the
+        // Molotov's fire pool; and the Captain's supply drops, whose kinds ("CaptainSupplyDrop,
+        // Kind") share their parts.
         private static void AddPrefabParts(GameObject prefab)
         {
+            if (prefab.name.Contains("Projectile"))
+            {
+                prefab.AddComponent<Projectile.ProjectileController>();
+            }
             switch (prefab.name)
             {
                 case "GrandParentSun":
@@ -429,7 +509,6 @@ namespace RoR2
                     prefab.AddComponent<SphereZone>();
                     break;
                 case "MolotovProjectileDotZone":
-                    prefab.AddComponent<Projectile.ProjectileController>();
                     prefab.AddComponent<Projectile.ProjectileDamage>().damage = 1f;
                     prefab.AddComponent<Projectile.ProjectileDotZone>();
                     prefab.AddComponent<TeamFilter>();

@@ -15,17 +15,6 @@ namespace RoR2
         BeetleQueen = 4
     }
 
-    public class SpawnCard : ScriptableObject
-    {
-        public GameObject prefab;
-
-        public struct SpawnResult
-        {
-            public bool success;
-            public GameObject spawnedInstance;
-        }
-    }
-
     public class CharacterSpawnCard : SpawnCard
     {
     }
@@ -127,15 +116,6 @@ namespace RoR2
 
 namespace RoR2.Navigation
 {
-    public class MapNodeGroup
-    {
-        public enum GraphType
-        {
-            Ground,
-            Air
-        }
-    }
-
     [Flags]
     public enum NodeFlags
     {

@@ -1,7 +1,10 @@
 // Stand-in for the game's effects and the odds and ends around them. Effects and sounds are a
 // renderer's and a sound engine's job, so SpawnEffect and EmitSoundServer show nothing here;
 // InstanceTracker lists the live components of a kind. Projectiles carry their owner, team,
-// damage, velocity and the parts that steer them.
+// damage, velocity and the parts that steer them. The item-taken orb is left out too. The
+// Grandparent's sun burns the bodies of other teams in its reach until it has no owner. A
+// purchase interaction is bought once; the example's players use what they come within reach of,
+// so a living player that comes within reach of a free one buys it.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -46,6 +49,89 @@ namespace RoR2
         public static Quaternion QuaternionSafeLookRotation(Vector3 forward) => forward == Vector3.zero ? Quaternion.identity : Quaternion.LookRotation(forward);
     }
 
+    public class PurchaseInteraction : MonoBehaviour
+    {
+        public class PurchaseEvent : UnityEngine.Events.UnityEvent<Interactor>
+        {
+        }
+
+        public CostTypeIndex costType = CostTypeIndex.Money;
+        public int cost = 25;
+        public bool available = true;
+        public float reach = 3f;
+        public PurchaseEvent onPurchase = new PurchaseEvent();
+
+        public static void CreateItemTakenOrb(Vector3 effectOrigin, GameObject targetObject, ItemIndex itemIndex)
+        {
+        }
+
+        // Each copy has listeners of its own, as Unity copies a serialized event.
+        private void Awake() => onPurchase = new PurchaseEvent();
+
+        private void FixedUpdate()
+        {
+            CharacterBody buyer = available && cost == 0 ? PlayerCharacterMasterController.instances.Select(player => player.master.GetBody())
+                .FirstOrDefault(body => body && body.healthComponent.alive && Vector3.Distance(body.footPosition, transform.position) <= reach) : null;
+            if (buyer)
+            {
+                available = false;
+                onPurchase.Invoke(buyer.GetComponent<Interactor>());
+            }
+        }
+    }
+
+    public struct LayerIndex
+    {
+        public static readonly LayerIndex world = new LayerIndex { mask = 1 };
+
+        public int mask;
+    }
+
+    public class GenericOwnership : MonoBehaviour
+    {
+        public GameObject ownerObject;
+    }
+
+    // A sun whose owner is gone goes out; else each cycle it burns the bodies of other teams
+    // within reach. Its server update runs through its hooks.
+    public class GrandParentSunController : MonoBehaviour
+    {
+        public float cycleInterval = 1f;
+        public float maxDistance = 100f;
+        public float burnDamage = 10f;
+        public GameObject buffApplyEffect;
+
+        private float cycleTimer;
+
+        private void FixedUpdate() => ServerFixedUpdate();
+
+        public void ServerFixedUpdate() => On.RoR2.GrandParentSunController.serverFixedUpdate.Chain<On.RoR2.GrandParentSunController.orig_ServerFixedUpdate>(self => self.Burn(), (hook, next) => self => hook(next, self))(this);
+
+        private void Burn()
+        {
+            GenericOwnership ownership = GetComponent<GenericOwnership>();
+            if (ownership && !ownership.ownerObject)
+            {
+                Destroy(gameObject);
+                return;
+            }
+            cycleTimer -= Time.fixedDeltaTime;
+            if (cycleTimer > 0f)
+            {
+                return;
+            }
+            cycleTimer = cycleInterval;
+            TeamFilter team = GetComponent<TeamFilter>();
+            foreach (CharacterBody body in CharacterBody.readOnlyInstancesList.ToList())
+            {
+                if (body && body.healthComponent.alive && (!team || body.teamComponent.teamIndex != team.teamIndex) && Vector3.Distance(body.corePosition, transform.position) <= maxDistance)
+                {
+                    body.healthComponent.TakeDamage(new DamageInfo { damage = burnDamage, inflictor = gameObject, position = body.corePosition });
+                }
+            }
+        }
+    }
+
     public static class InstanceTracker
     {
         public static List<T> GetInstancesList<T>() where T : MonoBehaviour => Object.FindObjectsOfType<T>().Where(instance => instance.enabled).ToList();
@@ -72,6 +158,7 @@ namespace RoR2.Projectile
     public class ProjectileController : MonoBehaviour
     {
         public GameObject owner;
+        public bool cannotBeDeleted;
 
         public GameObject Networkowner
         {
@@ -106,6 +193,10 @@ namespace RoR2.Projectile
     }
 
     public class ProjectileSimple : MonoBehaviour
+    {
+    }
+
+    public class OilController : MonoBehaviour
     {
     }
 

@@ -1,6 +1,8 @@
 // Stand-in for the game's health and damage: HealthComponent takes damage (barrier, then shield,
-// then health, through the TakeDamage hook), heals, and kills its body at zero; GlobalEventManager
-// tells the listeners of each hit and each death.
+// then health, through the TakeDamage hook), heals, pushes its body, executes a frozen body at low
+// health, lets a drone fall in its death state, and kills a body at zero; DotController keeps the
+// damage over time on a body; GlobalEventManager tells the listeners of each hit, each death and
+// each landing.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -61,7 +63,16 @@ namespace RoR2
 
         public void TakeDamage(DamageInfo damageInfo) => On.RoR2.HealthComponent.takeDamage.Chain<On.RoR2.HealthComponent.orig_TakeDamage>((self, info) => self.ApplyDamage(info), (hook, next) => (self, info) => hook(next, self, info))(this, damageInfo);
 
-        // A push: a body's motor changes speed by the force over its mass.
+        // A push moves the body through its motor; a body without one stays put.
+        public void TakeDamageForce(PhysForceInfo info)
+        {
+            if (body.characterMotor)
+            {
+                body.characterMotor.velocity += info.force;
+            }
+        }
+
+        // A push: the body's motor changes speed by the force over its mass.
         public void TakeDamageForce(Vector3 force, bool alwaysApply = false, bool disableAirControlUntilCollision = false)
         {
             if (body.characterMotor)
@@ -117,31 +128,27 @@ namespace RoR2
         public uint mask;
     }
 
-    public class DamageInfo
+    public struct PhysForceInfo
     {
-        public GameObject attacker;
-        public GameObject inflictor;
-        public float damage;
-        public bool crit;
-        public Vector3 position;
         public Vector3 force;
-        public float procCoefficient = 1f;
-        public ProcChainMask procChainMask;
-        public bool rejected;
-        public DamageTypeCombo damageType;
-        public DamageColorIndex damageColorIndex;
-        public DotController.DotIndex dotIndex = DotController.DotIndex.None;
-        public PhysForceFlags physForceFlags;
+        public bool massIsOne;
+        public bool ignoreGroundStick;
+        public bool respectKnockupImmune;
+
+        public static PhysForceInfo Create() => new PhysForceInfo();
+
+        // Heavy bodies count as lighter than they are, so a push still moves them.
+        public static float GetSimplifiedMassCoefficient(float mass) => Mathf.Min(mass, 100f);
     }
 
     [Flags]
     public enum DamageType : ulong
     {
         Generic = 0,
-        BypassBlock = 1,
-        BypassArmor = 1 << 1,
-        BypassOneShotProtection = 1 << 3,
-        DoT = 1 << 4
+        BypassArmor = 1,
+        BypassBlock = 2,
+        BypassOneShotProtection = 4,
+        DoT = 8
     }
 
     public enum DamageTypeExtended : ulong
@@ -167,7 +174,7 @@ namespace RoR2
             this.damageSource = damageSource;
         }
 
-        public static implicit operator DamageTypeCombo(DamageType damageType) => new DamageTypeCombo(damageType, DamageTypeExtended.Generic, DamageSource.NoneSpecified);
+        public static implicit operator DamageTypeCombo(DamageType damageType) => new DamageTypeCombo { damageType = damageType };
     }
 
     public enum DamageColorIndex
@@ -176,6 +183,24 @@ namespace RoR2
         Item,
         Void
     }
+
+    public class DamageInfo
+    {
+        public GameObject attacker;
+        public GameObject inflictor;
+        public float damage;
+        public bool crit;
+        public Vector3 position;
+        public Vector3 force;
+        public float procCoefficient = 1f;
+        public ProcChainMask procChainMask;
+        public bool rejected;
+        public DamageTypeCombo damageType;
+        public DamageColorIndex damageColorIndex;
+        public DotController.DotIndex dotIndex = DotController.DotIndex.None;
+        public PhysForceFlags physForceFlags;
+    }
+
     // The damage over time on one body: each dot deals its damage per second until it runs out.
     public class DotController : MonoBehaviour
     {
@@ -240,13 +265,6 @@ namespace RoR2
         SimplifiedMassCoefficient = 2
     }
 
-    public static class PhysForceInfo
-    {
-        // Heavy bodies count as lighter than they are, so a push still moves them.
-        public static float GetSimplifiedMassCoefficient(float mass) => Mathf.Min(mass, 100f);
-    }
-
-
     public class DamageReport
     {
         public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt)
@@ -277,6 +295,11 @@ namespace RoR2
 
     public class GlobalEventManager
     {
+        public static GlobalEventManager instance { get; } = new GlobalEventManager();
+
+        // A body has landed; the game's own landing rules are not rebuilt, so only hooks act.
+        public void OnCharacterHitGroundServer(CharacterBody body, CharacterMotor.HitGroundInfo hitGroundInfo) => On.RoR2.GlobalEventManager.onCharacterHitGroundServer.Chain<On.RoR2.GlobalEventManager.orig_OnCharacterHitGroundServer>((self, b, info) => { }, (hook, next) => (self, b, info) => hook(next, self, b, info))(this, body, hitGroundInfo);
+
         // Assets the game loads at start; the wisp soul is not among the stand-in's bodies.
         public static class CommonAssets
         {

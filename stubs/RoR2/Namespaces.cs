@@ -32,8 +32,9 @@ namespace RoR2.Items
 
 namespace RoR2.CharacterAI
 {
-    // Keeps its master's body on an enemy: the nearest living body of another team, until that
-    // one dies or its attention runs out.
+    // Keeps its master's body on an enemy, the nearest living body of another team, until that
+    // one dies or its attention runs out; and sets its body's inputs each fixed step. Its own
+    // choice of inputs is not rebuilt here, so only the hooks of UpdateBodyInputs set any.
     public class BaseAI : UnityEngine.MonoBehaviour
     {
         public class Target
@@ -48,7 +49,15 @@ namespace RoR2.CharacterAI
 
         public CharacterBody body => GetComponent<CharacterMaster>().GetBody();
 
+        public InputBankTest bodyInputBank => body ? body.GetComponent<InputBankTest>() : null;
+
         private void FixedUpdate()
+        {
+            UpdateTarget();
+            UpdateBodyInputs();
+        }
+
+        private void UpdateTarget()
         {
             CharacterBody self = body;
             enemyAttention -= UnityEngine.Time.fixedDeltaTime;
@@ -65,6 +74,8 @@ namespace RoR2.CharacterAI
             currentEnemy.bestHurtBox = enemy ? enemy.mainHurtBox : null;
             enemyAttention = enemyAttentionDuration;
         }
+
+        public void UpdateBodyInputs() => On.RoR2.CharacterAI.BaseAI.updateBodyInputs.Chain<On.RoR2.CharacterAI.BaseAI.orig_UpdateBodyInputs>(self => { }, (hook, next) => self => hook(next, self))(this);
     }
 }
 

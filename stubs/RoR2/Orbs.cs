@@ -10,6 +10,12 @@ namespace RoR2.Orbs
         public HurtBox target;
     }
 
+    public class ItemTransferOrb : Orb
+    {
+        public ItemIndex itemIndex;
+        public System.Action<ItemTransferOrb> onArrival;
+    }
+
     public class VineOrb : Orb
     {
         public List<SplitDebuffInformation> splitDebuffInformation;

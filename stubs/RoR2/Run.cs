@@ -1,8 +1,10 @@
 // Stand-in for the game's run: the Run (with every expansion enabled and every item available)
-// and its Stage (each the one instance while it exists), the Simulacrum's run and its wave
-// credits, RoR2Application's update events and random generator, the teleporter whose holdout
-// zone charges while it is enabled and a living player stands in it, and the Void Fields mission
-// whose cells are such zones.
+// and its Stage (each the one instance while it exists), the Simulacrum's run with its wave
+// credits, enemy items and safe ward, RoR2Application's update events and random generator, the teleporter whose holdout
+// zone charges while it is enabled and a living player stands in it (its start asks the combat
+// directors for a boss), and the Void Fields mission whose cells are such zones and whose monsters
+// share items. Small chests drop
+// from the run's tiers, the commoner the likelier.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -30,7 +32,7 @@ namespace RoR2
 
         public int RangeInt(int minInclusive, int maxExclusive) => UnityEngine.Random.Range(minInclusive, maxExclusive);
 
-        public float RangeFloat(float minInclusive, float maxExclusive) => UnityEngine.Random.Range(minInclusive, maxExclusive);
+        public float RangeFloat(float min, float max) => UnityEngine.Random.Range(min, max);
     }
 
     public class Run : MonoBehaviour
@@ -44,10 +46,18 @@ namespace RoR2
 
         public readonly HashSet<ItemIndex> availableItems = new HashSet<ItemIndex>();
 
+        public float ambientLevel = 1f;
+
+        public readonly WeightedSelection<List<PickupIndex>> smallChestDropTierSelector = new WeightedSelection<List<PickupIndex>>();
+
         private void Awake()
         {
             instance = this;
             availableItems.UnionWith(ItemCatalog.allItemDefs.Select(item => item.itemIndex));
+            foreach ((ItemTier tier, float weight) in new[] { (ItemTier.Tier1, 0.8f), (ItemTier.Tier2, 0.2f), (ItemTier.Tier3, 0.01f) })
+            {
+                smallChestDropTierSelector.AddChoice(ItemCatalog.allItemDefs.Where(item => item.tier == tier).Select(item => PickupCatalog.FindPickupIndex(item.itemIndex)).ToList(), weight);
+            }
         }
 
         public bool IsExpansionEnabled(ExpansionDef expansionDef) => enabledExpansions.Contains(expansionDef);
@@ -66,8 +76,9 @@ namespace RoR2
 
     public class InfiniteTowerSafeWardController : MonoBehaviour
     {
+        public HoldoutZoneController holdoutZoneController;
+
         public IZone safeZone => holdoutZoneController;
-        public HoldoutZoneController holdoutZoneController => GetComponent<HoldoutZoneController>();
     }
 
     public interface IZone
@@ -103,10 +114,24 @@ namespace RoR2
         // The stand-in's teleporter goes from idle straight to charging.
         public bool isIdleToCharging => false;
 
+        private bool bossAsked;
+
         private void Awake()
         {
             instance = this;
             holdoutZoneController = GetComponent<HoldoutZoneController>();
+        }
+
+        private void FixedUpdate()
+        {
+            if (isCharging && !bossAsked)
+            {
+                bossAsked = true;
+                foreach (CombatDirector director in CombatDirector.instancesList)
+                {
+                    director.SetNextSpawnAsBoss();
+                }
+            }
         }
     }
 

@@ -1,5 +1,5 @@
-// Stand-in for Unity's physics: the world is one flat floor at y = 0, which rays and lines hit
-// from above; gravity; and the collider part of an object.
+// Stand-in for Unity's physics: the world is one flat floor at y = 0, which rays and lines meet;
+// gravity; and the collider part of an object.
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction
@@ -12,41 +12,28 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Vector3 point;
-        public Vector3 normal;
         public float distance;
-    }
-
-    public struct LayerMask
-    {
-        public int value;
-
-        public static implicit operator int(LayerMask mask) => mask.value;
-
-        public static implicit operator LayerMask(int value) => new LayerMask { value = value };
     }
 
     public static class Physics
     {
-        public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
+        public static Vector3 gravity = new Vector3(0f, -20f, 0f);
 
+        // Only a ray that starts on or above the floor and heads down can reach it.
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             hitInfo = default;
-            Vector3 dir = direction.normalized;
-            if (origin.y < 0f || dir.y >= 0f)
+            Vector3 unit = direction.normalized;
+            if (origin.y < 0f || unit.y >= 0f || origin.y / -unit.y > maxDistance)
             {
                 return false;
             }
-            float distance = origin.y / -dir.y;
-            if (distance > maxDistance)
-            {
-                return false;
-            }
-            hitInfo = new RaycastHit { point = new Vector3(origin.x + dir.x * distance, 0f, origin.z + dir.z * distance), normal = Vector3.up, distance = distance };
+            hitInfo.distance = origin.y / -unit.y;
+            hitInfo.point = origin + unit * hitInfo.distance;
             return true;
         }
 
-        // True when the line passes through the floor.
+        // A line is blocked when it passes through the floor.
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => (start.y < 0f) != (end.y < 0f);
     }
 

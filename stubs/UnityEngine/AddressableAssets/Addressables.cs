@@ -55,9 +55,9 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
 
         public T Result { get; }
 
-        // A default handle, one no load started, is not valid.
-        public bool IsValid() => Result != null;
-
         public T WaitForCompletion() => Result;
+
+        // A handle that was never loaded holds nothing.
+        public bool IsValid() => Result != null;
     }
 }

@@ -7,7 +7,7 @@ namespace UnityEngine.Networking
     {
         public static bool active = true;
 
-        // The server's copy is the only one, so there is nothing to send.
+        // Every client is hosted here, so there is no one to send the object to.
         public static void Spawn(GameObject obj)
         {
         }
