@@ -1,13 +1,24 @@
 using System.Collections.Generic;
 using System.Linq;
+using RoR2;
 
 namespace RandomEvents
 {
-    // What other events need to know of the equipment-only event of the larger program, which
-    // takes the players' skills and leaves them their equipment.
+    // What events share about equipment. Not an event itself, so the plug-in does not make one.
     public class EventEquipmentOnly
     {
-        // The equipment-only event among the given ones, found by its config name, or null.
+        // The equipment that events hand out: the kinds whose use the events know.
+        public static EquipmentDef[] EventEquipment => new[]
+        {
+            RoR2Content.Equipment.BFG, RoR2Content.Equipment.Blackhole, RoR2Content.Equipment.CommandMissile,
+            RoR2Content.Equipment.DeathProjectile, RoR2Content.Equipment.Fruit, RoR2Content.Equipment.GoldGat,
+            RoR2Content.Equipment.LifestealOnHit, RoR2Content.Equipment.Lightning, RoR2Content.Equipment.Meteor,
+            RoR2Content.Equipment.PassiveHealing, RoR2Content.Equipment.Saw, RoR2Content.Equipment.Scanner,
+            DLC1Content.Equipment.Molotov
+        };
+
+        // The equipment-only event of the larger program (it takes the players' skills and
+        // leaves them their equipment) among the given ones, found by its config name, or null.
         public static AbstractEvent Find(IEnumerable<AbstractEvent> events)
         {
             return events.FirstOrDefault(ev => ev.GetEventConfigName() == "EquipmentOnly");

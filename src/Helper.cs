@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using RoR2;
 using RoR2.CharacterAI;
+using RoR2.Navigation;
 using UnityEngine;
 using UnityEngine.Networking;
 using Object = UnityEngine.Object;
+using Random = UnityEngine.Random;
 
 namespace RandomEvents
 {
@@ -21,10 +23,52 @@ namespace RandomEvents
                 .ToList();
         }
 
-        // A boss is alive: callers check the teleporter's charge apart from this.
+        // The mod's own world-hazard damage, which has no attacker: it ignores armor and block.
+        public static readonly DamageTypeCombo HazardDamageType = DamageType.BypassArmor | DamageType.BypassBlock;
+
+        // A boss of a boss fight is alive.
         public static bool IsBossFight()
         {
-            return CharacterBody.readOnlyInstancesList.Any(body => body && body.isBoss && body.healthComponent.alive);
+            return CharacterMaster.readOnlyInstancesList.Any(master => master.isBoss && master.GetBody() && master.GetBody().healthComponent.alive);
+        }
+
+        // Players, and the minions and allies of a player, whatever team they are on now.
+        public static bool IsPlayersSide(CharacterBody body)
+        {
+            CharacterMaster owner = body.master;
+            while (owner && owner.minionOwnership.ownerMaster)
+            {
+                owner = owner.minionOwnership.ownerMaster;
+            }
+            return body.teamComponent.teamIndex == TeamIndex.Player || (owner && owner.playerCharacterMasterController);
+        }
+
+        // Only a prefab that the clients know can be spawned on the server and reach them.
+        public static bool CanSpawnOnClients(GameObject prefab)
+        {
+            return prefab.GetComponent<NetworkIdentity>() != null;
+        }
+
+        // A Void Fields cell is a holdout zone of the arena's mission, while it charges.
+        public static bool TryGetVoidFieldsCell(out HoldoutZoneController cell)
+        {
+            cell = ArenaMissionController.instance ? ArenaMissionController.instance.GetComponent<HoldoutZoneController>() : null;
+            return cell && cell.enabled;
+        }
+
+        // A spot on the ground between min and max metres from the position, or null when the
+        // floor below the spot tried is out of reach.
+        public static Vector3? FindGroundPositionNear(Vector3 position, float min, float max)
+        {
+            Vector3 offset = Quaternion.AngleAxis(Random.Range(0f, 360f), Vector3.up) * Vector3.forward * Random.Range(min, max);
+            return Physics.Raycast(position + offset + Vector3.up * 10f, Vector3.down, out RaycastHit hit, 30f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore) ? hit.point : null;
+        }
+
+        // Damage from the world rather than from a character.
+        public static bool IsHazard(DamageInfo damageInfo)
+        {
+            DamageType hazard = HazardDamageType.damageType;
+            return damageInfo.attacker == null && (damageInfo.damageType.damageType & hazard) == hazard;
         }
 
         // Commando's damage at the level of the strongest living player, or 0 when there is no
@@ -41,6 +85,78 @@ namespace RandomEvents
             return commando.baseDamage + commando.levelDamage * (players.Max(body => body.level) - 1f);
         }
 
+        // The zone the players must hold: the Simulacrum's safe ward, a charging Void Fields cell
+        // or the charging teleporter's zone, with its radius.
+        public static bool TryGetArena(out Vector3 center, out float radius)
+        {
+            HoldoutZoneController zone = Run.instance is InfiniteTowerRun towerRun && towerRun.safeWardController
+                ? towerRun.safeWardController.holdoutZoneController
+                : TryGetVoidFieldsCell(out HoldoutZoneController cell) ? cell
+                : TeleporterInteraction.instance && TeleporterInteraction.instance.isCharging ? TeleporterInteraction.instance.holdoutZoneController : null;
+            center = zone ? zone.transform.position : Vector3.zero;
+            radius = zone ? zone.currentRadius : 0f;
+            return zone;
+        }
+
+        // One spot per living player: in the held zone when there is one, else near the player.
+        // Spots keep minSpacing apart and pass the filter; a player with no such spot gets none.
+        public static IEnumerable<Vector3> FindSpotsInZoneOrNearPlayers(float minSpacing, float minPlayerDistance, float maxPlayerDistance, HullMask hull, Func<Vector3, bool> filter)
+        {
+            bool inZone = TryGetArena(out Vector3 center, out float radius);
+            var spots = new List<Vector3>();
+            foreach (CharacterBody player in GetLivingPlayerBodies())
+            {
+                for (int attempt = 0; attempt < 10; attempt++)
+                {
+                    Vector3? spot = inZone ? FindGroundPositionNear(center, 0f, radius) : FindGroundPositionNear(player.footPosition, minPlayerDistance, maxPlayerDistance);
+                    if (spot.HasValue && spots.All(other => Vector3.Distance(other, spot.Value) >= minSpacing) && (filter == null || filter(spot.Value)))
+                    {
+                        spots.Add(spot.Value);
+                        break;
+                    }
+                }
+            }
+            return spots;
+        }
+
+        // Copies of the prefab on the ground between the distances from the center, each set up
+        // before it is spawned.
+        public static List<GameObject> ApproximatePlacement(GameObject prefab, Vector3 center, float minDistance, float maxDistance, int count, MapNodeGroup.GraphType graphType, HullClassification hull, bool firstFlag, NodeFlags requiredFlags, NodeFlags forbiddenFlags, bool secondFlag, Action<GameObject> setup)
+        {
+            var placed = new List<GameObject>();
+            for (int i = 0; i < count; i++)
+            {
+                Vector3? spot = FindGroundPositionNear(center, minDistance, maxDistance);
+                if (spot.HasValue)
+                {
+                    GameObject instance = Object.Instantiate(prefab, spot.Value, Quaternion.identity);
+                    setup?.Invoke(instance);
+                    NetworkServer.Spawn(instance);
+                    placed.Add(instance);
+                }
+            }
+            return placed;
+        }
+
+        // A master and its body with no AI. beforeSpawn sets the master up, its items for
+        // example, before the body comes. The callers differ on flag; nothing here reads it.
+        public static CharacterMaster SpawnWithoutAI(GameObject masterPrefab, GameObject bodyPrefab, Vector3 position, Quaternion rotation, TeamIndex team, Action<CharacterMaster> beforeSpawn, bool flag)
+        {
+            CharacterMaster master = Object.Instantiate(masterPrefab).GetComponent<CharacterMaster>();
+            if (!master)
+            {
+                return null;
+            }
+            foreach (BaseAI ai in master.AiComponents)
+            {
+                Object.Destroy(ai);
+            }
+            master.teamIndex = team;
+            master.bodyPrefab = bodyPrefab;
+            beforeSpawn?.Invoke(master);
+            return master.SpawnBody(position, rotation) ? master : null;
+        }
+
         // Each growth item adds a hundredth of the body's size and each shrink item takes one
         // away, so 0 or less means the items shrank the body to nothing.
         public static float ItemScale(Inventory inventory)
@@ -48,45 +164,11 @@ namespace RandomEvents
             return 1f + (inventory.GetItemCountEffective(DLC4Content.Items.BoostCharacterScale) - inventory.GetItemCountEffective(DLC4Content.Items.ReduceCharacterScale)) / 100f;
         }
 
-        // The shrink items to add so that the item scale comes down to the target (none when it
-        // is there already).
+        // The shrink items to add so that the items' size comes down to the target, none when it
+        // is already there or below.
         public static int ShrinkStacks(Inventory inventory, float targetScale)
         {
-            return Math.Max(0, Mathf.RoundToInt((ItemScale(inventory) - targetScale) * 100f));
-        }
-
-        // Only an object with a network identity reaches the clients when the server spawns it.
-        public static bool CanSpawnOnClients(GameObject prefab)
-        {
-            return prefab.GetComponent<NetworkIdentity>() != null;
-        }
-
-        // A master with the given body and its AI off, or null when the prefab makes no master.
-        // beforeSpawn runs before the body appears, so that what it gives is there from the start;
-        // without exactPosition the body stands on the ground below the position.
-        public static CharacterMaster SpawnWithoutAI(GameObject masterPrefab, GameObject bodyPrefab, Vector3 position, Quaternion rotation, TeamIndex team, Action<CharacterMaster> beforeSpawn, bool exactPosition)
-        {
-            GameObject masterObject = Object.Instantiate(masterPrefab);
-            CharacterMaster master = masterObject.GetComponent<CharacterMaster>();
-            if (master == null)
-            {
-                Object.Destroy(masterObject);
-                return null;
-            }
-            foreach (BaseAI ai in master.GetComponents<BaseAI>())
-            {
-                ai.enabled = false;
-            }
-            master.bodyPrefab = bodyPrefab;
-            master.teamIndex = team;
-            beforeSpawn?.Invoke(master);
-            if (!exactPosition && Physics.Raycast(position + Vector3.up, Vector3.down, out RaycastHit hit, float.PositiveInfinity, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
-            {
-                position = hit.point;
-            }
-            master.SpawnBody(position, rotation);
-            NetworkServer.Spawn(master.gameObject);
-            return master;
+            return Mathf.Max(0, Mathf.RoundToInt((ItemScale(inventory) - targetScale) * 100f));
         }
     }
 }

@@ -117,7 +117,7 @@ namespace RandomEvents.Tests
             using Game game = Fired(() => RoR2Content.Equipment.LifestealOnHit, 10f, out CharacterBody beetle);
             Assert.True(Player(game).HasBuff(RoR2Content.Buffs.LifeSteal));
             game.Host.Hit(Player(game), beetle, 24f);
-            Assert.Equal(2, beetle.GetComponent<DotController>().GetStackCount(DotController.DotIndex.SuperBleed));
+            Assert.True(beetle.GetComponent<DotController>().HasDotActive(DotController.DotIndex.SuperBleed));
             game.Run("wait 1");
             Assert.Equal(100f - 24f - 2 * 12f, Health(beetle), 0);
             game.Run("wait 8");
@@ -166,7 +166,7 @@ namespace RandomEvents.Tests
             game.Run("wait 1");
             float blasted = Health(beetle);
             Assert.True(blasted < 1000f);
-            Assert.True(beetle.GetComponent<DotController>().GetStackCount(DotController.DotIndex.StrongerBurn) > 0);
+            Assert.True(beetle.GetComponent<DotController>().HasDotActive(DotController.DotIndex.StrongerBurn));
             game.Run("wait 1");
             Assert.True(Health(beetle) < blasted);
             Stop(game);

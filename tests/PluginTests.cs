@@ -51,7 +51,7 @@ namespace RandomEvents.Tests
         [Fact]
         public void OnlyEnabledEventsThatAreNotRunningArePicked()
         {
-            // Of all the events only Vampires may be picked; each event's section is named after its class.
+            // Every event but Vampires is disabled, whichever events the build holds.
             string disabled = string.Concat(typeof(AbstractEvent).Assembly.GetTypes()
                 .Where(type => type.IsSubclassOf(typeof(AbstractEvent)) && !type.IsAbstract && type != typeof(EventVampires))
                 .Select(type => $"[{type.Name.Substring("Event".Length)}]\nSectionEnabled = false\n"));

@@ -1,4 +1,4 @@
-// Stand-in for MMHOOK's On.RoR2 and On.EntityStates hooks: for each game method the mod hooks, its orig_ and hook_
+// Stand-in for MMHOOK's On.RoR2 hooks: for each game method the mod hooks, its orig_ and hook_
 // delegates and the event that subscribes a hook (see HookList).
 namespace On.RoR2
 {
@@ -24,6 +24,11 @@ namespace On.RoR2
         public delegate void hook_OnHitEnemy(orig_OnHitEnemy orig, global::RoR2.GlobalEventManager self, global::RoR2.DamageInfo damageInfo, global::UnityEngine.GameObject victim);
         internal static readonly HookList<hook_OnHitEnemy> onHitEnemy = new HookList<hook_OnHitEnemy>();
         public static event hook_OnHitEnemy OnHitEnemy { add => onHitEnemy.Add(value); remove => onHitEnemy.Remove(value); }
+
+        public delegate void orig_OnCharacterHitGroundServer(global::RoR2.GlobalEventManager self, global::RoR2.CharacterBody body, global::RoR2.CharacterMotor.HitGroundInfo hitGroundInfo);
+        public delegate void hook_OnCharacterHitGroundServer(orig_OnCharacterHitGroundServer orig, global::RoR2.GlobalEventManager self, global::RoR2.CharacterBody body, global::RoR2.CharacterMotor.HitGroundInfo hitGroundInfo);
+        internal static readonly HookList<hook_OnCharacterHitGroundServer> onCharacterHitGroundServer = new HookList<hook_OnCharacterHitGroundServer>();
+        public static event hook_OnCharacterHitGroundServer OnCharacterHitGroundServer { add => onCharacterHitGroundServer.Add(value); remove => onCharacterHitGroundServer.Remove(value); }
     }
 
     public static class MapZone
@@ -34,14 +39,6 @@ namespace On.RoR2
         public static event hook_CharacterEligibleForTeleport CharacterEligibleForTeleport { add => characterEligibleForTeleport.Add(value); remove => characterEligibleForTeleport.Remove(value); }
     }
 
-    public static class GrandParentSunController
-    {
-        public delegate void orig_ServerFixedUpdate(global::RoR2.GrandParentSunController self);
-        public delegate void hook_ServerFixedUpdate(orig_ServerFixedUpdate orig, global::RoR2.GrandParentSunController self);
-        internal static readonly HookList<hook_ServerFixedUpdate> serverFixedUpdate = new HookList<hook_ServerFixedUpdate>();
-        public static event hook_ServerFixedUpdate ServerFixedUpdate { add => serverFixedUpdate.Add(value); remove => serverFixedUpdate.Remove(value); }
-    }
-
     public static class HealthComponent
     {
         public delegate void orig_TakeDamage(global::RoR2.HealthComponent self, global::RoR2.DamageInfo damageInfo);
@@ -50,12 +47,121 @@ namespace On.RoR2
         public static event hook_TakeDamage TakeDamage { add => takeDamage.Add(value); remove => takeDamage.Remove(value); }
     }
 
+    public static class CombatDirector
+    {
+        public delegate void orig_SetNextSpawnAsBoss(global::RoR2.CombatDirector self);
+        public delegate void hook_SetNextSpawnAsBoss(orig_SetNextSpawnAsBoss orig, global::RoR2.CombatDirector self);
+        internal static readonly HookList<hook_SetNextSpawnAsBoss> setNextSpawnAsBoss = new HookList<hook_SetNextSpawnAsBoss>();
+        public static event hook_SetNextSpawnAsBoss SetNextSpawnAsBoss { add => setNextSpawnAsBoss.Add(value); remove => setNextSpawnAsBoss.Remove(value); }
+
+        public static class DirectorMoneyWave
+        {
+            public delegate float orig_Update(global::RoR2.CombatDirector.DirectorMoneyWave self, float deltaTime, float difficultyCoefficient);
+            public delegate float hook_Update(orig_Update orig, global::RoR2.CombatDirector.DirectorMoneyWave self, float deltaTime, float difficultyCoefficient);
+            internal static readonly HookList<hook_Update> update = new HookList<hook_Update>();
+            public static event hook_Update Update { add => update.Add(value); remove => update.Remove(value); }
+        }
+    }
+
+    public static class CharacterMaster
+    {
+        public delegate void orig_RestoreOriginalBodyPrefab(global::RoR2.CharacterMaster self);
+        public delegate void hook_RestoreOriginalBodyPrefab(orig_RestoreOriginalBodyPrefab orig, global::RoR2.CharacterMaster self);
+        internal static readonly HookList<hook_RestoreOriginalBodyPrefab> restoreOriginalBodyPrefab = new HookList<hook_RestoreOriginalBodyPrefab>();
+        public static event hook_RestoreOriginalBodyPrefab RestoreOriginalBodyPrefab { add => restoreOriginalBodyPrefab.Add(value); remove => restoreOriginalBodyPrefab.Remove(value); }
+    }
+
+    public static class Inventory
+    {
+        public static class ItemTransformation
+        {
+            public delegate bool orig_TryTransform(ref global::RoR2.Inventory.ItemTransformation self, global::RoR2.Inventory inventory, out global::RoR2.Inventory.ItemTransformation.TryTransformResult result);
+            public delegate bool hook_TryTransform(orig_TryTransform orig, ref global::RoR2.Inventory.ItemTransformation self, global::RoR2.Inventory inventory, out global::RoR2.Inventory.ItemTransformation.TryTransformResult result);
+            internal static readonly HookList<hook_TryTransform> tryTransform = new HookList<hook_TryTransform>();
+            public static event hook_TryTransform TryTransform { add => tryTransform.Add(value); remove => tryTransform.Remove(value); }
+        }
+    }
+
+    public static class PickupDropletController
+    {
+        public delegate void orig_CreatePickup(global::RoR2.PickupDropletController self);
+        public delegate void hook_CreatePickup(orig_CreatePickup orig, global::RoR2.PickupDropletController self);
+        internal static readonly HookList<hook_CreatePickup> createPickup = new HookList<hook_CreatePickup>();
+        public static event hook_CreatePickup CreatePickup { add => createPickup.Add(value); remove => createPickup.Remove(value); }
+    }
+
+    public static class PickupPickerController
+    {
+        public delegate void orig_SetOptionsFromPickupForCommandArtifact_UniquePickup(global::RoR2.PickupPickerController self, global::RoR2.UniquePickup pickup);
+        public delegate void hook_SetOptionsFromPickupForCommandArtifact_UniquePickup(orig_SetOptionsFromPickupForCommandArtifact_UniquePickup orig, global::RoR2.PickupPickerController self, global::RoR2.UniquePickup pickup);
+        internal static readonly HookList<hook_SetOptionsFromPickupForCommandArtifact_UniquePickup> setOptionsFromPickupForCommandArtifact = new HookList<hook_SetOptionsFromPickupForCommandArtifact_UniquePickup>();
+        public static event hook_SetOptionsFromPickupForCommandArtifact_UniquePickup SetOptionsFromPickupForCommandArtifact_UniquePickup { add => setOptionsFromPickupForCommandArtifact.Add(value); remove => setOptionsFromPickupForCommandArtifact.Remove(value); }
+
+        public delegate void orig_CreatePickup_UniquePickup(global::RoR2.PickupPickerController self, global::RoR2.UniquePickup pickup);
+        public delegate void hook_CreatePickup_UniquePickup(orig_CreatePickup_UniquePickup orig, global::RoR2.PickupPickerController self, global::RoR2.UniquePickup pickup);
+        internal static readonly HookList<hook_CreatePickup_UniquePickup> createPickup = new HookList<hook_CreatePickup_UniquePickup>();
+        public static event hook_CreatePickup_UniquePickup CreatePickup_UniquePickup { add => createPickup.Add(value); remove => createPickup.Remove(value); }
+    }
+
+    public static class GenericPickupController
+    {
+        public delegate global::RoR2.GenericPickupController orig_CreatePickup(ref global::RoR2.GenericPickupController.CreatePickupInfo createPickupInfo);
+        public delegate global::RoR2.GenericPickupController hook_CreatePickup(orig_CreatePickup orig, ref global::RoR2.GenericPickupController.CreatePickupInfo createPickupInfo);
+        internal static readonly HookList<hook_CreatePickup> createPickup = new HookList<hook_CreatePickup>();
+        public static event hook_CreatePickup CreatePickup { add => createPickup.Add(value); remove => createPickup.Remove(value); }
+
+        public delegate void orig_AttemptGrant(global::RoR2.GenericPickupController self, global::RoR2.CharacterBody body);
+        public delegate void hook_AttemptGrant(orig_AttemptGrant orig, global::RoR2.GenericPickupController self, global::RoR2.CharacterBody body);
+        internal static readonly HookList<hook_AttemptGrant> attemptGrant = new HookList<hook_AttemptGrant>();
+        public static event hook_AttemptGrant AttemptGrant { add => attemptGrant.Add(value); remove => attemptGrant.Remove(value); }
+    }
+
+    public static class GrandParentSunController
+    {
+        public delegate void orig_ServerFixedUpdate(global::RoR2.GrandParentSunController self);
+        public delegate void hook_ServerFixedUpdate(orig_ServerFixedUpdate orig, global::RoR2.GrandParentSunController self);
+        internal static readonly HookList<hook_ServerFixedUpdate> serverFixedUpdate = new HookList<hook_ServerFixedUpdate>();
+        public static event hook_ServerFixedUpdate ServerFixedUpdate { add => serverFixedUpdate.Add(value); remove => serverFixedUpdate.Remove(value); }
+    }
     public static class CharacterDeathBehavior
     {
         public delegate void orig_OnDeath(global::RoR2.CharacterDeathBehavior self);
         public delegate void hook_OnDeath(orig_OnDeath orig, global::RoR2.CharacterDeathBehavior self);
         internal static readonly HookList<hook_OnDeath> onDeath = new HookList<hook_OnDeath>();
         public static event hook_OnDeath OnDeath { add => onDeath.Add(value); remove => onDeath.Remove(value); }
+    }
+}
+
+namespace On.RoR2.Artifacts
+{
+    public static class EnigmaArtifactManager
+    {
+        public delegate void orig_OnPlayerCharacterBodyStartServer(global::RoR2.CharacterBody characterBody);
+        public delegate void hook_OnPlayerCharacterBodyStartServer(orig_OnPlayerCharacterBodyStartServer orig, global::RoR2.CharacterBody characterBody);
+        internal static readonly HookList<hook_OnPlayerCharacterBodyStartServer> onPlayerCharacterBodyStartServer = new HookList<hook_OnPlayerCharacterBodyStartServer>();
+        public static event hook_OnPlayerCharacterBodyStartServer OnPlayerCharacterBodyStartServer { add => onPlayerCharacterBodyStartServer.Add(value); remove => onPlayerCharacterBodyStartServer.Remove(value); }
+    }
+}
+
+namespace On.RoR2.Items
+{
+    public static class ContagiousItemManager
+    {
+        public delegate bool orig_StepInventoryInfection(global::RoR2.Inventory inventory, global::RoR2.ItemIndex originalItem, int limit, bool isForced);
+        public delegate bool hook_StepInventoryInfection(orig_StepInventoryInfection orig, global::RoR2.Inventory inventory, global::RoR2.ItemIndex originalItem, int limit, bool isForced);
+        internal static readonly HookList<hook_StepInventoryInfection> stepInventoryInfection = new HookList<hook_StepInventoryInfection>();
+        public static event hook_StepInventoryInfection StepInventoryInfection { add => stepInventoryInfection.Add(value); remove => stepInventoryInfection.Remove(value); }
+    }
+}
+
+namespace On.RoR2.CharacterAI
+{
+    public static class BaseAI
+    {
+        public delegate void orig_UpdateBodyInputs(global::RoR2.CharacterAI.BaseAI self);
+        public delegate void hook_UpdateBodyInputs(orig_UpdateBodyInputs orig, global::RoR2.CharacterAI.BaseAI self);
+        internal static readonly HookList<hook_UpdateBodyInputs> updateBodyInputs = new HookList<hook_UpdateBodyInputs>();
+        public static event hook_UpdateBodyInputs UpdateBodyInputs { add => updateBodyInputs.Add(value); remove => updateBodyInputs.Remove(value); }
     }
 }
 
@@ -75,16 +181,5 @@ namespace On.RoR2.Projectile
         public delegate void hook_DetonateServer(orig_DetonateServer orig, global::RoR2.Projectile.ProjectileExplosion self);
         internal static readonly HookList<hook_DetonateServer> detonateServer = new HookList<hook_DetonateServer>();
         public static event hook_DetonateServer DetonateServer { add => detonateServer.Add(value); remove => detonateServer.Remove(value); }
-    }
-}
-
-namespace On.EntityStates.GoldGat
-{
-    public static class GoldGatFire
-    {
-        public delegate void orig_FireBullet(global::EntityStates.GoldGat.GoldGatFire self);
-        public delegate void hook_FireBullet(orig_FireBullet orig, global::EntityStates.GoldGat.GoldGatFire self);
-        internal static readonly HookList<hook_FireBullet> fireBullet = new HookList<hook_FireBullet>();
-        public static event hook_FireBullet FireBullet { add => fireBullet.Add(value); remove => fireBullet.Remove(value); }
     }
 }

@@ -1,9 +1,13 @@
 // Stand-in for the game's CharacterBody: a character's stats, recalculated from its base values
-// when marked dirty (through the RecalculateStats hook), its buff counts, and the parts it is made
-// of. Start announces it through onBodyStartGlobal. CharacterMotor moves it.
+// when marked dirty (through the RecalculateStats hook), its buff counts and timed buffs, and the
+// parts it is made of (its motor among them). Start announces it through onBodyStartGlobal and to
+// its master. The
+// motor moves the body on a flat floor at y = 0: it falls, lands (telling GlobalEventManager), and
+// jumps when its InputBankTest asks, once more in the air for each Feather.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using UnityEngine;
 
 namespace RoR2
@@ -18,7 +22,22 @@ namespace RoR2
 
         public static event Action<CharacterBody> onBodyStartGlobal;
 
+        [Flags]
+        public enum BodyFlags
+        {
+            None = 0,
+            IgnoreFallDamage = 1,
+            Mechanical = 2
+        }
+
+        // Prefabs that many bodies' effects share; blank placeholders here.
+        public static class CommonAssets
+        {
+            public static GameObject knockbackFinEffect;
+        }
+
         public BodyIndex bodyIndex = BodyIndex.None;
+        public string baseNameToken = "";
         public float baseMaxHealth = 100f;
         public float levelMaxHealth = 30f;
         public float baseDamage = 12f;
@@ -26,34 +45,24 @@ namespace RoR2
         public float baseMoveSpeed = 7f;
         public float baseAttackSpeed = 1f;
         public float baseArmor;
+        public float critChance;
         public HurtBox mainHurtBox;
+        public HullClassification hullClassification;
+        public BodyFlags bodyFlags;
+        public bool isDrone;
         public HurtBoxGroup hurtBoxGroup;
         public bool isChampion;
-        public float radius = 1f;
-        public float crit;
         public float critMultiplier = 2f;
-        public BodyFlags bodyFlags;
-        public HullClassification hullClassification;
 
         private int[] buffs = new int[0];
         public BuffIndex[] activeBuffsList = new BuffIndex[0];
         public int activeBuffsListCount;
         private bool statsDirty;
-        private readonly List<(BuffDef buff, float timeLeft)> timedBuffs = new List<(BuffDef, float)>();
-
-        [Flags]
-        public enum BodyFlags
-        {
-            None = 0
-        }
-
-        public static class CommonAssets
-        {
-            public static readonly GameObject knockbackFinEffect = GameObject.CreatePrefab("KnockbackFinEffect");
-        }
+        private readonly List<(BuffDef buff, float endTime)> timedBuffs = new List<(BuffDef, float)>();
 
         public float level { get; set; } = 1f;
         public float maxHealth { get; set; }
+        public float maxShield { get; set; }
         public float damage { get; set; }
         public float moveSpeed { get; set; }
         public float attackSpeed { get; set; }
@@ -72,10 +81,15 @@ namespace RoR2
         public Rigidbody rigidbody { get; private set; }
         public ModelLocator modelLocator { get; private set; }
         public InputBankTest inputBank { get; private set; }
+        public bool isBoss => master && master.isBoss;
+        public bool IsDrone => isDrone;
         public Vector3 corePosition => transform.position + Vector3.up;
         public Vector3 footPosition => transform.position;
-        public float bestFitRadius => radius;
-        public bool isBoss => master && master.isBoss;
+
+        // A body stands two metres tall and one wide at scale 1, and grows with its scale.
+        public float radius => 0.5f * currentScale;
+        public float height => 2f * currentScale;
+        public float bestFitRadius => Mathf.Max(radius, height / 2f);
 
         private void Awake()
         {
@@ -99,19 +113,18 @@ namespace RoR2
             RecalculateStats();
             healthComponent.health = maxHealth;
             onBodyStartGlobal?.Invoke(this);
+            if (master)
+            {
+                master.BodyStarted(this);
+            }
         }
 
         private void FixedUpdate()
         {
-            for (int i = timedBuffs.Count - 1; i >= 0; i--)
+            foreach ((BuffDef buff, float endTime) in timedBuffs.Where(timed => timed.endTime <= Time.fixedTime).ToList())
             {
-                (BuffDef buff, float timeLeft) = timedBuffs[i];
-                timedBuffs[i] = (buff, timeLeft - Time.fixedDeltaTime);
-                if (timeLeft - Time.fixedDeltaTime <= 0f)
-                {
-                    timedBuffs.RemoveAt(i);
-                    RemoveBuff(buff);
-                }
+                timedBuffs.Remove((buff, endTime));
+                RemoveBuff(buff);
             }
             if (statsDirty)
             {
@@ -121,12 +134,12 @@ namespace RoR2
 
         public void MarkAllStatsDirty() => statsDirty = true;
 
-        // Players have no user names here, so a body goes by its body's name.
-        public string GetUserName() => BodyCatalog.GetBodyName(bodyIndex);
-
         public void RecalculateStats() => On.RoR2.CharacterBody.recalculateStats.Chain<On.RoR2.CharacterBody.orig_RecalculateStats>(RecalculateStatsFromBase, (hook, next) => self => hook(next, self))(this);
 
-        // Health follows a change of the maximum, so a body keeps the damage it has taken.
+        // Each FlatHealth adds 25 health, each BoostHp a tenth of the base health, and CutHp
+        // divides it by one more than its count; the shield buff adds as much shield as the body
+        // has health. A higher maximum health adds its gain to a living body's health; health and
+        // shield stay as they are otherwise, unless the new maximum is lower.
         private static void RecalculateStatsFromBase(CharacterBody self)
         {
             self.statsDirty = false;
@@ -139,6 +152,10 @@ namespace RoR2
             Inventory inventory = self.inventory;
             if (inventory)
             {
+                self.maxHealth += 25f * inventory.GetItemCountEffective(RoR2Content.Items.FlatHealth);
+                self.maxHealth *= (1f + inventory.GetItemCountEffective(RoR2Content.Items.BoostHp) / 10f) / (1f + inventory.GetItemCountEffective(RoR2Content.Items.CutHp));
+                // Each curse stack divides by one hundredth more.
+                self.maxHealth /= 1f + self.GetBuffCount(RoR2Content.Buffs.PermanentCurse) / 100f;
                 int scaleStacks = inventory.GetItemCountEffective(DLC4Content.Items.BoostCharacterScale) - inventory.GetItemCountEffective(DLC4Content.Items.ReduceCharacterScale);
                 self.currentScale = self.desiredScale = Mathf.Max(0f, 1f + scaleStacks / 100f);
             }
@@ -149,11 +166,16 @@ namespace RoR2
                     skill.cooldownScale = 1f;
                 }
             }
-            if (oldMaxHealth > 0f && self.healthComponent.alive)
+            self.maxShield = self.HasBuff(RoR2Content.Buffs.EngiShield) ? self.maxHealth : 0f;
+            if (oldMaxHealth > 0f && self.maxHealth > oldMaxHealth && self.healthComponent.alive)
             {
-                self.healthComponent.health = Mathf.Clamp(self.healthComponent.health + self.maxHealth - oldMaxHealth, 1f, self.maxHealth);
+                self.healthComponent.health += self.maxHealth - oldMaxHealth;
             }
+            self.healthComponent.health = Mathf.Min(self.healthComponent.health, self.maxHealth);
+            self.healthComponent.shield = Mathf.Min(self.healthComponent.shield, self.maxShield);
         }
+
+        public bool RollCrit() => UnityEngine.Random.Range(0f, 100f) < critChance;
 
         public int GetBuffCount(BuffDef buffDef) => GetBuffCount(buffDef.buffIndex);
 
@@ -161,17 +183,20 @@ namespace RoR2
 
         public bool HasBuff(BuffDef buffDef) => GetBuffCount(buffDef) > 0;
 
+        public void AddBuff(BuffDef buffDef) => SetBuffCount(buffDef.buffIndex, GetBuffCount(buffDef.buffIndex) + 1);
+
+        // The buff is taken off again once the duration has passed.
         public void AddTimedBuff(BuffDef buffDef, float duration)
         {
             AddBuff(buffDef);
-            timedBuffs.Add((buffDef, duration));
+            timedBuffs.Add((buffDef, Time.fixedTime + duration));
         }
 
-        public bool RollCrit() => UnityEngine.Random.Range(0f, 100f) < crit;
-
-        public void AddBuff(BuffDef buffDef) => SetBuffCount(buffDef.buffIndex, GetBuffCount(buffDef.buffIndex) + 1);
-
         public void RemoveBuff(BuffDef buffDef) => SetBuffCount(buffDef.buffIndex, Math.Max(0, GetBuffCount(buffDef.buffIndex) - 1));
+
+        public void AddUnmanagedBuff(BuffDef buffDef, int count) => SetBuffCount(buffDef.buffIndex, GetBuffCount(buffDef.buffIndex) + count);
+
+        public void RemoveUnmanagedBuff(BuffDef buffDef, int count) => SetBuffCount(buffDef.buffIndex, Math.Max(0, GetBuffCount(buffDef.buffIndex) - count));
 
         // activeBuffsList holds the buffs with a count above zero, in index order.
         public void SetBuffCount(BuffIndex buffIndex, int count)
@@ -195,6 +220,13 @@ namespace RoR2
         }
     }
 
+    public enum HullClassification
+    {
+        Human,
+        Golem,
+        BeetleQueen
+    }
+
     public interface IPhysMotor
     {
         float mass { get; }
@@ -202,41 +234,121 @@ namespace RoR2
         void ApplyForceImpulse(ref PhysForceInfo forceInfo);
     }
 
-    // Moves its body by its velocity, under gravity (times the scale) while in the air, and stops
-    // it on landing on the floor.
+    // Moves a body on the ground or, for a flyer, in the air; gravityScale scales its gravity. A
+    // push changes its velocity by the force over its mass.
     public class CharacterMotor : MonoBehaviour, IPhysMotor
     {
-        public float mass = 100f;
+        private const float JumpSpeed = 12f;
+
+        public struct HitGroundInfo
+        {
+            public Vector3 velocity;
+            public Vector3 position;
+        }
+
+        public bool isFlying;
         public float gravityScale = 1f;
+        public float mass = 100f;
         public Vector3 velocity;
+        private int jumpCount;
+        private CharacterBody body;
+        private InputBankTest inputBank;
 
-        float IPhysMotor.mass => mass;
-
-        public void ApplyForceImpulse(ref PhysForceInfo forceInfo) => ApplyForce(forceInfo.force);
-
-        public KinematicCharacterController.KinematicCharacterMotor Motor { get; private set; }
+        // The example is the server and hosts every client, so it moves every body.
+        public bool hasEffectiveAuthority => true;
 
         public bool isGrounded => transform.position.y <= 0f && velocity.y <= 0f;
 
-        private void Awake() => Motor = GetComponent<KinematicCharacterController.KinematicCharacterMotor>();
+        float IPhysMotor.mass => mass;
+
+        public KinematicCharacterController.KinematicCharacterMotor Motor { get; private set; }
+
+        public void ApplyForceImpulse(ref PhysForceInfo forceInfo) => ApplyForce(forceInfo.force);
 
         public void ApplyForce(Vector3 force, bool alwaysApply = false, bool disableAirControlUntilCollision = false) => velocity += force / mass;
 
+        private void Awake()
+        {
+            body = GetComponent<CharacterBody>();
+            inputBank = GetComponent<InputBankTest>();
+            Motor = GetComponent<KinematicCharacterController.KinematicCharacterMotor>();
+        }
+
+        // A flyer stays at its height. Each step follows the arc exactly, and a landing puts the
+        // body where the arc meets the floor.
         private void FixedUpdate()
         {
-            if (velocity == Vector3.zero && isGrounded)
+            if (inputBank && inputBank.jump.down)
             {
+                inputBank.jump.down = false;
+                if (isGrounded || jumpCount <= (body.inventory ? body.inventory.GetItemCountEffective(RoR2Content.Items.Feather) : 0))
+                {
+                    velocity.y = JumpSpeed;
+                    jumpCount++;
+                }
+            }
+            if (isGrounded || isFlying && velocity == Vector3.zero)
+            {
+                velocity = Vector3.zero;
+                jumpCount = 0;
                 return;
             }
-            velocity += Physics.gravity * gravityScale * Time.fixedDeltaTime;
-            Vector3 position = transform.position + velocity * Time.fixedDeltaTime;
-            if (position.y <= 0f)
+            float dt = Time.fixedDeltaTime;
+            Vector3 gravity = Physics.gravity * gravityScale;
+            Vector3 from = transform.position;
+            Vector3 position = from + velocity * dt + gravity * (0.5f * dt * dt);
+            velocity += gravity * dt;
+            if (position.y > 0f)
             {
-                position.y = 0f;
-                velocity = Vector3.zero;
+                transform.position = position;
+                return;
             }
-            transform.position = position;
+            position = from.y > 0f ? Vector3.Lerp(from, position, from.y / (from.y - position.y)) : position;
+            transform.position = new Vector3(position.x, 0f, position.z);
+            var hitGroundInfo = new HitGroundInfo { velocity = velocity, position = transform.position };
+            velocity = Vector3.zero;
+            GlobalEventManager.instance.OnCharacterHitGroundServer(body, hitGroundInfo);
         }
+    }
+
+    // What the body's player or AI asks it to do.
+    public class InputBankTest : MonoBehaviour
+    {
+        public struct ButtonState
+        {
+            public bool down;
+
+            public void PushState(bool newState) => down = newState;
+        }
+
+        public Vector3 moveVector;
+        public ButtonState jump;
+        public ButtonState skill1;
+        public ButtonState skill2;
+        public ButtonState skill3;
+        public ButtonState skill4;
+    }
+
+    public static class TeleportHelper
+    {
+        public static void TeleportBody(CharacterBody body, Vector3 targetFootPosition)
+        {
+            body.transform.position = targetFootPosition;
+            if (body.characterMotor)
+            {
+                body.characterMotor.velocity = Vector3.zero;
+            }
+        }
+    }
+
+    public class HurtBoxGroup : MonoBehaviour
+    {
+        public HurtBox[] hurtBoxes = new HurtBox[0];
+    }
+
+    public class ModelLocator : MonoBehaviour
+    {
+        public Transform modelTransform;
     }
 
     public class SkillLocator : MonoBehaviour
@@ -263,59 +375,14 @@ namespace RoR2
         public HealthComponent healthComponent;
     }
 
-    // What the body's player or AI asks it to do.
-    public class InputBankTest : MonoBehaviour
-    {
-        public Vector3 moveVector;
-        public ButtonState skill1;
-        public ButtonState skill2;
-        public ButtonState skill3;
-        public ButtonState skill4;
-
-        public struct ButtonState
-        {
-            public bool down;
-
-            public void PushState(bool newState) => down = newState;
-        }
-    }
-
-    public static class TeleportHelper
-    {
-        public static void TeleportBody(CharacterBody body, Vector3 targetFootPosition)
-        {
-            body.transform.position = targetFootPosition;
-            if (body.characterMotor)
-            {
-                body.characterMotor.velocity = Vector3.zero;
-            }
-        }
-    }
-
-    public class HurtBoxGroup : MonoBehaviour
-    {
-        public HurtBox[] hurtBoxes = new HurtBox[0];
-    }
-
-    public class ModelLocator : MonoBehaviour
-    {
-        public Transform modelTransform;
-    }
-
-    public enum HullClassification
-    {
-        Human,
-        Golem,
-        BeetleQueen
-    }
-
-    // Values of the knock-up that the mod copies; these are the stand-in's own.
+    // The size of the launch effect for each hull, and the knock-up's other values; all are the
+    // stand-in's own.
     public static class KnockbackFinUtil
     {
+        public static float humanLaunchEffectScale = 1f;
+        public static float golemLaunchEffectScale = 2f;
+        public static float queenLaunchEffectScale = 3f;
         public const float StunDuration = 1f;
-        public const float humanLaunchEffectScale = 1f;
-        public const float golemLaunchEffectScale = 2f;
-        public const float queenLaunchEffectScale = 3f;
         public const float victimMassMultiplier = 20f;
         public const float bossImpulseModifier = 0.5f;
         public const float championImpulseModifier = 0.5f;

@@ -1,9 +1,12 @@
-// Stand-in for the game's masters: a CharacterMaster owns a team, an inventory and the body it
-// spawns from its body prefab; a player's master also has a PlayerCharacterMasterController.
-// A monster's master goes when its body dies; a player's stays.
+// Stand-in for the game's masters: a CharacterMaster owns a team, an inventory, a loadout and the
+// body it spawns from its body prefab; a player's master also has a PlayerCharacterMasterController.
+// A monster's master goes when its body dies; a player's stays. An inventory keeps permanent,
+// temporary and channeled (lent) stacks apart; an item's effective count is their sum. It also
+// holds one equipment with its charges.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using UnityEngine;
 
 namespace RoR2
@@ -67,29 +70,50 @@ namespace RoR2
         }
     }
 
-    public enum DeployableSlot
+    public static class MasterCatalog
     {
-        DeathProjectile
+        public enum MasterIndex
+        {
+            none = -1
+        }
     }
 
     public class CharacterMaster : MonoBehaviour
     {
+        private static readonly List<CharacterMaster> instances = new List<CharacterMaster>();
+
+        public static ReadOnlyCollection<CharacterMaster> readOnlyInstancesList { get; } = instances.AsReadOnly();
+
         public GameObject bodyPrefab;
         public TeamIndex teamIndex = TeamIndex.Monster;
-        public uint money;
+        public MasterCatalog.MasterIndex masterIndex = MasterCatalog.MasterIndex.none;
+        // Set for the bosses of a boss fight.
         public bool isBoss;
+        public uint money;
 
         private CharacterBody body;
 
         public Inventory inventory { get; private set; }
         public PlayerCharacterMasterController playerCharacterMasterController { get; private set; }
+        public MinionOwnership minionOwnership { get; private set; }
+        public CharacterAI.BaseAI[] AiComponents => GetComponents<CharacterAI.BaseAI>();
+
+        private void OnEnable() => instances.Add(this);
+
+        private void OnDisable() => instances.Remove(this);
+        public Loadout loadout { get; } = new Loadout();
+
+        // The body the master goes back to once a body handling config (a transformation) ends.
+        public GameObject originalBodyPrefab { get; private set; }
 
         private void Awake()
         {
             inventory = GetComponent<Inventory>();
             playerCharacterMasterController = GetComponent<PlayerCharacterMasterController>();
+            minionOwnership = GetComponent<MinionOwnership>();
             inventory.onInventoryChanged += () =>
             {
+                UpdateMoneyBasedItems();
                 if (body)
                 {
                     body.MarkAllStatsDirty();
@@ -97,10 +121,55 @@ namespace RoR2
             };
         }
 
+        // No item of the stand-in depends on money, so there is nothing to update.
+        public void UpdateMoneyBasedItems()
+        {
+        }
+
+        public event Action<CharacterBody> onBodyStart;
+
         public CharacterBody GetBody() => body;
 
         // Nothing here deploys through a master, so no slot is ever full.
         public bool IsDeployableLimited(DeployableSlot slot) => false;
+
+        internal void BodyStarted(CharacterBody started) => onBodyStart?.Invoke(started);
+
+        public void DestroyBody()
+        {
+            if (body)
+            {
+                Destroy(body.gameObject);
+            }
+        }
+
+        public void SetLoadoutServer(Loadout newLoadout) => newLoadout.Copy(loadout);
+
+        public void SetBaseBodyHandlingConfig(BodyHandlingConfig config, GameObject baseBodyPrefab, bool keepBody) => originalBodyPrefab = baseBodyPrefab;
+
+        public void PushBodyHandlingConfig(BodyHandlingConfig config, GameObject newBodyPrefab, bool keepBody) => bodyPrefab = newBodyPrefab;
+
+        public void RestoreOriginalBodyPrefab() => On.RoR2.CharacterMaster.restoreOriginalBodyPrefab.Chain<On.RoR2.CharacterMaster.orig_RestoreOriginalBodyPrefab>(RestoreOriginalBodyPrefabPlain, (hook, next) => self => hook(next, self))(this);
+
+        private static void RestoreOriginalBodyPrefabPlain(CharacterMaster self)
+        {
+            if (self.originalBodyPrefab)
+            {
+                self.bodyPrefab = self.originalBodyPrefab;
+            }
+        }
+
+        // The old body goes and a new one starts from the body prefab, after the master went back
+        // to its original body.
+        public CharacterBody Respawn(Vector3 position, Quaternion rotation, bool wasRevivedMidStage)
+        {
+            if (body)
+            {
+                Destroy(body.gameObject);
+            }
+            RestoreOriginalBodyPrefab();
+            return SpawnBody(position, rotation);
+        }
 
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
         {
@@ -119,20 +188,20 @@ namespace RoR2
         }
     }
 
-    public class PlayerCharacterMasterController : MonoBehaviour
+    // The master that owns a minion (a drone, a turret), or null for a master of its own.
+    public class MinionOwnership : MonoBehaviour
     {
-        private static readonly List<PlayerCharacterMasterController> all = new List<PlayerCharacterMasterController>();
+        public CharacterMaster ownerMaster;
+    }
 
-        public static ReadOnlyCollection<PlayerCharacterMasterController> instances { get; } = all.AsReadOnly();
+    // Marks a master that an item or skill placed (a turret, a ward).
+    public class Deployable : MonoBehaviour
+    {
+    }
 
-        public CharacterMaster master => GetComponent<CharacterMaster>();
-
-        // The example hosts every player's client, so each is connected.
-        public bool isConnected => true;
-
-        private void OnEnable() => all.Add(this);
-
-        private void OnDisable() => all.Remove(this);
+    public enum DeployableSlot
+    {
+        DeathProjectile
     }
 
     // The equipment in a slot, its charges, and when the next charge is ready (never while full).
@@ -143,10 +212,30 @@ namespace RoR2
         public float chargeFinishTime;
     }
 
-    // Items are permanent or channeled (given for a while by an effect); both count.
+    public class PlayerCharacterMasterController : MonoBehaviour
+    {
+        private static readonly List<PlayerCharacterMasterController> all = new List<PlayerCharacterMasterController>();
+
+        public static ReadOnlyCollection<PlayerCharacterMasterController> instances { get; } = all.AsReadOnly();
+
+        public CharacterMaster master => GetComponent<CharacterMaster>();
+
+        public NetworkUser networkUser => GetComponent<NetworkUser>();
+
+        // A player is connected while it has a network user.
+        public bool isConnected => networkUser;
+
+        public string GetDisplayName() => networkUser ? networkUser.userName : "";
+
+        private void OnEnable() => all.Add(this);
+
+        private void OnDisable() => all.Remove(this);
+    }
+
     public class Inventory : MonoBehaviour
     {
         private readonly Dictionary<ItemIndex, int> permanentStacks = new Dictionary<ItemIndex, int>();
+        private readonly Dictionary<ItemIndex, int> tempStacks = new Dictionary<ItemIndex, int>();
         private readonly Dictionary<ItemIndex, int> channeledStacks = new Dictionary<ItemIndex, int>();
 
         public readonly List<ItemIndex> itemAcquisitionOrder = new List<ItemIndex>();
@@ -155,13 +244,63 @@ namespace RoR2
 
         public EquipmentIndex currentEquipmentIndex => currentEquipmentState.equipmentIndex;
 
+        public EquipmentLocation activeEquipmentLocation { get; private set; }
+
+        public void AddItemsFrom(Inventory other)
+        {
+            foreach (KeyValuePair<ItemIndex, int> stack in other.permanentStacks.ToList())
+            {
+                GiveItemPermanent(stack.Key, stack.Value);
+            }
+        }
+
         public event Action onInventoryChanged;
 
         public int GetItemCountEffective(ItemDef itemDef) => GetItemCountEffective(itemDef.itemIndex);
 
-        public int GetItemCountEffective(ItemIndex itemIndex) => Count(permanentStacks, itemIndex) + Count(channeledStacks, itemIndex);
+        // Negative channeled stacks cancel the others, down to none.
+        public int GetItemCountEffective(ItemIndex itemIndex) => Math.Max(0, Count(permanentStacks, itemIndex) + Count(tempStacks, itemIndex) + Count(channeledStacks, itemIndex));
 
-        private static int Count(Dictionary<ItemIndex, int> stacks, ItemIndex itemIndex) => stacks.TryGetValue(itemIndex, out int count) ? count : 0;
+        public int GetItemCountPermanent(ItemDef itemDef) => Count(permanentStacks, itemDef.itemIndex);
+
+        public int GetItemCountPermanent(ItemIndex itemIndex) => Count(permanentStacks, itemIndex);
+
+        public int GetItemCountTemp(ItemIndex itemIndex) => Count(tempStacks, itemIndex);
+
+        public int GetItemCountChanneled(ItemDef itemDef) => GetItemCountChanneled(itemDef.itemIndex);
+
+        public int GetItemCountChanneled(ItemIndex itemIndex) => Count(channeledStacks, itemIndex);
+
+        // The array is indexed by ItemIndex and must hold every item of the catalogue.
+        public void WriteAllPermanentItemStacks(int[] stacks)
+        {
+            Array.Clear(stacks, 0, stacks.Length);
+            foreach (KeyValuePair<ItemIndex, int> stack in permanentStacks)
+            {
+                stacks[(int)stack.Key] = stack.Value;
+            }
+        }
+
+        public void GiveItemPermanent(ItemDef itemDef, int count = 1) => GiveItemPermanent(itemDef.itemIndex, count);
+
+        public void GiveItemPermanent(ItemIndex itemIndex, int count = 1) => Add(permanentStacks, itemIndex, count);
+
+        public void RemoveItemPermanent(ItemDef itemDef, int count = 1) => RemoveItemPermanent(itemDef.itemIndex, count);
+
+        public void RemoveItemPermanent(ItemIndex itemIndex, int count = 1) => Add(permanentStacks, itemIndex, -Math.Min(count, GetItemCountPermanent(itemIndex)));
+
+        internal void GiveItemTemp(ItemIndex itemIndex, int count) => Add(tempStacks, itemIndex, count);
+
+        public void RemoveItemTemp(ItemIndex itemIndex, int count) => Add(tempStacks, itemIndex, -Math.Min(count, GetItemCountTemp(itemIndex)));
+
+        public void SetEquipmentIndex(EquipmentIndex equipmentIndex, EquipmentLocation location) => SetEquipmentIndex(equipmentIndex, ref location);
+
+        // An equipment given this way comes fully charged.
+        public void SetEquipmentIndex(EquipmentIndex equipmentIndex, ref EquipmentLocation location)
+        {
+            activeEquipmentLocation = location;
+            SetEquipment(new EquipmentState { equipmentIndex = equipmentIndex, charges = GetEquipmentSlotMaxCharges(), chargeFinishTime = float.PositiveInfinity });
+        }
 
         public void SetEquipment(EquipmentState equipmentState)
         {
@@ -171,32 +310,59 @@ namespace RoR2
 
         public byte GetEquipmentSlotMaxCharges() => 1;
 
-        public void RemoveItemPermanent(ItemDef itemDef, int count = 1) => Change(permanentStacks, itemDef.itemIndex, -count);
+        public void RemoveItemChanneled(ItemIndex itemIndex, int count) => Add(channeledStacks, itemIndex, -count);
 
-        public void GiveItemChanneled(ItemIndex itemIndex, int count) => Change(channeledStacks, itemIndex, count);
+        // A negative count lends negative stacks, which take from the effective count.
+        public void GiveItemChanneled(ItemIndex itemIndex, int count) => Add(channeledStacks, itemIndex, count);
 
-        public void RemoveItemChanneled(ItemIndex itemIndex, int count) => Change(channeledStacks, itemIndex, -count);
+        private static int Count(Dictionary<ItemIndex, int> stacks, ItemIndex itemIndex) => stacks.TryGetValue(itemIndex, out int count) ? count : 0;
 
-        // A count never goes below zero; an item no longer held leaves the acquisition order.
-        private void Change(Dictionary<ItemIndex, int> stacks, ItemIndex itemIndex, int count)
+        // The acquisition order holds the items with an effective count, in the order they came.
+        private void Add(Dictionary<ItemIndex, int> stacks, ItemIndex itemIndex, int count)
         {
-            stacks[itemIndex] = Math.Max(0, Count(stacks, itemIndex) + count);
-            if (GetItemCountEffective(itemIndex) > 0 && !itemAcquisitionOrder.Contains(itemIndex))
-            {
-                itemAcquisitionOrder.Add(itemIndex);
-            }
-            else if (GetItemCountEffective(itemIndex) == 0)
+            stacks[itemIndex] = Count(stacks, itemIndex) + count;
+            if (GetItemCountEffective(itemIndex) <= 0)
             {
                 itemAcquisitionOrder.Remove(itemIndex);
+            }
+            else if (!itemAcquisitionOrder.Contains(itemIndex))
+            {
+                itemAcquisitionOrder.Add(itemIndex);
             }
             onInventoryChanged?.Invoke();
         }
 
-        public void GiveItemPermanent(ItemDef itemDef, int count = 1) => GiveItemPermanent(itemDef.itemIndex, count);
-
-        public void GiveItemPermanent(ItemIndex itemIndex, int count = 1)
+        // ItemTransformation turns one item into another, such as a broken one.
+        public struct ItemTransformation
         {
-            Change(permanentStacks, itemIndex, count);
+            public ItemIndex originalItemIndex;
+            public ItemIndex newItemIndex;
+
+            public struct TryTransformResult
+            {
+                public int count;
+            }
+
+            public bool TryTransform(Inventory inventory, out TryTransformResult result) => On.RoR2.Inventory.ItemTransformation.tryTransform.Chain<On.RoR2.Inventory.ItemTransformation.orig_TryTransform>(PlainTryTransform, (hook, next) => (ref ItemTransformation self, Inventory inv, out TryTransformResult r) => hook(next, ref self, inv, out r))(ref this, inventory, out result);
+
+            // Every stack of the original item becomes the new one.
+            private static bool PlainTryTransform(ref ItemTransformation self, Inventory inventory, out TryTransformResult result)
+            {
+                result = new TryTransformResult { count = inventory.GetItemCountPermanent(self.originalItemIndex) };
+                if (result.count == 0)
+                {
+                    return false;
+                }
+                inventory.RemoveItemPermanent(self.originalItemIndex, result.count);
+                inventory.GiveItemPermanent(self.newItemIndex, result.count);
+                return true;
+            }
         }
+    }
+
+    // Where an equipment sits: the stand-in has one slot.
+    public struct EquipmentLocation
+    {
+        public int slot;
     }
 }

@@ -1,12 +1,16 @@
-// Stand-in for the game's content: a def for every item, buff, equipment, artifact and expansion of the content
-// classes the mod names, made by GameContent.Load and listed in the catalogues, plus the body and
-// master prefabs (blank placeholders with the parts a character needs).
+// Stand-in for the game's content: a def for every item, buff, equipment and elite of the content
+// classes the mod names, made by GameContent.Load and listed in the catalogues (items take
+// placeholder tiers in turn, and each has its pickup; an elite brings its aspect equipment and
+// buff), plus the body and master prefabs (blank placeholders with the parts a character needs),
+// a survivor for each body the players may take, the stage's monsters, the drone kinds, and the
+// parts of the prefabs the mod loads by path. An equipment requires the expansion of its content
+// class.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using RoR2.ExpansionManagement;
 using System.Reflection;
 using UnityEngine;
-using UnityEngine.Networking;
 
 namespace RoR2
 {
@@ -25,9 +29,55 @@ namespace RoR2
         None = -1
     }
 
+    public enum ItemTier
+    {
+        Tier1,
+        Tier2,
+        Tier3,
+        Boss,
+        NoTier,
+        VoidTier1,
+        VoidTier2,
+        VoidTier3,
+        VoidBoss,
+        FoodTier,
+        AssignedAtRuntime
+    }
+
+    public enum ItemTag
+    {
+        AIBlacklist,
+        InteractableRelated,
+        OnStageBeginEffect,
+        WorldUnique,
+        OnKillEffect
+    }
+
     public class ItemDef : ScriptableObject
     {
         public ItemIndex itemIndex = ItemIndex.None;
+        public ItemTier tier = ItemTier.NoTier;
+        public ItemTag[] tags = new ItemTag[0];
+        public bool hidden;
+        public ExpansionDef requiredExpansion;
+
+        public bool DoesNotContainTag(ItemTag tag) => !tags.Contains(tag);
+
+        public bool ContainsTag(ItemTag tag) => tags.Contains(tag);
+    }
+
+    // How a tier's items are picked up; the stand-in's tiers all use the plain way.
+    public class ItemTierDef : ScriptableObject
+    {
+        public enum PickupRules
+        {
+            Default,
+            ConfirmFirst
+        }
+
+        public ItemTier tier;
+        public bool canRestack = true;
+        public PickupRules pickupRules;
     }
 
     public class BuffDef : ScriptableObject
@@ -38,58 +88,119 @@ namespace RoR2
     public class EquipmentDef : ScriptableObject
     {
         public EquipmentIndex equipmentIndex = EquipmentIndex.None;
+        public BuffDef passiveBuffDef;
         public string nameToken;
         public float cooldown = 60f;
         public ExpansionDef requiredExpansion;
-    }
-
-    // An expansion; the content of one is set to require it.
-    public class ExpansionDef : ScriptableObject
-    {
     }
 
     public class ArtifactDef : ScriptableObject
     {
     }
 
+    // An elite kind: its aspect is an equipment whose passive buff marks the elite.
+    public class EliteDef : ScriptableObject
+    {
+        public EquipmentDef eliteEquipmentDef;
+
+        public bool IsAvailable() => true;
+    }
+
+    public static class EliteCatalog
+    {
+        internal static readonly List<EliteDef> eliteDefs = new List<EliteDef>();
+
+        public static EliteDef GetEliteDefFromEquipmentIndex(EquipmentIndex index) => eliteDefs.Find(elite => elite.eliteEquipmentDef.equipmentIndex == index);
+    }
+
+    // A kind of drone and the master it is made from.
+    public class DroneDef : ScriptableObject
+    {
+        public GameObject masterPrefab;
+
+        // No drone kind here needs an expansion.
+        public bool CheckRequiredExpansionEnabled(ExpansionDef[] extraExpansions) => true;
+    }
+
+    public static class DroneCatalog
+    {
+        internal static readonly List<DroneDef> droneDefs = new List<DroneDef>();
+
+        public static IEnumerable<DroneDef> allDroneDefs => droneDefs;
+    }
+
     public static class RoR2Content
     {
+        public static class Items
+        {
+            public static ItemDef BoostHp;
+            public static ItemDef BoostDamage;
+            public static ItemDef HealthDecay;
+            public static ItemDef CutHp;
+            public static ItemDef Feather;
+            public static ItemDef Missile;
+            public static ItemDef StickyBomb;
+            public static ItemDef BleedOnHit;
+            public static ItemDef ChainLightning;
+            public static ItemDef BeetleGland;
+            public static ItemDef EquipmentMagazine;
+            public static ItemDef RoboBallBuddy;
+            public static ItemDef CaptainDefenseMatrix;
+            public static ItemDef LunarPrimaryReplacement;
+            public static ItemDef LunarSecondaryReplacement;
+            public static ItemDef LunarUtilityReplacement;
+            public static ItemDef LunarSpecialReplacement;
+            public static ItemDef HeadHunter;
+            public static ItemDef BarrierOnKill;
+            public static ItemDef FlatHealth;
+        }
+
+        public static class Equipment
+        {
+            public static EquipmentDef BFG;
+            public static EquipmentDef Blackhole;
+            public static EquipmentDef CommandMissile;
+            public static EquipmentDef DeathProjectile;
+            public static EquipmentDef Fruit;
+            public static EquipmentDef GoldGat;
+            public static EquipmentDef LifestealOnHit;
+            public static EquipmentDef Lightning;
+            public static EquipmentDef Meteor;
+            public static EquipmentDef PassiveHealing;
+            public static EquipmentDef Saw;
+            public static EquipmentDef Scanner;
+        }
+
+        public static class DroneDefs
+        {
+            public static DroneDef EquipmentDrone;
+            public static DroneDef Turret1;
+        }
+
         public static class Buffs
         {
             public static BuffDef Slow50;
             public static BuffDef Slow60;
             public static BuffDef Slow80;
+            public static BuffDef OnFire;
+            public static BuffDef EngiShield;
+            public static BuffDef Immune;
+            public static BuffDef HiddenInvincibility;
+            public static BuffDef LunarDetonationCharge;
+            public static BuffDef AttackSpeedOnCrit;
+            public static BuffDef Cloak;
+            public static BuffDef VoidFogMild;
+            public static BuffDef PermanentCurse;
             public static BuffDef LifeSteal;
             public static BuffDef NoCooldowns;
             public static BuffDef TonicBuff;
-            public static BuffDef Immune;
-            public static BuffDef HiddenInvincibility;
             public static BuffDef Entangle;
-            public static BuffDef Cloak;
             public static BuffDef Intangible;
         }
 
-        public static class Items
+        public static class Elites
         {
-            public static ItemDef BoostDamage;
-            public static ItemDef BoostHp;
-            public static ItemDef HealthDecay;
-        }
-
-        public static class Equipment
-        {
-            public static EquipmentDef Lightning;
-            public static EquipmentDef CommandMissile;
-            public static EquipmentDef Scanner;
-            public static EquipmentDef LifestealOnHit;
-            public static EquipmentDef DeathProjectile;
-            public static EquipmentDef GoldGat;
-            public static EquipmentDef Saw;
-            public static EquipmentDef Fruit;
-            public static EquipmentDef Blackhole;
-            public static EquipmentDef BFG;
-            public static EquipmentDef PassiveHealing;
-            public static EquipmentDef Meteor;
+            public static EliteDef Lunar;
         }
 
         public static class Artifacts
@@ -104,26 +215,40 @@ namespace RoR2
 
         public static class Items
         {
+            public static ItemDef LunarSun;
+            public static ItemDef FragileDamageBonus;
             public static ItemDef MoveSpeedOnKill;
         }
 
         public static class Buffs
         {
+            public static BuffDef PermanentDebuff;
             public static BuffDef KillMoveSpeed;
+            public static BuffDef VoidSurvivorCorruptMode;
         }
 
         public static class Equipment
         {
             public static EquipmentDef Molotov;
         }
+
+        public static class Elites
+        {
+            public static EliteDef Void;
+        }
     }
 
     public static class DLC2Content
     {
-        public static ExpansionDef DLC2;
+        public static class Items
+        {
+            public static ItemDef ExtraStatsOnLevelUp;
+            public static ItemDef KnockBackHitEnemies;
+        }
 
         public static class Buffs
         {
+            public static BuffDef BeadArmor;
             public static BuffDef KnockUpHitEnemies;
             public static BuffDef KnockUpHitEnemiesJuggleCount;
             public static BuffDef DisableAllSkills;
@@ -134,8 +259,15 @@ namespace RoR2
     {
         public static ExpansionDef DLC3;
 
+        public static class Items
+        {
+            public static ItemDef ExtraEquipment;
+        }
+
         public static class Buffs
         {
+            public static BuffDef SolusWingInvulnerability;
+            public static BuffDef Slow10Stacking;
             public static BuffDef HealNovaRegen;
             public static BuffDef NoGravity;
         }
@@ -149,11 +281,18 @@ namespace RoR2
         {
             public static ItemDef BoostCharacterScale;
             public static ItemDef ReduceCharacterScale;
+            public static ItemDef VengefulSpirit;
+            public static ItemDef VengefulSpiritRageMode;
+            public static ItemDef RechargeableJump;
+            public static ItemDef KnockBackHitEnemiesNoCooldown;
+            public static ItemDef BarrierEnemiesOnKill;
+            public static ItemDef RoamingItemDisable;
             public static ItemDef Doppelganger;
         }
 
         public static class Buffs
         {
+            public static BuffDef TeamInvisibility;
             public static BuffDef MinorArmorBuff;
             public static BuffDef WakeTarget;
             public static BuffDef Brutal;
@@ -164,7 +303,22 @@ namespace RoR2
     {
         internal static readonly List<ItemDef> itemDefs = new List<ItemDef>();
 
+        public static IEnumerable<ItemDef> allItemDefs => itemDefs;
+
+        public static int itemCount => itemDefs.Count;
+
         public static ItemDef GetItemDef(ItemIndex index) => index >= 0 && (int)index < itemDefs.Count ? itemDefs[(int)index] : null;
+
+        public static ItemIndex FindItemIndex(string itemName) => (ItemIndex)itemDefs.FindIndex(item => item.name == itemName);
+    }
+
+    public static class ItemTierCatalog
+    {
+        internal static readonly List<ItemTierDef> itemTierDefs = new List<ItemTierDef>();
+
+        public static IEnumerable<ItemTierDef> allItemTierDefs => itemTierDefs;
+
+        public static ItemTierDef GetItemTierDef(ItemTier tier) => itemTierDefs.Find(def => def.tier == tier);
     }
 
     public static class BuffCatalog
@@ -199,6 +353,14 @@ namespace RoR2
         public static BodyIndex FindBodyIndex(string bodyName) => (BodyIndex)bodyPrefabs.FindIndex(prefab => prefab.name == bodyName);
 
         public static GameObject FindBodyPrefab(string bodyName) => GetBodyPrefab(FindBodyIndex(bodyName));
+
+        public static BodyIndex FindBodyIndex(GameObject bodyPrefab) => bodyPrefab && bodyPrefab.TryGetComponent(out CharacterBody body) ? body.bodyIndex : BodyIndex.None;
+    }
+
+    // Loads the game's resources by their old paths, as Addressables does by key.
+    public static class LegacyResourcesAPI
+    {
+        public static T Load<T>(string path) => UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<T>(path).WaitForCompletion();
     }
 
     public static class GameContent
@@ -216,14 +378,30 @@ namespace RoR2
             "SuperRoboBallBossBody", "MinorConstructBody", "MegaConstructBody", "UrchinTurretBody", "MiniLynxBody",
             "VengefulSpiritFollowerBody", "AffixEarthHealerBody", "HereticBody", "EngiTurretBody", "EngiWalkerTurretBody",
             "BackupDroneBody", "EquipmentDroneBody", "DroneCommanderBody", "DTGunnerDroneBody", "DTHaulerDroneBody",
-            "CopycatDroneBody"
+            "CopycatDroneBody", "TitanGoldBody", "SolusMineBody"
         };
 
         private static readonly Dictionary<(string, GameObject), GameObject> masterPrefabs = new Dictionary<(string, GameObject), GameObject>();
 
+        // Bodies of the golem and the beetle queen hull; the others have the human hull.
+        private static readonly string[] golemHullBodies = { "BeetleGuardBody", "LemurianBruiserBody", "GolemBody", "LunarGolemBody", "ClayBruiserBody", "NullifierBody", "GreaterWispBody" };
+        private static readonly string[] queenHullBodies = { "BeetleQueen2Body", "TitanBody", "VagrantBody", "ImpBossBody", "ClayBossBody", "VoidMegaCrabBody", "RoboBallBossBody", "SuperRoboBallBossBody", "MegaConstructBody" };
+        private static readonly string[] flyingBodies = { "WispBody", "GreaterWispBody", "LunarWispBody", "JellyfishBody", "VagrantBody", "RoboBallMiniBody", "RoboBallBossBody", "SuperRoboBallBossBody" };
+
         private static readonly Type[] holders = { typeof(RoR2Content), typeof(DLC1Content), typeof(DLC2Content), typeof(DLC3Content), typeof(DLC4Content) };
 
-        public static readonly List<ExpansionDef> expansions = new List<ExpansionDef>();
+        // The expansions the content holders name; a run enables them all.
+        internal static readonly List<ExpansionDef> expansionDefs = new List<ExpansionDef>();
+
+        // The stand-in knows no item's real tier: the items take these tiers in turn, in the
+        // order they are made.
+        private static readonly ItemTier[] placeholderTiers = { ItemTier.Tier1, ItemTier.Tier2, ItemTier.Tier3, ItemTier.Boss };
+
+        // The stage's monsters: body, director cost, and whether it walks (else it flies).
+        internal static readonly (string body, int cost, bool walks)[] stageMonsters =
+        {
+            ("BeetleBody", 10, true), ("LemurianBody", 11, true), ("GolemBody", 40, true), ("WispBody", 10, false), ("JellyfishBody", 12, false)
+        };
 
         public static void Load()
         {
@@ -231,86 +409,102 @@ namespace RoR2
             {
                 return;
             }
-            // An expansion's content requires it.
-            foreach (Type holder in holders)
+            foreach (FieldInfo field in holders.SelectMany(holder => holder.GetNestedTypes().Prepend(holder)).SelectMany(type => type.GetFields(BindingFlags.Public | BindingFlags.Static)))
             {
-                FieldInfo expansionField = holder.GetFields(BindingFlags.Public | BindingFlags.Static).FirstOrDefault(field => field.FieldType == typeof(ExpansionDef));
-                var expansion = expansionField == null ? null : ScriptableObject.CreateInstance<ExpansionDef>();
-                if (expansion != null)
+                var def = (ScriptableObject)ScriptableObject.CreateInstance(field.FieldType);
+                def.name = field.Name;
+                switch (def)
                 {
-                    expansion.name = expansionField.Name;
-                    expansionField.SetValue(null, expansion);
-                    expansions.Add(expansion);
+                    case ItemDef item:
+                        item.itemIndex = (ItemIndex)ItemCatalog.itemDefs.Count;
+                        item.tier = placeholderTiers[ItemCatalog.itemDefs.Count % placeholderTiers.Length];
+                        ItemCatalog.itemDefs.Add(item);
+                        PickupCatalog.pickupDefs.Add(new PickupDef { pickupIndex = new PickupIndex(PickupCatalog.pickupDefs.Count), itemIndex = item.itemIndex });
+                        break;
+                    case BuffDef buff:
+                        buff.buffIndex = (BuffIndex)BuffCatalog.buffDefs.Count;
+                        BuffCatalog.buffDefs.Add(buff);
+                        break;
+                    case EquipmentDef equipment:
+                        // Named by its def, and requiring the expansion of its holder.
+                        equipment.nameToken = equipment.name;
+                        equipment.requiredExpansion = (ExpansionDef)field.DeclaringType.DeclaringType?.GetFields().FirstOrDefault(expansion => expansion.FieldType == typeof(ExpansionDef))?.GetValue(null);
+                        equipment.equipmentIndex = (EquipmentIndex)EquipmentCatalog.equipmentDefs.Count;
+                        EquipmentCatalog.equipmentDefs.Add(equipment);
+                        break;
+                    case ExpansionDef expansion:
+                        expansionDefs.Add(expansion);
+                        break;
+                    case EliteDef elite:
+                        elite.eliteEquipmentDef = AddDef<EquipmentDef>("Affix" + field.Name);
+                        elite.eliteEquipmentDef.equipmentIndex = (EquipmentIndex)EquipmentCatalog.equipmentDefs.Count;
+                        EquipmentCatalog.equipmentDefs.Add(elite.eliteEquipmentDef);
+                        elite.eliteEquipmentDef.passiveBuffDef = AddDef<BuffDef>("Affix" + field.Name);
+                        elite.eliteEquipmentDef.passiveBuffDef.buffIndex = (BuffIndex)BuffCatalog.buffDefs.Count;
+                        BuffCatalog.buffDefs.Add(elite.eliteEquipmentDef.passiveBuffDef);
+                        EliteCatalog.eliteDefs.Add(elite);
+                        break;
                 }
-                foreach (FieldInfo field in holder.GetNestedTypes().SelectMany(type => type.GetFields(BindingFlags.Public | BindingFlags.Static)))
-                {
-                    Define(field, expansion);
-                }
+                field.SetValue(null, def);
+            }
+            CombatDirector.eliteTiers = new[] { new CombatDirector.EliteTierDef { costMultiplier = CombatDirector.baseEliteCostMultiplier, eliteTypes = EliteCatalog.eliteDefs.ToArray() } };
+            UnityEngine.AddressableAssets.Addressables.prefabBuilders.Add(AddPrefabParts);
+            UnityEngine.AddressableAssets.Addressables.assetFinders.Add(FindGameAsset);
+            foreach (ItemTier tier in placeholderTiers)
+            {
+                ItemTierDef tierDef = ScriptableObject.CreateInstance<ItemTierDef>();
+                tierDef.tier = tier;
+                ItemTierCatalog.itemTierDefs.Add(tierDef);
             }
             foreach (string bodyName in survivorBodies.Concat(otherBodies))
             {
                 BodyCatalog.bodyPrefabs.Add(MakeBodyPrefab(bodyName, (BodyIndex)BodyCatalog.bodyPrefabs.Count));
             }
+            foreach (string bodyName in survivorBodies)
+            {
+                SurvivorCatalog.survivorDefs.Add(new SurvivorDef { bodyPrefab = BodyCatalog.FindBodyPrefab(bodyName) });
+            }
+            // A drone kind has a master when its body is one of the bodies above.
+            foreach (FieldInfo field in typeof(RoR2Content.DroneDefs).GetFields())
+            {
+                var drone = (DroneDef)field.GetValue(null);
+                GameObject body = BodyCatalog.FindBodyPrefab(drone.name + "Body");
+                drone.masterPrefab = body ? MasterPrefab(body, false) : null;
+                DroneCatalog.droneDefs.Add(drone);
+            }
         }
 
-        private static void Define(FieldInfo field, ExpansionDef expansion)
+        private static T AddDef<T>(string name) where T : ScriptableObject
         {
-            var def = (ScriptableObject)ScriptableObject.CreateInstance(field.FieldType);
-            def.name = field.Name;
-            switch (def)
-            {
-                case ItemDef item:
-                    item.itemIndex = (ItemIndex)ItemCatalog.itemDefs.Count;
-                    ItemCatalog.itemDefs.Add(item);
-                    break;
-                case BuffDef buff:
-                    buff.buffIndex = (BuffIndex)BuffCatalog.buffDefs.Count;
-                    BuffCatalog.buffDefs.Add(buff);
-                    break;
-                case EquipmentDef equipment:
-                    equipment.nameToken = equipment.name;
-                    equipment.requiredExpansion = expansion;
-                    equipment.equipmentIndex = (EquipmentIndex)EquipmentCatalog.equipmentDefs.Count;
-                    EquipmentCatalog.equipmentDefs.Add(equipment);
-                    break;
-            }
-            field.SetValue(null, def);
-        }
-
-        // A placeholder asset by its file name: a body or master gets a character's parts (a
-        // master's body is the asset at the same path with Body for Master); anything else is
-        // blank, and gets the parts of GamePrefabs.
-        public static GameObject PlaceholderPrefab(string path, string name)
-        {
-            if (name.EndsWith("Body"))
-            {
-                GameObject body = MakeBodyPrefab(name, (BodyIndex)BodyCatalog.bodyPrefabs.Count);
-                BodyCatalog.bodyPrefabs.Add(body);
-                return body;
-            }
-            if (name.EndsWith("Master"))
-            {
-                return MasterPrefab(UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>(path.Replace("Master", "Body")).WaitForCompletion(), false);
-            }
-            return GameObject.CreatePrefab(name);
+            T def = ScriptableObject.CreateInstance<T>();
+            def.name = name;
+            return def;
         }
 
         private static GameObject MakeBodyPrefab(string bodyName, BodyIndex index)
         {
             GameObject prefab = GameObject.CreatePrefab(bodyName);
-            prefab.AddComponent<NetworkIdentity>();
             var body = prefab.AddComponent<CharacterBody>();
             body.bodyIndex = index;
+            body.baseNameToken = bodyName;
             var health = prefab.AddComponent<HealthComponent>();
             prefab.AddComponent<TeamComponent>();
             prefab.AddComponent<EquipmentSlot>();
-            prefab.AddComponent<CharacterMotor>();
-            prefab.AddComponent<CharacterDeathBehavior>();
+            prefab.AddComponent<CharacterMotor>().isFlying = flyingBodies.Contains(bodyName);
+            prefab.AddComponent<InputBankTest>();
+            prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
+            prefab.AddComponent<Interactor>();
+            var stateMachine = prefab.AddComponent<EntityStateMachine>();
+            stateMachine.customName = "Body";
+            stateMachine.initialStateType = stateMachine.mainStateType = typeof(EntityStates.EntityState);
+            body.isDrone = bodyName.Contains("Drone");
+            body.hullClassification = golemHullBodies.Contains(bodyName) ? HullClassification.Golem : queenHullBodies.Contains(bodyName) ? HullClassification.BeetleQueen : HullClassification.Human;
             var skills = prefab.AddComponent<SkillLocator>();
             skills.primary = prefab.AddComponent<GenericSkill>();
             skills.secondary = prefab.AddComponent<GenericSkill>();
             skills.utility = prefab.AddComponent<GenericSkill>();
             skills.special = prefab.AddComponent<GenericSkill>();
+            prefab.AddComponent<CharacterDeathBehavior>();
             // The hurt box sits at the body's core, where rays and searches find it.
             GameObject hurtBoxObject = GameObject.CreatePrefab("HurtBox");
             hurtBoxObject.layer = LayerIndex.entityPrecise.intVal;
@@ -320,6 +514,120 @@ namespace RoR2
             body.mainHurtBox = hurtBoxObject.AddComponent<HurtBox>();
             body.mainHurtBox.healthComponent = health;
             return prefab;
+        }
+
+        // The parts of the networked objects the mod loads by path: the Fuel Array and the Milky
+        // Chrysalis wings, each attached to a body; a projectile's controller; the Grandparent's
+        // sun; the tether origin of Shared Suffering; the Halcyon beacon; the dread fog zone; the
+        // Molotov's fire pool; and the Captain's supply drops, whose kinds ("CaptainSupplyDrop,
+        // Kind") share their parts.
+        private static void AddPrefabParts(GameObject prefab)
+        {
+            if (prefab.name.Contains("Projectile"))
+            {
+                prefab.AddComponent<Projectile.ProjectileController>();
+            }
+            switch (prefab.name)
+            {
+                case "BeamSphere":
+                case "ElectricOrbProjectile":
+                case "PoisonOrbProjectile":
+                case "VoidJailerDeathBombProjectileStill":
+                    FlyingProjectile(prefab, false);
+                    break;
+                case "MolotovSingleProjectile":
+                    FlyingProjectile(prefab, false).useGravity = true;
+                    break;
+                case "VoidJailerDeathBombProjectile":
+                    FlyingProjectile(prefab, false);
+                    prefab.AddComponent<Projectile.ProjectileSphereTargetFinder>();
+                    prefab.AddComponent<Projectile.ProjectileTargetComponent>();
+                    break;
+                case "Sawmerang":
+                    FlyingProjectile(prefab, true);
+                    break;
+                case "GrandParentSun":
+                    prefab.AddComponent<GrandParentSunController>().buffApplyEffect = GameObject.CreatePrefab("GrandParentSunBuffApply");
+                    prefab.AddComponent<GenericOwnership>();
+                    prefab.AddComponent<TeamFilter>();
+                    break;
+                case "SharedSufferingTetherOrigin":
+                    prefab.AddComponent<NetworkedBodyAttachment>();
+                    prefab.AddComponent<SharedSufferingTetherManager>();
+                    break;
+                case "GoldshoresBeacon":
+                    prefab.AddComponent<PurchaseInteraction>();
+                    prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
+                    break;
+                case "DreadFogSafeZone":
+                    prefab.AddComponent<SphereZone>();
+                    break;
+                case "MolotovProjectileDotZone":
+                    prefab.AddComponent<Projectile.ProjectileDamage>().damage = 1f;
+                    prefab.AddComponent<Projectile.ProjectileDotZone>();
+                    prefab.AddComponent<TeamFilter>();
+                    break;
+                case string name when name.StartsWith("CaptainSupplyDrop"):
+                    prefab.AddComponent<TeamFilter>();
+                    prefab.AddComponent<GenericOwnership>();
+                    prefab.AddComponent<Projectile.ProjectileDamage>();
+                    break;
+                case "QuestVolatileBatteryAttachment":
+                    prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
+                    prefab.AddComponent<NetworkedBodyAttachment>();
+                    prefab.AddComponent<EntityStateMachine>().initialStateType = typeof(EntityStates.QuestVolatileBattery.Monitor);
+                    break;
+                case "JetpackController":
+                    prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
+                    prefab.AddComponent<NetworkedBodyAttachment>();
+                    prefab.AddComponent<JetpackController>();
+                    break;
+            }
+        }
+
+        // A projectile that flies and explodes, or with an overlap attack instead, one that hurts
+        // what it passes through. Its rigidbody is returned.
+        private static Rigidbody FlyingProjectile(GameObject prefab, bool overlap)
+        {
+            prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
+            prefab.EnsureComponent<Projectile.ProjectileController>();
+            prefab.AddComponent<Projectile.ProjectileDamage>();
+            prefab.AddComponent<TeamFilter>();
+            var rigidbody = prefab.AddComponent<Rigidbody>();
+            prefab.AddComponent<Projectile.ProjectileSimple>();
+            if (overlap)
+            {
+                prefab.AddComponent<Projectile.ProjectileOverlapAttack>();
+                prefab.AddComponent<Projectile.BoomerangProjectile>();
+            }
+            else
+            {
+                prefab.AddComponent<Projectile.ProjectileImpactExplosion>();
+            }
+            return rigidbody;
+        }
+
+        // The game's own asset of that name: a body's or master's prefab, or the spawn card
+        // "csc<Name>" of the master of "<Name>Body" (an ally's card, "...Ally", that of the same
+        // body).
+        private static UnityEngine.Object FindGameAsset(string name, Type type)
+        {
+            if (type == typeof(CharacterSpawnCard) && name.StartsWith("csc"))
+            {
+                string bodyName = name.Substring(3);
+                GameObject cardBody = BodyCatalog.FindBodyPrefab((bodyName.EndsWith("Ally") ? bodyName.Substring(0, bodyName.Length - 4) : bodyName) + "Body");
+                if (!cardBody)
+                {
+                    return null;
+                }
+                var card = ScriptableObject.CreateInstance<CharacterSpawnCard>();
+                card.name = name;
+                card.prefab = MasterPrefab(cardBody, false);
+                return card;
+            }
+            bool master = name.EndsWith("Master");
+            GameObject body = type == typeof(GameObject) ? BodyCatalog.FindBodyPrefab(master ? name.Substring(0, name.Length - "Master".Length) + "Body" : name) : null;
+            return !body ? null : master ? MasterPrefab(body, false) : body;
         }
 
         // The master a body is spawned from: monsters and allies get one each, players share the
@@ -332,12 +640,20 @@ namespace RoR2
                 return existing;
             }
             GameObject prefab = masterPrefabs[(masterName, bodyPrefab)] = GameObject.CreatePrefab(masterName);
-            prefab.AddComponent<NetworkIdentity>();
-            prefab.AddComponent<CharacterMaster>().bodyPrefab = bodyPrefab;
+            var master = prefab.AddComponent<CharacterMaster>();
+            master.bodyPrefab = bodyPrefab;
+            master.masterIndex = (MasterCatalog.MasterIndex)(masterPrefabs.Count - 1);
             prefab.AddComponent<Inventory>();
+            prefab.AddComponent<MinionOwnership>();
+            prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
             if (player)
             {
                 prefab.AddComponent<PlayerCharacterMasterController>();
+                prefab.AddComponent<NetworkUser>();
+            }
+            else
+            {
+                prefab.AddComponent<CharacterAI.BaseAI>();
             }
             return prefab;
         }

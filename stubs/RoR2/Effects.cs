@@ -1,6 +1,11 @@
-// Stand-in for the game's effects and the odds and ends around them. Effects are a renderer's
-// job, so SpawnEffect shows nothing here; InstanceTracker lists the live components of a kind;
-// the equipment slot fires the equipment.
+// Stand-in for the game's effects and the odds and ends around them. Effects and sounds are a
+// renderer's and a sound engine's job, so SpawnEffect and EmitSoundServer show nothing here;
+// InstanceTracker lists the live components of a kind. Projectiles carry their owner, team,
+// damage, velocity and the parts that steer them. The item-taken orb is left out too. The
+// Grandparent's sun burns the bodies of other teams in its reach until it has no owner. A
+// purchase interaction is bought once; the example's players use what they come within reach of,
+// so a living player that comes within reach of a free one buys it. The equipment slot fires the
+// equipment.
 using System.Collections.Generic;
 using System.Linq;
 using EntityStates.GoldGat;
@@ -15,8 +20,8 @@ namespace RoR2
         public Vector3 origin;
         public Quaternion rotation = Quaternion.identity;
         public float genericFloat;
-        public float scale = 1f;
         public HurtBox hurtBox;
+        public float scale = 1f;
         public GameObject networkedObject;
 
         public void SetHurtBoxReference(HurtBox hurtBox) => this.hurtBox = hurtBox;
@@ -24,10 +29,120 @@ namespace RoR2
         public void SetNetworkedObjectReference(GameObject networkedObject) => this.networkedObject = networkedObject;
     }
 
-    // The game's older resources by path: blank placeholders, as Addressables gives.
-    public static class LegacyResourcesAPI
+    public static class EffectManager
     {
-        public static T Load<T>(string path) where T : Object => UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<T>(path).WaitForCompletion();
+        public static void SpawnEffect(GameObject effectPrefab, EffectData effectData, bool transmit)
+        {
+        }
+    }
+
+    public static class EntitySoundManager
+    {
+        public static void EmitSoundServer(Audio.NetworkSoundEventIndex soundIndex, GameObject gameObject)
+        {
+        }
+    }
+
+    public class TeamFilter : MonoBehaviour
+    {
+        public TeamIndex teamIndex = TeamIndex.None;
+    }
+
+    public static class Util
+    {
+        public static Quaternion QuaternionSafeLookRotation(Vector3 forward) => forward == Vector3.zero ? Quaternion.identity : Quaternion.LookRotation(forward);
+    }
+
+    public class PurchaseInteraction : MonoBehaviour
+    {
+        public class PurchaseEvent : UnityEngine.Events.UnityEvent<Interactor>
+        {
+        }
+
+        public CostTypeIndex costType = CostTypeIndex.Money;
+        public int cost = 25;
+        public bool available = true;
+        public float reach = 3f;
+        public PurchaseEvent onPurchase = new PurchaseEvent();
+
+        public static void CreateItemTakenOrb(Vector3 effectOrigin, GameObject targetObject, ItemIndex itemIndex)
+        {
+        }
+
+        // Each copy has listeners of its own, as Unity copies a serialized event.
+        private void Awake() => onPurchase = new PurchaseEvent();
+
+        private void FixedUpdate()
+        {
+            CharacterBody buyer = available && cost == 0 ? PlayerCharacterMasterController.instances.Select(player => player.master.GetBody())
+                .FirstOrDefault(body => body && body.healthComponent.alive && Vector3.Distance(body.footPosition, transform.position) <= reach) : null;
+            if (buyer)
+            {
+                available = false;
+                onPurchase.Invoke(buyer.GetComponent<Interactor>());
+            }
+        }
+    }
+
+    public struct LayerIndex
+    {
+        public int intVal;
+
+        public LayerMask mask => new LayerMask { value = 1 << intVal };
+
+        public static readonly LayerIndex world = new LayerIndex { intVal = 11 };
+        public static readonly LayerIndex entityPrecise = new LayerIndex { intVal = 22 };
+        public static readonly LayerIndex noCollision = new LayerIndex { intVal = 20 };
+    }
+
+    public class GenericOwnership : MonoBehaviour
+    {
+        public GameObject ownerObject;
+    }
+
+    // A sun whose owner is gone goes out; else each cycle it burns the bodies of other teams
+    // within reach. Its server update runs through its hooks.
+    public class GrandParentSunController : MonoBehaviour
+    {
+        public float cycleInterval = 1f;
+        public float maxDistance = 100f;
+        public float burnDamage = 10f;
+        public GameObject buffApplyEffect;
+
+        private float cycleTimer;
+
+        private void FixedUpdate() => ServerFixedUpdate();
+
+        public void ServerFixedUpdate() => On.RoR2.GrandParentSunController.serverFixedUpdate.Chain<On.RoR2.GrandParentSunController.orig_ServerFixedUpdate>(self => self.Burn(), (hook, next) => self => hook(next, self))(this);
+
+        private void Burn()
+        {
+            GenericOwnership ownership = GetComponent<GenericOwnership>();
+            if (ownership && !ownership.ownerObject)
+            {
+                Destroy(gameObject);
+                return;
+            }
+            cycleTimer -= Time.fixedDeltaTime;
+            if (cycleTimer > 0f)
+            {
+                return;
+            }
+            cycleTimer = cycleInterval;
+            TeamFilter team = GetComponent<TeamFilter>();
+            foreach (CharacterBody body in CharacterBody.readOnlyInstancesList.ToList())
+            {
+                if (body && body.healthComponent.alive && (!team || body.teamComponent.teamIndex != team.teamIndex) && Vector3.Distance(body.corePosition, transform.position) <= maxDistance)
+                {
+                    body.healthComponent.TakeDamage(new DamageInfo { damage = burnDamage, inflictor = gameObject, position = body.corePosition });
+                }
+            }
+        }
+    }
+
+    public static class InstanceTracker
+    {
+        public static List<T> GetInstancesList<T>() where T : MonoBehaviour => Object.FindObjectsOfType<T>().Where(instance => instance.enabled).ToList();
     }
 
     // The healing woodsprite: it stays with the body it is sent to and heals it a little every
@@ -57,23 +172,6 @@ namespace RoR2
                 health.HealFraction(0.01f, default);
             }
         }
-    }
-
-    public static class EffectManager
-    {
-        public static void SpawnEffect(GameObject effectPrefab, EffectData effectData, bool transmit)
-        {
-        }
-    }
-
-    public static class Util
-    {
-        public static Quaternion QuaternionSafeLookRotation(Vector3 forward) => forward == Vector3.zero ? Quaternion.identity : Quaternion.LookRotation(forward);
-    }
-
-    public static class InstanceTracker
-    {
-        public static List<T> GetInstancesList<T>() where T : MonoBehaviour => Object.FindObjectsOfType<T>().Where(instance => instance.enabled).ToList();
     }
 
     public struct UserTargetInfo
@@ -193,5 +291,83 @@ namespace RoR2
         }
 
         public void InvalidateCurrentTarget() => currentTarget = default;
+    }
+}
+
+namespace RoR2.Projectile
+{
+    public class ProjectileController : MonoBehaviour
+    {
+        public GameObject owner;
+        public bool cannotBeDeleted;
+
+        public GameObject Networkowner
+        {
+            get => owner;
+            set => owner = value;
+        }
+    }
+
+    public class ProjectileDamage : MonoBehaviour
+    {
+        public float damage;
+        public bool crit;
+        public float force;
+        public DamageColorIndex damageColorIndex;
+        public DamageTypeCombo damageType;
+    }
+
+    public class ProjectileDotZone : MonoBehaviour
+    {
+    }
+
+    public class ProjectileStickOnImpact : MonoBehaviour
+    {
+    }
+
+    public class OilController : MonoBehaviour
+    {
+    }
+
+    public class ProjectileTargetComponent : MonoBehaviour
+    {
+        public Transform target;
+    }
+
+    public class MissileController : MonoBehaviour
+    {
+    }
+
+    public class ProjectileSteerTowardTarget : MonoBehaviour
+    {
+    }
+
+    public class ProjectileDirectionalTargetFinder : MonoBehaviour
+    {
+    }
+
+    public class ProjectileSphereTargetFinder : MonoBehaviour
+    {
+    }
+
+    public class ProjectileWightSphereTargetFinder : MonoBehaviour
+    {
+    }
+
+    public class ProjectileColliderTargetFinder : MonoBehaviour
+    {
+    }
+}
+
+namespace RoR2.Audio
+{
+    public enum NetworkSoundEventIndex
+    {
+        Invalid = -1
+    }
+
+    public class NetworkSoundEventDef : ScriptableObject
+    {
+        public NetworkSoundEventIndex index = NetworkSoundEventIndex.Invalid;
     }
 }

@@ -1,5 +1,12 @@
-// Stand-in for the game's entity states: a state machine holds the state an object is in. Only
-// the states the mod names are here; a gold gun state fires bullets that cost its owner money.
+// Stand-in for the game's entity states: an EntityStateMachine runs one EntityState at a time
+// (entered, stepped each fixed update, left for the next), and the states of the Fuel Array
+// attachment: Monitor waits until its carrier is at half health or less, then CountDown (through
+// its OnEnter hook) blows up after three seconds, hurting every body within reach, and is gone; a
+// freeze holds its body frozen for its duration, then the machine goes back to its main state; a
+// drone that dies falls in its death state and leaves a broken drone to repair unless one was
+// spawned already; the gold gun's state fires bullets that cost its owner money.
+using System;
+using System.Linq;
 using RoR2;
 using UnityEngine;
 
@@ -7,14 +14,178 @@ namespace RoR2
 {
     public class EntityStateMachine : MonoBehaviour
     {
-        public EntityStates.EntityState state;
+        public Type initialStateType;
+        public Type mainStateType;
+        public string customName;
+
+        public EntityStates.EntityState state { get; private set; }
+
+        public static EntityStateMachine FindByCustomName(GameObject gameObject, string customName) => gameObject.GetComponents<EntityStateMachine>().FirstOrDefault(machine => machine.customName == customName);
+
+        public void SetNextStateToMain() => SetNextState((EntityStates.EntityState)Activator.CreateInstance(mainStateType));
+
+        // The state comes in at once, whatever the current one is doing.
+        public void SetInterruptState(EntityStates.EntityState newNextState, EntityStates.InterruptPriority interruptPriority) => SetNextState(newNextState);
+
+        private void Start() => SetNextState((EntityStates.EntityState)Activator.CreateInstance(initialStateType));
+
+        private void FixedUpdate() => state?.FixedUpdate();
+
+        public void SetNextState(EntityStates.EntityState next)
+        {
+            state?.OnExit();
+            state = next;
+            next.outer = this;
+            next.OnEnter();
+        }
     }
 }
 
 namespace EntityStates
 {
+    public enum InterruptPriority
+    {
+        Any,
+        Skill,
+        Frozen,
+        Death
+    }
+
     public class EntityState
     {
+        public EntityStateMachine outer;
+        protected float fixedAge;
+
+        public CharacterBody characterBody => outer ? outer.GetComponent<CharacterBody>() : null;
+
+        public virtual void OnEnter()
+        {
+        }
+
+        public virtual void FixedUpdate() => fixedAge += Time.fixedDeltaTime;
+
+        public virtual void OnExit()
+        {
+        }
+    }
+}
+
+namespace EntityStates.QuestVolatileBattery
+{
+    public class QuestVolatileBatteryBaseState : EntityState
+    {
+        public NetworkedBodyAttachment networkedBodyAttachment;
+
+        public override void OnEnter() => networkedBodyAttachment = outer.GetComponent<NetworkedBodyAttachment>();
+    }
+
+    public class Monitor : QuestVolatileBatteryBaseState
+    {
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            HealthComponent health = networkedBodyAttachment.attachedBody ? networkedBodyAttachment.attachedBody.healthComponent : null;
+            if (health && health.alive && health.combinedHealth <= health.fullCombinedHealth / 2f)
+            {
+                outer.SetNextState(new CountDown());
+            }
+        }
+    }
+
+    public class CountDown : QuestVolatileBatteryBaseState
+    {
+        public const float duration = 3f;
+        public const float blastRadius = 15f;
+
+        public override void OnEnter() => On.EntityStates.QuestVolatileBattery.CountDown.onEnter.Chain<On.EntityStates.QuestVolatileBattery.CountDown.orig_OnEnter>(self => self.EnterUnhooked(), (hook, next) => self => hook(next, self))(this);
+
+        private void EnterUnhooked() => base.OnEnter();
+
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            if (fixedAge >= duration)
+            {
+                Detonate();
+                UnityEngine.Object.Destroy(outer.gameObject);
+            }
+        }
+
+        // The blast deals the carrier's full health to each body within reach, the carrier last.
+        private void Detonate()
+        {
+            CharacterBody carrier = networkedBodyAttachment.attachedBody;
+            if (!carrier)
+            {
+                return;
+            }
+            float damage = carrier.healthComponent.fullCombinedHealth;
+            foreach (CharacterBody body in CharacterBody.readOnlyInstancesList.Where(body => body != carrier && Vector3.Distance(body.corePosition, carrier.corePosition) <= blastRadius).Append(carrier).ToList())
+            {
+                body.healthComponent.TakeDamage(new DamageInfo { attacker = carrier.gameObject, inflictor = outer.gameObject, damage = damage, position = carrier.corePosition });
+            }
+        }
+    }
+}
+
+namespace EntityStates
+{
+    // Holds its body frozen, open to execution, until the freeze is over.
+    public class FrozenState : EntityState
+    {
+        public float freezeDuration;
+
+        public override void OnEnter() => characterBody.healthComponent.isInFrozenState = true;
+
+        public override void OnExit() => characterBody.healthComponent.isInFrozenState = false;
+
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            if (fixedAge >= freezeDuration)
+            {
+                outer.SetNextStateToMain();
+            }
+        }
+    }
+
+    public class MidasTouchFrozenState : FrozenState
+    {
+    }
+}
+
+namespace EntityStates.Drone
+{
+    public class DeathState : EntityState
+    {
+        public bool spawnedRepairObject;
+
+        private void OnEnterPlain()
+        {
+        }
+
+        // The drone's fall: the hooks of OnEnter run, then it lands and leaves a broken drone
+        // that can be repaired, unless one was spawned already.
+        internal static void Fall(CharacterBody body)
+        {
+            var state = new DeathState { outer = body.GetComponent<EntityStateMachine>() };
+            On.EntityStates.Drone.DeathState.onEnter.Chain<On.EntityStates.Drone.DeathState.orig_OnEnter>(self => self.OnEnterPlain(), (hook, next) => self => hook(next, self))(state);
+            if (!state.spawnedRepairObject)
+            {
+                var broken = new GameObject(BodyCatalog.GetBodyName(body.bodyIndex).Replace("Body", "Broken"));
+                broken.transform.position = body.footPosition;
+                broken.AddComponent<PurchaseInteraction>();
+            }
+        }
+    }
+}
+
+namespace EntityStates.Captain.Weapon
+{
+    public class CallSupplyDropBase : EntityState
+    {
+        public static float impactDamageCoefficient = 5f;
+        public static float impactDamageForce = 2000f;
     }
 }
 
@@ -24,13 +195,37 @@ namespace EntityStates.GoldGat
     {
         public CharacterBody body;
         public CharacterMaster bodyMaster;
-        public GameObject gunObject;
     }
 
-    // Each bullet costs a coin and hits the enemy nearest the owner's aim.
+    // While its gun fires, a bullet every tenth of a second; each costs a coin and hits the enemy
+    // nearest the owner's aim, naming the gun as its inflictor.
     public class GoldGatFire : BaseGoldGatState
     {
+        private const float Interval = 0.1f;
+
         public float damageCoefficient = 1f;
+
+        private GoldGatGun gun;
+        private float timer;
+
+        public override void OnEnter()
+        {
+            base.OnEnter();
+            gun = outer.GetComponent<GoldGatGun>();
+            body = gun.owner;
+            bodyMaster = body ? body.master : null;
+        }
+
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            timer -= Time.fixedDeltaTime;
+            if (gun.firing && timer <= 0f)
+            {
+                timer = Interval;
+                FireBullet();
+            }
+        }
 
         public void FireBullet() => On.EntityStates.GoldGat.GoldGatFire.fireBullet.Chain<On.EntityStates.GoldGat.GoldGatFire.orig_FireBullet>(Fire, (hook, next) => self => hook(next, self))(this);
 
@@ -45,31 +240,24 @@ namespace EntityStates.GoldGat
             HurtBox target = self.body.equipmentSlot.currentTarget.hurtBox;
             if (target)
             {
-                var damageInfo = new DamageInfo { attacker = self.body.gameObject, inflictor = self.gunObject, damage = self.body.damage * self.damageCoefficient, position = target.transform.position };
+                var damageInfo = new DamageInfo { attacker = self.body.gameObject, inflictor = self.outer.gameObject, damage = self.body.damage * self.damageCoefficient, position = target.transform.position };
                 target.healthComponent.TakeDamage(damageInfo);
                 GlobalEventManager.instance.OnHitEnemy(damageInfo, target.healthComponent.gameObject);
             }
         }
     }
-}
 
-namespace EntityStates.GoldGat
-{
-    // The gold gun that the equipment switches on: while firing, its state machine (which the hits
-    // name as their inflictor) fires a bullet every tenth of a second. It goes with its owner, or
-    // when the owner no longer holds the gun.
+    // The gold gun that the equipment switches on and off; its state machine fires it. It goes
+    // with its owner, or when the owner no longer holds the gun.
     public class GoldGatGun : MonoBehaviour
     {
         public CharacterBody owner;
         public bool firing = true;
 
-        private EntityStateMachine stateMachine;
-        private float timer;
-
-        private void Start()
+        private void Awake()
         {
-            stateMachine = gameObject.AddComponent<EntityStateMachine>();
-            stateMachine.state = new GoldGatFire { body = owner, bodyMaster = owner ? owner.master : null, gunObject = gameObject };
+            var stateMachine = gameObject.AddComponent<EntityStateMachine>();
+            stateMachine.initialStateType = stateMachine.mainStateType = typeof(GoldGatFire);
         }
 
         private void FixedUpdate()
@@ -77,13 +265,6 @@ namespace EntityStates.GoldGat
             if (!owner || !owner.inventory || owner.inventory.currentEquipmentIndex != RoR2Content.Equipment.GoldGat.equipmentIndex)
             {
                 Destroy(gameObject);
-                return;
-            }
-            timer -= Time.fixedDeltaTime;
-            if (firing && timer <= 0f)
-            {
-                timer = 0.1f;
-                ((GoldGatFire)stateMachine.state).FireBullet();
             }
         }
     }

@@ -1,6 +1,8 @@
 // Stand-in for the game's health and damage: HealthComponent takes damage (barrier, then shield,
-// then health), heals, and kills its body at zero; GlobalEventManager tells the listeners of each
-// hit and each death; blast attacks, damage over time, stuns and the sphere search for hurt boxes.
+// then health, through the TakeDamage hook), heals, pushes its body, executes a frozen body at low
+// health, lets a drone fall in its death state, and kills a body at zero; DotController keeps the
+// damage over time on a body; GlobalEventManager tells the listeners of each hit, each death and
+// each landing; blast attacks, stuns and the sphere search for hurt boxes; health decay.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,13 +16,22 @@ namespace RoR2
         public float shield;
         public float barrier;
         public bool godMode;
+        // A frozen body is executed once a hit leaves it below 30% health.
+        public bool isInFrozenState;
 
         public CharacterBody body { get; private set; }
         public float fullHealth => body.maxHealth;
-        public float fullShield => 0f;
+        public float fullShield => body.maxShield;
         public float combinedHealth => health + shield + barrier;
         public float fullCombinedHealth => fullHealth + fullShield;
         public bool alive => health > 0f;
+        public float combinedHealthFraction => combinedHealth / fullCombinedHealth;
+        public GameObject lastHitAttacker { get; private set; }
+
+        public static class AssetReferences
+        {
+            public static readonly GameObject damageRejectedPrefab = GameObject.CreatePrefab("DamageRejected");
+        }
 
         public float Networkhealth
         {
@@ -28,10 +39,18 @@ namespace RoR2
             set => health = value;
         }
 
-        // Set before a death, so that the body leaves no model behind.
-        public bool NetworkdestroyModelOnDeath { get; set; }
+        public float Networkshield
+        {
+            get => shield;
+            set => shield = value;
+        }
 
         private void Awake() => body = GetComponent<CharacterBody>();
+
+        public void RechargeShieldFull() => shield = fullShield;
+
+        // Set before a death, so that the body leaves no model behind.
+        public bool NetworkdestroyModelOnDeath { get; set; }
 
         // Nothing here is immune to pushes.
         public bool IsImmuneToPhysicsForces() => false;
@@ -41,6 +60,18 @@ namespace RoR2
         public void Suicide(GameObject killerOverride = null, GameObject inflictorOverride = null, DamageTypeCombo damageType = default)
         {
             TakeDamage(new DamageInfo { attacker = killerOverride, inflictor = inflictorOverride, damage = combinedHealth, damageType = damageType | DamageType.BypassArmor, position = transform.position });
+        }
+
+        // With HealthDecay stacks, all of the health runs out over as many seconds. That is no
+        // attack, so the hooks on TakeDamage do not see it.
+        private void FixedUpdate()
+        {
+            Inventory inventory = body.inventory;
+            int decay = alive && inventory ? inventory.GetItemCountEffective(RoR2Content.Items.HealthDecay) : 0;
+            if (decay > 0)
+            {
+                ApplyDamage(new DamageInfo { damage = fullHealth / decay * Time.fixedDeltaTime, position = transform.position, damageType = DamageType.BypassArmor });
+            }
         }
 
         // Returns how much was healed; the dead and full health heal nothing.
@@ -55,9 +86,18 @@ namespace RoR2
             return healed;
         }
 
-        public void TakeDamage(DamageInfo damageInfo) => On.RoR2.HealthComponent.takeDamage.Chain<On.RoR2.HealthComponent.orig_TakeDamage>(TakeDamagePlain, (hook, next) => (self, info) => hook(next, self, info))(this, damageInfo);
+        public void TakeDamage(DamageInfo damageInfo) => On.RoR2.HealthComponent.takeDamage.Chain<On.RoR2.HealthComponent.orig_TakeDamage>((self, info) => self.ApplyDamage(info), (hook, next) => (self, info) => hook(next, self, info))(this, damageInfo);
 
-        // A push: a body's motor changes speed by the force over its mass.
+        // A push moves the body through its motor; a body without one stays put.
+        public void TakeDamageForce(PhysForceInfo info)
+        {
+            if (body.characterMotor)
+            {
+                body.characterMotor.velocity += info.force;
+            }
+        }
+
+        // A push: the body's motor changes speed by the force over its mass.
         public void TakeDamageForce(Vector3 force, bool alwaysApply = false, bool disableAirControlUntilCollision = false)
         {
             if (body.characterMotor)
@@ -66,26 +106,13 @@ namespace RoR2
             }
         }
 
-        // With HealthDecay stacks, all of the health runs out over as many seconds. That is no
-        // attack, so the hooks on TakeDamage do not see it.
-        private void FixedUpdate()
-        {
-            Inventory inventory = body.inventory;
-            int decay = alive && inventory ? inventory.GetItemCountEffective(RoR2Content.Items.HealthDecay) : 0;
-            if (decay > 0)
-            {
-                TakeDamageFromInfo(new DamageInfo { damage = fullHealth / decay * Time.fixedDeltaTime, position = transform.position, damageType = DamageType.BypassArmor });
-            }
-        }
-
-        private static void TakeDamagePlain(HealthComponent self, DamageInfo damageInfo) => self.TakeDamageFromInfo(damageInfo);
-
-        private void TakeDamageFromInfo(DamageInfo damageInfo)
+        private void ApplyDamage(DamageInfo damageInfo)
         {
             if (!alive || damageInfo.rejected || godMode)
             {
                 return;
             }
+            lastHitAttacker = damageInfo.attacker;
             float remaining = damageInfo.damage;
             float fromBarrier = Mathf.Min(barrier, remaining);
             barrier -= fromBarrier;
@@ -95,6 +122,10 @@ namespace RoR2
             remaining -= fromShield;
             float fromHealth = Mathf.Min(health, remaining);
             health -= fromHealth;
+            if (isInFrozenState && health < fullHealth * 0.3f)
+            {
+                health = 0f;
+            }
             if (damageInfo.force != Vector3.zero)
             {
                 TakeDamageForce(damageInfo.force);
@@ -107,6 +138,10 @@ namespace RoR2
                 if (body.master)
                 {
                     body.master.OnBodyDeath();
+                }
+                if (body.IsDrone)
+                {
+                    EntityStates.Drone.DeathState.Fall(body);
                 }
                 if (TryGetComponent(out CharacterDeathBehavior deathBehavior))
                 {
@@ -127,23 +162,35 @@ namespace RoR2
         public void AddProc(ProcType procType) => mask |= 1u << (int)procType;
     }
 
-    public enum ProcType
+    public struct PhysForceInfo
     {
+        public Vector3 force;
+        public bool massIsOne;
+        public bool ignoreGroundStick;
+        public bool respectKnockupImmune;
+
+        public static PhysForceInfo Create() => new PhysForceInfo();
+
+        // Heavy bodies count as lighter than they are, so a push still moves them.
+        public static float GetSimplifiedMassCoefficient(float mass) => Mathf.Min(mass, 100f);
     }
 
     [Flags]
     public enum DamageType : ulong
     {
         Generic = 0,
-        BypassArmor = 1 << 1,
-        BypassBlock = 1 << 2,
-        BypassOneShotProtection = 1 << 3,
-        DoT = 1 << 4,
+        BypassArmor = 1,
+        BypassBlock = 2,
+        BypassOneShotProtection = 4,
+        DoT = 8,
         Shock5s = 1 << 24,
         Silent = 1UL << 31
     }
 
-    [Flags]
+    public enum ProcType
+    {
+    }
+
     public enum DamageTypeExtended : ulong
     {
         Generic = 0
@@ -157,6 +204,10 @@ namespace RoR2
 
     public struct DamageTypeCombo
     {
+        public DamageType damageType;
+        public DamageTypeExtended damageTypeExtended;
+        public DamageSource damageSource;
+
         public DamageTypeCombo(DamageType damageType, DamageTypeExtended damageTypeExtended, DamageSource damageSource)
         {
             this.damageType = damageType;
@@ -164,11 +215,7 @@ namespace RoR2
             this.damageSource = damageSource;
         }
 
-        public DamageType damageType;
-        public DamageTypeExtended damageTypeExtended;
-        public DamageSource damageSource;
-
-        public static implicit operator DamageTypeCombo(DamageType damageType) => new DamageTypeCombo(damageType, DamageTypeExtended.Generic, DamageSource.NoneSpecified);
+        public static implicit operator DamageTypeCombo(DamageType damageType) => new DamageTypeCombo { damageType = damageType };
 
         public static DamageTypeCombo operator |(DamageTypeCombo combo, DamageType damageType) => new DamageTypeCombo(combo.damageType | damageType, combo.damageTypeExtended, combo.damageSource);
     }
@@ -176,8 +223,9 @@ namespace RoR2
     public enum DamageColorIndex
     {
         Default,
-        Bleed = 2,
-        Item = 3
+        Item,
+        Void,
+        Bleed
     }
 
     public class DamageInfo
@@ -193,9 +241,76 @@ namespace RoR2
         public bool rejected;
         public DamageTypeCombo damageType;
         public DamageColorIndex damageColorIndex;
-        public HurtBox inflictedHurtbox;
         public DotController.DotIndex dotIndex = DotController.DotIndex.None;
         public PhysForceFlags physForceFlags;
+        public HurtBox inflictedHurtbox;
+    }
+
+    // The damage over time on one body: each dot deals its damage per second until it runs out.
+    public class DotController : MonoBehaviour
+    {
+        public enum DotIndex
+        {
+            None = -1,
+            StrongerBurn,
+            SuperBleed
+        }
+
+        private const float TickInterval = 0.2f;
+
+        private readonly List<(DotIndex dot, GameObject attacker, float damagePerSecond, float end)> dots = new List<(DotIndex, GameObject, float, float)>();
+        private float tickTimer;
+
+        // A dot given its total damage and no duration lasts as long as that damage takes.
+        public static void InflictDot(ref InflictDotInfo inflictDotInfo)
+        {
+            if (!inflictDotInfo.victimObject)
+            {
+                return;
+            }
+            CharacterBody attacker = inflictDotInfo.attackerObject ? inflictDotInfo.attackerObject.GetComponent<CharacterBody>() : null;
+            float damagePerSecond = inflictDotInfo.damageMultiplier * (attacker ? attacker.damage : 0f);
+            float duration = inflictDotInfo.duration <= 0f && inflictDotInfo.totalDamage.HasValue && damagePerSecond > 0f ? inflictDotInfo.totalDamage.Value / damagePerSecond : inflictDotInfo.duration;
+            inflictDotInfo.victimObject.EnsureComponent<DotController>().dots.Add((inflictDotInfo.dotIndex, inflictDotInfo.attackerObject, damagePerSecond, Time.fixedTime + duration));
+        }
+
+        public static void InflictDot(GameObject victimObject, GameObject attackerObject, HurtBox hitHurtBox, ProcChainMask procChainMask, DotIndex dotIndex, float duration)
+        {
+            var inflictDotInfo = new InflictDotInfo { victimObject = victimObject, attackerObject = attackerObject, hitHurtBox = hitHurtBox, dotIndex = dotIndex, duration = duration, damageMultiplier = 1f };
+            InflictDot(ref inflictDotInfo);
+        }
+
+        public bool HasDotActive(DotIndex dotIndex) => dots.Any(entry => entry.dot == dotIndex && entry.end > Time.fixedTime);
+
+        private void FixedUpdate()
+        {
+            dots.RemoveAll(entry => entry.end <= Time.fixedTime);
+            tickTimer -= Time.fixedDeltaTime;
+            if (tickTimer > 0f)
+            {
+                return;
+            }
+            tickTimer = TickInterval;
+            HealthComponent health = GetComponent<HealthComponent>();
+            foreach ((DotIndex dot, GameObject attacker, float damagePerSecond, float _) in dots.ToList())
+            {
+                if (damagePerSecond > 0f && health)
+                {
+                    health.TakeDamage(new DamageInfo { damage = damagePerSecond * TickInterval, attacker = attacker, dotIndex = dot, damageType = DamageType.DoT, position = transform.position });
+                }
+            }
+        }
+    }
+
+    public struct InflictDotInfo
+    {
+        public GameObject victimObject;
+        public GameObject attackerObject;
+        public DotController.DotIndex dotIndex;
+        public float duration;
+        public float damageMultiplier;
+        public float? totalDamage;
+        public HurtBox hitHurtBox;
     }
 
     [Flags]
@@ -204,16 +319,6 @@ namespace RoR2
         None = 0,
         IgnoreMass = 1,
         SimplifiedMassCoefficient = 2
-    }
-
-    public struct PhysForceInfo
-    {
-        public Vector3 force;
-
-        public static PhysForceInfo Create() => new PhysForceInfo();
-
-        // Heavy bodies count as lighter than they are, so a push still moves them.
-        public static float GetSimplifiedMassCoefficient(float mass) => Mathf.Min(mass, 100f);
     }
 
     public class DamageReport
@@ -248,12 +353,21 @@ namespace RoR2
     // are not rebuilt, so only the hooks act.
     public class GlobalEventManager
     {
-        public static readonly GlobalEventManager instance = new GlobalEventManager();
-
         public void OnHitEnemy(DamageInfo damageInfo, GameObject victim) => On.RoR2.GlobalEventManager.onHitEnemy.Chain<On.RoR2.GlobalEventManager.orig_OnHitEnemy>((self, info, hit) => { }, (hook, next) => (self, info, hit) => hook(next, self, info, hit))(this, damageInfo, victim);
 
         public void OnHitAll(DamageInfo damageInfo, GameObject hitObject)
         {
+        }
+
+        public static GlobalEventManager instance { get; } = new GlobalEventManager();
+
+        // A body has landed; the game's own landing rules are not rebuilt, so only hooks act.
+        public void OnCharacterHitGroundServer(CharacterBody body, CharacterMotor.HitGroundInfo hitGroundInfo) => On.RoR2.GlobalEventManager.onCharacterHitGroundServer.Chain<On.RoR2.GlobalEventManager.orig_OnCharacterHitGroundServer>((self, b, info) => { }, (hook, next) => (self, b, info) => hook(next, self, b, info))(this, body, hitGroundInfo);
+
+        // Assets the game loads at start; the wisp soul is not among the stand-in's bodies.
+        public static class CommonAssets
+        {
+            public static CharacterMaster wispSoulMasterPrefabMasterComponent;
         }
 
         public static event Action<DamageReport> onServerDamageDealt;
@@ -340,67 +454,6 @@ namespace RoR2
             }
             return victims.Count;
         }
-    }
-
-    // Damage over time: each inflicted stack hurts its victim by its attacker's damage a second
-    // until it runs out.
-    public class DotController : MonoBehaviour
-    {
-        public enum DotIndex
-        {
-            None = -1,
-            Bleed,
-            SuperBleed = 6,
-            StrongerBurn = 7
-        }
-
-        public static void InflictDot(ref InflictDotInfo info) => InflictDot(info.victimObject, info.attackerObject, info.hitHurtBox, default, info.dotIndex, info.duration > 0f ? info.duration : 1f);
-
-        private readonly List<(DotIndex dot, GameObject attacker, float timeLeft)> stacks = new List<(DotIndex, GameObject, float)>();
-
-        public int GetStackCount(DotIndex dotIndex) => stacks.Count(stack => stack.dot == dotIndex);
-
-        public static void InflictDot(GameObject victimObject, GameObject attackerObject, HurtBox hitHurtBox, ProcChainMask procChainMask, DotIndex dotIndex, float duration)
-        {
-            if (victimObject && victimObject.GetComponent<HealthComponent>() && attackerObject)
-            {
-                victimObject.EnsureComponent<DotController>().stacks.Add((dotIndex, attackerObject, duration));
-            }
-        }
-
-        private void FixedUpdate()
-        {
-            HealthComponent health = GetComponent<HealthComponent>();
-            for (int i = stacks.Count - 1; i >= 0; i--)
-            {
-                (DotIndex dot, GameObject attacker, float timeLeft) = stacks[i];
-                CharacterBody attackerBody = attacker ? attacker.GetComponent<CharacterBody>() : null;
-                if (attackerBody && health.alive)
-                {
-                    health.TakeDamage(new DamageInfo { attacker = attacker, damage = attackerBody.damage * Time.fixedDeltaTime, position = health.transform.position, procCoefficient = 0f });
-                }
-                timeLeft -= Time.fixedDeltaTime;
-                if (timeLeft <= 0f || !attackerBody)
-                {
-                    stacks.RemoveAt(i);
-                }
-                else
-                {
-                    stacks[i] = (dot, attacker, timeLeft);
-                }
-            }
-        }
-    }
-
-    public struct InflictDotInfo
-    {
-        public GameObject attackerObject;
-        public GameObject victimObject;
-        public DotController.DotIndex dotIndex;
-        public float duration;
-        public float damageMultiplier;
-        public float? totalDamage;
-        public HurtBox hitHurtBox;
     }
 
     public static class PhysicsExtensions

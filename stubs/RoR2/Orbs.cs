@@ -1,21 +1,41 @@
 // Stand-in for the game's orbs (RoR2.Orbs): an orb travels from its origin to its target hurt
-// box and acts when it arrives. OrbManager moves them; a lightning orb hurts its target and jumps
-// on to the nearest enemy it has not hit while it has bounces left; a lightning strike hurts its
-// target.
+// box and acts when it arrives; drawing it is the renderer's job. OrbManager moves them; a
+// lightning orb hurts its target and jumps on to the nearest enemy it has not hit while it has
+// bounces left; a lightning strike hurts its target; an item transfer orb calls back on arrival;
+// the vine orb the mod sends carries no debuffs, so it changes nothing here.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
 namespace RoR2.Orbs
 {
-    public abstract class Orb
+    public class Orb
     {
         public Vector3 origin;
         public HurtBox target;
         public float duration = 0.1f;
         internal float age;
 
-        public abstract void OnArrival();
+        public virtual void OnArrival()
+        {
+        }
+    }
+
+    public class ItemTransferOrb : Orb
+    {
+        public ItemIndex itemIndex;
+        public System.Action<ItemTransferOrb> onArrival;
+
+        public override void OnArrival() => onArrival?.Invoke(this);
+    }
+
+    public class VineOrb : Orb
+    {
+        public List<SplitDebuffInformation> splitDebuffInformation;
+
+        public class SplitDebuffInformation
+        {
+        }
     }
 
     public abstract class DamageOrb : Orb

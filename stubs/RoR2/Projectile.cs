@@ -9,25 +9,6 @@ using UnityEngine;
 
 namespace RoR2.Projectile
 {
-    public class ProjectileController : MonoBehaviour
-    {
-        public GameObject owner;
-    }
-
-    public class ProjectileDamage : MonoBehaviour
-    {
-        public float damage;
-        public float force;
-        public bool crit;
-        public DamageColorIndex damageColorIndex;
-        public DamageTypeCombo damageType;
-    }
-
-    public class ProjectileTargetComponent : MonoBehaviour
-    {
-        public Transform target;
-    }
-
     // A rigidbody gets the speed once, at the start, and then flies on its own (falling if it uses
     // gravity); a target makes it turn and go on at the speed toward it.
     public class ProjectileSimple : MonoBehaviour
@@ -152,18 +133,6 @@ namespace RoR2.Projectile
     }
 
     public class DeathProjectile : MonoBehaviour
-    {
-    }
-
-    public class ProjectileDotZone : MonoBehaviour
-    {
-    }
-
-    public class ProjectileStickOnImpact : MonoBehaviour
-    {
-    }
-
-    public class ProjectileSphereTargetFinder : MonoBehaviour
     {
     }
 

@@ -1,10 +1,15 @@
-// Stand-in for the game's run: the Run and its Stage (each the one instance while it exists),
-// RoR2Application's update events and random numbers, the enabled expansions and artifacts, the
-// out-of-map zone, and the teleporter whose holdout zone charges while a living
-// player stands in it.
+// Stand-in for the game's run: the Run (with every expansion enabled and every item available)
+// and its Stage (each the one instance while it exists), the Simulacrum's run with its wave
+// credits, enemy items and safe ward, RoR2Application's update events and random generator, the teleporter whose holdout
+// zone charges while it is enabled and a living player stands in it (its start asks the combat
+// directors for a boss), and the Void Fields mission whose cells are such zones and whose monsters
+// share items. Small chests drop
+// from the run's tiers, the commoner the likelier. The artifacts on (none at a run's start), and
+// the out-of-map zone.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using RoR2.ExpansionManagement;
 using UnityEngine;
 
 namespace RoR2
@@ -14,25 +19,21 @@ namespace RoR2
         public static event Action onFixedUpdate;
         public static event Action onUpdate;
 
-        public static Xoroshiro128Plus rng = new Xoroshiro128Plus(0UL);
+        public static Xoroshiro128Plus rng { get; } = new Xoroshiro128Plus();
 
         private void FixedUpdate() => onFixedUpdate?.Invoke();
 
         private void Update() => onUpdate?.Invoke();
     }
 
-    // A seeded generator of its own.
+    // Draws from the program's one seeded generator.
     public class Xoroshiro128Plus
     {
-        private readonly System.Random generator;
+        public float nextNormalizedFloat => UnityEngine.Random.value;
 
-        public Xoroshiro128Plus(ulong seed)
-        {
-            generator = new System.Random((int)seed);
-        }
+        public int RangeInt(int minInclusive, int maxExclusive) => UnityEngine.Random.Range(minInclusive, maxExclusive);
 
-        // From min up to, not including, max.
-        public int RangeInt(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : generator.Next(minInclusive, maxExclusive);
+        public float RangeFloat(float min, float max) => UnityEngine.Random.Range(min, max);
     }
 
     public class Run : MonoBehaviour
@@ -40,15 +41,26 @@ namespace RoR2
         public static Run instance { get; private set; }
 
         public float fixedTime;
+        public float difficultyCoefficient = 1f;
 
-        // Every expansion is on unless the host turns one off.
-        public readonly HashSet<ExpansionDef> enabledExpansions = new HashSet<ExpansionDef>(GameContent.expansions);
+        public readonly HashSet<ExpansionDef> enabledExpansions = new HashSet<ExpansionDef>(GameContent.expansionDefs);
+
+        public readonly HashSet<ItemIndex> availableItems = new HashSet<ItemIndex>();
+
+        public float ambientLevel = 1f;
+
+        public readonly WeightedSelection<List<PickupIndex>> smallChestDropTierSelector = new WeightedSelection<List<PickupIndex>>();
 
         // A run starts with no artifact on.
         private void Awake()
         {
             instance = this;
             RunArtifactManager.enabledArtifacts.Clear();
+            availableItems.UnionWith(ItemCatalog.allItemDefs.Select(item => item.itemIndex));
+            foreach ((ItemTier tier, float weight) in new[] { (ItemTier.Tier1, 0.8f), (ItemTier.Tier2, 0.2f), (ItemTier.Tier3, 0.01f) })
+            {
+                smallChestDropTierSelector.AddChoice(ItemCatalog.allItemDefs.Where(item => item.tier == tier).Select(item => PickupCatalog.FindPickupIndex(item.itemIndex)).ToList(), weight);
+            }
         }
 
         public bool IsExpansionEnabled(ExpansionDef expansionDef) => enabledExpansions.Contains(expansionDef);
@@ -72,9 +84,38 @@ namespace RoR2
         private static bool EligibleForTeleport(MapZone self, CharacterBody characterBody) => characterBody;
     }
 
+    // The Simulacrum's run: its enemies share an inventory, and its safe ward holds the zone the
+    // players keep to.
+    public class InfiniteTowerRun : Run
+    {
+        public InfiniteTowerWaveController waveController;
+        public Inventory enemyInventory;
+        public InfiniteTowerSafeWardController safeWardController;
+    }
+
+    public class InfiniteTowerSafeWardController : MonoBehaviour
+    {
+        public HoldoutZoneController holdoutZoneController;
+
+        public IZone safeZone => holdoutZoneController;
+    }
+
+    public interface IZone
+    {
+        bool IsInBounds(Vector3 position);
+    }
+
+    public class InfiniteTowerWaveController : MonoBehaviour
+    {
+        public float totalWaveCredits;
+        public float creditsPerSecond;
+    }
+
     public class Stage : MonoBehaviour
     {
         public static Stage instance { get; private set; }
+
+        public bool completed;
 
         private void Awake() => instance = this;
     }
@@ -85,26 +126,53 @@ namespace RoR2
 
         public HoldoutZoneController holdoutZoneController { get; private set; }
 
-        // The example's teleporter starts charging when it starts, so it never waits idle.
-        public bool isIdleToCharging => false;
-
         public bool isCharging => holdoutZoneController.enabled && !isCharged;
 
         public bool isCharged => holdoutZoneController.charge >= 1f;
+
+        // The stand-in's teleporter goes from idle straight to charging.
+        public bool isIdleToCharging => false;
+
+        private bool bossAsked;
 
         private void Awake()
         {
             instance = this;
             holdoutZoneController = GetComponent<HoldoutZoneController>();
         }
+
+        private void FixedUpdate()
+        {
+            if (isCharging && !bossAsked)
+            {
+                bossAsked = true;
+                foreach (CombatDirector director in CombatDirector.instancesList)
+                {
+                    director.SetNextSpawnAsBoss();
+                }
+            }
+        }
+    }
+
+    // Void Fields: its cells are holdout zones on the mission's object, charged one at a time;
+    // its monsters share an inventory.
+    public class ArenaMissionController : MonoBehaviour
+    {
+        public static ArenaMissionController instance { get; private set; }
+
+        public Inventory inventory;
+
+        private void Awake() => instance = this;
     }
 
     // Charges only while enabled, and only while a living player stands within its radius.
-    public class HoldoutZoneController : MonoBehaviour
+    public class HoldoutZoneController : MonoBehaviour, IZone
     {
         public float currentRadius = 60f;
         public float chargeDuration = 90f;
         public float charge;
+
+        public bool IsInBounds(Vector3 position) => Vector3.Distance(position, transform.position) <= currentRadius;
 
         private void FixedUpdate()
         {

@@ -1,6 +1,6 @@
-// Stand-in for Unity's physics: rays, lines and sphere casts against one flat floor at y = 0, overlap
-// and ray tests against the floor and the sphere colliders of the scene, rigidbodies that move by their velocity (and
-// fall when they use gravity) and stop on the floor, and renderers with their bounds.
+// Stand-in for Unity's physics: rays, lines and sphere casts against one flat floor at y = 0,
+// overlap and ray tests against the floor and the sphere colliders of the scene, gravity, the
+// collider parts of an object, and renderers with their bounds.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -67,7 +67,7 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
+        public static Vector3 gravity = new Vector3(0f, -20f, 0f);
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
@@ -157,41 +157,6 @@ namespace UnityEngine
     public class SphereCollider : Collider
     {
         public float radius = 0.5f;
-    }
-
-    public class CapsuleCollider : Collider
-    {
-        public float radius = 0.5f;
-    }
-
-    // A MonoBehaviour here only so that the frame loop moves it.
-    public class Rigidbody : MonoBehaviour
-    {
-        public Vector3 velocity;
-        public bool useGravity = true;
-        public bool isKinematic;
-        public float mass = 1f;
-
-        public void AddForce(Vector3 force) => velocity += force / mass;
-
-        private void FixedUpdate()
-        {
-            if (isKinematic)
-            {
-                return;
-            }
-            if (useGravity)
-            {
-                velocity += Physics.gravity * Time.fixedDeltaTime;
-            }
-            Vector3 position = transform.position + velocity * Time.fixedDeltaTime;
-            if (position.y < 0f)
-            {
-                position.y = 0f;
-                velocity.y = 0f;
-            }
-            transform.position = position;
-        }
     }
 
     public class Renderer : Component

@@ -29,14 +29,14 @@ namespace UnityEngine
             }
         }
 
-        // A point spread evenly over the disc of radius 1.
+        // Uniform over the disc of radius 1.
         public static Vector2 insideUnitCircle
         {
             get
             {
-                float angle = Range(0f, 2f * (float)System.Math.PI);
-                float distance = (float)System.Math.Sqrt(value);
-                return new Vector2(distance * (float)System.Math.Cos(angle), distance * (float)System.Math.Sin(angle));
+                double angle = generator.NextDouble() * 2.0 * System.Math.PI;
+                double radius = System.Math.Sqrt(generator.NextDouble());
+                return new Vector2((float)(radius * System.Math.Cos(angle)), (float)(radius * System.Math.Sin(angle)));
             }
         }
     }

@@ -1,10 +1,12 @@
 // Stand-in for Unity's Addressables: every key loads at once, as a blank placeholder asset made
-// from the path (a prefab named after the file, with the parts its kind needs, or an empty asset
-// of the asked type), and the same
-// key always gives the same asset.
+// from the path (a prefab named after the file, given the parts that the game's stand-in adds to
+// prefabs of that name, or an empty asset of the asked type), and the same key always gives the
+// same asset. A name the game's stand-in already has an asset for (a body's or master's prefab, a
+// spawn card) gives that asset.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using UnityEngine.ResourceManagement.AsyncOperations;
 
 namespace UnityEngine.AddressableAssets
@@ -13,16 +15,27 @@ namespace UnityEngine.AddressableAssets
     {
         private static readonly Dictionary<(object, Type), object> assets = new Dictionary<(object, Type), object>();
 
+        internal static readonly List<Action<GameObject>> prefabBuilders = new List<Action<GameObject>>();
+
+        // The assets the game's stand-in already has, by name and type; null where it has none.
+        internal static readonly List<Func<string, Type, Object>> assetFinders = new List<Func<string, Type, Object>>();
+
         public static AsyncOperationHandle<T> LoadAssetAsync<T>(object key)
         {
             if (!assets.TryGetValue((key, typeof(T)), out object asset))
             {
                 string name = Path.GetFileNameWithoutExtension(key.ToString());
-                Object placeholder = typeof(T) == typeof(GameObject) ? RoR2.GameContent.PlaceholderPrefab(key.ToString(), name) : (Object)ScriptableObject.CreateInstance(typeof(T));
+                Object found = assetFinders.Select(find => find(name, typeof(T))).FirstOrDefault(known => known);
+                if (found)
+                {
+                    assets[(key, typeof(T))] = asset = found;
+                    return new AsyncOperationHandle<T>((T)asset);
+                }
+                Object placeholder = typeof(T) == typeof(GameObject) ? GameObject.CreatePrefab(name) : (Object)ScriptableObject.CreateInstance(typeof(T));
                 placeholder.name = name;
                 if (placeholder is GameObject prefab)
                 {
-                    RoR2.GamePrefabs.Fill(prefab);
+                    prefabBuilders.ForEach(build => build(prefab));
                 }
                 assets[(key, typeof(T))] = asset = placeholder;
             }
@@ -42,9 +55,9 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
 
         public T Result { get; }
 
-        // A default handle, one no load started, is not valid.
-        public bool IsValid() => Result != null;
-
         public T WaitForCompletion() => Result;
+
+        // A handle that was never loaded holds nothing.
+        public bool IsValid() => Result != null;
     }
 }

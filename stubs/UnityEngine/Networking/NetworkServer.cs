@@ -1,22 +1,19 @@
 // Stand-in for UNet's server side. The example is the server and hosts every player's client,
-// so the server is always active and a spawned object needs no sending.
+// so the server is always active and a spawned object needs no sending. A NetworkIdentity marks a
+// prefab that the clients know how to spawn.
 namespace UnityEngine.Networking
 {
     public static class NetworkServer
     {
         public static bool active = true;
 
-        // The server's copy is the only one, so there is nothing to send.
+        // Every client is hosted here, so there is no one to send the object to.
         public static void Spawn(GameObject obj)
         {
         }
     }
-}
 
-namespace UnityEngine.Networking
-{
-    // Marks an object that the network knows, so that spawning it reaches the clients.
-    public class NetworkIdentity : MonoBehaviour
+    public class NetworkIdentity : Component
     {
     }
 }
