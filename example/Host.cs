@@ -31,11 +31,12 @@ namespace Example
             new GameObject("RoR2Application").AddComponent<RoR2Application>();
             Chainloader.Start(typeof(RandomEvents.RandomEvents).Assembly);
             new GameObject("Run").AddComponent<Run>();
-            new GameObject("Stage").AddComponent<Stage>();
+            new GameObject("Stage").AddComponent<Stage>().gameObject.AddComponent<SceneInfo>();
             for (int i = 0; i < players; i++)
             {
                 GameObject bodyPrefab = BodyCatalog.FindBodyPrefab(GameContent.survivorBodies[i % GameContent.survivorBodies.Length]);
-                Spawn(GameContent.MasterPrefab(bodyPrefab, true), TeamIndex.Player, new Vector3(2f * i, 0f, 0f));
+                CharacterBody player = Spawn(GameContent.MasterPrefab(bodyPrefab, true), TeamIndex.Player, new Vector3(2f * i, 0f, 0f));
+                player.master.playerCharacterMasterController.userName = $"Player{i + 1}";
             }
             Engine.Step();
         }
@@ -67,8 +68,10 @@ namespace Example
             return spawned;
         }
 
+        // The attacker fires its primary skill, and it hits.
         public void Hit(CharacterBody attacker, CharacterBody victim, float damage)
         {
+            attacker.OnSkillActivated(attacker.skillLocator.primary);
             victim.healthComponent.TakeDamage(new DamageInfo { attacker = attacker.gameObject, damage = damage, position = victim.corePosition });
         }
 

@@ -16,6 +16,12 @@ namespace RandomEvents
                 .ToList();
         }
 
+        // Players and the bodies on their team.
+        public static bool IsPlayersSide(CharacterBody body)
+        {
+            return body.isPlayerControlled || body.teamComponent.teamIndex == TeamIndex.Player;
+        }
+
         // Each growth item adds a hundredth of the body's size and each shrink item takes one
         // away, so 0 or less means the items shrank the body to nothing.
         public static float ItemScale(Inventory inventory)

@@ -51,7 +51,11 @@ namespace RandomEvents.Tests
         [Fact]
         public void OnlyEnabledEventsThatAreNotRunningArePicked()
         {
-            using Game game = Game.Started(config: "[Main]\nTime Between Events = 10\nEvent Duration = 15\n[TimeWarp]\nSectionEnabled = false\n");
+            // Every event but Vampires is disabled.
+            string disabled = string.Concat(typeof(AbstractEvent).Assembly.GetTypes()
+                .Where(type => type.IsSubclassOf(typeof(AbstractEvent)) && !type.IsAbstract && type != typeof(EventVampires))
+                .Select(type => $"[{((AbstractEvent)System.Activator.CreateInstance(type)).GetEventConfigName()}]\nSectionEnabled = false\n"));
+            using Game game = Game.Started(config: "[Main]\nTime Between Events = 10\nEvent Duration = 15\n" + disabled);
             game.Run("wait 10");
             Assert.True(game.Event("Vampires").IsActive());
             game.Run("wait 10");

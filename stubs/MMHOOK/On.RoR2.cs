@@ -8,5 +8,51 @@ namespace On.RoR2
         public delegate void hook_RecalculateStats(orig_RecalculateStats orig, global::RoR2.CharacterBody self);
         internal static readonly HookList<hook_RecalculateStats> recalculateStats = new HookList<hook_RecalculateStats>();
         public static event hook_RecalculateStats RecalculateStats { add => recalculateStats.Add(value); remove => recalculateStats.Remove(value); }
+
+        public delegate void orig_OnSkillActivated(global::RoR2.CharacterBody self, global::RoR2.GenericSkill skill);
+        public delegate void hook_OnSkillActivated(orig_OnSkillActivated orig, global::RoR2.CharacterBody self, global::RoR2.GenericSkill skill);
+        internal static readonly HookList<hook_OnSkillActivated> onSkillActivated = new HookList<hook_OnSkillActivated>();
+        public static event hook_OnSkillActivated OnSkillActivated { add => onSkillActivated.Add(value); remove => onSkillActivated.Remove(value); }
+    }
+}
+
+namespace On.RoR2
+{
+    public static class BullseyeSearch
+    {
+        public delegate void orig_RefreshCandidates(global::RoR2.BullseyeSearch self);
+        public delegate void hook_RefreshCandidates(orig_RefreshCandidates orig, global::RoR2.BullseyeSearch self);
+        internal static readonly HookList<hook_RefreshCandidates> refreshCandidates = new HookList<hook_RefreshCandidates>();
+        public static event hook_RefreshCandidates RefreshCandidates { add => refreshCandidates.Add(value); remove => refreshCandidates.Remove(value); }
+    }
+
+    public static class SiphonNearbyController
+    {
+        public delegate void orig_SearchForTargets(global::RoR2.SiphonNearbyController self, System.Collections.Generic.List<global::RoR2.HurtBox> dest);
+        public delegate void hook_SearchForTargets(orig_SearchForTargets orig, global::RoR2.SiphonNearbyController self, System.Collections.Generic.List<global::RoR2.HurtBox> dest);
+        internal static readonly HookList<hook_SearchForTargets> searchForTargets = new HookList<hook_SearchForTargets>();
+        public static event hook_SearchForTargets SearchForTargets { add => searchForTargets.Add(value); remove => searchForTargets.Remove(value); }
+    }
+}
+
+namespace On.RoR2.SphereSearch
+{
+    public static class SearchData
+    {
+        public delegate void orig_FilterByHurtBoxTeam(ref global::RoR2.SphereSearch.SearchData self, global::RoR2.TeamMask teamMask);
+        public delegate void hook_FilterByHurtBoxTeam(orig_FilterByHurtBoxTeam orig, ref global::RoR2.SphereSearch.SearchData self, global::RoR2.TeamMask teamMask);
+        internal static readonly HookList<hook_FilterByHurtBoxTeam> filterByHurtBoxTeam = new HookList<hook_FilterByHurtBoxTeam>();
+        public static event hook_FilterByHurtBoxTeam FilterByHurtBoxTeam { add => filterByHurtBoxTeam.Add(value); remove => filterByHurtBoxTeam.Remove(value); }
+    }
+}
+
+namespace On.RoR2.CharacterAI
+{
+    public static class BaseAI
+    {
+        public delegate void orig_ManagedFixedUpdate(global::RoR2.CharacterAI.BaseAI self, float deltaTime);
+        public delegate void hook_ManagedFixedUpdate(orig_ManagedFixedUpdate orig, global::RoR2.CharacterAI.BaseAI self, float deltaTime);
+        internal static readonly HookList<hook_ManagedFixedUpdate> managedFixedUpdate = new HookList<hook_ManagedFixedUpdate>();
+        public static event hook_ManagedFixedUpdate ManagedFixedUpdate { add => managedFixedUpdate.Add(value); remove => managedFixedUpdate.Remove(value); }
     }
 }

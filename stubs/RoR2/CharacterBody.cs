@@ -48,7 +48,25 @@ namespace RoR2
         public TeamComponent teamComponent { get; private set; }
         public SkillLocator skillLocator { get; private set; }
         public EquipmentSlot equipmentSlot { get; private set; }
+        public CharacterMotor characterMotor { get; private set; }
+        public Rigidbody rigidbody { get; private set; }
         public Vector3 corePosition => transform.position + Vector3.up;
+        public Vector3 footPosition => transform.position;
+        public float radius => TryGetComponent(out CapsuleCollider capsule) ? capsule.radius : 0.5f;
+        public HullClassification hullClassification = HullClassification.Human;
+        public BodyFlags bodyFlags;
+        public bool isSprinting;
+        public float sprintingSpeedMultiplier = 1.5f;
+        public bool isElite;
+        public VehicleSeat currentVehicle;
+
+        [Flags]
+        public enum BodyFlags
+        {
+            None = 0,
+            Mechanical = 1,
+            Masterless = 2
+        }
 
         private void Awake()
         {
@@ -56,6 +74,8 @@ namespace RoR2
             teamComponent = GetComponent<TeamComponent>();
             skillLocator = GetComponent<SkillLocator>();
             equipmentSlot = GetComponent<EquipmentSlot>();
+            characterMotor = GetComponent<CharacterMotor>();
+            rigidbody = GetComponent<Rigidbody>();
             buffs = new int[BuffCatalog.buffCount];
         }
 
@@ -79,6 +99,9 @@ namespace RoR2
         }
 
         public void MarkAllStatsDirty() => statsDirty = true;
+
+        // A skill was used; the game's skills themselves are not rebuilt here.
+        public void OnSkillActivated(GenericSkill skill) => On.RoR2.CharacterBody.onSkillActivated.Chain<On.RoR2.CharacterBody.orig_OnSkillActivated>((self, s) => { }, (hook, next) => (self, s) => hook(next, self, s))(this, skill);
 
         public void RecalculateStats() => On.RoR2.CharacterBody.recalculateStats.Chain<On.RoR2.CharacterBody.orig_RecalculateStats>(RecalculateStatsFromBase, (hook, next) => self => hook(next, self))(this);
 
@@ -160,6 +183,7 @@ namespace RoR2
     public class GenericSkill : MonoBehaviour
     {
         public float cooldownScale = 1f;
+        public bool isCombatSkill = true;
     }
 
     public class HurtBox : MonoBehaviour

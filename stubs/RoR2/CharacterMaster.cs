@@ -67,6 +67,10 @@ namespace RoR2
 
     public class CharacterMaster : MonoBehaviour
     {
+        private static readonly List<CharacterMaster> instances = new List<CharacterMaster>();
+
+        public static ReadOnlyCollection<CharacterMaster> readOnlyInstancesList { get; } = instances.AsReadOnly();
+
         public GameObject bodyPrefab;
         public TeamIndex teamIndex = TeamIndex.Monster;
 
@@ -74,6 +78,8 @@ namespace RoR2
 
         public Inventory inventory { get; private set; }
         public PlayerCharacterMasterController playerCharacterMasterController { get; private set; }
+        public CharacterAI.BaseAI[] AiComponents => GetComponents<CharacterAI.BaseAI>();
+        public bool isBoss;
 
         private void Awake()
         {
@@ -88,7 +94,21 @@ namespace RoR2
             };
         }
 
+        private void OnEnable() => instances.Add(this);
+
+        private void OnDisable() => instances.Remove(this);
+
         public CharacterBody GetBody() => body;
+
+        public GameObject GetBodyObject() => body ? body.gameObject : null;
+
+        public void DestroyBody()
+        {
+            if (body)
+            {
+                Destroy(body.gameObject);
+            }
+        }
 
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
         {
@@ -114,6 +134,11 @@ namespace RoR2
         public static ReadOnlyCollection<PlayerCharacterMasterController> instances { get; } = all.AsReadOnly();
 
         public CharacterMaster master => GetComponent<CharacterMaster>();
+
+        // The player's name, which the host gives.
+        public string userName = "";
+
+        public string GetDisplayName() => userName;
 
         private void OnEnable() => all.Add(this);
 

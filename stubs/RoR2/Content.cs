@@ -24,9 +24,47 @@ namespace RoR2
         None = -1
     }
 
+    public enum ItemTier
+    {
+        Tier1,
+        Tier2,
+        Tier3,
+        Lunar,
+        Boss,
+        NoTier,
+        VoidTier1,
+        VoidTier2,
+        VoidTier3,
+        VoidBoss
+    }
+
+    public enum ItemTag
+    {
+        Any,
+        Damage,
+        Healing,
+        Utility,
+        OnKillEffect
+    }
+
     public class ItemDef : ScriptableObject
     {
         public ItemIndex itemIndex = ItemIndex.None;
+        public ItemTier tier = ItemTier.NoTier;
+        public bool hidden;
+        public ItemTag[] tags = new ItemTag[0];
+        public ExpansionDef requiredExpansion;
+
+        public bool ContainsTag(ItemTag tag) => Array.IndexOf(tags, tag) >= 0;
+    }
+
+    // An expansion of the game; content that needs one is only there in runs that enable it.
+    public class ExpansionDef : ScriptableObject
+    {
+    }
+
+    public class ArtifactDef : ScriptableObject
+    {
     }
 
     public class BuffDef : ScriptableObject
@@ -46,15 +84,55 @@ namespace RoR2
             public static BuffDef Slow50;
             public static BuffDef Slow60;
             public static BuffDef Slow80;
+            public static BuffDef Cloak;
+            public static BuffDef AttackSpeedOnCrit;
+            public static BuffDef LunarShell;
+        }
+
+        public static class Items
+        {
+            public static ItemDef CutHp;
+            public static ItemDef BoostHp;
+            public static ItemDef HealthDecay;
+        }
+
+        public static class Artifacts
+        {
+            public static ArtifactDef MonsterTeamGainsItems;
+        }
+    }
+
+    public static class DLC1Content
+    {
+        public static class Buffs
+        {
+            public static BuffDef KillMoveSpeed;
+        }
+    }
+
+    public static class DLC3Content
+    {
+        public static class Buffs
+        {
+            public static BuffDef SolusWingInvulnerability;
+        }
+
+        public static class Items
+        {
+            public static ItemDef ShieldBooster;
         }
     }
 
     public static class DLC4Content
     {
+        public static ExpansionDef DLC4;
+
         public static class Items
         {
             public static ItemDef BoostCharacterScale;
             public static ItemDef ReduceCharacterScale;
+            public static ItemDef ReduceDamage;
+            public static ItemDef Doppelganger;
         }
     }
 
@@ -63,6 +141,12 @@ namespace RoR2
         internal static readonly List<ItemDef> itemDefs = new List<ItemDef>();
 
         public static ItemDef GetItemDef(ItemIndex index) => index >= 0 && (int)index < itemDefs.Count ? itemDefs[(int)index] : null;
+
+        public static IEnumerable<ItemDef> allItemDefs => itemDefs;
+
+        public static int itemCount => itemDefs.Count;
+
+        public static ItemIndex FindItemIndex(string name) => (ItemIndex)itemDefs.FindIndex(item => item.name == name);
     }
 
     public static class BuffCatalog
@@ -119,7 +203,7 @@ namespace RoR2
 
         private static readonly Dictionary<(string, GameObject), GameObject> masterPrefabs = new Dictionary<(string, GameObject), GameObject>();
 
-        private static readonly Type[] holders = { typeof(RoR2Content), typeof(DLC4Content) };
+        private static readonly Type[] holders = { typeof(RoR2Content), typeof(DLC1Content), typeof(DLC3Content), typeof(DLC4Content) };
 
         public static void Load()
         {
@@ -127,7 +211,7 @@ namespace RoR2
             {
                 return;
             }
-            foreach (FieldInfo field in holders.SelectMany(holder => holder.GetNestedTypes()).SelectMany(type => type.GetFields(BindingFlags.Public | BindingFlags.Static)))
+            foreach (FieldInfo field in holders.Concat(holders.SelectMany(holder => holder.GetNestedTypes())).SelectMany(type => type.GetFields(BindingFlags.Public | BindingFlags.Static)))
             {
                 var def = (ScriptableObject)ScriptableObject.CreateInstance(field.FieldType);
                 def.name = field.Name;
@@ -162,6 +246,8 @@ namespace RoR2
             var health = prefab.AddComponent<HealthComponent>();
             prefab.AddComponent<TeamComponent>();
             prefab.AddComponent<EquipmentSlot>();
+            prefab.AddComponent<CharacterMotor>();
+            prefab.AddComponent<CapsuleCollider>();
             var skills = prefab.AddComponent<SkillLocator>();
             skills.primary = prefab.AddComponent<GenericSkill>();
             skills.secondary = prefab.AddComponent<GenericSkill>();
@@ -189,6 +275,10 @@ namespace RoR2
             if (player)
             {
                 prefab.AddComponent<PlayerCharacterMasterController>();
+            }
+            else
+            {
+                prefab.AddComponent<CharacterAI.BaseAI>();
             }
             return prefab;
         }

@@ -11,8 +11,95 @@ namespace RoR2.Artifacts
 
 namespace RoR2.CharacterAI
 {
+    // A master's AI: it keeps an enemy, found by a search of the other teams when it has none or
+    // loses it, and moves the body as its first skill driver says.
     public class BaseAI : UnityEngine.MonoBehaviour
     {
+        public class Target
+        {
+            public UnityEngine.GameObject gameObject;
+            public HurtBox bestHurtBox;
+
+            public CharacterBody characterBody => gameObject ? gameObject.GetComponent<CharacterBody>() : null;
+
+            public void Reset()
+            {
+                gameObject = null;
+                bestHurtBox = null;
+            }
+        }
+
+        public AISkillDriver[] skillDrivers = new AISkillDriver[0];
+        public float enemyAttentionDuration = 5f;
+        public float enemyAttention;
+
+        public Target currentEnemy { get; } = new Target();
+        public Target customTarget { get; } = new Target();
+        public CharacterMaster master => GetComponent<CharacterMaster>();
+        public CharacterBody body => master ? master.GetBody() : null;
+
+        public void SetCustomTargetGameObject(UnityEngine.GameObject newTarget) => customTarget.gameObject = newTarget;
+
+        private void FixedUpdate() => ManagedFixedUpdate(UnityEngine.Time.fixedDeltaTime);
+
+        public void ManagedFixedUpdate(float deltaTime) => On.RoR2.CharacterAI.BaseAI.managedFixedUpdate.Chain<On.RoR2.CharacterAI.BaseAI.orig_ManagedFixedUpdate>(Think, (hook, next) => (self, d) => hook(next, self, d))(this, deltaTime);
+
+        private static void Think(BaseAI self, float deltaTime)
+        {
+            CharacterBody body = self.body;
+            if (!body || !body.healthComponent.alive)
+            {
+                return;
+            }
+            self.enemyAttention -= deltaTime;
+            CharacterBody enemy = self.currentEnemy.characterBody;
+            if (!enemy || !enemy.healthComponent.alive)
+            {
+                var search = new BullseyeSearch { teamMaskFilter = TeamMask.GetEnemyTeams(body.teamComponent.teamIndex), searchOrigin = body.corePosition };
+                search.RefreshCandidates();
+                search.FilterOutGameObject(body.gameObject);
+                HurtBox found = System.Linq.Enumerable.FirstOrDefault(search.GetResults());
+                self.currentEnemy.gameObject = found ? found.healthComponent.gameObject : null;
+                self.currentEnemy.bestHurtBox = found;
+            }
+            AISkillDriver driver = self.skillDrivers.Length > 0 ? self.skillDrivers[0] : null;
+            UnityEngine.GameObject moveTarget = driver == null ? null : driver.moveTargetType == AISkillDriver.TargetType.Custom ? self.customTarget.gameObject : self.currentEnemy.gameObject;
+            if (driver != null && driver.movementType == AISkillDriver.MovementType.ChaseMoveTarget && moveTarget)
+            {
+                float speed = body.moveSpeed * (driver.shouldSprint ? body.sprintingSpeedMultiplier : 1f);
+                UnityEngine.Vector3 goal = moveTarget.transform.position;
+                goal.y = body.transform.position.y;
+                body.transform.position = UnityEngine.Vector3.MoveTowards(body.transform.position, goal, speed * deltaTime);
+            }
+        }
+    }
+
+    public class AISkillDriver : UnityEngine.MonoBehaviour
+    {
+        public enum TargetType
+        {
+            CurrentEnemy,
+            Custom
+        }
+
+        public enum MovementType
+        {
+            Stop,
+            ChaseMoveTarget
+        }
+
+        public enum AimType
+        {
+            None,
+            AtMoveTarget
+        }
+
+        public string customName;
+        public SkillSlot skillSlot;
+        public TargetType moveTargetType;
+        public MovementType movementType;
+        public AimType aimType;
+        public bool shouldSprint;
     }
 }
 

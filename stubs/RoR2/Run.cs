@@ -12,9 +12,21 @@ namespace RoR2
         public static event Action onFixedUpdate;
         public static event Action onUpdate;
 
+        public static readonly Xoroshiro128Plus rng = new Xoroshiro128Plus();
+
         private void FixedUpdate() => onFixedUpdate?.Invoke();
 
         private void Update() => onUpdate?.Invoke();
+    }
+
+    // The game's random generator; here it draws from Unity's seeded Random.
+    public class Xoroshiro128Plus
+    {
+        public float nextNormalizedFloat => UnityEngine.Random.value;
+
+        public float RangeFloat(float minInclusive, float maxInclusive) => UnityEngine.Random.Range(minInclusive, maxInclusive);
+
+        public int RangeInt(int minInclusive, int maxExclusive) => UnityEngine.Random.Range(minInclusive, maxExclusive);
     }
 
     public class Run : MonoBehaviour
