@@ -18,6 +18,14 @@ namespace On.RoR2
 
 namespace On.RoR2
 {
+    public static class HealthComponent
+    {
+        public delegate void orig_TakeDamage(global::RoR2.HealthComponent self, global::RoR2.DamageInfo damageInfo);
+        public delegate void hook_TakeDamage(orig_TakeDamage orig, global::RoR2.HealthComponent self, global::RoR2.DamageInfo damageInfo);
+        internal static readonly HookList<hook_TakeDamage> takeDamage = new HookList<hook_TakeDamage>();
+        public static event hook_TakeDamage TakeDamage { add => takeDamage.Add(value); remove => takeDamage.Remove(value); }
+    }
+
     public static class BullseyeSearch
     {
         public delegate void orig_RefreshCandidates(global::RoR2.BullseyeSearch self);
@@ -54,5 +62,21 @@ namespace On.RoR2.CharacterAI
         public delegate void hook_ManagedFixedUpdate(orig_ManagedFixedUpdate orig, global::RoR2.CharacterAI.BaseAI self, float deltaTime);
         internal static readonly HookList<hook_ManagedFixedUpdate> managedFixedUpdate = new HookList<hook_ManagedFixedUpdate>();
         public static event hook_ManagedFixedUpdate ManagedFixedUpdate { add => managedFixedUpdate.Add(value); remove => managedFixedUpdate.Remove(value); }
+    }
+}
+
+namespace On.RoR2
+{
+    public static class MasterSpawnSlotController
+    {
+        public delegate void orig_SpawnRandomOpen(global::RoR2.MasterSpawnSlotController self, int spawnCount, global::RoR2.Xoroshiro128Plus rng, global::UnityEngine.GameObject summonerBodyObject, System.Action<global::RoR2.MasterSpawnSlotController.ISlot, global::RoR2.SpawnCard.SpawnResult> callback);
+        public delegate void hook_SpawnRandomOpen(orig_SpawnRandomOpen orig, global::RoR2.MasterSpawnSlotController self, int spawnCount, global::RoR2.Xoroshiro128Plus rng, global::UnityEngine.GameObject summonerBodyObject, System.Action<global::RoR2.MasterSpawnSlotController.ISlot, global::RoR2.SpawnCard.SpawnResult> callback);
+        internal static readonly HookList<hook_SpawnRandomOpen> spawnRandomOpen = new HookList<hook_SpawnRandomOpen>();
+        public static event hook_SpawnRandomOpen SpawnRandomOpen { add => spawnRandomOpen.Add(value); remove => spawnRandomOpen.Remove(value); }
+
+        public delegate void orig_SpawnAllOpen(global::RoR2.MasterSpawnSlotController self, global::UnityEngine.GameObject summonerBodyObject, global::RoR2.Xoroshiro128Plus rng, System.Action<global::RoR2.MasterSpawnSlotController.ISlot, global::RoR2.SpawnCard.SpawnResult> callback);
+        public delegate void hook_SpawnAllOpen(orig_SpawnAllOpen orig, global::RoR2.MasterSpawnSlotController self, global::UnityEngine.GameObject summonerBodyObject, global::RoR2.Xoroshiro128Plus rng, System.Action<global::RoR2.MasterSpawnSlotController.ISlot, global::RoR2.SpawnCard.SpawnResult> callback);
+        internal static readonly HookList<hook_SpawnAllOpen> spawnAllOpen = new HookList<hook_SpawnAllOpen>();
+        public static event hook_SpawnAllOpen SpawnAllOpen { add => spawnAllOpen.Add(value); remove => spawnAllOpen.Remove(value); }
     }
 }

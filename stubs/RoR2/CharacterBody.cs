@@ -35,6 +35,7 @@ namespace RoR2
 
         public float level { get; set; } = 1f;
         public float maxHealth { get; set; }
+        public float maxShield { get; set; }
         public float damage { get; set; }
         public float moveSpeed { get; set; }
         public float attackSpeed { get; set; }
@@ -118,6 +119,12 @@ namespace RoR2
             Inventory inventory = self.inventory;
             if (inventory)
             {
+                // Each BoostHp stack adds a tenth of the health, each CutHp stack divides it once
+                // more, each ShieldBooster stack gives a tenth as shield, and each ReduceDamage stack
+                // takes away a hundredth of the damage.
+                self.maxHealth *= (1f + inventory.GetItemCountEffective(RoR2Content.Items.BoostHp) / 10f) / (1f + inventory.GetItemCountEffective(RoR2Content.Items.CutHp));
+                self.maxShield = self.maxHealth * inventory.GetItemCountEffective(DLC3Content.Items.ShieldBooster) / 10f;
+                self.damage *= Mathf.Max(0f, 1f - inventory.GetItemCountEffective(DLC4Content.Items.ReduceDamage) / 100f);
                 int scaleStacks = inventory.GetItemCountEffective(DLC4Content.Items.BoostCharacterScale) - inventory.GetItemCountEffective(DLC4Content.Items.ReduceCharacterScale);
                 self.currentScale = Mathf.Max(0f, 1f + scaleStacks / 100f);
             }

@@ -118,8 +118,13 @@ namespace RoR2
             return body;
         }
 
-        internal void OnBodyDeath()
+        private BodyIndex killerBodyIndex = BodyIndex.None;
+
+        public BodyIndex GetKillerBodyIndex() => killerBodyIndex;
+
+        internal void OnBodyDeath(CharacterBody killer)
         {
+            killerBodyIndex = killer ? killer.bodyIndex : BodyIndex.None;
             if (!playerCharacterMasterController)
             {
                 Destroy(gameObject);
@@ -158,6 +163,44 @@ namespace RoR2
         public int GetItemCountEffective(ItemDef itemDef) => GetItemCountEffective(itemDef.itemIndex);
 
         public int GetItemCountEffective(ItemIndex itemIndex) => permanentStacks.TryGetValue(itemIndex, out int count) ? count : 0;
+
+        public int GetItemCountPermanent(ItemIndex itemIndex) => GetItemCountEffective(itemIndex);
+
+        public void SetEquipmentIndex(EquipmentIndex equipmentIndex)
+        {
+            currentEquipmentIndex = equipmentIndex;
+            onInventoryChanged?.Invoke();
+        }
+
+        public void RemoveItemPermanent(ItemDef itemDef, int count = 1) => RemoveItemPermanent(itemDef.itemIndex, count);
+
+        public void RemoveItemPermanent(ItemIndex itemIndex, int count = 1)
+        {
+            permanentStacks[itemIndex] = Math.Max(0, GetItemCountEffective(itemIndex) - count);
+            if (permanentStacks[itemIndex] == 0)
+            {
+                permanentStacks.Remove(itemIndex);
+                itemAcquisitionOrder.Remove(itemIndex);
+            }
+            onInventoryChanged?.Invoke();
+        }
+
+        // Fills the array, indexed by item, with the permanent stacks.
+        public void WriteAllPermanentItemStacks(int[] output)
+        {
+            foreach (KeyValuePair<ItemIndex, int> pair in permanentStacks)
+            {
+                output[(int)pair.Key] = pair.Value;
+            }
+        }
+
+        public void AddItemsFrom(Inventory other)
+        {
+            foreach (KeyValuePair<ItemIndex, int> pair in other.permanentStacks)
+            {
+                GiveItemPermanent(pair.Key, pair.Value);
+            }
+        }
 
         public void GiveItemPermanent(ItemDef itemDef, int count = 1) => GiveItemPermanent(itemDef.itemIndex, count);
 

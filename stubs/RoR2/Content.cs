@@ -165,6 +165,19 @@ namespace RoR2
         public static EquipmentDef GetEquipmentDef(EquipmentIndex index) => index >= 0 && (int)index < equipmentDefs.Count ? equipmentDefs[(int)index] : null;
     }
 
+    public class EliteDef : ScriptableObject
+    {
+        public EquipmentDef eliteEquipmentDef;
+    }
+
+    // The elites, each known by the equipment that makes a body one.
+    public static class EliteCatalog
+    {
+        internal static readonly List<EliteDef> eliteDefs = new List<EliteDef>();
+
+        public static EliteDef GetEliteDefFromEquipmentIndex(EquipmentIndex equipmentIndex) => eliteDefs.FirstOrDefault(elite => elite.eliteEquipmentDef && elite.eliteEquipmentDef.equipmentIndex == equipmentIndex && equipmentIndex != EquipmentIndex.None);
+    }
+
     public enum BodyIndex
     {
         None = -1
@@ -198,7 +211,7 @@ namespace RoR2
             "SuperRoboBallBossBody", "MinorConstructBody", "MegaConstructBody", "UrchinTurretBody", "MiniLynxBody",
             "VengefulSpiritFollowerBody", "AffixEarthHealerBody", "HereticBody", "EngiTurretBody", "EngiWalkerTurretBody",
             "BackupDroneBody", "EquipmentDroneBody", "DroneCommanderBody", "DTGunnerDroneBody", "DTHaulerDroneBody",
-            "CopycatDroneBody"
+            "CopycatDroneBody", "PoltergeistBody", "TotemMergedBody"
         };
 
         private static readonly Dictionary<(string, GameObject), GameObject> masterPrefabs = new Dictionary<(string, GameObject), GameObject>();
@@ -236,6 +249,35 @@ namespace RoR2
             {
                 BodyCatalog.bodyPrefabs.Add(MakeBodyPrefab(bodyName, (BodyIndex)BodyCatalog.bodyPrefabs.Count));
             }
+            foreach (string bodyName in survivorBodies)
+            {
+                var survivor = ScriptableObject.CreateInstance<SurvivorDef>();
+                survivor.name = bodyName.Replace("Body", "");
+                survivor.bodyPrefab = BodyCatalog.FindBodyPrefab(bodyName);
+                SurvivorCatalog.survivorDefs.Add(survivor);
+            }
+            UnityEngine.AddressableAssets.Addressables.placeholderMakers.Add(MakePlaceholder);
+        }
+
+        // A character's asset is the catalogue's own: a body prefab by its name, a master prefab
+        // (XMaster) for the body XBody, a character spawn card (cscX) pointing at that master.
+        private static UnityEngine.Object MakePlaceholder(string name, Type type)
+        {
+            string bodyName = type == typeof(GameObject) && name.EndsWith("Master") ? name.Substring(0, name.Length - "Master".Length) + "Body"
+                : typeof(SpawnCard).IsAssignableFrom(type) && name.StartsWith("csc") ? name.Substring(3) + "Body"
+                : name;
+            GameObject body = BodyCatalog.FindBodyPrefab(bodyName);
+            if (!body)
+            {
+                return null;
+            }
+            if (type == typeof(GameObject))
+            {
+                return bodyName == name ? body : MasterPrefab(body, false);
+            }
+            var card = (SpawnCard)ScriptableObject.CreateInstance(type);
+            card.prefab = MasterPrefab(body, false);
+            return card;
         }
 
         private static GameObject MakeBodyPrefab(string bodyName, BodyIndex index)

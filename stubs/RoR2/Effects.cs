@@ -10,6 +10,7 @@ namespace RoR2
     {
         public Vector3 origin;
         public Quaternion rotation = Quaternion.identity;
+        public float scale = 1f;
         public float genericFloat;
         public HurtBox hurtBox;
 

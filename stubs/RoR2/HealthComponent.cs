@@ -14,15 +14,36 @@ namespace RoR2
 
         public CharacterBody body { get; private set; }
         public float fullHealth => body.maxHealth;
-        public float fullShield => 0f;
+        public float fullShield => body.maxShield;
         public float combinedHealth => health + shield + barrier;
         public float fullCombinedHealth => fullHealth + fullShield;
+        public float combinedHealthFraction => fullCombinedHealth > 0f ? combinedHealth / fullCombinedHealth : 0f;
         public bool alive => health > 0f;
+        public bool godMode;
+        public bool destroyModelOnDeath;
 
         public float Networkhealth
         {
             get => health;
             set => health = value;
+        }
+
+        public float Networkshield
+        {
+            get => shield;
+            set => shield = value;
+        }
+
+        public float Networkbarrier
+        {
+            get => barrier;
+            set => barrier = value;
+        }
+
+        public bool NetworkdestroyModelOnDeath
+        {
+            get => destroyModelOnDeath;
+            set => destroyModelOnDeath = value;
         }
 
         private void Awake() => body = GetComponent<CharacterBody>();
@@ -39,33 +60,73 @@ namespace RoR2
             return healed;
         }
 
-        public void TakeDamage(DamageInfo damageInfo)
+        public void TakeDamage(DamageInfo damageInfo) => On.RoR2.HealthComponent.takeDamage.Chain<On.RoR2.HealthComponent.orig_TakeDamage>(Damage, (hook, next) => (self, info) => hook(next, self, info))(this, damageInfo);
+
+        // Kills at once, past every hook, credited to the killer.
+        public void Suicide(GameObject killerOverride = null, GameObject inflictorOverride = null)
         {
-            if (!alive || damageInfo.rejected)
+            Damage(this, new DamageInfo { attacker = killerOverride, inflictor = inflictorOverride, damage = combinedHealth, procCoefficient = 0f });
+        }
+
+        public void RechargeShieldFull() => shield = Mathf.Max(shield, fullShield);
+
+        // Each decay item stack takes a second off the time in which health decays to nothing.
+        private void FixedUpdate()
+        {
+            int decay = body.inventory ? body.inventory.GetItemCountEffective(RoR2Content.Items.HealthDecay) : 0;
+            if (decay > 0 && alive && !godMode)
+            {
+                float loss = fullHealth / decay * Time.fixedDeltaTime;
+                if (loss < health)
+                {
+                    health -= loss;
+                }
+                else
+                {
+                    Damage(this, new DamageInfo { damage = health, procCoefficient = 0f });
+                }
+            }
+        }
+
+        private static void Damage(HealthComponent self, DamageInfo damageInfo)
+        {
+            if (!self.alive || damageInfo.rejected || self.godMode)
             {
                 return;
             }
             float remaining = damageInfo.damage;
-            float fromBarrier = Mathf.Min(barrier, remaining);
-            barrier -= fromBarrier;
+            float fromBarrier = Mathf.Min(self.barrier, remaining);
+            self.barrier -= fromBarrier;
             remaining -= fromBarrier;
-            float fromShield = Mathf.Min(shield, remaining);
-            shield -= fromShield;
+            float fromShield = Mathf.Min(self.shield, remaining);
+            self.shield -= fromShield;
             remaining -= fromShield;
-            float fromHealth = Mathf.Min(health, remaining);
-            health -= fromHealth;
-            var report = new DamageReport(damageInfo, this, fromBarrier + fromShield + fromHealth);
+            float fromHealth = Mathf.Min(self.health, remaining);
+            self.health -= fromHealth;
+            if (self.body.characterMotor)
+            {
+                self.body.characterMotor.ApplyForce(damageInfo.force);
+            }
+            var report = new DamageReport(damageInfo, self, fromBarrier + fromShield + fromHealth);
             GlobalEventManager.ServerDamageDealt(report);
-            if (!alive)
+            if (!self.alive)
             {
                 GlobalEventManager.ServerCharacterDeath(report);
-                if (body.master)
+                if (self.body.master)
                 {
-                    body.master.OnBodyDeath();
+                    self.body.master.OnBodyDeath(report.attackerBody);
                 }
-                Destroy(gameObject);
+                Destroy(self.gameObject);
             }
         }
+    }
+
+    public enum DamageColorIndex
+    {
+        Default,
+        Bleed,
+        Heal,
+        Item
     }
 
     public struct ProcChainMask
@@ -84,6 +145,7 @@ namespace RoR2
         public float procCoefficient = 1f;
         public ProcChainMask procChainMask;
         public bool rejected;
+        public DamageColorIndex damageColorIndex;
     }
 
     public class DamageReport

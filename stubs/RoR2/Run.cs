@@ -2,6 +2,7 @@
 // RoR2Application's update events, and the teleporter whose holdout zone charges while a living
 // player stands in it.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
@@ -35,9 +36,72 @@ namespace RoR2
 
         public float fixedTime;
 
+        // The level monsters spawn at.
+        public float ambientLevel = 1f;
+
+        // Every expansion is enabled, and every item is available, in the stand-in's runs.
+        public readonly HashSet<ExpansionDef> disabledExpansions = new HashSet<ExpansionDef>();
+
+        public IEnumerable<ItemIndex> availableItems => ItemCatalog.allItemDefs.Where(item => !IsItemExpansionLocked(item.itemIndex)).Select(item => item.itemIndex);
+
         private void Awake() => instance = this;
 
+        public bool IsExpansionEnabled(ExpansionDef expansionDef) => !disabledExpansions.Contains(expansionDef);
+
+        public bool IsItemExpansionLocked(ItemIndex itemIndex)
+        {
+            ItemDef item = ItemCatalog.GetItemDef(itemIndex);
+            return item && item.requiredExpansion && !IsExpansionEnabled(item.requiredExpansion);
+        }
+
         private void FixedUpdate() => fixedTime += Time.fixedDeltaTime;
+    }
+
+    // The Simulacrum's run, which comes in waves.
+    public class InfiniteTowerRun : Run
+    {
+        public InfiniteTowerWaveController waveController;
+    }
+
+    public class InfiniteTowerWaveController : MonoBehaviour
+    {
+        public bool isFinished;
+        public bool isTimerActive;
+        public float progress;
+        public CombatSquad combatSquad;
+
+        public bool HasFullProgress() => progress >= 1f;
+    }
+
+    public class CombatSquad : MonoBehaviour
+    {
+        public readonly List<CharacterMaster> readOnlyMembersList = new List<CharacterMaster>();
+
+        public void AddMember(CharacterMaster memberMaster) => readOnlyMembersList.Add(memberMaster);
+    }
+
+    // The artifacts of the run.
+    public class RunArtifactManager : MonoBehaviour
+    {
+        public static RunArtifactManager instance { get; private set; }
+
+        private readonly HashSet<ArtifactDef> enabledArtifacts = new HashSet<ArtifactDef>();
+
+        private void Awake() => instance = this;
+
+        public bool IsArtifactEnabled(ArtifactDef artifactDef) => enabledArtifacts.Contains(artifactDef);
+
+        public void SetArtifactEnabled(ArtifactDef artifactDef, bool newEnabled)
+        {
+            if (newEnabled)
+            {
+                enabledArtifacts.Add(artifactDef);
+            }
+            else
+            {
+                enabledArtifacts.Remove(artifactDef);
+            }
+        }
     }
 
     public class Stage : MonoBehaviour

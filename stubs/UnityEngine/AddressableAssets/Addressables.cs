@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using UnityEngine.ResourceManagement.AsyncOperations;
 
 namespace UnityEngine.AddressableAssets
@@ -12,13 +13,21 @@ namespace UnityEngine.AddressableAssets
     {
         private static readonly Dictionary<(object, Type), object> assets = new Dictionary<(object, Type), object>();
 
+        // The game's own placeholders for the assets it knows (a name and a type give the asset,
+        // or null); any other key gets a blank one.
+        internal static readonly List<Func<string, Type, Object>> placeholderMakers = new List<Func<string, Type, Object>>();
+
         public static AsyncOperationHandle<T> LoadAssetAsync<T>(object key)
         {
             if (!assets.TryGetValue((key, typeof(T)), out object asset))
             {
                 string name = Path.GetFileNameWithoutExtension(key.ToString());
-                Object placeholder = typeof(T) == typeof(GameObject) ? GameObject.CreatePrefab(name) : (Object)ScriptableObject.CreateInstance(typeof(T));
-                placeholder.name = name;
+                Object placeholder = placeholderMakers.Select(make => make(name, typeof(T))).FirstOrDefault(made => made != null);
+                if (placeholder == null)
+                {
+                    placeholder = typeof(T) == typeof(GameObject) ? GameObject.CreatePrefab(name) : (Object)ScriptableObject.CreateInstance(typeof(T));
+                    placeholder.name = name;
+                }
                 assets[(key, typeof(T))] = asset = placeholder;
             }
             return new AsyncOperationHandle<T>((T)asset);
