@@ -163,6 +163,10 @@ namespace Example
                 lines.Add(FormattableString.Invariant($"{i + 1} {BodyCatalog.GetBodyName(body.bodyIndex)} {body.teamComponent.teamIndex} health {body.healthComponent.health:0}/{body.healthComponent.fullHealth:0} scale {body.currentScale:0.00} at {body.transform.position}") +
                           FormattableString.Invariant($" speed {body.moveSpeed:0.0} attack speed {body.attackSpeed:0.00}; items: {Or(items)}; buffs: {Or(buffs)}; equipment: {Or(equipment)}"));
             }
+            foreach (PurchaseInteraction interactable in Object.FindObjectsOfType<PurchaseInteraction>())
+            {
+                lines.Add(FormattableString.Invariant($"object {interactable.name} at {interactable.transform.position}{(interactable.available ? "" : ", opened")}"));
+            }
             if (TeleporterInteraction.instance)
             {
                 lines.Add(FormattableString.Invariant($"teleporter: {TeleporterInteraction.instance.holdoutZoneController.charge:0%} charged"));

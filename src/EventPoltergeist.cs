@@ -1,7 +1,6 @@
 using BepInEx.Configuration;
 using EntityStates;
 using HG;
-using R2API;
 using RoR2;
 using RoR2.CharacterAI;
 using RoR2.Projectile;

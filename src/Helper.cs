@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using RoR2;
@@ -29,6 +30,104 @@ namespace RandomEvents
                 return null;
             }
             return found;
+        }
+
+        // Spots for things that fall or stand among the players: while the teleporter charges, one
+        // in its zone per living player, else one minPlayerDistance to maxPlayerDistance from each
+        // living player. Spots keep minSpacing apart, fit the hull and pass the filter (if any).
+        public static IEnumerable<Vector3> FindSpotsInZoneOrNearPlayers(float minSpacing, float minPlayerDistance, float maxPlayerDistance, HullMask hull, Func<Vector3, bool> filter)
+        {
+            NodeGraph graph = SceneInfo.instance ? SceneInfo.instance.GetNodeGraph(MapNodeGroup.GraphType.Ground) : null;
+            var spots = new List<Vector3>();
+            if (graph == null)
+            {
+                return spots;
+            }
+            HoldoutZoneController zone = TeleporterInteraction.instance && TeleporterInteraction.instance.isCharging ? TeleporterInteraction.instance.holdoutZoneController : null;
+            foreach (CharacterBody player in GetLivingPlayerBodies())
+            {
+                List<NodeGraph.NodeIndex> nodes = zone
+                    ? graph.FindNodesInRangeWithFlagConditions(zone.transform.position, 0f, zone.currentRadius, hull, NodeFlags.None, NodeFlags.NoCharacterSpawn, false)
+                    : graph.FindNodesInRangeWithFlagConditions(player.footPosition, minPlayerDistance, maxPlayerDistance, hull, NodeFlags.None, NodeFlags.NoCharacterSpawn, false);
+                // Tried in random order, so the spots differ from one call to the next.
+                foreach (NodeGraph.NodeIndex node in nodes.OrderBy(_ => RoR2Application.rng.nextNormalizedFloat))
+                {
+                    if (graph.GetNodePosition(node, out Vector3 spot) && spots.All(other => Vector3.Distance(other, spot) >= minSpacing) && (filter == null || filter(spot)))
+                    {
+                        spots.Add(spot);
+                        break;
+                    }
+                }
+            }
+            return spots;
+        }
+
+        // Whether clients can spawn copies of the prefab, which they need for what the server spawns.
+        public static bool CanSpawnOnClients(GameObject prefab)
+        {
+            return prefab != null && prefab.GetComponent<UnityEngine.Networking.NetworkIdentity>() != null;
+        }
+
+        // The master and body, on the team, with no AI; beforeSpawn sets up the master before its
+        // body appears. Null when the master prefab makes none.
+        public static CharacterMaster SpawnWithoutAI(GameObject masterPrefab, GameObject bodyPrefab, Vector3 position, Quaternion rotation, TeamIndex team, Action<CharacterMaster> beforeSpawn, bool useAmbientLevel)
+        {
+            return new MasterSummon
+            {
+                masterPrefab = masterPrefab,
+                position = position,
+                rotation = rotation,
+                teamIndexOverride = team,
+                ignoreTeamMemberLimit = true,
+                useAmbientLevel = useAmbientLevel,
+                preSpawnSetupCallback = master =>
+                {
+                    master.bodyPrefab = bodyPrefab;
+                    foreach (RoR2.CharacterAI.BaseAI ai in master.AiComponents)
+                    {
+                        UnityEngine.Object.Destroy(ai);
+                    }
+                    beforeSpawn?.Invoke(master);
+                }
+            }.Perform();
+        }
+
+        // Up to count copies of the prefab on nodes of the graph between the two distances from the
+        // center, each set up (when setup is given) before it is spawned on the network.
+        public static List<GameObject> ApproximatePlacement(GameObject prefab, Vector3 center, float minDistance, float maxDistance, int count, MapNodeGroup.GraphType graphType, HullClassification hull, bool preventOverhead, NodeFlags requiredFlags, NodeFlags forbiddenFlags, bool networkSpawn, Action<GameObject> setup)
+        {
+            var placed = new List<GameObject>();
+            NodeGraph graph = SceneInfo.instance ? SceneInfo.instance.GetNodeGraph(graphType) : null;
+            if (graph == null)
+            {
+                return placed;
+            }
+            List<NodeGraph.NodeIndex> nodes = graph.FindNodesInRangeWithFlagConditions(center, minDistance, maxDistance, (HullMask)(1 << (int)hull), requiredFlags, forbiddenFlags, preventOverhead);
+            foreach (NodeGraph.NodeIndex node in nodes.OrderBy(_ => RoR2Application.rng.nextNormalizedFloat).Take(count))
+            {
+                if (graph.GetNodePosition(node, out Vector3 position))
+                {
+                    GameObject instance = UnityEngine.Object.Instantiate(prefab, position, Quaternion.identity);
+                    setup?.Invoke(instance);
+                    if (networkSpawn)
+                    {
+                        UnityEngine.Networking.NetworkServer.Spawn(instance);
+                    }
+                    placed.Add(instance);
+                }
+            }
+            return placed;
+        }
+
+        // Commando's damage at the monsters' level, or 0 without a run.
+        public static float CommandoDamageAtMonsterLevel()
+        {
+            GameObject commando = BodyCatalog.FindBodyPrefab("CommandoBody");
+            if (!Run.instance || commando == null || !commando.TryGetComponent(out CharacterBody body))
+            {
+                return 0f;
+            }
+            return body.baseDamage + body.levelDamage * (Run.instance.ambientLevel - 1f);
         }
 
         // A monster-team monster from the card at the position, elite when an elite is given;

@@ -80,3 +80,25 @@ namespace On.RoR2
         public static event hook_SpawnAllOpen SpawnAllOpen { add => spawnAllOpen.Add(value); remove => spawnAllOpen.Remove(value); }
     }
 }
+
+namespace On.RoR2.Projectile
+{
+    public static class ThrownObjectProjectileController
+    {
+        public delegate void orig_EjectPassengerToFinalPosition(global::RoR2.Projectile.ThrownObjectProjectileController self);
+        public delegate void hook_EjectPassengerToFinalPosition(orig_EjectPassengerToFinalPosition orig, global::RoR2.Projectile.ThrownObjectProjectileController self);
+        internal static readonly HookList<hook_EjectPassengerToFinalPosition> ejectPassengerToFinalPosition = new HookList<hook_EjectPassengerToFinalPosition>();
+        public static event hook_EjectPassengerToFinalPosition EjectPassengerToFinalPosition { add => ejectPassengerToFinalPosition.Add(value); remove => ejectPassengerToFinalPosition.Remove(value); }
+    }
+}
+
+namespace On.EntityStates.Poltergeist
+{
+    public static class DeathState
+    {
+        public delegate void orig_OnEnter(global::EntityStates.Poltergeist.DeathState self);
+        public delegate void hook_OnEnter(orig_OnEnter orig, global::EntityStates.Poltergeist.DeathState self);
+        internal static readonly HookList<hook_OnEnter> onEnter = new HookList<hook_OnEnter>();
+        public static event hook_OnEnter OnEnter { add => onEnter.Add(value); remove => onEnter.Remove(value); }
+    }
+}

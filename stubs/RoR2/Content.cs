@@ -260,24 +260,51 @@ namespace RoR2
         }
 
         // A character's asset is the catalogue's own: a body prefab by its name, a master prefab
-        // (XMaster) for the body XBody, a character spawn card (cscX) pointing at that master.
+        // (XMaster) for the body XBody (or with no body when there is none), a character spawn
+        // card (cscX) pointing at that master.
         private static UnityEngine.Object MakePlaceholder(string name, Type type)
         {
             string bodyName = type == typeof(GameObject) && name.EndsWith("Master") ? name.Substring(0, name.Length - "Master".Length) + "Body"
                 : typeof(SpawnCard).IsAssignableFrom(type) && name.StartsWith("csc") ? name.Substring(3) + "Body"
                 : name;
+            if (type == typeof(GameObject) && (name.Contains("Chest") || name.Contains("Barrel")))
+            {
+                return MakeInteractablePrefab(name);
+            }
             GameObject body = BodyCatalog.FindBodyPrefab(bodyName);
+            if (type == typeof(GameObject) && bodyName != name)
+            {
+                return MasterPrefab(name, body, false);
+            }
             if (!body)
             {
                 return null;
             }
             if (type == typeof(GameObject))
             {
-                return bodyName == name ? body : MasterPrefab(body, false);
+                return body;
             }
             var card = (SpawnCard)ScriptableObject.CreateInstance(type);
             card.prefab = MasterPrefab(body, false);
             return card;
+        }
+
+        // A chest or barrel that can be bought or opened.
+        private static GameObject MakeInteractablePrefab(string name)
+        {
+            GameObject prefab = GameObject.CreatePrefab(name);
+            prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
+            prefab.AddComponent<PurchaseInteraction>();
+            prefab.AddComponent<EntityStateMachine>();
+            if (name.Contains("Barrel"))
+            {
+                prefab.AddComponent<BarrelInteraction>();
+            }
+            else
+            {
+                prefab.AddComponent<ChestBehavior>();
+            }
+            return prefab;
         }
 
         private static GameObject MakeBodyPrefab(string bodyName, BodyIndex index)
@@ -285,6 +312,7 @@ namespace RoR2
             GameObject prefab = GameObject.CreatePrefab(bodyName);
             var body = prefab.AddComponent<CharacterBody>();
             body.bodyIndex = index;
+            prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
             var health = prefab.AddComponent<HealthComponent>();
             prefab.AddComponent<TeamComponent>();
             prefab.AddComponent<EquipmentSlot>();
@@ -299,14 +327,22 @@ namespace RoR2
             hurtBoxObject.transform.parent = prefab.transform;
             body.mainHurtBox = hurtBoxObject.AddComponent<HurtBox>();
             body.mainHurtBox.healthComponent = health;
+            if (bodyName == "PoltergeistBody")
+            {
+                prefab.GetComponent<CharacterMotor>().isFlying = true;
+                prefab.AddComponent<VehicleSeat>();
+                prefab.AddComponent<PassengerThrow>();
+                prefab.AddComponent<CharacterDeathBehavior>().deathState = typeof(EntityStates.Poltergeist.DeathState);
+            }
             return prefab;
         }
 
         // The master a body is spawned from: monsters and allies get one each, players share the
         // player master with its controller.
-        public static GameObject MasterPrefab(GameObject bodyPrefab, bool player)
+        public static GameObject MasterPrefab(GameObject bodyPrefab, bool player) => MasterPrefab(player ? "PlayerMaster" : bodyPrefab.name.Replace("Body", "Master"), bodyPrefab, player);
+
+        private static GameObject MasterPrefab(string masterName, GameObject bodyPrefab, bool player)
         {
-            string masterName = player ? "PlayerMaster" : bodyPrefab.name.Replace("Body", "Master");
             if (masterPrefabs.TryGetValue((masterName, bodyPrefab), out GameObject existing))
             {
                 return existing;
@@ -314,6 +350,7 @@ namespace RoR2
             GameObject prefab = masterPrefabs[(masterName, bodyPrefab)] = GameObject.CreatePrefab(masterName);
             prefab.AddComponent<CharacterMaster>().bodyPrefab = bodyPrefab;
             prefab.AddComponent<Inventory>();
+            prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
             if (player)
             {
                 prefab.AddComponent<PlayerCharacterMasterController>();

@@ -116,6 +116,10 @@ namespace RoR2
                 {
                     self.body.master.OnBodyDeath(report.attackerBody);
                 }
+                if (self.TryGetComponent(out CharacterDeathBehavior death))
+                {
+                    death.OnDeath();
+                }
                 Destroy(self.gameObject);
             }
         }

@@ -34,16 +34,21 @@ namespace RoR2
         public bool useAmbientLevel;
         public Action<CharacterMaster> preSpawnSetupCallback;
 
-        // The master, with its body at the position, or null when the prefab is no master.
+        // The master, with its body at the position, or null when the prefab is no master or has no body.
         public CharacterMaster Perform()
         {
-            if (!masterPrefab || !masterPrefab.GetComponent<CharacterMaster>() || !masterPrefab.GetComponent<CharacterMaster>().bodyPrefab)
+            if (!masterPrefab || !masterPrefab.GetComponent<CharacterMaster>())
             {
                 return null;
             }
             CharacterMaster master = UnityEngine.Object.Instantiate(masterPrefab).GetComponent<CharacterMaster>();
             master.teamIndex = teamIndexOverride ?? master.teamIndex;
             preSpawnSetupCallback?.Invoke(master);
+            if (!master.bodyPrefab)
+            {
+                UnityEngine.Object.Destroy(master.gameObject);
+                return null;
+            }
             CharacterBody body = master.SpawnBody(position, rotation);
             if (useAmbientLevel && Run.instance)
             {
