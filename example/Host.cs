@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
 using RoR2;
@@ -16,8 +17,9 @@ namespace Example
     // BepInEx does, starts a run with players on a stage, and carries out the example's lines.
     public sealed class Host
     {
-        // Output gets each line of the log and the chat.
-        public Host(int players = 2, int seed = 0, string configPath = null, Action<string> output = null)
+        // Output gets each line of the log and the chat. With names the stand-in plug-ins of other
+        // mods to load beside this one.
+        public Host(int players = 2, int seed = 0, string configPath = null, Action<string> output = null, IEnumerable<string> with = null)
         {
             Engine.Reset();
             BepInEx.Logging.Logger.LogWritten += (level, line) => output?.Invoke(line);
@@ -29,9 +31,17 @@ namespace Example
             Random.InitState(seed);
             Paths.ConfigPath = configPath ?? Path.Combine(Directory.GetCurrentDirectory(), "config");
             new GameObject("RoR2Application").AddComponent<RoR2Application>();
-            Chainloader.Start(typeof(RandomEvents.RandomEvents).Assembly);
+            List<string> mods = with?.ToList() ?? new List<string>();
+            List<Type> others = typeof(BaseUnityPlugin).Assembly.GetTypes().Where(type => type.GetCustomAttribute<BepInPlugin>() is BepInPlugin plugin && mods.Remove(plugin.Name)).ToList();
+            if (mods.Count > 0)
+            {
+                throw new ArgumentException($"No stand-in plug-in is named {string.Join(", ", mods)}.");
+            }
+            Chainloader.Start(others.Append(typeof(RandomEvents.RandomEvents)));
             new GameObject("Run").AddComponent<Run>();
-            new GameObject("Stage").AddComponent<Stage>().gameObject.AddComponent<SceneInfo>();
+            GameObject stage = new GameObject("Stage").AddComponent<Stage>().gameObject;
+            stage.AddComponent<CombatDirector>();
+            stage.AddComponent<SceneInfo>();
             for (int i = 0; i < players; i++)
             {
                 GameObject bodyPrefab = BodyCatalog.FindBodyPrefab(GameContent.survivorBodies[i % GameContent.survivorBodies.Length]);
@@ -161,7 +171,11 @@ namespace Example
                 string buffs = string.Join(", ", Enumerable.Range(0, body.activeBuffsListCount).Select(j => body.activeBuffsList[j]).Select(buff => $"{BuffCatalog.GetBuffDef(buff).name} x{body.GetBuffCount(buff)}"));
                 string equipment = inventory ? EquipmentCatalog.GetEquipmentDef(inventory.currentEquipmentIndex)?.name : null;
                 lines.Add(FormattableString.Invariant($"{i + 1} {BodyCatalog.GetBodyName(body.bodyIndex)} {body.teamComponent.teamIndex} health {body.healthComponent.health:0}/{body.healthComponent.fullHealth:0} scale {body.currentScale:0.00} at {body.transform.position}") +
-                          FormattableString.Invariant($" speed {body.moveSpeed:0.0} attack speed {body.attackSpeed:0.00}; items: {Or(items)}; buffs: {Or(buffs)}; equipment: {Or(equipment)}"));
+                          FormattableString.Invariant($" speed {body.moveSpeed:0.0} attack speed {body.attackSpeed:0.00}; items: {Or(items)}; buffs: {Or(buffs)}; equipment: {Or(equipment)}") + Parts(body));
+            }
+            foreach (CombatDirector director in Object.FindObjectsOfType<CombatDirector>())
+            {
+                lines.Add(FormattableString.Invariant($"combat director: {director.monsterCredit:0} credits"));
             }
             foreach (PurchaseInteraction interactable in Object.FindObjectsOfType<PurchaseInteraction>())
             {
@@ -172,6 +186,20 @@ namespace Example
                 lines.Add(FormattableString.Invariant($"teleporter: {TeleporterInteraction.instance.holdoutZoneController.charge:0%} charged"));
             }
             return string.Join(Environment.NewLine, lines);
+        }
+
+        // Shield, armor, motion and attachments, where a body has them.
+        private static string Parts(CharacterBody body)
+        {
+            string parts = FormattableString.Invariant($"; damage {body.damage:0.0}");
+            parts += body.healthComponent.fullShield > 0f ? FormattableString.Invariant($"; shield {body.healthComponent.shield:0}/{body.healthComponent.fullShield:0}") : "";
+            parts += body.armor != 0f ? FormattableString.Invariant($"; armor {body.armor:0}") : "";
+            if (body.characterMotor)
+            {
+                parts += FormattableString.Invariant($"; gravity {body.characterMotor.gravityScale:0.00}{(body.characterMotor.isFlying ? ", flying" : "")}");
+            }
+            string attached = string.Join(", ", body.GetComponentsInChildren<NetworkedBodyAttachment>().Select(attachment => attachment.name.Replace("(Clone)", "")));
+            return parts + (attached.Length > 0 ? $"; attached: {attached}" : "");
         }
 
         private static string Or(string text) => string.IsNullOrEmpty(text) ? "none" : text;

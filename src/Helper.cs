@@ -4,6 +4,7 @@ using System.Linq;
 using RoR2;
 using RoR2.Navigation;
 using UnityEngine;
+using UnityEngine.Networking;
 
 namespace RandomEvents
 {
@@ -60,12 +61,6 @@ namespace RandomEvents
                 }
             }
             return spots;
-        }
-
-        // Whether clients can spawn copies of the prefab, which they need for what the server spawns.
-        public static bool CanSpawnOnClients(GameObject prefab)
-        {
-            return prefab != null && prefab.GetComponent<UnityEngine.Networking.NetworkIdentity>() != null;
         }
 
         // The master and body, on the team, with no AI; beforeSpawn sets up the master before its
@@ -153,10 +148,27 @@ namespace RandomEvents
             return master;
         }
 
-        // Players and the bodies on their team.
+        // A boss of a boss fight is alive.
+        public static bool IsBossFight()
+        {
+            return CharacterMaster.readOnlyInstancesList.Any(master => master.isBoss && master.GetBody() && master.GetBody().healthComponent.alive);
+        }
+
+        // Players, and the minions and allies of a player, whatever team they are on now.
         public static bool IsPlayersSide(CharacterBody body)
         {
-            return body.isPlayerControlled || body.teamComponent.teamIndex == TeamIndex.Player;
+            CharacterMaster owner = body.master;
+            while (owner && owner.minionOwnership.ownerMaster)
+            {
+                owner = owner.minionOwnership.ownerMaster;
+            }
+            return body.teamComponent.teamIndex == TeamIndex.Player || (owner && owner.playerCharacterMasterController);
+        }
+
+        // Only a prefab that the clients know can be spawned on the server and reach them.
+        public static bool CanSpawnOnClients(GameObject prefab)
+        {
+            return prefab.GetComponent<NetworkIdentity>() != null;
         }
 
         // Each growth item adds a hundredth of the body's size and each shrink item takes one
@@ -164,6 +176,13 @@ namespace RandomEvents
         public static float ItemScale(Inventory inventory)
         {
             return 1f + (inventory.GetItemCountEffective(DLC4Content.Items.BoostCharacterScale) - inventory.GetItemCountEffective(DLC4Content.Items.ReduceCharacterScale)) / 100f;
+        }
+
+        // The shrink items to add so that the items' size comes down to the target, none when it
+        // is already there or below.
+        public static int ShrinkStacks(Inventory inventory, float targetScale)
+        {
+            return Mathf.Max(0, Mathf.RoundToInt((ItemScale(inventory) - targetScale) * 100f));
         }
     }
 }

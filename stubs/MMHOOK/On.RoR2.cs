@@ -14,10 +14,7 @@ namespace On.RoR2
         internal static readonly HookList<hook_OnSkillActivated> onSkillActivated = new HookList<hook_OnSkillActivated>();
         public static event hook_OnSkillActivated OnSkillActivated { add => onSkillActivated.Add(value); remove => onSkillActivated.Remove(value); }
     }
-}
 
-namespace On.RoR2
-{
     public static class HealthComponent
     {
         public delegate void orig_TakeDamage(global::RoR2.HealthComponent self, global::RoR2.DamageInfo damageInfo);
@@ -26,6 +23,20 @@ namespace On.RoR2
         public static event hook_TakeDamage TakeDamage { add => takeDamage.Add(value); remove => takeDamage.Remove(value); }
     }
 
+    public static class CombatDirector
+    {
+        public static class DirectorMoneyWave
+        {
+            public delegate float orig_Update(global::RoR2.CombatDirector.DirectorMoneyWave self, float deltaTime, float difficultyCoefficient);
+            public delegate float hook_Update(orig_Update orig, global::RoR2.CombatDirector.DirectorMoneyWave self, float deltaTime, float difficultyCoefficient);
+            internal static readonly HookList<hook_Update> update = new HookList<hook_Update>();
+            public static event hook_Update Update { add => update.Add(value); remove => update.Remove(value); }
+        }
+    }
+}
+
+namespace On.RoR2
+{
     public static class BullseyeSearch
     {
         public delegate void orig_RefreshCandidates(global::RoR2.BullseyeSearch self);
@@ -89,16 +100,5 @@ namespace On.RoR2.Projectile
         public delegate void hook_EjectPassengerToFinalPosition(orig_EjectPassengerToFinalPosition orig, global::RoR2.Projectile.ThrownObjectProjectileController self);
         internal static readonly HookList<hook_EjectPassengerToFinalPosition> ejectPassengerToFinalPosition = new HookList<hook_EjectPassengerToFinalPosition>();
         public static event hook_EjectPassengerToFinalPosition EjectPassengerToFinalPosition { add => ejectPassengerToFinalPosition.Add(value); remove => ejectPassengerToFinalPosition.Remove(value); }
-    }
-}
-
-namespace On.EntityStates.Poltergeist
-{
-    public static class DeathState
-    {
-        public delegate void orig_OnEnter(global::EntityStates.Poltergeist.DeathState self);
-        public delegate void hook_OnEnter(orig_OnEnter orig, global::EntityStates.Poltergeist.DeathState self);
-        internal static readonly HookList<hook_OnEnter> onEnter = new HookList<hook_OnEnter>();
-        public static event hook_OnEnter OnEnter { add => onEnter.Add(value); remove => onEnter.Remove(value); }
     }
 }

@@ -1,9 +1,10 @@
 // Stand-in for the game's CharacterBody: a character's stats, recalculated from its base values
-// when marked dirty (through the RecalculateStats hook), its buff counts, and the parts it is made
-// of. Start announces it through onBodyStartGlobal.
+// when marked dirty (through the RecalculateStats hook), its buff counts and timed buffs, and the
+// parts it is made of (its motor among them). Start announces it through onBodyStartGlobal.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using UnityEngine;
 
 namespace RoR2
@@ -26,12 +27,15 @@ namespace RoR2
         public float baseMoveSpeed = 7f;
         public float baseAttackSpeed = 1f;
         public float baseArmor;
+        public float critChance;
         public HurtBox mainHurtBox;
+        public HullClassification hullClassification;
 
         private int[] buffs = new int[0];
         public BuffIndex[] activeBuffsList = new BuffIndex[0];
         public int activeBuffsListCount;
         private bool statsDirty;
+        private readonly List<(BuffDef buff, float endTime)> timedBuffs = new List<(BuffDef, float)>();
 
         public float level { get; set; } = 1f;
         public float maxHealth { get; set; }
@@ -51,10 +55,6 @@ namespace RoR2
         public EquipmentSlot equipmentSlot { get; private set; }
         public CharacterMotor characterMotor { get; private set; }
         public Rigidbody rigidbody { get; private set; }
-        public Vector3 corePosition => transform.position + Vector3.up;
-        public Vector3 footPosition => transform.position;
-        public float radius => TryGetComponent(out CapsuleCollider capsule) ? capsule.radius : 0.5f;
-        public HullClassification hullClassification = HullClassification.Human;
         public BodyFlags bodyFlags;
         public bool isSprinting;
         public float sprintingSpeedMultiplier = 1.5f;
@@ -68,6 +68,13 @@ namespace RoR2
             Mechanical = 1,
             Masterless = 2
         }
+        public Vector3 corePosition => transform.position + Vector3.up;
+        public Vector3 footPosition => transform.position;
+
+        // A body stands two metres tall and one wide at scale 1, and grows with its scale.
+        public float radius => 0.5f * currentScale;
+        public float height => 2f * currentScale;
+        public float bestFitRadius => Mathf.Max(radius, height / 2f);
 
         private void Awake()
         {
@@ -93,6 +100,11 @@ namespace RoR2
 
         private void FixedUpdate()
         {
+            foreach ((BuffDef buff, float endTime) in timedBuffs.Where(timed => timed.endTime <= Time.fixedTime).ToList())
+            {
+                timedBuffs.Remove((buff, endTime));
+                RemoveBuff(buff);
+            }
             if (statsDirty)
             {
                 RecalculateStats();
@@ -106,11 +118,13 @@ namespace RoR2
 
         public void RecalculateStats() => On.RoR2.CharacterBody.recalculateStats.Chain<On.RoR2.CharacterBody.orig_RecalculateStats>(RecalculateStatsFromBase, (hook, next) => self => hook(next, self))(this);
 
-        // Health follows a change of the maximum, so a body keeps the damage it has taken.
+        // Each BoostHp adds a tenth of the base health and CutHp divides it by one more than its
+        // count; the shield buff adds as much shield as the body has health, and each ShieldBooster
+        // a tenth of it; each ReduceDamage takes away a hundredth of the damage. Health and shield
+        // stay as they are unless the new maximum is lower.
         private static void RecalculateStatsFromBase(CharacterBody self)
         {
             self.statsDirty = false;
-            float oldMaxHealth = self.maxHealth;
             self.maxHealth = self.baseMaxHealth + self.levelMaxHealth * (self.level - 1f);
             self.damage = self.baseDamage + self.levelDamage * (self.level - 1f);
             self.moveSpeed = self.baseMoveSpeed;
@@ -119,11 +133,7 @@ namespace RoR2
             Inventory inventory = self.inventory;
             if (inventory)
             {
-                // Each BoostHp stack adds a tenth of the health, each CutHp stack divides it once
-                // more, each ShieldBooster stack gives a tenth as shield, and each ReduceDamage stack
-                // takes away a hundredth of the damage.
                 self.maxHealth *= (1f + inventory.GetItemCountEffective(RoR2Content.Items.BoostHp) / 10f) / (1f + inventory.GetItemCountEffective(RoR2Content.Items.CutHp));
-                self.maxShield = self.maxHealth * inventory.GetItemCountEffective(DLC3Content.Items.ShieldBooster) / 10f;
                 self.damage *= Mathf.Max(0f, 1f - inventory.GetItemCountEffective(DLC4Content.Items.ReduceDamage) / 100f);
                 int scaleStacks = inventory.GetItemCountEffective(DLC4Content.Items.BoostCharacterScale) - inventory.GetItemCountEffective(DLC4Content.Items.ReduceCharacterScale);
                 self.currentScale = Mathf.Max(0f, 1f + scaleStacks / 100f);
@@ -135,11 +145,12 @@ namespace RoR2
                     skill.cooldownScale = 1f;
                 }
             }
-            if (oldMaxHealth > 0f && self.healthComponent.alive)
-            {
-                self.healthComponent.health = Mathf.Clamp(self.healthComponent.health + self.maxHealth - oldMaxHealth, 1f, self.maxHealth);
-            }
+            self.maxShield = (self.HasBuff(RoR2Content.Buffs.EngiShield) ? self.maxHealth : 0f) + (inventory ? self.maxHealth * inventory.GetItemCountEffective(DLC3Content.Items.ShieldBooster) / 10f : 0f);
+            self.healthComponent.health = Mathf.Min(self.healthComponent.health, self.maxHealth);
+            self.healthComponent.shield = Mathf.Min(self.healthComponent.shield, self.maxShield);
         }
+
+        public bool RollCrit() => UnityEngine.Random.Range(0f, 100f) < critChance;
 
         public int GetBuffCount(BuffDef buffDef) => GetBuffCount(buffDef.buffIndex);
 
@@ -148,6 +159,13 @@ namespace RoR2
         public bool HasBuff(BuffDef buffDef) => GetBuffCount(buffDef) > 0;
 
         public void AddBuff(BuffDef buffDef) => SetBuffCount(buffDef.buffIndex, GetBuffCount(buffDef.buffIndex) + 1);
+
+        // The buff is taken off again once the duration has passed.
+        public void AddTimedBuff(BuffDef buffDef, float duration)
+        {
+            AddBuff(buffDef);
+            timedBuffs.Add((buffDef, Time.fixedTime + duration));
+        }
 
         public void RemoveBuff(BuffDef buffDef) => SetBuffCount(buffDef.buffIndex, Math.Max(0, GetBuffCount(buffDef.buffIndex) - 1));
 
@@ -171,6 +189,13 @@ namespace RoR2
             }
             MarkAllStatsDirty();
         }
+    }
+
+    public enum HullClassification
+    {
+        Human,
+        Golem,
+        BeetleQueen
     }
 
     public class SkillLocator : MonoBehaviour

@@ -65,6 +65,23 @@ namespace RoR2
         }
     }
 
+    public static class MasterCatalog
+    {
+        public enum MasterIndex
+        {
+            none = -1
+        }
+
+        // Each body of the catalogue has its AI master.
+        public static MasterIndex FindAiMasterIndexForBody(BodyIndex bodyIndex)
+        {
+            GameObject body = BodyCatalog.GetBodyPrefab(bodyIndex);
+            return body ? GameContent.MasterPrefab(body, false).GetComponent<CharacterMaster>().masterIndex : MasterIndex.none;
+        }
+
+        public static GameObject GetMasterPrefab(MasterIndex masterIndex) => GameContent.MasterPrefab(masterIndex);
+    }
+
     public class CharacterMaster : MonoBehaviour
     {
         private static readonly List<CharacterMaster> instances = new List<CharacterMaster>();
@@ -73,18 +90,26 @@ namespace RoR2
 
         public GameObject bodyPrefab;
         public TeamIndex teamIndex = TeamIndex.Monster;
+        public MasterCatalog.MasterIndex masterIndex = MasterCatalog.MasterIndex.none;
+        // Set for the bosses of a boss fight.
+        public bool isBoss;
 
         private CharacterBody body;
 
         public Inventory inventory { get; private set; }
         public PlayerCharacterMasterController playerCharacterMasterController { get; private set; }
+        public MinionOwnership minionOwnership { get; private set; }
         public CharacterAI.BaseAI[] AiComponents => GetComponents<CharacterAI.BaseAI>();
-        public bool isBoss;
+
+        private void OnEnable() => instances.Add(this);
+
+        private void OnDisable() => instances.Remove(this);
 
         private void Awake()
         {
             inventory = GetComponent<Inventory>();
             playerCharacterMasterController = GetComponent<PlayerCharacterMasterController>();
+            minionOwnership = GetComponent<MinionOwnership>();
             inventory.onInventoryChanged += () =>
             {
                 if (body)
@@ -93,10 +118,6 @@ namespace RoR2
                 }
             };
         }
-
-        private void OnEnable() => instances.Add(this);
-
-        private void OnDisable() => instances.Remove(this);
 
         public CharacterBody GetBody() => body;
 
@@ -132,6 +153,17 @@ namespace RoR2
         }
     }
 
+    // The master that owns a minion (a drone, a turret), or null for a master of its own.
+    public class MinionOwnership : MonoBehaviour
+    {
+        public CharacterMaster ownerMaster;
+    }
+
+    // Marks a master that an item or skill placed (a turret, a ward).
+    public class Deployable : MonoBehaviour
+    {
+    }
+
     public class PlayerCharacterMasterController : MonoBehaviour
     {
         private static readonly List<PlayerCharacterMasterController> all = new List<PlayerCharacterMasterController>();
@@ -164,24 +196,13 @@ namespace RoR2
 
         public int GetItemCountEffective(ItemIndex itemIndex) => permanentStacks.TryGetValue(itemIndex, out int count) ? count : 0;
 
+        public int GetItemCountPermanent(ItemDef itemDef) => GetItemCountEffective(itemDef.itemIndex);
+
         public int GetItemCountPermanent(ItemIndex itemIndex) => GetItemCountEffective(itemIndex);
 
         public void SetEquipmentIndex(EquipmentIndex equipmentIndex)
         {
             currentEquipmentIndex = equipmentIndex;
-            onInventoryChanged?.Invoke();
-        }
-
-        public void RemoveItemPermanent(ItemDef itemDef, int count = 1) => RemoveItemPermanent(itemDef.itemIndex, count);
-
-        public void RemoveItemPermanent(ItemIndex itemIndex, int count = 1)
-        {
-            permanentStacks[itemIndex] = Math.Max(0, GetItemCountEffective(itemIndex) - count);
-            if (permanentStacks[itemIndex] == 0)
-            {
-                permanentStacks.Remove(itemIndex);
-                itemAcquisitionOrder.Remove(itemIndex);
-            }
             onInventoryChanged?.Invoke();
         }
 
@@ -211,7 +232,17 @@ namespace RoR2
                 itemAcquisitionOrder.Add(itemIndex);
             }
             permanentStacks[itemIndex] = GetItemCountEffective(itemIndex) + count;
+            // An item whose count falls to nothing leaves the inventory.
+            if (permanentStacks[itemIndex] <= 0)
+            {
+                permanentStacks.Remove(itemIndex);
+                itemAcquisitionOrder.Remove(itemIndex);
+            }
             onInventoryChanged?.Invoke();
         }
+
+        public void RemoveItemPermanent(ItemDef itemDef, int count = 1) => RemoveItemPermanent(itemDef.itemIndex, count);
+
+        public void RemoveItemPermanent(ItemIndex itemIndex, int count = 1) => GiveItemPermanent(itemIndex, -Math.Min(count, GetItemCountEffective(itemIndex)));
     }
 }

@@ -58,15 +58,6 @@ namespace RoR2
         public bool ContainsTag(ItemTag tag) => Array.IndexOf(tags, tag) >= 0;
     }
 
-    // An expansion of the game; content that needs one is only there in runs that enable it.
-    public class ExpansionDef : ScriptableObject
-    {
-    }
-
-    public class ArtifactDef : ScriptableObject
-    {
-    }
-
     public class BuffDef : ScriptableObject
     {
         public BuffIndex buffIndex = BuffIndex.None;
@@ -77,23 +68,34 @@ namespace RoR2
         public EquipmentIndex equipmentIndex = EquipmentIndex.None;
     }
 
+    // A DLC; the run says which are enabled.
+    public class ExpansionDef : ScriptableObject
+    {
+    }
+
+    public class ArtifactDef : ScriptableObject
+    {
+    }
+
     public static class RoR2Content
     {
+        public static class Items
+        {
+            public static ItemDef BoostHp;
+            public static ItemDef CutHp;
+            public static ItemDef HealthDecay;
+        }
+
         public static class Buffs
         {
             public static BuffDef Slow50;
             public static BuffDef Slow60;
             public static BuffDef Slow80;
+            public static BuffDef OnFire;
+            public static BuffDef EngiShield;
             public static BuffDef Cloak;
             public static BuffDef AttackSpeedOnCrit;
             public static BuffDef LunarShell;
-        }
-
-        public static class Items
-        {
-            public static ItemDef CutHp;
-            public static ItemDef BoostHp;
-            public static ItemDef HealthDecay;
         }
 
         public static class Artifacts
@@ -106,7 +108,16 @@ namespace RoR2
     {
         public static class Buffs
         {
+            public static BuffDef PermanentDebuff;
             public static BuffDef KillMoveSpeed;
+        }
+    }
+
+    public static class DLC2Content
+    {
+        public static class Buffs
+        {
+            public static BuffDef BeadArmor;
         }
     }
 
@@ -115,6 +126,7 @@ namespace RoR2
         public static class Buffs
         {
             public static BuffDef SolusWingInvulnerability;
+            public static BuffDef Slow10Stacking;
         }
 
         public static class Items
@@ -131,8 +143,15 @@ namespace RoR2
         {
             public static ItemDef BoostCharacterScale;
             public static ItemDef ReduceCharacterScale;
+            public static ItemDef VengefulSpirit;
+            public static ItemDef VengefulSpiritRageMode;
             public static ItemDef ReduceDamage;
             public static ItemDef Doppelganger;
+        }
+
+        public static class Buffs
+        {
+            public static BuffDef TeamInvisibility;
         }
     }
 
@@ -196,6 +215,12 @@ namespace RoR2
         public static GameObject FindBodyPrefab(string bodyName) => GetBodyPrefab(FindBodyIndex(bodyName));
     }
 
+    // Loads the game's resources by their old paths, as Addressables does by key.
+    public static class LegacyResourcesAPI
+    {
+        public static T Load<T>(string path) => UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<T>(path).WaitForCompletion();
+    }
+
     public static class GameContent
     {
         // The survivors the example's players take, in order, then the monsters and allies the
@@ -216,7 +241,15 @@ namespace RoR2
 
         private static readonly Dictionary<(string, GameObject), GameObject> masterPrefabs = new Dictionary<(string, GameObject), GameObject>();
 
-        private static readonly Type[] holders = { typeof(RoR2Content), typeof(DLC1Content), typeof(DLC3Content), typeof(DLC4Content) };
+        // Bodies of the golem and the beetle queen hull; the others have the human hull.
+        private static readonly string[] golemHullBodies = { "BeetleGuardBody", "LemurianBruiserBody", "GolemBody", "LunarGolemBody", "ClayBruiserBody", "NullifierBody", "GreaterWispBody" };
+        private static readonly string[] queenHullBodies = { "BeetleQueen2Body", "TitanBody", "VagrantBody", "ImpBossBody", "ClayBossBody", "VoidMegaCrabBody", "RoboBallBossBody", "SuperRoboBallBossBody", "MegaConstructBody" };
+        private static readonly string[] flyingBodies = { "WispBody", "GreaterWispBody", "LunarWispBody", "JellyfishBody", "VagrantBody", "RoboBallMiniBody", "RoboBallBossBody", "SuperRoboBallBossBody" };
+
+        private static readonly Type[] holders = { typeof(RoR2Content), typeof(DLC1Content), typeof(DLC2Content), typeof(DLC3Content), typeof(DLC4Content) };
+
+        // The expansions the content holders name; a run enables them all.
+        internal static readonly List<ExpansionDef> expansionDefs = new List<ExpansionDef>();
 
         public static void Load()
         {
@@ -224,7 +257,7 @@ namespace RoR2
             {
                 return;
             }
-            foreach (FieldInfo field in holders.Concat(holders.SelectMany(holder => holder.GetNestedTypes())).SelectMany(type => type.GetFields(BindingFlags.Public | BindingFlags.Static)))
+            foreach (FieldInfo field in holders.SelectMany(holder => holder.GetNestedTypes().Prepend(holder)).SelectMany(type => type.GetFields(BindingFlags.Public | BindingFlags.Static)))
             {
                 var def = (ScriptableObject)ScriptableObject.CreateInstance(field.FieldType);
                 def.name = field.Name;
@@ -242,9 +275,14 @@ namespace RoR2
                         equipment.equipmentIndex = (EquipmentIndex)EquipmentCatalog.equipmentDefs.Count;
                         EquipmentCatalog.equipmentDefs.Add(equipment);
                         break;
+                    case ExpansionDef expansion:
+                        expansionDefs.Add(expansion);
+                        break;
                 }
                 field.SetValue(null, def);
             }
+            UnityEngine.AddressableAssets.Addressables.prefabBuilders.Add(AddPrefabParts);
+            UnityEngine.AddressableAssets.Addressables.placeholderMakers.Add(MakePlaceholder);
             foreach (string bodyName in survivorBodies.Concat(otherBodies))
             {
                 BodyCatalog.bodyPrefabs.Add(MakeBodyPrefab(bodyName, (BodyIndex)BodyCatalog.bodyPrefabs.Count));
@@ -256,21 +294,16 @@ namespace RoR2
                 survivor.bodyPrefab = BodyCatalog.FindBodyPrefab(bodyName);
                 SurvivorCatalog.survivorDefs.Add(survivor);
             }
-            UnityEngine.AddressableAssets.Addressables.placeholderMakers.Add(MakePlaceholder);
         }
 
         // A character's asset is the catalogue's own: a body prefab by its name, a master prefab
         // (XMaster) for the body XBody (or with no body when there is none), a character spawn
-        // card (cscX) pointing at that master.
+        // card (cscX) pointing at that master. Other assets are left to the blank placeholders.
         private static UnityEngine.Object MakePlaceholder(string name, Type type)
         {
             string bodyName = type == typeof(GameObject) && name.EndsWith("Master") ? name.Substring(0, name.Length - "Master".Length) + "Body"
                 : typeof(SpawnCard).IsAssignableFrom(type) && name.StartsWith("csc") ? name.Substring(3) + "Body"
                 : name;
-            if (type == typeof(GameObject) && (name.Contains("Chest") || name.Contains("Barrel")))
-            {
-                return MakeInteractablePrefab(name);
-            }
             GameObject body = BodyCatalog.FindBodyPrefab(bodyName);
             if (type == typeof(GameObject) && bodyName != name)
             {
@@ -289,24 +322,6 @@ namespace RoR2
             return card;
         }
 
-        // A chest or barrel that can be bought or opened.
-        private static GameObject MakeInteractablePrefab(string name)
-        {
-            GameObject prefab = GameObject.CreatePrefab(name);
-            prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
-            prefab.AddComponent<PurchaseInteraction>();
-            prefab.AddComponent<EntityStateMachine>();
-            if (name.Contains("Barrel"))
-            {
-                prefab.AddComponent<BarrelInteraction>();
-            }
-            else
-            {
-                prefab.AddComponent<ChestBehavior>();
-            }
-            return prefab;
-        }
-
         private static GameObject MakeBodyPrefab(string bodyName, BodyIndex index)
         {
             GameObject prefab = GameObject.CreatePrefab(bodyName);
@@ -316,8 +331,8 @@ namespace RoR2
             var health = prefab.AddComponent<HealthComponent>();
             prefab.AddComponent<TeamComponent>();
             prefab.AddComponent<EquipmentSlot>();
-            prefab.AddComponent<CharacterMotor>();
-            prefab.AddComponent<CapsuleCollider>();
+            prefab.AddComponent<CharacterMotor>().isFlying = flyingBodies.Contains(bodyName);
+            body.hullClassification = golemHullBodies.Contains(bodyName) ? HullClassification.Golem : queenHullBodies.Contains(bodyName) ? HullClassification.BeetleQueen : HullClassification.Human;
             var skills = prefab.AddComponent<SkillLocator>();
             skills.primary = prefab.AddComponent<GenericSkill>();
             skills.secondary = prefab.AddComponent<GenericSkill>();
@@ -337,9 +352,44 @@ namespace RoR2
             return prefab;
         }
 
+        // The parts of the networked objects the mod loads by path: the Fuel Array and the Milky
+        // Chrysalis wings, each attached to a body; chests and barrels that can be bought or opened.
+        private static void AddPrefabParts(GameObject prefab)
+        {
+            if (prefab.name.Contains("Chest") || prefab.name.Contains("Barrel"))
+            {
+                prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
+                prefab.AddComponent<PurchaseInteraction>();
+                prefab.AddComponent<EntityStateMachine>();
+                if (prefab.name.Contains("Barrel"))
+                {
+                    prefab.AddComponent<BarrelInteraction>();
+                }
+                else
+                {
+                    prefab.AddComponent<ChestBehavior>();
+                }
+            }
+            switch (prefab.name)
+            {
+                case "QuestVolatileBatteryAttachment":
+                    prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
+                    prefab.AddComponent<NetworkedBodyAttachment>();
+                    prefab.AddComponent<EntityStateMachine>().initialStateType = typeof(EntityStates.QuestVolatileBattery.Monitor);
+                    break;
+                case "JetpackController":
+                    prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
+                    prefab.AddComponent<NetworkedBodyAttachment>();
+                    prefab.AddComponent<JetpackController>();
+                    break;
+            }
+        }
+
         // The master a body is spawned from: monsters and allies get one each, players share the
         // player master with its controller.
         public static GameObject MasterPrefab(GameObject bodyPrefab, bool player) => MasterPrefab(player ? "PlayerMaster" : bodyPrefab.name.Replace("Body", "Master"), bodyPrefab, player);
+
+        internal static GameObject MasterPrefab(MasterCatalog.MasterIndex masterIndex) => masterPrefabs.Values.FirstOrDefault(prefab => prefab.GetComponent<CharacterMaster>().masterIndex == masterIndex);
 
         private static GameObject MasterPrefab(string masterName, GameObject bodyPrefab, bool player)
         {
@@ -348,8 +398,11 @@ namespace RoR2
                 return existing;
             }
             GameObject prefab = masterPrefabs[(masterName, bodyPrefab)] = GameObject.CreatePrefab(masterName);
-            prefab.AddComponent<CharacterMaster>().bodyPrefab = bodyPrefab;
+            var master = prefab.AddComponent<CharacterMaster>();
+            master.bodyPrefab = bodyPrefab;
+            master.masterIndex = (MasterCatalog.MasterIndex)(masterPrefabs.Count - 1);
             prefab.AddComponent<Inventory>();
+            prefab.AddComponent<MinionOwnership>();
             prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
             if (player)
             {

@@ -1,6 +1,6 @@
 // Stand-in for the game's health and damage: HealthComponent takes damage (barrier, then shield,
-// then health), heals, and kills its body at zero; GlobalEventManager tells the listeners of each
-// hit and each death.
+// then health, through the TakeDamage hook), heals, and kills its body at zero; GlobalEventManager
+// tells the listeners of each hit and each death.
 using System;
 using UnityEngine;
 
@@ -19,6 +19,7 @@ namespace RoR2
         public float fullCombinedHealth => fullHealth + fullShield;
         public float combinedHealthFraction => fullCombinedHealth > 0f ? combinedHealth / fullCombinedHealth : 0f;
         public bool alive => health > 0f;
+        public GameObject lastHitAttacker { get; private set; }
         public bool godMode;
         public bool destroyModelOnDeath;
 
@@ -48,6 +49,8 @@ namespace RoR2
 
         private void Awake() => body = GetComponent<CharacterBody>();
 
+        public void RechargeShieldFull() => shield = fullShield;
+
         // Returns how much was healed; the dead and full health heal nothing.
         public float Heal(float amount, ProcChainMask procChainMask, bool nonRegen = true)
         {
@@ -60,15 +63,13 @@ namespace RoR2
             return healed;
         }
 
-        public void TakeDamage(DamageInfo damageInfo) => On.RoR2.HealthComponent.takeDamage.Chain<On.RoR2.HealthComponent.orig_TakeDamage>(Damage, (hook, next) => (self, info) => hook(next, self, info))(this, damageInfo);
+        public void TakeDamage(DamageInfo damageInfo) => On.RoR2.HealthComponent.takeDamage.Chain<On.RoR2.HealthComponent.orig_TakeDamage>((self, info) => self.ApplyDamage(info), (hook, next) => (self, info) => hook(next, self, info))(this, damageInfo);
 
         // Kills at once, past every hook, credited to the killer.
         public void Suicide(GameObject killerOverride = null, GameObject inflictorOverride = null)
         {
-            Damage(this, new DamageInfo { attacker = killerOverride, inflictor = inflictorOverride, damage = combinedHealth, procCoefficient = 0f });
+            ApplyDamage(new DamageInfo { attacker = killerOverride, inflictor = inflictorOverride, damage = combinedHealth, procCoefficient = 0f });
         }
-
-        public void RechargeShieldFull() => shield = Mathf.Max(shield, fullShield);
 
         // Each decay item stack takes a second off the time in which health decays to nothing.
         private void FixedUpdate()
@@ -83,54 +84,47 @@ namespace RoR2
                 }
                 else
                 {
-                    Damage(this, new DamageInfo { damage = health, procCoefficient = 0f });
+                    ApplyDamage(new DamageInfo { damage = health, procCoefficient = 0f });
                 }
             }
         }
 
-        private static void Damage(HealthComponent self, DamageInfo damageInfo)
+        private void ApplyDamage(DamageInfo damageInfo)
         {
-            if (!self.alive || damageInfo.rejected || self.godMode)
+            if (!alive || damageInfo.rejected || godMode)
             {
                 return;
             }
+            lastHitAttacker = damageInfo.attacker;
             float remaining = damageInfo.damage;
-            float fromBarrier = Mathf.Min(self.barrier, remaining);
-            self.barrier -= fromBarrier;
+            float fromBarrier = Mathf.Min(barrier, remaining);
+            barrier -= fromBarrier;
             remaining -= fromBarrier;
-            float fromShield = Mathf.Min(self.shield, remaining);
-            self.shield -= fromShield;
+            float fromShield = Mathf.Min(shield, remaining);
+            shield -= fromShield;
             remaining -= fromShield;
-            float fromHealth = Mathf.Min(self.health, remaining);
-            self.health -= fromHealth;
-            if (self.body.characterMotor)
+            float fromHealth = Mathf.Min(health, remaining);
+            health -= fromHealth;
+            if (body.characterMotor)
             {
-                self.body.characterMotor.ApplyForce(damageInfo.force);
+                body.characterMotor.ApplyForce(damageInfo.force);
             }
-            var report = new DamageReport(damageInfo, self, fromBarrier + fromShield + fromHealth);
+            var report = new DamageReport(damageInfo, this, fromBarrier + fromShield + fromHealth);
             GlobalEventManager.ServerDamageDealt(report);
-            if (!self.alive)
+            if (!alive)
             {
                 GlobalEventManager.ServerCharacterDeath(report);
-                if (self.body.master)
+                if (body.master)
                 {
-                    self.body.master.OnBodyDeath(report.attackerBody);
+                    body.master.OnBodyDeath(report.attackerBody);
                 }
-                if (self.TryGetComponent(out CharacterDeathBehavior death))
+                if (TryGetComponent(out CharacterDeathBehavior death))
                 {
                     death.OnDeath();
                 }
-                Destroy(self.gameObject);
+                Destroy(gameObject);
             }
         }
-    }
-
-    public enum DamageColorIndex
-    {
-        Default,
-        Bleed,
-        Heal,
-        Item
     }
 
     public struct ProcChainMask
@@ -149,7 +143,26 @@ namespace RoR2
         public float procCoefficient = 1f;
         public ProcChainMask procChainMask;
         public bool rejected;
+        public DamageTypeCombo damageType;
         public DamageColorIndex damageColorIndex;
+    }
+
+    [Flags]
+    public enum DamageType
+    {
+        Generic = 0,
+        BypassBlock = 1
+    }
+
+    public struct DamageTypeCombo
+    {
+        public DamageType damageType;
+    }
+
+    public enum DamageColorIndex
+    {
+        Default,
+        Item
     }
 
     public class DamageReport
@@ -182,6 +195,12 @@ namespace RoR2
 
     public class GlobalEventManager
     {
+        // Assets the game loads at start; the wisp soul is not among the stand-in's bodies.
+        public static class CommonAssets
+        {
+            public static CharacterMaster wispSoulMasterPrefabMasterComponent;
+        }
+
         public static event Action<DamageReport> onServerDamageDealt;
         public static event Action<DamageReport> onCharacterDeathGlobal;
         public static event Action<DamageReport> onCharacterDeathServer;

@@ -16,13 +16,6 @@ namespace RoR2
         BeetleQueen = 4
     }
 
-    public enum HullClassification
-    {
-        Human,
-        Golem,
-        BeetleQueen
-    }
-
     public class SceneInfo : MonoBehaviour
     {
         public static SceneInfo instance { get; private set; }

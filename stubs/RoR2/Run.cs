@@ -1,5 +1,6 @@
-// Stand-in for the game's run: the Run and its Stage (each the one instance while it exists),
-// RoR2Application's update events, and the teleporter whose holdout zone charges while a living
+// Stand-in for the game's run: the Run (with every expansion enabled) and its Stage (each the one
+// instance while it exists), the Simulacrum's run and its wave credits, the run's artifacts, RoR2Application's update
+// events and seeded random numbers, and the teleporter whose holdout zone charges while a living
 // player stands in it.
 using System;
 using System.Collections.Generic;
@@ -13,21 +14,13 @@ namespace RoR2
         public static event Action onFixedUpdate;
         public static event Action onUpdate;
 
-        public static readonly Xoroshiro128Plus rng = new Xoroshiro128Plus();
+        public static Xoroshiro128Plus rng;
+
+        private void Awake() => rng = new Xoroshiro128Plus((ulong)UnityEngine.Random.Range(0, int.MaxValue));
 
         private void FixedUpdate() => onFixedUpdate?.Invoke();
 
         private void Update() => onUpdate?.Invoke();
-    }
-
-    // The game's random generator; here it draws from Unity's seeded Random.
-    public class Xoroshiro128Plus
-    {
-        public float nextNormalizedFloat => UnityEngine.Random.value;
-
-        public float RangeFloat(float minInclusive, float maxInclusive) => UnityEngine.Random.Range(minInclusive, maxInclusive);
-
-        public int RangeInt(int minInclusive, int maxExclusive) => UnityEngine.Random.Range(minInclusive, maxExclusive);
     }
 
     public class Run : MonoBehaviour
@@ -35,18 +28,18 @@ namespace RoR2
         public static Run instance { get; private set; }
 
         public float fixedTime;
+        public float difficultyCoefficient = 1f;
+
+        public readonly HashSet<ExpansionDef> enabledExpansions = new HashSet<ExpansionDef>(GameContent.expansionDefs);
 
         // The level monsters spawn at.
         public float ambientLevel = 1f;
-
-        // Every expansion is enabled, and every item is available, in the stand-in's runs.
-        public readonly HashSet<ExpansionDef> disabledExpansions = new HashSet<ExpansionDef>();
 
         public IEnumerable<ItemIndex> availableItems => ItemCatalog.allItemDefs.Where(item => !IsItemExpansionLocked(item.itemIndex)).Select(item => item.itemIndex);
 
         private void Awake() => instance = this;
 
-        public bool IsExpansionEnabled(ExpansionDef expansionDef) => !disabledExpansions.Contains(expansionDef);
+        public bool IsExpansionEnabled(ExpansionDef expansionDef) => enabledExpansions.Contains(expansionDef);
 
         public bool IsItemExpansionLocked(ItemIndex itemIndex)
         {
@@ -57,7 +50,6 @@ namespace RoR2
         private void FixedUpdate() => fixedTime += Time.fixedDeltaTime;
     }
 
-    // The Simulacrum's run, which comes in waves.
     public class InfiniteTowerRun : Run
     {
         public InfiniteTowerWaveController waveController;
@@ -65,6 +57,8 @@ namespace RoR2
 
     public class InfiniteTowerWaveController : MonoBehaviour
     {
+        public float totalWaveCredits;
+        public float creditsPerSecond;
         public bool isFinished;
         public bool isTimerActive;
         public float progress;
@@ -104,6 +98,22 @@ namespace RoR2
         }
     }
 
+    public class Xoroshiro128Plus
+    {
+        private readonly System.Random generator;
+
+        public Xoroshiro128Plus(ulong seed)
+        {
+            generator = new System.Random((int)seed);
+        }
+
+        public float nextNormalizedFloat => (float)generator.NextDouble();
+
+        public float RangeFloat(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * nextNormalizedFloat;
+
+        public int RangeInt(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : generator.Next(minInclusive, maxExclusive);
+    }
+
     public class Stage : MonoBehaviour
     {
         public static Stage instance { get; private set; }
@@ -116,6 +126,9 @@ namespace RoR2
         public static TeleporterInteraction instance { get; private set; }
 
         public HoldoutZoneController holdoutZoneController { get; private set; }
+
+        // Between a player's activation and the start of the charge.
+        public bool isIdleToCharging { get; set; }
 
         public bool isCharging => holdoutZoneController.enabled && !isCharged;
 

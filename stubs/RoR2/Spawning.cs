@@ -83,23 +83,6 @@ namespace RoR2
         }
     }
 
-    public static class MasterCatalog
-    {
-        public enum MasterIndex
-        {
-            none = -1
-        }
-
-        // The AI master of each body is numbered as the body.
-        public static MasterIndex FindAiMasterIndexForBody(BodyIndex bodyIndex) => BodyCatalog.GetBodyPrefab(bodyIndex) ? (MasterIndex)(int)bodyIndex : MasterIndex.none;
-
-        public static GameObject GetMasterPrefab(MasterIndex masterIndex)
-        {
-            GameObject body = BodyCatalog.GetBodyPrefab((BodyIndex)(int)masterIndex);
-            return body ? GameContent.MasterPrefab(body, false) : null;
-        }
-    }
-
     public class SurvivorDef : ScriptableObject
     {
         public GameObject bodyPrefab;

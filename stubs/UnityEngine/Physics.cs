@@ -1,5 +1,5 @@
 // Stand-in for Unity's physics: gravity, and casts against the stand-in stage's one flat floor at
-// y = 0; the colliders and rigidbodies that bodies read their size and mass from.
+// y = 0.
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction
@@ -38,21 +38,5 @@ namespace UnityEngine
             hitInfo = new RaycastHit { point = origin + dir * distance + Vector3.down * radius, normal = Vector3.up, distance = distance };
             return true;
         }
-    }
-
-    public class Collider : Component
-    {
-    }
-
-    public class CapsuleCollider : Collider
-    {
-        public float radius = 0.5f;
-        public float height = 2f;
-    }
-
-    public class Rigidbody : Component
-    {
-        public float mass = 1f;
-        public Vector3 velocity;
     }
 }

@@ -1,6 +1,8 @@
-// Stand-in for Unity's Addressables: every key loads at once, as a blank placeholder asset made
-// from the path (a prefab named after the file, or an empty asset of the asked type), and the same
-// key always gives the same asset.
+// Stand-in for Unity's Addressables: every key loads at once, as the game's own asset where the
+// game's stand-in has one for the file's name (a character's body, master or spawn card), else as
+// a blank placeholder asset made from the path (a prefab named after the file, given the parts that
+// the game's stand-in adds to prefabs of that name, or an empty asset of the asked type), and the
+// same key always gives the same asset.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,8 +15,9 @@ namespace UnityEngine.AddressableAssets
     {
         private static readonly Dictionary<(object, Type), object> assets = new Dictionary<(object, Type), object>();
 
-        // The game's own placeholders for the assets it knows (a name and a type give the asset,
-        // or null); any other key gets a blank one.
+        internal static readonly List<Action<GameObject>> prefabBuilders = new List<Action<GameObject>>();
+
+        // Each gives the game's own asset of a name and type, or null.
         internal static readonly List<Func<string, Type, Object>> placeholderMakers = new List<Func<string, Type, Object>>();
 
         public static AsyncOperationHandle<T> LoadAssetAsync<T>(object key)
@@ -27,6 +30,10 @@ namespace UnityEngine.AddressableAssets
                 {
                     placeholder = typeof(T) == typeof(GameObject) ? GameObject.CreatePrefab(name) : (Object)ScriptableObject.CreateInstance(typeof(T));
                     placeholder.name = name;
+                    if (placeholder is GameObject prefab)
+                    {
+                        prefabBuilders.ForEach(build => build(prefab));
+                    }
                 }
                 assets[(key, typeof(T))] = asset = placeholder;
             }

@@ -1,6 +1,6 @@
 // Stand-in for UNet's server side. The example is the server and hosts every player's client,
-// so the server is always active and a spawned object needs no sending. A prefab with a
-// NetworkIdentity is one that clients can spawn too.
+// so the server is always active and a spawned object needs no sending. A NetworkIdentity marks a
+// prefab that the clients know how to spawn.
 namespace UnityEngine.Networking
 {
     public static class NetworkServer
@@ -12,7 +12,7 @@ namespace UnityEngine.Networking
         }
     }
 
-    public class NetworkIdentity : MonoBehaviour
+    public class NetworkIdentity : Component
     {
     }
 }
