@@ -1,21 +1,23 @@
+using System.Linq;
 using RoR2;
 
 namespace RandomEvents
 {
-    // The events' chat lines: a language token with its arguments, broadcast to every player.
+    // The chat lines of the events.
     public static class ChatHelper
     {
-        private const string PlayerColor = "f27b0c";
-
+        // Broadcasts the language string of the token with the arguments filled in.
         public static void SendEventMessage(string token, params object[] args)
         {
-            Chat.SendBroadcastChat(new Chat.SimpleChatMessage { baseToken = token, paramTokens = System.Array.ConvertAll(args, arg => arg.ToString()) });
+            Chat.SendBroadcastChat(new Chat.SimpleChatMessage { baseToken = token, paramTokens = args.Select(arg => arg.ToString()).ToArray() });
         }
 
+        // A player's name as the chat shows players; any other body goes by its own name.
         public static string GetColoredPlayerName(CharacterBody body)
         {
             PlayerCharacterMasterController player = body.master ? body.master.playerCharacterMasterController : null;
-            return $"<color=#{PlayerColor}>{(player ? player.GetDisplayName() : body.name)}</color>";
+            string name = player ? player.GetDisplayName() : Language.GetString(body.baseNameToken);
+            return $"<color=#f4c05a>{name}</color>";
         }
 
         // The text of a language token, as Language.GetString gives it.

@@ -1,9 +1,11 @@
 // Stand-in for the game's content: a def for every item, buff and equipment of the content
-// classes the mod names, made by GameContent.Load and listed in the catalogues, plus the body and
-// master prefabs (blank placeholders with the parts a character needs).
+// classes the mod names, made by GameContent.Load and listed in the catalogues (items take
+// placeholder tiers in turn), plus the body and master prefabs (blank placeholders with the parts
+// a character needs) and a survivor for each body the players may take.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using RoR2.ExpansionManagement;
 using System.Reflection;
 using UnityEngine;
 
@@ -29,21 +31,22 @@ namespace RoR2
         Tier1,
         Tier2,
         Tier3,
-        Lunar,
         Boss,
         NoTier,
         VoidTier1,
         VoidTier2,
         VoidTier3,
-        VoidBoss
+        VoidBoss,
+        FoodTier,
+        AssignedAtRuntime
     }
 
     public enum ItemTag
     {
-        Any,
-        Damage,
-        Healing,
-        Utility,
+        AIBlacklist,
+        InteractableRelated,
+        OnStageBeginEffect,
+        WorldUnique,
         OnKillEffect
     }
 
@@ -51,11 +54,23 @@ namespace RoR2
     {
         public ItemIndex itemIndex = ItemIndex.None;
         public ItemTier tier = ItemTier.NoTier;
-        public bool hidden;
         public ItemTag[] tags = new ItemTag[0];
+        public bool hidden;
         public ExpansionDef requiredExpansion;
 
-        public bool ContainsTag(ItemTag tag) => Array.IndexOf(tags, tag) >= 0;
+        public bool DoesNotContainTag(ItemTag tag) => !tags.Contains(tag);
+
+        public bool ContainsTag(ItemTag tag) => tags.Contains(tag);
+    }
+
+    public class ArtifactDef : ScriptableObject
+    {
+    }
+
+    public class ItemTierDef : ScriptableObject
+    {
+        public ItemTier tier;
+        public bool canRestack = true;
     }
 
     public class BuffDef : ScriptableObject
@@ -68,21 +83,25 @@ namespace RoR2
         public EquipmentIndex equipmentIndex = EquipmentIndex.None;
     }
 
-    // A DLC; the run says which are enabled.
-    public class ExpansionDef : ScriptableObject
-    {
-    }
-
-    public class ArtifactDef : ScriptableObject
-    {
-    }
-
     public static class RoR2Content
     {
         public static class Items
         {
             public static ItemDef BoostHp;
             public static ItemDef CutHp;
+            public static ItemDef Feather;
+            public static ItemDef Missile;
+            public static ItemDef StickyBomb;
+            public static ItemDef BleedOnHit;
+            public static ItemDef ChainLightning;
+            public static ItemDef BeetleGland;
+            public static ItemDef EquipmentMagazine;
+            public static ItemDef RoboBallBuddy;
+            public static ItemDef CaptainDefenseMatrix;
+            public static ItemDef LunarPrimaryReplacement;
+            public static ItemDef LunarSecondaryReplacement;
+            public static ItemDef LunarUtilityReplacement;
+            public static ItemDef LunarSpecialReplacement;
             public static ItemDef HealthDecay;
         }
 
@@ -106,6 +125,11 @@ namespace RoR2
 
     public static class DLC1Content
     {
+        public static class Items
+        {
+            public static ItemDef LunarSun;
+        }
+
         public static class Buffs
         {
             public static BuffDef PermanentDebuff;
@@ -115,6 +139,11 @@ namespace RoR2
 
     public static class DLC2Content
     {
+        public static class Items
+        {
+            public static ItemDef ExtraStatsOnLevelUp;
+        }
+
         public static class Buffs
         {
             public static BuffDef BeadArmor;
@@ -123,15 +152,16 @@ namespace RoR2
 
     public static class DLC3Content
     {
+        public static class Items
+        {
+            public static ItemDef ExtraEquipment;
+            public static ItemDef ShieldBooster;
+        }
+
         public static class Buffs
         {
             public static BuffDef SolusWingInvulnerability;
             public static BuffDef Slow10Stacking;
-        }
-
-        public static class Items
-        {
-            public static ItemDef ShieldBooster;
         }
     }
 
@@ -152,6 +182,7 @@ namespace RoR2
         public static class Buffs
         {
             public static BuffDef TeamInvisibility;
+            public static BuffDef MinorArmorBuff;
         }
     }
 
@@ -159,13 +190,20 @@ namespace RoR2
     {
         internal static readonly List<ItemDef> itemDefs = new List<ItemDef>();
 
-        public static ItemDef GetItemDef(ItemIndex index) => index >= 0 && (int)index < itemDefs.Count ? itemDefs[(int)index] : null;
-
         public static IEnumerable<ItemDef> allItemDefs => itemDefs;
 
         public static int itemCount => itemDefs.Count;
 
-        public static ItemIndex FindItemIndex(string name) => (ItemIndex)itemDefs.FindIndex(item => item.name == name);
+        public static ItemDef GetItemDef(ItemIndex index) => index >= 0 && (int)index < itemDefs.Count ? itemDefs[(int)index] : null;
+
+        public static ItemIndex FindItemIndex(string itemName) => (ItemIndex)itemDefs.FindIndex(item => item.name == itemName);
+    }
+
+    public static class ItemTierCatalog
+    {
+        internal static readonly List<ItemTierDef> itemTierDefs = new List<ItemTierDef>();
+
+        public static IEnumerable<ItemTierDef> allItemTierDefs => itemTierDefs;
     }
 
     public static class BuffCatalog
@@ -213,6 +251,8 @@ namespace RoR2
         public static BodyIndex FindBodyIndex(string bodyName) => (BodyIndex)bodyPrefabs.FindIndex(prefab => prefab.name == bodyName);
 
         public static GameObject FindBodyPrefab(string bodyName) => GetBodyPrefab(FindBodyIndex(bodyName));
+
+        public static BodyIndex FindBodyIndex(GameObject bodyPrefab) => bodyPrefab && bodyPrefab.TryGetComponent(out CharacterBody body) ? body.bodyIndex : BodyIndex.None;
     }
 
     // Loads the game's resources by their old paths, as Addressables does by key.
@@ -251,6 +291,10 @@ namespace RoR2
         // The expansions the content holders name; a run enables them all.
         internal static readonly List<ExpansionDef> expansionDefs = new List<ExpansionDef>();
 
+        // The stand-in knows no item's real tier: the items take these tiers in turn, in the
+        // order they are made.
+        private static readonly ItemTier[] placeholderTiers = { ItemTier.Tier1, ItemTier.Tier2, ItemTier.Tier3, ItemTier.Boss };
+
         public static void Load()
         {
             if (BodyCatalog.bodyPrefabs.Count > 0)
@@ -265,6 +309,7 @@ namespace RoR2
                 {
                     case ItemDef item:
                         item.itemIndex = (ItemIndex)ItemCatalog.itemDefs.Count;
+                        item.tier = placeholderTiers[ItemCatalog.itemDefs.Count % placeholderTiers.Length];
                         ItemCatalog.itemDefs.Add(item);
                         break;
                     case BuffDef buff:
@@ -283,16 +328,19 @@ namespace RoR2
             }
             UnityEngine.AddressableAssets.Addressables.prefabBuilders.Add(AddPrefabParts);
             UnityEngine.AddressableAssets.Addressables.placeholderMakers.Add(MakePlaceholder);
+            foreach (ItemTier tier in placeholderTiers)
+            {
+                ItemTierDef tierDef = ScriptableObject.CreateInstance<ItemTierDef>();
+                tierDef.tier = tier;
+                ItemTierCatalog.itemTierDefs.Add(tierDef);
+            }
             foreach (string bodyName in survivorBodies.Concat(otherBodies))
             {
                 BodyCatalog.bodyPrefabs.Add(MakeBodyPrefab(bodyName, (BodyIndex)BodyCatalog.bodyPrefabs.Count));
             }
             foreach (string bodyName in survivorBodies)
             {
-                var survivor = ScriptableObject.CreateInstance<SurvivorDef>();
-                survivor.name = bodyName.Replace("Body", "");
-                survivor.bodyPrefab = BodyCatalog.FindBodyPrefab(bodyName);
-                SurvivorCatalog.survivorDefs.Add(survivor);
+                SurvivorCatalog.survivorDefs.Add(new SurvivorDef { bodyPrefab = BodyCatalog.FindBodyPrefab(bodyName) });
             }
         }
 
@@ -327,6 +375,7 @@ namespace RoR2
             GameObject prefab = GameObject.CreatePrefab(bodyName);
             var body = prefab.AddComponent<CharacterBody>();
             body.bodyIndex = index;
+            body.baseNameToken = bodyName;
             prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
             var health = prefab.AddComponent<HealthComponent>();
             prefab.AddComponent<TeamComponent>();
@@ -407,6 +456,7 @@ namespace RoR2
             if (player)
             {
                 prefab.AddComponent<PlayerCharacterMasterController>();
+                prefab.AddComponent<NetworkUser>();
             }
             else
             {

@@ -1,7 +1,6 @@
 // Stand-in for the game's spawning: spawn cards that name a master prefab, MasterSummon that makes
-// a master and its body at a spot, a summoner's spawn slots, the master and survivor catalogues
-// (each body of the body catalogue has an AI master; the example's survivors are the survivors),
-// and the rewards a body gives its killer.
+// a master and its body at a spot, a summoner's spawn slots, and the rewards a body gives its
+// killer.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -81,21 +80,6 @@ namespace RoR2
                 slot.Spawn(summonerBodyObject, rng, callback);
             }
         }
-    }
-
-    public class SurvivorDef : ScriptableObject
-    {
-        public GameObject bodyPrefab;
-        public bool hidden;
-
-        public ExpansionDef GetRequiredExpansion() => null;
-    }
-
-    public static class SurvivorCatalog
-    {
-        internal static readonly List<SurvivorDef> survivorDefs = new List<SurvivorDef>();
-
-        public static IEnumerable<SurvivorDef> orderedSurvivorDefs => survivorDefs;
     }
 
     public class DeathRewards : MonoBehaviour
