@@ -5,6 +5,7 @@ using RoR2;
 using RoR2.Navigation;
 using UnityEngine;
 using UnityEngine.Networking;
+using Random = UnityEngine.Random;
 
 namespace RandomEvents
 {
@@ -20,17 +21,45 @@ namespace RandomEvents
                 .ToList();
         }
 
-        // A random ground node between min and max metres from the position, or null when the
-        // scene has none there.
+        // The mod's own world-hazard damage, which has no attacker: it ignores armor and block.
+        public static readonly DamageTypeCombo HazardDamageType = DamageType.BypassArmor | DamageType.BypassBlock;
+
+        // A boss of a boss fight is alive.
+        public static bool IsBossFight()
+        {
+            return CharacterMaster.readOnlyInstancesList.Any(master => master.isBoss && master.GetBody() && master.GetBody().healthComponent.alive);
+        }
+
+        // Players, and the minions and allies of a player, whatever team they are on now.
+        public static bool IsPlayersSide(CharacterBody body)
+        {
+            CharacterMaster owner = body.master;
+            while (owner && owner.minionOwnership.ownerMaster)
+            {
+                owner = owner.minionOwnership.ownerMaster;
+            }
+            return body.teamComponent.teamIndex == TeamIndex.Player || (owner && owner.playerCharacterMasterController);
+        }
+
+        // Only a prefab that the clients know can be spawned on the server and reach them.
+        public static bool CanSpawnOnClients(GameObject prefab)
+        {
+            return prefab.GetComponent<NetworkIdentity>() != null;
+        }
+
+        // A Void Fields cell is a holdout zone of the arena's mission, while it charges.
+        public static bool TryGetVoidFieldsCell(out HoldoutZoneController cell)
+        {
+            cell = ArenaMissionController.instance ? ArenaMissionController.instance.GetComponent<HoldoutZoneController>() : null;
+            return cell && cell.enabled;
+        }
+
+        // A spot on the ground between min and max metres from the position, or null when the
+        // floor below the spot tried is out of reach.
         public static Vector3? FindGroundPositionNear(Vector3 position, float min, float max)
         {
-            NodeGraph graph = SceneInfo.instance ? SceneInfo.instance.GetNodeGraph(MapNodeGroup.GraphType.Ground) : null;
-            List<NodeGraph.NodeIndex> nodes = graph?.FindNodesInRangeWithFlagConditions(position, min, max, HullMask.Human, NodeFlags.None, NodeFlags.NoCharacterSpawn, false);
-            if (nodes == null || nodes.Count == 0 || !graph.GetNodePosition(nodes[RoR2Application.rng.RangeInt(0, nodes.Count)], out Vector3 found))
-            {
-                return null;
-            }
-            return found;
+            Vector3 offset = Quaternion.AngleAxis(Random.Range(0f, 360f), Vector3.up) * Vector3.forward * Random.Range(min, max);
+            return Physics.Raycast(position + offset + Vector3.up * 10f, Vector3.down, out RaycastHit hit, 30f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore) ? hit.point : null;
         }
 
         // Spots for things that fall or stand among the players: while the teleporter charges, one
@@ -146,36 +175,6 @@ namespace RandomEvents
                 }
             }.Perform();
             return master;
-        }
-
-        // A boss of a boss fight is alive.
-        public static bool IsBossFight()
-        {
-            return CharacterMaster.readOnlyInstancesList.Any(master => master.isBoss && master.GetBody() && master.GetBody().healthComponent.alive);
-        }
-
-        // Players, and the minions and allies of a player, whatever team they are on now.
-        public static bool IsPlayersSide(CharacterBody body)
-        {
-            CharacterMaster owner = body.master;
-            while (owner && owner.minionOwnership.ownerMaster)
-            {
-                owner = owner.minionOwnership.ownerMaster;
-            }
-            return body.teamComponent.teamIndex == TeamIndex.Player || (owner && owner.playerCharacterMasterController);
-        }
-
-        // Only a prefab that the clients know can be spawned on the server and reach them.
-        public static bool CanSpawnOnClients(GameObject prefab)
-        {
-            return prefab.GetComponent<NetworkIdentity>() != null;
-        }
-
-        // A Void Fields cell is a holdout zone of the arena's mission, while it charges.
-        public static bool TryGetVoidFieldsCell(out HoldoutZoneController cell)
-        {
-            cell = ArenaMissionController.instance ? ArenaMissionController.instance.GetComponent<HoldoutZoneController>() : null;
-            return cell && cell.enabled;
         }
 
         // Each growth item adds a hundredth of the body's size and each shrink item takes one

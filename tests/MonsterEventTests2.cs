@@ -152,7 +152,7 @@ namespace RandomEvents.Tests
             Assert.Equal(TeamIndex.Neutral, totem.teamComponent.teamIndex);
             CharacterBody beetle = game.Host.Spawn("BeetleBody").Single();
             beetle.transform.position = new Vector3(totem.transform.position.x + 5f, 0f, totem.transform.position.z);
-            game.Run("wait 1.9");
+            game.Run("wait 2.3");
             Assert.False(beetle);
             game.Run("wait 0.3");
             Assert.True(totem.transform.position.y > 1f);

@@ -1,6 +1,8 @@
 // Stand-in for the game's CharacterBody: a character's stats, recalculated from its base values
 // when marked dirty (through the RecalculateStats hook), its buff counts and timed buffs, and the
-// parts it is made of (its motor among them). Start announces it through onBodyStartGlobal.
+// parts it is made of (its motor among them). Start announces it through onBodyStartGlobal. The
+// motor moves the body on a flat floor at y = 0: it falls, lands (telling its own listeners, then
+// GlobalEventManager), and jumps when its InputBankTest asks, once more in the air for each Feather.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -19,6 +21,20 @@ namespace RoR2
 
         public static event Action<CharacterBody> onBodyStartGlobal;
 
+        [Flags]
+        public enum BodyFlags
+        {
+            None = 0,
+            IgnoreFallDamage = 1,
+            Mechanical = 2
+        }
+
+        // Prefabs that many bodies' effects share; blank placeholders here.
+        public static class CommonAssets
+        {
+            public static GameObject knockbackFinEffect;
+        }
+
         public BodyIndex bodyIndex = BodyIndex.None;
         public string baseNameToken = "";
         public float baseMaxHealth = 100f;
@@ -31,6 +47,7 @@ namespace RoR2
         public float critChance;
         public HurtBox mainHurtBox;
         public HullClassification hullClassification;
+        public BodyFlags bodyFlags;
 
         private int[] buffs = new int[0];
         public BuffIndex[] activeBuffsList = new BuffIndex[0];
@@ -56,19 +73,10 @@ namespace RoR2
         public EquipmentSlot equipmentSlot { get; private set; }
         public CharacterMotor characterMotor { get; private set; }
         public Rigidbody rigidbody { get; private set; }
-        public BodyFlags bodyFlags;
         public bool isSprinting;
         public float sprintingSpeedMultiplier = 1.5f;
         public bool isElite;
         public VehicleSeat currentVehicle;
-
-        [Flags]
-        public enum BodyFlags
-        {
-            None = 0,
-            Mechanical = 1,
-            Masterless = 2
-        }
         public Vector3 corePosition => transform.position + Vector3.up;
         public Vector3 footPosition => transform.position;
 
@@ -120,12 +128,13 @@ namespace RoR2
         public void RecalculateStats() => On.RoR2.CharacterBody.recalculateStats.Chain<On.RoR2.CharacterBody.orig_RecalculateStats>(RecalculateStatsFromBase, (hook, next) => self => hook(next, self))(this);
 
         // Each BoostHp adds a tenth of the base health and CutHp divides it by one more than its
-        // count; the shield buff adds as much shield as the body has health, and each ShieldBooster
-        // a tenth of it; each ReduceDamage takes away a hundredth of the damage. Health and shield
-        // stay as they are unless the new maximum is lower.
+        // count; the shield buff adds as much shield as the body has health. A higher maximum
+        // health adds its gain to a living body's health; health and shield stay as they are
+        // otherwise, unless the new maximum is lower.
         private static void RecalculateStatsFromBase(CharacterBody self)
         {
             self.statsDirty = false;
+            float oldMaxHealth = self.maxHealth;
             self.maxHealth = self.baseMaxHealth + self.levelMaxHealth * (self.level - 1f);
             self.damage = self.baseDamage + self.levelDamage * (self.level - 1f);
             self.moveSpeed = self.baseMoveSpeed;
@@ -135,7 +144,10 @@ namespace RoR2
             if (inventory)
             {
                 self.maxHealth *= (1f + inventory.GetItemCountEffective(RoR2Content.Items.BoostHp) / 10f) / (1f + inventory.GetItemCountEffective(RoR2Content.Items.CutHp));
+                // Each ReduceDamage takes away a hundredth of the damage.
                 self.damage *= Mathf.Max(0f, 1f - inventory.GetItemCountEffective(DLC4Content.Items.ReduceDamage) / 100f);
+                // Each curse stack divides by one hundredth more.
+                self.maxHealth /= 1f + self.GetBuffCount(RoR2Content.Buffs.PermanentCurse) / 100f;
                 int scaleStacks = inventory.GetItemCountEffective(DLC4Content.Items.BoostCharacterScale) - inventory.GetItemCountEffective(DLC4Content.Items.ReduceCharacterScale);
                 self.currentScale = Mathf.Max(0f, 1f + scaleStacks / 100f);
             }
@@ -146,7 +158,12 @@ namespace RoR2
                     skill.cooldownScale = 1f;
                 }
             }
+            // Each ShieldBooster gives a tenth of the health as shield.
             self.maxShield = (self.HasBuff(RoR2Content.Buffs.EngiShield) ? self.maxHealth : 0f) + (inventory ? self.maxHealth * inventory.GetItemCountEffective(DLC3Content.Items.ShieldBooster) / 10f : 0f);
+            if (oldMaxHealth > 0f && self.maxHealth > oldMaxHealth && self.healthComponent.alive)
+            {
+                self.healthComponent.health += self.maxHealth - oldMaxHealth;
+            }
             self.healthComponent.health = Mathf.Min(self.healthComponent.health, self.maxHealth);
             self.healthComponent.shield = Mathf.Min(self.healthComponent.shield, self.maxShield);
         }
@@ -169,6 +186,10 @@ namespace RoR2
         }
 
         public void RemoveBuff(BuffDef buffDef) => SetBuffCount(buffDef.buffIndex, Math.Max(0, GetBuffCount(buffDef.buffIndex) - 1));
+
+        public void AddUnmanagedBuff(BuffDef buffDef, int count) => SetBuffCount(buffDef.buffIndex, GetBuffCount(buffDef.buffIndex) + count);
+
+        public void RemoveUnmanagedBuff(BuffDef buffDef, int count) => SetBuffCount(buffDef.buffIndex, Math.Max(0, GetBuffCount(buffDef.buffIndex) - count));
 
         // activeBuffsList holds the buffs with a count above zero, in index order.
         public void SetBuffCount(BuffIndex buffIndex, int count)
@@ -199,6 +220,88 @@ namespace RoR2
         BeetleQueen
     }
 
+    // Moves a body on the ground or, for a flyer, in the air; gravityScale scales its gravity.
+    public class CharacterMotor : MonoBehaviour
+    {
+        public const float gravity = 20f;
+        private const float JumpSpeed = 12f;
+
+        public struct HitGroundInfo
+        {
+            public Vector3 velocity;
+            public Vector3 position;
+        }
+
+        public delegate void HitGroundDelegate(ref HitGroundInfo hitGroundInfo);
+
+        // Told of each landing, before the server is.
+        public event HitGroundDelegate onHitGroundAuthority;
+
+        public bool isFlying;
+        public float gravityScale = 1f;
+        public float mass = 100f;
+        public Vector3 velocity;
+        private int jumpCount;
+        private CharacterBody body;
+        private InputBankTest inputBank;
+
+        // The example is the server and hosts every client, so it moves every body.
+        public bool hasEffectiveAuthority => true;
+
+        public bool isGrounded => transform.position.y <= 0f && velocity.y <= 0f;
+
+        public KinematicCharacterController.KinematicCharacterMotor Motor { get; private set; }
+
+        private void Awake()
+        {
+            body = GetComponent<CharacterBody>();
+            inputBank = GetComponent<InputBankTest>();
+            Motor = gameObject.EnsureComponent<KinematicCharacterController.KinematicCharacterMotor>();
+        }
+
+        // A flyer stays at its height.
+        private void FixedUpdate()
+        {
+            if (inputBank && inputBank.jump.down)
+            {
+                inputBank.jump.down = false;
+                if (isGrounded || jumpCount <= (body.inventory ? body.inventory.GetItemCountEffective(RoR2Content.Items.Feather) : 0))
+                {
+                    velocity.y = JumpSpeed;
+                    jumpCount++;
+                }
+            }
+            if (isGrounded || isFlying && velocity == Vector3.zero)
+            {
+                velocity = Vector3.zero;
+                jumpCount = 0;
+                return;
+            }
+            velocity += Vector3.down * gravity * gravityScale * Time.fixedDeltaTime;
+            Vector3 position = transform.position + velocity * Time.fixedDeltaTime;
+            if (position.y > 0f)
+            {
+                transform.position = position;
+                return;
+            }
+            transform.position = new Vector3(position.x, 0f, position.z);
+            var hitGroundInfo = new HitGroundInfo { velocity = velocity, position = transform.position };
+            velocity = Vector3.zero;
+            onHitGroundAuthority?.Invoke(ref hitGroundInfo);
+            GlobalEventManager.instance.OnCharacterHitGroundServer(body, hitGroundInfo);
+        }
+    }
+
+    public class InputBankTest : MonoBehaviour
+    {
+        public struct ButtonState
+        {
+            public bool down;
+        }
+
+        public ButtonState jump;
+    }
+
     public class SkillLocator : MonoBehaviour
     {
         public GenericSkill primary;
@@ -222,5 +325,13 @@ namespace RoR2
     public class HurtBox : MonoBehaviour
     {
         public HealthComponent healthComponent;
+    }
+
+    // The size of the launch effect for each hull.
+    public static class KnockbackFinUtil
+    {
+        public static float humanLaunchEffectScale = 1f;
+        public static float golemLaunchEffectScale = 2f;
+        public static float queenLaunchEffectScale = 3f;
     }
 }

@@ -1,7 +1,8 @@
 // Stand-in for the game's masters: a CharacterMaster owns a team, an inventory, a loadout and the
 // body it spawns from its body prefab; a player's master also has a PlayerCharacterMasterController.
 // A monster's master goes when its body dies; a player's stays. An inventory keeps permanent,
-// temporary and channeled (lent) stacks apart; an item's effective count is their sum.
+// temporary and channeled (lent) stacks apart; an item's effective count is their sum. It also
+// holds one equipment.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -233,6 +234,8 @@ namespace RoR2
 
         public EquipmentIndex currentEquipmentIndex { get; private set; } = EquipmentIndex.None;
 
+        public EquipmentLocation activeEquipmentLocation { get; private set; }
+
         public event Action onInventoryChanged;
 
         public int GetItemCountEffective(ItemDef itemDef) => GetItemCountEffective(itemDef.itemIndex);
@@ -268,6 +271,27 @@ namespace RoR2
 
         public void RemoveItemPermanent(ItemIndex itemIndex, int count = 1) => Add(permanentStacks, itemIndex, -Math.Min(count, GetItemCountPermanent(itemIndex)));
 
+        internal void GiveItemTemp(ItemIndex itemIndex, int count) => Add(tempStacks, itemIndex, count);
+
+        public void RemoveItemTemp(ItemIndex itemIndex, int count) => Add(tempStacks, itemIndex, -Math.Min(count, GetItemCountTemp(itemIndex)));
+
+        public void SetEquipmentIndex(EquipmentIndex equipmentIndex, ref EquipmentLocation location)
+        {
+            currentEquipmentIndex = equipmentIndex;
+            activeEquipmentLocation = location;
+            onInventoryChanged?.Invoke();
+        }
+
+        // Into the slot in use.
+        public void SetEquipmentIndex(EquipmentIndex equipmentIndex)
+        {
+            EquipmentLocation location = activeEquipmentLocation;
+            SetEquipmentIndex(equipmentIndex, ref location);
+        }
+
+        // A negative count lends negative stacks, which take from the effective count.
+        public void GiveItemChanneled(ItemIndex itemIndex, int count) => Add(channeledStacks, itemIndex, count);
+
         public void AddItemsFrom(Inventory other)
         {
             foreach (KeyValuePair<ItemIndex, int> stack in other.permanentStacks)
@@ -275,15 +299,6 @@ namespace RoR2
                 GiveItemPermanent(stack.Key, stack.Value);
             }
         }
-
-        public void SetEquipmentIndex(EquipmentIndex equipmentIndex)
-        {
-            currentEquipmentIndex = equipmentIndex;
-            onInventoryChanged?.Invoke();
-        }
-
-        // A negative count lends negative stacks, which take from the effective count.
-        public void GiveItemChanneled(ItemIndex itemIndex, int count) => Add(channeledStacks, itemIndex, count);
 
         private static int Count(Dictionary<ItemIndex, int> stacks, ItemIndex itemIndex) => stacks.TryGetValue(itemIndex, out int count) ? count : 0;
 
@@ -301,5 +316,38 @@ namespace RoR2
             }
             onInventoryChanged?.Invoke();
         }
+
+        // ItemTransformation turns one item into another, such as a broken one.
+        public struct ItemTransformation
+        {
+            public ItemIndex originalItemIndex;
+            public ItemIndex newItemIndex;
+
+            public struct TryTransformResult
+            {
+                public int count;
+            }
+
+            public bool TryTransform(Inventory inventory, out TryTransformResult result) => On.RoR2.Inventory.ItemTransformation.tryTransform.Chain<On.RoR2.Inventory.ItemTransformation.orig_TryTransform>(PlainTryTransform, (hook, next) => (ref ItemTransformation self, Inventory inv, out TryTransformResult r) => hook(next, ref self, inv, out r))(ref this, inventory, out result);
+
+            // Every stack of the original item becomes the new one.
+            private static bool PlainTryTransform(ref ItemTransformation self, Inventory inventory, out TryTransformResult result)
+            {
+                result = new TryTransformResult { count = inventory.GetItemCountPermanent(self.originalItemIndex) };
+                if (result.count == 0)
+                {
+                    return false;
+                }
+                inventory.RemoveItemPermanent(self.originalItemIndex, result.count);
+                inventory.GiveItemPermanent(self.newItemIndex, result.count);
+                return true;
+            }
+        }
+    }
+
+    // Where an equipment sits: the stand-in has one slot.
+    public struct EquipmentLocation
+    {
+        public int slot;
     }
 }

@@ -1,7 +1,8 @@
-// Stand-in for the game's content: a def for every item, buff and equipment of the content
+// Stand-in for the game's content: a def for every item, buff, equipment and elite of the content
 // classes the mod names, made by GameContent.Load and listed in the catalogues (items take
-// placeholder tiers in turn), plus the body and master prefabs (blank placeholders with the parts
-// a character needs) and a survivor for each body the players may take.
+// placeholder tiers in turn, and each has its pickup; an elite brings its aspect equipment and
+// buff), plus the body and master prefabs (blank placeholders with the parts a character needs),
+// a survivor for each body the players may take, and the stage's monsters.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -67,10 +68,18 @@ namespace RoR2
     {
     }
 
+    // How a tier's items are picked up; the stand-in's tiers all use the plain way.
     public class ItemTierDef : ScriptableObject
     {
+        public enum PickupRules
+        {
+            Default,
+            ConfirmFirst
+        }
+
         public ItemTier tier;
         public bool canRestack = true;
+        public PickupRules pickupRules;
     }
 
     public class BuffDef : ScriptableObject
@@ -81,6 +90,22 @@ namespace RoR2
     public class EquipmentDef : ScriptableObject
     {
         public EquipmentIndex equipmentIndex = EquipmentIndex.None;
+        public BuffDef passiveBuffDef;
+    }
+
+    // An elite kind: its aspect is an equipment whose passive buff marks the elite.
+    public class EliteDef : ScriptableObject
+    {
+        public EquipmentDef eliteEquipmentDef;
+
+        public bool IsAvailable() => true;
+    }
+
+    public static class EliteCatalog
+    {
+        internal static readonly List<EliteDef> eliteDefs = new List<EliteDef>();
+
+        public static EliteDef GetEliteDefFromEquipmentIndex(EquipmentIndex index) => eliteDefs.Find(elite => elite.eliteEquipmentDef.equipmentIndex == index);
     }
 
     public static class RoR2Content
@@ -102,6 +127,8 @@ namespace RoR2
             public static ItemDef LunarSecondaryReplacement;
             public static ItemDef LunarUtilityReplacement;
             public static ItemDef LunarSpecialReplacement;
+            public static ItemDef HeadHunter;
+            public static ItemDef BarrierOnKill;
             public static ItemDef HealthDecay;
         }
 
@@ -112,6 +139,7 @@ namespace RoR2
             public static BuffDef Slow80;
             public static BuffDef OnFire;
             public static BuffDef EngiShield;
+            public static BuffDef PermanentCurse;
             public static BuffDef Cloak;
             public static BuffDef AttackSpeedOnCrit;
             public static BuffDef LunarShell;
@@ -121,6 +149,11 @@ namespace RoR2
         {
             public static ArtifactDef MonsterTeamGainsItems;
         }
+
+        public static class Elites
+        {
+            public static EliteDef Lunar;
+        }
     }
 
     public static class DLC1Content
@@ -128,12 +161,18 @@ namespace RoR2
         public static class Items
         {
             public static ItemDef LunarSun;
+            public static ItemDef FragileDamageBonus;
         }
 
         public static class Buffs
         {
             public static BuffDef PermanentDebuff;
             public static BuffDef KillMoveSpeed;
+        }
+
+        public static class Elites
+        {
+            public static EliteDef Void;
         }
     }
 
@@ -142,6 +181,7 @@ namespace RoR2
         public static class Items
         {
             public static ItemDef ExtraStatsOnLevelUp;
+            public static ItemDef KnockBackHitEnemies;
         }
 
         public static class Buffs
@@ -175,6 +215,10 @@ namespace RoR2
             public static ItemDef ReduceCharacterScale;
             public static ItemDef VengefulSpirit;
             public static ItemDef VengefulSpiritRageMode;
+            public static ItemDef RechargeableJump;
+            public static ItemDef KnockBackHitEnemiesNoCooldown;
+            public static ItemDef BarrierEnemiesOnKill;
+            public static ItemDef RoamingItemDisable;
             public static ItemDef ReduceDamage;
             public static ItemDef Doppelganger;
         }
@@ -204,6 +248,8 @@ namespace RoR2
         internal static readonly List<ItemTierDef> itemTierDefs = new List<ItemTierDef>();
 
         public static IEnumerable<ItemTierDef> allItemTierDefs => itemTierDefs;
+
+        public static ItemTierDef GetItemTierDef(ItemTier tier) => itemTierDefs.Find(def => def.tier == tier);
     }
 
     public static class BuffCatalog
@@ -220,19 +266,6 @@ namespace RoR2
         internal static readonly List<EquipmentDef> equipmentDefs = new List<EquipmentDef>();
 
         public static EquipmentDef GetEquipmentDef(EquipmentIndex index) => index >= 0 && (int)index < equipmentDefs.Count ? equipmentDefs[(int)index] : null;
-    }
-
-    public class EliteDef : ScriptableObject
-    {
-        public EquipmentDef eliteEquipmentDef;
-    }
-
-    // The elites, each known by the equipment that makes a body one.
-    public static class EliteCatalog
-    {
-        internal static readonly List<EliteDef> eliteDefs = new List<EliteDef>();
-
-        public static EliteDef GetEliteDefFromEquipmentIndex(EquipmentIndex equipmentIndex) => eliteDefs.FirstOrDefault(elite => elite.eliteEquipmentDef && elite.eliteEquipmentDef.equipmentIndex == equipmentIndex && equipmentIndex != EquipmentIndex.None);
     }
 
     public enum BodyIndex
@@ -295,6 +328,12 @@ namespace RoR2
         // order they are made.
         private static readonly ItemTier[] placeholderTiers = { ItemTier.Tier1, ItemTier.Tier2, ItemTier.Tier3, ItemTier.Boss };
 
+        // The stage's monsters: body, director cost, and whether it walks (else it flies).
+        internal static readonly (string body, int cost, bool walks)[] stageMonsters =
+        {
+            ("BeetleBody", 10, true), ("LemurianBody", 11, true), ("GolemBody", 40, true), ("WispBody", 10, false), ("JellyfishBody", 12, false)
+        };
+
         public static void Load()
         {
             if (BodyCatalog.bodyPrefabs.Count > 0)
@@ -311,6 +350,7 @@ namespace RoR2
                         item.itemIndex = (ItemIndex)ItemCatalog.itemDefs.Count;
                         item.tier = placeholderTiers[ItemCatalog.itemDefs.Count % placeholderTiers.Length];
                         ItemCatalog.itemDefs.Add(item);
+                        PickupCatalog.pickupDefs.Add(new PickupDef { pickupIndex = new PickupIndex(PickupCatalog.pickupDefs.Count), itemIndex = item.itemIndex });
                         break;
                     case BuffDef buff:
                         buff.buffIndex = (BuffIndex)BuffCatalog.buffDefs.Count;
@@ -323,9 +363,19 @@ namespace RoR2
                     case ExpansionDef expansion:
                         expansionDefs.Add(expansion);
                         break;
+                    case EliteDef elite:
+                        elite.eliteEquipmentDef = AddDef<EquipmentDef>("Affix" + field.Name);
+                        elite.eliteEquipmentDef.equipmentIndex = (EquipmentIndex)EquipmentCatalog.equipmentDefs.Count;
+                        EquipmentCatalog.equipmentDefs.Add(elite.eliteEquipmentDef);
+                        elite.eliteEquipmentDef.passiveBuffDef = AddDef<BuffDef>("Affix" + field.Name);
+                        elite.eliteEquipmentDef.passiveBuffDef.buffIndex = (BuffIndex)BuffCatalog.buffDefs.Count;
+                        BuffCatalog.buffDefs.Add(elite.eliteEquipmentDef.passiveBuffDef);
+                        EliteCatalog.eliteDefs.Add(elite);
+                        break;
                 }
                 field.SetValue(null, def);
             }
+            CombatDirector.eliteTiers = new[] { new CombatDirector.EliteTierDef { costMultiplier = CombatDirector.baseEliteCostMultiplier, eliteTypes = EliteCatalog.eliteDefs.ToArray() } };
             UnityEngine.AddressableAssets.Addressables.prefabBuilders.Add(AddPrefabParts);
             UnityEngine.AddressableAssets.Addressables.placeholderMakers.Add(MakePlaceholder);
             foreach (ItemTier tier in placeholderTiers)
@@ -342,6 +392,13 @@ namespace RoR2
             {
                 SurvivorCatalog.survivorDefs.Add(new SurvivorDef { bodyPrefab = BodyCatalog.FindBodyPrefab(bodyName) });
             }
+        }
+
+        private static T AddDef<T>(string name) where T : ScriptableObject
+        {
+            T def = ScriptableObject.CreateInstance<T>();
+            def.name = name;
+            return def;
         }
 
         // A character's asset is the catalogue's own: a body prefab by its name, a master prefab
@@ -381,6 +438,7 @@ namespace RoR2
             prefab.AddComponent<TeamComponent>();
             prefab.AddComponent<EquipmentSlot>();
             prefab.AddComponent<CharacterMotor>().isFlying = flyingBodies.Contains(bodyName);
+            prefab.AddComponent<InputBankTest>();
             body.hullClassification = golemHullBodies.Contains(bodyName) ? HullClassification.Golem : queenHullBodies.Contains(bodyName) ? HullClassification.BeetleQueen : HullClassification.Human;
             var skills = prefab.AddComponent<SkillLocator>();
             skills.primary = prefab.AddComponent<GenericSkill>();
@@ -402,7 +460,8 @@ namespace RoR2
         }
 
         // The parts of the networked objects the mod loads by path: the Fuel Array and the Milky
-        // Chrysalis wings, each attached to a body; chests and barrels that can be bought or opened.
+        // Chrysalis wings, each attached to a body; a projectile's controller; and chests and barrels
+        // that can be bought or opened.
         private static void AddPrefabParts(GameObject prefab)
         {
             if (prefab.name.Contains("Chest") || prefab.name.Contains("Barrel"))
@@ -418,6 +477,10 @@ namespace RoR2
                 {
                     prefab.AddComponent<ChestBehavior>();
                 }
+            }
+            if (prefab.name.Contains("Projectile"))
+            {
+                prefab.AddComponent<Projectile.ProjectileController>();
             }
             switch (prefab.name)
             {

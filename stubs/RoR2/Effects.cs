@@ -1,7 +1,8 @@
 // Stand-in for the game's effects and the odds and ends around them. Effects and sounds are a
 // renderer's and a sound engine's job, so SpawnEffect and EmitSoundServer show nothing here;
 // InstanceTracker lists the live components of a kind. Projectiles carry their owner, team,
-// damage, velocity and the parts that steer them.
+// damage, velocity and the parts that steer them. The item-taken orb and the sun's burning are
+// left out too.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -43,6 +44,39 @@ namespace RoR2
         public static Quaternion QuaternionSafeLookRotation(Vector3 forward) => forward == Vector3.zero ? Quaternion.identity : Quaternion.LookRotation(forward);
     }
 
+    public class PurchaseInteraction : MonoBehaviour
+    {
+        public bool available = true;
+
+        public static void CreateItemTakenOrb(Vector3 effectOrigin, GameObject targetObject, ItemIndex itemIndex)
+        {
+        }
+    }
+
+    public struct LayerIndex
+    {
+        public static readonly LayerIndex world = new LayerIndex { mask = 1 };
+
+        public int mask;
+    }
+
+    public class GenericOwnership : MonoBehaviour
+    {
+        public GameObject ownerObject;
+    }
+
+    // A sun that burns the bodies it sees; only the hooks of its server update act here.
+    public class GrandParentSunController : MonoBehaviour
+    {
+        public float cycleInterval = 1f;
+        public float maxDistance = 100f;
+        public GameObject buffApplyEffect;
+
+        private void FixedUpdate() => ServerFixedUpdate();
+
+        public void ServerFixedUpdate() => On.RoR2.GrandParentSunController.serverFixedUpdate.Chain<On.RoR2.GrandParentSunController.orig_ServerFixedUpdate>(self => { }, (hook, next) => self => hook(next, self))(this);
+    }
+
     public static class InstanceTracker
     {
         public static List<T> GetInstancesList<T>() where T : MonoBehaviour => Object.FindObjectsOfType<T>().Where(instance => instance.enabled).ToList();
@@ -69,6 +103,7 @@ namespace RoR2.Projectile
     public class ProjectileController : MonoBehaviour
     {
         public GameObject owner;
+        public bool cannotBeDeleted;
 
         public GameObject Networkowner
         {
@@ -81,6 +116,18 @@ namespace RoR2.Projectile
     {
         public float damage;
         public bool crit;
+    }
+
+    public class ProjectileDotZone : MonoBehaviour
+    {
+    }
+
+    public class ProjectileOverlapAttack : MonoBehaviour
+    {
+    }
+
+    public class OilController : MonoBehaviour
+    {
     }
 
     public class ProjectileTargetComponent : MonoBehaviour

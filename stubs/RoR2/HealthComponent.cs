@@ -1,6 +1,6 @@
 // Stand-in for the game's health and damage: HealthComponent takes damage (barrier, then shield,
-// then health, through the TakeDamage hook), heals, and kills its body at zero; GlobalEventManager
-// tells the listeners of each hit and each death.
+// then health, through the TakeDamage hook), heals, pushes its body, and kills it at zero;
+// GlobalEventManager tells the listeners of each hit, each death and each landing.
 using System;
 using UnityEngine;
 
@@ -65,6 +65,15 @@ namespace RoR2
 
         public void TakeDamage(DamageInfo damageInfo) => On.RoR2.HealthComponent.takeDamage.Chain<On.RoR2.HealthComponent.orig_TakeDamage>((self, info) => self.ApplyDamage(info), (hook, next) => (self, info) => hook(next, self, info))(this, damageInfo);
 
+        // A push moves the body through its motor; a body without one stays put.
+        public void TakeDamageForce(PhysForceInfo info)
+        {
+            if (body.characterMotor)
+            {
+                body.characterMotor.velocity += info.force;
+            }
+        }
+
         // Kills at once, past every hook, credited to the killer.
         public void Suicide(GameObject killerOverride = null, GameObject inflictorOverride = null)
         {
@@ -89,6 +98,7 @@ namespace RoR2
             }
         }
 
+        // A hit's force pushes the body through its motor, the less the heavier it is.
         private void ApplyDamage(DamageInfo damageInfo)
         {
             if (!alive || damageInfo.rejected || godMode)
@@ -107,7 +117,7 @@ namespace RoR2
             health -= fromHealth;
             if (body.characterMotor)
             {
-                body.characterMotor.ApplyForce(damageInfo.force);
+                body.characterMotor.velocity += damageInfo.force / Mathf.Max(1f, body.characterMotor.mass);
             }
             var report = new DamageReport(damageInfo, this, fromBarrier + fromShield + fromHealth);
             GlobalEventManager.ServerDamageDealt(report);
@@ -132,6 +142,37 @@ namespace RoR2
         public uint mask;
     }
 
+    public struct PhysForceInfo
+    {
+        public Vector3 force;
+        public bool massIsOne;
+        public bool ignoreGroundStick;
+        public bool respectKnockupImmune;
+
+        public static PhysForceInfo Create() => new PhysForceInfo();
+    }
+
+    [Flags]
+    public enum DamageType : ulong
+    {
+        Generic = 0,
+        BypassArmor = 1,
+        BypassBlock = 2
+    }
+
+    public struct DamageTypeCombo
+    {
+        public DamageType damageType;
+
+        public static implicit operator DamageTypeCombo(DamageType damageType) => new DamageTypeCombo { damageType = damageType };
+    }
+
+    public enum DamageColorIndex
+    {
+        Default,
+        Item
+    }
+
     public class DamageInfo
     {
         public GameObject attacker;
@@ -145,24 +186,6 @@ namespace RoR2
         public bool rejected;
         public DamageTypeCombo damageType;
         public DamageColorIndex damageColorIndex;
-    }
-
-    [Flags]
-    public enum DamageType
-    {
-        Generic = 0,
-        BypassBlock = 1
-    }
-
-    public struct DamageTypeCombo
-    {
-        public DamageType damageType;
-    }
-
-    public enum DamageColorIndex
-    {
-        Default,
-        Item
     }
 
     public class DamageReport
@@ -195,6 +218,11 @@ namespace RoR2
 
     public class GlobalEventManager
     {
+        public static GlobalEventManager instance { get; } = new GlobalEventManager();
+
+        // A body has landed; the game's own landing rules are not rebuilt, so only hooks act.
+        public void OnCharacterHitGroundServer(CharacterBody body, CharacterMotor.HitGroundInfo hitGroundInfo) => On.RoR2.GlobalEventManager.onCharacterHitGroundServer.Chain<On.RoR2.GlobalEventManager.orig_OnCharacterHitGroundServer>((self, b, info) => { }, (hook, next) => (self, b, info) => hook(next, self, b, info))(this, body, hitGroundInfo);
+
         // Assets the game loads at start; the wisp soul is not among the stand-in's bodies.
         public static class CommonAssets
         {

@@ -1,18 +1,14 @@
 // Stand-in for the game's interactables and their odds and ends: chests and barrels that can be
-// bought or opened, objects that go after a while, and the thrown-object projectile that carries
-// its passenger to where it lands. The Poltergeist's throw (PassengerThrow) stands in for its
-// attack: it throws what its seat holds at its AI's target.
+// opened (PurchaseInteraction, which says whether one can be bought, is with the effects), objects
+// that go after a while, and the thrown-object projectile that carries its passenger to where it
+// lands. The Poltergeist's throw (PassengerThrow) stands in for its attack: it throws what its seat
+// holds at its AI's target.
 using System.Collections.Generic;
 using RoR2.CharacterAI;
 using UnityEngine;
 
 namespace RoR2
 {
-    public class PurchaseInteraction : MonoBehaviour
-    {
-        public bool available = true;
-    }
-
     public class ChestBehavior : MonoBehaviour
     {
         public bool isChestOpened;

@@ -1,7 +1,7 @@
 // Stand-in for odds and ends of the game: in RoR2.Artifacts and RoR2.CharacterAI, the team
 // inventory that the monsters share under the artifact that gives them items (none while the
 // artifact is off), the Enigma artifact's start of a player body (the artifact is never on here)
-// and the AI of a monster's master; in RoR2.Items, the void items' infection of their pure
+// and the AI of a master; in RoR2.Items, the void items' infection of their pure
 // counterparts (no item has a void counterpart here); and the EnsureComponent extension.
 namespace RoR2.Artifacts
 {
@@ -30,7 +30,8 @@ namespace RoR2.Items
 namespace RoR2.CharacterAI
 {
     // A master's AI: it keeps an enemy, found by a search of the other teams when it has none or
-    // loses it, and moves the body as its first skill driver says.
+    // loses it, and moves the body as its first skill driver says; then it sets its body's inputs,
+    // which only the hooks of UpdateBodyInputs do here.
     public class BaseAI : UnityEngine.MonoBehaviour
     {
         public class Target
@@ -55,6 +56,8 @@ namespace RoR2.CharacterAI
         public Target customTarget { get; } = new Target();
         public CharacterMaster master => GetComponent<CharacterMaster>();
         public CharacterBody body => master ? master.GetBody() : null;
+
+        public InputBankTest bodyInputBank => body ? body.GetComponent<InputBankTest>() : null;
 
         public void SetCustomTargetGameObject(UnityEngine.GameObject newTarget) => customTarget.gameObject = newTarget;
 
@@ -89,7 +92,10 @@ namespace RoR2.CharacterAI
                 goal.y = body.transform.position.y;
                 body.transform.position = UnityEngine.Vector3.MoveTowards(body.transform.position, goal, speed * deltaTime);
             }
+            self.UpdateBodyInputs();
         }
+
+        public void UpdateBodyInputs() => On.RoR2.CharacterAI.BaseAI.updateBodyInputs.Chain<On.RoR2.CharacterAI.BaseAI.orig_UpdateBodyInputs>(self => { }, (hook, next) => self => hook(next, self))(this);
     }
 
     public class AISkillDriver : UnityEngine.MonoBehaviour

@@ -31,16 +31,6 @@ namespace RoR2
 
 namespace RoR2.Navigation
 {
-    public class MapNodeGroup
-    {
-        public enum GraphType
-        {
-            Ground,
-            Air,
-            Rail
-        }
-    }
-
     [Flags]
     public enum NodeFlags
     {

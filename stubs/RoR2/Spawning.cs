@@ -1,4 +1,4 @@
-// Stand-in for the game's spawning: spawn cards that name a master prefab, MasterSummon that makes
+// Stand-in for the game's spawning: character spawn cards, MasterSummon that makes
 // a master and its body at a spot, a summoner's spawn slots, and the rewards a body gives its
 // killer.
 using System;
@@ -8,17 +8,6 @@ using UnityEngine;
 
 namespace RoR2
 {
-    public class SpawnCard : ScriptableObject
-    {
-        public GameObject prefab;
-
-        public struct SpawnResult
-        {
-            public bool success;
-            public GameObject spawnedInstance;
-        }
-    }
-
     public class CharacterSpawnCard : SpawnCard
     {
     }

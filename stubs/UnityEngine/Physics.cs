@@ -1,5 +1,5 @@
-// Stand-in for Unity's physics: gravity, and casts against the stand-in stage's one flat floor at
-// y = 0.
+// Stand-in for Unity's physics: gravity, and a world that is one flat floor at y = 0, which rays,
+// lines and swept spheres meet.
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction
@@ -12,31 +12,36 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Vector3 point;
-        public Vector3 normal;
         public float distance;
     }
 
     public static class Physics
     {
-        // The gravity the game's bodies fall with.
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -30f, 0f);
+        // The gravity the game's character motors fall with.
+        public static Vector3 gravity { get; set; } = new Vector3(0f, -20f, 0f);
 
         // A sphere swept along the direction hits the floor once its bottom reaches y = 0.
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
+            bool hit = Raycast(origin + Vector3.down * radius, direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
+            return hit;
+        }
+
+        // Only a ray that starts on or above the floor and heads down can reach it.
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        {
             hitInfo = default;
-            Vector3 dir = direction.normalized;
-            if (dir.y >= 0f || origin.y < radius)
+            Vector3 unit = direction.normalized;
+            if (origin.y < 0f || unit.y >= 0f || origin.y / -unit.y > maxDistance)
             {
                 return false;
             }
-            float distance = (origin.y - radius) / -dir.y;
-            if (distance > maxDistance)
-            {
-                return false;
-            }
-            hitInfo = new RaycastHit { point = origin + dir * distance + Vector3.down * radius, normal = Vector3.up, distance = distance };
+            hitInfo.distance = origin.y / -unit.y;
+            hitInfo.point = origin + unit * hitInfo.distance;
             return true;
         }
+
+        // A line is blocked when it passes through the floor.
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => (start.y < 0f) != (end.y < 0f);
     }
 }

@@ -7,6 +7,7 @@ namespace UnityEngine.Networking
     {
         public static bool active = true;
 
+        // Every client is hosted here, so there is no one to send the object to.
         public static void Spawn(GameObject obj)
         {
         }
