@@ -189,5 +189,70 @@ namespace RandomEvents.Tests
             game.Run("wait 0.1");
             Assert.Empty(Object.FindObjectsOfType<EventPoltergeist.HauntedObject>());
         }
+
+        private static bool IsMirrored(CharacterBody body) => body.HasBuff(RoR2Content.Buffs.LunarShell);
+
+        // Twenty beetles, of which MirroredEnemies mirrors some; the first of those.
+        private static CharacterBody FirstMirror(Game game)
+        {
+            List<CharacterBody> beetles = game.Host.Spawn("BeetleBody", 20);
+            game.Run("start_event MirroredEnemies");
+            return beetles.First(IsMirrored);
+        }
+
+        [Fact]
+        public void MirroredMonstersHealThePlayersTheyHitAndHurtThePlayersWhoHitThem()
+        {
+            using Game game = Game.Started();
+            CharacterBody mirror = FirstMirror(game);
+            Assert.Equal(60, mirror.inventory.GetItemCountEffective(RoR2Content.Items.HealthDecay));
+            Assert.Equal(10f, mirror.healthComponent.shield, 3);
+            CharacterBody player = game.Host.Bodies[0];
+            player.healthComponent.health = 50f;
+            float before = mirror.healthComponent.combinedHealth;
+            game.Host.Hit(mirror, player, 20f);
+            Assert.Equal(70f, player.healthComponent.health, 3);
+            // A fifth of its 100 health and 10 shield.
+            Assert.Equal(before - 22f, mirror.healthComponent.combinedHealth, 3);
+            before = mirror.healthComponent.combinedHealth;
+            game.Host.Hit(player, mirror, 10f);
+            Assert.Equal(60f, player.healthComponent.health, 3);
+            Assert.Equal(before, mirror.healthComponent.combinedHealth, 3);
+            // Sixty decay stacks take its 100 health in sixty seconds.
+            float health = mirror.healthComponent.health;
+            game.Run("wait 3");
+            Assert.Equal(health - 5f, mirror.healthComponent.health, 0);
+            game.Run("stop_event MirroredEnemies");
+            game.Run("wait 0.1");
+            Assert.DoesNotContain(game.Host.Bodies, IsMirrored);
+            Assert.Equal(0, mirror.inventory.GetItemCountEffective(RoR2Content.Items.HealthDecay));
+        }
+
+        [Fact]
+        public void AboutThreeInTenMonstersAndNoPlayerAreMirrored()
+        {
+            using Game game = Game.Started();
+            List<CharacterBody> beetles = game.Host.Spawn("BeetleBody", 200);
+            game.Run("start_event MirroredEnemies");
+            Assert.InRange(beetles.Count(IsMirrored), 45, 75);
+            Assert.DoesNotContain(game.Host.Bodies.Where(body => body.isPlayerControlled), IsMirrored);
+        }
+
+        [Fact]
+        public void AReflectedHitIsAtLeastATwentiethAndASecondsHitsAtMostAFifthOfThePlayersHealth()
+        {
+            using Game game = Game.Started();
+            CharacterBody mirror = FirstMirror(game);
+            CharacterBody player = game.Host.Bodies[0];
+            // 1 is raised to 5; 3 stays 3; 30 is cut to the 12 left of 20; then nothing is left.
+            foreach ((float hit, float health) in new[] { (1f, 95f), (3f, 92f), (30f, 80f), (10f, 80f) })
+            {
+                game.Host.Hit(player, mirror, hit);
+                Assert.Equal(health, player.healthComponent.health, 3);
+            }
+            game.Run("wait 1");
+            game.Host.Hit(player, mirror, 10f);
+            Assert.Equal(70f, player.healthComponent.health, 3);
+        }
     }
 }
