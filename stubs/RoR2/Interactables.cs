@@ -3,7 +3,6 @@
 // that go after a while, and the thrown-object projectile that carries its passenger to where it
 // lands. The Poltergeist's throw (PassengerThrow) stands in for its attack: it throws what its seat
 // holds at its AI's target.
-using System.Collections.Generic;
 using RoR2.CharacterAI;
 using UnityEngine;
 

@@ -21,11 +21,7 @@ namespace UnityEngine
         public static Vector3 gravity { get; set; } = new Vector3(0f, -20f, 0f);
 
         // A sphere swept along the direction hits the floor once its bottom reaches y = 0.
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-        {
-            bool hit = Raycast(origin + Vector3.down * radius, direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-            return hit;
-        }
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Raycast(origin + Vector3.down * radius, direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 
         // Only a ray that starts on or above the floor and heads down can reach it.
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
