@@ -38,6 +38,7 @@ namespace RandomEvents.Tests
             Assert.Equal(2, Helper.GetLivingPlayerBodies().Count);
             game.Run("stop_event HotPotato");
         }
+
         [Fact]
         public void ABombGoingOffOnItsCarrierIsNotSharedByLinkedSouls()
         {
