@@ -39,11 +39,12 @@ namespace Example
                 throw new ArgumentException($"No stand-in plug-in is named {string.Join(", ", mods)}.");
             }
             Chainloader.Start(others.Append(typeof(RandomEvents.RandomEvents)));
-            new GameObject("Run").AddComponent<Run>();
+            new GameObject("Run").AddComponent<Run>().gameObject.AddComponent<TeamManager>();
             var stage = new GameObject("Stage");
             stage.AddComponent<Stage>();
             stage.AddComponent<ClassicStageInfo>();
             stage.AddComponent<CombatDirector>();
+            stage.AddComponent<DirectorCore>();
             stage.AddComponent<SceneInfo>();
             for (int i = 0; i < players; i++)
             {
@@ -212,18 +213,33 @@ namespace Example
             {
                 lines.Add("pickups: " + string.Join(", ", pickups.Select(pickup => FormattableString.Invariant($"{ItemCatalog.GetItemDef(PickupCatalog.GetPickupDef(pickup.pickup.pickupIndex).itemIndex).name} at {pickup.transform.position}"))));
             }
-            foreach (PurchaseInteraction interactable in Object.FindObjectsOfType<PurchaseInteraction>())
-            {
-                lines.Add(FormattableString.Invariant($"object {interactable.name} at {interactable.transform.position}{(interactable.available ? "" : ", opened")}"));
-            }
             if (TeleporterInteraction.instance)
             {
                 lines.Add(TeleporterInteraction.instance.holdoutZoneController.enabled ? FormattableString.Invariant($"teleporter: {TeleporterInteraction.instance.holdoutZoneController.charge:0%} charged") : "teleporter: idle");
             }
+            // The things in the world that players use or keep to: interactables, zones, tethers
+            // and what a body owns.
+            foreach (PurchaseInteraction interactable in Object.FindObjectsOfType<PurchaseInteraction>())
+            {
+                lines.Add(FormattableString.Invariant($"{interactable.gameObject.name} at {interactable.transform.position}: {(interactable.available ? "available" : "used")}"));
+            }
+            foreach (SphereZone zone in Object.FindObjectsOfType<SphereZone>())
+            {
+                lines.Add(FormattableString.Invariant($"{zone.gameObject.name} at {zone.transform.position}: radius {zone.radius:0.0}"));
+            }
+            foreach (SharedSufferingTetherManager tethers in Object.FindObjectsOfType<SharedSufferingTetherManager>().Where(tethers => tethers.afflicted.Count > 0))
+            {
+                string from = BodyCatalog.GetBodyName(tethers.GetComponentInParent<CharacterBody>().bodyIndex);
+                lines.Add($"{from} tethered to {string.Join(", ", tethers.afflicted.Where(body => body).Select(body => BodyCatalog.GetBodyName(body.bodyIndex)))}");
+            }
+            foreach (GenericOwnership owned in Object.FindObjectsOfType<GenericOwnership>().Where(owned => owned.ownerObject && owned.ownerObject.GetComponent<CharacterBody>()))
+            {
+                lines.Add(FormattableString.Invariant($"{owned.gameObject.name} at {owned.transform.position}: owned by {BodyCatalog.GetBodyName(owned.ownerObject.GetComponent<CharacterBody>().bodyIndex)}"));
+            }
             return string.Join(Environment.NewLine, lines);
         }
 
-        // Shield, armor, motion and attachments, where a body has them.
+        // Shield, armor, motion, attachments, a freeze and a burn, where a body has them.
         private static string Parts(CharacterBody body)
         {
             string parts = FormattableString.Invariant($"; damage {body.damage:0.0}");
@@ -234,6 +250,8 @@ namespace Example
                 parts += FormattableString.Invariant($"; gravity {body.characterMotor.gravityScale:0.00}{(body.characterMotor.isFlying ? ", flying" : "")}");
             }
             string attached = string.Join(", ", body.GetComponentsInChildren<NetworkedBodyAttachment>().Select(attachment => attachment.name.Replace("(Clone)", "")));
+            parts += body.GetComponent<EntityStateMachine>()?.state is EntityStates.FrozenState ? "; frozen" : "";
+            parts += body.GetComponent<DotController>() is DotController dots && dots.HasDotActive(DotController.DotIndex.StrongerBurn) ? "; burning" : "";
             return parts + (attached.Length > 0 ? $"; attached: {attached}" : "");
         }
 

@@ -2,9 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using RoR2;
+using RoR2.CharacterAI;
 using RoR2.Navigation;
 using UnityEngine;
 using UnityEngine.Networking;
+using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
 
 namespace RandomEvents
@@ -62,96 +64,42 @@ namespace RandomEvents
             return Physics.Raycast(position + offset + Vector3.up * 10f, Vector3.down, out RaycastHit hit, 30f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore) ? hit.point : null;
         }
 
-        // Spots for things that fall or stand among the players: while the teleporter charges, one
-        // in its zone per living player, else one minPlayerDistance to maxPlayerDistance from each
-        // living player. Spots keep minSpacing apart, fit the hull and pass the filter (if any).
-        public static IEnumerable<Vector3> FindSpotsInZoneOrNearPlayers(float minSpacing, float minPlayerDistance, float maxPlayerDistance, HullMask hull, Func<Vector3, bool> filter)
+        // Damage from the world rather than from a character.
+        public static bool IsHazard(DamageInfo damageInfo)
         {
-            NodeGraph graph = SceneInfo.instance ? SceneInfo.instance.GetNodeGraph(MapNodeGroup.GraphType.Ground) : null;
-            var spots = new List<Vector3>();
-            if (graph == null)
-            {
-                return spots;
-            }
-            HoldoutZoneController zone = TeleporterInteraction.instance && TeleporterInteraction.instance.isCharging ? TeleporterInteraction.instance.holdoutZoneController : null;
-            foreach (CharacterBody player in GetLivingPlayerBodies())
-            {
-                List<NodeGraph.NodeIndex> nodes = zone
-                    ? graph.FindNodesInRangeWithFlagConditions(zone.transform.position, 0f, zone.currentRadius, hull, NodeFlags.None, NodeFlags.NoCharacterSpawn, false)
-                    : graph.FindNodesInRangeWithFlagConditions(player.footPosition, minPlayerDistance, maxPlayerDistance, hull, NodeFlags.None, NodeFlags.NoCharacterSpawn, false);
-                // Tried in random order, so the spots differ from one call to the next.
-                foreach (NodeGraph.NodeIndex node in nodes.OrderBy(_ => RoR2Application.rng.nextNormalizedFloat))
-                {
-                    if (graph.GetNodePosition(node, out Vector3 spot) && spots.All(other => Vector3.Distance(other, spot) >= minSpacing) && (filter == null || filter(spot)))
-                    {
-                        spots.Add(spot);
-                        break;
-                    }
-                }
-            }
-            return spots;
+            DamageType hazard = HazardDamageType.damageType;
+            return damageInfo.attacker == null && (damageInfo.damageType.damageType & hazard) == hazard;
         }
 
-        // The master and body, on the team, with no AI; beforeSpawn sets up the master before its
-        // body appears. Null when the master prefab makes none.
-        public static CharacterMaster SpawnWithoutAI(GameObject masterPrefab, GameObject bodyPrefab, Vector3 position, Quaternion rotation, TeamIndex team, Action<CharacterMaster> beforeSpawn, bool useAmbientLevel)
+        // Commando's damage at the level of the strongest living player, or 0 when there is no
+        // player or no Commando.
+        public static float CommandoDamageAtPlayerLevel()
         {
-            return new MasterSummon
-            {
-                masterPrefab = masterPrefab,
-                position = position,
-                rotation = rotation,
-                teamIndexOverride = team,
-                ignoreTeamMemberLimit = true,
-                useAmbientLevel = useAmbientLevel,
-                preSpawnSetupCallback = master =>
-                {
-                    master.bodyPrefab = bodyPrefab;
-                    foreach (RoR2.CharacterAI.BaseAI ai in master.AiComponents)
-                    {
-                        UnityEngine.Object.Destroy(ai);
-                    }
-                    beforeSpawn?.Invoke(master);
-                }
-            }.Perform();
-        }
-
-        // Up to count copies of the prefab on nodes of the graph between the two distances from the
-        // center, each set up (when setup is given) before it is spawned on the network.
-        public static List<GameObject> ApproximatePlacement(GameObject prefab, Vector3 center, float minDistance, float maxDistance, int count, MapNodeGroup.GraphType graphType, HullClassification hull, bool preventOverhead, NodeFlags requiredFlags, NodeFlags forbiddenFlags, bool networkSpawn, Action<GameObject> setup)
-        {
-            var placed = new List<GameObject>();
-            NodeGraph graph = SceneInfo.instance ? SceneInfo.instance.GetNodeGraph(graphType) : null;
-            if (graph == null)
-            {
-                return placed;
-            }
-            List<NodeGraph.NodeIndex> nodes = graph.FindNodesInRangeWithFlagConditions(center, minDistance, maxDistance, (HullMask)(1 << (int)hull), requiredFlags, forbiddenFlags, preventOverhead);
-            foreach (NodeGraph.NodeIndex node in nodes.OrderBy(_ => RoR2Application.rng.nextNormalizedFloat).Take(count))
-            {
-                if (graph.GetNodePosition(node, out Vector3 position))
-                {
-                    GameObject instance = UnityEngine.Object.Instantiate(prefab, position, Quaternion.identity);
-                    setup?.Invoke(instance);
-                    if (networkSpawn)
-                    {
-                        UnityEngine.Networking.NetworkServer.Spawn(instance);
-                    }
-                    placed.Add(instance);
-                }
-            }
-            return placed;
-        }
-
-        // Commando's damage at the monsters' level, or 0 without a run.
-        public static float CommandoDamageAtMonsterLevel()
-        {
-            GameObject commando = BodyCatalog.FindBodyPrefab("CommandoBody");
-            if (!Run.instance || commando == null || !commando.TryGetComponent(out CharacterBody body))
+            GameObject prefab = BodyCatalog.FindBodyPrefab("CommandoBody");
+            List<CharacterBody> players = GetLivingPlayerBodies();
+            if (!prefab || players.Count == 0)
             {
                 return 0f;
             }
-            return body.baseDamage + body.levelDamage * (Run.instance.ambientLevel - 1f);
+            return CommandoDamageAtLevel(prefab, players.Max(body => body.level));
+        }
+
+        // Commando's damage at the monster team's level, or 0 when there are no team levels or no
+        // Commando.
+        public static float CommandoDamageAtMonsterLevel()
+        {
+            GameObject prefab = BodyCatalog.FindBodyPrefab("CommandoBody");
+            if (!prefab || !TeamManager.instance)
+            {
+                return 0f;
+            }
+            return CommandoDamageAtLevel(prefab, TeamManager.instance.GetTeamLevel(TeamIndex.Monster));
+        }
+
+        private static float CommandoDamageAtLevel(GameObject prefab, float level)
+        {
+            CharacterBody commando = prefab.GetComponent<CharacterBody>();
+            return commando.baseDamage + commando.levelDamage * (level - 1f);
         }
 
         // A monster-team monster from the card at the position, elite when an elite is given;
@@ -175,6 +123,78 @@ namespace RandomEvents
                 }
             }.Perform();
             return master;
+        }
+
+        // The zone the players must hold: the Simulacrum's safe ward, a charging Void Fields cell
+        // or the charging teleporter's zone, with its radius.
+        public static bool TryGetArena(out Vector3 center, out float radius)
+        {
+            HoldoutZoneController zone = Run.instance is InfiniteTowerRun towerRun && towerRun.safeWardController
+                ? towerRun.safeWardController.holdoutZoneController
+                : TryGetVoidFieldsCell(out HoldoutZoneController cell) ? cell
+                : TeleporterInteraction.instance && TeleporterInteraction.instance.isCharging ? TeleporterInteraction.instance.holdoutZoneController : null;
+            center = zone ? zone.transform.position : Vector3.zero;
+            radius = zone ? zone.currentRadius : 0f;
+            return zone;
+        }
+
+        // One spot per living player: in the held zone when there is one, else near the player.
+        // Spots keep minSpacing apart and pass the filter; a player with no such spot gets none.
+        public static IEnumerable<Vector3> FindSpotsInZoneOrNearPlayers(float minSpacing, float minPlayerDistance, float maxPlayerDistance, HullMask hull, Func<Vector3, bool> filter)
+        {
+            bool inZone = TryGetArena(out Vector3 center, out float radius);
+            var spots = new List<Vector3>();
+            foreach (CharacterBody player in GetLivingPlayerBodies())
+            {
+                for (int attempt = 0; attempt < 10; attempt++)
+                {
+                    Vector3? spot = inZone ? FindGroundPositionNear(center, 0f, radius) : FindGroundPositionNear(player.footPosition, minPlayerDistance, maxPlayerDistance);
+                    if (spot.HasValue && spots.All(other => Vector3.Distance(other, spot.Value) >= minSpacing) && (filter == null || filter(spot.Value)))
+                    {
+                        spots.Add(spot.Value);
+                        break;
+                    }
+                }
+            }
+            return spots;
+        }
+
+        // Copies of the prefab on the ground between the distances from the center, each set up
+        // before it is spawned.
+        public static List<GameObject> ApproximatePlacement(GameObject prefab, Vector3 center, float minDistance, float maxDistance, int count, MapNodeGroup.GraphType graphType, HullClassification hull, bool firstFlag, NodeFlags requiredFlags, NodeFlags forbiddenFlags, bool secondFlag, Action<GameObject> setup)
+        {
+            var placed = new List<GameObject>();
+            for (int i = 0; i < count; i++)
+            {
+                Vector3? spot = FindGroundPositionNear(center, minDistance, maxDistance);
+                if (spot.HasValue)
+                {
+                    GameObject instance = Object.Instantiate(prefab, spot.Value, Quaternion.identity);
+                    setup?.Invoke(instance);
+                    NetworkServer.Spawn(instance);
+                    placed.Add(instance);
+                }
+            }
+            return placed;
+        }
+
+        // A master and its body with no AI. beforeSpawn sets the master up, its items for
+        // example, before the body comes. The callers differ on flag; nothing here reads it.
+        public static CharacterMaster SpawnWithoutAI(GameObject masterPrefab, GameObject bodyPrefab, Vector3 position, Quaternion rotation, TeamIndex team, Action<CharacterMaster> beforeSpawn, bool flag)
+        {
+            CharacterMaster master = Object.Instantiate(masterPrefab).GetComponent<CharacterMaster>();
+            if (!master)
+            {
+                return null;
+            }
+            foreach (BaseAI ai in master.AiComponents)
+            {
+                Object.Destroy(ai);
+            }
+            master.teamIndex = team;
+            master.bodyPrefab = bodyPrefab;
+            beforeSpawn?.Invoke(master);
+            return master.SpawnBody(position, rotation) ? master : null;
         }
 
         // Each growth item adds a hundredth of the body's size and each shrink item takes one

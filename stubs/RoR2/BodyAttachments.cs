@@ -10,7 +10,7 @@ namespace RoR2
     {
         public CharacterBody attachedBody { get; private set; }
 
-        public void AttachToGameObjectAndSpawn(GameObject bodyObject)
+        public void AttachToGameObjectAndSpawn(GameObject bodyObject, string attachedBodyChildName = null)
         {
             attachedBody = bodyObject.GetComponent<CharacterBody>();
             transform.position = bodyObject.transform.position;

@@ -1,6 +1,7 @@
 // Stand-in for the game's CharacterBody: a character's stats, recalculated from its base values
 // when marked dirty (through the RecalculateStats hook), its buff counts and timed buffs, and the
-// parts it is made of (its motor among them). Start announces it through onBodyStartGlobal. The
+// parts it is made of (its motor among them). Start announces it through onBodyStartGlobal and to
+// its master. The
 // motor moves the body on a flat floor at y = 0: it falls, lands (telling its own listeners, then
 // GlobalEventManager), and jumps when its InputBankTest asks, once more in the air for each Feather.
 using System;
@@ -48,6 +49,7 @@ namespace RoR2
         public HurtBox mainHurtBox;
         public HullClassification hullClassification;
         public BodyFlags bodyFlags;
+        public bool isDrone;
 
         private int[] buffs = new int[0];
         public BuffIndex[] activeBuffsList = new BuffIndex[0];
@@ -77,6 +79,8 @@ namespace RoR2
         public float sprintingSpeedMultiplier = 1.5f;
         public bool isElite;
         public VehicleSeat currentVehicle;
+        public bool isBoss => master && master.isBoss;
+        public bool IsDrone => isDrone;
         public Vector3 corePosition => transform.position + Vector3.up;
         public Vector3 footPosition => transform.position;
 
@@ -105,6 +109,10 @@ namespace RoR2
             RecalculateStats();
             healthComponent.health = maxHealth;
             onBodyStartGlobal?.Invoke(this);
+            if (master)
+            {
+                master.BodyStarted(this);
+            }
         }
 
         private void FixedUpdate()
@@ -127,10 +135,10 @@ namespace RoR2
 
         public void RecalculateStats() => On.RoR2.CharacterBody.recalculateStats.Chain<On.RoR2.CharacterBody.orig_RecalculateStats>(RecalculateStatsFromBase, (hook, next) => self => hook(next, self))(this);
 
-        // Each BoostHp adds a tenth of the base health and CutHp divides it by one more than its
-        // count; the shield buff adds as much shield as the body has health. A higher maximum
-        // health adds its gain to a living body's health; health and shield stay as they are
-        // otherwise, unless the new maximum is lower.
+        // Each FlatHealth adds 25 health, each BoostHp a tenth of the base health, and CutHp
+        // divides it by one more than its count; the shield buff adds as much shield as the body
+        // has health. A higher maximum health adds its gain to a living body's health; health and
+        // shield stay as they are otherwise, unless the new maximum is lower.
         private static void RecalculateStatsFromBase(CharacterBody self)
         {
             self.statsDirty = false;
@@ -143,6 +151,7 @@ namespace RoR2
             Inventory inventory = self.inventory;
             if (inventory)
             {
+                self.maxHealth += 25f * inventory.GetItemCountEffective(RoR2Content.Items.FlatHealth);
                 self.maxHealth *= (1f + inventory.GetItemCountEffective(RoR2Content.Items.BoostHp) / 10f) / (1f + inventory.GetItemCountEffective(RoR2Content.Items.CutHp));
                 // Each ReduceDamage takes away a hundredth of the damage.
                 self.damage *= Mathf.Max(0f, 1f - inventory.GetItemCountEffective(DLC4Content.Items.ReduceDamage) / 100f);
@@ -220,10 +229,15 @@ namespace RoR2
         BeetleQueen
     }
 
-    // Moves a body on the ground or, for a flyer, in the air; gravityScale scales its gravity.
-    public class CharacterMotor : MonoBehaviour
+    public interface IPhysMotor
     {
-        public const float gravity = 20f;
+        float mass { get; }
+    }
+
+    // Moves a body on the ground or, for a flyer, in the air; gravityScale scales its gravity. A
+    // push changes its velocity by the force over its mass.
+    public class CharacterMotor : MonoBehaviour, IPhysMotor
+    {
         private const float JumpSpeed = 12f;
 
         public struct HitGroundInfo
@@ -250,6 +264,10 @@ namespace RoR2
 
         public bool isGrounded => transform.position.y <= 0f && velocity.y <= 0f;
 
+        float IPhysMotor.mass => mass;
+
+        public void ApplyForce(Vector3 force, bool alwaysApply = false, bool disableAirControlUntilCollision = false) => velocity += force / mass;
+
         public KinematicCharacterController.KinematicCharacterMotor Motor { get; private set; }
 
         private void Awake()
@@ -259,7 +277,8 @@ namespace RoR2
             Motor = gameObject.EnsureComponent<KinematicCharacterController.KinematicCharacterMotor>();
         }
 
-        // A flyer stays at its height.
+        // A flyer stays at its height. Each step follows the arc exactly, and a landing puts the
+        // body where the arc meets the floor.
         private void FixedUpdate()
         {
             if (inputBank && inputBank.jump.down)
@@ -277,13 +296,17 @@ namespace RoR2
                 jumpCount = 0;
                 return;
             }
-            velocity += Vector3.down * gravity * gravityScale * Time.fixedDeltaTime;
-            Vector3 position = transform.position + velocity * Time.fixedDeltaTime;
+            float dt = Time.fixedDeltaTime;
+            Vector3 gravity = Physics.gravity * gravityScale;
+            Vector3 from = transform.position;
+            Vector3 position = from + velocity * dt + gravity * (0.5f * dt * dt);
+            velocity += gravity * dt;
             if (position.y > 0f)
             {
                 transform.position = position;
                 return;
             }
+            position = from.y > 0f ? Vector3.Lerp(from, position, from.y / (from.y - position.y)) : position;
             transform.position = new Vector3(position.x, 0f, position.z);
             var hitGroundInfo = new HitGroundInfo { velocity = velocity, position = transform.position };
             velocity = Vector3.zero;

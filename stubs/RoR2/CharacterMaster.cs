@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using UnityEngine;
 
 namespace RoR2
@@ -43,6 +44,8 @@ namespace RoR2
                 }
             }
         }
+
+        public static TeamIndex GetObjectTeam(GameObject gameObject) => gameObject && gameObject.TryGetComponent(out TeamComponent teamComponent) ? teamComponent.teamIndex : TeamIndex.None;
 
         public static ReadOnlyCollection<TeamComponent> GetTeamMembers(TeamIndex teamIndex) => teamIndex >= 0 && teamIndex < TeamIndex.Count ? members[(int)teamIndex].AsReadOnly() : noMembers;
 
@@ -131,9 +134,13 @@ namespace RoR2
         {
         }
 
+        public event Action<CharacterBody> onBodyStart;
+
         public CharacterBody GetBody() => body;
 
         public GameObject GetBodyObject() => body ? body.gameObject : null;
+
+        internal void BodyStarted(CharacterBody started) => onBodyStart?.Invoke(started);
 
         public void DestroyBody()
         {
@@ -236,6 +243,14 @@ namespace RoR2
 
         public EquipmentLocation activeEquipmentLocation { get; private set; }
 
+        public void AddItemsFrom(Inventory other)
+        {
+            foreach (KeyValuePair<ItemIndex, int> stack in other.permanentStacks.ToList())
+            {
+                GiveItemPermanent(stack.Key, stack.Value);
+            }
+        }
+
         public event Action onInventoryChanged;
 
         public int GetItemCountEffective(ItemDef itemDef) => GetItemCountEffective(itemDef.itemIndex);
@@ -275,6 +290,8 @@ namespace RoR2
 
         public void RemoveItemTemp(ItemIndex itemIndex, int count) => Add(tempStacks, itemIndex, -Math.Min(count, GetItemCountTemp(itemIndex)));
 
+        public void SetEquipmentIndex(EquipmentIndex equipmentIndex, EquipmentLocation location) => SetEquipmentIndex(equipmentIndex, ref location);
+
         public void SetEquipmentIndex(EquipmentIndex equipmentIndex, ref EquipmentLocation location)
         {
             currentEquipmentIndex = equipmentIndex;
@@ -291,14 +308,6 @@ namespace RoR2
 
         // A negative count lends negative stacks, which take from the effective count.
         public void GiveItemChanneled(ItemIndex itemIndex, int count) => Add(channeledStacks, itemIndex, count);
-
-        public void AddItemsFrom(Inventory other)
-        {
-            foreach (KeyValuePair<ItemIndex, int> stack in other.permanentStacks)
-            {
-                GiveItemPermanent(stack.Key, stack.Value);
-            }
-        }
 
         private static int Count(Dictionary<ItemIndex, int> stacks, ItemIndex itemIndex) => stacks.TryGetValue(itemIndex, out int count) ? count : 0;
 

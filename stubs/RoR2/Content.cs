@@ -2,7 +2,8 @@
 // classes the mod names, made by GameContent.Load and listed in the catalogues (items take
 // placeholder tiers in turn, and each has its pickup; an elite brings its aspect equipment and
 // buff), plus the body and master prefabs (blank placeholders with the parts a character needs),
-// a survivor for each body the players may take, and the stage's monsters.
+// a survivor for each body the players may take, the stage's monsters, the drone kinds, and the
+// parts of the prefabs the mod loads by path.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -64,10 +65,6 @@ namespace RoR2
         public bool ContainsTag(ItemTag tag) => tags.Contains(tag);
     }
 
-    public class ArtifactDef : ScriptableObject
-    {
-    }
-
     // How a tier's items are picked up; the stand-in's tiers all use the plain way.
     public class ItemTierDef : ScriptableObject
     {
@@ -108,12 +105,33 @@ namespace RoR2
         public static EliteDef GetEliteDefFromEquipmentIndex(EquipmentIndex index) => eliteDefs.Find(elite => elite.eliteEquipmentDef.equipmentIndex == index);
     }
 
+    // A kind of drone and the master it is made from.
+    public class ArtifactDef : ScriptableObject
+    {
+    }
+
+    public class DroneDef : ScriptableObject
+    {
+        public GameObject masterPrefab;
+
+        // No drone kind here needs an expansion.
+        public bool CheckRequiredExpansionEnabled(ExpansionDef[] extraExpansions) => true;
+    }
+
+    public static class DroneCatalog
+    {
+        internal static readonly List<DroneDef> droneDefs = new List<DroneDef>();
+
+        public static IEnumerable<DroneDef> allDroneDefs => droneDefs;
+    }
+
     public static class RoR2Content
     {
         public static class Items
         {
             public static ItemDef BoostHp;
             public static ItemDef CutHp;
+            public static ItemDef HealthDecay;
             public static ItemDef Feather;
             public static ItemDef Missile;
             public static ItemDef StickyBomb;
@@ -129,7 +147,29 @@ namespace RoR2
             public static ItemDef LunarSpecialReplacement;
             public static ItemDef HeadHunter;
             public static ItemDef BarrierOnKill;
-            public static ItemDef HealthDecay;
+            public static ItemDef FlatHealth;
+        }
+
+        public static class Equipment
+        {
+            public static EquipmentDef BFG;
+            public static EquipmentDef Blackhole;
+            public static EquipmentDef CommandMissile;
+            public static EquipmentDef DeathProjectile;
+            public static EquipmentDef Fruit;
+            public static EquipmentDef GoldGat;
+            public static EquipmentDef LifestealOnHit;
+            public static EquipmentDef Lightning;
+            public static EquipmentDef Meteor;
+            public static EquipmentDef PassiveHealing;
+            public static EquipmentDef Saw;
+            public static EquipmentDef Scanner;
+        }
+
+        public static class DroneDefs
+        {
+            public static DroneDef EquipmentDrone;
+            public static DroneDef Turret1;
         }
 
         public static class Buffs
@@ -139,9 +179,13 @@ namespace RoR2
             public static BuffDef Slow80;
             public static BuffDef OnFire;
             public static BuffDef EngiShield;
-            public static BuffDef PermanentCurse;
-            public static BuffDef Cloak;
+            public static BuffDef Immune;
+            public static BuffDef HiddenInvincibility;
+            public static BuffDef LunarDetonationCharge;
             public static BuffDef AttackSpeedOnCrit;
+            public static BuffDef Cloak;
+            public static BuffDef VoidFogMild;
+            public static BuffDef PermanentCurse;
             public static BuffDef LunarShell;
         }
 
@@ -158,6 +202,8 @@ namespace RoR2
 
     public static class DLC1Content
     {
+        public static ExpansionDef DLC1;
+
         public static class Items
         {
             public static ItemDef LunarSun;
@@ -168,6 +214,12 @@ namespace RoR2
         {
             public static BuffDef PermanentDebuff;
             public static BuffDef KillMoveSpeed;
+            public static BuffDef VoidSurvivorCorruptMode;
+        }
+
+        public static class Equipment
+        {
+            public static EquipmentDef Molotov;
         }
 
         public static class Elites
@@ -213,20 +265,22 @@ namespace RoR2
         {
             public static ItemDef BoostCharacterScale;
             public static ItemDef ReduceCharacterScale;
+            public static ItemDef ReduceDamage;
+            public static ItemDef Doppelganger;
             public static ItemDef VengefulSpirit;
             public static ItemDef VengefulSpiritRageMode;
             public static ItemDef RechargeableJump;
             public static ItemDef KnockBackHitEnemiesNoCooldown;
             public static ItemDef BarrierEnemiesOnKill;
             public static ItemDef RoamingItemDisable;
-            public static ItemDef ReduceDamage;
-            public static ItemDef Doppelganger;
         }
 
         public static class Buffs
         {
             public static BuffDef TeamInvisibility;
             public static BuffDef MinorArmorBuff;
+            public static BuffDef WakeTarget;
+            public static BuffDef Brutal;
         }
     }
 
@@ -309,7 +363,7 @@ namespace RoR2
             "SuperRoboBallBossBody", "MinorConstructBody", "MegaConstructBody", "UrchinTurretBody", "MiniLynxBody",
             "VengefulSpiritFollowerBody", "AffixEarthHealerBody", "HereticBody", "EngiTurretBody", "EngiWalkerTurretBody",
             "BackupDroneBody", "EquipmentDroneBody", "DroneCommanderBody", "DTGunnerDroneBody", "DTHaulerDroneBody",
-            "CopycatDroneBody", "PoltergeistBody", "TotemMergedBody"
+            "CopycatDroneBody", "TitanGoldBody", "PoltergeistBody", "TotemMergedBody"
         };
 
         private static readonly Dictionary<(string, GameObject), GameObject> masterPrefabs = new Dictionary<(string, GameObject), GameObject>();
@@ -377,7 +431,7 @@ namespace RoR2
             }
             CombatDirector.eliteTiers = new[] { new CombatDirector.EliteTierDef { costMultiplier = CombatDirector.baseEliteCostMultiplier, eliteTypes = EliteCatalog.eliteDefs.ToArray() } };
             UnityEngine.AddressableAssets.Addressables.prefabBuilders.Add(AddPrefabParts);
-            UnityEngine.AddressableAssets.Addressables.placeholderMakers.Add(MakePlaceholder);
+            UnityEngine.AddressableAssets.Addressables.assetFinders.Add(FindGameAsset);
             foreach (ItemTier tier in placeholderTiers)
             {
                 ItemTierDef tierDef = ScriptableObject.CreateInstance<ItemTierDef>();
@@ -392,6 +446,14 @@ namespace RoR2
             {
                 SurvivorCatalog.survivorDefs.Add(new SurvivorDef { bodyPrefab = BodyCatalog.FindBodyPrefab(bodyName) });
             }
+            // A drone kind has a master when its body is one of the bodies above.
+            foreach (FieldInfo field in typeof(RoR2Content.DroneDefs).GetFields())
+            {
+                var drone = (DroneDef)field.GetValue(null);
+                GameObject body = BodyCatalog.FindBodyPrefab(drone.name + "Body");
+                drone.masterPrefab = body ? MasterPrefab(body, false) : null;
+                DroneCatalog.droneDefs.Add(drone);
+            }
         }
 
         private static T AddDef<T>(string name) where T : ScriptableObject
@@ -401,44 +463,23 @@ namespace RoR2
             return def;
         }
 
-        // A character's asset is the catalogue's own: a body prefab by its name, a master prefab
-        // (XMaster) for the body XBody (or with no body when there is none), a character spawn
-        // card (cscX) pointing at that master. Other assets are left to the blank placeholders.
-        private static UnityEngine.Object MakePlaceholder(string name, Type type)
-        {
-            string bodyName = type == typeof(GameObject) && name.EndsWith("Master") ? name.Substring(0, name.Length - "Master".Length) + "Body"
-                : typeof(SpawnCard).IsAssignableFrom(type) && name.StartsWith("csc") ? name.Substring(3) + "Body"
-                : name;
-            GameObject body = BodyCatalog.FindBodyPrefab(bodyName);
-            if (type == typeof(GameObject) && bodyName != name)
-            {
-                return MasterPrefab(name, body, false);
-            }
-            if (!body)
-            {
-                return null;
-            }
-            if (type == typeof(GameObject))
-            {
-                return body;
-            }
-            var card = (SpawnCard)ScriptableObject.CreateInstance(type);
-            card.prefab = MasterPrefab(body, false);
-            return card;
-        }
-
         private static GameObject MakeBodyPrefab(string bodyName, BodyIndex index)
         {
             GameObject prefab = GameObject.CreatePrefab(bodyName);
             var body = prefab.AddComponent<CharacterBody>();
             body.bodyIndex = index;
             body.baseNameToken = bodyName;
-            prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
             var health = prefab.AddComponent<HealthComponent>();
             prefab.AddComponent<TeamComponent>();
             prefab.AddComponent<EquipmentSlot>();
             prefab.AddComponent<CharacterMotor>().isFlying = flyingBodies.Contains(bodyName);
             prefab.AddComponent<InputBankTest>();
+            prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
+            prefab.AddComponent<Interactor>();
+            var stateMachine = prefab.AddComponent<EntityStateMachine>();
+            stateMachine.customName = "Body";
+            stateMachine.initialStateType = stateMachine.mainStateType = typeof(EntityStates.EntityState);
+            body.isDrone = bodyName.Contains("Drone");
             body.hullClassification = golemHullBodies.Contains(bodyName) ? HullClassification.Golem : queenHullBodies.Contains(bodyName) ? HullClassification.BeetleQueen : HullClassification.Human;
             var skills = prefab.AddComponent<SkillLocator>();
             skills.primary = prefab.AddComponent<GenericSkill>();
@@ -460,8 +501,10 @@ namespace RoR2
         }
 
         // The parts of the networked objects the mod loads by path: the Fuel Array and the Milky
-        // Chrysalis wings, each attached to a body; a projectile's controller; and chests and barrels
-        // that can be bought or opened.
+        // Chrysalis wings, each attached to a body; a projectile's controller; the Grandparent's
+        // sun; the tether origin of Shared Suffering; the Halcyon beacon; the dread fog zone; the
+        // Molotov's fire pool; the Captain's supply drops, whose kinds ("CaptainSupplyDrop,
+        // Kind") share their parts; and chests and barrels that can be bought or opened.
         private static void AddPrefabParts(GameObject prefab)
         {
             if (prefab.name.Contains("Chest") || prefab.name.Contains("Barrel"))
@@ -484,6 +527,32 @@ namespace RoR2
             }
             switch (prefab.name)
             {
+                case "GrandParentSun":
+                    prefab.AddComponent<GrandParentSunController>().buffApplyEffect = GameObject.CreatePrefab("GrandParentSunBuffApply");
+                    prefab.AddComponent<GenericOwnership>();
+                    prefab.AddComponent<TeamFilter>();
+                    break;
+                case "SharedSufferingTetherOrigin":
+                    prefab.AddComponent<NetworkedBodyAttachment>();
+                    prefab.AddComponent<SharedSufferingTetherManager>();
+                    break;
+                case "GoldshoresBeacon":
+                    prefab.AddComponent<PurchaseInteraction>();
+                    prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
+                    break;
+                case "DreadFogSafeZone":
+                    prefab.AddComponent<SphereZone>();
+                    break;
+                case "MolotovProjectileDotZone":
+                    prefab.AddComponent<Projectile.ProjectileDamage>().damage = 1f;
+                    prefab.AddComponent<Projectile.ProjectileDotZone>();
+                    prefab.AddComponent<TeamFilter>();
+                    break;
+                case string name when name.StartsWith("CaptainSupplyDrop"):
+                    prefab.AddComponent<TeamFilter>();
+                    prefab.AddComponent<GenericOwnership>();
+                    prefab.AddComponent<Projectile.ProjectileDamage>();
+                    break;
                 case "QuestVolatileBatteryAttachment":
                     prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
                     prefab.AddComponent<NetworkedBodyAttachment>();
@@ -495,6 +564,34 @@ namespace RoR2
                     prefab.AddComponent<JetpackController>();
                     break;
             }
+        }
+
+        // The game's own asset of that name: a body's or master's prefab (a master whose body is
+        // unknown has none, for its spawner to give it one), or the spawn card
+        // "csc<Name>" of the master of "<Name>Body" (an ally's card, "...Ally", that of the same
+        // body).
+        private static UnityEngine.Object FindGameAsset(string name, Type type)
+        {
+            if (type == typeof(CharacterSpawnCard) && name.StartsWith("csc"))
+            {
+                string bodyName = name.Substring(3);
+                GameObject cardBody = BodyCatalog.FindBodyPrefab((bodyName.EndsWith("Ally") ? bodyName.Substring(0, bodyName.Length - 4) : bodyName) + "Body");
+                if (!cardBody)
+                {
+                    return null;
+                }
+                var card = ScriptableObject.CreateInstance<CharacterSpawnCard>();
+                card.name = name;
+                card.prefab = MasterPrefab(cardBody, false);
+                return card;
+            }
+            bool master = name.EndsWith("Master");
+            GameObject body = type == typeof(GameObject) ? BodyCatalog.FindBodyPrefab(master ? name.Substring(0, name.Length - "Master".Length) + "Body" : name) : null;
+            if (master && type == typeof(GameObject))
+            {
+                return MasterPrefab(name, body, false);
+            }
+            return body;
         }
 
         // The master a body is spawned from: monsters and allies get one each, players share the

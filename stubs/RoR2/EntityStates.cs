@@ -1,9 +1,11 @@
 // Stand-in for the game's entity states: an EntityStateMachine runs one EntityState at a time
-// (entered, stepped each fixed update, left for the next); a body's CharacterDeathBehavior puts
-// its death state in when the body dies (the Poltergeist's does nothing of its own, nor does an
-// opened barrel's); and the states of the Fuel Array
+// (entered, stepped each fixed update, left for the next), and the states of the Fuel Array
 // attachment: Monitor waits until its carrier is at half health or less, then CountDown (through
-// its OnEnter hook) blows up after three seconds, hurting every body within reach, and is gone.
+// its OnEnter hook) blows up after three seconds, hurting every body within reach, and is gone; a
+// freeze holds its body frozen for its duration, then the machine goes back to its main state; a
+// drone that dies falls in its death state and leaves a broken drone to repair unless one was
+// spawned already. A body's CharacterDeathBehavior puts its death state in when the body dies (the
+// Poltergeist's does nothing of its own, nor does an opened barrel's).
 using System;
 using System.Linq;
 using RoR2;
@@ -14,8 +16,17 @@ namespace RoR2
     public class EntityStateMachine : MonoBehaviour
     {
         public Type initialStateType;
+        public Type mainStateType;
+        public string customName;
 
         public EntityStates.EntityState state { get; private set; }
+
+        public static EntityStateMachine FindByCustomName(GameObject gameObject, string customName) => gameObject.GetComponents<EntityStateMachine>().FirstOrDefault(machine => machine.customName == customName);
+
+        public void SetNextStateToMain() => SetNextState((EntityStates.EntityState)Activator.CreateInstance(mainStateType));
+
+        // The state comes in at once, whatever the current one is doing.
+        public void SetInterruptState(EntityStates.EntityState newNextState, EntityStates.InterruptPriority interruptPriority) => SetNextState(newNextState);
 
         private void Start()
         {
@@ -52,14 +63,22 @@ namespace RoR2
 
 namespace EntityStates
 {
+    public enum InterruptPriority
+    {
+        Any,
+        Skill,
+        Frozen,
+        Death
+    }
+
     public class EntityState
     {
         public EntityStateMachine outer;
         protected float fixedAge;
 
-        public GameObject gameObject => outer ? outer.gameObject : null;
+        public CharacterBody characterBody => outer ? outer.GetComponent<CharacterBody>() : null;
 
-        public CharacterBody characterBody => gameObject ? gameObject.GetComponent<CharacterBody>() : null;
+        public GameObject gameObject => outer ? outer.gameObject : null;
 
         public virtual void OnEnter()
         {
@@ -70,21 +89,6 @@ namespace EntityStates
         public virtual void OnExit()
         {
         }
-    }
-}
-
-namespace EntityStates.Barrel
-{
-    public class Opened : EntityState
-    {
-    }
-}
-
-namespace EntityStates.Poltergeist
-{
-    public class DeathState : EntityState
-    {
-        public override void OnEnter() => On.EntityStates.Poltergeist.DeathState.onEnter.Chain<On.EntityStates.Poltergeist.DeathState.orig_OnEnter>(self => { }, (hook, next) => self => hook(next, self))(this);
     }
 }
 
@@ -143,5 +147,81 @@ namespace EntityStates.QuestVolatileBattery
                 body.healthComponent.TakeDamage(new DamageInfo { attacker = carrier.gameObject, inflictor = outer.gameObject, damage = damage, position = carrier.corePosition });
             }
         }
+    }
+}
+
+namespace EntityStates
+{
+    // Holds its body frozen, open to execution, until the freeze is over.
+    public class FrozenState : EntityState
+    {
+        public float freezeDuration;
+
+        public override void OnEnter() => characterBody.healthComponent.isInFrozenState = true;
+
+        public override void OnExit() => characterBody.healthComponent.isInFrozenState = false;
+
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            if (fixedAge >= freezeDuration)
+            {
+                outer.SetNextStateToMain();
+            }
+        }
+    }
+
+    public class MidasTouchFrozenState : FrozenState
+    {
+    }
+}
+
+namespace EntityStates.Barrel
+{
+    public class Opened : EntityState
+    {
+    }
+}
+
+namespace EntityStates.Poltergeist
+{
+    public class DeathState : EntityState
+    {
+        public override void OnEnter() => On.EntityStates.Poltergeist.DeathState.onEnter.Chain<On.EntityStates.Poltergeist.DeathState.orig_OnEnter>(self => { }, (hook, next) => self => hook(next, self))(this);
+    }
+}
+
+namespace EntityStates.Drone
+{
+    public class DeathState : EntityState
+    {
+        public bool spawnedRepairObject;
+
+        private void OnEnterPlain()
+        {
+        }
+
+        // The drone's fall: the hooks of OnEnter run, then it lands and leaves a broken drone
+        // that can be repaired, unless one was spawned already.
+        internal static void Fall(CharacterBody body)
+        {
+            var state = new DeathState { outer = body.GetComponent<EntityStateMachine>() };
+            On.EntityStates.Drone.DeathState.onEnter.Chain<On.EntityStates.Drone.DeathState.orig_OnEnter>(self => self.OnEnterPlain(), (hook, next) => self => hook(next, self))(state);
+            if (!state.spawnedRepairObject)
+            {
+                var broken = new GameObject(BodyCatalog.GetBodyName(body.bodyIndex).Replace("Body", "Broken"));
+                broken.transform.position = body.footPosition;
+                broken.AddComponent<PurchaseInteraction>();
+            }
+        }
+    }
+}
+
+namespace EntityStates.Captain.Weapon
+{
+    public class CallSupplyDropBase : EntityState
+    {
+        public static float impactDamageCoefficient = 5f;
+        public static float impactDamageForce = 2000f;
     }
 }

@@ -1,8 +1,11 @@
 // Stand-in for odds and ends of the game: in RoR2.Artifacts and RoR2.CharacterAI, the team
 // inventory that the monsters share under the artifact that gives them items (none while the
 // artifact is off), the Enigma artifact's start of a player body (the artifact is never on here)
-// and the AI of a master; in RoR2.Items, the void items' infection of their pure
-// counterparts (no item has a void counterpart here); and the EnsureComponent extension.
+// and the AI of a monster's master (it keeps to the nearest enemy); in RoR2.Items, the void items'
+// infection of their pure counterparts (no item has a void counterpart here); and the
+// EnsureComponent extension.
+using System.Linq;
+
 namespace RoR2.Artifacts
 {
     public static class MonsterTeamGainsItemsArtifactManager
@@ -29,9 +32,10 @@ namespace RoR2.Items
 
 namespace RoR2.CharacterAI
 {
-    // A master's AI: it keeps an enemy, found by a search of the other teams when it has none or
-    // loses it, and moves the body as its first skill driver says; then it sets its body's inputs,
-    // which only the hooks of UpdateBodyInputs do here.
+    // Keeps its master's body on an enemy, the nearest living body of another team that a target
+    // search finds, until that one dies or its attention runs out; moves the body as its first
+    // skill driver says; and sets its body's inputs each fixed step. Its own choice of inputs is
+    // not rebuilt here, so only the hooks of UpdateBodyInputs set any.
     public class BaseAI : UnityEngine.MonoBehaviour
     {
         public class Target
@@ -48,14 +52,16 @@ namespace RoR2.CharacterAI
             }
         }
 
-        public AISkillDriver[] skillDrivers = new AISkillDriver[0];
-        public float enemyAttentionDuration = 5f;
-        public float enemyAttention;
-
+        // Properties, so that a copy of a master gets targets of its own rather than its prefab's.
         public Target currentEnemy { get; } = new Target();
         public Target customTarget { get; } = new Target();
+        public float enemyAttention;
+        public float enemyAttentionDuration = 5f;
+        public AISkillDriver[] skillDrivers = new AISkillDriver[0];
+
         public CharacterMaster master => GetComponent<CharacterMaster>();
-        public CharacterBody body => master ? master.GetBody() : null;
+
+        public CharacterBody body => master.GetBody();
 
         public InputBankTest bodyInputBank => body ? body.GetComponent<InputBankTest>() : null;
 
@@ -63,36 +69,48 @@ namespace RoR2.CharacterAI
 
         private void FixedUpdate() => ManagedFixedUpdate(UnityEngine.Time.fixedDeltaTime);
 
-        public void ManagedFixedUpdate(float deltaTime) => On.RoR2.CharacterAI.BaseAI.managedFixedUpdate.Chain<On.RoR2.CharacterAI.BaseAI.orig_ManagedFixedUpdate>(Think, (hook, next) => (self, d) => hook(next, self, d))(this, deltaTime);
+        public void ManagedFixedUpdate(float deltaTime) => On.RoR2.CharacterAI.BaseAI.managedFixedUpdate.Chain<On.RoR2.CharacterAI.BaseAI.orig_ManagedFixedUpdate>((self, d) => self.Think(d), (hook, next) => (self, d) => hook(next, self, d))(this, deltaTime);
 
-        private static void Think(BaseAI self, float deltaTime)
+        private void Think(float deltaTime)
         {
-            CharacterBody body = self.body;
-            if (!body || !body.healthComponent.alive)
+            UpdateTarget(deltaTime);
+            Chase(deltaTime);
+            UpdateBodyInputs();
+        }
+
+        private void UpdateTarget(float deltaTime)
+        {
+            CharacterBody self = body;
+            enemyAttention -= deltaTime;
+            CharacterBody enemy = currentEnemy.characterBody;
+            if (!self || (enemy && enemy.healthComponent.alive && enemyAttention > 0f))
             {
                 return;
             }
-            self.enemyAttention -= deltaTime;
-            CharacterBody enemy = self.currentEnemy.characterBody;
-            if (!enemy || !enemy.healthComponent.alive)
+            var search = new BullseyeSearch { teamMaskFilter = TeamMask.GetEnemyTeams(self.teamComponent.teamIndex), searchOrigin = self.corePosition };
+            search.RefreshCandidates();
+            search.FilterOutGameObject(self.gameObject);
+            HurtBox found = search.GetResults().FirstOrDefault();
+            currentEnemy.gameObject = found ? found.healthComponent.gameObject : null;
+            currentEnemy.bestHurtBox = found;
+            enemyAttention = enemyAttentionDuration;
+        }
+
+        // A driver that chases moves the body straight at its target on the ground, sprinting if
+        // it says so.
+        private void Chase(float deltaTime)
+        {
+            CharacterBody self = body;
+            AISkillDriver driver = skillDrivers.Length > 0 ? skillDrivers[0] : null;
+            UnityEngine.GameObject moveTarget = driver == null ? null : driver.moveTargetType == AISkillDriver.TargetType.Custom ? customTarget.gameObject : currentEnemy.gameObject;
+            if (!self || !self.healthComponent.alive || driver == null || driver.movementType != AISkillDriver.MovementType.ChaseMoveTarget || !moveTarget)
             {
-                var search = new BullseyeSearch { teamMaskFilter = TeamMask.GetEnemyTeams(body.teamComponent.teamIndex), searchOrigin = body.corePosition };
-                search.RefreshCandidates();
-                search.FilterOutGameObject(body.gameObject);
-                HurtBox found = System.Linq.Enumerable.FirstOrDefault(search.GetResults());
-                self.currentEnemy.gameObject = found ? found.healthComponent.gameObject : null;
-                self.currentEnemy.bestHurtBox = found;
+                return;
             }
-            AISkillDriver driver = self.skillDrivers.Length > 0 ? self.skillDrivers[0] : null;
-            UnityEngine.GameObject moveTarget = driver == null ? null : driver.moveTargetType == AISkillDriver.TargetType.Custom ? self.customTarget.gameObject : self.currentEnemy.gameObject;
-            if (driver != null && driver.movementType == AISkillDriver.MovementType.ChaseMoveTarget && moveTarget)
-            {
-                float speed = body.moveSpeed * (driver.shouldSprint ? body.sprintingSpeedMultiplier : 1f);
-                UnityEngine.Vector3 goal = moveTarget.transform.position;
-                goal.y = body.transform.position.y;
-                body.transform.position = UnityEngine.Vector3.MoveTowards(body.transform.position, goal, speed * deltaTime);
-            }
-            self.UpdateBodyInputs();
+            float speed = self.moveSpeed * (driver.shouldSprint ? self.sprintingSpeedMultiplier : 1f);
+            UnityEngine.Vector3 goal = moveTarget.transform.position;
+            goal.y = self.transform.position.y;
+            self.transform.position = UnityEngine.Vector3.MoveTowards(self.transform.position, goal, speed * deltaTime);
         }
 
         public void UpdateBodyInputs() => On.RoR2.CharacterAI.BaseAI.updateBodyInputs.Chain<On.RoR2.CharacterAI.BaseAI.orig_UpdateBodyInputs>(self => { }, (hook, next) => self => hook(next, self))(this);

@@ -1,21 +1,11 @@
 // Stand-in for the game's navigation: the scene's node graphs (ground and air) that spawns and
 // moves are placed on. The stand-in stage is one flat floor at y = 0, so the ground graph is a
 // square grid of nodes on it and the air graph the same grid higher up; every node fits every hull.
-using System;
 using System.Collections.Generic;
 using UnityEngine;
 
 namespace RoR2
 {
-    [Flags]
-    public enum HullMask
-    {
-        None = 0,
-        Human = 1,
-        Golem = 2,
-        BeetleQueen = 4
-    }
-
     public class SceneInfo : MonoBehaviour
     {
         public static SceneInfo instance { get; private set; }
@@ -31,17 +21,6 @@ namespace RoR2
 
 namespace RoR2.Navigation
 {
-    [Flags]
-    public enum NodeFlags
-    {
-        None = 0,
-        NoCeiling = 1,
-        TeleporterOK = 2,
-        NoCharacterSpawn = 4,
-        NoChestSpawn = 8,
-        NoShrineSpawn = 16
-    }
-
     public class NodeGraph
     {
         public struct NodeIndex

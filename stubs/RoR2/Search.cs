@@ -24,11 +24,11 @@ namespace RoR2
 
         public void AddTeam(TeamIndex teamIndex) => a |= 1 << (int)teamIndex;
 
-        // Every team but the given one.
+        // Every team but the given one and the neutral one, which is nobody's enemy.
         public static TeamMask GetEnemyTeams(TeamIndex teamIndex)
         {
             var mask = new TeamMask();
-            for (TeamIndex team = TeamIndex.Neutral; team < TeamIndex.Count; team++)
+            for (TeamIndex team = TeamIndex.Player; team < TeamIndex.Count; team++)
             {
                 if (team != teamIndex)
                 {

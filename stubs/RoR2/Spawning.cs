@@ -1,6 +1,5 @@
-// Stand-in for the game's spawning: character spawn cards, MasterSummon that makes
-// a master and its body at a spot, a summoner's spawn slots, and the rewards a body gives its
-// killer.
+// Stand-in for the game's spawning beside the director: a summoner's spawn slots, and the rewards
+// a body gives its killer.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,44 +7,6 @@ using UnityEngine;
 
 namespace RoR2
 {
-    public class CharacterSpawnCard : SpawnCard
-    {
-    }
-
-    public class MasterSummon
-    {
-        public GameObject masterPrefab;
-        public Vector3 position;
-        public Quaternion rotation;
-        public TeamIndex? teamIndexOverride;
-        public bool ignoreTeamMemberLimit;
-        public bool useAmbientLevel;
-        public Action<CharacterMaster> preSpawnSetupCallback;
-
-        // The master, with its body at the position, or null when the prefab is no master or has no body.
-        public CharacterMaster Perform()
-        {
-            if (!masterPrefab || !masterPrefab.GetComponent<CharacterMaster>())
-            {
-                return null;
-            }
-            CharacterMaster master = UnityEngine.Object.Instantiate(masterPrefab).GetComponent<CharacterMaster>();
-            master.teamIndex = teamIndexOverride ?? master.teamIndex;
-            preSpawnSetupCallback?.Invoke(master);
-            if (!master.bodyPrefab)
-            {
-                UnityEngine.Object.Destroy(master.gameObject);
-                return null;
-            }
-            CharacterBody body = master.SpawnBody(position, rotation);
-            if (useAmbientLevel && Run.instance)
-            {
-                body.level = Run.instance.ambientLevel;
-            }
-            return master;
-        }
-    }
-
     // The spawn slots of a summoner; each open slot spawns one of its summons.
     public class MasterSpawnSlotController : MonoBehaviour
     {

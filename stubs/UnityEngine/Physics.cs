@@ -1,5 +1,5 @@
-// Stand-in for Unity's physics: gravity, and a world that is one flat floor at y = 0, which rays,
-// lines and swept spheres meet.
+// Stand-in for Unity's physics: the world is one flat floor at y = 0, which rays, lines and swept
+// spheres meet; gravity; and the collider part of an object.
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction
@@ -17,8 +17,7 @@ namespace UnityEngine
 
     public static class Physics
     {
-        // The gravity the game's character motors fall with.
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -20f, 0f);
+        public static Vector3 gravity = new Vector3(0f, -20f, 0f);
 
         // A sphere swept along the direction hits the floor once its bottom reaches y = 0.
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Raycast(origin + Vector3.down * radius, direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
@@ -39,5 +38,10 @@ namespace UnityEngine
 
         // A line is blocked when it passes through the floor.
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => (start.y < 0f) != (end.y < 0f);
+    }
+
+    public class Collider : Component
+    {
+        public bool enabled = true;
     }
 }
