@@ -45,6 +45,7 @@ namespace Example
             stage.AddComponent<ClassicStageInfo>();
             stage.AddComponent<CombatDirector>();
             stage.AddComponent<DirectorCore>();
+            stage.AddComponent<SceneInfo>();
             for (int i = 0; i < players; i++)
             {
                 GameObject bodyPrefab = BodyCatalog.FindBodyPrefab(GameContent.survivorBodies[i % GameContent.survivorBodies.Length]);
@@ -85,9 +86,10 @@ namespace Example
             return spawned;
         }
 
-        // An attack that lands, as the game tells of it.
+        // The attacker fires its primary skill, and it hits, as the game tells of it.
         public void Hit(CharacterBody attacker, CharacterBody victim, float damage)
         {
+            attacker.OnSkillActivated(attacker.skillLocator.primary);
             var damageInfo = new DamageInfo { attacker = attacker.gameObject, damage = damage, position = victim.corePosition };
             victim.healthComponent.TakeDamage(damageInfo);
             GlobalEventManager.instance.OnHitEnemy(damageInfo, victim.gameObject);

@@ -81,8 +81,48 @@ namespace RandomEvents
             {
                 return 0f;
             }
+            return CommandoDamageAtLevel(prefab, players.Max(body => body.level));
+        }
+
+        // Commando's damage at the monster team's level, or 0 when there are no team levels or no
+        // Commando.
+        public static float CommandoDamageAtMonsterLevel()
+        {
+            GameObject prefab = BodyCatalog.FindBodyPrefab("CommandoBody");
+            if (!prefab || !TeamManager.instance)
+            {
+                return 0f;
+            }
+            return CommandoDamageAtLevel(prefab, TeamManager.instance.GetTeamLevel(TeamIndex.Monster));
+        }
+
+        private static float CommandoDamageAtLevel(GameObject prefab, float level)
+        {
             CharacterBody commando = prefab.GetComponent<CharacterBody>();
-            return commando.baseDamage + commando.levelDamage * (players.Max(body => body.level) - 1f);
+            return commando.baseDamage + commando.levelDamage * (level - 1f);
+        }
+
+        // A monster-team monster from the card at the position, elite when an elite is given;
+        // null when the card makes none.
+        public static CharacterMaster SpawnMonster(SpawnCard card, Vector3 position, EliteDef elite = null)
+        {
+            CharacterMaster master = new MasterSummon
+            {
+                masterPrefab = card.prefab,
+                position = position,
+                rotation = Quaternion.identity,
+                teamIndexOverride = TeamIndex.Monster,
+                ignoreTeamMemberLimit = true,
+                useAmbientLevel = true,
+                preSpawnSetupCallback = summoned =>
+                {
+                    if (elite != null && elite.eliteEquipmentDef != null)
+                    {
+                        summoned.inventory.SetEquipmentIndex(elite.eliteEquipmentDef.equipmentIndex);
+                    }
+                }
+            }.Perform();
+            return master;
         }
 
         // The zone the players must hold: the Simulacrum's safe ward, a charging Void Fields cell

@@ -378,10 +378,11 @@ namespace RandomEvents.Tests
             game.Run("start_event ExperimentalEquipment");
             Assert.True(game.Said("ExperimentalEquipment cannot start: it needs: Not during a boss fight."));
             boss.master.isBoss = false;
-            RunArtifactManager.enabledArtifacts.Add(RoR2Content.Artifacts.Enigma);
+            var artifacts = new GameObject("RunArtifactManager").AddComponent<RunArtifactManager>();
+            artifacts.SetArtifactEnabled(RoR2Content.Artifacts.Enigma, true);
             game.Run("start_event ExperimentalEquipment");
             Assert.False(Event(game).IsActive());
-            RunArtifactManager.enabledArtifacts.Clear();
+            artifacts.SetArtifactEnabled(RoR2Content.Artifacts.Enigma, false);
             game.Run("start_event ExperimentalEquipment");
             Assert.True(Event(game).IsActive());
         }

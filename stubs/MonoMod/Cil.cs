@@ -24,6 +24,12 @@ namespace MonoMod.Cil
         internal Collection<Instruction> Instrs => Method.Body.Instructions;
     }
 
+    public enum MoveType
+    {
+        Before,
+        After
+    }
+
     // A place to branch to: the instruction it was marked before.
     public class ILLabel
     {
@@ -59,6 +65,17 @@ namespace MonoMod.Cil
             return false;
         }
 
+        // The same, then moves after the run when asked to.
+        public bool TryGotoNext(MoveType moveType, params Func<Instruction, bool>[] matchers)
+        {
+            bool found = TryGotoNext(matchers);
+            if (found && moveType == MoveType.After)
+            {
+                index += matchers.Length;
+            }
+            return found;
+        }
+
         public ILLabel DefineLabel() => new ILLabel();
 
         public void MarkLabel(ILLabel label) => label.Target = Next;
@@ -91,6 +108,8 @@ namespace MonoMod.Cil
     public static class ILPatternMatchingExt
     {
         public static bool MatchLdstr(this Instruction instr, string value) => instr.OpCode == OpCodes.Ldstr && (string)instr.Operand == value;
+
+        public static bool MatchLdcR4(this Instruction instr, float value) => instr.OpCode == OpCodes.Ldc_R4 && (float)instr.Operand == value;
 
         public static bool MatchLdarg(this Instruction instr, int value)
         {

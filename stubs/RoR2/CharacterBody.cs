@@ -2,8 +2,8 @@
 // when marked dirty (through the RecalculateStats hook), its buff counts and timed buffs, and the
 // parts it is made of (its motor among them). Start announces it through onBodyStartGlobal and to
 // its master. The
-// motor moves the body on a flat floor at y = 0: it falls, lands (telling GlobalEventManager), and
-// jumps when its InputBankTest asks, once more in the air for each Feather.
+// motor moves the body on a flat floor at y = 0: it falls, lands (telling its own listeners, then
+// GlobalEventManager), and jumps when its InputBankTest asks, once more in the air for each Feather.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -81,6 +81,10 @@ namespace RoR2
         public Rigidbody rigidbody { get; private set; }
         public ModelLocator modelLocator { get; private set; }
         public InputBankTest inputBank { get; private set; }
+        public bool isSprinting;
+        public float sprintingSpeedMultiplier = 1.5f;
+        public bool isElite;
+        public VehicleSeat currentVehicle;
         public bool isBoss => master && master.isBoss;
         public bool IsDrone => isDrone;
         public Vector3 corePosition => transform.position + Vector3.up;
@@ -134,6 +138,9 @@ namespace RoR2
 
         public void MarkAllStatsDirty() => statsDirty = true;
 
+        // A skill was used; the game's skills themselves are not rebuilt here.
+        public void OnSkillActivated(GenericSkill skill) => On.RoR2.CharacterBody.onSkillActivated.Chain<On.RoR2.CharacterBody.orig_OnSkillActivated>((self, s) => { }, (hook, next) => (self, s) => hook(next, self, s))(this, skill);
+
         public void RecalculateStats() => On.RoR2.CharacterBody.recalculateStats.Chain<On.RoR2.CharacterBody.orig_RecalculateStats>(RecalculateStatsFromBase, (hook, next) => self => hook(next, self))(this);
 
         // Each FlatHealth adds 25 health, each BoostHp a tenth of the base health, and CutHp
@@ -154,6 +161,8 @@ namespace RoR2
             {
                 self.maxHealth += 25f * inventory.GetItemCountEffective(RoR2Content.Items.FlatHealth);
                 self.maxHealth *= (1f + inventory.GetItemCountEffective(RoR2Content.Items.BoostHp) / 10f) / (1f + inventory.GetItemCountEffective(RoR2Content.Items.CutHp));
+                // Each ReduceDamage takes away a hundredth of the damage.
+                self.damage *= Mathf.Max(0f, 1f - inventory.GetItemCountEffective(DLC4Content.Items.ReduceDamage) / 100f);
                 // Each curse stack divides by one hundredth more.
                 self.maxHealth /= 1f + self.GetBuffCount(RoR2Content.Buffs.PermanentCurse) / 100f;
                 int scaleStacks = inventory.GetItemCountEffective(DLC4Content.Items.BoostCharacterScale) - inventory.GetItemCountEffective(DLC4Content.Items.ReduceCharacterScale);
@@ -166,7 +175,8 @@ namespace RoR2
                     skill.cooldownScale = 1f;
                 }
             }
-            self.maxShield = self.HasBuff(RoR2Content.Buffs.EngiShield) ? self.maxHealth : 0f;
+            // Each ShieldBooster gives a tenth of the health as shield.
+            self.maxShield = (self.HasBuff(RoR2Content.Buffs.EngiShield) ? self.maxHealth : 0f) + (inventory ? self.maxHealth * inventory.GetItemCountEffective(DLC3Content.Items.ShieldBooster) / 10f : 0f);
             if (oldMaxHealth > 0f && self.maxHealth > oldMaxHealth && self.healthComponent.alive)
             {
                 self.healthComponent.health += self.maxHealth - oldMaxHealth;
@@ -246,6 +256,11 @@ namespace RoR2
             public Vector3 position;
         }
 
+        public delegate void HitGroundDelegate(ref HitGroundInfo hitGroundInfo);
+
+        // Told of each landing, before the server is.
+        public event HitGroundDelegate onHitGroundAuthority;
+
         public bool isFlying;
         public float gravityScale = 1f;
         public float mass = 100f;
@@ -261,17 +276,17 @@ namespace RoR2
 
         float IPhysMotor.mass => mass;
 
-        public KinematicCharacterController.KinematicCharacterMotor Motor { get; private set; }
-
         public void ApplyForceImpulse(ref PhysForceInfo forceInfo) => ApplyForce(forceInfo.force);
 
         public void ApplyForce(Vector3 force, bool alwaysApply = false, bool disableAirControlUntilCollision = false) => velocity += force / mass;
+
+        public KinematicCharacterController.KinematicCharacterMotor Motor { get; private set; }
 
         private void Awake()
         {
             body = GetComponent<CharacterBody>();
             inputBank = GetComponent<InputBankTest>();
-            Motor = GetComponent<KinematicCharacterController.KinematicCharacterMotor>();
+            Motor = gameObject.EnsureComponent<KinematicCharacterController.KinematicCharacterMotor>();
         }
 
         // A flyer stays at its height. Each step follows the arc exactly, and a landing puts the
@@ -307,6 +322,7 @@ namespace RoR2
             transform.position = new Vector3(position.x, 0f, position.z);
             var hitGroundInfo = new HitGroundInfo { velocity = velocity, position = transform.position };
             velocity = Vector3.zero;
+            onHitGroundAuthority?.Invoke(ref hitGroundInfo);
             GlobalEventManager.instance.OnCharacterHitGroundServer(body, hitGroundInfo);
         }
     }
@@ -329,28 +345,6 @@ namespace RoR2
         public ButtonState skill4;
     }
 
-    public static class TeleportHelper
-    {
-        public static void TeleportBody(CharacterBody body, Vector3 targetFootPosition)
-        {
-            body.transform.position = targetFootPosition;
-            if (body.characterMotor)
-            {
-                body.characterMotor.velocity = Vector3.zero;
-            }
-        }
-    }
-
-    public class HurtBoxGroup : MonoBehaviour
-    {
-        public HurtBox[] hurtBoxes = new HurtBox[0];
-    }
-
-    public class ModelLocator : MonoBehaviour
-    {
-        public Transform modelTransform;
-    }
-
     public class SkillLocator : MonoBehaviour
     {
         public GenericSkill primary;
@@ -368,11 +362,22 @@ namespace RoR2
     public class GenericSkill : MonoBehaviour
     {
         public float cooldownScale = 1f;
+        public bool isCombatSkill = true;
     }
 
     public class HurtBox : MonoBehaviour
     {
         public HealthComponent healthComponent;
+    }
+
+    public class HurtBoxGroup : MonoBehaviour
+    {
+        public HurtBox[] hurtBoxes = new HurtBox[0];
+    }
+
+    public class ModelLocator : MonoBehaviour
+    {
+        public Transform modelTransform;
     }
 
     // The size of the launch effect for each hull, and the knock-up's other values; all are the
@@ -388,12 +393,5 @@ namespace RoR2
         public const float championImpulseModifier = 0.5f;
         public const float juggleModifier01 = 0.5f;
         public const float knockBackardsRatio = 0.5f;
-    }
-}
-
-namespace KinematicCharacterController
-{
-    public class KinematicCharacterMotor : UnityEngine.MonoBehaviour
-    {
     }
 }

@@ -2,7 +2,7 @@
 // body it spawns from its body prefab; a player's master also has a PlayerCharacterMasterController.
 // A monster's master goes when its body dies; a player's stays. An inventory keeps permanent,
 // temporary and channeled (lent) stacks apart; an item's effective count is their sum. It also
-// holds one equipment with its charges.
+// holds one equipment.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -76,6 +76,15 @@ namespace RoR2
         {
             none = -1
         }
+
+        // Each body of the catalogue has its AI master.
+        public static MasterIndex FindAiMasterIndexForBody(BodyIndex bodyIndex)
+        {
+            GameObject body = BodyCatalog.GetBodyPrefab(bodyIndex);
+            return body ? GameContent.MasterPrefab(body, false).GetComponent<CharacterMaster>().masterIndex : MasterIndex.none;
+        }
+
+        public static GameObject GetMasterPrefab(MasterIndex masterIndex) => GameContent.MasterPrefab(masterIndex);
     }
 
     public class CharacterMaster : MonoBehaviour
@@ -133,6 +142,8 @@ namespace RoR2
         // Nothing here deploys through a master, so no slot is ever full.
         public bool IsDeployableLimited(DeployableSlot slot) => false;
 
+        public GameObject GetBodyObject() => body ? body.gameObject : null;
+
         internal void BodyStarted(CharacterBody started) => onBodyStart?.Invoke(started);
 
         public void DestroyBody()
@@ -179,8 +190,13 @@ namespace RoR2
             return body;
         }
 
-        internal void OnBodyDeath()
+        private BodyIndex killerBodyIndex = BodyIndex.None;
+
+        public BodyIndex GetKillerBodyIndex() => killerBodyIndex;
+
+        internal void OnBodyDeath(CharacterBody killer)
         {
+            killerBodyIndex = killer ? killer.bodyIndex : BodyIndex.None;
             if (!playerCharacterMasterController)
             {
                 Destroy(gameObject);
@@ -311,6 +327,13 @@ namespace RoR2
         public byte GetEquipmentSlotMaxCharges() => 1;
 
         public void RemoveItemChanneled(ItemIndex itemIndex, int count) => Add(channeledStacks, itemIndex, -count);
+
+        // Into the slot in use.
+        public void SetEquipmentIndex(EquipmentIndex equipmentIndex)
+        {
+            EquipmentLocation location = activeEquipmentLocation;
+            SetEquipmentIndex(equipmentIndex, ref location);
+        }
 
         // A negative count lends negative stacks, which take from the effective count.
         public void GiveItemChanneled(ItemIndex itemIndex, int count) => Add(channeledStacks, itemIndex, count);

@@ -94,10 +94,6 @@ namespace RoR2
         public ExpansionDef requiredExpansion;
     }
 
-    public class ArtifactDef : ScriptableObject
-    {
-    }
-
     // An elite kind: its aspect is an equipment whose passive buff marks the elite.
     public class EliteDef : ScriptableObject
     {
@@ -114,6 +110,10 @@ namespace RoR2
     }
 
     // A kind of drone and the master it is made from.
+    public class ArtifactDef : ScriptableObject
+    {
+    }
+
     public class DroneDef : ScriptableObject
     {
         public GameObject masterPrefab;
@@ -135,8 +135,8 @@ namespace RoR2
         {
             public static ItemDef BoostHp;
             public static ItemDef BoostDamage;
-            public static ItemDef HealthDecay;
             public static ItemDef CutHp;
+            public static ItemDef HealthDecay;
             public static ItemDef Feather;
             public static ItemDef Missile;
             public static ItemDef StickyBomb;
@@ -191,6 +191,7 @@ namespace RoR2
             public static BuffDef Cloak;
             public static BuffDef VoidFogMild;
             public static BuffDef PermanentCurse;
+            public static BuffDef LunarShell;
             public static BuffDef LifeSteal;
             public static BuffDef NoCooldowns;
             public static BuffDef TonicBuff;
@@ -198,14 +199,15 @@ namespace RoR2
             public static BuffDef Intangible;
         }
 
+        public static class Artifacts
+        {
+            public static ArtifactDef MonsterTeamGainsItems;
+            public static ArtifactDef Enigma;
+        }
+
         public static class Elites
         {
             public static EliteDef Lunar;
-        }
-
-        public static class Artifacts
-        {
-            public static ArtifactDef Enigma;
         }
     }
 
@@ -262,6 +264,7 @@ namespace RoR2
         public static class Items
         {
             public static ItemDef ExtraEquipment;
+            public static ItemDef ShieldBooster;
         }
 
         public static class Buffs
@@ -281,13 +284,14 @@ namespace RoR2
         {
             public static ItemDef BoostCharacterScale;
             public static ItemDef ReduceCharacterScale;
+            public static ItemDef ReduceDamage;
+            public static ItemDef Doppelganger;
             public static ItemDef VengefulSpirit;
             public static ItemDef VengefulSpiritRageMode;
             public static ItemDef RechargeableJump;
             public static ItemDef KnockBackHitEnemiesNoCooldown;
             public static ItemDef BarrierEnemiesOnKill;
             public static ItemDef RoamingItemDisable;
-            public static ItemDef Doppelganger;
         }
 
         public static class Buffs
@@ -378,7 +382,7 @@ namespace RoR2
             "SuperRoboBallBossBody", "MinorConstructBody", "MegaConstructBody", "UrchinTurretBody", "MiniLynxBody",
             "VengefulSpiritFollowerBody", "AffixEarthHealerBody", "HereticBody", "EngiTurretBody", "EngiWalkerTurretBody",
             "BackupDroneBody", "EquipmentDroneBody", "DroneCommanderBody", "DTGunnerDroneBody", "DTHaulerDroneBody",
-            "CopycatDroneBody", "TitanGoldBody", "SolusMineBody"
+            "CopycatDroneBody", "TitanGoldBody", "PoltergeistBody", "TotemMergedBody", "SolusMineBody"
         };
 
         private static readonly Dictionary<(string, GameObject), GameObject> masterPrefabs = new Dictionary<(string, GameObject), GameObject>();
@@ -504,7 +508,6 @@ namespace RoR2
             skills.secondary = prefab.AddComponent<GenericSkill>();
             skills.utility = prefab.AddComponent<GenericSkill>();
             skills.special = prefab.AddComponent<GenericSkill>();
-            prefab.AddComponent<CharacterDeathBehavior>();
             // The hurt box sits at the body's core, where rays and searches find it.
             GameObject hurtBoxObject = GameObject.CreatePrefab("HurtBox");
             hurtBoxObject.layer = LayerIndex.entityPrecise.intVal;
@@ -513,16 +516,38 @@ namespace RoR2
             hurtBoxObject.AddComponent<SphereCollider>().radius = body.radius;
             body.mainHurtBox = hurtBoxObject.AddComponent<HurtBox>();
             body.mainHurtBox.healthComponent = health;
+            if (bodyName == "PoltergeistBody")
+            {
+                prefab.GetComponent<CharacterMotor>().isFlying = true;
+                prefab.AddComponent<VehicleSeat>();
+                prefab.AddComponent<PassengerThrow>();
+                prefab.AddComponent<CharacterDeathBehavior>().deathState = typeof(EntityStates.Poltergeist.DeathState);
+            }
+            prefab.EnsureComponent<CharacterDeathBehavior>();
             return prefab;
         }
 
         // The parts of the networked objects the mod loads by path: the Fuel Array and the Milky
         // Chrysalis wings, each attached to a body; a projectile's controller; the Grandparent's
         // sun; the tether origin of Shared Suffering; the Halcyon beacon; the dread fog zone; the
-        // Molotov's fire pool; and the Captain's supply drops, whose kinds ("CaptainSupplyDrop,
-        // Kind") share their parts.
+        // Molotov's fire pool; the Captain's supply drops, whose kinds ("CaptainSupplyDrop,
+        // Kind") share their parts; and chests and barrels that can be bought or opened.
         private static void AddPrefabParts(GameObject prefab)
         {
+            if (prefab.name.Contains("Chest") || prefab.name.Contains("Barrel"))
+            {
+                prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
+                prefab.AddComponent<PurchaseInteraction>();
+                prefab.AddComponent<EntityStateMachine>();
+                if (prefab.name.Contains("Barrel"))
+                {
+                    prefab.AddComponent<BarrelInteraction>();
+                }
+                else
+                {
+                    prefab.AddComponent<ChestBehavior>();
+                }
+            }
             if (prefab.name.Contains("Projectile"))
             {
                 prefab.AddComponent<Projectile.ProjectileController>();
@@ -607,7 +632,8 @@ namespace RoR2
             return rigidbody;
         }
 
-        // The game's own asset of that name: a body's or master's prefab, or the spawn card
+        // The game's own asset of that name: a body's or master's prefab (a master whose body is
+        // unknown has none, for its spawner to give it one), or the spawn card
         // "csc<Name>" of the master of "<Name>Body" (an ally's card, "...Ally", that of the same
         // body).
         private static UnityEngine.Object FindGameAsset(string name, Type type)
@@ -627,14 +653,21 @@ namespace RoR2
             }
             bool master = name.EndsWith("Master");
             GameObject body = type == typeof(GameObject) ? BodyCatalog.FindBodyPrefab(master ? name.Substring(0, name.Length - "Master".Length) + "Body" : name) : null;
-            return !body ? null : master ? MasterPrefab(body, false) : body;
+            if (master && type == typeof(GameObject))
+            {
+                return MasterPrefab(name, body, false);
+            }
+            return body;
         }
 
         // The master a body is spawned from: monsters and allies get one each, players share the
         // player master with its controller.
-        public static GameObject MasterPrefab(GameObject bodyPrefab, bool player)
+        public static GameObject MasterPrefab(GameObject bodyPrefab, bool player) => MasterPrefab(player ? "PlayerMaster" : bodyPrefab.name.Replace("Body", "Master"), bodyPrefab, player);
+
+        internal static GameObject MasterPrefab(MasterCatalog.MasterIndex masterIndex) => masterPrefabs.Values.FirstOrDefault(prefab => prefab.GetComponent<CharacterMaster>().masterIndex == masterIndex);
+
+        private static GameObject MasterPrefab(string masterName, GameObject bodyPrefab, bool player)
         {
-            string masterName = player ? "PlayerMaster" : bodyPrefab.name.Replace("Body", "Master");
             if (masterPrefabs.TryGetValue((masterName, bodyPrefab), out GameObject existing))
             {
                 return existing;

@@ -4,7 +4,9 @@
 // its OnEnter hook) blows up after three seconds, hurting every body within reach, and is gone; a
 // freeze holds its body frozen for its duration, then the machine goes back to its main state; a
 // drone that dies falls in its death state and leaves a broken drone to repair unless one was
-// spawned already; the gold gun's state fires bullets that cost its owner money.
+// spawned already. A body's CharacterDeathBehavior puts its death state in when the body dies (the
+// Poltergeist's does nothing of its own, nor does an opened barrel's), through its OnDeath hook; the
+// gold gun's state fires bullets that cost its owner money.
 using System;
 using System.Linq;
 using RoR2;
@@ -27,7 +29,13 @@ namespace RoR2
         // The state comes in at once, whatever the current one is doing.
         public void SetInterruptState(EntityStates.EntityState newNextState, EntityStates.InterruptPriority interruptPriority) => SetNextState(newNextState);
 
-        private void Start() => SetNextState((EntityStates.EntityState)Activator.CreateInstance(initialStateType));
+        private void Start()
+        {
+            if (initialStateType != null && state == null)
+            {
+                SetNextState((EntityStates.EntityState)Activator.CreateInstance(initialStateType));
+            }
+        }
 
         private void FixedUpdate() => state?.FixedUpdate();
 
@@ -37,6 +45,21 @@ namespace RoR2
             state = next;
             next.outer = this;
             next.OnEnter();
+        }
+    }
+
+    public class CharacterDeathBehavior : MonoBehaviour
+    {
+        public Type deathState;
+
+        public void OnDeath() => On.RoR2.CharacterDeathBehavior.onDeath.Chain<On.RoR2.CharacterDeathBehavior.orig_OnDeath>(EnterDeathState, (hook, next) => self => hook(next, self))(this);
+
+        private static void EnterDeathState(CharacterDeathBehavior self)
+        {
+            if (self.deathState != null)
+            {
+                self.gameObject.EnsureComponent<EntityStateMachine>().SetNextState((EntityStates.EntityState)Activator.CreateInstance(self.deathState));
+            }
         }
     }
 }
@@ -57,6 +80,8 @@ namespace EntityStates
         protected float fixedAge;
 
         public CharacterBody characterBody => outer ? outer.GetComponent<CharacterBody>() : null;
+
+        public GameObject gameObject => outer ? outer.gameObject : null;
 
         public virtual void OnEnter()
         {
@@ -151,6 +176,21 @@ namespace EntityStates
 
     public class MidasTouchFrozenState : FrozenState
     {
+    }
+}
+
+namespace EntityStates.Barrel
+{
+    public class Opened : EntityState
+    {
+    }
+}
+
+namespace EntityStates.Poltergeist
+{
+    public class DeathState : EntityState
+    {
+        public override void OnEnter() => On.EntityStates.Poltergeist.DeathState.onEnter.Chain<On.EntityStates.Poltergeist.DeathState.orig_OnEnter>(self => { }, (hook, next) => self => hook(next, self))(this);
     }
 }
 

@@ -1,8 +1,9 @@
 // Stand-in for the game's health and damage: HealthComponent takes damage (barrier, then shield,
 // then health, through the TakeDamage hook), heals, pushes its body, executes a frozen body at low
-// health, lets a drone fall in its death state, and kills a body at zero; DotController keeps the
-// damage over time on a body; GlobalEventManager tells the listeners of each hit, each death and
-// each landing; blast attacks, stuns and the sphere search for hurt boxes; health decay.
+// health, lets a drone fall in its death state (any other body enters its own, if it has one),
+// decays a body's health by its decay items, and kills a body at zero, or at once by suicide;
+// DotController keeps the damage over time on a body; GlobalEventManager tells the listeners of
+// each hit, each death and each landing; blast attacks and stuns.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,6 +17,7 @@ namespace RoR2
         public float shield;
         public float barrier;
         public bool godMode;
+        public bool destroyModelOnDeath;
         // A frozen body is executed once a hit leaves it below 30% health.
         public bool isInFrozenState;
 
@@ -45,34 +47,26 @@ namespace RoR2
             set => shield = value;
         }
 
+        public float Networkbarrier
+        {
+            get => barrier;
+            set => barrier = value;
+        }
+
+        public bool NetworkdestroyModelOnDeath
+        {
+            get => destroyModelOnDeath;
+            set => destroyModelOnDeath = value;
+        }
+
         private void Awake() => body = GetComponent<CharacterBody>();
 
         public void RechargeShieldFull() => shield = fullShield;
-
-        // Set before a death, so that the body leaves no model behind.
-        public bool NetworkdestroyModelOnDeath { get; set; }
 
         // Nothing here is immune to pushes.
         public bool IsImmuneToPhysicsForces() => false;
 
         public float HealFraction(float fraction, ProcChainMask procChainMask) => Heal(fraction * fullHealth, procChainMask);
-
-        public void Suicide(GameObject killerOverride = null, GameObject inflictorOverride = null, DamageTypeCombo damageType = default)
-        {
-            TakeDamage(new DamageInfo { attacker = killerOverride, inflictor = inflictorOverride, damage = combinedHealth, damageType = damageType | DamageType.BypassArmor, position = transform.position });
-        }
-
-        // With HealthDecay stacks, all of the health runs out over as many seconds. That is no
-        // attack, so the hooks on TakeDamage do not see it.
-        private void FixedUpdate()
-        {
-            Inventory inventory = body.inventory;
-            int decay = alive && inventory ? inventory.GetItemCountEffective(RoR2Content.Items.HealthDecay) : 0;
-            if (decay > 0)
-            {
-                ApplyDamage(new DamageInfo { damage = fullHealth / decay * Time.fixedDeltaTime, position = transform.position, damageType = DamageType.BypassArmor });
-            }
-        }
 
         // Returns how much was healed; the dead and full health heal nothing.
         public float Heal(float amount, ProcChainMask procChainMask, bool nonRegen = true)
@@ -103,6 +97,30 @@ namespace RoR2
             if (body.characterMotor)
             {
                 body.characterMotor.ApplyForce(force, alwaysApply, disableAirControlUntilCollision);
+            }
+        }
+
+        // Kills at once, past every hook, credited to the killer.
+        public void Suicide(GameObject killerOverride = null, GameObject inflictorOverride = null, DamageTypeCombo damageType = default)
+        {
+            ApplyDamage(new DamageInfo { attacker = killerOverride, inflictor = inflictorOverride, damage = combinedHealth, procCoefficient = 0f, damageType = damageType });
+        }
+
+        // Each decay item stack takes a second off the time in which health decays to nothing.
+        private void FixedUpdate()
+        {
+            int decay = body.inventory ? body.inventory.GetItemCountEffective(RoR2Content.Items.HealthDecay) : 0;
+            if (decay > 0 && alive && !godMode)
+            {
+                float loss = fullHealth / decay * Time.fixedDeltaTime;
+                if (loss < health)
+                {
+                    health -= loss;
+                }
+                else
+                {
+                    ApplyDamage(new DamageInfo { damage = health, procCoefficient = 0f });
+                }
             }
         }
 
@@ -137,20 +155,17 @@ namespace RoR2
                 GlobalEventManager.ServerCharacterDeath(report);
                 if (body.master)
                 {
-                    body.master.OnBodyDeath();
+                    body.master.OnBodyDeath(report.attackerBody);
+                }
+                if (TryGetComponent(out CharacterDeathBehavior death))
+                {
+                    death.OnDeath();
                 }
                 if (body.IsDrone)
                 {
                     EntityStates.Drone.DeathState.Fall(body);
                 }
-                if (TryGetComponent(out CharacterDeathBehavior deathBehavior))
-                {
-                    deathBehavior.OnDeath();
-                }
-                else
-                {
-                    Destroy(gameObject);
-                }
+                Destroy(gameObject);
             }
         }
     }
@@ -349,17 +364,17 @@ namespace RoR2
         public readonly TeamIndex victimTeamIndex;
     }
 
-    // The game raises OnHitEnemy and OnHitAll after an attack hits; the on-hit effects of items
-    // are not rebuilt, so only the hooks act.
     public class GlobalEventManager
     {
+        public static GlobalEventManager instance { get; } = new GlobalEventManager();
+
+        // Raised after an attack hits; the on-hit effects of items are not rebuilt, so only the
+        // hooks act.
         public void OnHitEnemy(DamageInfo damageInfo, GameObject victim) => On.RoR2.GlobalEventManager.onHitEnemy.Chain<On.RoR2.GlobalEventManager.orig_OnHitEnemy>((self, info, hit) => { }, (hook, next) => (self, info, hit) => hook(next, self, info, hit))(this, damageInfo, victim);
 
         public void OnHitAll(DamageInfo damageInfo, GameObject hitObject)
         {
         }
-
-        public static GlobalEventManager instance { get; } = new GlobalEventManager();
 
         // A body has landed; the game's own landing rules are not rebuilt, so only hooks act.
         public void OnCharacterHitGroundServer(CharacterBody body, CharacterMotor.HitGroundInfo hitGroundInfo) => On.RoR2.GlobalEventManager.onCharacterHitGroundServer.Chain<On.RoR2.GlobalEventManager.orig_OnCharacterHitGroundServer>((self, b, info) => { }, (hook, next) => (self, b, info) => hook(next, self, b, info))(this, body, hitGroundInfo);
@@ -386,12 +401,6 @@ namespace RoR2
 
 namespace RoR2
 {
-    // What happens at a body's death: its object goes, at once.
-    public class CharacterDeathBehavior : MonoBehaviour
-    {
-        public void OnDeath() => On.RoR2.CharacterDeathBehavior.onDeath.Chain<On.RoR2.CharacterDeathBehavior.orig_OnDeath>(self => Destroy(self.gameObject), (hook, next) => self => hook(next, self))(this);
-    }
-
     public enum AttackerFiltering
     {
         Default,
@@ -469,60 +478,5 @@ namespace RoR2
         public void OverrideStun(float duration) => stunTimeLeft = Mathf.Max(stunTimeLeft, duration);
 
         private void FixedUpdate() => stunTimeLeft = Mathf.Max(0f, stunTimeLeft - Time.fixedDeltaTime);
-    }
-
-    public struct TeamMask
-    {
-        public uint mask;
-
-        public bool HasTeam(TeamIndex teamIndex) => teamIndex >= 0 && (mask & (1u << (int)teamIndex)) != 0;
-
-        // Every team but this one and the neutral one.
-        public static TeamMask GetEnemyTeams(TeamIndex teamIndex)
-        {
-            var result = new TeamMask();
-            for (TeamIndex team = TeamIndex.Player; team < TeamIndex.Count; team++)
-            {
-                if (team != teamIndex)
-                {
-                    result.mask |= 1u << (int)team;
-                }
-            }
-            return result;
-        }
-    }
-
-    // The hurt boxes of the living bodies within the radius of the origin.
-    public class SphereSearch
-    {
-        public Vector3 origin;
-        public float radius;
-        public LayerMask mask;
-        public QueryTriggerInteraction queryTriggerInteraction;
-
-        private List<HurtBox> candidates = new List<HurtBox>();
-
-        public SphereSearch RefreshCandidates()
-        {
-            candidates = CharacterBody.readOnlyInstancesList
-                .Where(body => body && body.mainHurtBox && (body.corePosition - origin).magnitude <= radius + body.radius)
-                .Select(body => body.mainHurtBox)
-                .ToList();
-            return this;
-        }
-
-        public SphereSearch FilterCandidatesByHurtBoxTeam(TeamMask teamMask)
-        {
-            candidates = candidates.Where(hurtBox => teamMask.HasTeam(hurtBox.healthComponent.body.teamComponent.teamIndex)).ToList();
-            return this;
-        }
-
-        public SphereSearch FilterCandidatesByDistinctHurtBoxEntities()
-        {
-            candidates = candidates.GroupBy(hurtBox => hurtBox.healthComponent).Select(group => group.First()).ToList();
-            return this;
-        }
-
-        public HurtBox[] GetHurtBoxes() => candidates.ToArray();
     }
 }

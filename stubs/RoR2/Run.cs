@@ -1,11 +1,10 @@
 // Stand-in for the game's run: the Run (with every expansion enabled and every item available)
 // and its Stage (each the one instance while it exists), the Simulacrum's run with its wave
-// credits, enemy items and safe ward, RoR2Application's update events and random generator, the teleporter whose holdout
-// zone charges while it is enabled and a living player stands in it (its start asks the combat
-// directors for a boss), and the Void Fields mission whose cells are such zones and whose monsters
-// share items. Small chests drop
-// from the run's tiers, the commoner the likelier. The artifacts on (none at a run's start), and
-// the out-of-map zone.
+// credits, enemy items and safe ward, the run's artifacts, RoR2Application's update events and
+// random generator, the teleporter whose holdout zone charges while it is enabled and a living
+// player stands in it (its start asks the combat directors for a boss), and the Void Fields
+// mission whose cells are such zones and whose monsters share items. Small chests drop from the
+// run's tiers, the commoner the likelier. The out-of-map zone.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -51,11 +50,9 @@ namespace RoR2
 
         public readonly WeightedSelection<List<PickupIndex>> smallChestDropTierSelector = new WeightedSelection<List<PickupIndex>>();
 
-        // A run starts with no artifact on.
         private void Awake()
         {
             instance = this;
-            RunArtifactManager.enabledArtifacts.Clear();
             availableItems.UnionWith(ItemCatalog.allItemDefs.Select(item => item.itemIndex));
             foreach ((ItemTier tier, float weight) in new[] { (ItemTier.Tier1, 0.8f), (ItemTier.Tier2, 0.2f), (ItemTier.Tier3, 0.01f) })
             {
@@ -65,23 +62,13 @@ namespace RoR2
 
         public bool IsExpansionEnabled(ExpansionDef expansionDef) => enabledExpansions.Contains(expansionDef);
 
+        public bool IsItemExpansionLocked(ItemIndex itemIndex)
+        {
+            ItemDef item = ItemCatalog.GetItemDef(itemIndex);
+            return item && item.requiredExpansion && !IsExpansionEnabled(item.requiredExpansion);
+        }
+
         private void FixedUpdate() => fixedTime += Time.fixedDeltaTime;
-    }
-
-    public static class RunArtifactManager
-    {
-        public static readonly List<ArtifactDef> enabledArtifacts = new List<ArtifactDef>();
-
-        public static IEnumerable<ArtifactDef> enabledArtifactsEnumerable => enabledArtifacts;
-    }
-
-    // The zone that brings a body that fell out of the map back onto it; one not eligible is left
-    // to fall.
-    public class MapZone : MonoBehaviour
-    {
-        public bool CharacterEligibleForTeleport(CharacterBody characterBody) => On.RoR2.MapZone.characterEligibleForTeleport.Chain<On.RoR2.MapZone.orig_CharacterEligibleForTeleport>(EligibleForTeleport, (hook, next) => (self, body) => hook(next, self, body))(this, characterBody);
-
-        private static bool EligibleForTeleport(MapZone self, CharacterBody characterBody) => characterBody;
     }
 
     // The Simulacrum's run: its enemies share an inventory, and its safe ward holds the zone the
@@ -109,6 +96,55 @@ namespace RoR2
     {
         public float totalWaveCredits;
         public float creditsPerSecond;
+        public bool isFinished;
+        public bool isTimerActive;
+        public float progress;
+        public CombatSquad combatSquad;
+
+        public bool HasFullProgress() => progress >= 1f;
+    }
+
+    public class CombatSquad : MonoBehaviour
+    {
+        public readonly List<CharacterMaster> readOnlyMembersList = new List<CharacterMaster>();
+
+        public void AddMember(CharacterMaster memberMaster) => readOnlyMembersList.Add(memberMaster);
+    }
+
+    // The artifacts of the run.
+    public class RunArtifactManager : MonoBehaviour
+    {
+        public static RunArtifactManager instance { get; private set; }
+
+        private readonly HashSet<ArtifactDef> enabledArtifacts = new HashSet<ArtifactDef>();
+
+        private void Awake() => instance = this;
+
+        public bool IsArtifactEnabled(ArtifactDef artifactDef) => enabledArtifacts.Contains(artifactDef);
+
+        // None while the run has no manager.
+        public static IEnumerable<ArtifactDef> enabledArtifactsEnumerable => instance ? instance.enabledArtifacts : Enumerable.Empty<ArtifactDef>();
+
+        public void SetArtifactEnabled(ArtifactDef artifactDef, bool newEnabled)
+        {
+            if (newEnabled)
+            {
+                enabledArtifacts.Add(artifactDef);
+            }
+            else
+            {
+                enabledArtifacts.Remove(artifactDef);
+            }
+        }
+    }
+
+    // The zone that brings a body that fell out of the map back onto it; one not eligible is left
+    // to fall.
+    public class MapZone : MonoBehaviour
+    {
+        public bool CharacterEligibleForTeleport(CharacterBody characterBody) => On.RoR2.MapZone.characterEligibleForTeleport.Chain<On.RoR2.MapZone.orig_CharacterEligibleForTeleport>(EligibleForTeleport, (hook, next) => (self, body) => hook(next, self, body))(this, characterBody);
+
+        private static bool EligibleForTeleport(MapZone self, CharacterBody characterBody) => characterBody;
     }
 
     public class Stage : MonoBehaviour

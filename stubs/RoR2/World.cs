@@ -9,10 +9,6 @@ namespace RoR2
     {
     }
 
-    public class DestroyOnTimer : MonoBehaviour
-    {
-    }
-
     // What a character uses interactables with.
     public class Interactor : MonoBehaviour
     {

@@ -1,4 +1,4 @@
-// Stand-in for Unity's physics: rays, lines and sphere casts against one flat floor at y = 0,
+// Stand-in for Unity's physics: rays, lines and swept spheres against one flat floor at y = 0,
 // overlap and ray tests against the floor and the sphere colliders of the scene, gravity, the
 // collider parts of an object, and renderers with their bounds.
 using System.Collections.Generic;
