@@ -7,6 +7,7 @@ using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
 using RoR2;
+using RoR2.Projectile;
 using UnityEngine;
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
@@ -29,6 +30,7 @@ namespace Example
             Chainloader.PluginInfos.Clear();
             GameContent.Load();
             Random.InitState(seed);
+            RoR2Application.rng = new Xoroshiro128Plus((ulong)seed);
             Paths.ConfigPath = configPath ?? Path.Combine(Directory.GetCurrentDirectory(), "config");
             new GameObject("RoR2Application").AddComponent<RoR2Application>();
             List<string> mods = with?.ToList() ?? new List<string>();
@@ -40,6 +42,7 @@ namespace Example
             Chainloader.Start(others.Append(typeof(RandomEvents.RandomEvents)));
             new GameObject("Run").AddComponent<Run>();
             new GameObject("Stage").AddComponent<Stage>();
+            new GameObject("ProjectileManager").AddComponent<ProjectileManager>();
             for (int i = 0; i < players; i++)
             {
                 GameObject bodyPrefab = BodyCatalog.FindBodyPrefab(GameContent.survivorBodies[i % GameContent.survivorBodies.Length]);
@@ -119,6 +122,8 @@ namespace Example
                     return user.equipmentSlot.ExecuteIfReady() ? $"{user.name} fired its equipment." : $"{user.name} has nothing to fire.";
                 case "teleporter":
                     return StartTeleporter();
+                case "fire":
+                    return Fire(Body(words[1]), words.Length > 2 ? int.Parse(words[2]) : 1);
                 case "status":
                     return Status();
                 default:
@@ -154,6 +159,45 @@ namespace Example
             return "The teleporter is charging.";
         }
 
+        // A monster attacks: its primary skill starts its attack state, one shot a fixed step.
+        // Returns the projectiles that spawned.
+        private string Fire(CharacterBody body, int shots)
+        {
+            Type attack = body.skillLocator.primary.skillFamily?.variants[0].skillDef.activationState.stateType ?? throw new ArgumentException($"{Plain(body.name)} has no attack.");
+            var before = new HashSet<ProjectileController>(Object.FindObjectsOfType<ProjectileController>());
+            for (int i = 0; i < shots; i++)
+            {
+                body.GetComponent<EntityStateMachine>().SetNextState(EntityStateCatalog.InstantiateState(attack));
+                Engine.Step();
+            }
+            IEnumerable<string> spawned = Object.FindObjectsOfType<ProjectileController>().Where(projectile => !before.Contains(projectile)).Select(Describe);
+            return $"{Plain(body.name)} attacked x{shots}; spawned: {Or(string.Join("; ", spawned))}.";
+        }
+
+        private static string Describe(ProjectileController projectile)
+        {
+            string text = FormattableString.Invariant($"{Plain(projectile.name)} of {(projectile.owner ? Plain(projectile.owner.name) : "nobody")}, damage {projectile.GetComponent<ProjectileDamage>().damage:0.#}");
+            if (projectile.TryGetComponent(out ProjectileSimple simple))
+            {
+                text += FormattableString.Invariant($", speed {simple.desiredForwardSpeed:0.#}");
+            }
+            if (projectile.TryGetComponent(out ProjectileFuse fuse))
+            {
+                text += FormattableString.Invariant($", fuse {fuse.fuse:0.#}");
+            }
+            if (projectile.TryGetComponent(out ProjectileImpactExplosion explosion))
+            {
+                text += FormattableString.Invariant($", explodes after {explosion.lifetime:0.#}");
+            }
+            if (projectile.TryGetComponent(out ProjectileDotZone zone))
+            {
+                text += FormattableString.Invariant($", lasts {zone.lifetime:0.#}");
+            }
+            return text;
+        }
+
+        private static string Plain(string name) => name.Replace("(Clone)", "");
+
         public string Status()
         {
             var lines = new List<string>();
@@ -168,6 +212,7 @@ namespace Example
                 lines.Add(FormattableString.Invariant($"{i + 1} {BodyCatalog.GetBodyName(body.bodyIndex)} {body.teamComponent.teamIndex} health {body.healthComponent.health:0}/{body.healthComponent.fullHealth:0} scale {body.currentScale:0.00} at {body.transform.position}") +
                           FormattableString.Invariant($" speed {body.moveSpeed:0.0} attack speed {body.attackSpeed:0.00}; items: {Or(items)}; buffs: {Or(buffs)}; equipment: {Or(equipment)}"));
             }
+            lines.AddRange(Object.FindObjectsOfType<ProjectileController>().Select(projectile => $"projectile {Describe(projectile)}"));
             if (TeleporterInteraction.instance)
             {
                 lines.Add(FormattableString.Invariant($"teleporter: {TeleporterInteraction.instance.holdoutZoneController.charge:0%} charged"));

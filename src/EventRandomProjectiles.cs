@@ -83,7 +83,7 @@ namespace RandomEvents {
                     if (!rateLimit.CanSpawn(projectile, MaxPerSecond)) {
                         return;
                     }
-                    MonsterProjectiles.Swap(ref fireProjectileInfo, projectile, notifyAttribute: false);
+                    MonsterProjectiles.Swap(ref fireProjectileInfo, projectile, keepSpeed: false);
                 } else if (MonsterProjectiles.IsSuitable(fireProjectileInfo.projectilePrefab)) {
                     seen.Add(fireProjectileInfo.projectilePrefab);
                 }

@@ -48,10 +48,17 @@ namespace RandomEvents.Tests
             Assert.True(game.Said($"Stopped {started.GetEventConfigName()}."));
         }
 
+        // Config sections that switch off every event but the named ones.
+        private static string OnlyEvents(params string[] names) => string.Concat(typeof(AbstractEvent).Assembly.GetTypes()
+            .Where(type => type.IsSubclassOf(typeof(AbstractEvent)) && !type.IsAbstract)
+            .Select(type => ((AbstractEvent)System.Activator.CreateInstance(type)).GetEventConfigName())
+            .Where(name => !names.Contains(name))
+            .Select(name => $"[{name}]\nSectionEnabled = false\n"));
+
         [Fact]
         public void OnlyEnabledEventsThatAreNotRunningArePicked()
         {
-            using Game game = Game.Started(config: "[Main]\nTime Between Events = 10\nEvent Duration = 15\n[TimeWarp]\nSectionEnabled = false\n");
+            using Game game = Game.Started(config: "[Main]\nTime Between Events = 10\nEvent Duration = 15\n" + OnlyEvents("Vampires"));
             game.Run("wait 10");
             Assert.True(game.Event("Vampires").IsActive());
             game.Run("wait 10");

@@ -160,6 +160,7 @@ namespace RoR2
     public class GenericSkill : MonoBehaviour
     {
         public float cooldownScale = 1f;
+        public Skills.SkillFamily skillFamily;
     }
 
     public class HurtBox : MonoBehaviour

@@ -44,6 +44,9 @@ namespace RoR2
 
         public static ReadOnlyCollection<TeamComponent> GetTeamMembers(TeamIndex teamIndex) => teamIndex >= 0 && teamIndex < TeamIndex.Count ? members[(int)teamIndex].AsReadOnly() : noMembers;
 
+        // The team of an object's TeamComponent; an object without one is on no team.
+        public static TeamIndex GetObjectTeam(GameObject gameObject) => gameObject && gameObject.TryGetComponent(out TeamComponent component) ? component.teamIndex : TeamIndex.None;
+
         private void OnEnable() => Join();
 
         private void OnDisable() => Leave();

@@ -1,8 +1,11 @@
 // Stand-in for the game's effects and the odds and ends around them. Effects are a renderer's
 // job, so SpawnEffect shows nothing here; InstanceTracker lists the live components of a kind.
+// Projectiles: ProjectileManager spawns a fired prefab with the attack's damage and any speed or
+// fuse given; a projectile flies at its speed and is gone when its timers run out.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.Networking;
 
 namespace RoR2
 {
@@ -26,6 +29,18 @@ namespace RoR2
     public static class Util
     {
         public static Quaternion QuaternionSafeLookRotation(Vector3 forward) => forward == Vector3.zero ? Quaternion.identity : Quaternion.LookRotation(forward);
+    }
+
+    // Pushes its rigidbody as it starts; nothing here moves a rigidbody.
+    public class ApplyForceOnStart : MonoBehaviour
+    {
+    }
+
+    public class DestroyOnTimer : MonoBehaviour
+    {
+        public float duration;
+
+        private void Start() => Destroy(gameObject, duration);
     }
 
     public static class InstanceTracker
@@ -53,5 +68,136 @@ namespace RoR2.Projectile
 {
     public class ProjectileController : MonoBehaviour
     {
+        public GameObject owner;
+    }
+
+    // The hit a projectile deals: the attack's, set as it is fired.
+    public class ProjectileDamage : MonoBehaviour
+    {
+        public float damage;
+        public float force;
+        public bool crit;
+        public DamageColorIndex damageColorIndex;
+        public DamageTypeCombo damageType;
+    }
+
+    // Flies forward at its speed, and is gone after its lifetime.
+    public class ProjectileSimple : MonoBehaviour
+    {
+        public float desiredForwardSpeed;
+        public float lifetime = 5f;
+
+        private void Start() => Destroy(gameObject, lifetime);
+
+        private void FixedUpdate() => transform.position += transform.forward * (desiredForwardSpeed * Time.fixedDeltaTime);
+    }
+
+    // Marks a projectile that turns toward its target; there is no flight path to bend here.
+    public class ProjectileSteerTowardTarget : MonoBehaviour
+    {
+    }
+
+    // Explodes, and is gone, at the end of its lifetime.
+    public class ProjectileImpactExplosion : MonoBehaviour
+    {
+        public float lifetime;
+
+        private void Start() => Destroy(gameObject, lifetime);
+    }
+
+    // A zone that lasts its lifetime.
+    public class ProjectileDotZone : MonoBehaviour
+    {
+        public float lifetime;
+
+        private void Start() => Destroy(gameObject, lifetime);
+    }
+
+    // Goes off, and is gone, when its fuse has burnt.
+    public class ProjectileFuse : MonoBehaviour
+    {
+        public float fuse;
+
+        private void Start() => Destroy(gameObject, fuse);
+    }
+
+    // What a projectile is fired with. Setting a speed or a fuse turns its override on, and -1
+    // turns it off again.
+    public struct FireProjectileInfo
+    {
+        public GameObject projectilePrefab;
+        public Vector3 position;
+        public Quaternion rotation;
+        public GameObject owner;
+        public float damage;
+        public float force;
+        public bool crit;
+        public DamageColorIndex damageColorIndex;
+        public DamageTypeCombo? damageTypeOverride;
+        public bool useSpeedOverride;
+        public bool useFuseOverride;
+        private float speed;
+        private float fuse;
+
+        public float speedOverride
+        {
+            get => speed;
+            set
+            {
+                speed = value;
+                useSpeedOverride = value != -1f;
+            }
+        }
+
+        public float fuseOverride
+        {
+            get => fuse;
+            set
+            {
+                fuse = value;
+                useFuseOverride = value != -1f;
+            }
+        }
+    }
+
+    // Spawns fired projectiles. The example is the server, so each shot is fired there.
+    public class ProjectileManager : MonoBehaviour
+    {
+        public static ProjectileManager instance { get; private set; }
+
+        private void Awake() => instance = this;
+
+        public void FireProjectile(FireProjectileInfo fireProjectileInfo) => FireProjectileServer(fireProjectileInfo, null, 0, 0.0);
+
+        private void FireProjectileServer(FireProjectileInfo fireProjectileInfo, NetworkConnection clientAuthorityOwner, ushort predictionId, double fastForwardTime) =>
+            On.RoR2.Projectile.ProjectileManager.fireProjectileServer.Chain<On.RoR2.Projectile.ProjectileManager.orig_FireProjectileServer>(Spawn, (hook, next) => (self, info, owner, id, time) => hook(next, self, info, owner, id, time))(this, fireProjectileInfo, clientAuthorityOwner, predictionId, fastForwardTime);
+
+        // A copy of the prefab where it was fired, owned by the shooter, with the attack's damage
+        // and the speed or fuse the caller set.
+        private static void Spawn(ProjectileManager self, FireProjectileInfo info, NetworkConnection clientAuthorityOwner, ushort predictionId, double fastForwardTime)
+        {
+            GameObject projectile = Instantiate(info.projectilePrefab, info.position, info.rotation);
+            projectile.GetComponent<ProjectileController>().owner = info.owner;
+            if (projectile.TryGetComponent(out ProjectileDamage damage))
+            {
+                damage.damage = info.damage;
+                damage.force = info.force;
+                damage.crit = info.crit;
+                damage.damageColorIndex = info.damageColorIndex;
+                damage.damageType = info.damageTypeOverride ?? damage.damageType;
+            }
+            if (info.useSpeedOverride && projectile.TryGetComponent(out ProjectileSimple simple))
+            {
+                simple.desiredForwardSpeed = info.speedOverride;
+            }
+            if (info.useFuseOverride && projectile.TryGetComponent(out ProjectileFuse fuse))
+            {
+                fuse.fuse = info.fuseOverride;
+            }
+            if (info.useFuseOverride && projectile.TryGetComponent(out ProjectileImpactExplosion explosion))
+            {
+                explosion.lifetime = info.fuseOverride;
+            }
+        }
     }
 }

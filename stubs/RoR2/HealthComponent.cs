@@ -1,7 +1,9 @@
 // Stand-in for the game's health and damage: HealthComponent takes damage (barrier, then shield,
 // then health), heals, and kills its body at zero; GlobalEventManager tells the listeners of each
-// hit and each death.
+// hit and each death; a BulletAttack hits the nearest enemy along each bullet's line.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace RoR2
@@ -84,6 +86,71 @@ namespace RoR2
         public float procCoefficient = 1f;
         public ProcChainMask procChainMask;
         public bool rejected;
+    }
+
+    [Flags]
+    public enum DamageType
+    {
+        Generic = 0,
+        VoidDeath = 1 << 0
+    }
+
+    public struct DamageTypeCombo
+    {
+        public DamageType damageType;
+    }
+
+    // The colour a hit's number is shown in.
+    public enum DamageColorIndex
+    {
+        Default
+    }
+
+    // A hitscan attack of one or more bullets.
+    public class BulletAttack
+    {
+        private const float MaxDistance = 200f;
+        private const float Radius = 1f;
+
+        public GameObject owner;
+        public Vector3 origin;
+        public Vector3 aimVector;
+        public float damage;
+        public float force;
+        public bool isCrit;
+        public DamageColorIndex damageColorIndex;
+        public DamageTypeCombo damageType;
+        public uint bulletCount = 1;
+
+        public class FireArgs
+        {
+            public List<RaycastHit> precollectedRaycasts;
+        }
+
+        public void Fire() => Fire(new FireArgs());
+
+        private void Fire(FireArgs args) => On.RoR2.BulletAttack.fire_FireArgs.Chain<On.RoR2.BulletAttack.orig_Fire_FireArgs>(FireBullets, (hook, next) => (self, a) => hook(next, self, a))(this, args);
+
+        // Each bullet hits the nearest living body of another team within a metre of its line.
+        private static void FireBullets(BulletAttack self, FireArgs args)
+        {
+            Vector3 direction = self.aimVector.normalized;
+            TeamIndex team = TeamComponent.GetObjectTeam(self.owner);
+            for (uint i = 0; i < self.bulletCount; i++)
+            {
+                CharacterBody target = CharacterBody.readOnlyInstancesList
+                    .Where(body => body && body.healthComponent.alive && body.teamComponent.teamIndex != team)
+                    .Select(body => (body, along: Vector3.Dot(body.corePosition - self.origin, direction)))
+                    .Where(hit => hit.along >= 0f && hit.along <= MaxDistance && Vector3.Distance(self.origin + direction * hit.along, hit.body.corePosition) <= Radius)
+                    .OrderBy(hit => hit.along)
+                    .Select(hit => hit.body)
+                    .FirstOrDefault();
+                if (target)
+                {
+                    target.healthComponent.TakeDamage(new DamageInfo { attacker = self.owner, damage = self.damage, crit = self.isCrit, position = target.corePosition, force = direction * self.force });
+                }
+            }
+        }
     }
 
     public class DamageReport

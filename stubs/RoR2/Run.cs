@@ -1,8 +1,9 @@
 // Stand-in for the game's run: the Run and its Stage (each the one instance while it exists),
-// RoR2Application's update events, and the teleporter whose holdout zone charges while a living
-// player stands in it.
+// RoR2Application's update events and random generator, the teleporter whose holdout zone charges
+// while a living player stands in it, and the expansions that content may require.
 using System;
 using System.Linq;
+using RoR2.ExpansionManagement;
 using UnityEngine;
 
 namespace RoR2
@@ -11,6 +12,9 @@ namespace RoR2
     {
         public static event Action onFixedUpdate;
         public static event Action onUpdate;
+
+        // The generator the game draws its random choices from; the host seeds it.
+        public static Xoroshiro128Plus rng = new Xoroshiro128Plus(0UL);
 
         private void FixedUpdate() => onFixedUpdate?.Invoke();
 
@@ -26,6 +30,26 @@ namespace RoR2
         private void Awake() => instance = this;
 
         private void FixedUpdate() => fixedTime += Time.fixedDeltaTime;
+
+        // The example's run has every expansion on.
+        public bool IsExpansionEnabled(ExpansionDef expansionDef) => true;
+    }
+
+    // A seeded random number generator.
+    public class Xoroshiro128Plus
+    {
+        private readonly System.Random generator;
+
+        public Xoroshiro128Plus(ulong seed)
+        {
+            generator = new System.Random((int)seed ^ (int)(seed >> 32));
+        }
+
+        // In [0, 1).
+        public float nextNormalizedFloat => (float)generator.NextDouble();
+
+        // The range includes min and leaves out max.
+        public int RangeInt(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : generator.Next(minInclusive, maxExclusive);
     }
 
     public class Stage : MonoBehaviour
@@ -69,5 +93,18 @@ namespace RoR2
                 charge = Mathf.Min(1f, charge + Time.fixedDeltaTime / chargeDuration);
             }
         }
+    }
+}
+
+namespace RoR2.ExpansionManagement
+{
+    public class ExpansionDef : ScriptableObject
+    {
+    }
+
+    // Content that only comes with the expansion it names.
+    public class ExpansionRequirementComponent : MonoBehaviour
+    {
+        public ExpansionDef requiredExpansion;
     }
 }

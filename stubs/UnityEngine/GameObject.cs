@@ -87,5 +87,8 @@ namespace UnityEngine
         public T GetComponentInChildren<T>() => GetComponentsInChildren<T>().FirstOrDefault();
 
         public T[] GetComponentsInChildren<T>() => transform.SelfAndDescendants().SelectMany(t => t.gameObject.GetComponents<T>()).ToArray();
+
+        // Every object is active here, so inactive children are never left out.
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>();
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for Unity's Addressables: every key loads at once, as a blank placeholder asset made
 // from the path (a prefab named after the file, or an empty asset of the asked type), and the same
-// key always gives the same asset.
+// key always gives the same asset; an AssetReference holds such a key.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -24,6 +24,19 @@ namespace UnityEngine.AddressableAssets
             return new AsyncOperationHandle<T>((T)asset);
         }
     }
+
+    // A key to an asset that is loaded when asked for.
+    public class AssetReference
+    {
+        public AssetReference(string guid)
+        {
+            RuntimeKey = guid;
+        }
+
+        public object RuntimeKey { get; }
+
+        public bool RuntimeKeyIsValid() => !string.IsNullOrEmpty(RuntimeKey as string);
+    }
 }
 
 namespace UnityEngine.ResourceManagement.AsyncOperations
@@ -36,6 +49,8 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         }
 
         public T Result { get; }
+
+        public bool IsDone => true;
 
         public T WaitForCompletion() => Result;
     }

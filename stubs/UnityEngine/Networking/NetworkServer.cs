@@ -6,4 +6,9 @@ namespace UnityEngine.Networking
     {
         public static bool active = true;
     }
+
+    // A client's link to the server. Every client is hosted here, so none is ever needed.
+    public class NetworkConnection
+    {
+    }
 }
