@@ -242,8 +242,8 @@ namespace RoR2
             AddProjectile("ClayBossTar").AddComponent<ProjectileDotZone>().lifetime = 6f;
         }
 
-        // Each is a state type of its own, EntityStates.<monster>.Fire<projectile>, as the game's
-        // states are each written.
+        // Each monster in projectileAttacks gets an attack state type of its own,
+        // EntityStates.<monster>.Fire<projectile>, so that its skill shows its own projectile.
         private static void MakeProjectileAttacks()
         {
             ModuleBuilder module = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("MonsterAttacks"), AssemblyBuilderAccess.Run).DefineDynamicModule("MonsterAttacks");
@@ -257,7 +257,7 @@ namespace RoR2
         }
 
         // The projectile a made attack state fires, or null for a state written by hand.
-        public static GameObject ProjectileFiredBy(Type state) => projectilesByState.TryGetValue(state, out string name) ? Projectile(name) : null;
+        internal static GameObject ProjectileFiredBy(Type state) => projectilesByState.TryGetValue(state, out string name) ? Projectile(name) : null;
 
         // Every projectile has a controller and deals damage, and is listed in ProjectileCatalog.
         private static GameObject AddProjectile(string name)
@@ -269,7 +269,7 @@ namespace RoR2
             return prefab;
         }
 
-        public static string ProjectilePath(string name) => $"StandIn/Projectiles/{name}.prefab";
+        internal static string ProjectilePath(string name) => $"StandIn/Projectiles/{name}.prefab";
 
         public static GameObject Projectile(string name) => Addressables.LoadAssetAsync<GameObject>(ProjectilePath(name)).WaitForCompletion();
 

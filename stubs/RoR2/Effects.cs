@@ -36,6 +36,7 @@ namespace RoR2
     {
     }
 
+    // Is gone after its duration.
     public class DestroyOnTimer : MonoBehaviour
     {
         public float duration;
@@ -75,9 +76,6 @@ namespace RoR2.Projectile
     public class ProjectileDamage : MonoBehaviour
     {
         public float damage;
-        public float force;
-        public bool crit;
-        public DamageColorIndex damageColorIndex;
         public DamageTypeCombo damageType;
     }
 
@@ -181,9 +179,6 @@ namespace RoR2.Projectile
             if (projectile.TryGetComponent(out ProjectileDamage damage))
             {
                 damage.damage = info.damage;
-                damage.force = info.force;
-                damage.crit = info.crit;
-                damage.damageColorIndex = info.damageColorIndex;
                 damage.damageType = info.damageTypeOverride ?? damage.damageType;
             }
             if (info.useSpeedOverride && projectile.TryGetComponent(out ProjectileSimple simple))

@@ -34,7 +34,6 @@ namespace RoR2
 {
     public enum EntityStateIndex
     {
-        Invalid = -1
     }
 
     public static class EntityStateCatalog

@@ -103,7 +103,6 @@ namespace RoR2
     // The colour a hit's number is shown in.
     public enum DamageColorIndex
     {
-        Default
     }
 
     // A hitscan attack of one or more bullets.
