@@ -30,7 +30,6 @@ namespace Example
             Chainloader.PluginInfos.Clear();
             GameContent.Load();
             Random.InitState(seed);
-            RoR2Application.rng = new Xoroshiro128Plus((ulong)seed);
             Paths.ConfigPath = configPath ?? Path.Combine(Directory.GetCurrentDirectory(), "config");
             new GameObject("RoR2Application").AddComponent<RoR2Application>();
             List<string> mods = with?.ToList() ?? new List<string>();
@@ -41,13 +40,21 @@ namespace Example
             }
             Chainloader.Start(others.Append(typeof(RandomEvents.RandomEvents)));
             new GameObject("Run").AddComponent<Run>();
-            new GameObject("Stage").AddComponent<Stage>();
+            var stage = new GameObject("Stage");
+            stage.AddComponent<Stage>();
+            stage.AddComponent<ClassicStageInfo>();
+            stage.AddComponent<CombatDirector>();
             new GameObject("ProjectileManager").AddComponent<ProjectileManager>();
             for (int i = 0; i < players; i++)
             {
                 GameObject bodyPrefab = BodyCatalog.FindBodyPrefab(GameContent.survivorBodies[i % GameContent.survivorBodies.Length]);
-                Spawn(GameContent.MasterPrefab(bodyPrefab, true), TeamIndex.Player, new Vector3(2f * i, 0f, 0f));
+                CharacterBody player = Spawn(GameContent.MasterPrefab(bodyPrefab, true), TeamIndex.Player, new Vector3(2f * i, 0f, 0f));
+                player.master.playerCharacterMasterController.networkUser.userName = $"Player {i + 1}";
             }
+            // The stage's teleporter waits, idle, until a player starts it.
+            var teleporter = new GameObject("Teleporter");
+            teleporter.AddComponent<HoldoutZoneController>().enabled = false;
+            teleporter.AddComponent<TeleporterInteraction>();
             Engine.Step();
         }
 
@@ -117,9 +124,14 @@ namespace Example
                 case "move":
                     Body(words[1]).transform.position = new Vector3(Number(words[2]), Number(words[3]), Number(words[4]));
                     return "";
+                case "give":
+                    return Give(Body(words[1]), words[2], words.Length > 3 ? int.Parse(words[3]) : 1);
                 case "use":
                     CharacterBody user = Body(words[1]);
                     return user.equipmentSlot.ExecuteIfReady() ? $"{user.name} fired its equipment." : $"{user.name} has nothing to fire.";
+                case "director":
+                    Object.FindObjectsOfType<CombatDirector>().Single().spawnsMonsters = true;
+                    return "The combat director spends its credits on the monster pool.";
                 case "teleporter":
                     return StartTeleporter();
                 case "fire":
@@ -145,17 +157,28 @@ namespace Example
             return bodies.FirstOrDefault(body => BodyCatalog.GetBodyName(body.bodyIndex) == word) ?? throw new ArgumentException($"There is no {word}.");
         }
 
-        // A player starts the teleporter where the first player stands.
+        // A player picks up items: they become its own.
+        private static string Give(CharacterBody body, string itemName, int count)
+        {
+            ItemIndex item = ItemCatalog.FindItemIndex(itemName);
+            if (item == ItemIndex.None || !body.inventory)
+            {
+                throw new ArgumentException(item == ItemIndex.None ? $"No item is named {itemName}." : $"{body.name} has no inventory.");
+            }
+            body.inventory.GiveItemPermanent(item, count);
+            return $"{body.name} picked up {count} {itemName}.";
+        }
+
+        // A player starts the teleporter, which stands where the first player stands.
         private string StartTeleporter()
         {
-            if (TeleporterInteraction.instance)
+            TeleporterInteraction teleporter = TeleporterInteraction.instance;
+            if (teleporter.holdoutZoneController.enabled)
             {
                 return "The teleporter is already started.";
             }
-            var teleporter = new GameObject("Teleporter");
             teleporter.transform.position = FirstPlayerPosition;
-            teleporter.AddComponent<HoldoutZoneController>();
-            teleporter.AddComponent<TeleporterInteraction>();
+            teleporter.holdoutZoneController.enabled = true;
             return "The teleporter is charging.";
         }
 
@@ -209,15 +232,44 @@ namespace Example
                 string items = inventory ? string.Join(", ", inventory.itemAcquisitionOrder.Select(item => $"{ItemCatalog.GetItemDef(item).name} x{inventory.GetItemCountEffective(item)}")) : "";
                 string buffs = string.Join(", ", Enumerable.Range(0, body.activeBuffsListCount).Select(j => body.activeBuffsList[j]).Select(buff => $"{BuffCatalog.GetBuffDef(buff).name} x{body.GetBuffCount(buff)}"));
                 string equipment = inventory ? EquipmentCatalog.GetEquipmentDef(inventory.currentEquipmentIndex)?.name : null;
-                lines.Add(FormattableString.Invariant($"{i + 1} {BodyCatalog.GetBodyName(body.bodyIndex)} {body.teamComponent.teamIndex} health {body.healthComponent.health:0}/{body.healthComponent.fullHealth:0} scale {body.currentScale:0.00} at {body.transform.position}") +
-                          FormattableString.Invariant($" speed {body.moveSpeed:0.0} attack speed {body.attackSpeed:0.00}; items: {Or(items)}; buffs: {Or(buffs)}; equipment: {Or(equipment)}"));
+                string player = body.isPlayerControlled ? $" ({body.master.playerCharacterMasterController.GetDisplayName()})" : "";
+                lines.Add(FormattableString.Invariant($"{i + 1} {BodyCatalog.GetBodyName(body.bodyIndex)}{player} {body.teamComponent.teamIndex} health {body.healthComponent.health:0}/{body.healthComponent.fullHealth:0} scale {body.currentScale:0.00} at {body.transform.position}") +
+                          FormattableString.Invariant($" speed {body.moveSpeed:0.0} attack speed {body.attackSpeed:0.00}; items: {Or(items)}; buffs: {Or(buffs)}; equipment: {Or(equipment)}") + Parts(body));
             }
-            lines.AddRange(Object.FindObjectsOfType<ProjectileController>().Select(projectile => $"projectile {Describe(projectile)}"));
+            foreach (CombatDirector director in Object.FindObjectsOfType<CombatDirector>())
+            {
+                lines.Add(FormattableString.Invariant($"combat director: {director.monsterCredit:0} credits"));
+            }
+            lines.Add("monster pool: " + string.Join(", ", Enumerable.Range(0, ClassicStageInfo.instance.monsterSelection.Count).Select(i => ClassicStageInfo.instance.monsterSelection.GetChoice(i).value.spawnCard.name)));
+            List<ProjectileController> projectiles = InstanceTracker.GetInstancesList<ProjectileController>();
+            if (projectiles.Count > 0)
+            {
+                lines.Add("projectiles: " + string.Join(", ", projectiles.GroupBy(projectile => projectile.name).Select(group => $"{group.Key} x{group.Count()}")));
+            }
+            List<GenericPickupController> pickups = InstanceTracker.GetInstancesList<GenericPickupController>();
+            if (pickups.Count > 0)
+            {
+                lines.Add("pickups: " + string.Join(", ", pickups.Select(pickup => FormattableString.Invariant($"{ItemCatalog.GetItemDef(PickupCatalog.GetPickupDef(pickup.pickup.pickupIndex).itemIndex).name} at {pickup.transform.position}"))));
+            }
             if (TeleporterInteraction.instance)
             {
-                lines.Add(FormattableString.Invariant($"teleporter: {TeleporterInteraction.instance.holdoutZoneController.charge:0%} charged"));
+                lines.Add(TeleporterInteraction.instance.holdoutZoneController.enabled ? FormattableString.Invariant($"teleporter: {TeleporterInteraction.instance.holdoutZoneController.charge:0%} charged") : "teleporter: idle");
             }
             return string.Join(Environment.NewLine, lines);
+        }
+
+        // Shield, armor, motion and attachments, where a body has them.
+        private static string Parts(CharacterBody body)
+        {
+            string parts = FormattableString.Invariant($"; damage {body.damage:0.0}");
+            parts += body.healthComponent.fullShield > 0f ? FormattableString.Invariant($"; shield {body.healthComponent.shield:0}/{body.healthComponent.fullShield:0}") : "";
+            parts += body.armor != 0f ? FormattableString.Invariant($"; armor {body.armor:0}") : "";
+            if (body.characterMotor)
+            {
+                parts += FormattableString.Invariant($"; gravity {body.characterMotor.gravityScale:0.00}{(body.characterMotor.isFlying ? ", flying" : "")}");
+            }
+            string attached = string.Join(", ", body.GetComponentsInChildren<NetworkedBodyAttachment>().Select(attachment => attachment.name.Replace("(Clone)", "")));
+            return parts + (attached.Length > 0 ? $"; attached: {attached}" : "");
         }
 
         private static string Or(string text) => string.IsNullOrEmpty(text) ? "none" : text;

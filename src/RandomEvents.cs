@@ -50,7 +50,11 @@ namespace RandomEvents
                 m_events.Add(ev);
             }
             EventStatusLog.Hook();
+            EventLoot.Hook();
+            MonsterPool.Hook();
             Slowdown.Hook();
+            HereticTransformation.Hook();
+            ItemHandIn.Hook();
             DebugToolkitAutoComplete.Register(m_events);
             if (ModCompatibilityInLobbyConfig.enabled)
             {

@@ -24,8 +24,9 @@ namespace RandomEvents.Tests
 
         public Game Start(int players = 2, string config = null, params string[] with)
         {
-            // The plug-in looks for InLobbyConfig once a process; each test is a start of its own.
+            // The plug-in looks for InLobbyConfig and ShareSuite once a process; each test is a start of its own.
             typeof(ModCompatibilityInLobbyConfig).GetField("_enabled", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            typeof(ModCompatibilityShareSuite).GetField("_enabled", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             if (config != null)
             {
                 Directory.CreateDirectory(ConfigFolder);

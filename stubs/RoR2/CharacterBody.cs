@@ -1,9 +1,12 @@
 // Stand-in for the game's CharacterBody: a character's stats, recalculated from its base values
-// when marked dirty (through the RecalculateStats hook), its buff counts, and the parts it is made
-// of. Start announces it through onBodyStartGlobal.
+// when marked dirty (through the RecalculateStats hook), its buff counts and timed buffs, and the
+// parts it is made of (its motor among them). Start announces it through onBodyStartGlobal. The
+// motor moves the body on a flat floor at y = 0: it falls, lands (telling GlobalEventManager), and
+// jumps when its InputBankTest asks, once more in the air for each Feather.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using UnityEngine;
 
 namespace RoR2
@@ -18,7 +21,22 @@ namespace RoR2
 
         public static event Action<CharacterBody> onBodyStartGlobal;
 
+        [Flags]
+        public enum BodyFlags
+        {
+            None = 0,
+            IgnoreFallDamage = 1,
+            Mechanical = 2
+        }
+
+        // Prefabs that many bodies' effects share; blank placeholders here.
+        public static class CommonAssets
+        {
+            public static GameObject knockbackFinEffect;
+        }
+
         public BodyIndex bodyIndex = BodyIndex.None;
+        public string baseNameToken = "";
         public float baseMaxHealth = 100f;
         public float levelMaxHealth = 30f;
         public float baseDamage = 12f;
@@ -26,15 +44,20 @@ namespace RoR2
         public float baseMoveSpeed = 7f;
         public float baseAttackSpeed = 1f;
         public float baseArmor;
+        public float critChance;
         public HurtBox mainHurtBox;
+        public HullClassification hullClassification;
+        public BodyFlags bodyFlags;
 
         private int[] buffs = new int[0];
         public BuffIndex[] activeBuffsList = new BuffIndex[0];
         public int activeBuffsListCount;
         private bool statsDirty;
+        private readonly List<(BuffDef buff, float endTime)> timedBuffs = new List<(BuffDef, float)>();
 
         public float level { get; set; } = 1f;
         public float maxHealth { get; set; }
+        public float maxShield { get; set; }
         public float damage { get; set; }
         public float moveSpeed { get; set; }
         public float attackSpeed { get; set; }
@@ -48,7 +71,14 @@ namespace RoR2
         public TeamComponent teamComponent { get; private set; }
         public SkillLocator skillLocator { get; private set; }
         public EquipmentSlot equipmentSlot { get; private set; }
+        public CharacterMotor characterMotor { get; private set; }
         public Vector3 corePosition => transform.position + Vector3.up;
+        public Vector3 footPosition => transform.position;
+
+        // A body stands two metres tall and one wide at scale 1, and grows with its scale.
+        public float radius => 0.5f * currentScale;
+        public float height => 2f * currentScale;
+        public float bestFitRadius => Mathf.Max(radius, height / 2f);
 
         private void Awake()
         {
@@ -56,6 +86,7 @@ namespace RoR2
             teamComponent = GetComponent<TeamComponent>();
             skillLocator = GetComponent<SkillLocator>();
             equipmentSlot = GetComponent<EquipmentSlot>();
+            characterMotor = GetComponent<CharacterMotor>();
             buffs = new int[BuffCatalog.buffCount];
         }
 
@@ -72,6 +103,11 @@ namespace RoR2
 
         private void FixedUpdate()
         {
+            foreach ((BuffDef buff, float endTime) in timedBuffs.Where(timed => timed.endTime <= Time.fixedTime).ToList())
+            {
+                timedBuffs.Remove((buff, endTime));
+                RemoveBuff(buff);
+            }
             if (statsDirty)
             {
                 RecalculateStats();
@@ -82,7 +118,10 @@ namespace RoR2
 
         public void RecalculateStats() => On.RoR2.CharacterBody.recalculateStats.Chain<On.RoR2.CharacterBody.orig_RecalculateStats>(RecalculateStatsFromBase, (hook, next) => self => hook(next, self))(this);
 
-        // Health follows a change of the maximum, so a body keeps the damage it has taken.
+        // Each BoostHp adds a tenth of the base health and CutHp divides it by one more than its
+        // count; the shield buff adds as much shield as the body has health. A higher maximum
+        // health adds its gain to a living body's health; health and shield stay as they are
+        // otherwise, unless the new maximum is lower.
         private static void RecalculateStatsFromBase(CharacterBody self)
         {
             self.statsDirty = false;
@@ -95,6 +134,9 @@ namespace RoR2
             Inventory inventory = self.inventory;
             if (inventory)
             {
+                self.maxHealth *= (1f + inventory.GetItemCountEffective(RoR2Content.Items.BoostHp) / 10f) / (1f + inventory.GetItemCountEffective(RoR2Content.Items.CutHp));
+                // Each curse stack divides by one hundredth more.
+                self.maxHealth /= 1f + self.GetBuffCount(RoR2Content.Buffs.PermanentCurse) / 100f;
                 int scaleStacks = inventory.GetItemCountEffective(DLC4Content.Items.BoostCharacterScale) - inventory.GetItemCountEffective(DLC4Content.Items.ReduceCharacterScale);
                 self.currentScale = Mathf.Max(0f, 1f + scaleStacks / 100f);
             }
@@ -105,11 +147,16 @@ namespace RoR2
                     skill.cooldownScale = 1f;
                 }
             }
-            if (oldMaxHealth > 0f && self.healthComponent.alive)
+            self.maxShield = self.HasBuff(RoR2Content.Buffs.EngiShield) ? self.maxHealth : 0f;
+            if (oldMaxHealth > 0f && self.maxHealth > oldMaxHealth && self.healthComponent.alive)
             {
-                self.healthComponent.health = Mathf.Clamp(self.healthComponent.health + self.maxHealth - oldMaxHealth, 1f, self.maxHealth);
+                self.healthComponent.health += self.maxHealth - oldMaxHealth;
             }
+            self.healthComponent.health = Mathf.Min(self.healthComponent.health, self.maxHealth);
+            self.healthComponent.shield = Mathf.Min(self.healthComponent.shield, self.maxShield);
         }
+
+        public bool RollCrit() => UnityEngine.Random.Range(0f, 100f) < critChance;
 
         public int GetBuffCount(BuffDef buffDef) => GetBuffCount(buffDef.buffIndex);
 
@@ -119,7 +166,18 @@ namespace RoR2
 
         public void AddBuff(BuffDef buffDef) => SetBuffCount(buffDef.buffIndex, GetBuffCount(buffDef.buffIndex) + 1);
 
+        // The buff is taken off again once the duration has passed.
+        public void AddTimedBuff(BuffDef buffDef, float duration)
+        {
+            AddBuff(buffDef);
+            timedBuffs.Add((buffDef, Time.fixedTime + duration));
+        }
+
         public void RemoveBuff(BuffDef buffDef) => SetBuffCount(buffDef.buffIndex, Math.Max(0, GetBuffCount(buffDef.buffIndex) - 1));
+
+        public void AddUnmanagedBuff(BuffDef buffDef, int count) => SetBuffCount(buffDef.buffIndex, GetBuffCount(buffDef.buffIndex) + count);
+
+        public void RemoveUnmanagedBuff(BuffDef buffDef, int count) => SetBuffCount(buffDef.buffIndex, Math.Max(0, GetBuffCount(buffDef.buffIndex) - count));
 
         // activeBuffsList holds the buffs with a count above zero, in index order.
         public void SetBuffCount(BuffIndex buffIndex, int count)
@@ -141,6 +199,85 @@ namespace RoR2
             }
             MarkAllStatsDirty();
         }
+    }
+
+    public enum HullClassification
+    {
+        Human,
+        Golem,
+        BeetleQueen
+    }
+
+    // Moves a body on the ground or, for a flyer, in the air; gravityScale scales its gravity.
+    public class CharacterMotor : MonoBehaviour
+    {
+        public const float gravity = 20f;
+        private const float JumpSpeed = 12f;
+
+        public struct HitGroundInfo
+        {
+            public Vector3 velocity;
+            public Vector3 position;
+        }
+
+        public bool isFlying;
+        public float gravityScale = 1f;
+        public Vector3 velocity;
+        private int jumpCount;
+        private CharacterBody body;
+        private InputBankTest inputBank;
+
+        // The example is the server and hosts every client, so it moves every body.
+        public bool hasEffectiveAuthority => true;
+
+        public bool isGrounded => transform.position.y <= 0f && velocity.y <= 0f;
+
+        private void Awake()
+        {
+            body = GetComponent<CharacterBody>();
+            inputBank = GetComponent<InputBankTest>();
+        }
+
+        // A flyer stays at its height.
+        private void FixedUpdate()
+        {
+            if (inputBank && inputBank.jump.down)
+            {
+                inputBank.jump.down = false;
+                if (isGrounded || jumpCount <= (body.inventory ? body.inventory.GetItemCountEffective(RoR2Content.Items.Feather) : 0))
+                {
+                    velocity.y = JumpSpeed;
+                    jumpCount++;
+                }
+            }
+            if (isGrounded || isFlying && velocity == Vector3.zero)
+            {
+                velocity = Vector3.zero;
+                jumpCount = 0;
+                return;
+            }
+            velocity += Vector3.down * gravity * gravityScale * Time.fixedDeltaTime;
+            Vector3 position = transform.position + velocity * Time.fixedDeltaTime;
+            if (position.y > 0f)
+            {
+                transform.position = position;
+                return;
+            }
+            transform.position = new Vector3(position.x, 0f, position.z);
+            var hitGroundInfo = new HitGroundInfo { velocity = velocity, position = transform.position };
+            velocity = Vector3.zero;
+            GlobalEventManager.instance.OnCharacterHitGroundServer(body, hitGroundInfo);
+        }
+    }
+
+    public class InputBankTest : MonoBehaviour
+    {
+        public struct ButtonState
+        {
+            public bool down;
+        }
+
+        public ButtonState jump;
     }
 
     public class SkillLocator : MonoBehaviour
@@ -166,5 +303,13 @@ namespace RoR2
     public class HurtBox : MonoBehaviour
     {
         public HealthComponent healthComponent;
+    }
+
+    // The size of the launch effect for each hull.
+    public static class KnockbackFinUtil
+    {
+        public static float humanLaunchEffectScale = 1f;
+        public static float golemLaunchEffectScale = 2f;
+        public static float queenLaunchEffectScale = 3f;
     }
 }

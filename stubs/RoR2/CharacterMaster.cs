@@ -1,6 +1,8 @@
-// Stand-in for the game's masters: a CharacterMaster owns a team, an inventory and the body it
-// spawns from its body prefab; a player's master also has a PlayerCharacterMasterController.
-// A monster's master goes when its body dies; a player's stays.
+// Stand-in for the game's masters: a CharacterMaster owns a team, an inventory, a loadout and the
+// body it spawns from its body prefab; a player's master also has a PlayerCharacterMasterController.
+// A monster's master goes when its body dies; a player's stays. An inventory keeps permanent,
+// temporary and channeled (lent) stacks apart; an item's effective count is their sum. It also
+// holds one equipment.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -68,22 +70,53 @@ namespace RoR2
         }
     }
 
+    public static class MasterCatalog
+    {
+        // The master prefab of each monster and ally, as GameContent makes them.
+        internal static readonly List<CharacterMaster> aiMasters = new List<CharacterMaster>();
+
+        public enum MasterIndex
+        {
+            none = -1
+        }
+
+        public static IEnumerable<CharacterMaster> allAiMasters => aiMasters;
+    }
+
     public class CharacterMaster : MonoBehaviour
     {
+        private static readonly List<CharacterMaster> instances = new List<CharacterMaster>();
+
+        public static ReadOnlyCollection<CharacterMaster> readOnlyInstancesList { get; } = instances.AsReadOnly();
+
         public GameObject bodyPrefab;
         public TeamIndex teamIndex = TeamIndex.Monster;
+        public MasterCatalog.MasterIndex masterIndex = MasterCatalog.MasterIndex.none;
+        // Set for the bosses of a boss fight.
+        public bool isBoss;
 
         private CharacterBody body;
 
         public Inventory inventory { get; private set; }
         public PlayerCharacterMasterController playerCharacterMasterController { get; private set; }
+        public MinionOwnership minionOwnership { get; private set; }
+
+        private void OnEnable() => instances.Add(this);
+
+        private void OnDisable() => instances.Remove(this);
+        public Loadout loadout { get; } = new Loadout();
+
+        // The body the master goes back to once a body handling config (a transformation) ends.
+        public GameObject originalBodyPrefab { get; private set; }
 
         private void Awake()
         {
             inventory = GetComponent<Inventory>();
             playerCharacterMasterController = GetComponent<PlayerCharacterMasterController>();
+            minionOwnership = GetComponent<MinionOwnership>();
             inventory.onInventoryChanged += () =>
             {
+                UpdateMoneyBasedItems();
                 if (body)
                 {
                     body.MarkAllStatsDirty();
@@ -91,7 +124,40 @@ namespace RoR2
             };
         }
 
+        // No item of the stand-in depends on money, so there is nothing to update.
+        public void UpdateMoneyBasedItems()
+        {
+        }
+
         public CharacterBody GetBody() => body;
+
+        public void SetLoadoutServer(Loadout newLoadout) => newLoadout.Copy(loadout);
+
+        public void SetBaseBodyHandlingConfig(BodyHandlingConfig config, GameObject baseBodyPrefab, bool keepBody) => originalBodyPrefab = baseBodyPrefab;
+
+        public void PushBodyHandlingConfig(BodyHandlingConfig config, GameObject newBodyPrefab, bool keepBody) => bodyPrefab = newBodyPrefab;
+
+        public void RestoreOriginalBodyPrefab() => On.RoR2.CharacterMaster.restoreOriginalBodyPrefab.Chain<On.RoR2.CharacterMaster.orig_RestoreOriginalBodyPrefab>(RestoreOriginalBodyPrefabPlain, (hook, next) => self => hook(next, self))(this);
+
+        private static void RestoreOriginalBodyPrefabPlain(CharacterMaster self)
+        {
+            if (self.originalBodyPrefab)
+            {
+                self.bodyPrefab = self.originalBodyPrefab;
+            }
+        }
+
+        // The old body goes and a new one starts from the body prefab, after the master went back
+        // to its original body.
+        public CharacterBody Respawn(Vector3 position, Quaternion rotation, bool wasRevivedMidStage)
+        {
+            if (body)
+            {
+                Destroy(body.gameObject);
+            }
+            RestoreOriginalBodyPrefab();
+            return SpawnBody(position, rotation);
+        }
 
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
         {
@@ -110,6 +176,17 @@ namespace RoR2
         }
     }
 
+    // The master that owns a minion (a drone, a turret), or null for a master of its own.
+    public class MinionOwnership : MonoBehaviour
+    {
+        public CharacterMaster ownerMaster;
+    }
+
+    // Marks a master that an item or skill placed (a turret, a ward).
+    public class Deployable : MonoBehaviour
+    {
+    }
+
     public class PlayerCharacterMasterController : MonoBehaviour
     {
         private static readonly List<PlayerCharacterMasterController> all = new List<PlayerCharacterMasterController>();
@@ -117,6 +194,13 @@ namespace RoR2
         public static ReadOnlyCollection<PlayerCharacterMasterController> instances { get; } = all.AsReadOnly();
 
         public CharacterMaster master => GetComponent<CharacterMaster>();
+
+        public NetworkUser networkUser => GetComponent<NetworkUser>();
+
+        // A player is connected while it has a network user.
+        public bool isConnected => networkUser;
+
+        public string GetDisplayName() => networkUser ? networkUser.userName : "";
 
         private void OnEnable() => all.Add(this);
 
@@ -126,27 +210,112 @@ namespace RoR2
     public class Inventory : MonoBehaviour
     {
         private readonly Dictionary<ItemIndex, int> permanentStacks = new Dictionary<ItemIndex, int>();
+        private readonly Dictionary<ItemIndex, int> tempStacks = new Dictionary<ItemIndex, int>();
+        private readonly Dictionary<ItemIndex, int> channeledStacks = new Dictionary<ItemIndex, int>();
 
         public readonly List<ItemIndex> itemAcquisitionOrder = new List<ItemIndex>();
 
         public EquipmentIndex currentEquipmentIndex { get; private set; } = EquipmentIndex.None;
 
+        public EquipmentLocation activeEquipmentLocation { get; private set; }
+
         public event Action onInventoryChanged;
 
         public int GetItemCountEffective(ItemDef itemDef) => GetItemCountEffective(itemDef.itemIndex);
 
-        public int GetItemCountEffective(ItemIndex itemIndex) => permanentStacks.TryGetValue(itemIndex, out int count) ? count : 0;
+        // Negative channeled stacks cancel the others, down to none.
+        public int GetItemCountEffective(ItemIndex itemIndex) => Math.Max(0, Count(permanentStacks, itemIndex) + Count(tempStacks, itemIndex) + Count(channeledStacks, itemIndex));
+
+        public int GetItemCountPermanent(ItemDef itemDef) => Count(permanentStacks, itemDef.itemIndex);
+
+        public int GetItemCountPermanent(ItemIndex itemIndex) => Count(permanentStacks, itemIndex);
+
+        public int GetItemCountTemp(ItemIndex itemIndex) => Count(tempStacks, itemIndex);
+
+        public int GetItemCountChanneled(ItemDef itemDef) => GetItemCountChanneled(itemDef.itemIndex);
+
+        public int GetItemCountChanneled(ItemIndex itemIndex) => Count(channeledStacks, itemIndex);
+
+        // The array is indexed by ItemIndex and must hold every item of the catalogue.
+        public void WriteAllPermanentItemStacks(int[] stacks)
+        {
+            Array.Clear(stacks, 0, stacks.Length);
+            foreach (KeyValuePair<ItemIndex, int> stack in permanentStacks)
+            {
+                stacks[(int)stack.Key] = stack.Value;
+            }
+        }
 
         public void GiveItemPermanent(ItemDef itemDef, int count = 1) => GiveItemPermanent(itemDef.itemIndex, count);
 
-        public void GiveItemPermanent(ItemIndex itemIndex, int count = 1)
+        public void GiveItemPermanent(ItemIndex itemIndex, int count = 1) => Add(permanentStacks, itemIndex, count);
+
+        public void RemoveItemPermanent(ItemDef itemDef, int count = 1) => RemoveItemPermanent(itemDef.itemIndex, count);
+
+        public void RemoveItemPermanent(ItemIndex itemIndex, int count = 1) => Add(permanentStacks, itemIndex, -Math.Min(count, GetItemCountPermanent(itemIndex)));
+
+        internal void GiveItemTemp(ItemIndex itemIndex, int count) => Add(tempStacks, itemIndex, count);
+
+        public void RemoveItemTemp(ItemIndex itemIndex, int count) => Add(tempStacks, itemIndex, -Math.Min(count, GetItemCountTemp(itemIndex)));
+
+        public void SetEquipmentIndex(EquipmentIndex equipmentIndex, ref EquipmentLocation location)
         {
-            if (!itemAcquisitionOrder.Contains(itemIndex))
+            currentEquipmentIndex = equipmentIndex;
+            activeEquipmentLocation = location;
+            onInventoryChanged?.Invoke();
+        }
+
+        // A negative count lends negative stacks, which take from the effective count.
+        public void GiveItemChanneled(ItemIndex itemIndex, int count) => Add(channeledStacks, itemIndex, count);
+
+        private static int Count(Dictionary<ItemIndex, int> stacks, ItemIndex itemIndex) => stacks.TryGetValue(itemIndex, out int count) ? count : 0;
+
+        // The acquisition order holds the items with an effective count, in the order they came.
+        private void Add(Dictionary<ItemIndex, int> stacks, ItemIndex itemIndex, int count)
+        {
+            stacks[itemIndex] = Count(stacks, itemIndex) + count;
+            if (GetItemCountEffective(itemIndex) <= 0)
+            {
+                itemAcquisitionOrder.Remove(itemIndex);
+            }
+            else if (!itemAcquisitionOrder.Contains(itemIndex))
             {
                 itemAcquisitionOrder.Add(itemIndex);
             }
-            permanentStacks[itemIndex] = GetItemCountEffective(itemIndex) + count;
             onInventoryChanged?.Invoke();
         }
+
+        // ItemTransformation turns one item into another, such as a broken one.
+        public struct ItemTransformation
+        {
+            public ItemIndex originalItemIndex;
+            public ItemIndex newItemIndex;
+
+            public struct TryTransformResult
+            {
+                public int count;
+            }
+
+            public bool TryTransform(Inventory inventory, out TryTransformResult result) => On.RoR2.Inventory.ItemTransformation.tryTransform.Chain<On.RoR2.Inventory.ItemTransformation.orig_TryTransform>(PlainTryTransform, (hook, next) => (ref ItemTransformation self, Inventory inv, out TryTransformResult r) => hook(next, ref self, inv, out r))(ref this, inventory, out result);
+
+            // Every stack of the original item becomes the new one.
+            private static bool PlainTryTransform(ref ItemTransformation self, Inventory inventory, out TryTransformResult result)
+            {
+                result = new TryTransformResult { count = inventory.GetItemCountPermanent(self.originalItemIndex) };
+                if (result.count == 0)
+                {
+                    return false;
+                }
+                inventory.RemoveItemPermanent(self.originalItemIndex, result.count);
+                inventory.GiveItemPermanent(self.newItemIndex, result.count);
+                return true;
+            }
+        }
+    }
+
+    // Where an equipment sits: the stand-in has one slot.
+    public struct EquipmentLocation
+    {
+        public int slot;
     }
 }

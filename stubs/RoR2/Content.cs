@@ -1,11 +1,14 @@
-// Stand-in for the game's content: a def for every item, buff and equipment of the content
-// classes the mod names, made by GameContent.Load and listed in the catalogues, plus the body and
-// master prefabs (blank placeholders with the parts a character needs; a monster's primary skill
-// starts its attack state), the survivors, and the monsters' projectile prefabs (placeholder
-// assets with the parts that set how each moves).
+// Stand-in for the game's content: a def for every item, buff, equipment and elite of the content
+// classes the mod names, made by GameContent.Load and listed in the catalogues (items take
+// placeholder tiers in turn, and each has its pickup; an elite brings its aspect equipment and
+// buff), plus the body and master prefabs (blank placeholders with the parts a character needs; a
+// monster's primary skill starts its attack state), a survivor for each body the players may
+// take, the stage's monsters, and the monsters' projectile prefabs (placeholder assets with the
+// parts that set how each moves).
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using RoR2.ExpansionManagement;
 using System.Reflection;
 using System.Reflection.Emit;
 using RoR2.Projectile;
@@ -29,9 +32,55 @@ namespace RoR2
         None = -1
     }
 
+    public enum ItemTier
+    {
+        Tier1,
+        Tier2,
+        Tier3,
+        Boss,
+        NoTier,
+        VoidTier1,
+        VoidTier2,
+        VoidTier3,
+        VoidBoss,
+        FoodTier,
+        AssignedAtRuntime
+    }
+
+    public enum ItemTag
+    {
+        AIBlacklist,
+        InteractableRelated,
+        OnStageBeginEffect,
+        WorldUnique,
+        OnKillEffect
+    }
+
     public class ItemDef : ScriptableObject
     {
         public ItemIndex itemIndex = ItemIndex.None;
+        public ItemTier tier = ItemTier.NoTier;
+        public ItemTag[] tags = new ItemTag[0];
+        public bool hidden;
+        public ExpansionDef requiredExpansion;
+
+        public bool DoesNotContainTag(ItemTag tag) => !tags.Contains(tag);
+
+        public bool ContainsTag(ItemTag tag) => tags.Contains(tag);
+    }
+
+    // How a tier's items are picked up; the stand-in's tiers all use the plain way.
+    public class ItemTierDef : ScriptableObject
+    {
+        public enum PickupRules
+        {
+            Default,
+            ConfirmFirst
+        }
+
+        public ItemTier tier;
+        public bool canRestack = true;
+        public PickupRules pickupRules;
     }
 
     public class BuffDef : ScriptableObject
@@ -42,24 +91,130 @@ namespace RoR2
     public class EquipmentDef : ScriptableObject
     {
         public EquipmentIndex equipmentIndex = EquipmentIndex.None;
+        public BuffDef passiveBuffDef;
+    }
+
+    // An elite kind: its aspect is an equipment whose passive buff marks the elite.
+    public class EliteDef : ScriptableObject
+    {
+        public EquipmentDef eliteEquipmentDef;
+
+        public bool IsAvailable() => true;
+    }
+
+    public static class EliteCatalog
+    {
+        internal static readonly List<EliteDef> eliteDefs = new List<EliteDef>();
+
+        public static EliteDef GetEliteDefFromEquipmentIndex(EquipmentIndex index) => eliteDefs.Find(elite => elite.eliteEquipmentDef.equipmentIndex == index);
     }
 
     public static class RoR2Content
     {
+        public static class Items
+        {
+            public static ItemDef BoostHp;
+            public static ItemDef CutHp;
+            public static ItemDef Feather;
+            public static ItemDef Missile;
+            public static ItemDef StickyBomb;
+            public static ItemDef BleedOnHit;
+            public static ItemDef ChainLightning;
+            public static ItemDef BeetleGland;
+            public static ItemDef EquipmentMagazine;
+            public static ItemDef RoboBallBuddy;
+            public static ItemDef CaptainDefenseMatrix;
+            public static ItemDef LunarPrimaryReplacement;
+            public static ItemDef LunarSecondaryReplacement;
+            public static ItemDef LunarUtilityReplacement;
+            public static ItemDef LunarSpecialReplacement;
+            public static ItemDef HeadHunter;
+            public static ItemDef BarrierOnKill;
+        }
+
         public static class Buffs
         {
             public static BuffDef Slow50;
             public static BuffDef Slow60;
             public static BuffDef Slow80;
+            public static BuffDef OnFire;
+            public static BuffDef EngiShield;
+            public static BuffDef PermanentCurse;
+        }
+
+        public static class Elites
+        {
+            public static EliteDef Lunar;
+        }
+    }
+
+    public static class DLC1Content
+    {
+        public static class Items
+        {
+            public static ItemDef LunarSun;
+            public static ItemDef FragileDamageBonus;
+        }
+
+        public static class Buffs
+        {
+            public static BuffDef PermanentDebuff;
+        }
+
+        public static class Elites
+        {
+            public static EliteDef Void;
+        }
+    }
+
+    public static class DLC2Content
+    {
+        public static class Items
+        {
+            public static ItemDef ExtraStatsOnLevelUp;
+            public static ItemDef KnockBackHitEnemies;
+        }
+
+        public static class Buffs
+        {
+            public static BuffDef BeadArmor;
+        }
+    }
+
+    public static class DLC3Content
+    {
+        public static class Items
+        {
+            public static ItemDef ExtraEquipment;
+        }
+
+        public static class Buffs
+        {
+            public static BuffDef SolusWingInvulnerability;
+            public static BuffDef Slow10Stacking;
         }
     }
 
     public static class DLC4Content
     {
+        public static ExpansionDef DLC4;
+
         public static class Items
         {
             public static ItemDef BoostCharacterScale;
             public static ItemDef ReduceCharacterScale;
+            public static ItemDef VengefulSpirit;
+            public static ItemDef VengefulSpiritRageMode;
+            public static ItemDef RechargeableJump;
+            public static ItemDef KnockBackHitEnemiesNoCooldown;
+            public static ItemDef BarrierEnemiesOnKill;
+            public static ItemDef RoamingItemDisable;
+        }
+
+        public static class Buffs
+        {
+            public static BuffDef TeamInvisibility;
+            public static BuffDef MinorArmorBuff;
         }
     }
 
@@ -67,7 +222,22 @@ namespace RoR2
     {
         internal static readonly List<ItemDef> itemDefs = new List<ItemDef>();
 
+        public static IEnumerable<ItemDef> allItemDefs => itemDefs;
+
+        public static int itemCount => itemDefs.Count;
+
         public static ItemDef GetItemDef(ItemIndex index) => index >= 0 && (int)index < itemDefs.Count ? itemDefs[(int)index] : null;
+
+        public static ItemIndex FindItemIndex(string itemName) => (ItemIndex)itemDefs.FindIndex(item => item.name == itemName);
+    }
+
+    public static class ItemTierCatalog
+    {
+        internal static readonly List<ItemTierDef> itemTierDefs = new List<ItemTierDef>();
+
+        public static IEnumerable<ItemTierDef> allItemTierDefs => itemTierDefs;
+
+        public static ItemTierDef GetItemTierDef(ItemTier tier) => itemTierDefs.Find(def => def.tier == tier);
     }
 
     public static class BuffCatalog
@@ -102,25 +272,14 @@ namespace RoR2
         public static BodyIndex FindBodyIndex(string bodyName) => (BodyIndex)bodyPrefabs.FindIndex(prefab => prefab.name == bodyName);
 
         public static GameObject FindBodyPrefab(string bodyName) => GetBodyPrefab(FindBodyIndex(bodyName));
+
+        public static BodyIndex FindBodyIndex(GameObject bodyPrefab) => bodyPrefab && bodyPrefab.TryGetComponent(out CharacterBody body) ? body.bodyIndex : BodyIndex.None;
     }
 
-    public static class MasterCatalog
+    // Loads the game's resources by their old paths, as Addressables does by key.
+    public static class LegacyResourcesAPI
     {
-        internal static readonly List<CharacterMaster> aiMasters = new List<CharacterMaster>();
-
-        public static IEnumerable<CharacterMaster> allAiMasters => aiMasters;
-    }
-
-    public class SurvivorDef : ScriptableObject
-    {
-        public GameObject bodyPrefab;
-    }
-
-    public static class SurvivorCatalog
-    {
-        internal static readonly List<SurvivorDef> survivorDefs = new List<SurvivorDef>();
-
-        public static SurvivorDef FindSurvivorDefFromBody(GameObject bodyPrefab) => survivorDefs.FirstOrDefault(survivor => survivor.bodyPrefab == bodyPrefab);
+        public static T Load<T>(string path) => UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<T>(path).WaitForCompletion();
     }
 
     public static class ProjectileCatalog
@@ -177,7 +336,25 @@ namespace RoR2
 
         private static readonly Dictionary<(string, GameObject), GameObject> masterPrefabs = new Dictionary<(string, GameObject), GameObject>();
 
-        private static readonly Type[] holders = { typeof(RoR2Content), typeof(DLC4Content) };
+        // Bodies of the golem and the beetle queen hull; the others have the human hull.
+        private static readonly string[] golemHullBodies = { "BeetleGuardBody", "LemurianBruiserBody", "GolemBody", "LunarGolemBody", "ClayBruiserBody", "NullifierBody", "GreaterWispBody" };
+        private static readonly string[] queenHullBodies = { "BeetleQueen2Body", "TitanBody", "VagrantBody", "ImpBossBody", "ClayBossBody", "VoidMegaCrabBody", "RoboBallBossBody", "SuperRoboBallBossBody", "MegaConstructBody" };
+        private static readonly string[] flyingBodies = { "WispBody", "GreaterWispBody", "LunarWispBody", "JellyfishBody", "VagrantBody", "RoboBallMiniBody", "RoboBallBossBody", "SuperRoboBallBossBody" };
+
+        private static readonly Type[] holders = { typeof(RoR2Content), typeof(DLC1Content), typeof(DLC2Content), typeof(DLC3Content), typeof(DLC4Content) };
+
+        // The expansions the content holders name; a run enables them all.
+        internal static readonly List<ExpansionDef> expansionDefs = new List<ExpansionDef>();
+
+        // The stand-in knows no item's real tier: the items take these tiers in turn, in the
+        // order they are made.
+        private static readonly ItemTier[] placeholderTiers = { ItemTier.Tier1, ItemTier.Tier2, ItemTier.Tier3, ItemTier.Boss };
+
+        // The stage's monsters: body, director cost, and whether it walks (else it flies).
+        internal static readonly (string body, int cost, bool walks)[] stageMonsters =
+        {
+            ("BeetleBody", 10, true), ("LemurianBody", 11, true), ("GolemBody", 40, true), ("WispBody", 10, false), ("JellyfishBody", 12, false)
+        };
 
         public static void Load()
         {
@@ -185,7 +362,7 @@ namespace RoR2
             {
                 return;
             }
-            foreach (FieldInfo field in holders.SelectMany(holder => holder.GetNestedTypes()).SelectMany(type => type.GetFields(BindingFlags.Public | BindingFlags.Static)))
+            foreach (FieldInfo field in holders.SelectMany(holder => holder.GetNestedTypes().Prepend(holder)).SelectMany(type => type.GetFields(BindingFlags.Public | BindingFlags.Static)))
             {
                 var def = (ScriptableObject)ScriptableObject.CreateInstance(field.FieldType);
                 def.name = field.Name;
@@ -193,7 +370,9 @@ namespace RoR2
                 {
                     case ItemDef item:
                         item.itemIndex = (ItemIndex)ItemCatalog.itemDefs.Count;
+                        item.tier = placeholderTiers[ItemCatalog.itemDefs.Count % placeholderTiers.Length];
                         ItemCatalog.itemDefs.Add(item);
+                        PickupCatalog.pickupDefs.Add(new PickupDef { pickupIndex = new PickupIndex(PickupCatalog.pickupDefs.Count), itemIndex = item.itemIndex });
                         break;
                     case BuffDef buff:
                         buff.buffIndex = (BuffIndex)BuffCatalog.buffDefs.Count;
@@ -203,8 +382,28 @@ namespace RoR2
                         equipment.equipmentIndex = (EquipmentIndex)EquipmentCatalog.equipmentDefs.Count;
                         EquipmentCatalog.equipmentDefs.Add(equipment);
                         break;
+                    case ExpansionDef expansion:
+                        expansionDefs.Add(expansion);
+                        break;
+                    case EliteDef elite:
+                        elite.eliteEquipmentDef = AddDef<EquipmentDef>("Affix" + field.Name);
+                        elite.eliteEquipmentDef.equipmentIndex = (EquipmentIndex)EquipmentCatalog.equipmentDefs.Count;
+                        EquipmentCatalog.equipmentDefs.Add(elite.eliteEquipmentDef);
+                        elite.eliteEquipmentDef.passiveBuffDef = AddDef<BuffDef>("Affix" + field.Name);
+                        elite.eliteEquipmentDef.passiveBuffDef.buffIndex = (BuffIndex)BuffCatalog.buffDefs.Count;
+                        BuffCatalog.buffDefs.Add(elite.eliteEquipmentDef.passiveBuffDef);
+                        EliteCatalog.eliteDefs.Add(elite);
+                        break;
                 }
                 field.SetValue(null, def);
+            }
+            CombatDirector.eliteTiers = new[] { new CombatDirector.EliteTierDef { costMultiplier = CombatDirector.baseEliteCostMultiplier, eliteTypes = EliteCatalog.eliteDefs.ToArray() } };
+            UnityEngine.AddressableAssets.Addressables.prefabBuilders.Add(AddPrefabParts);
+            foreach (ItemTier tier in placeholderTiers)
+            {
+                ItemTierDef tierDef = ScriptableObject.CreateInstance<ItemTierDef>();
+                tierDef.tier = tier;
+                ItemTierCatalog.itemTierDefs.Add(tierDef);
             }
             LoadProjectiles();
             MakeProjectileAttacks();
@@ -214,11 +413,16 @@ namespace RoR2
             }
             foreach (string bodyName in survivorBodies)
             {
-                var survivor = ScriptableObject.CreateInstance<SurvivorDef>();
-                survivor.bodyPrefab = BodyCatalog.FindBodyPrefab(bodyName);
-                SurvivorCatalog.survivorDefs.Add(survivor);
+                SurvivorCatalog.survivorDefs.Add(new SurvivorDef { bodyPrefab = BodyCatalog.FindBodyPrefab(bodyName) });
             }
             MasterCatalog.aiMasters.AddRange(otherBodies.Select(bodyName => MasterPrefab(BodyCatalog.FindBodyPrefab(bodyName), false).GetComponent<CharacterMaster>()));
+        }
+
+        private static T AddDef<T>(string name) where T : ScriptableObject
+        {
+            T def = ScriptableObject.CreateInstance<T>();
+            def.name = name;
+            return def;
         }
 
         // The monsters' projectiles: each gets the parts that set how it moves, a forward speed
@@ -278,9 +482,13 @@ namespace RoR2
             GameObject prefab = GameObject.CreatePrefab(bodyName);
             var body = prefab.AddComponent<CharacterBody>();
             body.bodyIndex = index;
+            body.baseNameToken = bodyName;
             var health = prefab.AddComponent<HealthComponent>();
             prefab.AddComponent<TeamComponent>();
             prefab.AddComponent<EquipmentSlot>();
+            prefab.AddComponent<CharacterMotor>().isFlying = flyingBodies.Contains(bodyName);
+            prefab.AddComponent<InputBankTest>();
+            body.hullClassification = golemHullBodies.Contains(bodyName) ? HullClassification.Golem : queenHullBodies.Contains(bodyName) ? HullClassification.BeetleQueen : HullClassification.Human;
             var skills = prefab.AddComponent<SkillLocator>();
             skills.primary = prefab.AddComponent<GenericSkill>();
             skills.secondary = prefab.AddComponent<GenericSkill>();
@@ -301,6 +509,29 @@ namespace RoR2
             return prefab;
         }
 
+        // The parts of the networked objects the mod loads by path: the Fuel Array and the Milky
+        // Chrysalis wings, each attached to a body; and a projectile's controller.
+        private static void AddPrefabParts(GameObject prefab)
+        {
+            if (prefab.name.Contains("Projectile"))
+            {
+                prefab.AddComponent<Projectile.ProjectileController>();
+            }
+            switch (prefab.name)
+            {
+                case "QuestVolatileBatteryAttachment":
+                    prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
+                    prefab.AddComponent<NetworkedBodyAttachment>();
+                    prefab.AddComponent<EntityStateMachine>().initialStateType = typeof(EntityStates.QuestVolatileBattery.Monitor);
+                    break;
+                case "JetpackController":
+                    prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
+                    prefab.AddComponent<NetworkedBodyAttachment>();
+                    prefab.AddComponent<JetpackController>();
+                    break;
+            }
+        }
+
         // The master a body is spawned from: monsters and allies get one each, players share the
         // player master with its controller.
         public static GameObject MasterPrefab(GameObject bodyPrefab, bool player)
@@ -311,11 +542,19 @@ namespace RoR2
                 return existing;
             }
             GameObject prefab = masterPrefabs[(masterName, bodyPrefab)] = GameObject.CreatePrefab(masterName);
-            prefab.AddComponent<CharacterMaster>().bodyPrefab = bodyPrefab;
+            var master = prefab.AddComponent<CharacterMaster>();
+            master.bodyPrefab = bodyPrefab;
+            master.masterIndex = (MasterCatalog.MasterIndex)(masterPrefabs.Count - 1);
             prefab.AddComponent<Inventory>();
+            prefab.AddComponent<MinionOwnership>();
             if (player)
             {
                 prefab.AddComponent<PlayerCharacterMasterController>();
+                prefab.AddComponent<NetworkUser>();
+            }
+            else
+            {
+                prefab.AddComponent<CharacterAI.BaseAI>();
             }
             return prefab;
         }

@@ -1,6 +1,8 @@
-// Stand-in for the game's effects and the odds and ends around them. Effects are a renderer's
-// job, so SpawnEffect shows nothing here; InstanceTracker lists the live components of a kind.
-// Projectiles: ProjectileManager spawns a fired prefab with the attack's damage and any speed or
+// Stand-in for the game's effects and the odds and ends around them. Effects and sounds are a
+// renderer's and a sound engine's job, so SpawnEffect and EmitSoundServer show nothing here;
+// InstanceTracker lists the live components of a kind. Projectiles carry their owner, team,
+// damage, velocity and the parts that steer them. The item-taken orb and the sun's burning are
+// left out too. ProjectileManager spawns a fired prefab with the attack's damage and any speed or
 // fuse given; a projectile flies at its speed and is gone when its timers run out.
 using System.Collections.Generic;
 using System.Linq;
@@ -15,6 +17,7 @@ namespace RoR2
         public Quaternion rotation = Quaternion.identity;
         public float genericFloat;
         public HurtBox hurtBox;
+        public float scale = 1f;
 
         public void SetHurtBoxReference(HurtBox hurtBox) => this.hurtBox = hurtBox;
     }
@@ -26,9 +29,52 @@ namespace RoR2
         }
     }
 
+    public static class EntitySoundManager
+    {
+        public static void EmitSoundServer(Audio.NetworkSoundEventIndex soundIndex, GameObject gameObject)
+        {
+        }
+    }
+
+    public class TeamFilter : MonoBehaviour
+    {
+        public TeamIndex teamIndex = TeamIndex.None;
+    }
+
     public static class Util
     {
         public static Quaternion QuaternionSafeLookRotation(Vector3 forward) => forward == Vector3.zero ? Quaternion.identity : Quaternion.LookRotation(forward);
+    }
+
+    public class PurchaseInteraction : MonoBehaviour
+    {
+        public static void CreateItemTakenOrb(Vector3 effectOrigin, GameObject targetObject, ItemIndex itemIndex)
+        {
+        }
+    }
+
+    public struct LayerIndex
+    {
+        public static readonly LayerIndex world = new LayerIndex { mask = 1 };
+
+        public int mask;
+    }
+
+    public class GenericOwnership : MonoBehaviour
+    {
+        public GameObject ownerObject;
+    }
+
+    // A sun that burns the bodies it sees; only the hooks of its server update act here.
+    public class GrandParentSunController : MonoBehaviour
+    {
+        public float cycleInterval = 1f;
+        public float maxDistance = 100f;
+        public GameObject buffApplyEffect;
+
+        private void FixedUpdate() => ServerFixedUpdate();
+
+        public void ServerFixedUpdate() => On.RoR2.GrandParentSunController.serverFixedUpdate.Chain<On.RoR2.GrandParentSunController.orig_ServerFixedUpdate>(self => { }, (hook, next) => self => hook(next, self))(this);
     }
 
     // Pushes its rigidbody as it starts; nothing here moves a rigidbody.
@@ -70,13 +116,29 @@ namespace RoR2.Projectile
     public class ProjectileController : MonoBehaviour
     {
         public GameObject owner;
+        public bool cannotBeDeleted;
+
+        public GameObject Networkowner
+        {
+            get => owner;
+            set => owner = value;
+        }
     }
 
     // The hit a projectile deals: the attack's, set as it is fired.
     public class ProjectileDamage : MonoBehaviour
     {
         public float damage;
+        public bool crit;
         public DamageTypeCombo damageType;
+    }
+
+    // A zone that lasts its lifetime.
+    public class ProjectileDotZone : MonoBehaviour
+    {
+        public float lifetime;
+
+        private void Start() => Destroy(gameObject, lifetime);
     }
 
     // Flies forward at its speed, and is gone after its lifetime.
@@ -90,21 +152,8 @@ namespace RoR2.Projectile
         private void FixedUpdate() => transform.position += transform.forward * (desiredForwardSpeed * Time.fixedDeltaTime);
     }
 
-    // Marks a projectile that turns toward its target; there is no flight path to bend here.
-    public class ProjectileSteerTowardTarget : MonoBehaviour
-    {
-    }
-
     // Explodes, and is gone, at the end of its lifetime.
     public class ProjectileImpactExplosion : MonoBehaviour
-    {
-        public float lifetime;
-
-        private void Start() => Destroy(gameObject, lifetime);
-    }
-
-    // A zone that lasts its lifetime.
-    public class ProjectileDotZone : MonoBehaviour
     {
         public float lifetime;
 
@@ -179,6 +228,7 @@ namespace RoR2.Projectile
             if (projectile.TryGetComponent(out ProjectileDamage damage))
             {
                 damage.damage = info.damage;
+                damage.crit = info.crit;
                 damage.damageType = info.damageTypeOverride ?? damage.damageType;
             }
             if (info.useSpeedOverride && projectile.TryGetComponent(out ProjectileSimple simple))
@@ -194,5 +244,55 @@ namespace RoR2.Projectile
                 explosion.lifetime = info.fuseOverride;
             }
         }
+    }
+
+    public class ProjectileOverlapAttack : MonoBehaviour
+    {
+    }
+
+    public class OilController : MonoBehaviour
+    {
+    }
+
+    public class ProjectileTargetComponent : MonoBehaviour
+    {
+        public Transform target;
+    }
+
+    public class MissileController : MonoBehaviour
+    {
+    }
+
+    public class ProjectileSteerTowardTarget : MonoBehaviour
+    {
+    }
+
+    public class ProjectileDirectionalTargetFinder : MonoBehaviour
+    {
+    }
+
+    public class ProjectileSphereTargetFinder : MonoBehaviour
+    {
+    }
+
+    public class ProjectileWightSphereTargetFinder : MonoBehaviour
+    {
+    }
+
+    public class ProjectileColliderTargetFinder : MonoBehaviour
+    {
+    }
+}
+
+namespace RoR2.Audio
+{
+    public enum NetworkSoundEventIndex
+    {
+        Invalid = -1
+    }
+
+    public class NetworkSoundEventDef : ScriptableObject
+    {
+        public NetworkSoundEventIndex index = NetworkSoundEventIndex.Invalid;
     }
 }

@@ -1,8 +1,11 @@
-// Stand-in for the game's skills and entity states: a skill's family names the state its use
-// starts, a body's EntityStateMachine runs that state, and EntityStateCatalog lists every state
-// type. The monsters' attack states fire a projectile, or bullets, at the nearest enemy as they
-// start, and name the projectile they fire in a field (or only its asset key); GameContent makes
-// one such state type for each monster that fires a projectile of its own.
+// Stand-in for the game's skills and entity states: an EntityStateMachine runs one EntityState at
+// a time (entered, stepped each fixed update, left for the next), a skill's family names the state
+// its use starts, and EntityStateCatalog lists every state type. The states of the Fuel Array
+// attachment: Monitor waits until its carrier is at half health or less, then CountDown (through
+// its OnEnter hook) blows up after three seconds, hurting every body within reach, and is gone.
+// The monsters' attack states fire a projectile, or bullets, at the nearest enemy as they start,
+// and name the projectile they fire in a field (or only its asset key); GameContent makes one
+// such state type for each monster that fires a projectile of its own.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -50,26 +53,30 @@ namespace RoR2
         public static EntityStates.EntityState InstantiateState(Type stateType) => (EntityStates.EntityState)Activator.CreateInstance(stateType);
     }
 
-    // Runs one state at a time; a state set next starts at the machine's next fixed step.
+    // A machine with no initial state waits for the first one it is given.
     public class EntityStateMachine : MonoBehaviour
     {
+        public Type initialStateType;
         public string customName;
-
-        private EntityStates.EntityState nextState;
 
         public EntityStates.EntityState state { get; private set; }
 
-        public void SetNextState(EntityStates.EntityState newNextState) => nextState = newNextState;
-
-        private void FixedUpdate()
+        private void Start()
         {
-            if (nextState != null)
+            if (initialStateType != null)
             {
-                state = nextState;
-                nextState = null;
-                state.outer = this;
-                state.OnEnter();
+                SetNextState((EntityStates.EntityState)Activator.CreateInstance(initialStateType));
             }
+        }
+
+        private void FixedUpdate() => state?.FixedUpdate();
+
+        public void SetNextState(EntityStates.EntityState next)
+        {
+            state?.OnExit();
+            state = next;
+            next.outer = this;
+            next.OnEnter();
         }
     }
 }
@@ -99,10 +106,17 @@ namespace EntityStates
     public class EntityState
     {
         public EntityStateMachine outer;
+        protected float fixedAge;
 
         public CharacterBody characterBody => outer.GetComponent<CharacterBody>();
 
         public virtual void OnEnter()
+        {
+        }
+
+        public virtual void FixedUpdate() => fixedAge += Time.fixedDeltaTime;
+
+        public virtual void OnExit()
         {
         }
 
@@ -142,6 +156,64 @@ namespace EntityStates
                 rotation = Util.QuaternionSafeLookRotation(aimDirection),
                 damage = body.damage
             });
+        }
+    }
+}
+
+namespace EntityStates.QuestVolatileBattery
+{
+    public class QuestVolatileBatteryBaseState : EntityState
+    {
+        public NetworkedBodyAttachment networkedBodyAttachment;
+
+        public override void OnEnter() => networkedBodyAttachment = outer.GetComponent<NetworkedBodyAttachment>();
+    }
+
+    public class Monitor : QuestVolatileBatteryBaseState
+    {
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            HealthComponent health = networkedBodyAttachment.attachedBody ? networkedBodyAttachment.attachedBody.healthComponent : null;
+            if (health && health.alive && health.combinedHealth <= health.fullCombinedHealth / 2f)
+            {
+                outer.SetNextState(new CountDown());
+            }
+        }
+    }
+
+    public class CountDown : QuestVolatileBatteryBaseState
+    {
+        public const float duration = 3f;
+        public const float blastRadius = 15f;
+
+        public override void OnEnter() => On.EntityStates.QuestVolatileBattery.CountDown.onEnter.Chain<On.EntityStates.QuestVolatileBattery.CountDown.orig_OnEnter>(self => self.EnterUnhooked(), (hook, next) => self => hook(next, self))(this);
+
+        private void EnterUnhooked() => base.OnEnter();
+
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            if (fixedAge >= duration)
+            {
+                Detonate();
+                UnityEngine.Object.Destroy(outer.gameObject);
+            }
+        }
+
+        // The blast deals the carrier's full health to each body within reach, the carrier last.
+        private void Detonate()
+        {
+            CharacterBody carrier = networkedBodyAttachment.attachedBody;
+            if (!carrier)
+            {
+                return;
+            }
+            float damage = carrier.healthComponent.fullCombinedHealth;
+            foreach (CharacterBody body in CharacterBody.readOnlyInstancesList.Where(body => body != carrier && Vector3.Distance(body.corePosition, carrier.corePosition) <= blastRadius).Append(carrier).ToList())
+            {
+                body.healthComponent.TakeDamage(new DamageInfo { attacker = carrier.gameObject, inflictor = outer.gameObject, damage = damage, position = carrier.corePosition });
+            }
         }
     }
 }

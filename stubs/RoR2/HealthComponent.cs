@@ -1,6 +1,7 @@
 // Stand-in for the game's health and damage: HealthComponent takes damage (barrier, then shield,
-// then health), heals, and kills its body at zero; GlobalEventManager tells the listeners of each
-// hit and each death; a BulletAttack hits the nearest enemy along each bullet's line.
+// then health, through the TakeDamage hook), heals, pushes its body, and kills it at zero;
+// GlobalEventManager tells the listeners of each hit, each death and each landing; a BulletAttack
+// hits the nearest enemy along each bullet's line.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,10 +17,11 @@ namespace RoR2
 
         public CharacterBody body { get; private set; }
         public float fullHealth => body.maxHealth;
-        public float fullShield => 0f;
+        public float fullShield => body.maxShield;
         public float combinedHealth => health + shield + barrier;
         public float fullCombinedHealth => fullHealth + fullShield;
         public bool alive => health > 0f;
+        public GameObject lastHitAttacker { get; private set; }
 
         public float Networkhealth
         {
@@ -27,7 +29,15 @@ namespace RoR2
             set => health = value;
         }
 
+        public float Networkshield
+        {
+            get => shield;
+            set => shield = value;
+        }
+
         private void Awake() => body = GetComponent<CharacterBody>();
+
+        public void RechargeShieldFull() => shield = fullShield;
 
         // Returns how much was healed; the dead and full health heal nothing.
         public float Heal(float amount, ProcChainMask procChainMask, bool nonRegen = true)
@@ -41,12 +51,24 @@ namespace RoR2
             return healed;
         }
 
-        public void TakeDamage(DamageInfo damageInfo)
+        public void TakeDamage(DamageInfo damageInfo) => On.RoR2.HealthComponent.takeDamage.Chain<On.RoR2.HealthComponent.orig_TakeDamage>((self, info) => self.ApplyDamage(info), (hook, next) => (self, info) => hook(next, self, info))(this, damageInfo);
+
+        // A push moves the body through its motor; a body without one stays put.
+        public void TakeDamageForce(PhysForceInfo info)
+        {
+            if (body.characterMotor)
+            {
+                body.characterMotor.velocity += info.force;
+            }
+        }
+
+        private void ApplyDamage(DamageInfo damageInfo)
         {
             if (!alive || damageInfo.rejected)
             {
                 return;
             }
+            lastHitAttacker = damageInfo.attacker;
             float remaining = damageInfo.damage;
             float fromBarrier = Mathf.Min(barrier, remaining);
             barrier -= fromBarrier;
@@ -75,6 +97,38 @@ namespace RoR2
         public uint mask;
     }
 
+    public struct PhysForceInfo
+    {
+        public Vector3 force;
+        public bool massIsOne;
+        public bool ignoreGroundStick;
+        public bool respectKnockupImmune;
+
+        public static PhysForceInfo Create() => new PhysForceInfo();
+    }
+
+    [Flags]
+    public enum DamageType : ulong
+    {
+        Generic = 0,
+        BypassArmor = 1,
+        BypassBlock = 2,
+        VoidDeath = 4
+    }
+
+    public struct DamageTypeCombo
+    {
+        public DamageType damageType;
+
+        public static implicit operator DamageTypeCombo(DamageType damageType) => new DamageTypeCombo { damageType = damageType };
+    }
+
+    public enum DamageColorIndex
+    {
+        Default,
+        Item
+    }
+
     public class DamageInfo
     {
         public GameObject attacker;
@@ -86,23 +140,8 @@ namespace RoR2
         public float procCoefficient = 1f;
         public ProcChainMask procChainMask;
         public bool rejected;
-    }
-
-    [Flags]
-    public enum DamageType
-    {
-        Generic = 0,
-        VoidDeath = 1 << 0
-    }
-
-    public struct DamageTypeCombo
-    {
-        public DamageType damageType;
-    }
-
-    // The colour a hit's number is shown in.
-    public enum DamageColorIndex
-    {
+        public DamageTypeCombo damageType;
+        public DamageColorIndex damageColorIndex;
     }
 
     // A hitscan attack of one or more bullets.
@@ -146,7 +185,7 @@ namespace RoR2
                     .FirstOrDefault();
                 if (target)
                 {
-                    target.healthComponent.TakeDamage(new DamageInfo { attacker = self.owner, damage = self.damage, crit = self.isCrit, position = target.corePosition, force = direction * self.force });
+                    target.healthComponent.TakeDamage(new DamageInfo { attacker = self.owner, damage = self.damage, crit = self.isCrit, position = target.corePosition, force = direction * self.force, damageType = self.damageType, damageColorIndex = self.damageColorIndex });
                 }
             }
         }
@@ -182,6 +221,17 @@ namespace RoR2
 
     public class GlobalEventManager
     {
+        public static GlobalEventManager instance { get; } = new GlobalEventManager();
+
+        // A body has landed; the game's own landing rules are not rebuilt, so only hooks act.
+        public void OnCharacterHitGroundServer(CharacterBody body, CharacterMotor.HitGroundInfo hitGroundInfo) => On.RoR2.GlobalEventManager.onCharacterHitGroundServer.Chain<On.RoR2.GlobalEventManager.orig_OnCharacterHitGroundServer>((self, b, info) => { }, (hook, next) => (self, b, info) => hook(next, self, b, info))(this, body, hitGroundInfo);
+
+        // Assets the game loads at start; the wisp soul is not among the stand-in's bodies.
+        public static class CommonAssets
+        {
+            public static CharacterMaster wispSoulMasterPrefabMasterComponent;
+        }
+
         public static event Action<DamageReport> onServerDamageDealt;
         public static event Action<DamageReport> onCharacterDeathGlobal;
         public static event Action<DamageReport> onCharacterDeathServer;

@@ -1,7 +1,11 @@
-// Stand-in for the game's run: the Run and its Stage (each the one instance while it exists),
-// RoR2Application's update events and random generator, the teleporter whose holdout zone charges
-// while a living player stands in it, and the expansions that content may require.
+// Stand-in for the game's run: the Run (with every expansion enabled and every item available)
+// and its Stage (each the one instance while it exists), the Simulacrum's run and its wave
+// credits, RoR2Application's update events and random generator, the teleporter whose holdout
+// zone charges while it is enabled and a living player stands in it (its start asks the combat
+// directors for a boss), and the Void Fields mission whose cells are such zones. Small chests drop
+// from the run's tiers, the commoner the likelier.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using RoR2.ExpansionManagement;
 using UnityEngine;
@@ -13,12 +17,21 @@ namespace RoR2
         public static event Action onFixedUpdate;
         public static event Action onUpdate;
 
-        // The generator the game draws its random choices from; the host seeds it.
-        public static Xoroshiro128Plus rng = new Xoroshiro128Plus(0UL);
+        public static Xoroshiro128Plus rng { get; } = new Xoroshiro128Plus();
 
         private void FixedUpdate() => onFixedUpdate?.Invoke();
 
         private void Update() => onUpdate?.Invoke();
+    }
+
+    // Draws from the program's one seeded generator.
+    public class Xoroshiro128Plus
+    {
+        public float nextNormalizedFloat => UnityEngine.Random.value;
+
+        public int RangeInt(int minInclusive, int maxExclusive) => UnityEngine.Random.Range(minInclusive, maxExclusive);
+
+        public float RangeFloat(float min, float max) => UnityEngine.Random.Range(min, max);
     }
 
     public class Run : MonoBehaviour
@@ -26,35 +39,56 @@ namespace RoR2
         public static Run instance { get; private set; }
 
         public float fixedTime;
+        public float difficultyCoefficient = 1f;
 
-        private void Awake() => instance = this;
+        public readonly HashSet<ExpansionDef> enabledExpansions = new HashSet<ExpansionDef>(GameContent.expansionDefs);
 
-        private void FixedUpdate() => fixedTime += Time.fixedDeltaTime;
+        public readonly HashSet<ItemIndex> availableItems = new HashSet<ItemIndex>();
 
-        // The example's run has every expansion on.
-        public bool IsExpansionEnabled(ExpansionDef expansionDef) => true;
-    }
+        public float ambientLevel = 1f;
 
-    // A seeded random number generator.
-    public class Xoroshiro128Plus
-    {
-        private readonly System.Random generator;
+        public readonly WeightedSelection<List<PickupIndex>> smallChestDropTierSelector = new WeightedSelection<List<PickupIndex>>();
 
-        public Xoroshiro128Plus(ulong seed)
+        private void Awake()
         {
-            generator = new System.Random((int)seed ^ (int)(seed >> 32));
+            instance = this;
+            availableItems.UnionWith(ItemCatalog.allItemDefs.Select(item => item.itemIndex));
+            foreach ((ItemTier tier, float weight) in new[] { (ItemTier.Tier1, 0.8f), (ItemTier.Tier2, 0.2f), (ItemTier.Tier3, 0.01f) })
+            {
+                smallChestDropTierSelector.AddChoice(ItemCatalog.allItemDefs.Where(item => item.tier == tier).Select(item => PickupCatalog.FindPickupIndex(item.itemIndex)).ToList(), weight);
+            }
         }
 
-        // In [0, 1).
-        public float nextNormalizedFloat => (float)generator.NextDouble();
+        public bool IsExpansionEnabled(ExpansionDef expansionDef) => enabledExpansions.Contains(expansionDef);
 
-        // The range includes min and leaves out max.
-        public int RangeInt(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : generator.Next(minInclusive, maxExclusive);
+        private void FixedUpdate() => fixedTime += Time.fixedDeltaTime;
+    }
+
+    // The Simulacrum's run.
+    public class InfiniteTowerRun : Run
+    {
+        public InfiniteTowerWaveController waveController;
+        public InfiniteTowerSafeWardController safeWardController;
+    }
+
+    public class InfiniteTowerSafeWardController : MonoBehaviour
+    {
+        public HoldoutZoneController holdoutZoneController;
+
+        public HoldoutZoneController safeZone => holdoutZoneController;
+    }
+
+    public class InfiniteTowerWaveController : MonoBehaviour
+    {
+        public float totalWaveCredits;
+        public float creditsPerSecond;
     }
 
     public class Stage : MonoBehaviour
     {
         public static Stage instance { get; private set; }
+
+        public bool completed;
 
         private void Awake() => instance = this;
     }
@@ -69,11 +103,36 @@ namespace RoR2
 
         public bool isCharged => holdoutZoneController.charge >= 1f;
 
+        // The stand-in's teleporter goes from idle straight to charging.
+        public bool isIdleToCharging => false;
+
+        private bool bossAsked;
+
         private void Awake()
         {
             instance = this;
             holdoutZoneController = GetComponent<HoldoutZoneController>();
         }
+
+        private void FixedUpdate()
+        {
+            if (isCharging && !bossAsked)
+            {
+                bossAsked = true;
+                foreach (CombatDirector director in CombatDirector.instancesList)
+                {
+                    director.SetNextSpawnAsBoss();
+                }
+            }
+        }
+    }
+
+    // Void Fields: its cells are holdout zones on the mission's object, charged one at a time.
+    public class ArenaMissionController : MonoBehaviour
+    {
+        public static ArenaMissionController instance { get; private set; }
+
+        private void Awake() => instance = this;
     }
 
     // Charges only while enabled, and only while a living player stands within its radius.
@@ -82,6 +141,8 @@ namespace RoR2
         public float currentRadius = 60f;
         public float chargeDuration = 90f;
         public float charge;
+
+        public bool IsInBounds(Vector3 position) => Vector3.Distance(position, transform.position) <= currentRadius;
 
         private void FixedUpdate()
         {
@@ -93,18 +154,5 @@ namespace RoR2
                 charge = Mathf.Min(1f, charge + Time.fixedDeltaTime / chargeDuration);
             }
         }
-    }
-}
-
-namespace RoR2.ExpansionManagement
-{
-    public class ExpansionDef : ScriptableObject
-    {
-    }
-
-    // Content that only comes with the expansion it names.
-    public class ExpansionRequirementComponent : MonoBehaviour
-    {
-        public ExpansionDef requiredExpansion;
     }
 }
