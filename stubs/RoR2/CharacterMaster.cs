@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using UnityEngine;
 
 namespace RoR2
@@ -44,10 +45,9 @@ namespace RoR2
             }
         }
 
-        public static ReadOnlyCollection<TeamComponent> GetTeamMembers(TeamIndex teamIndex) => teamIndex >= 0 && teamIndex < TeamIndex.Count ? members[(int)teamIndex].AsReadOnly() : noMembers;
+        public static TeamIndex GetObjectTeam(GameObject gameObject) => gameObject && gameObject.TryGetComponent(out TeamComponent teamComponent) ? teamComponent.teamIndex : TeamIndex.None;
 
-        // The team of an object's TeamComponent; an object without one is on no team.
-        public static TeamIndex GetObjectTeam(GameObject gameObject) => gameObject && gameObject.TryGetComponent(out TeamComponent component) ? component.teamIndex : TeamIndex.None;
+        public static ReadOnlyCollection<TeamComponent> GetTeamMembers(TeamIndex teamIndex) => teamIndex >= 0 && teamIndex < TeamIndex.Count ? members[(int)teamIndex].AsReadOnly() : noMembers;
 
         private void OnEnable() => Join();
 
@@ -100,6 +100,7 @@ namespace RoR2
         public Inventory inventory { get; private set; }
         public PlayerCharacterMasterController playerCharacterMasterController { get; private set; }
         public MinionOwnership minionOwnership { get; private set; }
+        public CharacterAI.BaseAI[] AiComponents => GetComponents<CharacterAI.BaseAI>();
 
         private void OnEnable() => instances.Add(this);
 
@@ -129,7 +130,19 @@ namespace RoR2
         {
         }
 
+        public event Action<CharacterBody> onBodyStart;
+
         public CharacterBody GetBody() => body;
+
+        internal void BodyStarted(CharacterBody started) => onBodyStart?.Invoke(started);
+
+        public void DestroyBody()
+        {
+            if (body)
+            {
+                Destroy(body.gameObject);
+            }
+        }
 
         public void SetLoadoutServer(Loadout newLoadout) => newLoadout.Copy(loadout);
 
@@ -219,6 +232,14 @@ namespace RoR2
 
         public EquipmentLocation activeEquipmentLocation { get; private set; }
 
+        public void AddItemsFrom(Inventory other)
+        {
+            foreach (KeyValuePair<ItemIndex, int> stack in other.permanentStacks.ToList())
+            {
+                GiveItemPermanent(stack.Key, stack.Value);
+            }
+        }
+
         public event Action onInventoryChanged;
 
         public int GetItemCountEffective(ItemDef itemDef) => GetItemCountEffective(itemDef.itemIndex);
@@ -257,6 +278,8 @@ namespace RoR2
         internal void GiveItemTemp(ItemIndex itemIndex, int count) => Add(tempStacks, itemIndex, count);
 
         public void RemoveItemTemp(ItemIndex itemIndex, int count) => Add(tempStacks, itemIndex, -Math.Min(count, GetItemCountTemp(itemIndex)));
+
+        public void SetEquipmentIndex(EquipmentIndex equipmentIndex, EquipmentLocation location) => SetEquipmentIndex(equipmentIndex, ref location);
 
         public void SetEquipmentIndex(EquipmentIndex equipmentIndex, ref EquipmentLocation location)
         {

@@ -56,6 +56,12 @@ namespace RoR2
         public GameObject prefab;
         public int directorCreditCost;
         public MapNodeGroup.GraphType nodeGraphType;
+
+        public struct SpawnResult
+        {
+            public bool success;
+            public GameObject spawnedInstance;
+        }
     }
 
     public class DirectorCard

@@ -3,8 +3,8 @@
 // placeholder tiers in turn, and each has its pickup; an elite brings its aspect equipment and
 // buff), plus the body and master prefabs (blank placeholders with the parts a character needs; a
 // monster's primary skill starts its attack state), a survivor for each body the players may
-// take, the stage's monsters, and the monsters' projectile prefabs (placeholder assets with the
-// parts that set how each moves).
+// take, the stage's monsters, the drone kinds, the parts of the prefabs the mod loads by path, and
+// the monsters' projectile prefabs (placeholder assets with the parts that set how each moves).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -109,6 +109,22 @@ namespace RoR2
         public static EliteDef GetEliteDefFromEquipmentIndex(EquipmentIndex index) => eliteDefs.Find(elite => elite.eliteEquipmentDef.equipmentIndex == index);
     }
 
+    // A kind of drone and the master it is made from.
+    public class DroneDef : ScriptableObject
+    {
+        public GameObject masterPrefab;
+
+        // No drone kind here needs an expansion.
+        public bool CheckRequiredExpansionEnabled(ExpansionDef[] extraExpansions) => true;
+    }
+
+    public static class DroneCatalog
+    {
+        internal static readonly List<DroneDef> droneDefs = new List<DroneDef>();
+
+        public static IEnumerable<DroneDef> allDroneDefs => droneDefs;
+    }
+
     public static class RoR2Content
     {
         public static class Items
@@ -130,6 +146,29 @@ namespace RoR2
             public static ItemDef LunarSpecialReplacement;
             public static ItemDef HeadHunter;
             public static ItemDef BarrierOnKill;
+            public static ItemDef FlatHealth;
+        }
+
+        public static class Equipment
+        {
+            public static EquipmentDef BFG;
+            public static EquipmentDef Blackhole;
+            public static EquipmentDef CommandMissile;
+            public static EquipmentDef DeathProjectile;
+            public static EquipmentDef Fruit;
+            public static EquipmentDef GoldGat;
+            public static EquipmentDef LifestealOnHit;
+            public static EquipmentDef Lightning;
+            public static EquipmentDef Meteor;
+            public static EquipmentDef PassiveHealing;
+            public static EquipmentDef Saw;
+            public static EquipmentDef Scanner;
+        }
+
+        public static class DroneDefs
+        {
+            public static DroneDef EquipmentDrone;
+            public static DroneDef Turret1;
         }
 
         public static class Buffs
@@ -139,6 +178,12 @@ namespace RoR2
             public static BuffDef Slow80;
             public static BuffDef OnFire;
             public static BuffDef EngiShield;
+            public static BuffDef Immune;
+            public static BuffDef HiddenInvincibility;
+            public static BuffDef LunarDetonationCharge;
+            public static BuffDef AttackSpeedOnCrit;
+            public static BuffDef Cloak;
+            public static BuffDef VoidFogMild;
             public static BuffDef PermanentCurse;
         }
 
@@ -150,6 +195,8 @@ namespace RoR2
 
     public static class DLC1Content
     {
+        public static ExpansionDef DLC1;
+
         public static class Items
         {
             public static ItemDef LunarSun;
@@ -159,6 +206,13 @@ namespace RoR2
         public static class Buffs
         {
             public static BuffDef PermanentDebuff;
+            public static BuffDef KillMoveSpeed;
+            public static BuffDef VoidSurvivorCorruptMode;
+        }
+
+        public static class Equipment
+        {
+            public static EquipmentDef Molotov;
         }
 
         public static class Elites
@@ -215,6 +269,8 @@ namespace RoR2
         {
             public static BuffDef TeamInvisibility;
             public static BuffDef MinorArmorBuff;
+            public static BuffDef WakeTarget;
+            public static BuffDef Brutal;
         }
     }
 
@@ -308,7 +364,7 @@ namespace RoR2
             "SuperRoboBallBossBody", "MinorConstructBody", "MegaConstructBody", "UrchinTurretBody", "MiniLynxBody",
             "VengefulSpiritFollowerBody", "AffixEarthHealerBody", "HereticBody", "EngiTurretBody", "EngiWalkerTurretBody",
             "BackupDroneBody", "EquipmentDroneBody", "DroneCommanderBody", "DTGunnerDroneBody", "DTHaulerDroneBody",
-            "CopycatDroneBody"
+            "CopycatDroneBody", "TitanGoldBody"
         };
 
         // The state each monster's primary skill starts: its attack. Load adds a state of its own
@@ -399,6 +455,7 @@ namespace RoR2
             }
             CombatDirector.eliteTiers = new[] { new CombatDirector.EliteTierDef { costMultiplier = CombatDirector.baseEliteCostMultiplier, eliteTypes = EliteCatalog.eliteDefs.ToArray() } };
             UnityEngine.AddressableAssets.Addressables.prefabBuilders.Add(AddPrefabParts);
+            UnityEngine.AddressableAssets.Addressables.assetFinders.Add(FindGameAsset);
             foreach (ItemTier tier in placeholderTiers)
             {
                 ItemTierDef tierDef = ScriptableObject.CreateInstance<ItemTierDef>();
@@ -414,6 +471,14 @@ namespace RoR2
             foreach (string bodyName in survivorBodies)
             {
                 SurvivorCatalog.survivorDefs.Add(new SurvivorDef { bodyPrefab = BodyCatalog.FindBodyPrefab(bodyName) });
+            }
+            // A drone kind has a master when its body is one of the bodies above.
+            foreach (FieldInfo field in typeof(RoR2Content.DroneDefs).GetFields())
+            {
+                var drone = (DroneDef)field.GetValue(null);
+                GameObject body = BodyCatalog.FindBodyPrefab(drone.name + "Body");
+                drone.masterPrefab = body ? MasterPrefab(body, false) : null;
+                DroneCatalog.droneDefs.Add(drone);
             }
             MasterCatalog.aiMasters.AddRange(otherBodies.Select(bodyName => MasterPrefab(BodyCatalog.FindBodyPrefab(bodyName), false).GetComponent<CharacterMaster>()));
         }
@@ -432,7 +497,9 @@ namespace RoR2
         {
             foreach ((string name, float speed) in new[] { ("LemurianBolt", 60f), ("WispSpark", 30f), ("VagrantSeeker", 20f), ("RoboBallSeeker", 35f), ("HermitCrabMortar", 25f), ("NullifierVoidBomb", 15f) })
             {
-                AddProjectile(name).AddComponent<ProjectileSimple>().desiredForwardSpeed = speed;
+                var simple = AddProjectile(name).AddComponent<ProjectileSimple>();
+                simple.desiredForwardSpeed = speed;
+                simple.lifetime = 5f;
             }
             Projectile("VagrantSeeker").AddComponent<ProjectileSteerTowardTarget>();
             Projectile("RoboBallSeeker").AddComponent<ProjectileSteerTowardTarget>();
@@ -488,13 +555,21 @@ namespace RoR2
             prefab.AddComponent<EquipmentSlot>();
             prefab.AddComponent<CharacterMotor>().isFlying = flyingBodies.Contains(bodyName);
             prefab.AddComponent<InputBankTest>();
+            prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
+            prefab.AddComponent<Interactor>();
+            var stateMachine = prefab.AddComponent<EntityStateMachine>();
+            stateMachine.customName = "Body";
+            stateMachine.initialStateType = stateMachine.mainStateType = typeof(EntityStates.EntityState);
+            body.isDrone = bodyName.Contains("Drone");
             body.hullClassification = golemHullBodies.Contains(bodyName) ? HullClassification.Golem : queenHullBodies.Contains(bodyName) ? HullClassification.BeetleQueen : HullClassification.Human;
             var skills = prefab.AddComponent<SkillLocator>();
             skills.primary = prefab.AddComponent<GenericSkill>();
             skills.secondary = prefab.AddComponent<GenericSkill>();
             skills.utility = prefab.AddComponent<GenericSkill>();
             skills.special = prefab.AddComponent<GenericSkill>();
-            prefab.AddComponent<EntityStateMachine>().customName = "Weapon";
+            var weapon = prefab.AddComponent<EntityStateMachine>();
+            weapon.customName = "Weapon";
+            weapon.initialStateType = typeof(EntityStates.EntityState);
             if (attacks.TryGetValue(bodyName, out Type attack))
             {
                 var skillDef = ScriptableObject.CreateInstance<Skills.SkillDef>();
@@ -510,7 +585,10 @@ namespace RoR2
         }
 
         // The parts of the networked objects the mod loads by path: the Fuel Array and the Milky
-        // Chrysalis wings, each attached to a body; and a projectile's controller.
+        // Chrysalis wings, each attached to a body; a projectile's controller; the Grandparent's
+        // sun; the tether origin of Shared Suffering; the Halcyon beacon; the dread fog zone; the
+        // Molotov's fire pool; and the Captain's supply drops, whose kinds ("CaptainSupplyDrop,
+        // Kind") share their parts.
         private static void AddPrefabParts(GameObject prefab)
         {
             if (prefab.name.Contains("Projectile"))
@@ -519,6 +597,32 @@ namespace RoR2
             }
             switch (prefab.name)
             {
+                case "GrandParentSun":
+                    prefab.AddComponent<GrandParentSunController>().buffApplyEffect = GameObject.CreatePrefab("GrandParentSunBuffApply");
+                    prefab.AddComponent<GenericOwnership>();
+                    prefab.AddComponent<TeamFilter>();
+                    break;
+                case "SharedSufferingTetherOrigin":
+                    prefab.AddComponent<NetworkedBodyAttachment>();
+                    prefab.AddComponent<SharedSufferingTetherManager>();
+                    break;
+                case "GoldshoresBeacon":
+                    prefab.AddComponent<PurchaseInteraction>();
+                    prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
+                    break;
+                case "DreadFogSafeZone":
+                    prefab.AddComponent<SphereZone>();
+                    break;
+                case "MolotovProjectileDotZone":
+                    prefab.AddComponent<Projectile.ProjectileDamage>().damage = 1f;
+                    prefab.AddComponent<Projectile.ProjectileDotZone>();
+                    prefab.AddComponent<TeamFilter>();
+                    break;
+                case string name when name.StartsWith("CaptainSupplyDrop"):
+                    prefab.AddComponent<TeamFilter>();
+                    prefab.AddComponent<GenericOwnership>();
+                    prefab.AddComponent<Projectile.ProjectileDamage>();
+                    break;
                 case "QuestVolatileBatteryAttachment":
                     prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
                     prefab.AddComponent<NetworkedBodyAttachment>();
@@ -530,6 +634,29 @@ namespace RoR2
                     prefab.AddComponent<JetpackController>();
                     break;
             }
+        }
+
+        // The game's own asset of that name: a body's or master's prefab, or the spawn card
+        // "csc<Name>" of the master of "<Name>Body" (an ally's card, "...Ally", that of the same
+        // body).
+        private static UnityEngine.Object FindGameAsset(string name, Type type)
+        {
+            if (type == typeof(CharacterSpawnCard) && name.StartsWith("csc"))
+            {
+                string bodyName = name.Substring(3);
+                GameObject cardBody = BodyCatalog.FindBodyPrefab((bodyName.EndsWith("Ally") ? bodyName.Substring(0, bodyName.Length - 4) : bodyName) + "Body");
+                if (!cardBody)
+                {
+                    return null;
+                }
+                var card = ScriptableObject.CreateInstance<CharacterSpawnCard>();
+                card.name = name;
+                card.prefab = MasterPrefab(cardBody, false);
+                return card;
+            }
+            bool master = name.EndsWith("Master");
+            GameObject body = type == typeof(GameObject) ? BodyCatalog.FindBodyPrefab(master ? name.Substring(0, name.Length - "Master".Length) + "Body" : name) : null;
+            return !body ? null : master ? MasterPrefab(body, false) : body;
         }
 
         // The master a body is spawned from: monsters and allies get one each, players share the
@@ -547,6 +674,7 @@ namespace RoR2
             master.masterIndex = (MasterCatalog.MasterIndex)(masterPrefabs.Count - 1);
             prefab.AddComponent<Inventory>();
             prefab.AddComponent<MinionOwnership>();
+            prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
             if (player)
             {
                 prefab.AddComponent<PlayerCharacterMasterController>();

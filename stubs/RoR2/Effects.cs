@@ -1,9 +1,12 @@
 // Stand-in for the game's effects and the odds and ends around them. Effects and sounds are a
 // renderer's and a sound engine's job, so SpawnEffect and EmitSoundServer show nothing here;
 // InstanceTracker lists the live components of a kind. Projectiles carry their owner, team,
-// damage, velocity and the parts that steer them. The item-taken orb and the sun's burning are
-// left out too. ProjectileManager spawns a fired prefab with the attack's damage and any speed or
-// fuse given; a projectile flies at its speed and is gone when its timers run out.
+// damage, velocity and the parts that steer them. The item-taken orb is left out too. The
+// Grandparent's sun burns the bodies of other teams in its reach until it has no owner. A
+// purchase interaction is bought once; the example's players use what they come within reach of,
+// so a living player that comes within reach of a free one buys it. ProjectileManager spawns a
+// fired prefab with the attack's damage and any speed or fuse given; a projectile flies at its
+// speed and is gone when one of its timers runs out (a time of 0 is no timer).
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -18,8 +21,11 @@ namespace RoR2
         public float genericFloat;
         public HurtBox hurtBox;
         public float scale = 1f;
+        public GameObject networkedObject;
 
         public void SetHurtBoxReference(HurtBox hurtBox) => this.hurtBox = hurtBox;
+
+        public void SetNetworkedObjectReference(GameObject networkedObject) => this.networkedObject = networkedObject;
     }
 
     public static class EffectManager
@@ -48,8 +54,32 @@ namespace RoR2
 
     public class PurchaseInteraction : MonoBehaviour
     {
+        public class PurchaseEvent : UnityEngine.Events.UnityEvent<Interactor>
+        {
+        }
+
+        public CostTypeIndex costType = CostTypeIndex.Money;
+        public int cost = 25;
+        public bool available = true;
+        public float reach = 3f;
+        public PurchaseEvent onPurchase = new PurchaseEvent();
+
         public static void CreateItemTakenOrb(Vector3 effectOrigin, GameObject targetObject, ItemIndex itemIndex)
         {
+        }
+
+        // Each copy has listeners of its own, as Unity copies a serialized event.
+        private void Awake() => onPurchase = new PurchaseEvent();
+
+        private void FixedUpdate()
+        {
+            CharacterBody buyer = available && cost == 0 ? PlayerCharacterMasterController.instances.Select(player => player.master.GetBody())
+                .FirstOrDefault(body => body && body.healthComponent.alive && Vector3.Distance(body.footPosition, transform.position) <= reach) : null;
+            if (buyer)
+            {
+                available = false;
+                onPurchase.Invoke(buyer.GetComponent<Interactor>());
+            }
         }
     }
 
@@ -65,16 +95,44 @@ namespace RoR2
         public GameObject ownerObject;
     }
 
-    // A sun that burns the bodies it sees; only the hooks of its server update act here.
+    // A sun whose owner is gone goes out; else each cycle it burns the bodies of other teams
+    // within reach. Its server update runs through its hooks.
     public class GrandParentSunController : MonoBehaviour
     {
         public float cycleInterval = 1f;
         public float maxDistance = 100f;
+        public float burnDamage = 10f;
         public GameObject buffApplyEffect;
+
+        private float cycleTimer;
 
         private void FixedUpdate() => ServerFixedUpdate();
 
-        public void ServerFixedUpdate() => On.RoR2.GrandParentSunController.serverFixedUpdate.Chain<On.RoR2.GrandParentSunController.orig_ServerFixedUpdate>(self => { }, (hook, next) => self => hook(next, self))(this);
+        public void ServerFixedUpdate() => On.RoR2.GrandParentSunController.serverFixedUpdate.Chain<On.RoR2.GrandParentSunController.orig_ServerFixedUpdate>(self => self.Burn(), (hook, next) => self => hook(next, self))(this);
+
+        private void Burn()
+        {
+            GenericOwnership ownership = GetComponent<GenericOwnership>();
+            if (ownership && !ownership.ownerObject)
+            {
+                Destroy(gameObject);
+                return;
+            }
+            cycleTimer -= Time.fixedDeltaTime;
+            if (cycleTimer > 0f)
+            {
+                return;
+            }
+            cycleTimer = cycleInterval;
+            TeamFilter team = GetComponent<TeamFilter>();
+            foreach (CharacterBody body in CharacterBody.readOnlyInstancesList.ToList())
+            {
+                if (body && body.healthComponent.alive && (!team || body.teamComponent.teamIndex != team.teamIndex) && Vector3.Distance(body.corePosition, transform.position) <= maxDistance)
+                {
+                    body.healthComponent.TakeDamage(new DamageInfo { damage = burnDamage, inflictor = gameObject, position = body.corePosition });
+                }
+            }
+        }
     }
 
     // Pushes its rigidbody as it starts; nothing here moves a rigidbody.
@@ -82,12 +140,11 @@ namespace RoR2
     {
     }
 
-    // Is gone after its duration.
     public class DestroyOnTimer : MonoBehaviour
     {
         public float duration;
 
-        private void Start() => Destroy(gameObject, duration);
+        private void Start() => Projectile.ProjectileController.DestroyAfter(this, duration);
     }
 
     public static class InstanceTracker
@@ -123,6 +180,15 @@ namespace RoR2.Projectile
             get => owner;
             set => owner = value;
         }
+
+        // A timer part's end: its object is gone after that many seconds, unless it has none.
+        internal static void DestroyAfter(Component part, float seconds)
+        {
+            if (seconds > 0f)
+            {
+                Destroy(part.gameObject, seconds);
+            }
+        }
     }
 
     // The hit a projectile deals: the attack's, set as it is fired.
@@ -130,26 +196,20 @@ namespace RoR2.Projectile
     {
         public float damage;
         public bool crit;
+        public float force;
+        public DamageColorIndex damageColorIndex;
         public DamageTypeCombo damageType;
     }
 
-    // A zone that lasts its lifetime.
     public class ProjectileDotZone : MonoBehaviour
     {
         public float lifetime;
 
-        private void Start() => Destroy(gameObject, lifetime);
+        private void Start() => ProjectileController.DestroyAfter(this, lifetime);
     }
 
-    // Flies forward at its speed, and is gone after its lifetime.
-    public class ProjectileSimple : MonoBehaviour
+    public class ProjectileOverlapAttack : MonoBehaviour
     {
-        public float desiredForwardSpeed;
-        public float lifetime = 5f;
-
-        private void Start() => Destroy(gameObject, lifetime);
-
-        private void FixedUpdate() => transform.position += transform.forward * (desiredForwardSpeed * Time.fixedDeltaTime);
     }
 
     // Explodes, and is gone, at the end of its lifetime.
@@ -157,7 +217,7 @@ namespace RoR2.Projectile
     {
         public float lifetime;
 
-        private void Start() => Destroy(gameObject, lifetime);
+        private void Start() => ProjectileController.DestroyAfter(this, lifetime);
     }
 
     // Goes off, and is gone, when its fuse has burnt.
@@ -165,7 +225,22 @@ namespace RoR2.Projectile
     {
         public float fuse;
 
-        private void Start() => Destroy(gameObject, fuse);
+        private void Start() => ProjectileController.DestroyAfter(this, fuse);
+    }
+
+    public class ProjectileStickOnImpact : MonoBehaviour
+    {
+    }
+
+    // Flies forward at its speed for its lifetime.
+    public class ProjectileSimple : MonoBehaviour
+    {
+        public float desiredForwardSpeed;
+        public float lifetime;
+
+        private void Start() => ProjectileController.DestroyAfter(this, lifetime);
+
+        private void FixedUpdate() => transform.position += transform.forward * (desiredForwardSpeed * Time.fixedDeltaTime);
     }
 
     // What a projectile is fired with. Setting a speed or a fuse turns its override on, and -1
@@ -229,6 +304,8 @@ namespace RoR2.Projectile
             {
                 damage.damage = info.damage;
                 damage.crit = info.crit;
+                damage.force = info.force;
+                damage.damageColorIndex = info.damageColorIndex;
                 damage.damageType = info.damageTypeOverride ?? damage.damageType;
             }
             if (info.useSpeedOverride && projectile.TryGetComponent(out ProjectileSimple simple))
@@ -244,10 +321,6 @@ namespace RoR2.Projectile
                 explosion.lifetime = info.fuseOverride;
             }
         }
-    }
-
-    public class ProjectileOverlapAttack : MonoBehaviour
-    {
     }
 
     public class OilController : MonoBehaviour

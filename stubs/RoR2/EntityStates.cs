@@ -1,11 +1,13 @@
 // Stand-in for the game's skills and entity states: an EntityStateMachine runs one EntityState at
 // a time (entered, stepped each fixed update, left for the next), a skill's family names the state
-// its use starts, and EntityStateCatalog lists every state type. The states of the Fuel Array
+// its use starts, EntityStateCatalog lists every state type, and the states of the Fuel Array
 // attachment: Monitor waits until its carrier is at half health or less, then CountDown (through
-// its OnEnter hook) blows up after three seconds, hurting every body within reach, and is gone.
-// The monsters' attack states fire a projectile, or bullets, at the nearest enemy as they start,
-// and name the projectile they fire in a field (or only its asset key); GameContent makes one
-// such state type for each monster that fires a projectile of its own.
+// its OnEnter hook) blows up after three seconds, hurting every body within reach, and is gone; a
+// freeze holds its body frozen for its duration, then the machine goes back to its main state; a
+// drone that dies falls in its death state and leaves a broken drone to repair unless one was
+// spawned already. The monsters' attack states fire a projectile, or bullets, at the nearest
+// enemy as they start, and name the projectile they fire in a field (or only its asset key);
+// GameContent makes one such state type for each monster that fires a projectile of its own.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -53,21 +55,22 @@ namespace RoR2
         public static EntityStates.EntityState InstantiateState(Type stateType) => (EntityStates.EntityState)Activator.CreateInstance(stateType);
     }
 
-    // A machine with no initial state waits for the first one it is given.
     public class EntityStateMachine : MonoBehaviour
     {
         public Type initialStateType;
+        public Type mainStateType;
         public string customName;
 
         public EntityStates.EntityState state { get; private set; }
 
-        private void Start()
-        {
-            if (initialStateType != null)
-            {
-                SetNextState((EntityStates.EntityState)Activator.CreateInstance(initialStateType));
-            }
-        }
+        public static EntityStateMachine FindByCustomName(GameObject gameObject, string customName) => gameObject.GetComponents<EntityStateMachine>().FirstOrDefault(machine => machine.customName == customName);
+
+        public void SetNextStateToMain() => SetNextState((EntityStates.EntityState)Activator.CreateInstance(mainStateType));
+
+        // The state comes in at once, whatever the current one is doing.
+        public void SetInterruptState(EntityStates.EntityState newNextState, EntityStates.InterruptPriority interruptPriority) => SetNextState(newNextState);
+
+        private void Start() => SetNextState((EntityStates.EntityState)Activator.CreateInstance(initialStateType));
 
         private void FixedUpdate() => state?.FixedUpdate();
 
@@ -103,12 +106,20 @@ namespace EntityStates
         public Type stateType;
     }
 
+    public enum InterruptPriority
+    {
+        Any,
+        Skill,
+        Frozen,
+        Death
+    }
+
     public class EntityState
     {
         public EntityStateMachine outer;
         protected float fixedAge;
 
-        public CharacterBody characterBody => outer.GetComponent<CharacterBody>();
+        public CharacterBody characterBody => outer ? outer.GetComponent<CharacterBody>() : null;
 
         public virtual void OnEnter()
         {
@@ -215,6 +226,67 @@ namespace EntityStates.QuestVolatileBattery
                 body.healthComponent.TakeDamage(new DamageInfo { attacker = carrier.gameObject, inflictor = outer.gameObject, damage = damage, position = carrier.corePosition });
             }
         }
+    }
+}
+
+namespace EntityStates
+{
+    // Holds its body frozen, open to execution, until the freeze is over.
+    public class FrozenState : EntityState
+    {
+        public float freezeDuration;
+
+        public override void OnEnter() => characterBody.healthComponent.isInFrozenState = true;
+
+        public override void OnExit() => characterBody.healthComponent.isInFrozenState = false;
+
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            if (fixedAge >= freezeDuration)
+            {
+                outer.SetNextStateToMain();
+            }
+        }
+    }
+
+    public class MidasTouchFrozenState : FrozenState
+    {
+    }
+}
+
+namespace EntityStates.Drone
+{
+    public class DeathState : EntityState
+    {
+        public bool spawnedRepairObject;
+
+        private void OnEnterPlain()
+        {
+        }
+
+        // The drone's fall: the hooks of OnEnter run, then it lands and leaves a broken drone
+        // that can be repaired, unless one was spawned already.
+        internal static void Fall(CharacterBody body)
+        {
+            var state = new DeathState { outer = body.GetComponent<EntityStateMachine>() };
+            On.EntityStates.Drone.DeathState.onEnter.Chain<On.EntityStates.Drone.DeathState.orig_OnEnter>(self => self.OnEnterPlain(), (hook, next) => self => hook(next, self))(state);
+            if (!state.spawnedRepairObject)
+            {
+                var broken = new GameObject(BodyCatalog.GetBodyName(body.bodyIndex).Replace("Body", "Broken"));
+                broken.transform.position = body.footPosition;
+                broken.AddComponent<PurchaseInteraction>();
+            }
+        }
+    }
+}
+
+namespace EntityStates.Captain.Weapon
+{
+    public class CallSupplyDropBase : EntityState
+    {
+        public static float impactDamageCoefficient = 5f;
+        public static float impactDamageForce = 2000f;
     }
 }
 

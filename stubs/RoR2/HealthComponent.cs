@@ -1,7 +1,8 @@
 // Stand-in for the game's health and damage: HealthComponent takes damage (barrier, then shield,
-// then health, through the TakeDamage hook), heals, pushes its body, and kills it at zero;
-// GlobalEventManager tells the listeners of each hit, each death and each landing; a BulletAttack
-// hits the nearest enemy along each bullet's line.
+// then health, through the TakeDamage hook), heals, pushes its body, executes a frozen body at low
+// health, lets a drone fall in its death state, and kills a body at zero; DotController keeps the
+// damage over time on a body; GlobalEventManager tells the listeners of each hit, each death and
+// each landing; a BulletAttack hits the nearest enemy along each bullet's line.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,6 +15,9 @@ namespace RoR2
         public float health;
         public float shield;
         public float barrier;
+        public bool godMode;
+        // A frozen body is executed once a hit leaves it below 30% health.
+        public bool isInFrozenState;
 
         public CharacterBody body { get; private set; }
         public float fullHealth => body.maxHealth;
@@ -21,7 +25,13 @@ namespace RoR2
         public float combinedHealth => health + shield + barrier;
         public float fullCombinedHealth => fullHealth + fullShield;
         public bool alive => health > 0f;
+        public float combinedHealthFraction => combinedHealth / fullCombinedHealth;
         public GameObject lastHitAttacker { get; private set; }
+
+        public static class AssetReferences
+        {
+            public static readonly GameObject damageRejectedPrefab = GameObject.CreatePrefab("DamageRejected");
+        }
 
         public float Networkhealth
         {
@@ -62,9 +72,18 @@ namespace RoR2
             }
         }
 
+        // A push: the body's motor changes speed by the force over its mass.
+        public void TakeDamageForce(Vector3 force, bool alwaysApply = false, bool disableAirControlUntilCollision = false)
+        {
+            if (body.characterMotor)
+            {
+                body.characterMotor.ApplyForce(force, alwaysApply, disableAirControlUntilCollision);
+            }
+        }
+
         private void ApplyDamage(DamageInfo damageInfo)
         {
-            if (!alive || damageInfo.rejected)
+            if (!alive || damageInfo.rejected || godMode)
             {
                 return;
             }
@@ -78,6 +97,14 @@ namespace RoR2
             remaining -= fromShield;
             float fromHealth = Mathf.Min(health, remaining);
             health -= fromHealth;
+            if (isInFrozenState && health < fullHealth * 0.3f)
+            {
+                health = 0f;
+            }
+            if (damageInfo.force != Vector3.zero)
+            {
+                TakeDamageForce(damageInfo.force);
+            }
             var report = new DamageReport(damageInfo, this, fromBarrier + fromShield + fromHealth);
             GlobalEventManager.ServerDamageDealt(report);
             if (!alive)
@@ -86,6 +113,10 @@ namespace RoR2
                 if (body.master)
                 {
                     body.master.OnBodyDeath();
+                }
+                if (body.IsDrone)
+                {
+                    EntityStates.Drone.DeathState.Fall(body);
                 }
                 Destroy(gameObject);
             }
@@ -105,6 +136,9 @@ namespace RoR2
         public bool respectKnockupImmune;
 
         public static PhysForceInfo Create() => new PhysForceInfo();
+
+        // Heavy bodies count as lighter than they are, so a push still moves them.
+        public static float GetSimplifiedMassCoefficient(float mass) => Mathf.Min(mass, 100f);
     }
 
     [Flags]
@@ -113,12 +147,33 @@ namespace RoR2
         Generic = 0,
         BypassArmor = 1,
         BypassBlock = 2,
-        VoidDeath = 4
+        BypassOneShotProtection = 4,
+        DoT = 8,
+        VoidDeath = 16
+    }
+
+    public enum DamageTypeExtended : ulong
+    {
+        Generic = 0
+    }
+
+    public enum DamageSource
+    {
+        NoneSpecified = 0
     }
 
     public struct DamageTypeCombo
     {
         public DamageType damageType;
+        public DamageTypeExtended damageTypeExtended;
+        public DamageSource damageSource;
+
+        public DamageTypeCombo(DamageType damageType, DamageTypeExtended damageTypeExtended, DamageSource damageSource)
+        {
+            this.damageType = damageType;
+            this.damageTypeExtended = damageTypeExtended;
+            this.damageSource = damageSource;
+        }
 
         public static implicit operator DamageTypeCombo(DamageType damageType) => new DamageTypeCombo { damageType = damageType };
     }
@@ -126,7 +181,8 @@ namespace RoR2
     public enum DamageColorIndex
     {
         Default,
-        Item
+        Item,
+        Void
     }
 
     public class DamageInfo
@@ -142,6 +198,72 @@ namespace RoR2
         public bool rejected;
         public DamageTypeCombo damageType;
         public DamageColorIndex damageColorIndex;
+        public DotController.DotIndex dotIndex = DotController.DotIndex.None;
+        public PhysForceFlags physForceFlags;
+    }
+
+    // The damage over time on one body: each dot deals its damage per second until it runs out.
+    public class DotController : MonoBehaviour
+    {
+        public enum DotIndex
+        {
+            None = -1,
+            StrongerBurn
+        }
+
+        private const float TickInterval = 0.2f;
+
+        private readonly List<(DotIndex dot, GameObject attacker, float damagePerSecond, float end)> dots = new List<(DotIndex, GameObject, float, float)>();
+        private float tickTimer;
+
+        public static void InflictDot(ref InflictDotInfo inflictDotInfo)
+        {
+            if (!inflictDotInfo.victimObject)
+            {
+                return;
+            }
+            CharacterBody attacker = inflictDotInfo.attackerObject ? inflictDotInfo.attackerObject.GetComponent<CharacterBody>() : null;
+            float damagePerSecond = inflictDotInfo.damageMultiplier * (attacker ? attacker.damage : 0f);
+            inflictDotInfo.victimObject.EnsureComponent<DotController>().dots.Add((inflictDotInfo.dotIndex, inflictDotInfo.attackerObject, damagePerSecond, Time.fixedTime + inflictDotInfo.duration));
+        }
+
+        public bool HasDotActive(DotIndex dotIndex) => dots.Any(entry => entry.dot == dotIndex && entry.end > Time.fixedTime);
+
+        private void FixedUpdate()
+        {
+            dots.RemoveAll(entry => entry.end <= Time.fixedTime);
+            tickTimer -= Time.fixedDeltaTime;
+            if (tickTimer > 0f)
+            {
+                return;
+            }
+            tickTimer = TickInterval;
+            HealthComponent health = GetComponent<HealthComponent>();
+            foreach ((DotIndex dot, GameObject attacker, float damagePerSecond, float _) in dots.ToList())
+            {
+                if (damagePerSecond > 0f && health)
+                {
+                    health.TakeDamage(new DamageInfo { damage = damagePerSecond * TickInterval, attacker = attacker, dotIndex = dot, damageType = DamageType.DoT, position = transform.position });
+                }
+            }
+        }
+    }
+
+    public struct InflictDotInfo
+    {
+        public GameObject victimObject;
+        public GameObject attackerObject;
+        public DotController.DotIndex dotIndex;
+        public float duration;
+        public float damageMultiplier;
+    }
+
+    [Flags]
+    public enum PhysForceFlags
+    {
+        None = 0,
+        IgnoreMass = 1,
+        SimplifiedMassCoefficient = 2
     }
 
     // A hitscan attack of one or more bullets.

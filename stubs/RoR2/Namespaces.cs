@@ -1,8 +1,11 @@
 // Stand-in for odds and ends of the game: in RoR2.Artifacts and RoR2.CharacterAI, the team
 // inventory that the monsters share under the artifact that gives them items (none while the
 // artifact is off), the Enigma artifact's start of a player body (the artifact is never on here)
-// and the AI of a monster's master; in RoR2.Items, the void items' infection of their pure
-// counterparts (no item has a void counterpart here); and the EnsureComponent extension.
+// and the AI of a monster's master (it keeps to the nearest enemy); in RoR2.Items, the void items'
+// infection of their pure counterparts (no item has a void counterpart here); and the
+// EnsureComponent extension.
+using System.Linq;
+
 namespace RoR2.Artifacts
 {
     public static class MonsterTeamGainsItemsArtifactManager
@@ -29,15 +32,48 @@ namespace RoR2.Items
 
 namespace RoR2.CharacterAI
 {
-    // The AI sets its body's inputs each fixed step; its own choices are not rebuilt here, so only
-    // the hooks of UpdateBodyInputs set any.
+    // Keeps its master's body on an enemy, the nearest living body of another team, until that
+    // one dies or its attention runs out; and sets its body's inputs each fixed step. Its own
+    // choice of inputs is not rebuilt here, so only the hooks of UpdateBodyInputs set any.
     public class BaseAI : UnityEngine.MonoBehaviour
     {
+        public class Target
+        {
+            public UnityEngine.GameObject gameObject;
+            public HurtBox bestHurtBox;
+        }
+
+        public Target currentEnemy = new Target();
+        public float enemyAttention;
+        public float enemyAttentionDuration = 5f;
+
         public CharacterBody body => GetComponent<CharacterMaster>().GetBody();
 
         public InputBankTest bodyInputBank => body ? body.GetComponent<InputBankTest>() : null;
 
-        private void FixedUpdate() => UpdateBodyInputs();
+        private void FixedUpdate()
+        {
+            UpdateTarget();
+            UpdateBodyInputs();
+        }
+
+        private void UpdateTarget()
+        {
+            CharacterBody self = body;
+            enemyAttention -= UnityEngine.Time.fixedDeltaTime;
+            CharacterBody enemy = currentEnemy.gameObject ? currentEnemy.gameObject.GetComponent<CharacterBody>() : null;
+            if (!self || (enemy && enemy.healthComponent.alive && enemyAttention > 0f))
+            {
+                return;
+            }
+            enemy = CharacterBody.readOnlyInstancesList
+                .Where(other => other && other.healthComponent.alive && other.teamComponent.teamIndex != self.teamComponent.teamIndex && other.teamComponent.teamIndex != TeamIndex.Neutral)
+                .OrderBy(other => UnityEngine.Vector3.Distance(other.corePosition, self.corePosition))
+                .FirstOrDefault();
+            currentEnemy.gameObject = enemy ? enemy.gameObject : null;
+            currentEnemy.bestHurtBox = enemy ? enemy.mainHurtBox : null;
+            enemyAttention = enemyAttentionDuration;
+        }
 
         public void UpdateBodyInputs() => On.RoR2.CharacterAI.BaseAI.updateBodyInputs.Chain<On.RoR2.CharacterAI.BaseAI.orig_UpdateBodyInputs>(self => { }, (hook, next) => self => hook(next, self))(this);
     }

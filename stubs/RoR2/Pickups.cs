@@ -57,7 +57,7 @@ namespace RoR2
         // Falls until it meets the floor, and becomes a pickup there.
         private void FixedUpdate()
         {
-            velocity += Vector3.down * CharacterMotor.gravity * Time.fixedDeltaTime;
+            velocity += Physics.gravity * Time.fixedDeltaTime;
             Vector3 position = transform.position + velocity * Time.fixedDeltaTime;
             if (position.y > 0f)
             {

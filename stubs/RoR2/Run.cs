@@ -1,8 +1,9 @@
 // Stand-in for the game's run: the Run (with every expansion enabled and every item available)
-// and its Stage (each the one instance while it exists), the Simulacrum's run and its wave
-// credits, RoR2Application's update events and random generator, the teleporter whose holdout
+// and its Stage (each the one instance while it exists), the Simulacrum's run with its wave
+// credits, enemy items and safe ward, RoR2Application's update events and random generator, the teleporter whose holdout
 // zone charges while it is enabled and a living player stands in it (its start asks the combat
-// directors for a boss), and the Void Fields mission whose cells are such zones. Small chests drop
+// directors for a boss), and the Void Fields mission whose cells are such zones and whose monsters
+// share items. Small chests drop
 // from the run's tiers, the commoner the likelier.
 using System;
 using System.Collections.Generic;
@@ -64,10 +65,12 @@ namespace RoR2
         private void FixedUpdate() => fixedTime += Time.fixedDeltaTime;
     }
 
-    // The Simulacrum's run.
+    // The Simulacrum's run: its enemies share an inventory, and its safe ward holds the zone the
+    // players keep to.
     public class InfiniteTowerRun : Run
     {
         public InfiniteTowerWaveController waveController;
+        public Inventory enemyInventory;
         public InfiniteTowerSafeWardController safeWardController;
     }
 
@@ -75,7 +78,12 @@ namespace RoR2
     {
         public HoldoutZoneController holdoutZoneController;
 
-        public HoldoutZoneController safeZone => holdoutZoneController;
+        public IZone safeZone => holdoutZoneController;
+    }
+
+    public interface IZone
+    {
+        bool IsInBounds(Vector3 position);
     }
 
     public class InfiniteTowerWaveController : MonoBehaviour
@@ -127,16 +135,19 @@ namespace RoR2
         }
     }
 
-    // Void Fields: its cells are holdout zones on the mission's object, charged one at a time.
+    // Void Fields: its cells are holdout zones on the mission's object, charged one at a time;
+    // its monsters share an inventory.
     public class ArenaMissionController : MonoBehaviour
     {
         public static ArenaMissionController instance { get; private set; }
+
+        public Inventory inventory;
 
         private void Awake() => instance = this;
     }
 
     // Charges only while enabled, and only while a living player stands within its radius.
-    public class HoldoutZoneController : MonoBehaviour
+    public class HoldoutZoneController : MonoBehaviour, IZone
     {
         public float currentRadius = 60f;
         public float chargeDuration = 90f;

@@ -1,4 +1,5 @@
-// Stand-in for Unity's physics: the world is one flat floor at y = 0, which rays and lines meet.
+// Stand-in for Unity's physics: the world is one flat floor at y = 0, which rays and lines meet;
+// gravity; and the collider part of an object.
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction
@@ -16,6 +17,8 @@ namespace UnityEngine
 
     public static class Physics
     {
+        public static Vector3 gravity = new Vector3(0f, -20f, 0f);
+
         // Only a ray that starts on or above the floor and heads down can reach it.
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
@@ -32,5 +35,10 @@ namespace UnityEngine
 
         // A line is blocked when it passes through the floor.
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => (start.y < 0f) != (end.y < 0f);
+    }
+
+    public class Collider : Component
+    {
+        public bool enabled = true;
     }
 }

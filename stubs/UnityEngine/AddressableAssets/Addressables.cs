@@ -1,10 +1,12 @@
 // Stand-in for Unity's Addressables: every key loads at once, as a blank placeholder asset made
 // from the path (a prefab named after the file, given the parts that the game's stand-in adds to
 // prefabs of that name, or an empty asset of the asked type), and the same key always gives the
-// same asset; an AssetReference holds such a key.
+// same asset. A name the game's stand-in already has an asset for (a body's or master's prefab, a
+// spawn card) gives that asset. An AssetReference holds such a key.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using UnityEngine.ResourceManagement.AsyncOperations;
 
 namespace UnityEngine.AddressableAssets
@@ -15,11 +17,20 @@ namespace UnityEngine.AddressableAssets
 
         internal static readonly List<Action<GameObject>> prefabBuilders = new List<Action<GameObject>>();
 
+        // The assets the game's stand-in already has, by name and type; null where it has none.
+        internal static readonly List<Func<string, Type, Object>> assetFinders = new List<Func<string, Type, Object>>();
+
         public static AsyncOperationHandle<T> LoadAssetAsync<T>(object key)
         {
             if (!assets.TryGetValue((key, typeof(T)), out object asset))
             {
                 string name = Path.GetFileNameWithoutExtension(key.ToString());
+                Object found = assetFinders.Select(find => find(name, typeof(T))).FirstOrDefault(known => known);
+                if (found)
+                {
+                    assets[(key, typeof(T))] = asset = found;
+                    return new AsyncOperationHandle<T>((T)asset);
+                }
                 Object placeholder = typeof(T) == typeof(GameObject) ? GameObject.CreatePrefab(name) : (Object)ScriptableObject.CreateInstance(typeof(T));
                 placeholder.name = name;
                 if (placeholder is GameObject prefab)

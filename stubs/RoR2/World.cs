@@ -1,0 +1,62 @@
+// Stand-in for the game's objects in the world: what a character uses interactables with, sphere
+// zones, team levels, Shared Suffering's tethers and friendly fire.
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace RoR2
+{
+    // What a character uses interactables with.
+    public class Interactor : MonoBehaviour
+    {
+    }
+
+    public enum CostTypeIndex
+    {
+        None,
+        Money
+    }
+
+    // A sphere whose radius the server sets.
+    public class SphereZone : MonoBehaviour, IZone
+    {
+        public float radius;
+
+        public float Networkradius
+        {
+            get => radius;
+            set => radius = value;
+        }
+
+        public bool IsInBounds(Vector3 position) => Vector3.Distance(position, transform.position) <= radius;
+    }
+
+    // Each team's level.
+    public class TeamManager : MonoBehaviour
+    {
+        public static TeamManager instance { get; private set; }
+
+        private readonly uint[] levels = { 1, 1, 1, 1, 1 };
+
+        private void Awake() => instance = this;
+
+        public uint GetTeamLevel(TeamIndex teamIndex) => teamIndex >= 0 && teamIndex < TeamIndex.Count ? levels[(int)teamIndex] : 0;
+    }
+
+    // Draws a tether from its object to each afflicted body.
+    public class SharedSufferingTetherManager : MonoBehaviour
+    {
+        public readonly List<CharacterBody> afflicted = new List<CharacterBody>();
+
+        public void SetAfflicted(List<CharacterBody> bodies)
+        {
+            afflicted.Clear();
+            afflicted.AddRange(bodies);
+        }
+    }
+
+    // Friendly fire is off: a direct hit only lands on another team.
+    public static class FriendlyFireManager
+    {
+        public static bool ShouldDirectHitProceed(HealthComponent victim, TeamIndex attackerTeamIndex) => victim.body.teamComponent.teamIndex != attackerTeamIndex;
+    }
+}
