@@ -45,6 +45,7 @@ namespace Example
             stage.AddComponent<ClassicStageInfo>();
             stage.AddComponent<CombatDirector>();
             stage.AddComponent<DirectorCore>();
+            stage.AddComponent<SceneInfo>();
             new GameObject("ProjectileManager").AddComponent<ProjectileManager>();
             for (int i = 0; i < players; i++)
             {
@@ -86,8 +87,10 @@ namespace Example
             return spawned;
         }
 
+        // The attacker fires its primary skill, and it hits.
         public void Hit(CharacterBody attacker, CharacterBody victim, float damage)
         {
+            attacker.OnSkillActivated(attacker.skillLocator.primary);
             victim.healthComponent.TakeDamage(new DamageInfo { attacker = attacker.gameObject, damage = damage, position = victim.corePosition });
         }
 

@@ -19,5 +19,11 @@ namespace RandomEvents
             string name = player ? player.GetDisplayName() : Language.GetString(body.baseNameToken);
             return $"<color=#f4c05a>{name}</color>";
         }
+
+        // The text of a language token, as Language.GetString gives it.
+        public static string Lang(this string token)
+        {
+            return Language.GetString(token);
+        }
     }
 }

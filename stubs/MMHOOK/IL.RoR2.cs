@@ -32,6 +32,14 @@ namespace IL.RoR2
 
 namespace IL.RoR2.CharacterAI
 {
+    public static class BaseAI
+    {
+        public static class Target
+        {
+            public static event ILContext.Manipulator GetBullseyePosition { add => Manipulators.kept.Add(value); remove => Manipulators.kept.Remove(value); }
+        }
+    }
+
     public static class DroneAssemblyStation
     {
         public static event ILContext.Manipulator OfferItem { add => Manipulators.kept.Add(value); remove => Manipulators.kept.Remove(value); }

@@ -21,3 +21,14 @@ namespace On.EntityStates.Drone
         public static event hook_OnEnter OnEnter { add => onEnter.Add(value); remove => onEnter.Remove(value); }
     }
 }
+
+namespace On.EntityStates.Poltergeist
+{
+    public static class DeathState
+    {
+        public delegate void orig_OnEnter(global::EntityStates.Poltergeist.DeathState self);
+        public delegate void hook_OnEnter(orig_OnEnter orig, global::EntityStates.Poltergeist.DeathState self);
+        internal static readonly HookList<hook_OnEnter> onEnter = new HookList<hook_OnEnter>();
+        public static event hook_OnEnter OnEnter { add => onEnter.Add(value); remove => onEnter.Remove(value); }
+    }
+}

@@ -2,8 +2,8 @@
 // when marked dirty (through the RecalculateStats hook), its buff counts and timed buffs, and the
 // parts it is made of (its motor among them). Start announces it through onBodyStartGlobal and to
 // its master. The
-// motor moves the body on a flat floor at y = 0: it falls, lands (telling GlobalEventManager), and
-// jumps when its InputBankTest asks, once more in the air for each Feather.
+// motor moves the body on a flat floor at y = 0: it falls, lands (telling its own listeners, then
+// GlobalEventManager), and jumps when its InputBankTest asks, once more in the air for each Feather.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -75,6 +75,10 @@ namespace RoR2
         public EquipmentSlot equipmentSlot { get; private set; }
         public CharacterMotor characterMotor { get; private set; }
         public Rigidbody rigidbody { get; private set; }
+        public bool isSprinting;
+        public float sprintingSpeedMultiplier = 1.5f;
+        public bool isElite;
+        public VehicleSeat currentVehicle;
         public bool isBoss => master && master.isBoss;
         public bool IsDrone => isDrone;
         public Vector3 corePosition => transform.position + Vector3.up;
@@ -126,6 +130,9 @@ namespace RoR2
 
         public void MarkAllStatsDirty() => statsDirty = true;
 
+        // A skill was used; the game's skills themselves are not rebuilt here.
+        public void OnSkillActivated(GenericSkill skill) => On.RoR2.CharacterBody.onSkillActivated.Chain<On.RoR2.CharacterBody.orig_OnSkillActivated>((self, s) => { }, (hook, next) => (self, s) => hook(next, self, s))(this, skill);
+
         public void RecalculateStats() => On.RoR2.CharacterBody.recalculateStats.Chain<On.RoR2.CharacterBody.orig_RecalculateStats>(RecalculateStatsFromBase, (hook, next) => self => hook(next, self))(this);
 
         // Each FlatHealth adds 25 health, each BoostHp a tenth of the base health, and CutHp
@@ -146,6 +153,8 @@ namespace RoR2
             {
                 self.maxHealth += 25f * inventory.GetItemCountEffective(RoR2Content.Items.FlatHealth);
                 self.maxHealth *= (1f + inventory.GetItemCountEffective(RoR2Content.Items.BoostHp) / 10f) / (1f + inventory.GetItemCountEffective(RoR2Content.Items.CutHp));
+                // Each ReduceDamage takes away a hundredth of the damage.
+                self.damage *= Mathf.Max(0f, 1f - inventory.GetItemCountEffective(DLC4Content.Items.ReduceDamage) / 100f);
                 // Each curse stack divides by one hundredth more.
                 self.maxHealth /= 1f + self.GetBuffCount(RoR2Content.Buffs.PermanentCurse) / 100f;
                 int scaleStacks = inventory.GetItemCountEffective(DLC4Content.Items.BoostCharacterScale) - inventory.GetItemCountEffective(DLC4Content.Items.ReduceCharacterScale);
@@ -158,7 +167,8 @@ namespace RoR2
                     skill.cooldownScale = 1f;
                 }
             }
-            self.maxShield = self.HasBuff(RoR2Content.Buffs.EngiShield) ? self.maxHealth : 0f;
+            // Each ShieldBooster gives a tenth of the health as shield.
+            self.maxShield = (self.HasBuff(RoR2Content.Buffs.EngiShield) ? self.maxHealth : 0f) + (inventory ? self.maxHealth * inventory.GetItemCountEffective(DLC3Content.Items.ShieldBooster) / 10f : 0f);
             if (oldMaxHealth > 0f && self.maxHealth > oldMaxHealth && self.healthComponent.alive)
             {
                 self.healthComponent.health += self.maxHealth - oldMaxHealth;
@@ -236,6 +246,11 @@ namespace RoR2
             public Vector3 position;
         }
 
+        public delegate void HitGroundDelegate(ref HitGroundInfo hitGroundInfo);
+
+        // Told of each landing, before the server is.
+        public event HitGroundDelegate onHitGroundAuthority;
+
         public bool isFlying;
         public float gravityScale = 1f;
         public float mass = 100f;
@@ -253,10 +268,13 @@ namespace RoR2
 
         public void ApplyForce(Vector3 force, bool alwaysApply = false, bool disableAirControlUntilCollision = false) => velocity += force / mass;
 
+        public KinematicCharacterController.KinematicCharacterMotor Motor { get; private set; }
+
         private void Awake()
         {
             body = GetComponent<CharacterBody>();
             inputBank = GetComponent<InputBankTest>();
+            Motor = gameObject.EnsureComponent<KinematicCharacterController.KinematicCharacterMotor>();
         }
 
         // A flyer stays at its height. Each step follows the arc exactly, and a landing puts the
@@ -292,6 +310,7 @@ namespace RoR2
             transform.position = new Vector3(position.x, 0f, position.z);
             var hitGroundInfo = new HitGroundInfo { velocity = velocity, position = transform.position };
             velocity = Vector3.zero;
+            onHitGroundAuthority?.Invoke(ref hitGroundInfo);
             GlobalEventManager.instance.OnCharacterHitGroundServer(body, hitGroundInfo);
         }
     }
@@ -323,6 +342,7 @@ namespace RoR2
     public class GenericSkill : MonoBehaviour
     {
         public float cooldownScale = 1f;
+        public bool isCombatSkill = true;
         public Skills.SkillFamily skillFamily;
     }
 

@@ -81,6 +81,15 @@ namespace RoR2
         }
 
         public static IEnumerable<CharacterMaster> allAiMasters => aiMasters;
+
+        // Each body of the catalogue has its AI master.
+        public static MasterIndex FindAiMasterIndexForBody(BodyIndex bodyIndex)
+        {
+            GameObject body = BodyCatalog.GetBodyPrefab(bodyIndex);
+            return body ? GameContent.MasterPrefab(body, false).GetComponent<CharacterMaster>().masterIndex : MasterIndex.none;
+        }
+
+        public static GameObject GetMasterPrefab(MasterIndex masterIndex) => GameContent.MasterPrefab(masterIndex);
     }
 
     public class CharacterMaster : MonoBehaviour
@@ -134,6 +143,8 @@ namespace RoR2
 
         public CharacterBody GetBody() => body;
 
+        public GameObject GetBodyObject() => body ? body.gameObject : null;
+
         internal void BodyStarted(CharacterBody started) => onBodyStart?.Invoke(started);
 
         public void DestroyBody()
@@ -180,8 +191,13 @@ namespace RoR2
             return body;
         }
 
-        internal void OnBodyDeath()
+        private BodyIndex killerBodyIndex = BodyIndex.None;
+
+        public BodyIndex GetKillerBodyIndex() => killerBodyIndex;
+
+        internal void OnBodyDeath(CharacterBody killer)
         {
+            killerBodyIndex = killer ? killer.bodyIndex : BodyIndex.None;
             if (!playerCharacterMasterController)
             {
                 Destroy(gameObject);
@@ -286,6 +302,13 @@ namespace RoR2
             currentEquipmentIndex = equipmentIndex;
             activeEquipmentLocation = location;
             onInventoryChanged?.Invoke();
+        }
+
+        // Into the slot in use.
+        public void SetEquipmentIndex(EquipmentIndex equipmentIndex)
+        {
+            EquipmentLocation location = activeEquipmentLocation;
+            SetEquipmentIndex(equipmentIndex, ref location);
         }
 
         // A negative count lends negative stacks, which take from the effective count.

@@ -1,7 +1,7 @@
 // Stand-in for the game's spawning: spawn cards name the master they make, the director core
 // spawns a card's master and body at a spot its placement rule picks on the floor, and MasterSummon
-// makes a minion with a copy of its summoner's items. RoR2.Navigation holds the node graph's
-// names, which the flat floor here has no use for.
+// makes a minion with a copy of its summoner's items, or a master of a given team. RoR2.Navigation
+// holds the node flags (the node graphs are in Navigation.cs).
 using System;
 using UnityEngine;
 
@@ -82,7 +82,9 @@ namespace RoR2
         }
     }
 
-    // A minion of the summoner's team, owned by its master, with a copy of the items given.
+    // A minion of the summoner's team, owned by its master, with a copy of the items given; or,
+    // with a team given instead, a master of that team on its own. The setup callback sees the
+    // master before its body comes.
     public class MasterSummon
     {
         public GameObject masterPrefab;
@@ -93,22 +95,32 @@ namespace RoR2
         public bool ignoreTeamMemberLimit;
         public bool useAmbientLevel;
         public bool enablePrintController;
+        public TeamIndex? teamIndexOverride;
+        public Action<CharacterMaster> preSpawnSetupCallback;
 
         public CharacterMaster Perform()
         {
             CharacterBody summoner = summonerBodyObject ? summonerBodyObject.GetComponent<CharacterBody>() : null;
-            if (!masterPrefab || !summoner)
+            if (!masterPrefab || (!summoner && teamIndexOverride == null))
             {
                 return null;
             }
             var master = UnityEngine.Object.Instantiate(masterPrefab).GetComponent<CharacterMaster>();
-            master.teamIndex = summoner.teamComponent.teamIndex;
-            master.minionOwnership.ownerMaster = summoner.master;
+            master.teamIndex = teamIndexOverride ?? summoner.teamComponent.teamIndex;
+            if (summoner)
+            {
+                master.minionOwnership.ownerMaster = summoner.master;
+            }
             if (inventoryToCopy)
             {
                 master.inventory.AddItemsFrom(inventoryToCopy);
             }
-            master.SpawnBody(position, rotation);
+            preSpawnSetupCallback?.Invoke(master);
+            CharacterBody body = master.SpawnBody(position, rotation);
+            if (useAmbientLevel && Run.instance)
+            {
+                body.level = Run.instance.ambientLevel;
+            }
             return master;
         }
     }

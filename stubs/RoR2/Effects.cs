@@ -140,13 +140,6 @@ namespace RoR2
     {
     }
 
-    public class DestroyOnTimer : MonoBehaviour
-    {
-        public float duration;
-
-        private void Start() => Projectile.ProjectileController.DestroyAfter(this, duration);
-    }
-
     public static class InstanceTracker
     {
         public static List<T> GetInstancesList<T>() where T : MonoBehaviour => Object.FindObjectsOfType<T>().Where(instance => instance.enabled).ToList();

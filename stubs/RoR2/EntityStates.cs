@@ -5,9 +5,11 @@
 // its OnEnter hook) blows up after three seconds, hurting every body within reach, and is gone; a
 // freeze holds its body frozen for its duration, then the machine goes back to its main state; a
 // drone that dies falls in its death state and leaves a broken drone to repair unless one was
-// spawned already. The monsters' attack states fire a projectile, or bullets, at the nearest
-// enemy as they start, and name the projectile they fire in a field (or only its asset key);
-// GameContent makes one such state type for each monster that fires a projectile of its own.
+// spawned already. A body's CharacterDeathBehavior puts its death state in when the body dies (the
+// Poltergeist's does nothing of its own, nor does an opened barrel's).
+// The monsters' attack states fire a projectile, or bullets, at the nearest enemy as they start,
+// and name the projectile they fire in a field (or only its asset key); GameContent makes one
+// such state type for each monster that fires a projectile of its own.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -70,7 +72,13 @@ namespace RoR2
         // The state comes in at once, whatever the current one is doing.
         public void SetInterruptState(EntityStates.EntityState newNextState, EntityStates.InterruptPriority interruptPriority) => SetNextState(newNextState);
 
-        private void Start() => SetNextState((EntityStates.EntityState)Activator.CreateInstance(initialStateType));
+        private void Start()
+        {
+            if (initialStateType != null && state == null)
+            {
+                SetNextState((EntityStates.EntityState)Activator.CreateInstance(initialStateType));
+            }
+        }
 
         private void FixedUpdate() => state?.FixedUpdate();
 
@@ -80,6 +88,19 @@ namespace RoR2
             state = next;
             next.outer = this;
             next.OnEnter();
+        }
+    }
+
+    public class CharacterDeathBehavior : MonoBehaviour
+    {
+        public Type deathState;
+
+        internal void OnDeath()
+        {
+            if (deathState != null)
+            {
+                gameObject.EnsureComponent<EntityStateMachine>().SetNextState((EntityStates.EntityState)Activator.CreateInstance(deathState));
+            }
         }
     }
 }
@@ -120,6 +141,8 @@ namespace EntityStates
         protected float fixedAge;
 
         public CharacterBody characterBody => outer ? outer.GetComponent<CharacterBody>() : null;
+
+        public GameObject gameObject => outer ? outer.gameObject : null;
 
         public virtual void OnEnter()
         {
@@ -252,6 +275,21 @@ namespace EntityStates
 
     public class MidasTouchFrozenState : FrozenState
     {
+    }
+}
+
+namespace EntityStates.Barrel
+{
+    public class Opened : EntityState
+    {
+    }
+}
+
+namespace EntityStates.Poltergeist
+{
+    public class DeathState : EntityState
+    {
+        public override void OnEnter() => On.EntityStates.Poltergeist.DeathState.onEnter.Chain<On.EntityStates.Poltergeist.DeathState.orig_OnEnter>(self => { }, (hook, next) => self => hook(next, self))(this);
     }
 }
 

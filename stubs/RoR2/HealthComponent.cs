@@ -1,8 +1,10 @@
 // Stand-in for the game's health and damage: HealthComponent takes damage (barrier, then shield,
 // then health, through the TakeDamage hook), heals, pushes its body, executes a frozen body at low
-// health, lets a drone fall in its death state, and kills a body at zero; DotController keeps the
-// damage over time on a body; GlobalEventManager tells the listeners of each hit, each death and
-// each landing; a BulletAttack hits the nearest enemy along each bullet's line.
+// health, lets a drone fall in its death state (any other body enters its own, if it has one),
+// decays a body's health by its decay items, and kills a body at zero, or at once by suicide;
+// DotController keeps the damage over time on a body; GlobalEventManager tells the listeners of
+// each hit, each death and each landing; a BulletAttack hits the nearest enemy along each
+// bullet's line.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,6 +18,7 @@ namespace RoR2
         public float shield;
         public float barrier;
         public bool godMode;
+        public bool destroyModelOnDeath;
         // A frozen body is executed once a hit leaves it below 30% health.
         public bool isInFrozenState;
 
@@ -43,6 +46,18 @@ namespace RoR2
         {
             get => shield;
             set => shield = value;
+        }
+
+        public float Networkbarrier
+        {
+            get => barrier;
+            set => barrier = value;
+        }
+
+        public bool NetworkdestroyModelOnDeath
+        {
+            get => destroyModelOnDeath;
+            set => destroyModelOnDeath = value;
         }
 
         private void Awake() => body = GetComponent<CharacterBody>();
@@ -81,6 +96,30 @@ namespace RoR2
             }
         }
 
+        // Kills at once, past every hook, credited to the killer.
+        public void Suicide(GameObject killerOverride = null, GameObject inflictorOverride = null)
+        {
+            ApplyDamage(new DamageInfo { attacker = killerOverride, inflictor = inflictorOverride, damage = combinedHealth, procCoefficient = 0f });
+        }
+
+        // Each decay item stack takes a second off the time in which health decays to nothing.
+        private void FixedUpdate()
+        {
+            int decay = body.inventory ? body.inventory.GetItemCountEffective(RoR2Content.Items.HealthDecay) : 0;
+            if (decay > 0 && alive && !godMode)
+            {
+                float loss = fullHealth / decay * Time.fixedDeltaTime;
+                if (loss < health)
+                {
+                    health -= loss;
+                }
+                else
+                {
+                    ApplyDamage(new DamageInfo { damage = health, procCoefficient = 0f });
+                }
+            }
+        }
+
         private void ApplyDamage(DamageInfo damageInfo)
         {
             if (!alive || damageInfo.rejected || godMode)
@@ -112,7 +151,11 @@ namespace RoR2
                 GlobalEventManager.ServerCharacterDeath(report);
                 if (body.master)
                 {
-                    body.master.OnBodyDeath();
+                    body.master.OnBodyDeath(report.attackerBody);
+                }
+                if (TryGetComponent(out CharacterDeathBehavior death))
+                {
+                    death.OnDeath();
                 }
                 if (body.IsDrone)
                 {

@@ -32,50 +32,116 @@ namespace RoR2.Items
 
 namespace RoR2.CharacterAI
 {
-    // Keeps its master's body on an enemy, the nearest living body of another team, until that
-    // one dies or its attention runs out; and sets its body's inputs each fixed step. Its own
-    // choice of inputs is not rebuilt here, so only the hooks of UpdateBodyInputs set any.
+    // Keeps its master's body on an enemy, the nearest living body of another team that a target
+    // search finds, until that one dies or its attention runs out; moves the body as its first
+    // skill driver says; and sets its body's inputs each fixed step. Its own choice of inputs is
+    // not rebuilt here, so only the hooks of UpdateBodyInputs set any.
     public class BaseAI : UnityEngine.MonoBehaviour
     {
         public class Target
         {
             public UnityEngine.GameObject gameObject;
             public HurtBox bestHurtBox;
+
+            public CharacterBody characterBody => gameObject ? gameObject.GetComponent<CharacterBody>() : null;
+
+            public void Reset()
+            {
+                gameObject = null;
+                bestHurtBox = null;
+            }
         }
 
-        public Target currentEnemy = new Target();
+        // Properties, so that a copy of a master gets targets of its own rather than its prefab's.
+        public Target currentEnemy { get; } = new Target();
+        public Target customTarget { get; } = new Target();
         public float enemyAttention;
         public float enemyAttentionDuration = 5f;
+        public AISkillDriver[] skillDrivers = new AISkillDriver[0];
 
-        public CharacterBody body => GetComponent<CharacterMaster>().GetBody();
+        public CharacterMaster master => GetComponent<CharacterMaster>();
+
+        public CharacterBody body => master.GetBody();
 
         public InputBankTest bodyInputBank => body ? body.GetComponent<InputBankTest>() : null;
 
-        private void FixedUpdate()
+        public void SetCustomTargetGameObject(UnityEngine.GameObject newTarget) => customTarget.gameObject = newTarget;
+
+        private void FixedUpdate() => ManagedFixedUpdate(UnityEngine.Time.fixedDeltaTime);
+
+        public void ManagedFixedUpdate(float deltaTime) => On.RoR2.CharacterAI.BaseAI.managedFixedUpdate.Chain<On.RoR2.CharacterAI.BaseAI.orig_ManagedFixedUpdate>((self, d) => self.Think(d), (hook, next) => (self, d) => hook(next, self, d))(this, deltaTime);
+
+        private void Think(float deltaTime)
         {
-            UpdateTarget();
+            UpdateTarget(deltaTime);
+            Chase(deltaTime);
             UpdateBodyInputs();
         }
 
-        private void UpdateTarget()
+        private void UpdateTarget(float deltaTime)
         {
             CharacterBody self = body;
-            enemyAttention -= UnityEngine.Time.fixedDeltaTime;
-            CharacterBody enemy = currentEnemy.gameObject ? currentEnemy.gameObject.GetComponent<CharacterBody>() : null;
+            enemyAttention -= deltaTime;
+            CharacterBody enemy = currentEnemy.characterBody;
             if (!self || (enemy && enemy.healthComponent.alive && enemyAttention > 0f))
             {
                 return;
             }
-            enemy = CharacterBody.readOnlyInstancesList
-                .Where(other => other && other.healthComponent.alive && other.teamComponent.teamIndex != self.teamComponent.teamIndex && other.teamComponent.teamIndex != TeamIndex.Neutral)
-                .OrderBy(other => UnityEngine.Vector3.Distance(other.corePosition, self.corePosition))
-                .FirstOrDefault();
-            currentEnemy.gameObject = enemy ? enemy.gameObject : null;
-            currentEnemy.bestHurtBox = enemy ? enemy.mainHurtBox : null;
+            var search = new BullseyeSearch { teamMaskFilter = TeamMask.GetEnemyTeams(self.teamComponent.teamIndex), searchOrigin = self.corePosition };
+            search.RefreshCandidates();
+            search.FilterOutGameObject(self.gameObject);
+            HurtBox found = search.GetResults().FirstOrDefault();
+            currentEnemy.gameObject = found ? found.healthComponent.gameObject : null;
+            currentEnemy.bestHurtBox = found;
             enemyAttention = enemyAttentionDuration;
         }
 
+        // A driver that chases moves the body straight at its target on the ground, sprinting if
+        // it says so.
+        private void Chase(float deltaTime)
+        {
+            CharacterBody self = body;
+            AISkillDriver driver = skillDrivers.Length > 0 ? skillDrivers[0] : null;
+            UnityEngine.GameObject moveTarget = driver == null ? null : driver.moveTargetType == AISkillDriver.TargetType.Custom ? customTarget.gameObject : currentEnemy.gameObject;
+            if (!self || !self.healthComponent.alive || driver == null || driver.movementType != AISkillDriver.MovementType.ChaseMoveTarget || !moveTarget)
+            {
+                return;
+            }
+            float speed = self.moveSpeed * (driver.shouldSprint ? self.sprintingSpeedMultiplier : 1f);
+            UnityEngine.Vector3 goal = moveTarget.transform.position;
+            goal.y = self.transform.position.y;
+            self.transform.position = UnityEngine.Vector3.MoveTowards(self.transform.position, goal, speed * deltaTime);
+        }
+
         public void UpdateBodyInputs() => On.RoR2.CharacterAI.BaseAI.updateBodyInputs.Chain<On.RoR2.CharacterAI.BaseAI.orig_UpdateBodyInputs>(self => { }, (hook, next) => self => hook(next, self))(this);
+    }
+
+    public class AISkillDriver : UnityEngine.MonoBehaviour
+    {
+        public enum TargetType
+        {
+            CurrentEnemy,
+            Custom
+        }
+
+        public enum MovementType
+        {
+            Stop,
+            ChaseMoveTarget
+        }
+
+        public enum AimType
+        {
+            None,
+            AtMoveTarget
+        }
+
+        public string customName;
+        public SkillSlot skillSlot;
+        public TargetType moveTargetType;
+        public MovementType movementType;
+        public AimType aimType;
+        public bool shouldSprint;
     }
 }
 

@@ -1,10 +1,10 @@
 // Stand-in for the game's run: the Run (with every expansion enabled and every item available)
 // and its Stage (each the one instance while it exists), the Simulacrum's run with its wave
-// credits, enemy items and safe ward, RoR2Application's update events and random generator, the teleporter whose holdout
-// zone charges while it is enabled and a living player stands in it (its start asks the combat
-// directors for a boss), and the Void Fields mission whose cells are such zones and whose monsters
-// share items. Small chests drop
-// from the run's tiers, the commoner the likelier.
+// credits, enemy items and safe ward, the run's artifacts, RoR2Application's update events and
+// random generator, the teleporter whose holdout zone charges while it is enabled and a living
+// player stands in it (its start asks the combat directors for a boss), and the Void Fields
+// mission whose cells are such zones and whose monsters share items. Small chests drop from the
+// run's tiers, the commoner the likelier.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -62,6 +62,12 @@ namespace RoR2
 
         public bool IsExpansionEnabled(ExpansionDef expansionDef) => enabledExpansions.Contains(expansionDef);
 
+        public bool IsItemExpansionLocked(ItemIndex itemIndex)
+        {
+            ItemDef item = ItemCatalog.GetItemDef(itemIndex);
+            return item && item.requiredExpansion && !IsExpansionEnabled(item.requiredExpansion);
+        }
+
         private void FixedUpdate() => fixedTime += Time.fixedDeltaTime;
     }
 
@@ -90,6 +96,43 @@ namespace RoR2
     {
         public float totalWaveCredits;
         public float creditsPerSecond;
+        public bool isFinished;
+        public bool isTimerActive;
+        public float progress;
+        public CombatSquad combatSquad;
+
+        public bool HasFullProgress() => progress >= 1f;
+    }
+
+    public class CombatSquad : MonoBehaviour
+    {
+        public readonly List<CharacterMaster> readOnlyMembersList = new List<CharacterMaster>();
+
+        public void AddMember(CharacterMaster memberMaster) => readOnlyMembersList.Add(memberMaster);
+    }
+
+    // The artifacts of the run.
+    public class RunArtifactManager : MonoBehaviour
+    {
+        public static RunArtifactManager instance { get; private set; }
+
+        private readonly HashSet<ArtifactDef> enabledArtifacts = new HashSet<ArtifactDef>();
+
+        private void Awake() => instance = this;
+
+        public bool IsArtifactEnabled(ArtifactDef artifactDef) => enabledArtifacts.Contains(artifactDef);
+
+        public void SetArtifactEnabled(ArtifactDef artifactDef, bool newEnabled)
+        {
+            if (newEnabled)
+            {
+                enabledArtifacts.Add(artifactDef);
+            }
+            else
+            {
+                enabledArtifacts.Remove(artifactDef);
+            }
+        }
     }
 
     public class Stage : MonoBehaviour

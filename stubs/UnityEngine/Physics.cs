@@ -1,5 +1,5 @@
-// Stand-in for Unity's physics: the world is one flat floor at y = 0, which rays and lines meet;
-// gravity; and the collider part of an object.
+// Stand-in for Unity's physics: the world is one flat floor at y = 0, which rays, lines and swept
+// spheres meet; gravity; and the collider part of an object.
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction
@@ -18,6 +18,9 @@ namespace UnityEngine
     public static class Physics
     {
         public static Vector3 gravity = new Vector3(0f, -20f, 0f);
+
+        // A sphere swept along the direction hits the floor once its bottom reaches y = 0.
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Raycast(origin + Vector3.down * radius, direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 
         // Only a ray that starts on or above the floor and heads down can reach it.
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
