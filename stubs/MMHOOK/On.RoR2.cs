@@ -2,6 +2,14 @@
 // delegates and the event that subscribes a hook (see HookList).
 namespace On.RoR2
 {
+    public static class BulletAttack
+    {
+        public delegate void orig_Fire_FireArgs(global::RoR2.BulletAttack self, global::RoR2.BulletAttack.FireArgs args);
+        public delegate void hook_Fire_FireArgs(orig_Fire_FireArgs orig, global::RoR2.BulletAttack self, global::RoR2.BulletAttack.FireArgs args);
+        internal static readonly HookList<hook_Fire_FireArgs> fire_FireArgs = new HookList<hook_Fire_FireArgs>();
+        public static event hook_Fire_FireArgs Fire_FireArgs { add => fire_FireArgs.Add(value); remove => fire_FireArgs.Remove(value); }
+    }
+
     public static class CharacterBody
     {
         public delegate void orig_RecalculateStats(global::RoR2.CharacterBody self);
@@ -23,25 +31,20 @@ namespace On.RoR2
         public static event hook_PerformEquipmentAction PerformEquipmentAction { add => performEquipmentAction.Add(value); remove => performEquipmentAction.Remove(value); }
     }
 
-    public static class GlobalEventManager
-    {
-        public delegate void orig_OnHitEnemy(global::RoR2.GlobalEventManager self, global::RoR2.DamageInfo damageInfo, global::UnityEngine.GameObject victim);
-        public delegate void hook_OnHitEnemy(orig_OnHitEnemy orig, global::RoR2.GlobalEventManager self, global::RoR2.DamageInfo damageInfo, global::UnityEngine.GameObject victim);
-        internal static readonly HookList<hook_OnHitEnemy> onHitEnemy = new HookList<hook_OnHitEnemy>();
-        public static event hook_OnHitEnemy OnHitEnemy { add => onHitEnemy.Add(value); remove => onHitEnemy.Remove(value); }
-
-        public delegate void orig_OnCharacterHitGroundServer(global::RoR2.GlobalEventManager self, global::RoR2.CharacterBody body, global::RoR2.CharacterMotor.HitGroundInfo hitGroundInfo);
-        public delegate void hook_OnCharacterHitGroundServer(orig_OnCharacterHitGroundServer orig, global::RoR2.GlobalEventManager self, global::RoR2.CharacterBody body, global::RoR2.CharacterMotor.HitGroundInfo hitGroundInfo);
-        internal static readonly HookList<hook_OnCharacterHitGroundServer> onCharacterHitGroundServer = new HookList<hook_OnCharacterHitGroundServer>();
-        public static event hook_OnCharacterHitGroundServer OnCharacterHitGroundServer { add => onCharacterHitGroundServer.Add(value); remove => onCharacterHitGroundServer.Remove(value); }
-    }
-
     public static class MapZone
     {
         public delegate bool orig_CharacterEligibleForTeleport(global::RoR2.MapZone self, global::RoR2.CharacterBody characterBody);
         public delegate bool hook_CharacterEligibleForTeleport(orig_CharacterEligibleForTeleport orig, global::RoR2.MapZone self, global::RoR2.CharacterBody characterBody);
         internal static readonly HookList<hook_CharacterEligibleForTeleport> characterEligibleForTeleport = new HookList<hook_CharacterEligibleForTeleport>();
         public static event hook_CharacterEligibleForTeleport CharacterEligibleForTeleport { add => characterEligibleForTeleport.Add(value); remove => characterEligibleForTeleport.Remove(value); }
+    }
+
+    public static class CharacterDeathBehavior
+    {
+        public delegate void orig_OnDeath(global::RoR2.CharacterDeathBehavior self);
+        public delegate void hook_OnDeath(orig_OnDeath orig, global::RoR2.CharacterDeathBehavior self);
+        internal static readonly HookList<hook_OnDeath> onDeath = new HookList<hook_OnDeath>();
+        public static event hook_OnDeath OnDeath { add => onDeath.Add(value); remove => onDeath.Remove(value); }
     }
 
     public static class HealthComponent
@@ -74,6 +77,19 @@ namespace On.RoR2
         public delegate void hook_RestoreOriginalBodyPrefab(orig_RestoreOriginalBodyPrefab orig, global::RoR2.CharacterMaster self);
         internal static readonly HookList<hook_RestoreOriginalBodyPrefab> restoreOriginalBodyPrefab = new HookList<hook_RestoreOriginalBodyPrefab>();
         public static event hook_RestoreOriginalBodyPrefab RestoreOriginalBodyPrefab { add => restoreOriginalBodyPrefab.Add(value); remove => restoreOriginalBodyPrefab.Remove(value); }
+    }
+
+    public static class GlobalEventManager
+    {
+        public delegate void orig_OnHitEnemy(global::RoR2.GlobalEventManager self, global::RoR2.DamageInfo damageInfo, global::UnityEngine.GameObject victim);
+        public delegate void hook_OnHitEnemy(orig_OnHitEnemy orig, global::RoR2.GlobalEventManager self, global::RoR2.DamageInfo damageInfo, global::UnityEngine.GameObject victim);
+        internal static readonly HookList<hook_OnHitEnemy> onHitEnemy = new HookList<hook_OnHitEnemy>();
+        public static event hook_OnHitEnemy OnHitEnemy { add => onHitEnemy.Add(value); remove => onHitEnemy.Remove(value); }
+
+        public delegate void orig_OnCharacterHitGroundServer(global::RoR2.GlobalEventManager self, global::RoR2.CharacterBody body, global::RoR2.CharacterMotor.HitGroundInfo hitGroundInfo);
+        public delegate void hook_OnCharacterHitGroundServer(orig_OnCharacterHitGroundServer orig, global::RoR2.GlobalEventManager self, global::RoR2.CharacterBody body, global::RoR2.CharacterMotor.HitGroundInfo hitGroundInfo);
+        internal static readonly HookList<hook_OnCharacterHitGroundServer> onCharacterHitGroundServer = new HookList<hook_OnCharacterHitGroundServer>();
+        public static event hook_OnCharacterHitGroundServer OnCharacterHitGroundServer { add => onCharacterHitGroundServer.Add(value); remove => onCharacterHitGroundServer.Remove(value); }
     }
 
     public static class Inventory
@@ -127,13 +143,6 @@ namespace On.RoR2
         public delegate void hook_ServerFixedUpdate(orig_ServerFixedUpdate orig, global::RoR2.GrandParentSunController self);
         internal static readonly HookList<hook_ServerFixedUpdate> serverFixedUpdate = new HookList<hook_ServerFixedUpdate>();
         public static event hook_ServerFixedUpdate ServerFixedUpdate { add => serverFixedUpdate.Add(value); remove => serverFixedUpdate.Remove(value); }
-    }
-    public static class CharacterDeathBehavior
-    {
-        public delegate void orig_OnDeath(global::RoR2.CharacterDeathBehavior self);
-        public delegate void hook_OnDeath(orig_OnDeath orig, global::RoR2.CharacterDeathBehavior self);
-        internal static readonly HookList<hook_OnDeath> onDeath = new HookList<hook_OnDeath>();
-        public static event hook_OnDeath OnDeath { add => onDeath.Add(value); remove => onDeath.Remove(value); }
     }
 }
 
@@ -236,6 +245,11 @@ namespace On.RoR2.Projectile
 {
     public static class ProjectileManager
     {
+        public delegate void orig_FireProjectileServer(global::RoR2.Projectile.ProjectileManager self, global::RoR2.Projectile.FireProjectileInfo fireProjectileInfo, global::UnityEngine.Networking.NetworkConnection clientAuthorityOwner, ushort predictionId, double fastForwardTime);
+        public delegate void hook_FireProjectileServer(orig_FireProjectileServer orig, global::RoR2.Projectile.ProjectileManager self, global::RoR2.Projectile.FireProjectileInfo fireProjectileInfo, global::UnityEngine.Networking.NetworkConnection clientAuthorityOwner, ushort predictionId, double fastForwardTime);
+        internal static readonly HookList<hook_FireProjectileServer> fireProjectileServer = new HookList<hook_FireProjectileServer>();
+        public static event hook_FireProjectileServer FireProjectileServer { add => fireProjectileServer.Add(value); remove => fireProjectileServer.Remove(value); }
+
         public delegate void orig_FireProjectileWithoutDamageType(global::RoR2.Projectile.ProjectileManager self, global::UnityEngine.GameObject prefab, global::UnityEngine.Vector3 position, global::UnityEngine.Quaternion rotation, global::UnityEngine.GameObject owner, float damage, float force, bool crit, global::RoR2.DamageColorIndex damageColorIndex, global::UnityEngine.GameObject target, float speedOverride);
         public delegate void hook_FireProjectileWithoutDamageType(orig_FireProjectileWithoutDamageType orig, global::RoR2.Projectile.ProjectileManager self, global::UnityEngine.GameObject prefab, global::UnityEngine.Vector3 position, global::UnityEngine.Quaternion rotation, global::UnityEngine.GameObject owner, float damage, float force, bool crit, global::RoR2.DamageColorIndex damageColorIndex, global::UnityEngine.GameObject target, float speedOverride);
         internal static readonly HookList<hook_FireProjectileWithoutDamageType> fireProjectileWithoutDamageType = new HookList<hook_FireProjectileWithoutDamageType>();

@@ -1,16 +1,20 @@
 // Stand-in for the game's content: a def for every item, buff, equipment and elite of the content
 // classes the mod names, made by GameContent.Load and listed in the catalogues (items take
 // placeholder tiers in turn, and each has its pickup; an elite brings its aspect equipment and
-// buff), plus the body and master prefabs (blank placeholders with the parts a character needs),
-// a survivor for each body the players may take, the stage's monsters, the drone kinds, and the
-// parts of the prefabs the mod loads by path. An equipment requires the expansion of its content
-// class.
+// buff), plus the body and master prefabs (blank placeholders with the parts a character needs; a
+// monster's primary skill starts its attack state), a survivor for each body the players may
+// take, the stage's monsters, the drone kinds, the parts of the prefabs the mod loads by path, and
+// the monsters' projectile prefabs (placeholder assets with the parts that set how each moves). An
+// equipment requires the expansion of its content class.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using RoR2.ExpansionManagement;
 using System.Reflection;
+using System.Reflection.Emit;
+using RoR2.Projectile;
 using UnityEngine;
+using UnityEngine.AddressableAssets;
 
 namespace RoR2
 {
@@ -367,6 +371,17 @@ namespace RoR2
         public static T Load<T>(string path) => UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<T>(path).WaitForCompletion();
     }
 
+    public static class ProjectileCatalog
+    {
+        internal static readonly List<GameObject> projectilePrefabs = new List<GameObject>();
+
+        public static int projectilePrefabCount => projectilePrefabs.Count;
+
+        public static GameObject GetProjectilePrefab(int index) => index >= 0 && index < projectilePrefabs.Count ? projectilePrefabs[index] : null;
+
+        public static int GetProjectileIndex(GameObject prefab) => projectilePrefabs.IndexOf(prefab);
+    }
+
     public static class GameContent
     {
         // The survivors the example's players take, in order, then the monsters and allies the
@@ -384,6 +399,29 @@ namespace RoR2
             "BackupDroneBody", "EquipmentDroneBody", "DroneCommanderBody", "DTGunnerDroneBody", "DTHaulerDroneBody",
             "CopycatDroneBody", "TitanGoldBody", "PoltergeistBody", "TotemMergedBody", "SolusMineBody"
         };
+
+        // The state each monster's primary skill starts: its attack. Load adds a state of its own
+        // for each monster that fires the projectile named in projectileAttacks.
+        private static readonly Dictionary<string, Type> attacks = new Dictionary<string, Type>
+        {
+            ["GreaterWispBody"] = typeof(EntityStates.GreaterWisp.FireSpark),
+            ["ClayBruiserBody"] = typeof(EntityStates.ClayBruiser.FireBullets)
+        };
+
+        private static readonly Dictionary<string, string> projectileAttacks = new Dictionary<string, string>
+        {
+            ["LemurianBody"] = "LemurianBolt",
+            ["VagrantBody"] = "VagrantSeeker",
+            ["RoboBallBossBody"] = "RoboBallSeeker",
+            ["HermitCrabBody"] = "HermitCrabMortar",
+            ["BeetleQueen2Body"] = "BeetleQueenSpit",
+            ["ImpBossBody"] = "ImpBossMine",
+            ["TitanBody"] = "TitanBomb",
+            ["ClayBossBody"] = "ClayBossTar",
+            ["NullifierBody"] = "NullifierVoidBomb"
+        };
+
+        private static readonly Dictionary<Type, string> projectilesByState = new Dictionary<Type, string>();
 
         private static readonly Dictionary<(string, GameObject), GameObject> masterPrefabs = new Dictionary<(string, GameObject), GameObject>();
 
@@ -460,6 +498,8 @@ namespace RoR2
                 tierDef.tier = tier;
                 ItemTierCatalog.itemTierDefs.Add(tierDef);
             }
+            LoadProjectiles();
+            MakeProjectileAttacks();
             foreach (string bodyName in survivorBodies.Concat(otherBodies))
             {
                 BodyCatalog.bodyPrefabs.Add(MakeBodyPrefab(bodyName, (BodyIndex)BodyCatalog.bodyPrefabs.Count));
@@ -476,6 +516,7 @@ namespace RoR2
                 drone.masterPrefab = body ? MasterPrefab(body, false) : null;
                 DroneCatalog.droneDefs.Add(drone);
             }
+            MasterCatalog.aiMasters.AddRange(otherBodies.Select(bodyName => MasterPrefab(BodyCatalog.FindBodyPrefab(bodyName), false).GetComponent<CharacterMaster>()));
         }
 
         private static T AddDef<T>(string name) where T : ScriptableObject
@@ -484,6 +525,60 @@ namespace RoR2
             def.name = name;
             return def;
         }
+
+        // The monsters' projectiles: each gets the parts that set how it moves, a forward speed
+        // (with steering, or a rigidbody that falls), or for one that stays where it is fired, a
+        // timer.
+        private static void LoadProjectiles()
+        {
+            foreach ((string name, float speed) in new[] { ("LemurianBolt", 60f), ("WispSpark", 30f), ("VagrantSeeker", 20f), ("RoboBallSeeker", 35f), ("HermitCrabMortar", 25f), ("NullifierVoidBomb", 15f) })
+            {
+                var simple = AddProjectile(name).AddComponent<ProjectileSimple>();
+                simple.desiredForwardSpeed = speed;
+                simple.lifetime = 5f;
+            }
+            Projectile("VagrantSeeker").AddComponent<ProjectileSteerTowardTarget>();
+            Projectile("RoboBallSeeker").AddComponent<ProjectileSteerTowardTarget>();
+            Projectile("HermitCrabMortar").AddComponent<Rigidbody>();
+            GameObject spit = AddProjectile("BeetleQueenSpit");
+            spit.AddComponent<Rigidbody>();
+            spit.AddComponent<ApplyForceOnStart>();
+            Projectile("NullifierVoidBomb").GetComponent<ProjectileDamage>().damageType.damageType = DamageType.VoidDeath;
+            AddProjectile("ImpBossMine").AddComponent<ProjectileImpactExplosion>().lifetime = 3f;
+            AddProjectile("TitanBomb").AddComponent<ProjectileFuse>().fuse = 4f;
+            AddProjectile("ClayBossTar").AddComponent<ProjectileDotZone>().lifetime = 6f;
+        }
+
+        // Each monster in projectileAttacks gets an attack state type of its own,
+        // EntityStates.<monster>.Fire<projectile>, so that its skill shows its own projectile.
+        private static void MakeProjectileAttacks()
+        {
+            ModuleBuilder module = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("MonsterAttacks"), AssemblyBuilderAccess.Run).DefineDynamicModule("MonsterAttacks");
+            foreach (KeyValuePair<string, string> attack in projectileAttacks)
+            {
+                Type state = module.DefineType($"EntityStates.{attack.Key.Replace("Body", "")}.Fire{attack.Value}", TypeAttributes.Public, typeof(EntityStates.GenericProjectileBaseState)).CreateType();
+                projectilesByState[state] = attack.Value;
+                attacks[attack.Key] = state;
+                EntityStateCatalog.stateTypes.Add(state);
+            }
+        }
+
+        // The projectile a made attack state fires, or null for a state written by hand.
+        internal static GameObject ProjectileFiredBy(Type state) => projectilesByState.TryGetValue(state, out string name) ? Projectile(name) : null;
+
+        // Every projectile has a controller and deals damage, and is listed in ProjectileCatalog.
+        private static GameObject AddProjectile(string name)
+        {
+            GameObject prefab = Projectile(name);
+            prefab.AddComponent<ProjectileController>();
+            prefab.AddComponent<ProjectileDamage>();
+            ProjectileCatalog.projectilePrefabs.Add(prefab);
+            return prefab;
+        }
+
+        internal static string ProjectilePath(string name) => $"StandIn/Projectiles/{name}.prefab";
+
+        public static GameObject Projectile(string name) => Addressables.LoadAssetAsync<GameObject>(ProjectilePath(name)).WaitForCompletion();
 
         private static GameObject MakeBodyPrefab(string bodyName, BodyIndex index)
         {
@@ -508,6 +603,16 @@ namespace RoR2
             skills.secondary = prefab.AddComponent<GenericSkill>();
             skills.utility = prefab.AddComponent<GenericSkill>();
             skills.special = prefab.AddComponent<GenericSkill>();
+            var weapon = prefab.AddComponent<EntityStateMachine>();
+            weapon.customName = "Weapon";
+            weapon.initialStateType = typeof(EntityStates.EntityState);
+            if (attacks.TryGetValue(bodyName, out Type attack))
+            {
+                var skillDef = ScriptableObject.CreateInstance<Skills.SkillDef>();
+                skillDef.activationState = new EntityStates.SerializableEntityStateType(attack);
+                skills.primary.skillFamily = ScriptableObject.CreateInstance<Skills.SkillFamily>();
+                skills.primary.skillFamily.variants = new[] { new Skills.SkillFamily.Variant { skillDef = skillDef } };
+            }
             // The hurt box sits at the body's core, where rays and searches find it.
             GameObject hurtBoxObject = GameObject.CreatePrefab("HurtBox");
             hurtBoxObject.layer = LayerIndex.entityPrecise.intVal;
@@ -556,17 +661,16 @@ namespace RoR2
             {
                 case "BeamSphere":
                 case "ElectricOrbProjectile":
+                case "MolotovSingleProjectile":
                 case "PoisonOrbProjectile":
                 case "VoidJailerDeathBombProjectileStill":
                     FlyingProjectile(prefab, false);
-                    break;
-                case "MolotovSingleProjectile":
-                    FlyingProjectile(prefab, false).useGravity = true;
                     break;
                 case "VoidJailerDeathBombProjectile":
                     FlyingProjectile(prefab, false);
                     prefab.AddComponent<Projectile.ProjectileSphereTargetFinder>();
                     prefab.AddComponent<Projectile.ProjectileTargetComponent>();
+                    prefab.AddComponent<Projectile.ProjectileSteerTowardTarget>();
                     break;
                 case "Sawmerang":
                     FlyingProjectile(prefab, true);
@@ -611,14 +715,14 @@ namespace RoR2
         }
 
         // A projectile that flies and explodes, or with an overlap attack instead, one that hurts
-        // what it passes through. Its rigidbody is returned.
-        private static Rigidbody FlyingProjectile(GameObject prefab, bool overlap)
+        // what it passes through.
+        private static void FlyingProjectile(GameObject prefab, bool overlap)
         {
             prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
             prefab.EnsureComponent<Projectile.ProjectileController>();
             prefab.AddComponent<Projectile.ProjectileDamage>();
             prefab.AddComponent<TeamFilter>();
-            var rigidbody = prefab.AddComponent<Rigidbody>();
+            prefab.AddComponent<Rigidbody>().useGravity = false;
             prefab.AddComponent<Projectile.ProjectileSimple>();
             if (overlap)
             {
@@ -629,7 +733,6 @@ namespace RoR2
             {
                 prefab.AddComponent<Projectile.ProjectileImpactExplosion>();
             }
-            return rigidbody;
         }
 
         // The game's own asset of that name: a body's or master's prefab (a master whose body is

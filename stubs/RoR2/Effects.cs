@@ -4,14 +4,17 @@
 // damage, velocity and the parts that steer them. The item-taken orb is left out too. The
 // Grandparent's sun burns the bodies of other teams in its reach until it has no owner. A
 // purchase interaction is bought once; the example's players use what they come within reach of,
-// so a living player that comes within reach of a free one buys it. The equipment slot fires the
-// equipment.
+// so a living player that comes within reach of a free one buys it. ProjectileManager spawns a
+// fired prefab with the attack's damage and any speed or fuse given; a projectile flies at its
+// speed and is gone when one of its timers runs out (a time of 0 is no timer). The equipment slot
+// fires the equipment.
 using System.Collections.Generic;
 using System.Linq;
 using EntityStates.GoldGat;
 using RoR2.Projectile;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
+using UnityEngine.Networking;
 
 namespace RoR2
 {
@@ -140,6 +143,11 @@ namespace RoR2
         }
     }
 
+    // Pushes its rigidbody as it starts; nothing here moves a rigidbody.
+    public class ApplyForceOnStart : MonoBehaviour
+    {
+    }
+
     public static class InstanceTracker
     {
         public static List<T> GetInstancesList<T>() where T : MonoBehaviour => Object.FindObjectsOfType<T>().Where(instance => instance.enabled).ToList();
@@ -232,16 +240,8 @@ namespace RoR2
             Ray aim = self.GetAimRay();
             if (equipmentDef == RoR2Content.Equipment.BFG)
             {
-                ProjectileManager.instance.FireProjectile(new FireProjectileInfo
-                {
-                    projectilePrefab = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/BFG/BeamSphere.prefab").WaitForCompletion(),
-                    owner = body.gameObject,
-                    position = aim.origin,
-                    rotation = Util.QuaternionSafeLookRotation(aim.direction),
-                    damage = body.damage * 2f,
-                    useSpeedOverride = true,
-                    speedOverride = 20f
-                });
+                GameObject sphere = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/BFG/BeamSphere.prefab").WaitForCompletion();
+                ProjectileManager.instance.FireProjectileWithoutDamageType(sphere, aim.origin, Util.QuaternionSafeLookRotation(aim.direction), body.gameObject, body.damage * 2f, 0f, false, DamageColorIndex.Default, null, 20f);
                 return true;
             }
             if (equipmentDef == RoR2Content.Equipment.GoldGat)
@@ -306,8 +306,18 @@ namespace RoR2.Projectile
             get => owner;
             set => owner = value;
         }
+
+        // A timer part's end: its object is gone after that many seconds, unless it has none.
+        internal static void DestroyAfter(Component part, float seconds)
+        {
+            if (seconds > 0f)
+            {
+                Destroy(part.gameObject, seconds);
+            }
+        }
     }
 
+    // The hit a projectile deals: the attack's, set as it is fired.
     public class ProjectileDamage : MonoBehaviour
     {
         public float damage;
@@ -319,10 +329,130 @@ namespace RoR2.Projectile
 
     public class ProjectileDotZone : MonoBehaviour
     {
+        public float lifetime;
+
+        private void Start() => ProjectileController.DestroyAfter(this, lifetime);
+    }
+
+    // Goes off, and is gone, when its fuse has burnt.
+    public class ProjectileFuse : MonoBehaviour
+    {
+        public float fuse;
+
+        private void Start() => ProjectileController.DestroyAfter(this, fuse);
     }
 
     public class ProjectileStickOnImpact : MonoBehaviour
     {
+    }
+
+    // Flies forward at its speed for its lifetime.
+    public class ProjectileSimple : MonoBehaviour
+    {
+        public float desiredForwardSpeed;
+        public float lifetime;
+
+        private void Start() => ProjectileController.DestroyAfter(this, lifetime);
+
+        private void FixedUpdate() => transform.position += transform.forward * (desiredForwardSpeed * Time.fixedDeltaTime);
+    }
+
+    // What a projectile is fired with. Setting a speed or a fuse turns its override on, and -1
+    // turns it off again.
+    public struct FireProjectileInfo
+    {
+        public GameObject projectilePrefab;
+        public Vector3 position;
+        public Quaternion rotation;
+        public GameObject owner;
+        public float damage;
+        public float force;
+        public bool crit;
+        public DamageColorIndex damageColorIndex;
+        public DamageTypeCombo? damageTypeOverride;
+        public bool useSpeedOverride;
+        public bool useFuseOverride;
+        private float speed;
+        private float fuse;
+
+        public float speedOverride
+        {
+            get => speed;
+            set
+            {
+                speed = value;
+                useSpeedOverride = value != -1f;
+            }
+        }
+
+        public float fuseOverride
+        {
+            get => fuse;
+            set
+            {
+                fuse = value;
+                useFuseOverride = value != -1f;
+            }
+        }
+    }
+
+    // Spawns fired projectiles. The example is the server, so each shot is fired there.
+    public class ProjectileManager : MonoBehaviour
+    {
+        public static ProjectileManager instance { get; private set; }
+
+        private void Awake() => instance = this;
+
+        public void FireProjectile(FireProjectileInfo fireProjectileInfo) => FireProjectileServer(fireProjectileInfo, null, 0, 0.0);
+
+        // The older way in, with the attack's values one by one; a negative speed sets none.
+        public void FireProjectileWithoutDamageType(GameObject prefab, Vector3 position, Quaternion rotation, GameObject owner, float damage, float force, bool crit, DamageColorIndex damageColorIndex = DamageColorIndex.Default, GameObject target = null, float speedOverride = -1f) =>
+            On.RoR2.Projectile.ProjectileManager.fireProjectileWithoutDamageType.Chain<On.RoR2.Projectile.ProjectileManager.orig_FireProjectileWithoutDamageType>(FireWithoutDamageType, (hook, next) => (self, a, b, c, d, e, f, g, h, i, j) => hook(next, self, a, b, c, d, e, f, g, h, i, j))(this, prefab, position, rotation, owner, damage, force, crit, damageColorIndex, target, speedOverride);
+
+        private static void FireWithoutDamageType(ProjectileManager self, GameObject prefab, Vector3 position, Quaternion rotation, GameObject owner, float damage, float force, bool crit, DamageColorIndex damageColorIndex, GameObject target, float speedOverride)
+        {
+            var info = new FireProjectileInfo { projectilePrefab = prefab, position = position, rotation = rotation, owner = owner, damage = damage, force = force, crit = crit, damageColorIndex = damageColorIndex };
+            if (speedOverride >= 0f)
+            {
+                info.speedOverride = speedOverride;
+            }
+            self.FireProjectile(info);
+        }
+
+        private void FireProjectileServer(FireProjectileInfo fireProjectileInfo, NetworkConnection clientAuthorityOwner, ushort predictionId, double fastForwardTime) =>
+            On.RoR2.Projectile.ProjectileManager.fireProjectileServer.Chain<On.RoR2.Projectile.ProjectileManager.orig_FireProjectileServer>(Spawn, (hook, next) => (self, info, owner, id, time) => hook(next, self, info, owner, id, time))(this, fireProjectileInfo, clientAuthorityOwner, predictionId, fastForwardTime);
+
+        // A copy of the prefab where it was fired, owned by the shooter, with the attack's damage
+        // and the speed or fuse the caller set.
+        private static void Spawn(ProjectileManager self, FireProjectileInfo info, NetworkConnection clientAuthorityOwner, ushort predictionId, double fastForwardTime)
+        {
+            GameObject projectile = Instantiate(info.projectilePrefab, info.position, info.rotation);
+            projectile.GetComponent<ProjectileController>().owner = info.owner;
+            if (projectile.TryGetComponent(out TeamFilter team) && info.owner && info.owner.TryGetComponent(out TeamComponent ownerTeam))
+            {
+                team.teamIndex = ownerTeam.teamIndex;
+            }
+            if (projectile.TryGetComponent(out ProjectileDamage damage))
+            {
+                damage.damage = info.damage;
+                damage.crit = info.crit;
+                damage.force = info.force;
+                damage.damageColorIndex = info.damageColorIndex;
+                damage.damageType = info.damageTypeOverride ?? damage.damageType;
+            }
+            if (info.useSpeedOverride && projectile.TryGetComponent(out ProjectileSimple simple))
+            {
+                simple.desiredForwardSpeed = info.speedOverride;
+            }
+            if (info.useFuseOverride && projectile.TryGetComponent(out ProjectileFuse fuse))
+            {
+                fuse.fuse = info.fuseOverride;
+            }
+            if (info.useFuseOverride && projectile.TryGetComponent(out ProjectileImpactExplosion explosion))
+            {
+                explosion.lifetime = info.fuseOverride;
+            }
+        }
     }
 
     public class OilController : MonoBehaviour
@@ -335,10 +465,6 @@ namespace RoR2.Projectile
     }
 
     public class MissileController : MonoBehaviour
-    {
-    }
-
-    public class ProjectileSteerTowardTarget : MonoBehaviour
     {
     }
 

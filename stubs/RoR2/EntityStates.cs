@@ -1,19 +1,63 @@
-// Stand-in for the game's entity states: an EntityStateMachine runs one EntityState at a time
-// (entered, stepped each fixed update, left for the next), and the states of the Fuel Array
+// Stand-in for the game's skills and entity states: an EntityStateMachine runs one EntityState at
+// a time (entered, stepped each fixed update, left for the next), a skill's family names the state
+// its use starts, EntityStateCatalog lists every state type, and the states of the Fuel Array
 // attachment: Monitor waits until its carrier is at half health or less, then CountDown (through
 // its OnEnter hook) blows up after three seconds, hurting every body within reach, and is gone; a
 // freeze holds its body frozen for its duration, then the machine goes back to its main state; a
 // drone that dies falls in its death state and leaves a broken drone to repair unless one was
 // spawned already. A body's CharacterDeathBehavior puts its death state in when the body dies (the
-// Poltergeist's does nothing of its own, nor does an opened barrel's), through its OnDeath hook; the
-// gold gun's state fires bullets that cost its owner money.
+// Poltergeist's does nothing of its own, nor does an opened barrel's), through its OnDeath hook.
+// The gold gun's state fires bullets that cost its owner money.
+// The monsters' attack states fire a projectile, or bullets, at the nearest enemy as they start,
+// and name the projectile they fire in a field (or only its asset key); GameContent makes one
+// such state type for each monster that fires a projectile of its own.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using RoR2;
+using RoR2.AsyncManagement;
+using RoR2.Projectile;
 using UnityEngine;
+using UnityEngine.AddressableAssets;
+
+namespace RoR2.Skills
+{
+    public class SkillDef : ScriptableObject
+    {
+        public EntityStates.SerializableEntityStateType activationState;
+    }
+
+    public class SkillFamily : ScriptableObject
+    {
+        public Variant[] variants = new Variant[0];
+
+        public struct Variant
+        {
+            public SkillDef skillDef;
+        }
+    }
+}
 
 namespace RoR2
 {
+    public enum EntityStateIndex
+    {
+    }
+
+    public static class EntityStateCatalog
+    {
+        // The state types written here, and those GameContent makes for the monsters' attacks.
+        internal static readonly List<Type> stateTypes = typeof(EntityStates.EntityState).Assembly.GetTypes()
+            .Where(type => type.IsSubclassOf(typeof(EntityStates.EntityState)) && !type.IsAbstract)
+            .ToList();
+
+        public static int entityStateCount => stateTypes.Count;
+
+        public static Type GetStateType(EntityStateIndex index) => index >= 0 && (int)index < stateTypes.Count ? stateTypes[(int)index] : null;
+
+        public static EntityStates.EntityState InstantiateState(Type stateType) => (EntityStates.EntityState)Activator.CreateInstance(stateType);
+    }
+
     public class EntityStateMachine : MonoBehaviour
     {
         public Type initialStateType;
@@ -64,8 +108,28 @@ namespace RoR2
     }
 }
 
+namespace RoR2.AsyncManagement
+{
+    // A state's reference to an object: the object itself, or the key to load it by.
+    public class EntityStateGameObject
+    {
+        public GameObject directReference;
+        public AssetReference addressableReference;
+    }
+}
+
 namespace EntityStates
 {
+    public struct SerializableEntityStateType
+    {
+        public SerializableEntityStateType(Type stateType)
+        {
+            this.stateType = stateType;
+        }
+
+        public Type stateType;
+    }
+
     public enum InterruptPriority
     {
         Any,
@@ -91,6 +155,44 @@ namespace EntityStates
 
         public virtual void OnExit()
         {
+        }
+
+        // Toward the nearest living body of another team, or straight ahead when there is none.
+        internal Vector3 aimDirection
+        {
+            get
+            {
+                CharacterBody self = characterBody;
+                CharacterBody target = CharacterBody.readOnlyInstancesList
+                    .Where(body => body && body.healthComponent.alive && body.teamComponent.teamIndex != self.teamComponent.teamIndex)
+                    .OrderBy(body => Vector3.Distance(body.corePosition, self.corePosition))
+                    .FirstOrDefault();
+                return target ? (target.corePosition - self.corePosition).normalized : self.transform.forward;
+            }
+        }
+    }
+
+    // Fires its projectile prefab, with the body's damage, as it starts.
+    public abstract class GenericProjectileBaseState : EntityState
+    {
+        public GameObject projectilePrefab;
+
+        protected GenericProjectileBaseState()
+        {
+            projectilePrefab = GameContent.ProjectileFiredBy(GetType());
+        }
+
+        public override void OnEnter()
+        {
+            CharacterBody body = characterBody;
+            ProjectileManager.instance.FireProjectile(new FireProjectileInfo
+            {
+                projectilePrefab = projectilePrefab,
+                owner = body.gameObject,
+                position = body.corePosition,
+                rotation = Util.QuaternionSafeLookRotation(aimDirection),
+                damage = body.damage
+            });
         }
     }
 }
@@ -226,6 +328,33 @@ namespace EntityStates.Captain.Weapon
     {
         public static float impactDamageCoefficient = 5f;
         public static float impactDamageForce = 2000f;
+    }
+}
+
+namespace EntityStates.GreaterWisp
+{
+    public class FireSpark : GenericProjectileBaseState
+    {
+        public static EntityStateGameObject sparkProjectile = new EntityStateGameObject { addressableReference = new AssetReference(GameContent.ProjectilePath("WispSpark")) };
+
+        public override void OnEnter()
+        {
+            projectilePrefab = Addressables.LoadAssetAsync<GameObject>(sparkProjectile.addressableReference.RuntimeKey).WaitForCompletion();
+            base.OnEnter();
+        }
+    }
+}
+
+namespace EntityStates.ClayBruiser
+{
+    // Three bullets at once, each with the body's damage.
+    public class FireBullets : EntityState
+    {
+        public override void OnEnter()
+        {
+            CharacterBody body = characterBody;
+            new BulletAttack { owner = body.gameObject, origin = body.corePosition, aimVector = aimDirection, damage = body.damage, bulletCount = 3 }.Fire();
+        }
     }
 }
 

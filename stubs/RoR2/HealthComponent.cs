@@ -3,7 +3,8 @@
 // health, lets a drone fall in its death state (any other body enters its own, if it has one),
 // decays a body's health by its decay items, and kills a body at zero, or at once by suicide;
 // DotController keeps the damage over time on a body; GlobalEventManager tells the listeners of
-// each hit, each death and each landing; blast attacks and stuns.
+// each hit, each death and each landing; a BulletAttack hits the nearest enemy along each
+// bullet's line; blast attacks and stuns.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -198,6 +199,7 @@ namespace RoR2
         BypassBlock = 2,
         BypassOneShotProtection = 4,
         DoT = 8,
+        VoidDeath = 16,
         Shock5s = 1 << 24,
         Silent = 1UL << 31
     }
@@ -334,6 +336,53 @@ namespace RoR2
         None = 0,
         IgnoreMass = 1,
         SimplifiedMassCoefficient = 2
+    }
+
+    // A hitscan attack of one or more bullets.
+    public class BulletAttack
+    {
+        private const float MaxDistance = 200f;
+        private const float Radius = 1f;
+
+        public GameObject owner;
+        public Vector3 origin;
+        public Vector3 aimVector;
+        public float damage;
+        public float force;
+        public bool isCrit;
+        public DamageColorIndex damageColorIndex;
+        public DamageTypeCombo damageType;
+        public uint bulletCount = 1;
+
+        public class FireArgs
+        {
+            public List<RaycastHit> precollectedRaycasts;
+        }
+
+        public void Fire() => Fire(new FireArgs());
+
+        private void Fire(FireArgs args) => On.RoR2.BulletAttack.fire_FireArgs.Chain<On.RoR2.BulletAttack.orig_Fire_FireArgs>(FireBullets, (hook, next) => (self, a) => hook(next, self, a))(this, args);
+
+        // Each bullet hits the nearest living body of another team within a metre of its line.
+        private static void FireBullets(BulletAttack self, FireArgs args)
+        {
+            Vector3 direction = self.aimVector.normalized;
+            TeamIndex team = TeamComponent.GetObjectTeam(self.owner);
+            for (uint i = 0; i < self.bulletCount; i++)
+            {
+                CharacterBody target = CharacterBody.readOnlyInstancesList
+                    .Where(body => body && body.healthComponent.alive && body.teamComponent.teamIndex != team)
+                    .Select(body => (body, along: Vector3.Dot(body.corePosition - self.origin, direction)))
+                    .Where(hit => hit.along >= 0f && hit.along <= MaxDistance && Vector3.Distance(self.origin + direction * hit.along, hit.body.corePosition) <= Radius)
+                    .OrderBy(hit => hit.along)
+                    .Select(hit => hit.body)
+                    .FirstOrDefault();
+                if (target)
+                {
+                    target.healthComponent.TakeDamage(new DamageInfo { attacker = self.owner, damage = self.damage, crit = self.isCrit, position = target.corePosition, force = direction * self.force, damageType = self.damageType, damageColorIndex = self.damageColorIndex });
+                }
+            }
+        }
     }
 
     public class DamageReport

@@ -1,47 +1,14 @@
-// Stand-in for the game's projectiles (RoR2.Projectile): a projectile flies forward at its speed,
-// turning toward the target of its target component when it has one; an impact explosion goes off
-// at the end of its lifetime or when it reaches the floor or an enemy, and blasts with the
-// projectile's damage; an overlap attack hits each enemy it touches once until it is reset.
-// ProjectileManager fires a projectile from a prefab.
+// Stand-in for the game's projectiles (RoR2.Projectile), beside the parts in Effects.cs: an
+// impact explosion goes off at the end of its lifetime, when it touches an enemy or goes below the
+// floor, or when told to, and blasts with the projectile's damage (through DetonateServer's hook);
+// an overlap attack hits each enemy it touches once until it is reset; a projectile that steers
+// toward a target turns to its target component's target.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
 namespace RoR2.Projectile
 {
-    // A rigidbody gets the speed once, at the start, and then flies on its own (falling if it uses
-    // gravity); a target makes it turn and go on at the speed toward it.
-    public class ProjectileSimple : MonoBehaviour
-    {
-        public float desiredForwardSpeed;
-
-        private void Start()
-        {
-            if (TryGetComponent(out Rigidbody rigidbody))
-            {
-                rigidbody.velocity = transform.forward * desiredForwardSpeed;
-            }
-        }
-
-        private void FixedUpdate()
-        {
-            Transform target = TryGetComponent(out ProjectileTargetComponent targetComponent) ? targetComponent.target : null;
-            bool hasRigidbody = TryGetComponent(out Rigidbody rigidbody);
-            if (target)
-            {
-                transform.rotation = Util.QuaternionSafeLookRotation(target.position - transform.position);
-                if (hasRigidbody)
-                {
-                    rigidbody.velocity = transform.forward * desiredForwardSpeed;
-                }
-            }
-            if (!hasRigidbody)
-            {
-                transform.position += transform.forward * desiredForwardSpeed * Time.fixedDeltaTime;
-            }
-        }
-    }
-
     public class ProjectileExplosion : MonoBehaviour
     {
         public float blastRadius = 5f;
@@ -71,9 +38,10 @@ namespace RoR2.Projectile
         }
     }
 
+    // A lifetime of 0 is no timer.
     public class ProjectileImpactExplosion : ProjectileExplosion
     {
-        public float lifetime = 5f;
+        public float lifetime;
 
         private float age;
         private bool detonated;
@@ -93,8 +61,8 @@ namespace RoR2.Projectile
         {
             age += Time.fixedDeltaTime;
             TeamIndex team = TryGetComponent(out TeamFilter filter) ? filter.teamIndex : TeamIndex.None;
-            bool touchesEnemy = CharacterBody.readOnlyInstancesList.Any(body => body && body.teamComponent.teamIndex != team && body.healthComponent.alive && (body.corePosition - transform.position).magnitude <= body.radius);
-            if (age >= lifetime || transform.position.y <= 0f || touchesEnemy)
+            bool touchesEnemy = CharacterBody.readOnlyInstancesList.Any(body => body && body.teamComponent.teamIndex != team && body.healthComponent.alive && (body.corePosition - transform.position).magnitude <= body.radius + 0.5f);
+            if (lifetime > 0f && age >= lifetime || transform.position.y < 0f || touchesEnemy)
             {
                 Detonate();
             }
@@ -126,6 +94,19 @@ namespace RoR2.Projectile
         }
     }
 
+    // Turns the projectile to its target component's target, if it has one.
+    public class ProjectileSteerTowardTarget : MonoBehaviour
+    {
+        private void FixedUpdate()
+        {
+            Transform target = TryGetComponent(out ProjectileTargetComponent targetComponent) ? targetComponent.target : null;
+            if (target)
+            {
+                transform.rotation = Util.QuaternionSafeLookRotation(target.position - transform.position);
+            }
+        }
+    }
+
     public class ProjectileCharacterController : MonoBehaviour
     {
         public float velocity;
@@ -138,54 +119,5 @@ namespace RoR2.Projectile
 
     public class BoomerangProjectile : MonoBehaviour
     {
-    }
-
-    public struct FireProjectileInfo
-    {
-        public GameObject projectilePrefab;
-        public GameObject owner;
-        public Vector3 position;
-        public Quaternion rotation;
-        public float damage;
-        public float force;
-        public bool crit;
-        public bool useSpeedOverride;
-        public float speedOverride;
-    }
-
-    public class ProjectileManager
-    {
-        public static readonly ProjectileManager instance = new ProjectileManager();
-
-        public void FireProjectile(FireProjectileInfo info) => FireProjectileWithoutDamageType(info.projectilePrefab, info.position, info.rotation, info.owner, info.damage, info.force, info.crit, DamageColorIndex.Default, null, info.useSpeedOverride ? info.speedOverride : -1f);
-
-        public void FireProjectileWithoutDamageType(GameObject prefab, Vector3 position, Quaternion rotation, GameObject owner, float damage, float force, bool crit, DamageColorIndex damageColorIndex = DamageColorIndex.Default, GameObject target = null, float speedOverride = -1f)
-        {
-            On.RoR2.Projectile.ProjectileManager.fireProjectileWithoutDamageType.Chain<On.RoR2.Projectile.ProjectileManager.orig_FireProjectileWithoutDamageType>(Fire, (hook, next) => (self, a, b, c, d, e, f, g, h, i, j) => hook(next, self, a, b, c, d, e, f, g, h, i, j))(this, prefab, position, rotation, owner, damage, force, crit, damageColorIndex, target, speedOverride);
-        }
-
-        private static void Fire(ProjectileManager self, GameObject prefab, Vector3 position, Quaternion rotation, GameObject owner, float damage, float force, bool crit, DamageColorIndex damageColorIndex, GameObject target, float speedOverride)
-        {
-            GameObject projectile = Object.Instantiate(prefab, position, rotation);
-            if (projectile.TryGetComponent(out ProjectileController controller))
-            {
-                controller.owner = owner;
-            }
-            if (projectile.TryGetComponent(out TeamFilter team) && owner && owner.TryGetComponent(out TeamComponent ownerTeam))
-            {
-                team.teamIndex = ownerTeam.teamIndex;
-            }
-            if (projectile.TryGetComponent(out ProjectileDamage projectileDamage))
-            {
-                projectileDamage.damage = damage;
-                projectileDamage.force = force;
-                projectileDamage.crit = crit;
-                projectileDamage.damageColorIndex = damageColorIndex;
-            }
-            if (speedOverride >= 0f && projectile.TryGetComponent(out ProjectileSimple simple))
-            {
-                simple.desiredForwardSpeed = speedOverride;
-            }
-        }
     }
 }

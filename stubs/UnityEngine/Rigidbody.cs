@@ -1,36 +1,25 @@
-// Stand-in for Unity's physics parts that the mod reads: a Rigidbody, which moves by its velocity
-// (falling when it uses gravity) and stops on the floor unless kinematic, and a CapsuleCollider's
-// size.
+// Stand-in for Unity's physics parts that the mod reads: a Rigidbody's velocity, mass, gravity and
+// kinematic flag (with Unity's defaults: it falls, and physics moves it, here by its velocity
+// alone), and a CapsuleCollider's size.
 namespace UnityEngine
 {
-    // A MonoBehaviour here only so that the frame loop moves it. Gravity is off unless set, as on
-    // the game's projectiles.
+    // A MonoBehaviour here only so that the frame loop moves it by its velocity, unless it is
+    // kinematic; the stand-in gives it no fall of its own.
     public class Rigidbody : MonoBehaviour
     {
         public Vector3 velocity;
-        public bool useGravity;
-        public bool isKinematic;
         public float mass = 1f;
+        public bool useGravity = true;
+        public bool isKinematic;
 
         public void AddForce(Vector3 force) => velocity += force / mass;
 
         private void FixedUpdate()
         {
-            if (isKinematic)
+            if (!isKinematic)
             {
-                return;
+                transform.position += velocity * Time.fixedDeltaTime;
             }
-            if (useGravity)
-            {
-                velocity += Physics.gravity * Time.fixedDeltaTime;
-            }
-            Vector3 position = transform.position + velocity * Time.fixedDeltaTime;
-            if (position.y < 0f)
-            {
-                position.y = 0f;
-                velocity.y = 0f;
-            }
-            transform.position = position;
         }
     }
 

@@ -2,7 +2,7 @@
 // from the path (a prefab named after the file, given the parts that the game's stand-in adds to
 // prefabs of that name, or an empty asset of the asked type), and the same key always gives the
 // same asset. A name the game's stand-in already has an asset for (a body's or master's prefab, a
-// spawn card) gives that asset.
+// spawn card) gives that asset. An AssetReference holds such a key.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -42,6 +42,19 @@ namespace UnityEngine.AddressableAssets
             return new AsyncOperationHandle<T>((T)asset);
         }
     }
+
+    // A key to an asset that is loaded when asked for.
+    public class AssetReference
+    {
+        public AssetReference(string guid)
+        {
+            RuntimeKey = guid;
+        }
+
+        public object RuntimeKey { get; }
+
+        public bool RuntimeKeyIsValid() => !string.IsNullOrEmpty(RuntimeKey as string);
+    }
 }
 
 namespace UnityEngine.ResourceManagement.AsyncOperations
@@ -54,6 +67,8 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         }
 
         public T Result { get; }
+
+        public bool IsDone => true;
 
         public T WaitForCompletion() => Result;
 

@@ -16,4 +16,9 @@ namespace UnityEngine.Networking
     public class NetworkIdentity : Component
     {
     }
+
+    // A client's link to the server. Every client is hosted here, so none is ever needed.
+    public class NetworkConnection
+    {
+    }
 }
