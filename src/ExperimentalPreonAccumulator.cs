@@ -1,6 +1,5 @@
 using BepInEx;
 
-
 using RoR2;
 using RoR2.Projectile;
 
