@@ -7,6 +7,7 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using RoR2;
 using UnityEngine;
+using UnityEngine.Networking;
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
 
@@ -30,12 +31,20 @@ namespace Example
             Paths.ConfigPath = configPath ?? Path.Combine(Directory.GetCurrentDirectory(), "config");
             new GameObject("RoR2Application").AddComponent<RoR2Application>();
             Chainloader.Start(typeof(RandomEvents.RandomEvents).Assembly);
-            new GameObject("Run").AddComponent<Run>();
-            new GameObject("Stage").AddComponent<Stage>();
+            var run = new GameObject("Run");
+            run.AddComponent<Run>();
+            run.AddComponent<TeamManager>();
+            var stage = new GameObject("Stage");
+            stage.AddComponent<Stage>();
+            stage.AddComponent<CombatDirector>();
+            // The first player is the host's own; the others play on clients, each over its connection.
             for (int i = 0; i < players; i++)
             {
                 GameObject bodyPrefab = BodyCatalog.FindBodyPrefab(GameContent.survivorBodies[i % GameContent.survivorBodies.Length]);
-                Spawn(GameContent.MasterPrefab(bodyPrefab, true), TeamIndex.Player, new Vector3(2f * i, 0f, 0f));
+                PlayerCharacterMasterController player = Spawn(GameContent.MasterPrefab(bodyPrefab, true), TeamIndex.Player, new Vector3(2f * i, 0f, 0f)).master.playerCharacterMasterController;
+                player.userName = $"Player{i + 1}";
+                player.connectionToClient = new NetworkConnection { connectionId = i, isLocal = i == 0 };
+                NetworkServer.connections.Add(player.connectionToClient);
             }
             Engine.Step();
         }
@@ -52,15 +61,21 @@ namespace Example
 
         private Vector3 FirstPlayerPosition => Bodies.FirstOrDefault(body => body.isPlayerControlled)?.transform.position ?? Vector3.zero;
 
-        // Monsters appear 10 to 20 m from the first player, on the floor.
-        public List<CharacterBody> Spawn(string bodyName, int count = 1)
+        // Monsters appear 10 to 20 m from the first player, on the floor. With an owner, they are its
+        // minions instead, on its team and beside it.
+        public List<CharacterBody> Spawn(string bodyName, int count = 1, CharacterBody owner = null)
         {
             GameObject bodyPrefab = BodyCatalog.FindBodyPrefab(bodyName) ?? throw new ArgumentException($"No body is named {bodyName}.");
-            Vector3 center = FirstPlayerPosition;
+            Vector3 center = owner ? owner.transform.position : FirstPlayerPosition;
             var spawned = new List<CharacterBody>();
             for (int i = 0; i < count; i++)
             {
-                Vector3 offset = Quaternion.AngleAxis(Random.Range(0f, 360f), Vector3.up) * Vector3.forward * Random.Range(10f, 20f);
+                Vector3 offset = Quaternion.AngleAxis(Random.Range(0f, 360f), Vector3.up) * Vector3.forward * (owner ? 2f : Random.Range(10f, 20f));
+                if (owner)
+                {
+                    spawned.Add(new MasterSummon { masterPrefab = GameContent.MasterPrefab(bodyPrefab, false), position = center + offset, rotation = Quaternion.identity, summonerBodyObject = owner.gameObject }.Perform().GetBody());
+                    continue;
+                }
                 spawned.Add(Spawn(GameContent.MasterPrefab(bodyPrefab, false), TeamIndex.Monster, center + offset));
             }
             Engine.Step();
@@ -99,9 +114,13 @@ namespace Example
                     return "";
                 case "spawn":
                     int count = words.Length > 2 ? int.Parse(words[2]) : 1;
-                    return $"Spawned {Spawn(words[1], count).Count} {words[1]}.";
+                    return $"Spawned {Spawn(words[1], count, words.Length > 3 ? Body(words[3]) : null).Count} {words[1]}.";
                 case "hit":
                     Hit(Body(words[1]), Body(words[2]), Number(words[3]));
+                    return "";
+                case "give":
+                    ItemDef item = ItemCatalog.allItems.Select(ItemCatalog.GetItemDef).FirstOrDefault(def => def.name == words[2]) ?? throw new ArgumentException($"No item is named {words[2]}.");
+                    Body(words[1]).inventory.GiveItemPermanent(item, words.Length > 3 ? int.Parse(words[3]) : 1);
                     return "";
                 case "move":
                     Body(words[1]).transform.position = new Vector3(Number(words[2]), Number(words[3]), Number(words[4]));
@@ -132,17 +151,27 @@ namespace Example
             return bodies.FirstOrDefault(body => BodyCatalog.GetBodyName(body.bodyIndex) == word) ?? throw new ArgumentException($"There is no {word}.");
         }
 
-        // A player starts the teleporter where the first player stands.
+        // A player starts the teleporter, which stands where the first player stood when it was
+        // first tried, if it can be started now.
         private string StartTeleporter()
         {
-            if (TeleporterInteraction.instance)
+            TeleporterInteraction teleporter = TeleporterInteraction.instance;
+            if (!teleporter)
+            {
+                var teleporterObject = new GameObject("Teleporter");
+                teleporterObject.transform.position = FirstPlayerPosition;
+                teleporterObject.AddComponent<HoldoutZoneController>().enabled = false;
+                teleporter = teleporterObject.AddComponent<TeleporterInteraction>();
+            }
+            if (teleporter.holdoutZoneController.enabled)
             {
                 return "The teleporter is already started.";
             }
-            var teleporter = new GameObject("Teleporter");
-            teleporter.transform.position = FirstPlayerPosition;
-            teleporter.AddComponent<HoldoutZoneController>();
-            teleporter.AddComponent<TeleporterInteraction>();
+            if (teleporter.GetInteractability(null) != Interactability.Available)
+            {
+                return "The teleporter cannot be started now.";
+            }
+            teleporter.holdoutZoneController.enabled = true;
             return "The teleporter is charging.";
         }
 
@@ -155,7 +184,7 @@ namespace Example
                 CharacterBody body = bodies[i];
                 Inventory inventory = body.inventory;
                 string items = inventory ? string.Join(", ", inventory.itemAcquisitionOrder.Select(item => $"{ItemCatalog.GetItemDef(item).name} x{inventory.GetItemCountEffective(item)}")) : "";
-                string buffs = string.Join(", ", Enumerable.Range(0, body.activeBuffsListCount).Select(j => body.activeBuffsList[j]).Select(buff => $"{BuffCatalog.GetBuffDef(buff).name} x{body.GetBuffCount(buff)}"));
+                string buffs = ServerBuffs(body);
                 string equipment = inventory ? EquipmentCatalog.GetEquipmentDef(inventory.currentEquipmentIndex)?.name : null;
                 lines.Add(FormattableString.Invariant($"{i + 1} {BodyCatalog.GetBodyName(body.bodyIndex)} {body.teamComponent.teamIndex} health {body.healthComponent.health:0}/{body.healthComponent.fullHealth:0} scale {body.currentScale:0.00} at {body.transform.position}") +
                           FormattableString.Invariant($" speed {body.moveSpeed:0.0} attack speed {body.attackSpeed:0.00}; items: {Or(items)}; buffs: {Or(buffs)}; equipment: {Or(equipment)}"));
@@ -164,8 +193,26 @@ namespace Example
             {
                 lines.Add(FormattableString.Invariant($"teleporter: {TeleporterInteraction.instance.holdoutZoneController.charge:0%} charged"));
             }
+            lines.Add(FormattableString.Invariant($"run timer {Run.instance.runStopwatch:0.0} s; director credit {Object.FindObjectsOfType<CombatDirector>().Sum(director => director.monsterCredit):0.0}"));
+            // What each client was last sent of a body's buffs, where it differs from the server's.
+            foreach (NetworkConnection connection in NetworkServer.connections.Where(connection => !connection.isLocal))
+            {
+                for (int i = 0; i < bodies.Count; i++)
+                {
+                    CharacterBody body = bodies[i];
+                    string sent = connection.received.TryGetValue(body, out int[] state) ? BuffList(Enumerable.Range(0, state[0]).Select(j => ((BuffIndex)state[1 + 2 * j], state[2 + 2 * j]))) : null;
+                    if (sent != null && sent != ServerBuffs(body))
+                    {
+                        lines.Add($"client {connection.connectionId + 1} sees {i + 1} with buffs: {Or(sent)}");
+                    }
+                }
+            }
             return string.Join(Environment.NewLine, lines);
         }
+
+        private static string ServerBuffs(CharacterBody body) => BuffList(Enumerable.Range(0, body.activeBuffsListCount).Select(j => (body.activeBuffsList[j], body.GetBuffCount(body.activeBuffsList[j]))));
+
+        private static string BuffList(IEnumerable<(BuffIndex buff, int count)> buffs) => string.Join(", ", buffs.Select(buff => $"{BuffCatalog.GetBuffDef(buff.buff).name} x{buff.count}"));
 
         private static string Or(string text) => string.IsNullOrEmpty(text) ? "none" : text;
     }

@@ -282,6 +282,36 @@ namespace RandomEvents
             modeChosen = true;
         }
 
+        private void AssignTeams()
+        {
+            playerTeams.Clear();
+            originalTeams.Clear();
+            originalTeamLevels.Clear();
+            List<CharacterMaster> players = ConnectedPlayers();
+            //In teams the players take turns between the two, so the teams differ by one player at most. Alone, each player takes the next free
+            //team: after the two teams come the monster teams, which PlayerMatch keeps clear of monsters
+            TeamIndex[] teams = teamMode ? Teams : Teams.Concat(new[] { TeamIndex.Monster, TeamIndex.Lunar, TeamIndex.Void }).ToArray();
+            for (int i = 0; i < players.Count; i++)
+            {
+                playerTeams[players[i]] = teams[i % teams.Length];
+            }
+            //Everyone fights at the level of the player team, and the teams get their own levels back when the event ends
+            if (TeamManager.instance != null)
+            {
+                uint level = TeamManager.instance.GetTeamLevel(TeamIndex.Player);
+                foreach (TeamIndex team in playerTeams.Values.Distinct())
+                {
+                    originalTeamLevels[team] = TeamManager.instance.GetTeamLevel(team);
+                    TeamManager.instance.SetTeamLevel(team, level);
+                }
+            }
+            //The players and everything they own go onto their teams
+            foreach (CharacterMaster master in CharacterMaster.readOnlyInstancesList.ToList())
+            {
+                AssignTeam(master);
+            }
+        }
+
         private void AssignTeam(CharacterMaster master)
         {
             CharacterMaster player = GetPlayer(master);

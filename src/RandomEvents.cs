@@ -49,6 +49,9 @@ namespace RandomEvents
             }
             EventStatusLog.Hook();
             Slowdown.Hook();
+            PlayerMatch.Hook();
+            OpponentMarks.Hook();
+            PerClientSync.Hook();
             Language.AddLanguageFolder(Path.Combine(Path.GetDirectoryName(typeof(RandomEvents).Assembly.Location), "Language"));
         }
 

@@ -51,7 +51,7 @@ namespace RandomEvents.Tests
         [Fact]
         public void OnlyEnabledEventsThatAreNotRunningArePicked()
         {
-            using Game game = Game.Started(config: "[Main]\nTime Between Events = 10\nEvent Duration = 15\n[TimeWarp]\nSectionEnabled = false\n");
+            using Game game = Game.Started(config: "[Main]\nTime Between Events = 10\nEvent Duration = 15\n[TimeWarp]\nSectionEnabled = false\n[Deathmatch]\nSectionEnabled = false\n");
             game.Run("wait 10");
             Assert.True(game.Event("Vampires").IsActive());
             game.Run("wait 10");

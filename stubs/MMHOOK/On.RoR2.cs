@@ -1,5 +1,6 @@
 // Stand-in for MMHOOK's On.RoR2 hooks: for each game method the mod hooks, its orig_ and hook_
-// delegates and the event that subscribes a hook (see HookList).
+// delegates and the event that subscribes a hook (see HookList); and those of the EntityStates
+// the mod hooks.
 namespace On.RoR2
 {
     public static class CharacterBody
@@ -8,5 +9,185 @@ namespace On.RoR2
         public delegate void hook_RecalculateStats(orig_RecalculateStats orig, global::RoR2.CharacterBody self);
         internal static readonly HookList<hook_RecalculateStats> recalculateStats = new HookList<hook_RecalculateStats>();
         public static event hook_RecalculateStats RecalculateStats { add => recalculateStats.Add(value); remove => recalculateStats.Remove(value); }
+
+        public delegate void orig_AddTimedBuff_BuffDef_float(global::RoR2.CharacterBody self, global::RoR2.BuffDef buffDef, float duration);
+        public delegate void hook_AddTimedBuff_BuffDef_float(orig_AddTimedBuff_BuffDef_float orig, global::RoR2.CharacterBody self, global::RoR2.BuffDef buffDef, float duration);
+        internal static readonly HookList<hook_AddTimedBuff_BuffDef_float> addTimedBuff_BuffDef_float = new HookList<hook_AddTimedBuff_BuffDef_float>();
+        public static event hook_AddTimedBuff_BuffDef_float AddTimedBuff_BuffDef_float { add => addTimedBuff_BuffDef_float.Add(value); remove => addTimedBuff_BuffDef_float.Remove(value); }
+
+        public delegate void orig_AddTimedBuff_BuffDef_float_int(global::RoR2.CharacterBody self, global::RoR2.BuffDef buffDef, float duration, int maxStacks);
+        public delegate void hook_AddTimedBuff_BuffDef_float_int(orig_AddTimedBuff_BuffDef_float_int orig, global::RoR2.CharacterBody self, global::RoR2.BuffDef buffDef, float duration, int maxStacks);
+        internal static readonly HookList<hook_AddTimedBuff_BuffDef_float_int> addTimedBuff_BuffDef_float_int = new HookList<hook_AddTimedBuff_BuffDef_float_int>();
+        public static event hook_AddTimedBuff_BuffDef_float_int AddTimedBuff_BuffDef_float_int { add => addTimedBuff_BuffDef_float_int.Add(value); remove => addTimedBuff_BuffDef_float_int.Remove(value); }
+    }
+
+    public static class HealthComponent
+    {
+        public delegate void orig_TakeDamage(global::RoR2.HealthComponent self, global::RoR2.DamageInfo damageInfo);
+        public delegate void hook_TakeDamage(orig_TakeDamage orig, global::RoR2.HealthComponent self, global::RoR2.DamageInfo damageInfo);
+        internal static readonly HookList<hook_TakeDamage> takeDamage = new HookList<hook_TakeDamage>();
+        public static event hook_TakeDamage TakeDamage { add => takeDamage.Add(value); remove => takeDamage.Remove(value); }
+
+        public delegate float orig_Heal(global::RoR2.HealthComponent self, float amount, global::RoR2.ProcChainMask procChainMask, bool nonRegen);
+        public delegate float hook_Heal(orig_Heal orig, global::RoR2.HealthComponent self, float amount, global::RoR2.ProcChainMask procChainMask, bool nonRegen);
+        internal static readonly HookList<hook_Heal> heal = new HookList<hook_Heal>();
+        public static event hook_Heal Heal { add => heal.Add(value); remove => heal.Remove(value); }
+
+        public delegate void orig_AddBarrier(global::RoR2.HealthComponent self, float value);
+        public delegate void hook_AddBarrier(orig_AddBarrier orig, global::RoR2.HealthComponent self, float value);
+        internal static readonly HookList<hook_AddBarrier> addBarrier = new HookList<hook_AddBarrier>();
+        public static event hook_AddBarrier AddBarrier { add => addBarrier.Add(value); remove => addBarrier.Remove(value); }
+    }
+
+    public static class SetStateOnHurt
+    {
+        public delegate void orig_SetStun(global::RoR2.SetStateOnHurt self, float duration);
+        public delegate void hook_SetStun(orig_SetStun orig, global::RoR2.SetStateOnHurt self, float duration);
+        internal static readonly HookList<hook_SetStun> setStun = new HookList<hook_SetStun>();
+        public static event hook_SetStun SetStun { add => setStun.Add(value); remove => setStun.Remove(value); }
+
+        public delegate void orig_OverrideStun(global::RoR2.SetStateOnHurt self, float duration);
+        public delegate void hook_OverrideStun(orig_OverrideStun orig, global::RoR2.SetStateOnHurt self, float duration);
+        internal static readonly HookList<hook_OverrideStun> overrideStun = new HookList<hook_OverrideStun>();
+        public static event hook_OverrideStun OverrideStun { add => overrideStun.Add(value); remove => overrideStun.Remove(value); }
+
+        public delegate void orig_SetFrozen(global::RoR2.SetStateOnHurt self, float duration);
+        public delegate void hook_SetFrozen(orig_SetFrozen orig, global::RoR2.SetStateOnHurt self, float duration);
+        internal static readonly HookList<hook_SetFrozen> setFrozen = new HookList<hook_SetFrozen>();
+        public static event hook_SetFrozen SetFrozen { add => setFrozen.Add(value); remove => setFrozen.Remove(value); }
+
+        public delegate void orig_SetShock(global::RoR2.SetStateOnHurt self, float duration);
+        public delegate void hook_SetShock(orig_SetShock orig, global::RoR2.SetStateOnHurt self, float duration);
+        internal static readonly HookList<hook_SetShock> setShock = new HookList<hook_SetShock>();
+        public static event hook_SetShock SetShock { add => setShock.Add(value); remove => setShock.Remove(value); }
+
+        public delegate void orig_SetImmobilize(global::RoR2.SetStateOnHurt self, global::UnityEngine.GameObject attacker, global::UnityEngine.GameObject inflictor);
+        public delegate void hook_SetImmobilize(orig_SetImmobilize orig, global::RoR2.SetStateOnHurt self, global::UnityEngine.GameObject attacker, global::UnityEngine.GameObject inflictor);
+        internal static readonly HookList<hook_SetImmobilize> setImmobilize = new HookList<hook_SetImmobilize>();
+        public static event hook_SetImmobilize SetImmobilize { add => setImmobilize.Add(value); remove => setImmobilize.Remove(value); }
+
+        public delegate void orig_OnTakeDamageServer(global::RoR2.SetStateOnHurt self, global::RoR2.DamageReport damageReport);
+        public delegate void hook_OnTakeDamageServer(orig_OnTakeDamageServer orig, global::RoR2.SetStateOnHurt self, global::RoR2.DamageReport damageReport);
+        internal static readonly HookList<hook_OnTakeDamageServer> onTakeDamageServer = new HookList<hook_OnTakeDamageServer>();
+        public static event hook_OnTakeDamageServer OnTakeDamageServer { add => onTakeDamageServer.Add(value); remove => onTakeDamageServer.Remove(value); }
+    }
+
+    public static class CharacterMaster
+    {
+        public delegate bool orig_TryReviveOnBodyDeath(global::RoR2.CharacterMaster self, global::RoR2.CharacterBody body);
+        public delegate bool hook_TryReviveOnBodyDeath(orig_TryReviveOnBodyDeath orig, global::RoR2.CharacterMaster self, global::RoR2.CharacterBody body);
+        internal static readonly HookList<hook_TryReviveOnBodyDeath> tryReviveOnBodyDeath = new HookList<hook_TryReviveOnBodyDeath>();
+        public static event hook_TryReviveOnBodyDeath TryReviveOnBodyDeath { add => tryReviveOnBodyDeath.Add(value); remove => tryReviveOnBodyDeath.Remove(value); }
+    }
+
+    public static class CombatDirector
+    {
+        public delegate void orig_FixedUpdate(global::RoR2.CombatDirector self);
+        public delegate void hook_FixedUpdate(orig_FixedUpdate orig, global::RoR2.CombatDirector self);
+        internal static readonly HookList<hook_FixedUpdate> fixedUpdate = new HookList<hook_FixedUpdate>();
+        public static event hook_FixedUpdate FixedUpdate { add => fixedUpdate.Add(value); remove => fixedUpdate.Remove(value); }
+    }
+
+    public static class InfiniteTowerWaveController
+    {
+        public delegate void orig_FixedUpdate(global::RoR2.InfiniteTowerWaveController self);
+        public delegate void hook_FixedUpdate(orig_FixedUpdate orig, global::RoR2.InfiniteTowerWaveController self);
+        internal static readonly HookList<hook_FixedUpdate> fixedUpdate = new HookList<hook_FixedUpdate>();
+        public static event hook_FixedUpdate FixedUpdate { add => fixedUpdate.Add(value); remove => fixedUpdate.Remove(value); }
+    }
+
+    public static class FogDamageController
+    {
+        public delegate void orig_FixedUpdate(global::RoR2.FogDamageController self);
+        public delegate void hook_FixedUpdate(orig_FixedUpdate orig, global::RoR2.FogDamageController self);
+        internal static readonly HookList<hook_FixedUpdate> fixedUpdate = new HookList<hook_FixedUpdate>();
+        public static event hook_FixedUpdate FixedUpdate { add => fixedUpdate.Add(value); remove => fixedUpdate.Remove(value); }
+    }
+
+    public static class Run
+    {
+        public delegate bool orig_ShouldUpdateRunStopwatch(global::RoR2.Run self);
+        public delegate bool hook_ShouldUpdateRunStopwatch(orig_ShouldUpdateRunStopwatch orig, global::RoR2.Run self);
+        internal static readonly HookList<hook_ShouldUpdateRunStopwatch> shouldUpdateRunStopwatch = new HookList<hook_ShouldUpdateRunStopwatch>();
+        public static event hook_ShouldUpdateRunStopwatch ShouldUpdateRunStopwatch { add => shouldUpdateRunStopwatch.Add(value); remove => shouldUpdateRunStopwatch.Remove(value); }
+    }
+
+    public static class InfiniteTowerRun
+    {
+        public delegate bool orig_ShouldUpdateRunStopwatch(global::RoR2.InfiniteTowerRun self);
+        public delegate bool hook_ShouldUpdateRunStopwatch(orig_ShouldUpdateRunStopwatch orig, global::RoR2.InfiniteTowerRun self);
+        internal static readonly HookList<hook_ShouldUpdateRunStopwatch> shouldUpdateRunStopwatch = new HookList<hook_ShouldUpdateRunStopwatch>();
+        public static event hook_ShouldUpdateRunStopwatch ShouldUpdateRunStopwatch { add => shouldUpdateRunStopwatch.Add(value); remove => shouldUpdateRunStopwatch.Remove(value); }
+    }
+
+    public static class TeleporterInteraction
+    {
+        public delegate global::RoR2.Interactability orig_GetInteractability(global::RoR2.TeleporterInteraction self, global::RoR2.Interactor activator);
+        public delegate global::RoR2.Interactability hook_GetInteractability(orig_GetInteractability orig, global::RoR2.TeleporterInteraction self, global::RoR2.Interactor activator);
+        internal static readonly HookList<hook_GetInteractability> getInteractability = new HookList<hook_GetInteractability>();
+        public static event hook_GetInteractability GetInteractability { add => getInteractability.Add(value); remove => getInteractability.Remove(value); }
+    }
+
+    public static class GenericPickupController
+    {
+        public delegate void orig_AttemptGrant(global::RoR2.GenericPickupController self, global::RoR2.CharacterBody body);
+        public delegate void hook_AttemptGrant(orig_AttemptGrant orig, global::RoR2.GenericPickupController self, global::RoR2.CharacterBody body);
+        internal static readonly HookList<hook_AttemptGrant> attemptGrant = new HookList<hook_AttemptGrant>();
+        public static event hook_AttemptGrant AttemptGrant { add => attemptGrant.Add(value); remove => attemptGrant.Remove(value); }
+    }
+
+    public static class Inventory
+    {
+        public static class ItemTransformation
+        {
+            public delegate bool orig_TryTransform(ref global::RoR2.Inventory.ItemTransformation self, global::RoR2.Inventory inventory, out global::RoR2.Inventory.ItemTransformation.TryTransformResult result);
+            public delegate bool hook_TryTransform(orig_TryTransform orig, ref global::RoR2.Inventory.ItemTransformation self, global::RoR2.Inventory inventory, out global::RoR2.Inventory.ItemTransformation.TryTransformResult result);
+            internal static readonly HookList<hook_TryTransform> tryTransform = new HookList<hook_TryTransform>();
+            public static event hook_TryTransform TryTransform { add => tryTransform.Add(value); remove => tryTransform.Remove(value); }
+        }
+    }
+}
+
+namespace On.RoR2.Artifacts
+{
+    public static class SacrificeArtifactManager
+    {
+        public delegate void orig_OnServerCharacterDeath(global::RoR2.DamageReport damageReport);
+        public delegate void hook_OnServerCharacterDeath(orig_OnServerCharacterDeath orig, global::RoR2.DamageReport damageReport);
+        internal static readonly HookList<hook_OnServerCharacterDeath> onServerCharacterDeath = new HookList<hook_OnServerCharacterDeath>();
+        public static event hook_OnServerCharacterDeath OnServerCharacterDeath { add => onServerCharacterDeath.Add(value); remove => onServerCharacterDeath.Remove(value); }
+    }
+}
+
+namespace On.RoR2.Items
+{
+    public static class WardOnLevelManager
+    {
+        public delegate void orig_OnCharacterLevelUp(global::RoR2.CharacterBody characterBody);
+        public delegate void hook_OnCharacterLevelUp(orig_OnCharacterLevelUp orig, global::RoR2.CharacterBody characterBody);
+        internal static readonly HookList<hook_OnCharacterLevelUp> onCharacterLevelUp = new HookList<hook_OnCharacterLevelUp>();
+        public static event hook_OnCharacterLevelUp OnCharacterLevelUp { add => onCharacterLevelUp.Add(value); remove => onCharacterLevelUp.Remove(value); }
+    }
+}
+
+namespace On.EntityStates.Drone
+{
+    public static class DeathState
+    {
+        public delegate void orig_OnEnter(global::EntityStates.Drone.DeathState self);
+        public delegate void hook_OnEnter(orig_OnEnter orig, global::EntityStates.Drone.DeathState self);
+        internal static readonly HookList<hook_OnEnter> onEnter = new HookList<hook_OnEnter>();
+        public static event hook_OnEnter OnEnter { add => onEnter.Add(value); remove => onEnter.Remove(value); }
+    }
+}
+
+namespace On.EntityStates.Turret1
+{
+    public static class DeathState
+    {
+        public delegate void orig_OnEnter(global::EntityStates.Turret1.DeathState self);
+        public delegate void hook_OnEnter(orig_OnEnter orig, global::EntityStates.Turret1.DeathState self);
+        internal static readonly HookList<hook_OnEnter> onEnter = new HookList<hook_OnEnter>();
+        public static event hook_OnEnter OnEnter { add => onEnter.Add(value); remove => onEnter.Remove(value); }
     }
 }

@@ -1,14 +1,17 @@
 // Stand-in for the game's CharacterBody: a character's stats, recalculated from its base values
-// when marked dirty (through the RecalculateStats hook), its buff counts, and the parts it is made
-// of. Start announces it through onBodyStartGlobal.
+// when marked dirty (through the RecalculateStats hook), its buff counts (timed ones run out; the
+// buff list is what the server sends), and the parts it is made of. Start announces it through
+// onBodyStartGlobal.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using UnityEngine;
+using UnityEngine.Networking;
 
 namespace RoR2
 {
-    public class CharacterBody : MonoBehaviour
+    public class CharacterBody : NetworkBehaviour
     {
         private static readonly List<CharacterBody> instances = new List<CharacterBody>();
 
@@ -28,7 +31,10 @@ namespace RoR2
         public float baseArmor;
         public HurtBox mainHurtBox;
 
-        private int[] buffs = new int[0];
+        private const uint BuffsBit = 1u << 1;
+        private readonly List<(BuffIndex buff, float end)> timedBuffs = new List<(BuffIndex, float)>();
+
+        public int[] buffs = new int[0];
         public BuffIndex[] activeBuffsList = new BuffIndex[0];
         public int activeBuffsListCount;
         private bool statsDirty;
@@ -49,6 +55,9 @@ namespace RoR2
         public SkillLocator skillLocator { get; private set; }
         public EquipmentSlot equipmentSlot { get; private set; }
         public Vector3 corePosition => transform.position + Vector3.up;
+        public Vector3 footPosition => transform.position;
+        public bool isBoss => master && master.isBoss;
+        public bool hasCloakBuff => HasBuff(RoR2Content.Buffs.Cloak);
 
         private void Awake()
         {
@@ -72,6 +81,11 @@ namespace RoR2
 
         private void FixedUpdate()
         {
+            foreach ((BuffIndex buff, float end) in timedBuffs.Where(timed => timed.end <= Time.fixedTime).ToList())
+            {
+                timedBuffs.Remove((buff, end));
+                SetBuffCount(buff, Math.Max(0, GetBuffCount(buff) - 1));
+            }
             if (statsDirty)
             {
                 RecalculateStats();
@@ -121,6 +135,53 @@ namespace RoR2
 
         public void RemoveBuff(BuffDef buffDef) => SetBuffCount(buffDef.buffIndex, Math.Max(0, GetBuffCount(buffDef.buffIndex) - 1));
 
+        // Each stack runs out on its own.
+        public void AddTimedBuff(BuffDef buffDef, float duration) => On.RoR2.CharacterBody.addTimedBuff_BuffDef_float.Chain<On.RoR2.CharacterBody.orig_AddTimedBuff_BuffDef_float>(AddTimedBuffStack, (hook, next) => (self, b, d) => hook(next, self, b, d))(this, buffDef, duration);
+
+        // With maxStacks stacks already, the oldest one makes room.
+        public void AddTimedBuff(BuffDef buffDef, float duration, int maxStacks) => On.RoR2.CharacterBody.addTimedBuff_BuffDef_float_int.Chain<On.RoR2.CharacterBody.orig_AddTimedBuff_BuffDef_float_int>((self, b, d, max) =>
+        {
+            int oldest = self.timedBuffs.FindIndex(timed => timed.buff == b.buffIndex);
+            if (self.GetBuffCount(b) >= max && oldest >= 0)
+            {
+                self.timedBuffs.RemoveAt(oldest);
+                self.RemoveBuff(b);
+            }
+            AddTimedBuffStack(self, b, d);
+        }, (hook, next) => (self, b, d, max) => hook(next, self, b, d, max))(this, buffDef, duration, maxStacks);
+
+        private static void AddTimedBuffStack(CharacterBody self, BuffDef buffDef, float duration)
+        {
+            self.timedBuffs.Add((buffDef.buffIndex, Time.fixedTime + duration));
+            self.AddBuff(buffDef);
+        }
+
+        // Cleansing takes the timed stacks off too.
+        internal void RemoveTimedBuffs(Func<BuffDef, bool> which)
+        {
+            foreach ((BuffIndex buff, float end) in timedBuffs.Where(timed => which(BuffCatalog.GetBuffDef(timed.buff))).ToList())
+            {
+                timedBuffs.Remove((buff, end));
+                RemoveBuff(BuffCatalog.GetBuffDef(buff));
+            }
+        }
+
+        // The buff list: its length, then each buff and its count.
+        public override bool OnSerialize(NetworkWriter writer, bool initialState)
+        {
+            if (!initialState && (syncVarDirtyBits & BuffsBit) == 0)
+            {
+                return false;
+            }
+            writer.Write(activeBuffsListCount);
+            for (int i = 0; i < activeBuffsListCount; i++)
+            {
+                writer.Write((int)activeBuffsList[i]);
+                writer.Write(buffs[(int)activeBuffsList[i]]);
+            }
+            return true;
+        }
+
         // activeBuffsList holds the buffs with a count above zero, in index order.
         public void SetBuffCount(BuffIndex buffIndex, int count)
         {
@@ -139,6 +200,7 @@ namespace RoR2
                 activeBuffsList = active.ToArray();
                 activeBuffsListCount = active.Count;
             }
+            SetDirtyBit(BuffsBit);
             MarkAllStatsDirty();
         }
     }

@@ -1,6 +1,8 @@
 // Stand-in for the game's content: a def for every item, buff and equipment of the content
-// classes the mod names, made by GameContent.Load and listed in the catalogues, plus the body and
-// master prefabs (blank placeholders with the parts a character needs).
+// classes the mod names, made by GameContent.Load and listed in the catalogues with a pickup for
+// each item, plus the body and master prefabs (blank placeholders with the parts a character
+// needs) and the drones among them. The few facts a def needs here (an item's tier, whether it is
+// the used-up form of another, whether a buff is a debuff) are listed by name.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -24,14 +26,25 @@ namespace RoR2
         None = -1
     }
 
+    public enum ItemTier
+    {
+        Tier1,
+        Tier2,
+        NoTier = 5
+    }
+
     public class ItemDef : ScriptableObject
     {
         public ItemIndex itemIndex = ItemIndex.None;
+        public ItemTier tier = ItemTier.NoTier;
+        public bool isConsumed;
+        public string nameToken;
     }
 
     public class BuffDef : ScriptableObject
     {
         public BuffIndex buffIndex = BuffIndex.None;
+        public bool isDebuff;
     }
 
     public class EquipmentDef : ScriptableObject
@@ -46,6 +59,32 @@ namespace RoR2
             public static BuffDef Slow50;
             public static BuffDef Slow60;
             public static BuffDef Slow80;
+            public static BuffDef Cloak;
+            public static BuffDef Warbanner;
+            public static BuffDef Entangle;
+            public static BuffDef Nullified;
+            public static BuffDef LunarSecondaryRoot;
+        }
+
+        public static class Items
+        {
+            public static ItemDef BleedOnHit;
+            public static ItemDef StickyBomb;
+            public static ItemDef FlatHealth;
+            public static ItemDef Missile;
+            public static ItemDef Feather;
+            public static ItemDef ChainLightning;
+            public static ItemDef WardOnLevel;
+        }
+    }
+
+    public static class DLC1Content
+    {
+        public static class Items
+        {
+            public static ItemDef FragileDamageBonus;
+            public static ItemDef FragileDamageBonusConsumed;
+            public static ItemDef RegeneratingScrap;
         }
     }
 
@@ -56,6 +95,11 @@ namespace RoR2
             public static ItemDef BoostCharacterScale;
             public static ItemDef ReduceCharacterScale;
         }
+
+        public static class Buffs
+        {
+            public static BuffDef MalignantAttractionActive;
+        }
     }
 
     public static class ItemCatalog
@@ -63,6 +107,8 @@ namespace RoR2
         internal static readonly List<ItemDef> itemDefs = new List<ItemDef>();
 
         public static ItemDef GetItemDef(ItemIndex index) => index >= 0 && (int)index < itemDefs.Count ? itemDefs[(int)index] : null;
+
+        public static IEnumerable<ItemIndex> allItems => itemDefs.Select(item => item.itemIndex);
     }
 
     public static class BuffCatalog
@@ -99,6 +145,18 @@ namespace RoR2
         public static GameObject FindBodyPrefab(string bodyName) => GetBodyPrefab(FindBodyIndex(bodyName));
     }
 
+    public static class MasterCatalog
+    {
+        public struct MasterIndex
+        {
+            public int value;
+        }
+
+        internal static readonly List<GameObject> masterPrefabs = new List<GameObject>();
+
+        public static GameObject GetMasterPrefab(MasterIndex index) => index.value >= 0 && index.value < masterPrefabs.Count ? masterPrefabs[index.value] : null;
+    }
+
     public static class GameContent
     {
         // The survivors the example's players take, in order, then the monsters and allies the
@@ -119,7 +177,16 @@ namespace RoR2
 
         private static readonly Dictionary<(string, GameObject), GameObject> masterPrefabs = new Dictionary<(string, GameObject), GameObject>();
 
-        private static readonly Type[] holders = { typeof(RoR2Content), typeof(DLC4Content) };
+        private static readonly Type[] holders = { typeof(RoR2Content), typeof(DLC1Content), typeof(DLC4Content) };
+
+        private static readonly Dictionary<string, ItemTier> tiers = new Dictionary<string, ItemTier>
+        {
+            ["BleedOnHit"] = ItemTier.Tier1, ["StickyBomb"] = ItemTier.Tier1, ["FlatHealth"] = ItemTier.Tier1, ["WardOnLevel"] = ItemTier.Tier1,
+            ["FragileDamageBonus"] = ItemTier.Tier1, ["Missile"] = ItemTier.Tier2, ["Feather"] = ItemTier.Tier2, ["ChainLightning"] = ItemTier.Tier2,
+            ["RegeneratingScrap"] = ItemTier.Tier2
+        };
+
+        private static readonly string[] debuffs = { "Slow50", "Slow60", "Slow80", "Entangle", "Nullified", "LunarSecondaryRoot" };
 
         public static void Load()
         {
@@ -135,10 +202,15 @@ namespace RoR2
                 {
                     case ItemDef item:
                         item.itemIndex = (ItemIndex)ItemCatalog.itemDefs.Count;
+                        item.tier = tiers.TryGetValue(item.name, out ItemTier tier) ? tier : ItemTier.NoTier;
+                        item.isConsumed = item.name.EndsWith("Consumed");
+                        item.nameToken = item.name;
                         ItemCatalog.itemDefs.Add(item);
+                        PickupCatalog.pickupDefs.Add(new PickupDef { pickupIndex = new PickupIndex(PickupCatalog.pickupDefs.Count), itemIndex = item.itemIndex, nameToken = item.nameToken });
                         break;
                     case BuffDef buff:
                         buff.buffIndex = (BuffIndex)BuffCatalog.buffDefs.Count;
+                        buff.isDebuff = debuffs.Contains(buff.name);
                         BuffCatalog.buffDefs.Add(buff);
                         break;
                     case EquipmentDef equipment:
@@ -151,6 +223,11 @@ namespace RoR2
             foreach (string bodyName in survivorBodies.Concat(otherBodies))
             {
                 BodyCatalog.bodyPrefabs.Add(MakeBodyPrefab(bodyName, (BodyIndex)BodyCatalog.bodyPrefabs.Count));
+            }
+            foreach (GameObject drone in BodyCatalog.bodyPrefabs.Where(prefab => prefab.name.Contains("Drone")))
+            {
+                drone.AddComponent<EntityStateMachine>().deathStateType = typeof(EntityStates.Drone.DeathState);
+                DroneCatalog.allDroneDefs.Add(new DroneDef { bodyPrefab = drone, masterPrefab = MasterPrefab(drone, false) });
             }
         }
 
@@ -184,8 +261,12 @@ namespace RoR2
                 return existing;
             }
             GameObject prefab = masterPrefabs[(masterName, bodyPrefab)] = GameObject.CreatePrefab(masterName);
-            prefab.AddComponent<CharacterMaster>().bodyPrefab = bodyPrefab;
+            var master = prefab.AddComponent<CharacterMaster>();
+            master.bodyPrefab = bodyPrefab;
+            master.masterIndex = new MasterCatalog.MasterIndex { value = MasterCatalog.masterPrefabs.Count };
+            MasterCatalog.masterPrefabs.Add(prefab);
             prefab.AddComponent<Inventory>();
+            prefab.AddComponent<MinionOwnership>();
             if (player)
             {
                 prefab.AddComponent<PlayerCharacterMasterController>();

@@ -25,6 +25,11 @@ namespace RoR2
 
     public static class Util
     {
+        public static string GetBestBodyName(GameObject bodyObject) => bodyObject && bodyObject.TryGetComponent(out CharacterBody body) ? BodyCatalog.GetBodyName(body.bodyIndex) : "???";
+
+        // Takes off the timed debuffs or buffs the flags name; the rest of a cleanse is not rebuilt.
+        public static void CleanseBody(CharacterBody characterBody, bool removeDebuffs, bool removeBuffs, bool removeCooldownBuffs, bool removeDots, bool removeStun, bool removeNearbyProjectiles) => characterBody.RemoveTimedBuffs(buff => buff.isDebuff ? removeDebuffs : removeBuffs);
+
         public static Quaternion QuaternionSafeLookRotation(Vector3 forward) => forward == Vector3.zero ? Quaternion.identity : Quaternion.LookRotation(forward);
     }
 
@@ -53,5 +58,6 @@ namespace RoR2.Projectile
 {
     public class ProjectileController : MonoBehaviour
     {
+        public GameObject owner;
     }
 }

@@ -1,6 +1,8 @@
 // Stand-in for the game's health and damage: HealthComponent takes damage (barrier, then shield,
-// then health), heals, and kills its body at zero; GlobalEventManager tells the listeners of each
-// hit and each death.
+// then health), heals, gains barrier, and kills its body at zero; a hit that leaves less than a
+// quarter of the health breaks a Delicate Watch, and the victim's SetStateOnHurt reacts to it.
+// GlobalEventManager tells the listeners of each hit and each death. DamageTypeCombo holds a hit's
+// damage types and the skill it came from.
 using System;
 using UnityEngine;
 
@@ -11,6 +13,12 @@ namespace RoR2
         public float health;
         public float shield;
         public float barrier;
+
+        // The counts of the items a hit reads.
+        public struct ItemCounts
+        {
+            public int goldOnHurt;
+        }
 
         public CharacterBody body { get; private set; }
         public float fullHealth => body.maxHealth;
@@ -28,18 +36,35 @@ namespace RoR2
         private void Awake() => body = GetComponent<CharacterBody>();
 
         // Returns how much was healed; the dead and full health heal nothing.
-        public float Heal(float amount, ProcChainMask procChainMask, bool nonRegen = true)
+        public float Heal(float amount, ProcChainMask procChainMask, bool nonRegen = true) => On.RoR2.HealthComponent.heal.Chain<On.RoR2.HealthComponent.orig_Heal>(HealPlain, (hook, next) => (self, a, p, n) => hook(next, self, a, p, n))(this, amount, procChainMask, nonRegen);
+
+        private static float HealPlain(HealthComponent self, float amount, ProcChainMask procChainMask, bool nonRegen)
         {
-            if (!alive || amount <= 0f)
+            if (!self.alive || amount <= 0f)
             {
                 return 0f;
             }
-            float healed = Mathf.Min(amount, fullHealth - health);
-            health += healed;
+            float healed = Mathf.Min(amount, self.fullHealth - self.health);
+            self.health += healed;
             return healed;
         }
 
-        public void TakeDamage(DamageInfo damageInfo)
+        // Barrier reaches the full combined health at most.
+        public void AddBarrier(float value) => On.RoR2.HealthComponent.addBarrier.Chain<On.RoR2.HealthComponent.orig_AddBarrier>((self, v) =>
+        {
+            if (self.alive)
+            {
+                self.barrier = Mathf.Clamp(self.barrier + v, 0f, self.fullCombinedHealth);
+            }
+        }, (hook, next) => (self, v) => hook(next, self, v))(this, value);
+
+        public void RechargeShieldFull() => shield = fullShield;
+
+        public void TakeDamage(DamageInfo damageInfo) => On.RoR2.HealthComponent.takeDamage.Chain<On.RoR2.HealthComponent.orig_TakeDamage>(TakeDamagePlain, (hook, next) => (self, d) => hook(next, self, d))(this, damageInfo);
+
+        private static void TakeDamagePlain(HealthComponent self, DamageInfo damageInfo) => self.TakeDamageProcess(damageInfo);
+
+        private void TakeDamageProcess(DamageInfo damageInfo)
         {
             if (!alive || damageInfo.rejected)
             {
@@ -56,15 +81,111 @@ namespace RoR2
             health -= fromHealth;
             var report = new DamageReport(damageInfo, this, fromBarrier + fromShield + fromHealth);
             GlobalEventManager.ServerDamageDealt(report);
+            if (TryGetComponent(out SetStateOnHurt setStateOnHurt))
+            {
+                setStateOnHurt.OnTakeDamageServer(report);
+            }
+            if (alive && health < fullHealth / 4f && body.inventory)
+            {
+                var breaking = new Inventory.ItemTransformation { originalItemIndex = DLC1Content.Items.FragileDamageBonus.itemIndex, newItemIndex = DLC1Content.Items.FragileDamageBonusConsumed.itemIndex };
+                breaking.TryTransform(body.inventory, out _);
+            }
             if (!alive)
             {
                 GlobalEventManager.ServerCharacterDeath(report);
+                Artifacts.SacrificeArtifactManager.OnServerCharacterDeath(report);
+                if (TryGetComponent(out EntityStateMachine machine))
+                {
+                    machine.EnterDeathState();
+                }
                 if (body.master)
                 {
-                    body.master.OnBodyDeath();
+                    body.master.OnBodyDeath(body);
                 }
                 Destroy(gameObject);
             }
+        }
+    }
+
+    [Flags]
+    public enum DamageType : uint
+    {
+        Generic = 0,
+        Stun1s = 1u << 5,
+        Shock5s = 1u << 24
+    }
+
+    // The skill a hit came from; none marks item and other damage.
+    [Flags]
+    public enum DamageSource
+    {
+        NoneSpecified = 0,
+        Primary = 1,
+        Secondary = 2,
+        Utility = 4,
+        Special = 8,
+        SkillMask = Primary | Secondary | Utility | Special
+    }
+
+    public struct DamageTypeCombo
+    {
+        public DamageType damageType;
+        public DamageSource damageSource;
+
+        public static DamageTypeCombo operator &(DamageTypeCombo combo, DamageType type) => new DamageTypeCombo { damageType = combo.damageType & type, damageSource = combo.damageSource };
+
+        public static explicit operator ulong(DamageTypeCombo combo) => (ulong)combo.damageType;
+    }
+
+    public static class DotController
+    {
+        public enum DotIndex
+        {
+            None = -1,
+            Bleed,
+            Burn,
+            Poison,
+            Blight,
+            SuperBleed
+        }
+    }
+
+    // How a body reacts to hits: a stun, freeze or shock takes control away for a while, and a hit
+    // that stuns says so in its damage type. Only bodies that can be stunned are.
+    public class SetStateOnHurt : MonoBehaviour
+    {
+        public bool canBeStunned = true;
+
+        // The state a hit put the body in, and until when.
+        public string hurtState;
+        public float hurtStateEnd;
+
+        public void OnTakeDamageServer(DamageReport damageReport) => On.RoR2.SetStateOnHurt.onTakeDamageServer.Chain<On.RoR2.SetStateOnHurt.orig_OnTakeDamageServer>((self, report) =>
+        {
+            if ((report.damageInfo.damageType.damageType & DamageType.Shock5s) != 0)
+            {
+                self.SetShock(5f * report.damageInfo.procCoefficient);
+            }
+            else if ((report.damageInfo.damageType.damageType & DamageType.Stun1s) != 0 && self.canBeStunned)
+            {
+                self.SetStun(report.damageInfo.procCoefficient);
+            }
+        }, (hook, next) => (self, report) => hook(next, self, report))(this, damageReport);
+
+        public void SetStun(float duration) => On.RoR2.SetStateOnHurt.setStun.Chain<On.RoR2.SetStateOnHurt.orig_SetStun>((self, d) => self.EnterPlain("stun", d), (hook, next) => (self, d) => hook(next, self, d))(this, duration);
+
+        public void OverrideStun(float duration) => On.RoR2.SetStateOnHurt.overrideStun.Chain<On.RoR2.SetStateOnHurt.orig_OverrideStun>((self, d) => self.EnterPlain("stun", d), (hook, next) => (self, d) => hook(next, self, d))(this, duration);
+
+        public void SetFrozen(float duration) => On.RoR2.SetStateOnHurt.setFrozen.Chain<On.RoR2.SetStateOnHurt.orig_SetFrozen>((self, d) => self.EnterPlain("frozen", d), (hook, next) => (self, d) => hook(next, self, d))(this, duration);
+
+        public void SetShock(float duration) => On.RoR2.SetStateOnHurt.setShock.Chain<On.RoR2.SetStateOnHurt.orig_SetShock>((self, d) => self.EnterPlain("shock", d), (hook, next) => (self, d) => hook(next, self, d))(this, duration);
+
+        public void SetImmobilize(GameObject attacker, GameObject inflictor) => On.RoR2.SetStateOnHurt.setImmobilize.Chain<On.RoR2.SetStateOnHurt.orig_SetImmobilize>((self, a, i) => self.EnterPlain("immobilized", 2f), (hook, next) => (self, a, i) => hook(next, self, a, i))(this, attacker, inflictor);
+
+        private void EnterPlain(string state, float duration)
+        {
+            hurtState = state;
+            hurtStateEnd = Time.fixedTime + duration;
         }
     }
 
@@ -84,6 +205,8 @@ namespace RoR2
         public float procCoefficient = 1f;
         public ProcChainMask procChainMask;
         public bool rejected;
+        public DamageTypeCombo damageType;
+        public DotController.DotIndex dotIndex = DotController.DotIndex.None;
     }
 
     public class DamageReport

@@ -58,5 +58,8 @@ namespace UnityEngine
     {
         internal bool awoken;
         internal bool started;
+
+        // Calls the method of that name after the delay, in seconds.
+        public void Invoke(string methodName, float time) => Engine.Invoke(this, methodName, time);
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for Unity's player loop. The host (the example or a test) steps the frames; each
-// frame runs Start, FixedUpdate and Update on the live behaviours and then the destroys that are
-// due. Exceptions from messages are logged and kept, and the loop goes on, as in Unity.
+// frame runs Start, FixedUpdate and Update on the live behaviours, the Invoke calls that are due,
+// the server's sends and then the destroys that are due. Exceptions from messages are logged and
+// kept, and the loop goes on, as in Unity.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,6 +14,7 @@ namespace UnityEngine
         internal static readonly List<GameObject> sceneObjects = new List<GameObject>();
         private static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         private static readonly List<(Object obj, float time)> pendingDestroys = new List<(Object, float)>();
+        private static readonly List<(MonoBehaviour behaviour, string method, float time)> pendingInvokes = new List<(MonoBehaviour, string, float)>();
         private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
 
         public static readonly List<Exception> exceptions = new List<Exception>();
@@ -39,6 +41,15 @@ namespace UnityEngine
                     }
                 }
             }
+            foreach ((MonoBehaviour behaviour, string method, float time) in pendingInvokes.Where(entry => entry.time <= Time.time).ToList())
+            {
+                pendingInvokes.Remove((behaviour, method, time));
+                if (!behaviour.destroyed)
+                {
+                    Send(behaviour, method);
+                }
+            }
+            Networking.NetworkServer.Update();
             DestroyDue();
         }
 
@@ -59,6 +70,8 @@ namespace UnityEngine
                 DestroyNow(go);
             }
             pendingDestroys.Clear();
+            pendingInvokes.Clear();
+            Networking.NetworkServer.connections.Clear();
             exceptions.Clear();
             Time.time = 0f;
             foreach (FieldInfo field in typeof(Engine).Assembly.GetTypes().SelectMany(type => type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)))
@@ -94,6 +107,8 @@ namespace UnityEngine
                 Send(behaviour, behaviour.enabled ? "OnEnable" : "OnDisable");
             }
         }
+
+        internal static void Invoke(MonoBehaviour behaviour, string method, float delay) => pendingInvokes.Add((behaviour, method, Time.time + delay));
 
         internal static void Destroy(Object obj, float delay)
         {

@@ -1,0 +1,1 @@
+namespace RandomEvents { public class EventDroneEscort { public class EscortDrone : UnityEngine.MonoBehaviour { } } }

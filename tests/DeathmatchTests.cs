@@ -1,0 +1,129 @@
+using System.Linq;
+using RoR2;
+using UnityEngine;
+using UnityEngine.Networking;
+using Xunit;
+
+namespace RandomEvents.Tests
+{
+    public class DeathmatchTests
+    {
+        // Rounds of 20 s, and no event starts on its own meanwhile.
+        private const string ShortRounds = "[Main]\nTime Between Events = 1000\nEvent Duration = 20\n";
+
+        private static CharacterBody Player(Game game, int number) => PlayerCharacterMasterController.instances[number - 1].master.GetBody();
+
+        private static TeamIndex Team(Game game, int number) => Player(game, number).teamComponent.teamIndex;
+
+        [Fact]
+        public void PlayersFightScoreReviveAndTheWinnerIsRewardedWhenTheRoundEnds()
+        {
+            using Game game = Game.Started(config: ShortRounds);
+            game.Host.Spawn("BeetleBody", 2);
+            game.Run("start_event Deathmatch");
+            Assert.True(game.Said("Deathmatch: every player for themselves!"));
+            Assert.NotEqual(Team(game, 1), Team(game, 2));
+            Assert.Equal(2, game.Host.Bodies.Count);
+            float credit = Object.FindObjectsOfType<CombatDirector>().Single().monsterCredit;
+            // The second player's client is sent the brand on the first player, not on its own body; the
+            // server's body has none.
+            game.Run("wait 1");
+            int[] sent = NetworkServer.connections[1].received[Player(game, 1)];
+            Assert.Equal((int)DLC4Content.Buffs.MalignantAttractionActive.buffIndex, sent[1]);
+            Assert.Equal(0, Player(game, 1).activeBuffsListCount);
+            Assert.Equal(0, NetworkServer.connections[1].received[Player(game, 2)][0]);
+
+            game.Host.Hit(Player(game, 1), Player(game, 2), 500f);
+            Assert.True(game.Said("Player1</color> killed <color=#4ea3ff>Player2</color>. <color=#4ea3ff>Player1</color> has 1 kills."));
+            Assert.False(Player(game, 2).healthComponent.alive);
+            game.Run("wait 4");
+            Assert.True(Player(game, 2).healthComponent.alive);
+            Assert.Equal(credit, Object.FindObjectsOfType<CombatDirector>().Single().monsterCredit);
+
+            game.Run("wait 20");
+            Assert.True(game.Said("Player1</color> wins with 1 kills and gets"));
+            Assert.Empty(game.Plugin.m_activeEvents);
+            Assert.Equal(1, Player(game, 1).inventory.itemAcquisitionOrder.Count(item => ItemCatalog.GetItemDef(item).tier == ItemTier.Tier2));
+            Assert.Equal(TeamIndex.Player, Team(game, 2));
+            Assert.DoesNotContain((int)DLC4Content.Buffs.MalignantAttractionActive.buffIndex, NetworkServer.connections[1].received[Player(game, 1)]);
+            Assert.True(Object.FindObjectsOfType<CombatDirector>().Single().monsterCredit > credit);
+        }
+
+        [Fact]
+        public void UpToThreePlayersFightAloneAndFourFightInTwoTeams()
+        {
+            using Game game = Game.Started(3, ShortRounds);
+            game.Run("start_event Deathmatch");
+            Assert.Equal(3, Enumerable.Range(1, 3).Select(number => Team(game, number)).Distinct().Count());
+
+            game.Start(4, ShortRounds);
+            game.Run("start_event Deathmatch");
+            Assert.True(game.Said("Team Deathmatch: two teams, one winner!"));
+            Assert.Equal(new[] { 2, 2 }, Enumerable.Range(1, 4).GroupBy(number => Team(game, number)).Select(team => team.Count()));
+        }
+
+        [Fact]
+        public void EqualScoresAreADrawAndEachGetsAWhiteItem()
+        {
+            using Game game = Game.Started(config: ShortRounds);
+            game.Run("start_event Deathmatch");
+            game.Host.Hit(Player(game, 1), Player(game, 2), 500f);
+            game.Run("wait 4");
+            game.Host.Hit(Player(game, 2), Player(game, 1), 500f);
+            game.Run("wait 20");
+            Assert.True(game.Said("Draw between"));
+            foreach (int number in new[] { 1, 2 })
+            {
+                Assert.Equal(ItemTier.Tier1, ItemCatalog.GetItemDef(Player(game, number).inventory.itemAcquisitionOrder.Single()).tier);
+            }
+        }
+
+        [Fact]
+        public void ABossThatAppearsEndsTheMatchAndStays()
+        {
+            using Game game = Game.Started(config: ShortRounds);
+            game.Run("start_event Deathmatch");
+            var boss = Object.Instantiate(GameContent.MasterPrefab(BodyCatalog.FindBodyPrefab("TitanBody"), false)).GetComponent<CharacterMaster>();
+            boss.isBoss = true;
+            boss.SpawnBody(new Vector3(20f, 0f, 0f), Quaternion.identity);
+            game.Run("wait 1");
+            Assert.True(game.Said("TitanBody appeared! The match is over."));
+            Assert.True(game.Said("Nobody scored."));
+            Assert.Empty(game.Plugin.m_activeEvents);
+            Assert.True(boss.GetBody().healthComponent.alive);
+            Assert.Equal(TeamIndex.Player, Team(game, 2));
+        }
+
+        [Fact]
+        public void BrokenItemsAndLostDronesComeBackAfterTheRound()
+        {
+            using Game game = Game.Started(config: ShortRounds);
+            game.Run("give 2 FragileDamageBonus 2");
+            CharacterBody drone = game.Host.Spawn("BackupDroneBody", 1, Player(game, 1)).Single();
+            game.Run("start_event Deathmatch");
+            game.Host.Hit(Player(game, 1), Player(game, 2), 90f);
+            Assert.Equal(2, Player(game, 2).inventory.GetItemCountEffective(DLC1Content.Items.FragileDamageBonusConsumed));
+            game.Host.Hit(Player(game, 2), drone, 500f);
+            game.Run("stop_event Deathmatch");
+            Assert.True(game.Said("Broken items and lost drones are restored."));
+            Assert.Equal(2, Player(game, 2).inventory.GetItemCountEffective(DLC1Content.Items.FragileDamageBonus));
+            Assert.Equal(0, Player(game, 2).inventory.GetItemCountEffective(DLC1Content.Items.FragileDamageBonusConsumed));
+            CharacterMaster back = CharacterMaster.readOnlyInstancesList.Single(master => master.GetBody() && master.GetBody().name.StartsWith("BackupDroneBody"));
+            Assert.Equal(Player(game, 1).master, back.minionOwnership.ownerMaster);
+            Assert.Equal(TeamIndex.Player, back.teamIndex);
+        }
+
+        [Fact]
+        public void PlayersCannotHurtEachOtherForTenSecondsAfterTheStop()
+        {
+            using Game game = Game.Started(config: ShortRounds);
+            game.Run("start_event Deathmatch");
+            game.Run("stop_event Deathmatch");
+            game.Host.Hit(Player(game, 1), Player(game, 2), 10f);
+            Assert.Equal(100f, Player(game, 2).healthComponent.health);
+            game.Run("wait 10");
+            game.Host.Hit(Player(game, 1), Player(game, 2), 10f);
+            Assert.Equal(90f, Player(game, 2).healthComponent.health);
+        }
+    }
+}
