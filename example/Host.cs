@@ -28,6 +28,7 @@ namespace Example
             Chainloader.PluginInfos.Clear();
             GameContent.Load();
             Random.InitState(seed);
+            RoR2Application.rng = new Xoroshiro128Plus((ulong)seed);
             Paths.ConfigPath = configPath ?? Path.Combine(Directory.GetCurrentDirectory(), "config");
             new GameObject("RoR2Application").AddComponent<RoR2Application>();
             Chainloader.Start(typeof(RandomEvents.RandomEvents).Assembly);

@@ -20,9 +20,11 @@ namespace RandomEvents.Tests
         {
             using Game game = Game.Started(config: ShortRounds);
             game.Host.Spawn("BeetleBody", 2);
+            TeamManager.instance.SetTeamLevel(TeamIndex.Player, 3);
             game.Run("start_event Deathmatch");
             Assert.True(game.Said("Deathmatch: every player for themselves!"));
             Assert.NotEqual(Team(game, 1), Team(game, 2));
+            Assert.Equal(3u, TeamManager.instance.GetTeamLevel(Team(game, 2)));
             Assert.Equal(2, game.Host.Bodies.Count);
             float credit = Object.FindObjectsOfType<CombatDirector>().Single().monsterCredit;
             // The second player's client is sent the brand on the first player, not on its own body; the
@@ -45,6 +47,7 @@ namespace RandomEvents.Tests
             Assert.Empty(game.Plugin.m_activeEvents);
             Assert.Equal(1, Player(game, 1).inventory.itemAcquisitionOrder.Count(item => ItemCatalog.GetItemDef(item).tier == ItemTier.Tier2));
             Assert.Equal(TeamIndex.Player, Team(game, 2));
+            Assert.Equal(1u, TeamManager.instance.GetTeamLevel(TeamIndex.Neutral));
             Assert.DoesNotContain((int)DLC4Content.Buffs.MalignantAttractionActive.buffIndex, NetworkServer.connections[1].received[Player(game, 1)]);
             Assert.True(Object.FindObjectsOfType<CombatDirector>().Single().monsterCredit > credit);
         }
@@ -111,6 +114,19 @@ namespace RandomEvents.Tests
             CharacterMaster back = CharacterMaster.readOnlyInstancesList.Single(master => master.GetBody() && master.GetBody().name.StartsWith("BackupDroneBody"));
             Assert.Equal(Player(game, 1).master, back.minionOwnership.ownerMaster);
             Assert.Equal(TeamIndex.Player, back.teamIndex);
+        }
+
+        [Fact]
+        public void APlayerMovedOffThePlayerTeamStillTakesPickups()
+        {
+            using Game game = Game.Started(config: ShortRounds);
+            game.Run("start_event Deathmatch");
+            var pickup = new GameObject("Pickup");
+            pickup.transform.position = Player(game, 2).transform.position + Vector3.right;
+            pickup.AddComponent<GenericPickupController>().pickupIndex = PickupCatalog.FindPickupIndex(RoR2Content.Items.Feather.itemIndex);
+            game.Run("wait 1");
+            Assert.Equal(1, Player(game, 2).inventory.GetItemCountEffective(RoR2Content.Items.Feather));
+            Assert.Equal(TeamIndex.Neutral, Team(game, 2));
         }
 
         [Fact]

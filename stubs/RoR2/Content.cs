@@ -30,7 +30,7 @@ namespace RoR2
     {
         Tier1,
         Tier2,
-        NoTier = 5
+        NoTier
     }
 
     public class ItemDef : ScriptableObject

@@ -111,8 +111,8 @@ namespace RoR2
     public enum DamageType : uint
     {
         Generic = 0,
-        Stun1s = 1u << 5,
-        Shock5s = 1u << 24
+        Stun1s = 1u << 0,
+        Shock5s = 1u << 1
     }
 
     // The skill a hit came from; none marks item and other damage.
