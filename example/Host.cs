@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
 using RoR2;
@@ -17,8 +18,9 @@ namespace Example
     // BepInEx does, starts a run with players on a stage, and carries out the example's lines.
     public sealed class Host
     {
-        // Output gets each line of the log and the chat.
-        public Host(int players = 2, int seed = 0, string configPath = null, Action<string> output = null)
+        // Output gets each line of the log and the chat. With names the stand-in plug-ins of other
+        // mods to load beside this one.
+        public Host(int players = 2, int seed = 0, string configPath = null, Action<string> output = null, IEnumerable<string> with = null)
         {
             Engine.Reset();
             BepInEx.Logging.Logger.LogWritten += (level, line) => output?.Invoke(line);
@@ -28,16 +30,17 @@ namespace Example
             Chainloader.PluginInfos.Clear();
             GameContent.Load();
             Random.InitState(seed);
-            RoR2Application.rng = new Xoroshiro128Plus((ulong)seed);
             Paths.ConfigPath = configPath ?? Path.Combine(Directory.GetCurrentDirectory(), "config");
             new GameObject("RoR2Application").AddComponent<RoR2Application>();
-            Chainloader.Start(typeof(RandomEvents.RandomEvents).Assembly);
-            var run = new GameObject("Run");
-            run.AddComponent<Run>();
-            run.AddComponent<TeamManager>();
-            var stage = new GameObject("Stage");
-            stage.AddComponent<Stage>();
-            stage.AddComponent<CombatDirector>();
+            List<string> mods = with?.ToList() ?? new List<string>();
+            List<Type> others = typeof(BaseUnityPlugin).Assembly.GetTypes().Where(type => type.GetCustomAttribute<BepInPlugin>() is BepInPlugin plugin && mods.Remove(plugin.Name)).ToList();
+            if (mods.Count > 0)
+            {
+                throw new ArgumentException($"No stand-in plug-in is named {string.Join(", ", mods)}.");
+            }
+            Chainloader.Start(others.Append(typeof(RandomEvents.RandomEvents)));
+            new GameObject("Run").AddComponent<Run>().gameObject.AddComponent<TeamManager>();
+            new GameObject("Stage").AddComponent<Stage>().gameObject.AddComponent<CombatDirector>();
             // The first player is the host's own; the others play on clients, each over its connection.
             for (int i = 0; i < players; i++)
             {
@@ -188,13 +191,17 @@ namespace Example
                 string buffs = ServerBuffs(body);
                 string equipment = inventory ? EquipmentCatalog.GetEquipmentDef(inventory.currentEquipmentIndex)?.name : null;
                 lines.Add(FormattableString.Invariant($"{i + 1} {BodyCatalog.GetBodyName(body.bodyIndex)} {body.teamComponent.teamIndex} health {body.healthComponent.health:0}/{body.healthComponent.fullHealth:0} scale {body.currentScale:0.00} at {body.transform.position}") +
-                          FormattableString.Invariant($" speed {body.moveSpeed:0.0} attack speed {body.attackSpeed:0.00}; items: {Or(items)}; buffs: {Or(buffs)}; equipment: {Or(equipment)}"));
+                          FormattableString.Invariant($" speed {body.moveSpeed:0.0} attack speed {body.attackSpeed:0.00}; items: {Or(items)}; buffs: {Or(buffs)}; equipment: {Or(equipment)}") + Parts(body));
+            }
+            foreach (CombatDirector director in Object.FindObjectsOfType<CombatDirector>())
+            {
+                lines.Add(FormattableString.Invariant($"combat director: {director.monsterCredit:0} credits"));
             }
             if (TeleporterInteraction.instance)
             {
                 lines.Add(FormattableString.Invariant($"teleporter: {TeleporterInteraction.instance.holdoutZoneController.charge:0%} charged"));
             }
-            lines.Add(FormattableString.Invariant($"run timer {Run.instance.runStopwatch:0.0} s; director credit {Object.FindObjectsOfType<CombatDirector>().Sum(director => director.monsterCredit):0.0}"));
+            lines.Add(FormattableString.Invariant($"run timer: {Run.instance.runStopwatch:0.0} s"));
             // What each client was last sent of a body's buffs, where it differs from the server's.
             foreach (NetworkConnection connection in NetworkServer.connections.Where(connection => !connection.isLocal))
             {
@@ -214,6 +221,19 @@ namespace Example
         private static string ServerBuffs(CharacterBody body) => BuffList(Enumerable.Range(0, body.activeBuffsListCount).Select(j => (body.activeBuffsList[j], body.GetBuffCount(body.activeBuffsList[j]))));
 
         private static string BuffList(IEnumerable<(BuffIndex buff, int count)> buffs) => string.Join(", ", buffs.Select(buff => $"{BuffCatalog.GetBuffDef(buff.buff).name} x{buff.count}"));
+        // Shield, armor, motion and attachments, where a body has them.
+        private static string Parts(CharacterBody body)
+        {
+            string parts = FormattableString.Invariant($"; damage {body.damage:0.0}");
+            parts += body.healthComponent.fullShield > 0f ? FormattableString.Invariant($"; shield {body.healthComponent.shield:0}/{body.healthComponent.fullShield:0}") : "";
+            parts += body.armor != 0f ? FormattableString.Invariant($"; armor {body.armor:0}") : "";
+            if (body.characterMotor)
+            {
+                parts += FormattableString.Invariant($"; gravity {body.characterMotor.gravityScale:0.00}{(body.characterMotor.isFlying ? ", flying" : "")}");
+            }
+            string attached = string.Join(", ", body.GetComponentsInChildren<NetworkedBodyAttachment>().Select(attachment => attachment.name.Replace("(Clone)", "")));
+            return parts + (attached.Length > 0 ? $"; attached: {attached}" : "");
+        }
 
         private static string Or(string text) => string.IsNullOrEmpty(text) ? "none" : text;
     }

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using RoR2;
 using UnityEngine;
+using UnityEngine.Networking;
 
 namespace RandomEvents
 {
@@ -17,30 +18,27 @@ namespace RandomEvents
                 .ToList();
         }
 
-        // Players and what they own, down a chain of minions, whatever team a round put them on.
-        public static bool IsPlayersSide(CharacterBody body)
-        {
-            if (body.teamComponent.teamIndex == TeamIndex.Player)
-            {
-                return true;
-            }
-            CharacterMaster master = body.master;
-            // The chain stops after 10 owners, so an ownership loop can't hang it.
-            for (int depth = 0; master && depth < 10; depth++)
-            {
-                if (master.playerCharacterMasterController)
-                {
-                    return true;
-                }
-                master = master.minionOwnership ? master.minionOwnership.ownerMaster : null;
-            }
-            return false;
-        }
-
-        // A living boss is about.
+        // A boss of a boss fight is alive.
         public static bool IsBossFight()
         {
-            return CharacterBody.readOnlyInstancesList.Any(body => body && body.isBoss && body.healthComponent.alive);
+            return CharacterMaster.readOnlyInstancesList.Any(master => master.isBoss && master.GetBody() && master.GetBody().healthComponent.alive);
+        }
+
+        // Players, and the minions and allies of a player, whatever team they are on now.
+        public static bool IsPlayersSide(CharacterBody body)
+        {
+            CharacterMaster owner = body.master;
+            while (owner && owner.minionOwnership.ownerMaster)
+            {
+                owner = owner.minionOwnership.ownerMaster;
+            }
+            return body.teamComponent.teamIndex == TeamIndex.Player || (owner && owner.playerCharacterMasterController);
+        }
+
+        // Only a prefab that the clients know can be spawned on the server and reach them.
+        public static bool CanSpawnOnClients(GameObject prefab)
+        {
+            return prefab.GetComponent<NetworkIdentity>() != null;
         }
 
         // A holdout zone that isn't the teleporter's is charging: a Void Fields cell.
@@ -55,6 +53,13 @@ namespace RandomEvents
         public static float ItemScale(Inventory inventory)
         {
             return 1f + (inventory.GetItemCountEffective(DLC4Content.Items.BoostCharacterScale) - inventory.GetItemCountEffective(DLC4Content.Items.ReduceCharacterScale)) / 100f;
+        }
+
+        // The shrink items to add so that the items' size comes down to the target, none when it
+        // is already there or below.
+        public static int ShrinkStacks(Inventory inventory, float targetScale)
+        {
+            return Mathf.Max(0, Mathf.RoundToInt((ItemScale(inventory) - targetScale) * 100f));
         }
     }
 }

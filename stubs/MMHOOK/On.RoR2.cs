@@ -1,6 +1,5 @@
 // Stand-in for MMHOOK's On.RoR2 hooks: for each game method the mod hooks, its orig_ and hook_
-// delegates and the event that subscribes a hook (see HookList); and those of the EntityStates
-// the mod hooks.
+// delegates and the event that subscribes a hook (see HookList).
 namespace On.RoR2
 {
     public static class CharacterBody
@@ -86,6 +85,14 @@ namespace On.RoR2
         public delegate void hook_FixedUpdate(orig_FixedUpdate orig, global::RoR2.CombatDirector self);
         internal static readonly HookList<hook_FixedUpdate> fixedUpdate = new HookList<hook_FixedUpdate>();
         public static event hook_FixedUpdate FixedUpdate { add => fixedUpdate.Add(value); remove => fixedUpdate.Remove(value); }
+
+        public static class DirectorMoneyWave
+        {
+            public delegate float orig_Update(global::RoR2.CombatDirector.DirectorMoneyWave self, float deltaTime, float difficultyCoefficient);
+            public delegate float hook_Update(orig_Update orig, global::RoR2.CombatDirector.DirectorMoneyWave self, float deltaTime, float difficultyCoefficient);
+            internal static readonly HookList<hook_Update> update = new HookList<hook_Update>();
+            public static event hook_Update Update { add => update.Add(value); remove => update.Remove(value); }
+        }
     }
 
     public static class InfiniteTowerWaveController
@@ -167,27 +174,5 @@ namespace On.RoR2.Items
         public delegate void hook_OnCharacterLevelUp(orig_OnCharacterLevelUp orig, global::RoR2.CharacterBody characterBody);
         internal static readonly HookList<hook_OnCharacterLevelUp> onCharacterLevelUp = new HookList<hook_OnCharacterLevelUp>();
         public static event hook_OnCharacterLevelUp OnCharacterLevelUp { add => onCharacterLevelUp.Add(value); remove => onCharacterLevelUp.Remove(value); }
-    }
-}
-
-namespace On.EntityStates.Drone
-{
-    public static class DeathState
-    {
-        public delegate void orig_OnEnter(global::EntityStates.Drone.DeathState self);
-        public delegate void hook_OnEnter(orig_OnEnter orig, global::EntityStates.Drone.DeathState self);
-        internal static readonly HookList<hook_OnEnter> onEnter = new HookList<hook_OnEnter>();
-        public static event hook_OnEnter OnEnter { add => onEnter.Add(value); remove => onEnter.Remove(value); }
-    }
-}
-
-namespace On.EntityStates.Turret1
-{
-    public static class DeathState
-    {
-        public delegate void orig_OnEnter(global::EntityStates.Turret1.DeathState self);
-        public delegate void hook_OnEnter(orig_OnEnter orig, global::EntityStates.Turret1.DeathState self);
-        internal static readonly HookList<hook_OnEnter> onEnter = new HookList<hook_OnEnter>();
-        public static event hook_OnEnter OnEnter { add => onEnter.Add(value); remove => onEnter.Remove(value); }
     }
 }

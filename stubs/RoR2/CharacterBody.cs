@@ -1,7 +1,7 @@
 // Stand-in for the game's CharacterBody: a character's stats, recalculated from its base values
-// when marked dirty (through the RecalculateStats hook), its buff counts (timed ones run out; the
-// buff list is what the server sends), and the parts it is made of. Start announces it through
-// onBodyStartGlobal.
+// when marked dirty (through the RecalculateStats hook), its buff counts and timed buffs (each
+// stack runs out on its own; the buff list is what the server sends), and the parts it is made of
+// (its motor among them). Start announces it through onBodyStartGlobal.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -29,18 +29,21 @@ namespace RoR2
         public float baseMoveSpeed = 7f;
         public float baseAttackSpeed = 1f;
         public float baseArmor;
+        public float critChance;
         public HurtBox mainHurtBox;
+        public HullClassification hullClassification;
 
         private const uint BuffsBit = 1u << 1;
-        private readonly List<(BuffIndex buff, float end)> timedBuffs = new List<(BuffIndex, float)>();
 
         public int[] buffs = new int[0];
         public BuffIndex[] activeBuffsList = new BuffIndex[0];
         public int activeBuffsListCount;
         private bool statsDirty;
+        private readonly List<(BuffDef buff, float endTime)> timedBuffs = new List<(BuffDef, float)>();
 
         public float level { get; set; } = 1f;
         public float maxHealth { get; set; }
+        public float maxShield { get; set; }
         public float damage { get; set; }
         public float moveSpeed { get; set; }
         public float attackSpeed { get; set; }
@@ -54,10 +57,16 @@ namespace RoR2
         public TeamComponent teamComponent { get; private set; }
         public SkillLocator skillLocator { get; private set; }
         public EquipmentSlot equipmentSlot { get; private set; }
+        public CharacterMotor characterMotor { get; private set; }
         public Vector3 corePosition => transform.position + Vector3.up;
         public Vector3 footPosition => transform.position;
         public bool isBoss => master && master.isBoss;
         public bool hasCloakBuff => HasBuff(RoR2Content.Buffs.Cloak);
+
+        // A body stands two metres tall and one wide at scale 1, and grows with its scale.
+        public float radius => 0.5f * currentScale;
+        public float height => 2f * currentScale;
+        public float bestFitRadius => Mathf.Max(radius, height / 2f);
 
         private void Awake()
         {
@@ -65,6 +74,7 @@ namespace RoR2
             teamComponent = GetComponent<TeamComponent>();
             skillLocator = GetComponent<SkillLocator>();
             equipmentSlot = GetComponent<EquipmentSlot>();
+            characterMotor = GetComponent<CharacterMotor>();
             buffs = new int[BuffCatalog.buffCount];
         }
 
@@ -81,10 +91,10 @@ namespace RoR2
 
         private void FixedUpdate()
         {
-            foreach ((BuffIndex buff, float end) in timedBuffs.Where(timed => timed.end <= Time.fixedTime).ToList())
+            foreach ((BuffDef buff, float endTime) in timedBuffs.Where(timed => timed.endTime <= Time.fixedTime).ToList())
             {
-                timedBuffs.Remove((buff, end));
-                SetBuffCount(buff, Math.Max(0, GetBuffCount(buff) - 1));
+                timedBuffs.Remove((buff, endTime));
+                RemoveBuff(buff);
             }
             if (statsDirty)
             {
@@ -96,11 +106,12 @@ namespace RoR2
 
         public void RecalculateStats() => On.RoR2.CharacterBody.recalculateStats.Chain<On.RoR2.CharacterBody.orig_RecalculateStats>(RecalculateStatsFromBase, (hook, next) => self => hook(next, self))(this);
 
-        // Health follows a change of the maximum, so a body keeps the damage it has taken.
+        // Each BoostHp adds a tenth of the base health and CutHp divides it by one more than its
+        // count; the shield buff adds as much shield as the body has health. Health and shield
+        // stay as they are unless the new maximum is lower.
         private static void RecalculateStatsFromBase(CharacterBody self)
         {
             self.statsDirty = false;
-            float oldMaxHealth = self.maxHealth;
             self.maxHealth = self.baseMaxHealth + self.levelMaxHealth * (self.level - 1f);
             self.damage = self.baseDamage + self.levelDamage * (self.level - 1f);
             self.moveSpeed = self.baseMoveSpeed;
@@ -109,6 +120,7 @@ namespace RoR2
             Inventory inventory = self.inventory;
             if (inventory)
             {
+                self.maxHealth *= (1f + inventory.GetItemCountEffective(RoR2Content.Items.BoostHp) / 10f) / (1f + inventory.GetItemCountEffective(RoR2Content.Items.CutHp));
                 int scaleStacks = inventory.GetItemCountEffective(DLC4Content.Items.BoostCharacterScale) - inventory.GetItemCountEffective(DLC4Content.Items.ReduceCharacterScale);
                 self.currentScale = Mathf.Max(0f, 1f + scaleStacks / 100f);
             }
@@ -119,11 +131,12 @@ namespace RoR2
                     skill.cooldownScale = 1f;
                 }
             }
-            if (oldMaxHealth > 0f && self.healthComponent.alive)
-            {
-                self.healthComponent.health = Mathf.Clamp(self.healthComponent.health + self.maxHealth - oldMaxHealth, 1f, self.maxHealth);
-            }
+            self.maxShield = self.HasBuff(RoR2Content.Buffs.EngiShield) ? self.maxHealth : 0f;
+            self.healthComponent.health = Mathf.Min(self.healthComponent.health, self.maxHealth);
+            self.healthComponent.shield = Mathf.Min(self.healthComponent.shield, self.maxShield);
         }
+
+        public bool RollCrit() => UnityEngine.Random.Range(0f, 100f) < critChance;
 
         public int GetBuffCount(BuffDef buffDef) => GetBuffCount(buffDef.buffIndex);
 
@@ -141,7 +154,7 @@ namespace RoR2
         // With maxStacks stacks already, the oldest one makes room.
         public void AddTimedBuff(BuffDef buffDef, float duration, int maxStacks) => On.RoR2.CharacterBody.addTimedBuff_BuffDef_float_int.Chain<On.RoR2.CharacterBody.orig_AddTimedBuff_BuffDef_float_int>((self, b, d, max) =>
         {
-            int oldest = self.timedBuffs.FindIndex(timed => timed.buff == b.buffIndex);
+            int oldest = self.timedBuffs.FindIndex(timed => timed.buff == b);
             if (self.GetBuffCount(b) >= max && oldest >= 0)
             {
                 self.timedBuffs.RemoveAt(oldest);
@@ -152,17 +165,17 @@ namespace RoR2
 
         private static void AddTimedBuffStack(CharacterBody self, BuffDef buffDef, float duration)
         {
-            self.timedBuffs.Add((buffDef.buffIndex, Time.fixedTime + duration));
+            self.timedBuffs.Add((buffDef, Time.fixedTime + duration));
             self.AddBuff(buffDef);
         }
 
         // Cleansing takes the timed stacks off too.
         internal void RemoveTimedBuffs(Func<BuffDef, bool> which)
         {
-            foreach ((BuffIndex buff, float end) in timedBuffs.Where(timed => which(BuffCatalog.GetBuffDef(timed.buff))).ToList())
+            foreach ((BuffDef buff, float endTime) in timedBuffs.Where(timed => which(timed.buff)).ToList())
             {
-                timedBuffs.Remove((buff, end));
-                RemoveBuff(BuffCatalog.GetBuffDef(buff));
+                timedBuffs.Remove((buff, endTime));
+                RemoveBuff(buff);
             }
         }
 
@@ -203,6 +216,20 @@ namespace RoR2
             SetDirtyBit(BuffsBit);
             MarkAllStatsDirty();
         }
+    }
+
+    public enum HullClassification
+    {
+        Human,
+        Golem,
+        BeetleQueen
+    }
+
+    // Moves a body on the ground or, for a flyer, in the air; gravityScale scales its gravity.
+    public class CharacterMotor : MonoBehaviour
+    {
+        public bool isFlying;
+        public float gravityScale = 1f;
     }
 
     public class SkillLocator : MonoBehaviour

@@ -70,11 +70,6 @@ namespace RoR2
         }
     }
 
-    public class TeamFilter : MonoBehaviour
-    {
-        public TeamIndex teamIndex { get; set; } = TeamIndex.None;
-    }
-
     // Every team starts at level 1; a team's bodies take its level.
     public class TeamManager : MonoBehaviour
     {
@@ -103,12 +98,16 @@ namespace RoR2
         }
     }
 
-    // Who a minion belongs to.
-    public class MinionOwnership : MonoBehaviour
+    public static class MasterCatalog
     {
-        public CharacterMaster ownerMaster { get; private set; }
+        public enum MasterIndex
+        {
+            none = -1
+        }
 
-        public void SetOwner(CharacterMaster newOwner) => ownerMaster = newOwner;
+        internal static readonly List<GameObject> masterPrefabs = new List<GameObject>();
+
+        public static GameObject GetMasterPrefab(MasterIndex index) => index >= 0 && (int)index < masterPrefabs.Count ? masterPrefabs[(int)index] : null;
     }
 
     public class CharacterMaster : MonoBehaviour
@@ -119,7 +118,8 @@ namespace RoR2
 
         public GameObject bodyPrefab;
         public TeamIndex teamIndex = TeamIndex.Monster;
-        public MasterCatalog.MasterIndex masterIndex;
+        public MasterCatalog.MasterIndex masterIndex = MasterCatalog.MasterIndex.none;
+        // Set for the bosses of a boss fight.
         public bool isBoss;
 
         private CharacterBody body;
@@ -179,6 +179,20 @@ namespace RoR2
 
         // Brings the body back where it died.
         public void RespawnExtraLifeShrine() => SpawnBody(deathPosition, Quaternion.identity);
+    }
+
+    // The master that owns a minion (a drone, a turret), or null for a master of its own.
+    public class MinionOwnership : MonoBehaviour
+    {
+        public CharacterMaster ownerMaster;
+
+        public void SetOwner(CharacterMaster newOwner) => ownerMaster = newOwner;
+    }
+
+    // Marks a master that an item or skill placed (a turret, a ward).
+    public class Deployable : MonoBehaviour
+    {
+        public CharacterMaster ownerMaster;
     }
 
     public class PlayerCharacterMasterController : NetworkBehaviour
@@ -291,6 +305,8 @@ namespace RoR2
             }
         }
 
+        public int GetItemCountPermanent(ItemDef itemDef) => GetItemCountEffective(itemDef.itemIndex);
+
         public void GiveItemPermanent(ItemDef itemDef, int count = 1) => GiveItemPermanent(itemDef.itemIndex, count);
 
         public void GiveItemPermanent(ItemIndex itemIndex, int count = 1)
@@ -300,7 +316,15 @@ namespace RoR2
                 itemAcquisitionOrder.Add(itemIndex);
             }
             permanentStacks[itemIndex] = GetItemCountEffective(itemIndex) + count;
+            // An item whose count falls to nothing leaves the inventory.
+            if (permanentStacks[itemIndex] <= 0)
+            {
+                permanentStacks.Remove(itemIndex);
+                itemAcquisitionOrder.Remove(itemIndex);
+            }
             onInventoryChanged?.Invoke();
         }
+
+        public void RemoveItemPermanent(ItemDef itemDef, int count = 1) => GiveItemPermanent(itemDef.itemIndex, -Math.Min(count, GetItemCountEffective(itemDef)));
     }
 }

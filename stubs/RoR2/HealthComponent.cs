@@ -1,8 +1,8 @@
 // Stand-in for the game's health and damage: HealthComponent takes damage (barrier, then shield,
-// then health), heals, gains barrier, and kills its body at zero; a hit that leaves less than a
-// quarter of the health breaks a Delicate Watch, and the victim's SetStateOnHurt reacts to it.
-// GlobalEventManager tells the listeners of each hit and each death. DamageTypeCombo holds a hit's
-// damage types and the skill it came from.
+// then health, through the TakeDamage hook), heals, gains barrier, and kills its body at zero; a
+// hit that leaves less than a quarter of the health breaks a Delicate Watch, and the victim's
+// SetStateOnHurt reacts to it. GlobalEventManager tells the listeners of each hit and each death.
+// DamageTypeCombo holds a hit's damage types and the skill it came from.
 using System;
 using UnityEngine;
 
@@ -22,10 +22,11 @@ namespace RoR2
 
         public CharacterBody body { get; private set; }
         public float fullHealth => body.maxHealth;
-        public float fullShield => 0f;
+        public float fullShield => body.maxShield;
         public float combinedHealth => health + shield + barrier;
         public float fullCombinedHealth => fullHealth + fullShield;
         public bool alive => health > 0f;
+        public GameObject lastHitAttacker { get; private set; }
 
         public float Networkhealth
         {
@@ -33,7 +34,15 @@ namespace RoR2
             set => health = value;
         }
 
+        public float Networkshield
+        {
+            get => shield;
+            set => shield = value;
+        }
+
         private void Awake() => body = GetComponent<CharacterBody>();
+
+        public void RechargeShieldFull() => shield = fullShield;
 
         // Returns how much was healed; the dead and full health heal nothing.
         public float Heal(float amount, ProcChainMask procChainMask, bool nonRegen = true) => On.RoR2.HealthComponent.heal.Chain<On.RoR2.HealthComponent.orig_Heal>(HealPlain, (hook, next) => (self, a, p, n) => hook(next, self, a, p, n))(this, amount, procChainMask, nonRegen);
@@ -58,18 +67,15 @@ namespace RoR2
             }
         }, (hook, next) => (self, v) => hook(next, self, v))(this, value);
 
-        public void RechargeShieldFull() => shield = fullShield;
+        public void TakeDamage(DamageInfo damageInfo) => On.RoR2.HealthComponent.takeDamage.Chain<On.RoR2.HealthComponent.orig_TakeDamage>((self, info) => self.ApplyDamage(info), (hook, next) => (self, info) => hook(next, self, info))(this, damageInfo);
 
-        public void TakeDamage(DamageInfo damageInfo) => On.RoR2.HealthComponent.takeDamage.Chain<On.RoR2.HealthComponent.orig_TakeDamage>(TakeDamagePlain, (hook, next) => (self, d) => hook(next, self, d))(this, damageInfo);
-
-        private static void TakeDamagePlain(HealthComponent self, DamageInfo damageInfo) => self.TakeDamageProcess(damageInfo);
-
-        private void TakeDamageProcess(DamageInfo damageInfo)
+        private void ApplyDamage(DamageInfo damageInfo)
         {
             if (!alive || damageInfo.rejected)
             {
                 return;
             }
+            lastHitAttacker = damageInfo.attacker;
             float remaining = damageInfo.damage;
             float fromBarrier = Mathf.Min(barrier, remaining);
             barrier -= fromBarrier;
@@ -111,8 +117,9 @@ namespace RoR2
     public enum DamageType : uint
     {
         Generic = 0,
-        Stun1s = 1u << 0,
-        Shock5s = 1u << 1
+        BypassBlock = 1u << 0,
+        Stun1s = 1u << 1,
+        Shock5s = 1u << 2
     }
 
     // The skill a hit came from; none marks item and other damage.
@@ -207,6 +214,12 @@ namespace RoR2
         public bool rejected;
         public DamageTypeCombo damageType;
         public DotController.DotIndex dotIndex = DotController.DotIndex.None;
+        public DamageColorIndex damageColorIndex;
+    }
+
+    public enum DamageColorIndex
+    {
+        Default
     }
 
     public class DamageReport
@@ -239,6 +252,12 @@ namespace RoR2
 
     public class GlobalEventManager
     {
+        // Assets the game loads at start; the wisp soul is not among the stand-in's bodies.
+        public static class CommonAssets
+        {
+            public static CharacterMaster wispSoulMasterPrefabMasterComponent;
+        }
+
         public static event Action<DamageReport> onServerDamageDealt;
         public static event Action<DamageReport> onCharacterDeathGlobal;
         public static event Action<DamageReport> onCharacterDeathServer;

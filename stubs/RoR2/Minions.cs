@@ -1,7 +1,7 @@
 // Stand-in for the game's minions and owned objects: MasterSummon makes a master with its body
 // for a summoner, the drone catalogue lists the drone bodies, and the parts that say who owns an
-// object that is not a character (a deployable, an attachment, a generic owner, a buff ward).
-// Also the entity state machine, which here only enters a body's death state when it dies.
+// object that is not a character (a deployable, an attachment, a generic owner, a buff ward), and
+// the banner a body with Warbanners plants as it levels up.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -58,16 +58,6 @@ namespace RoR2
         }
     }
 
-    public class Deployable : MonoBehaviour
-    {
-        public CharacterMaster ownerMaster;
-    }
-
-    public class NetworkedBodyAttachment : MonoBehaviour
-    {
-        public CharacterBody attachedBody;
-    }
-
     public class GenericOwnership : MonoBehaviour
     {
         public GameObject ownerObject;
@@ -77,28 +67,6 @@ namespace RoR2
     public class BuffWard : MonoBehaviour
     {
         public BuffDef buffDef;
-    }
-
-    public class EntityStateMachine : MonoBehaviour
-    {
-        public Type deathStateType;
-
-        public EntityStates.EntityState state { get; private set; }
-
-        public void SetState(EntityStates.EntityState newState)
-        {
-            state = newState;
-            newState.outer = this;
-            newState.OnEnter();
-        }
-
-        internal void EnterDeathState()
-        {
-            if (deathStateType != null)
-            {
-                SetState((EntityStates.EntityState)Activator.CreateInstance(deathStateType));
-            }
-        }
     }
 }
 
@@ -117,50 +85,5 @@ namespace RoR2.Items
                 banner.AddComponent<TeamFilter>().teamIndex = body.teamComponent.teamIndex;
             }
         }, (hook, next) => body => hook(next, body))(characterBody);
-    }
-}
-
-namespace EntityStates
-{
-    public class EntityState
-    {
-        public RoR2.EntityStateMachine outer;
-
-        public RoR2.CharacterBody characterBody => outer.GetComponent<RoR2.CharacterBody>();
-
-        public virtual void OnEnter()
-        {
-        }
-    }
-
-    namespace Drone
-    {
-        // A drone falling; on landing it leaves a broken drone to repair unless told it has one.
-        public class DeathState : EntityState
-        {
-            public bool spawnedRepairObject;
-
-            public override void OnEnter() => On.EntityStates.Drone.DeathState.onEnter.Chain<On.EntityStates.Drone.DeathState.orig_OnEnter>(self => { }, (hook, next) => self => hook(next, self))(this);
-        }
-    }
-
-    namespace Turret1
-    {
-        // A turret dying, which leaves its dead form behind.
-        public class DeathState : EntityState
-        {
-            public UnityEngine.GameObject deadFormToSpawnOnDeath;
-
-            public override void OnEnter() => On.EntityStates.Turret1.DeathState.onEnter.Chain<On.EntityStates.Turret1.DeathState.orig_OnEnter>(self => { }, (hook, next) => self => hook(next, self))(this);
-        }
-    }
-
-    namespace CaptainSupplyDrop
-    {
-        // A Captain's healing beacon, with its separate healing zone.
-        public class HealZoneMainState : EntityState
-        {
-            public UnityEngine.GameObject healZoneInstance;
-        }
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the game's pickups: a pickup for each item in the pickup catalogue, a pickup on
-// the ground that a player-team body within reach takes, and the orbs that show an item flying to
-// its new owner (a renderer's job: an orb arrives at once and shows nothing).
+// the ground that a player-team body within reach takes, and the orb that shows an item taken
+// (a renderer's job: it shows nothing).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -64,23 +64,5 @@ namespace RoR2
         public static void CreateItemTakenOrb(Vector3 effectOrigin, GameObject targetObject, ItemIndex itemIndex)
         {
         }
-    }
-}
-
-namespace RoR2.Orbs
-{
-    public class ItemTransferOrb
-    {
-        public Vector3 origin;
-        public HurtBox target;
-        public ItemIndex itemIndex;
-        public Action<ItemTransferOrb> onArrival;
-    }
-
-    public class OrbManager
-    {
-        public static OrbManager instance { get; } = new OrbManager();
-
-        public void AddOrb(ItemTransferOrb orb) => orb.onArrival?.Invoke(orb);
     }
 }

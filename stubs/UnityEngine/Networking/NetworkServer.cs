@@ -1,8 +1,8 @@
 // Stand-in for UNet's server side. The example is the server and hosts every player's client,
-// so the server is always active and a spawned object needs no sending. Each player has a
-// connection; every frame the server sends each behaviour whose state changed to each remote
-// connection (through SendBehaviourTo, which a hook may wrap), and the connection keeps what it
-// was sent last.
+// so the server is always active and a spawned object needs no sending. A NetworkIdentity marks a
+// prefab that the clients know how to spawn. Each player has a connection; every frame the server
+// sends each behaviour whose state changed to each remote connection (through SendBehaviourTo,
+// which a hook may wrap), and the connection keeps what it was sent last.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -58,6 +58,10 @@ namespace UnityEngine.Networking
         public void Write(int value) => values.Add(value);
 
         public int[] ToArray() => values.ToArray();
+    }
+
+    public class NetworkIdentity : Component
+    {
     }
 
     public class NetworkBehaviour : MonoBehaviour
