@@ -7,6 +7,7 @@ using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
 using RoR2;
+using RoR2.Projectile;
 using UnityEngine;
 using UnityEngine.Networking;
 using Object = UnityEngine.Object;
@@ -40,16 +41,23 @@ namespace Example
             }
             Chainloader.Start(others.Append(typeof(RandomEvents.RandomEvents)));
             new GameObject("Run").AddComponent<Run>().gameObject.AddComponent<TeamManager>();
-            new GameObject("Stage").AddComponent<Stage>().gameObject.AddComponent<CombatDirector>();
+            var stage = new GameObject("Stage");
+            stage.AddComponent<Stage>();
+            stage.AddComponent<ClassicStageInfo>();
+            stage.AddComponent<CombatDirector>();
             // The first player is the host's own; the others play on clients, each over its connection.
             for (int i = 0; i < players; i++)
             {
                 GameObject bodyPrefab = BodyCatalog.FindBodyPrefab(GameContent.survivorBodies[i % GameContent.survivorBodies.Length]);
                 PlayerCharacterMasterController player = Spawn(GameContent.MasterPrefab(bodyPrefab, true), TeamIndex.Player, new Vector3(2f * i, 0f, 0f)).master.playerCharacterMasterController;
-                player.userName = $"Player{i + 1}";
+                player.networkUser.userName = $"Player {i + 1}";
                 player.connectionToClient = new NetworkConnection { connectionId = i, isLocal = i == 0 };
                 NetworkServer.connections.Add(player.connectionToClient);
             }
+            // The stage's teleporter waits, idle, until a player starts it.
+            var teleporter = new GameObject("Teleporter");
+            teleporter.AddComponent<HoldoutZoneController>().enabled = false;
+            teleporter.AddComponent<TeleporterInteraction>();
             Engine.Step();
         }
 
@@ -122,16 +130,17 @@ namespace Example
                 case "hit":
                     Hit(Body(words[1]), Body(words[2]), Number(words[3]));
                     return "";
-                case "give":
-                    ItemDef item = ItemCatalog.allItems.Select(ItemCatalog.GetItemDef).FirstOrDefault(def => def.name == words[2]) ?? throw new ArgumentException($"No item is named {words[2]}.");
-                    Body(words[1]).inventory.GiveItemPermanent(item, words.Length > 3 ? int.Parse(words[3]) : 1);
-                    return "";
                 case "move":
                     Body(words[1]).transform.position = new Vector3(Number(words[2]), Number(words[3]), Number(words[4]));
                     return "";
+                case "give":
+                    return Give(Body(words[1]), words[2], words.Length > 3 ? int.Parse(words[3]) : 1);
                 case "use":
                     CharacterBody user = Body(words[1]);
                     return user.equipmentSlot.ExecuteIfReady() ? $"{user.name} fired its equipment." : $"{user.name} has nothing to fire.";
+                case "director":
+                    Object.FindObjectsOfType<CombatDirector>().Single().spawnsMonsters = true;
+                    return "The combat director spends its credits on the monster pool.";
                 case "teleporter":
                     return StartTeleporter();
                 case "status":
@@ -155,18 +164,22 @@ namespace Example
             return bodies.FirstOrDefault(body => BodyCatalog.GetBodyName(body.bodyIndex) == word) ?? throw new ArgumentException($"There is no {word}.");
         }
 
-        // A player starts the teleporter, which stands where the first player stood when it was
-        // first tried, if it can be started now.
+        // A player picks up items: they become its own.
+        private static string Give(CharacterBody body, string itemName, int count)
+        {
+            ItemIndex item = ItemCatalog.FindItemIndex(itemName);
+            if (item == ItemIndex.None || !body.inventory)
+            {
+                throw new ArgumentException(item == ItemIndex.None ? $"No item is named {itemName}." : $"{body.name} has no inventory.");
+            }
+            body.inventory.GiveItemPermanent(item, count);
+            return $"{body.name} picked up {count} {itemName}.";
+        }
+
+        // A player starts the teleporter, which stands where the first player stands.
         private string StartTeleporter()
         {
             TeleporterInteraction teleporter = TeleporterInteraction.instance;
-            if (!teleporter)
-            {
-                var teleporterObject = new GameObject("Teleporter");
-                teleporterObject.transform.position = FirstPlayerPosition;
-                teleporterObject.AddComponent<HoldoutZoneController>().enabled = false;
-                teleporter = teleporterObject.AddComponent<TeleporterInteraction>();
-            }
             if (teleporter.holdoutZoneController.enabled)
             {
                 return "The teleporter is already started.";
@@ -175,6 +188,7 @@ namespace Example
             {
                 return "The teleporter cannot be started now.";
             }
+            teleporter.transform.position = FirstPlayerPosition;
             teleporter.holdoutZoneController.enabled = true;
             return "The teleporter is charging.";
         }
@@ -190,16 +204,28 @@ namespace Example
                 string items = inventory ? string.Join(", ", inventory.itemAcquisitionOrder.Select(item => $"{ItemCatalog.GetItemDef(item).name} x{inventory.GetItemCountEffective(item)}")) : "";
                 string buffs = ServerBuffs(body);
                 string equipment = inventory ? EquipmentCatalog.GetEquipmentDef(inventory.currentEquipmentIndex)?.name : null;
-                lines.Add(FormattableString.Invariant($"{i + 1} {BodyCatalog.GetBodyName(body.bodyIndex)} {body.teamComponent.teamIndex} health {body.healthComponent.health:0}/{body.healthComponent.fullHealth:0} scale {body.currentScale:0.00} at {body.transform.position}") +
+                string player = body.isPlayerControlled ? $" ({body.master.playerCharacterMasterController.GetDisplayName()})" : "";
+                lines.Add(FormattableString.Invariant($"{i + 1} {BodyCatalog.GetBodyName(body.bodyIndex)}{player} {body.teamComponent.teamIndex} health {body.healthComponent.health:0}/{body.healthComponent.fullHealth:0} scale {body.currentScale:0.00} at {body.transform.position}") +
                           FormattableString.Invariant($" speed {body.moveSpeed:0.0} attack speed {body.attackSpeed:0.00}; items: {Or(items)}; buffs: {Or(buffs)}; equipment: {Or(equipment)}") + Parts(body));
             }
             foreach (CombatDirector director in Object.FindObjectsOfType<CombatDirector>())
             {
                 lines.Add(FormattableString.Invariant($"combat director: {director.monsterCredit:0} credits"));
             }
+            lines.Add("monster pool: " + string.Join(", ", Enumerable.Range(0, ClassicStageInfo.instance.monsterSelection.Count).Select(i => ClassicStageInfo.instance.monsterSelection.GetChoice(i).value.spawnCard.name)));
+            List<ProjectileController> projectiles = InstanceTracker.GetInstancesList<ProjectileController>();
+            if (projectiles.Count > 0)
+            {
+                lines.Add("projectiles: " + string.Join(", ", projectiles.GroupBy(projectile => projectile.name).Select(group => $"{group.Key} x{group.Count()}")));
+            }
+            List<GenericPickupController> pickups = InstanceTracker.GetInstancesList<GenericPickupController>();
+            if (pickups.Count > 0)
+            {
+                lines.Add("pickups: " + string.Join(", ", pickups.Select(pickup => FormattableString.Invariant($"{ItemCatalog.GetItemDef(PickupCatalog.GetPickupDef(pickup.pickup.pickupIndex).itemIndex).name} at {pickup.transform.position}"))));
+            }
             if (TeleporterInteraction.instance)
             {
-                lines.Add(FormattableString.Invariant($"teleporter: {TeleporterInteraction.instance.holdoutZoneController.charge:0%} charged"));
+                lines.Add(TeleporterInteraction.instance.holdoutZoneController.enabled ? FormattableString.Invariant($"teleporter: {TeleporterInteraction.instance.holdoutZoneController.charge:0%} charged") : "teleporter: idle");
             }
             lines.Add(FormattableString.Invariant($"run timer: {Run.instance.runStopwatch:0.0} s"));
             // What each client was last sent of a body's buffs, where it differs from the server's.

@@ -3,21 +3,21 @@ using RoR2;
 
 namespace RandomEvents
 {
-    // The chat lines that events send to everyone.
+    // The chat lines of the events.
     public static class ChatHelper
     {
-        private const string PlayerColor = "#4ea3ff";
-
-        // The arguments go in as text, into the token's string in the players' language.
+        // Broadcasts the language string of the token with the arguments filled in.
         public static void SendEventMessage(string token, params object[] args)
         {
-            Chat.SendBroadcastChat(new Chat.SimpleChatMessage { baseToken = token, paramTokens = args.Select(arg => arg?.ToString()).ToArray() });
+            Chat.SendBroadcastChat(new Chat.SimpleChatMessage { baseToken = token, paramTokens = args.Select(arg => arg.ToString()).ToArray() });
         }
 
+        // A player's name as the chat shows players; any other body goes by its own name.
         public static string GetColoredPlayerName(CharacterBody body)
         {
             PlayerCharacterMasterController player = body.master ? body.master.playerCharacterMasterController : null;
-            return $"<color={PlayerColor}>{(player ? player.GetDisplayName() : Util.GetBestBodyName(body.gameObject))}</color>";
+            string name = player ? player.GetDisplayName() : Language.GetString(body.baseNameToken);
+            return $"<color=#f4c05a>{name}</color>";
         }
 
         public static string GetItemNames(PickupIndex pickup)

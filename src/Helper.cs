@@ -18,6 +18,9 @@ namespace RandomEvents
                 .ToList();
         }
 
+        // The mod's own world-hazard damage, which has no attacker: it ignores armor and block.
+        public static readonly DamageTypeCombo HazardDamageType = DamageType.BypassArmor | DamageType.BypassBlock;
+
         // A boss of a boss fight is alive.
         public static bool IsBossFight()
         {
@@ -41,11 +44,19 @@ namespace RandomEvents
             return prefab.GetComponent<NetworkIdentity>() != null;
         }
 
-        // A holdout zone that isn't the teleporter's is charging: a Void Fields cell.
+        // A Void Fields cell is a holdout zone of the arena's mission, while it charges.
         public static bool TryGetVoidFieldsCell(out HoldoutZoneController cell)
         {
-            cell = Object.FindObjectsOfType<HoldoutZoneController>().FirstOrDefault(zone => zone.enabled && zone.charge < 1f && !zone.GetComponent<TeleporterInteraction>());
-            return cell != null;
+            cell = ArenaMissionController.instance ? ArenaMissionController.instance.GetComponent<HoldoutZoneController>() : null;
+            return cell && cell.enabled;
+        }
+
+        // A spot on the ground between min and max metres from the position, or null when the
+        // floor below the spot tried is out of reach.
+        public static Vector3? FindGroundPositionNear(Vector3 position, float min, float max)
+        {
+            Vector3 offset = Quaternion.AngleAxis(Random.Range(0f, 360f), Vector3.up) * Vector3.forward * Random.Range(min, max);
+            return Physics.Raycast(position + offset + Vector3.up * 10f, Vector3.down, out RaycastHit hit, 30f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore) ? hit.point : null;
         }
 
         // Each growth item adds a hundredth of the body's size and each shrink item takes one

@@ -50,10 +50,14 @@ namespace RandomEvents
                 m_events.Add(ev);
             }
             EventStatusLog.Hook();
+            EventLoot.Hook();
+            MonsterPool.Hook();
             Slowdown.Hook();
             PlayerMatch.Hook();
             OpponentMarks.Hook();
             PerClientSync.Hook();
+            HereticTransformation.Hook();
+            ItemHandIn.Hook();
             DebugToolkitAutoComplete.Register(m_events);
             if (ModCompatibilityInLobbyConfig.enabled)
             {

@@ -36,14 +36,14 @@ namespace RandomEvents.Tests
             Assert.Equal(0, NetworkServer.connections[1].received[Player(game, 2)][0]);
 
             game.Host.Hit(Player(game, 1), Player(game, 2), 500f);
-            Assert.True(game.Said("Player1</color> killed <color=#4ea3ff>Player2</color>. <color=#4ea3ff>Player1</color> has 1 kills."));
+            Assert.True(game.Said("Player 1</color> killed <color=#f4c05a>Player 2</color>. <color=#f4c05a>Player 1</color> has 1 kills."));
             Assert.False(Player(game, 2).healthComponent.alive);
             game.Run("wait 4");
             Assert.True(Player(game, 2).healthComponent.alive);
             Assert.Equal(credit, Object.FindObjectsOfType<CombatDirector>().Single().monsterCredit);
 
             game.Run("wait 20");
-            Assert.True(game.Said("Player1</color> wins with 1 kills and gets"));
+            Assert.True(game.Said("Player 1</color> wins with 1 kills and gets"));
             Assert.Empty(game.Plugin.m_activeEvents);
             Assert.Equal(1, Player(game, 1).inventory.itemAcquisitionOrder.Count(item => ItemCatalog.GetItemDef(item).tier == ItemTier.Tier2));
             Assert.Equal(TeamIndex.Player, Team(game, 2));
@@ -123,7 +123,7 @@ namespace RandomEvents.Tests
             game.Run("start_event Deathmatch");
             var pickup = new GameObject("Pickup");
             pickup.transform.position = Player(game, 2).transform.position + Vector3.right;
-            pickup.AddComponent<GenericPickupController>().pickupIndex = PickupCatalog.FindPickupIndex(RoR2Content.Items.Feather.itemIndex);
+            pickup.AddComponent<GenericPickupController>().pickup = new UniquePickup { pickupIndex = PickupCatalog.FindPickupIndex(RoR2Content.Items.Feather.itemIndex) };
             game.Run("wait 1");
             Assert.Equal(1, Player(game, 2).inventory.GetItemCountEffective(RoR2Content.Items.Feather));
             Assert.Equal(TeamIndex.Neutral, Team(game, 2));

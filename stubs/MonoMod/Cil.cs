@@ -1,9 +1,9 @@
-// Stand-in for MonoMod's IL cursor, over the real Mono.Cecil: a context holding a method body,
-// a cursor that finds instructions by pattern and inserts new ones, and the pattern tests. There
-// is no game IL here, so the IL. hooks keep their manipulators and run none of them (see
-// IL.RoR2.cs); emitting a delegate call, which needs MonoMod's own runtime, is not rebuilt.
+// Stand-in for MonoMod.Cil: a cursor that finds, removes and emits instructions in a method body
+// read by Mono.Cecil, and the instruction matchers the plug-in uses. The stand-in game has no IL
+// for the IL. hooks to rewrite, so the hooks keep their manipulators and run none of them.
 using System;
 using System.Linq;
+using System.Reflection;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 using Mono.Collections.Generic;
@@ -26,87 +26,126 @@ namespace MonoMod.Cil
         }
 
         public MethodDefinition Method { get; }
-        public MethodBody Body => Method.Body;
-        public Collection<Instruction> Instrs => Body.Instructions;
+
+        public Mono.Cecil.Cil.MethodBody Body => Method.Body;
+
+        public Collection<Instruction> Instrs => Method.Body.Instructions;
     }
 
+    // A place to branch to: the instruction it was marked before.
     public class ILLabel
     {
         public Instruction Target;
     }
 
+    // Stands before an instruction, its Next; emitted instructions go in before Next.
     public class ILCursor
     {
+        private readonly ILContext context;
+        private int index;
+
         public ILCursor(ILContext context)
         {
-            Context = context;
+            this.context = context;
         }
 
-        public ILContext Context { get; }
+        public Instruction Next => index < context.Instrs.Count ? context.Instrs[index] : null;
 
-        // The cursor stands before the instruction at Index.
-        public int Index { get; set; }
-
-        public ILCursor Goto(int index)
+        public int Index
         {
-            Index = index;
+            get => index;
+            set => index = value;
+        }
+
+        public ILCursor Goto(int newIndex)
+        {
+            index = newIndex;
             return this;
         }
 
-        public bool TryGotoNext(params Func<Instruction, bool>[] predicates) => TryGotoNext(MoveType.Before, predicates);
+        public ILCursor Clone() => new ILCursor(context) { index = index };
 
-        // Finds the next run of instructions that pass the tests in order, after the current one.
-        public bool TryGotoNext(MoveType moveType, params Func<Instruction, bool>[] predicates)
+        public bool TryGotoNext(params Func<Instruction, bool>[] matchers) => TryGotoNext(MoveType.Before, matchers);
+
+        // Moves before the first run of instructions, from Next on, that the matchers accept in turn,
+        // or after it.
+        public bool TryGotoNext(MoveType moveType, params Func<Instruction, bool>[] matchers)
         {
-            Collection<Instruction> instrs = Context.Instrs;
-            for (int start = Index; start + predicates.Length <= instrs.Count; start++)
+            for (int start = index; start + matchers.Length <= context.Instrs.Count; start++)
             {
-                if (predicates.Select((predicate, i) => predicate(instrs[start + i])).All(match => match))
+                if (matchers.Select((match, offset) => match(context.Instrs[start + offset])).All(matched => matched))
                 {
-                    Index = moveType == MoveType.After ? start + predicates.Length : start;
+                    index = moveType == MoveType.After ? start + matchers.Length : start;
                     return true;
                 }
             }
             return false;
         }
 
-        public ILCursor Emit(OpCode opcode) => Insert(Instruction.Create(opcode));
+        public ILLabel DefineLabel() => new ILLabel();
+
+        public void MarkLabel(ILLabel label) => label.Target = Next;
+
+        public void Remove() => context.Instrs.RemoveAt(index);
+
+        public void Emit(OpCode opCode) => Insert(Instruction.Create(opCode));
 
         // A local's number stands for that local.
-        public ILCursor Emit(OpCode opcode, int value) => Insert(opcode.OperandType == OperandType.InlineVar || opcode.OperandType == OperandType.ShortInlineVar ? Instruction.Create(opcode, Context.Body.Variables[value]) : Instruction.Create(opcode, value));
+        public void Emit(OpCode opCode, int value) => Insert(opCode.OperandType == OperandType.InlineVar || opCode.OperandType == OperandType.ShortInlineVar ? Instruction.Create(opCode, context.Method.Body.Variables[value]) : Instruction.Create(opCode, value));
 
-        public ILCursor EmitDelegate<T>(T callback) where T : Delegate => throw new NotSupportedException("Calling a delegate from IL needs MonoMod's runtime, which is not rebuilt here.");
+        // The label must be marked first.
+        public void Emit(OpCode opCode, ILLabel label) => Insert(Instruction.Create(opCode, label.Target ?? throw new InvalidOperationException("The label is not marked yet.")));
 
-        private ILCursor Insert(Instruction instruction)
+        // A call of the delegate's method, which must be static: the stand-in keeps no delegate
+        // instances for the rewritten method to load.
+        public void EmitDelegate<T>(T callback) where T : Delegate
         {
-            Context.Instrs.Insert(Index++, instruction);
-            return this;
+            if (callback.Target != null)
+            {
+                throw new NotSupportedException("Only delegates of static methods can be emitted.");
+            }
+            Insert(Instruction.Create(OpCodes.Call, context.Method.Module.ImportReference(callback.Method)));
+        }
+
+        private void Insert(Instruction instruction)
+        {
+            context.Instrs.Insert(index, instruction);
+            index++;
         }
     }
 
     public static class ILPatternMatchingExt
     {
-        public static bool MatchCall(this Instruction instr, Type type, string name) => instr.OpCode == OpCodes.Call && IsMethod(instr, type, name);
+        public static bool MatchLdstr(this Instruction instr, string value) => instr.OpCode == OpCodes.Ldstr && (string)instr.Operand == value;
 
-        public static bool MatchCallOrCallvirt<T>(this Instruction instr, string name) => (instr.OpCode == OpCodes.Call || instr.OpCode == OpCodes.Callvirt) && IsMethod(instr, typeof(T), name);
+        public static bool MatchLdarg(this Instruction instr, int value)
+        {
+            OpCode[] shortForms = { OpCodes.Ldarg_0, OpCodes.Ldarg_1, OpCodes.Ldarg_2, OpCodes.Ldarg_3 };
+            return value < shortForms.Length && instr.OpCode == shortForms[value]
+                || (instr.OpCode == OpCodes.Ldarg_S || instr.OpCode == OpCodes.Ldarg) && instr.Operand is ParameterDefinition parameter && parameter.Sequence == value;
+        }
 
-        public static bool MatchLdsfld(this Instruction instr, Type type, string name) => instr.OpCode == OpCodes.Ldsfld && instr.Operand is FieldReference field && field.Name == name && field.DeclaringType.FullName == type.FullName.Replace('+', '/');
+        public static bool MatchCall(this Instruction instr, Type type, string name) => instr.OpCode == OpCodes.Call && instr.Operand is MethodReference method && method.DeclaringType.FullName == type.FullName && method.Name == name;
 
-        public static bool MatchLdfld<T>(this Instruction instr, string name) => instr.OpCode == OpCodes.Ldfld && instr.Operand is FieldReference field && field.Name == name && field.DeclaringType.FullName == typeof(T).FullName.Replace('+', '/');
+        public static bool MatchCall<T>(this Instruction instr, string name) => instr.MatchCall(typeof(T), name);
 
-        public static bool MatchBrtrue(this Instruction instr, out ILLabel label) => MatchBranch(instr, OpCodes.Brtrue, OpCodes.Brtrue_S, out label);
+        public static bool MatchCallOrCallvirt<T>(this Instruction instr, string name) => (instr.OpCode == OpCodes.Call || instr.OpCode == OpCodes.Callvirt) && instr.Operand is MethodReference method && method.DeclaringType.FullName == typeof(T).FullName && method.Name == name;
 
-        public static bool MatchBrfalse(this Instruction instr, out ILLabel label) => MatchBranch(instr, OpCodes.Brfalse, OpCodes.Brfalse_S, out label);
+        public static bool MatchLdsfld(this Instruction instr, Type type, string name) => instr.OpCode == OpCodes.Ldsfld && instr.Operand is FieldReference field && field.DeclaringType.FullName == type.FullName.Replace('+', '/') && field.Name == name;
+
+        public static bool MatchLdfld<T>(this Instruction instr, string name) => instr.OpCode == OpCodes.Ldfld && instr.Operand is FieldReference field && field.DeclaringType.FullName == typeof(T).FullName.Replace('+', '/') && field.Name == name;
+
+        public static bool MatchBrtrue(this Instruction instr, out ILLabel label) => MatchBranch(instr, out label, OpCodes.Brtrue, OpCodes.Brtrue_S);
+
+        public static bool MatchBrfalse(this Instruction instr, out ILLabel label) => MatchBranch(instr, out label, OpCodes.Brfalse, OpCodes.Brfalse_S);
 
         public static bool MatchLdloc(this Instruction instr, out int index) => MatchLocal(instr, out index, OpCodes.Ldloc, OpCodes.Ldloc_S, OpCodes.Ldloc_0, OpCodes.Ldloc_1, OpCodes.Ldloc_2, OpCodes.Ldloc_3);
 
         public static bool MatchStloc(this Instruction instr, out int index) => MatchLocal(instr, out index, OpCodes.Stloc, OpCodes.Stloc_S, OpCodes.Stloc_0, OpCodes.Stloc_1, OpCodes.Stloc_2, OpCodes.Stloc_3);
 
-        private static bool IsMethod(Instruction instr, Type type, string name) => instr.Operand is MethodReference method && method.Name == name && method.DeclaringType.FullName == type.FullName.Replace('+', '/');
-
-        private static bool MatchBranch(Instruction instr, OpCode longForm, OpCode shortForm, out ILLabel label)
+        private static bool MatchBranch(Instruction instr, out ILLabel label, params OpCode[] opCodes)
         {
-            label = instr.OpCode == longForm || instr.OpCode == shortForm ? new ILLabel { Target = (Instruction)instr.Operand } : null;
+            label = opCodes.Contains(instr.OpCode) ? new ILLabel { Target = (Instruction)instr.Operand } : null;
             return label != null;
         }
 
@@ -119,6 +158,13 @@ namespace MonoMod.Cil
                 index = ((VariableDefinition)instr.Operand).Index;
             }
             return index >= 0;
+        }
+
+        public static bool MatchCallOrCallvirt(this Instruction instr, MethodBase called)
+        {
+            return (instr.OpCode == OpCodes.Call || instr.OpCode == OpCodes.Callvirt) && instr.Operand is MethodReference method
+                && method.DeclaringType.FullName == called.DeclaringType.FullName && method.Name == called.Name
+                && method.Parameters.Select(parameter => parameter.ParameterType.FullName).SequenceEqual(called.GetParameters().Select(parameter => parameter.ParameterType.FullName));
         }
     }
 }

@@ -1,8 +1,9 @@
-// Stand-in for the game's masters: a CharacterMaster owns a team, an inventory and the body it
-// spawns from its body prefab; a player's master also has a PlayerCharacterMasterController with
-// its client's connection. A monster's master goes when its body dies; a player's stays, and may
-// be revived. TeamManager keeps each team's level, TeamFilter the team of an object that is not a
-// character, and an inventory's items may be transformed (a Delicate Watch breaks).
+// Stand-in for the game's masters: a CharacterMaster owns a team, an inventory, a loadout and the
+// body it spawns from its body prefab; a player's master also has a PlayerCharacterMasterController
+// with its client's connection. A monster's master goes when its body dies; a player's stays, and
+// may be revived. TeamManager keeps each team's level. An inventory keeps permanent, temporary and
+// channeled (lent) stacks apart; an item's effective count is their sum. It also holds one
+// equipment, and its items may be transformed (a Delicate Watch breaks).
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -133,6 +134,10 @@ namespace RoR2
         private void OnEnable() => instances.Add(this);
 
         private void OnDisable() => instances.Remove(this);
+        public Loadout loadout { get; } = new Loadout();
+
+        // The body the master goes back to once a body handling config (a transformation) ends.
+        public GameObject originalBodyPrefab { get; private set; }
 
         private void Awake()
         {
@@ -141,6 +146,7 @@ namespace RoR2
             minionOwnership = GetComponent<MinionOwnership>();
             inventory.onInventoryChanged += () =>
             {
+                UpdateMoneyBasedItems();
                 if (body)
                 {
                     body.MarkAllStatsDirty();
@@ -148,7 +154,40 @@ namespace RoR2
             };
         }
 
+        // No item of the stand-in depends on money, so there is nothing to update.
+        public void UpdateMoneyBasedItems()
+        {
+        }
+
         public CharacterBody GetBody() => body;
+
+        public void SetLoadoutServer(Loadout newLoadout) => newLoadout.Copy(loadout);
+
+        public void SetBaseBodyHandlingConfig(BodyHandlingConfig config, GameObject baseBodyPrefab, bool keepBody) => originalBodyPrefab = baseBodyPrefab;
+
+        public void PushBodyHandlingConfig(BodyHandlingConfig config, GameObject newBodyPrefab, bool keepBody) => bodyPrefab = newBodyPrefab;
+
+        public void RestoreOriginalBodyPrefab() => On.RoR2.CharacterMaster.restoreOriginalBodyPrefab.Chain<On.RoR2.CharacterMaster.orig_RestoreOriginalBodyPrefab>(RestoreOriginalBodyPrefabPlain, (hook, next) => self => hook(next, self))(this);
+
+        private static void RestoreOriginalBodyPrefabPlain(CharacterMaster self)
+        {
+            if (self.originalBodyPrefab)
+            {
+                self.bodyPrefab = self.originalBodyPrefab;
+            }
+        }
+
+        // The old body goes and a new one starts from the body prefab, after the master went back
+        // to its original body.
+        public CharacterBody Respawn(Vector3 position, Quaternion rotation, bool wasRevivedMidStage)
+        {
+            if (body)
+            {
+                Destroy(body.gameObject);
+            }
+            RestoreOriginalBodyPrefab();
+            return SpawnBody(position, rotation);
+        }
 
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
         {
@@ -197,17 +236,18 @@ namespace RoR2
 
     public class PlayerCharacterMasterController : NetworkBehaviour
     {
-        public string userName;
-
-        public bool isConnected => connectionToClient != null;
-
-        public string GetDisplayName() => userName;
-
         private static readonly List<PlayerCharacterMasterController> all = new List<PlayerCharacterMasterController>();
 
         public static ReadOnlyCollection<PlayerCharacterMasterController> instances { get; } = all.AsReadOnly();
 
         public CharacterMaster master => GetComponent<CharacterMaster>();
+
+        public NetworkUser networkUser => GetComponent<NetworkUser>();
+
+        // A player is connected while it has a network user.
+        public bool isConnected => networkUser;
+
+        public string GetDisplayName() => networkUser ? networkUser.userName : "";
 
         private void OnEnable() => all.Add(this);
 
@@ -232,34 +272,40 @@ namespace RoR2
     public class Inventory : MonoBehaviour
     {
         private readonly Dictionary<ItemIndex, int> permanentStacks = new Dictionary<ItemIndex, int>();
+        private readonly Dictionary<ItemIndex, int> tempStacks = new Dictionary<ItemIndex, int>();
+        private readonly Dictionary<ItemIndex, int> channeledStacks = new Dictionary<ItemIndex, int>();
 
         public readonly List<ItemIndex> itemAcquisitionOrder = new List<ItemIndex>();
 
         public EquipmentIndex currentEquipmentIndex { get; private set; } = EquipmentIndex.None;
 
+        public EquipmentLocation activeEquipmentLocation { get; private set; }
+
         public event Action onInventoryChanged;
 
         public int GetItemCountEffective(ItemDef itemDef) => GetItemCountEffective(itemDef.itemIndex);
 
-        public int GetItemCountEffective(ItemIndex itemIndex) => permanentStacks.TryGetValue(itemIndex, out int count) ? count : 0;
+        // Negative channeled stacks cancel the others, down to none.
+        public int GetItemCountEffective(ItemIndex itemIndex) => Math.Max(0, Count(permanentStacks, itemIndex) + Count(tempStacks, itemIndex) + Count(channeledStacks, itemIndex));
 
-        public int GetItemCountPermanent(ItemIndex itemIndex) => GetItemCountEffective(itemIndex);
+        public int GetItemCountPermanent(ItemDef itemDef) => Count(permanentStacks, itemDef.itemIndex);
 
-        public void SetEquipmentIndex(EquipmentIndex newEquipmentIndex)
+        public int GetItemCountPermanent(ItemIndex itemIndex) => Count(permanentStacks, itemIndex);
+
+        public int GetItemCountTemp(ItemIndex itemIndex) => Count(tempStacks, itemIndex);
+
+        public int GetItemCountChanneled(ItemDef itemDef) => GetItemCountChanneled(itemDef.itemIndex);
+
+        public int GetItemCountChanneled(ItemIndex itemIndex) => Count(channeledStacks, itemIndex);
+
+        // The array is indexed by ItemIndex and must hold every item of the catalogue.
+        public void WriteAllPermanentItemStacks(int[] stacks)
         {
-            currentEquipmentIndex = newEquipmentIndex;
-            onInventoryChanged?.Invoke();
-        }
-
-        public void RemoveItemPermanent(ItemIndex itemIndex, int count = 1)
-        {
-            permanentStacks[itemIndex] = Math.Max(0, GetItemCountEffective(itemIndex) - count);
-            if (permanentStacks[itemIndex] == 0)
+            Array.Clear(stacks, 0, stacks.Length);
+            foreach (KeyValuePair<ItemIndex, int> stack in permanentStacks)
             {
-                permanentStacks.Remove(itemIndex);
-                itemAcquisitionOrder.Remove(itemIndex);
+                stacks[(int)stack.Key] = stack.Value;
             }
-            onInventoryChanged?.Invoke();
         }
 
         // Turns every stack of one item into the other.
@@ -305,26 +351,55 @@ namespace RoR2
             }
         }
 
-        public int GetItemCountPermanent(ItemDef itemDef) => GetItemCountEffective(itemDef.itemIndex);
-
         public void GiveItemPermanent(ItemDef itemDef, int count = 1) => GiveItemPermanent(itemDef.itemIndex, count);
 
-        public void GiveItemPermanent(ItemIndex itemIndex, int count = 1)
+        public void GiveItemPermanent(ItemIndex itemIndex, int count = 1) => Add(permanentStacks, itemIndex, count);
+
+        public void RemoveItemPermanent(ItemDef itemDef, int count = 1) => RemoveItemPermanent(itemDef.itemIndex, count);
+
+        public void RemoveItemPermanent(ItemIndex itemIndex, int count = 1) => Add(permanentStacks, itemIndex, -Math.Min(count, GetItemCountPermanent(itemIndex)));
+
+        internal void GiveItemTemp(ItemIndex itemIndex, int count) => Add(tempStacks, itemIndex, count);
+
+        public void RemoveItemTemp(ItemIndex itemIndex, int count) => Add(tempStacks, itemIndex, -Math.Min(count, GetItemCountTemp(itemIndex)));
+
+        public void SetEquipmentIndex(EquipmentIndex equipmentIndex)
         {
-            if (!itemAcquisitionOrder.Contains(itemIndex))
-            {
-                itemAcquisitionOrder.Add(itemIndex);
-            }
-            permanentStacks[itemIndex] = GetItemCountEffective(itemIndex) + count;
-            // An item whose count falls to nothing leaves the inventory.
-            if (permanentStacks[itemIndex] <= 0)
-            {
-                permanentStacks.Remove(itemIndex);
-                itemAcquisitionOrder.Remove(itemIndex);
-            }
+            EquipmentLocation location = activeEquipmentLocation;
+            SetEquipmentIndex(equipmentIndex, ref location);
+        }
+
+        public void SetEquipmentIndex(EquipmentIndex equipmentIndex, ref EquipmentLocation location)
+        {
+            currentEquipmentIndex = equipmentIndex;
+            activeEquipmentLocation = location;
             onInventoryChanged?.Invoke();
         }
 
-        public void RemoveItemPermanent(ItemDef itemDef, int count = 1) => GiveItemPermanent(itemDef.itemIndex, -Math.Min(count, GetItemCountEffective(itemDef)));
+        // A negative count lends negative stacks, which take from the effective count.
+        public void GiveItemChanneled(ItemIndex itemIndex, int count) => Add(channeledStacks, itemIndex, count);
+
+        private static int Count(Dictionary<ItemIndex, int> stacks, ItemIndex itemIndex) => stacks.TryGetValue(itemIndex, out int count) ? count : 0;
+
+        // The acquisition order holds the items with an effective count, in the order they came.
+        private void Add(Dictionary<ItemIndex, int> stacks, ItemIndex itemIndex, int count)
+        {
+            stacks[itemIndex] = Count(stacks, itemIndex) + count;
+            if (GetItemCountEffective(itemIndex) <= 0)
+            {
+                itemAcquisitionOrder.Remove(itemIndex);
+            }
+            else if (!itemAcquisitionOrder.Contains(itemIndex))
+            {
+                itemAcquisitionOrder.Add(itemIndex);
+            }
+            onInventoryChanged?.Invoke();
+        }
+    }
+
+    // Where an equipment sits: the stand-in has one slot.
+    public struct EquipmentLocation
+    {
+        public int slot;
     }
 }

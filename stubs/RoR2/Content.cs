@@ -1,11 +1,13 @@
-// Stand-in for the game's content: a def for every item, buff and equipment of the content
-// classes the mod names, made by GameContent.Load and listed in the catalogues with a pickup for
-// each item, plus the body and master prefabs (blank placeholders with the parts a character
-// needs) and the drones among them. The few facts a def needs here (an item's tier, whether it is
-// the used-up form of another, whether a buff is a debuff) are listed by name.
+// Stand-in for the game's content: a def for every item, buff, equipment and elite of the content
+// classes the mod names, made by GameContent.Load and listed in the catalogues (items take
+// placeholder tiers in turn, but the used-up form of an item has none, and each has its pickup; an
+// elite brings its aspect equipment and buff), plus the body and master prefabs (blank placeholders
+// with the parts a character needs) and the drones among them, a survivor for each body the players
+// may take, and the stage's monsters. Whether a buff is a debuff is listed by name.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using RoR2.ExpansionManagement;
 using System.Reflection;
 using UnityEngine;
 
@@ -30,15 +32,53 @@ namespace RoR2
     {
         Tier1,
         Tier2,
-        NoTier
+        Tier3,
+        Boss,
+        NoTier,
+        VoidTier1,
+        VoidTier2,
+        VoidTier3,
+        VoidBoss,
+        FoodTier,
+        AssignedAtRuntime
+    }
+
+    public enum ItemTag
+    {
+        AIBlacklist,
+        InteractableRelated,
+        OnStageBeginEffect,
+        WorldUnique,
+        OnKillEffect
     }
 
     public class ItemDef : ScriptableObject
     {
         public ItemIndex itemIndex = ItemIndex.None;
         public ItemTier tier = ItemTier.NoTier;
+        public ItemTag[] tags = new ItemTag[0];
         public bool isConsumed;
         public string nameToken;
+        public bool hidden;
+        public ExpansionDef requiredExpansion;
+
+        public bool DoesNotContainTag(ItemTag tag) => !tags.Contains(tag);
+
+        public bool ContainsTag(ItemTag tag) => tags.Contains(tag);
+    }
+
+    // How a tier's items are picked up; the stand-in's tiers all use the plain way.
+    public class ItemTierDef : ScriptableObject
+    {
+        public enum PickupRules
+        {
+            Default,
+            ConfirmFirst
+        }
+
+        public ItemTier tier;
+        public bool canRestack = true;
+        public PickupRules pickupRules;
     }
 
     public class BuffDef : ScriptableObject
@@ -50,11 +90,22 @@ namespace RoR2
     public class EquipmentDef : ScriptableObject
     {
         public EquipmentIndex equipmentIndex = EquipmentIndex.None;
+        public BuffDef passiveBuffDef;
     }
 
-    // A DLC; the run says which are enabled.
-    public class ExpansionDef : ScriptableObject
+    // An elite kind: its aspect is an equipment whose passive buff marks the elite.
+    public class EliteDef : ScriptableObject
     {
+        public EquipmentDef eliteEquipmentDef;
+
+        public bool IsAvailable() => true;
+    }
+
+    public static class EliteCatalog
+    {
+        internal static readonly List<EliteDef> eliteDefs = new List<EliteDef>();
+
+        public static EliteDef GetEliteDefFromEquipmentIndex(EquipmentIndex index) => eliteDefs.Find(elite => elite.eliteEquipmentDef.equipmentIndex == index);
     }
 
     public static class RoR2Content
@@ -63,12 +114,22 @@ namespace RoR2
         {
             public static ItemDef BoostHp;
             public static ItemDef CutHp;
-            public static ItemDef BleedOnHit;
-            public static ItemDef StickyBomb;
-            public static ItemDef FlatHealth;
-            public static ItemDef Missile;
             public static ItemDef Feather;
+            public static ItemDef Missile;
+            public static ItemDef StickyBomb;
+            public static ItemDef BleedOnHit;
             public static ItemDef ChainLightning;
+            public static ItemDef BeetleGland;
+            public static ItemDef EquipmentMagazine;
+            public static ItemDef RoboBallBuddy;
+            public static ItemDef CaptainDefenseMatrix;
+            public static ItemDef LunarPrimaryReplacement;
+            public static ItemDef LunarSecondaryReplacement;
+            public static ItemDef LunarUtilityReplacement;
+            public static ItemDef LunarSpecialReplacement;
+            public static ItemDef HeadHunter;
+            public static ItemDef BarrierOnKill;
+            public static ItemDef FlatHealth;
             public static ItemDef WardOnLevel;
         }
 
@@ -84,6 +145,12 @@ namespace RoR2
             public static BuffDef Entangle;
             public static BuffDef Nullified;
             public static BuffDef LunarSecondaryRoot;
+            public static BuffDef PermanentCurse;
+        }
+
+        public static class Elites
+        {
+            public static EliteDef Lunar;
         }
     }
 
@@ -91,6 +158,7 @@ namespace RoR2
     {
         public static class Items
         {
+            public static ItemDef LunarSun;
             public static ItemDef FragileDamageBonus;
             public static ItemDef FragileDamageBonusConsumed;
             public static ItemDef RegeneratingScrap;
@@ -100,10 +168,21 @@ namespace RoR2
         {
             public static BuffDef PermanentDebuff;
         }
+
+        public static class Elites
+        {
+            public static EliteDef Void;
+        }
     }
 
     public static class DLC2Content
     {
+        public static class Items
+        {
+            public static ItemDef ExtraStatsOnLevelUp;
+            public static ItemDef KnockBackHitEnemies;
+        }
+
         public static class Buffs
         {
             public static BuffDef BeadArmor;
@@ -112,6 +191,11 @@ namespace RoR2
 
     public static class DLC3Content
     {
+        public static class Items
+        {
+            public static ItemDef ExtraEquipment;
+        }
+
         public static class Buffs
         {
             public static BuffDef SolusWingInvulnerability;
@@ -129,12 +213,17 @@ namespace RoR2
             public static ItemDef ReduceCharacterScale;
             public static ItemDef VengefulSpirit;
             public static ItemDef VengefulSpiritRageMode;
+            public static ItemDef RechargeableJump;
+            public static ItemDef KnockBackHitEnemiesNoCooldown;
+            public static ItemDef BarrierEnemiesOnKill;
+            public static ItemDef RoamingItemDisable;
         }
 
         public static class Buffs
         {
             public static BuffDef TeamInvisibility;
             public static BuffDef MalignantAttractionActive;
+            public static BuffDef MinorArmorBuff;
         }
     }
 
@@ -142,9 +231,23 @@ namespace RoR2
     {
         internal static readonly List<ItemDef> itemDefs = new List<ItemDef>();
 
+        public static IEnumerable<ItemDef> allItemDefs => itemDefs;
+
+        public static int itemCount => itemDefs.Count;
+
         public static ItemDef GetItemDef(ItemIndex index) => index >= 0 && (int)index < itemDefs.Count ? itemDefs[(int)index] : null;
 
         public static IEnumerable<ItemIndex> allItems => itemDefs.Select(item => item.itemIndex);
+        public static ItemIndex FindItemIndex(string itemName) => (ItemIndex)itemDefs.FindIndex(item => item.name == itemName);
+    }
+
+    public static class ItemTierCatalog
+    {
+        internal static readonly List<ItemTierDef> itemTierDefs = new List<ItemTierDef>();
+
+        public static IEnumerable<ItemTierDef> allItemTierDefs => itemTierDefs;
+
+        public static ItemTierDef GetItemTierDef(ItemTier tier) => itemTierDefs.Find(def => def.tier == tier);
     }
 
     public static class BuffCatalog
@@ -179,6 +282,8 @@ namespace RoR2
         public static BodyIndex FindBodyIndex(string bodyName) => (BodyIndex)bodyPrefabs.FindIndex(prefab => prefab.name == bodyName);
 
         public static GameObject FindBodyPrefab(string bodyName) => GetBodyPrefab(FindBodyIndex(bodyName));
+
+        public static BodyIndex FindBodyIndex(GameObject bodyPrefab) => bodyPrefab && bodyPrefab.TryGetComponent(out CharacterBody body) ? body.bodyIndex : BodyIndex.None;
     }
 
     // Loads the game's resources by their old paths, as Addressables does by key.
@@ -217,11 +322,14 @@ namespace RoR2
         // The expansions the content holders name; a run enables them all.
         internal static readonly List<ExpansionDef> expansionDefs = new List<ExpansionDef>();
 
-        private static readonly Dictionary<string, ItemTier> tiers = new Dictionary<string, ItemTier>
+        // The stand-in knows no item's real tier: the items take these tiers in turn, in the
+        // order they are made.
+        private static readonly ItemTier[] placeholderTiers = { ItemTier.Tier1, ItemTier.Tier2, ItemTier.Tier3, ItemTier.Boss };
+
+        // The stage's monsters: body, director cost, and whether it walks (else it flies).
+        internal static readonly (string body, int cost, bool walks)[] stageMonsters =
         {
-            ["BleedOnHit"] = ItemTier.Tier1, ["StickyBomb"] = ItemTier.Tier1, ["FlatHealth"] = ItemTier.Tier1, ["WardOnLevel"] = ItemTier.Tier1,
-            ["FragileDamageBonus"] = ItemTier.Tier1, ["Missile"] = ItemTier.Tier2, ["Feather"] = ItemTier.Tier2, ["ChainLightning"] = ItemTier.Tier2,
-            ["RegeneratingScrap"] = ItemTier.Tier2
+            ("BeetleBody", 10, true), ("LemurianBody", 11, true), ("GolemBody", 40, true), ("WispBody", 10, false), ("JellyfishBody", 12, false)
         };
 
         private static readonly string[] debuffs = { "Slow50", "Slow60", "Slow80", "Entangle", "Nullified", "LunarSecondaryRoot" };
@@ -240,8 +348,8 @@ namespace RoR2
                 {
                     case ItemDef item:
                         item.itemIndex = (ItemIndex)ItemCatalog.itemDefs.Count;
-                        item.tier = tiers.TryGetValue(item.name, out ItemTier tier) ? tier : ItemTier.NoTier;
                         item.isConsumed = item.name.EndsWith("Consumed");
+                        item.tier = item.isConsumed ? ItemTier.NoTier : placeholderTiers[ItemCatalog.itemDefs.Count % placeholderTiers.Length];
                         item.nameToken = item.name;
                         ItemCatalog.itemDefs.Add(item);
                         PickupCatalog.pickupDefs.Add(new PickupDef { pickupIndex = new PickupIndex(PickupCatalog.pickupDefs.Count), itemIndex = item.itemIndex, nameToken = item.nameToken });
@@ -258,10 +366,26 @@ namespace RoR2
                     case ExpansionDef expansion:
                         expansionDefs.Add(expansion);
                         break;
+                    case EliteDef elite:
+                        elite.eliteEquipmentDef = AddDef<EquipmentDef>("Affix" + field.Name);
+                        elite.eliteEquipmentDef.equipmentIndex = (EquipmentIndex)EquipmentCatalog.equipmentDefs.Count;
+                        EquipmentCatalog.equipmentDefs.Add(elite.eliteEquipmentDef);
+                        elite.eliteEquipmentDef.passiveBuffDef = AddDef<BuffDef>("Affix" + field.Name);
+                        elite.eliteEquipmentDef.passiveBuffDef.buffIndex = (BuffIndex)BuffCatalog.buffDefs.Count;
+                        BuffCatalog.buffDefs.Add(elite.eliteEquipmentDef.passiveBuffDef);
+                        EliteCatalog.eliteDefs.Add(elite);
+                        break;
                 }
                 field.SetValue(null, def);
             }
+            CombatDirector.eliteTiers = new[] { new CombatDirector.EliteTierDef { costMultiplier = CombatDirector.baseEliteCostMultiplier, eliteTypes = EliteCatalog.eliteDefs.ToArray() } };
             UnityEngine.AddressableAssets.Addressables.prefabBuilders.Add(AddPrefabParts);
+            foreach (ItemTier tier in placeholderTiers)
+            {
+                ItemTierDef tierDef = ScriptableObject.CreateInstance<ItemTierDef>();
+                tierDef.tier = tier;
+                ItemTierCatalog.itemTierDefs.Add(tierDef);
+            }
             foreach (string bodyName in survivorBodies.Concat(otherBodies))
             {
                 BodyCatalog.bodyPrefabs.Add(MakeBodyPrefab(bodyName, (BodyIndex)BodyCatalog.bodyPrefabs.Count));
@@ -271,6 +395,17 @@ namespace RoR2
                 drone.AddComponent<EntityStateMachine>().deathStateType = typeof(EntityStates.Drone.DeathState);
                 DroneCatalog.allDroneDefs.Add(new DroneDef { bodyPrefab = drone, masterPrefab = MasterPrefab(drone, false) });
             }
+            foreach (string bodyName in survivorBodies)
+            {
+                SurvivorCatalog.survivorDefs.Add(new SurvivorDef { bodyPrefab = BodyCatalog.FindBodyPrefab(bodyName) });
+            }
+        }
+
+        private static T AddDef<T>(string name) where T : ScriptableObject
+        {
+            T def = ScriptableObject.CreateInstance<T>();
+            def.name = name;
+            return def;
         }
 
         private static GameObject MakeBodyPrefab(string bodyName, BodyIndex index)
@@ -278,10 +413,12 @@ namespace RoR2
             GameObject prefab = GameObject.CreatePrefab(bodyName);
             var body = prefab.AddComponent<CharacterBody>();
             body.bodyIndex = index;
+            body.baseNameToken = bodyName;
             var health = prefab.AddComponent<HealthComponent>();
             prefab.AddComponent<TeamComponent>();
             prefab.AddComponent<EquipmentSlot>();
             prefab.AddComponent<CharacterMotor>().isFlying = flyingBodies.Contains(bodyName);
+            prefab.AddComponent<InputBankTest>();
             body.hullClassification = golemHullBodies.Contains(bodyName) ? HullClassification.Golem : queenHullBodies.Contains(bodyName) ? HullClassification.BeetleQueen : HullClassification.Human;
             var skills = prefab.AddComponent<SkillLocator>();
             skills.primary = prefab.AddComponent<GenericSkill>();
@@ -296,9 +433,13 @@ namespace RoR2
         }
 
         // The parts of the networked objects the mod loads by path: the Fuel Array and the Milky
-        // Chrysalis wings, each attached to a body.
+        // Chrysalis wings, each attached to a body; and a projectile's controller.
         private static void AddPrefabParts(GameObject prefab)
         {
+            if (prefab.name.Contains("Projectile"))
+            {
+                prefab.AddComponent<Projectile.ProjectileController>();
+            }
             switch (prefab.name)
             {
                 case "QuestVolatileBatteryAttachment":
@@ -333,6 +474,11 @@ namespace RoR2
             if (player)
             {
                 prefab.AddComponent<PlayerCharacterMasterController>();
+                prefab.AddComponent<NetworkUser>();
+            }
+            else
+            {
+                prefab.AddComponent<CharacterAI.BaseAI>();
             }
             return prefab;
         }

@@ -1,8 +1,8 @@
 // Stand-in for the game's health and damage: HealthComponent takes damage (barrier, then shield,
-// then health, through the TakeDamage hook), heals, gains barrier, and kills its body at zero; a
-// hit that leaves less than a quarter of the health breaks a Delicate Watch, and the victim's
-// SetStateOnHurt reacts to it. GlobalEventManager tells the listeners of each hit and each death.
-// DamageTypeCombo holds a hit's damage types and the skill it came from.
+// then health, through the TakeDamage hook), heals, gains barrier, pushes its body, and kills it
+// at zero; a hit that leaves less than a quarter of the health breaks a Delicate Watch, and the
+// victim's SetStateOnHurt reacts to it. GlobalEventManager tells the listeners of each hit, each
+// death and each landing. DamageTypeCombo holds a hit's damage types and the skill it came from.
 using System;
 using UnityEngine;
 
@@ -69,6 +69,15 @@ namespace RoR2
 
         public void TakeDamage(DamageInfo damageInfo) => On.RoR2.HealthComponent.takeDamage.Chain<On.RoR2.HealthComponent.orig_TakeDamage>((self, info) => self.ApplyDamage(info), (hook, next) => (self, info) => hook(next, self, info))(this, damageInfo);
 
+        // A push moves the body through its motor; a body without one stays put.
+        public void TakeDamageForce(PhysForceInfo info)
+        {
+            if (body.characterMotor)
+            {
+                body.characterMotor.velocity += info.force;
+            }
+        }
+
         private void ApplyDamage(DamageInfo damageInfo)
         {
             if (!alive || damageInfo.rejected)
@@ -114,12 +123,13 @@ namespace RoR2
     }
 
     [Flags]
-    public enum DamageType : uint
+    public enum DamageType : ulong
     {
         Generic = 0,
-        BypassBlock = 1u << 0,
-        Stun1s = 1u << 1,
-        Shock5s = 1u << 2
+        BypassArmor = 1,
+        BypassBlock = 2,
+        Stun1s = 4,
+        Shock5s = 8
     }
 
     // The skill a hit came from; none marks item and other damage.
@@ -138,6 +148,8 @@ namespace RoR2
     {
         public DamageType damageType;
         public DamageSource damageSource;
+
+        public static implicit operator DamageTypeCombo(DamageType damageType) => new DamageTypeCombo { damageType = damageType };
 
         public static DamageTypeCombo operator &(DamageTypeCombo combo, DamageType type) => new DamageTypeCombo { damageType = combo.damageType & type, damageSource = combo.damageSource };
 
@@ -201,6 +213,22 @@ namespace RoR2
         public uint mask;
     }
 
+    public struct PhysForceInfo
+    {
+        public Vector3 force;
+        public bool massIsOne;
+        public bool ignoreGroundStick;
+        public bool respectKnockupImmune;
+
+        public static PhysForceInfo Create() => new PhysForceInfo();
+    }
+
+    public enum DamageColorIndex
+    {
+        Default,
+        Item
+    }
+
     public class DamageInfo
     {
         public GameObject attacker;
@@ -215,11 +243,6 @@ namespace RoR2
         public DamageTypeCombo damageType;
         public DotController.DotIndex dotIndex = DotController.DotIndex.None;
         public DamageColorIndex damageColorIndex;
-    }
-
-    public enum DamageColorIndex
-    {
-        Default
     }
 
     public class DamageReport
@@ -252,6 +275,11 @@ namespace RoR2
 
     public class GlobalEventManager
     {
+        public static GlobalEventManager instance { get; } = new GlobalEventManager();
+
+        // A body has landed; the game's own landing rules are not rebuilt, so only hooks act.
+        public void OnCharacterHitGroundServer(CharacterBody body, CharacterMotor.HitGroundInfo hitGroundInfo) => On.RoR2.GlobalEventManager.onCharacterHitGroundServer.Chain<On.RoR2.GlobalEventManager.orig_OnCharacterHitGroundServer>((self, b, info) => { }, (hook, next) => (self, b, info) => hook(next, self, b, info))(this, body, hitGroundInfo);
+
         // Assets the game loads at start; the wisp soul is not among the stand-in's bodies.
         public static class CommonAssets
         {

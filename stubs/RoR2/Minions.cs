@@ -58,11 +58,6 @@ namespace RoR2
         }
     }
 
-    public class GenericOwnership : MonoBehaviour
-    {
-        public GameObject ownerObject;
-    }
-
     // A ward that gives its buff to its team around it; the giving is not rebuilt.
     public class BuffWard : MonoBehaviour
     {

@@ -10,6 +10,12 @@ namespace RoR2.Orbs
         public HurtBox target;
     }
 
+    public class ItemTransferOrb : Orb
+    {
+        public ItemIndex itemIndex;
+        public System.Action<ItemTransferOrb> onArrival;
+    }
+
     public class VineOrb : Orb
     {
         public List<SplitDebuffInformation> splitDebuffInformation;
@@ -17,13 +23,6 @@ namespace RoR2.Orbs
         public class SplitDebuffInformation
         {
         }
-    }
-
-    // Shows an item flying to its new owner, which already has it.
-    public class ItemTransferOrb : Orb
-    {
-        public ItemIndex itemIndex;
-        public System.Action<ItemTransferOrb> onArrival;
     }
 
     public class OrbManager

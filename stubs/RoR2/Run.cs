@@ -1,11 +1,14 @@
-// Stand-in for the game's run: the Run (with every expansion enabled, its timer and the items it
-// drops by tier) and its Stage (each the one instance while it exists), the Simulacrum's run and
-// its wave credits, RoR2Application's update events and seeded random numbers, the teleporter
-// whose holdout zone charges while a living player stands in it once it can be started, and the
-// void fog, which this stand-in does not rebuild.
+// Stand-in for the game's run: the Run (with every expansion enabled and every item available, its
+// timer and the items it drops by tier) and its Stage (each the one instance while it exists), the
+// Simulacrum's run and its wave credits, RoR2Application's update events and random generator, the
+// teleporter whose holdout zone charges while it is enabled and a living player stands in it (its
+// start asks the combat directors for a boss; it can be started while it is idle), and the Void
+// Fields mission whose cells are such zones. Small chests drop from the run's tiers, the commoner
+// the likelier. The void fog is not rebuilt.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using RoR2.ExpansionManagement;
 using UnityEngine;
 
 namespace RoR2
@@ -15,13 +18,21 @@ namespace RoR2
         public static event Action onFixedUpdate;
         public static event Action onUpdate;
 
-        public static Xoroshiro128Plus rng;
-
-        private void Awake() => rng = new Xoroshiro128Plus((ulong)UnityEngine.Random.Range(0, int.MaxValue));
+        public static Xoroshiro128Plus rng { get; } = new Xoroshiro128Plus();
 
         private void FixedUpdate() => onFixedUpdate?.Invoke();
 
         private void Update() => onUpdate?.Invoke();
+    }
+
+    // Draws from the program's one seeded generator.
+    public class Xoroshiro128Plus
+    {
+        public float nextNormalizedFloat => UnityEngine.Random.value;
+
+        public int RangeInt(int minInclusive, int maxExclusive) => UnityEngine.Random.Range(minInclusive, maxExclusive);
+
+        public float RangeFloat(float min, float max) => UnityEngine.Random.Range(min, max);
     }
 
     public class Run : MonoBehaviour
@@ -41,7 +52,21 @@ namespace RoR2
         public List<PickupIndex> availableTier1DropList => DropList(ItemTier.Tier1);
         public List<PickupIndex> availableTier2DropList => DropList(ItemTier.Tier2);
 
-        private void Awake() => instance = this;
+        public readonly HashSet<ItemIndex> availableItems = new HashSet<ItemIndex>();
+
+        public float ambientLevel = 1f;
+
+        public readonly WeightedSelection<List<PickupIndex>> smallChestDropTierSelector = new WeightedSelection<List<PickupIndex>>();
+
+        private void Awake()
+        {
+            instance = this;
+            availableItems.UnionWith(ItemCatalog.allItemDefs.Select(item => item.itemIndex));
+            foreach ((ItemTier tier, float weight) in new[] { (ItemTier.Tier1, 0.8f), (ItemTier.Tier2, 0.2f), (ItemTier.Tier3, 0.01f) })
+            {
+                smallChestDropTierSelector.AddChoice(ItemCatalog.allItemDefs.Where(item => item.tier == tier).Select(item => PickupCatalog.FindPickupIndex(item.itemIndex)).ToList(), weight);
+            }
+        }
 
         private void OnDestroy() => onRunDestroyGlobal?.Invoke(this);
 
@@ -61,11 +86,20 @@ namespace RoR2
         private static List<PickupIndex> DropList(ItemTier tier) => ItemCatalog.itemDefs.Where(item => item.tier == tier).Select(item => PickupCatalog.FindPickupIndex(item.itemIndex)).ToList();
     }
 
+    // The Simulacrum's run.
     public class InfiniteTowerRun : Run
     {
         public InfiniteTowerWaveController waveController;
+        public InfiniteTowerSafeWardController safeWardController;
 
         protected override bool ShouldUpdateRunStopwatch() => On.RoR2.InfiniteTowerRun.shouldUpdateRunStopwatch.Chain<On.RoR2.InfiniteTowerRun.orig_ShouldUpdateRunStopwatch>(self => true, (hook, next) => self => hook(next, self))(this);
+    }
+
+    public class InfiniteTowerSafeWardController : MonoBehaviour
+    {
+        public HoldoutZoneController holdoutZoneController;
+
+        public HoldoutZoneController safeZone => holdoutZoneController;
     }
 
     // A wave's credits are not spent here.
@@ -94,24 +128,11 @@ namespace RoR2
     {
     }
 
-    public class Xoroshiro128Plus
-    {
-        private readonly System.Random generator;
-
-        public Xoroshiro128Plus(ulong seed)
-        {
-            generator = new System.Random((int)seed);
-        }
-
-        public float nextNormalizedFloat => (float)generator.NextDouble();
-
-        // From min up to, not including, max.
-        public int RangeInt(int minInclusive, int maxExclusive) => generator.Next(minInclusive, maxExclusive);
-    }
-
     public class Stage : MonoBehaviour
     {
         public static Stage instance { get; private set; }
+
+        public bool completed;
 
         private void Awake() => instance = this;
     }
@@ -122,21 +143,42 @@ namespace RoR2
 
         public HoldoutZoneController holdoutZoneController { get; private set; }
 
-        // Between a player's activation and the start of the charge.
-        public bool isIdleToCharging { get; set; }
-
         public bool isCharging => holdoutZoneController.enabled && !isCharged;
 
         public bool isCharged => holdoutZoneController.charge >= 1f;
 
         // An idle teleporter can be started.
         public Interactability GetInteractability(Interactor activator) => On.RoR2.TeleporterInteraction.getInteractability.Chain<On.RoR2.TeleporterInteraction.orig_GetInteractability>((self, a) => self.holdoutZoneController.enabled ? Interactability.Disabled : Interactability.Available, (hook, next) => (self, a) => hook(next, self, a))(this, activator);
+        // The stand-in's teleporter goes from idle straight to charging.
+        public bool isIdleToCharging => false;
+
+        private bool bossAsked;
 
         private void Awake()
         {
             instance = this;
             holdoutZoneController = GetComponent<HoldoutZoneController>();
         }
+
+        private void FixedUpdate()
+        {
+            if (isCharging && !bossAsked)
+            {
+                bossAsked = true;
+                foreach (CombatDirector director in CombatDirector.instancesList)
+                {
+                    director.SetNextSpawnAsBoss();
+                }
+            }
+        }
+    }
+
+    // Void Fields: its cells are holdout zones on the mission's object, charged one at a time.
+    public class ArenaMissionController : MonoBehaviour
+    {
+        public static ArenaMissionController instance { get; private set; }
+
+        private void Awake() => instance = this;
     }
 
     // Charges only while enabled, and only while a living player stands within its radius.
@@ -145,6 +187,8 @@ namespace RoR2
         public float currentRadius = 60f;
         public float chargeDuration = 90f;
         public float charge;
+
+        public bool IsInBounds(Vector3 position) => Vector3.Distance(position, transform.position) <= currentRadius;
 
         private void FixedUpdate()
         {

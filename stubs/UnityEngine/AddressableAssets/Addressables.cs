@@ -45,5 +45,8 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public T Result { get; }
 
         public T WaitForCompletion() => Result;
+
+        // A handle that was never loaded holds nothing.
+        public bool IsValid() => Result != null;
     }
 }

@@ -38,6 +38,11 @@ namespace UnityEngine.Networking
                 connection.received[behaviour] = writer.ToArray();
             }
         }
+
+        // The clients here are sent only the state of networked components, so a spawn sends nothing.
+        public static void Spawn(GameObject obj)
+        {
+        }
     }
 
     // One client's link to the server; the local one is the host's own player.
