@@ -45,6 +45,8 @@ namespace Example
             stage.AddComponent<Stage>();
             stage.AddComponent<ClassicStageInfo>();
             stage.AddComponent<CombatDirector>();
+            stage.AddComponent<DirectorCore>();
+            stage.AddComponent<SceneInfo>();
             // The first player is the host's own; the others play on clients, each over its connection.
             for (int i = 0; i < players; i++)
             {
@@ -94,8 +96,10 @@ namespace Example
             return spawned;
         }
 
+        // The attacker fires its primary skill, and it hits.
         public void Hit(CharacterBody attacker, CharacterBody victim, float damage)
         {
+            attacker.OnSkillActivated(attacker.skillLocator.primary);
             victim.healthComponent.TakeDamage(new DamageInfo { attacker = attacker.gameObject, damage = damage, position = victim.corePosition });
         }
 
@@ -241,13 +245,33 @@ namespace Example
                     }
                 }
             }
+            // The things in the world that players use or keep to: interactables, zones, tethers
+            // and what a body owns.
+            foreach (PurchaseInteraction interactable in Object.FindObjectsOfType<PurchaseInteraction>())
+            {
+                lines.Add(FormattableString.Invariant($"{interactable.gameObject.name} at {interactable.transform.position}: {(interactable.available ? "available" : "used")}"));
+            }
+            foreach (SphereZone zone in Object.FindObjectsOfType<SphereZone>())
+            {
+                lines.Add(FormattableString.Invariant($"{zone.gameObject.name} at {zone.transform.position}: radius {zone.radius:0.0}"));
+            }
+            foreach (SharedSufferingTetherManager tethers in Object.FindObjectsOfType<SharedSufferingTetherManager>().Where(tethers => tethers.afflicted.Count > 0))
+            {
+                string from = BodyCatalog.GetBodyName(tethers.GetComponentInParent<CharacterBody>().bodyIndex);
+                lines.Add($"{from} tethered to {string.Join(", ", tethers.afflicted.Where(body => body).Select(body => BodyCatalog.GetBodyName(body.bodyIndex)))}");
+            }
+            foreach (GenericOwnership owned in Object.FindObjectsOfType<GenericOwnership>().Where(owned => owned.ownerObject && owned.ownerObject.GetComponent<CharacterBody>()))
+            {
+                lines.Add(FormattableString.Invariant($"{owned.gameObject.name} at {owned.transform.position}: owned by {BodyCatalog.GetBodyName(owned.ownerObject.GetComponent<CharacterBody>().bodyIndex)}"));
+            }
             return string.Join(Environment.NewLine, lines);
         }
 
         private static string ServerBuffs(CharacterBody body) => BuffList(Enumerable.Range(0, body.activeBuffsListCount).Select(j => (body.activeBuffsList[j], body.GetBuffCount(body.activeBuffsList[j]))));
 
         private static string BuffList(IEnumerable<(BuffIndex buff, int count)> buffs) => string.Join(", ", buffs.Select(buff => $"{BuffCatalog.GetBuffDef(buff.buff).name} x{buff.count}"));
-        // Shield, armor, motion and attachments, where a body has them.
+
+        // Shield, armor, motion, attachments, a freeze and a burn, where a body has them.
         private static string Parts(CharacterBody body)
         {
             string parts = FormattableString.Invariant($"; damage {body.damage:0.0}");
@@ -258,6 +282,8 @@ namespace Example
                 parts += FormattableString.Invariant($"; gravity {body.characterMotor.gravityScale:0.00}{(body.characterMotor.isFlying ? ", flying" : "")}");
             }
             string attached = string.Join(", ", body.GetComponentsInChildren<NetworkedBodyAttachment>().Select(attachment => attachment.name.Replace("(Clone)", "")));
+            parts += body.GetComponent<EntityStateMachine>()?.state is EntityStates.FrozenState ? "; frozen" : "";
+            parts += body.GetComponent<DotController>() is DotController dots && dots.HasDotActive(DotController.DotIndex.StrongerBurn) ? "; burning" : "";
             return parts + (attached.Length > 0 ? $"; attached: {attached}" : "");
         }
 

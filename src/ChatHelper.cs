@@ -25,5 +25,11 @@ namespace RandomEvents
             PickupDef pickupDef = PickupCatalog.GetPickupDef(pickup);
             return pickupDef != null ? Language.GetString(pickupDef.nameToken) : "";
         }
+
+        // The text of a language token, as Language.GetString gives it.
+        public static string Lang(this string token)
+        {
+            return Language.GetString(token);
+        }
     }
 }

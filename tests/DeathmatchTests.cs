@@ -102,7 +102,7 @@ namespace RandomEvents.Tests
         {
             using Game game = Game.Started(config: ShortRounds);
             game.Run("give 2 FragileDamageBonus 2");
-            CharacterBody drone = game.Host.Spawn("BackupDroneBody", 1, Player(game, 1)).Single();
+            CharacterBody drone = game.Host.Spawn("EquipmentDroneBody", 1, Player(game, 1)).Single();
             game.Run("start_event Deathmatch");
             game.Host.Hit(Player(game, 1), Player(game, 2), 90f);
             Assert.Equal(2, Player(game, 2).inventory.GetItemCountEffective(DLC1Content.Items.FragileDamageBonusConsumed));
@@ -111,7 +111,7 @@ namespace RandomEvents.Tests
             Assert.True(game.Said("Broken items and lost drones are restored."));
             Assert.Equal(2, Player(game, 2).inventory.GetItemCountEffective(DLC1Content.Items.FragileDamageBonus));
             Assert.Equal(0, Player(game, 2).inventory.GetItemCountEffective(DLC1Content.Items.FragileDamageBonusConsumed));
-            CharacterMaster back = CharacterMaster.readOnlyInstancesList.Single(master => master.GetBody() && master.GetBody().name.StartsWith("BackupDroneBody"));
+            CharacterMaster back = CharacterMaster.readOnlyInstancesList.Single(master => master.GetBody() && master.GetBody().name.StartsWith("EquipmentDroneBody"));
             Assert.Equal(Player(game, 1).master, back.minionOwnership.ownerMaster);
             Assert.Equal(TeamIndex.Player, back.teamIndex);
         }

@@ -18,6 +18,11 @@ namespace On.RoR2
         public delegate void hook_AddTimedBuff_BuffDef_float_int(orig_AddTimedBuff_BuffDef_float_int orig, global::RoR2.CharacterBody self, global::RoR2.BuffDef buffDef, float duration, int maxStacks);
         internal static readonly HookList<hook_AddTimedBuff_BuffDef_float_int> addTimedBuff_BuffDef_float_int = new HookList<hook_AddTimedBuff_BuffDef_float_int>();
         public static event hook_AddTimedBuff_BuffDef_float_int AddTimedBuff_BuffDef_float_int { add => addTimedBuff_BuffDef_float_int.Add(value); remove => addTimedBuff_BuffDef_float_int.Remove(value); }
+
+        public delegate void orig_OnSkillActivated(global::RoR2.CharacterBody self, global::RoR2.GenericSkill skill);
+        public delegate void hook_OnSkillActivated(orig_OnSkillActivated orig, global::RoR2.CharacterBody self, global::RoR2.GenericSkill skill);
+        internal static readonly HookList<hook_OnSkillActivated> onSkillActivated = new HookList<hook_OnSkillActivated>();
+        public static event hook_OnSkillActivated OnSkillActivated { add => onSkillActivated.Add(value); remove => onSkillActivated.Remove(value); }
     }
 
     public static class HealthComponent
@@ -252,5 +257,67 @@ namespace On.RoR2.CharacterAI
         public delegate void hook_UpdateBodyInputs(orig_UpdateBodyInputs orig, global::RoR2.CharacterAI.BaseAI self);
         internal static readonly HookList<hook_UpdateBodyInputs> updateBodyInputs = new HookList<hook_UpdateBodyInputs>();
         public static event hook_UpdateBodyInputs UpdateBodyInputs { add => updateBodyInputs.Add(value); remove => updateBodyInputs.Remove(value); }
+
+        public delegate void orig_ManagedFixedUpdate(global::RoR2.CharacterAI.BaseAI self, float deltaTime);
+        public delegate void hook_ManagedFixedUpdate(orig_ManagedFixedUpdate orig, global::RoR2.CharacterAI.BaseAI self, float deltaTime);
+        internal static readonly HookList<hook_ManagedFixedUpdate> managedFixedUpdate = new HookList<hook_ManagedFixedUpdate>();
+        public static event hook_ManagedFixedUpdate ManagedFixedUpdate { add => managedFixedUpdate.Add(value); remove => managedFixedUpdate.Remove(value); }
+    }
+}
+
+namespace On.RoR2
+{
+    public static class BullseyeSearch
+    {
+        public delegate void orig_RefreshCandidates(global::RoR2.BullseyeSearch self);
+        public delegate void hook_RefreshCandidates(orig_RefreshCandidates orig, global::RoR2.BullseyeSearch self);
+        internal static readonly HookList<hook_RefreshCandidates> refreshCandidates = new HookList<hook_RefreshCandidates>();
+        public static event hook_RefreshCandidates RefreshCandidates { add => refreshCandidates.Add(value); remove => refreshCandidates.Remove(value); }
+    }
+
+    public static class SiphonNearbyController
+    {
+        public delegate void orig_SearchForTargets(global::RoR2.SiphonNearbyController self, System.Collections.Generic.List<global::RoR2.HurtBox> dest);
+        public delegate void hook_SearchForTargets(orig_SearchForTargets orig, global::RoR2.SiphonNearbyController self, System.Collections.Generic.List<global::RoR2.HurtBox> dest);
+        internal static readonly HookList<hook_SearchForTargets> searchForTargets = new HookList<hook_SearchForTargets>();
+        public static event hook_SearchForTargets SearchForTargets { add => searchForTargets.Add(value); remove => searchForTargets.Remove(value); }
+    }
+}
+
+namespace On.RoR2.SphereSearch
+{
+    public static class SearchData
+    {
+        public delegate void orig_FilterByHurtBoxTeam(ref global::RoR2.SphereSearch.SearchData self, global::RoR2.TeamMask teamMask);
+        public delegate void hook_FilterByHurtBoxTeam(orig_FilterByHurtBoxTeam orig, ref global::RoR2.SphereSearch.SearchData self, global::RoR2.TeamMask teamMask);
+        internal static readonly HookList<hook_FilterByHurtBoxTeam> filterByHurtBoxTeam = new HookList<hook_FilterByHurtBoxTeam>();
+        public static event hook_FilterByHurtBoxTeam FilterByHurtBoxTeam { add => filterByHurtBoxTeam.Add(value); remove => filterByHurtBoxTeam.Remove(value); }
+    }
+}
+
+namespace On.RoR2
+{
+    public static class MasterSpawnSlotController
+    {
+        public delegate void orig_SpawnRandomOpen(global::RoR2.MasterSpawnSlotController self, int spawnCount, global::RoR2.Xoroshiro128Plus rng, global::UnityEngine.GameObject summonerBodyObject, System.Action<global::RoR2.MasterSpawnSlotController.ISlot, global::RoR2.SpawnCard.SpawnResult> callback);
+        public delegate void hook_SpawnRandomOpen(orig_SpawnRandomOpen orig, global::RoR2.MasterSpawnSlotController self, int spawnCount, global::RoR2.Xoroshiro128Plus rng, global::UnityEngine.GameObject summonerBodyObject, System.Action<global::RoR2.MasterSpawnSlotController.ISlot, global::RoR2.SpawnCard.SpawnResult> callback);
+        internal static readonly HookList<hook_SpawnRandomOpen> spawnRandomOpen = new HookList<hook_SpawnRandomOpen>();
+        public static event hook_SpawnRandomOpen SpawnRandomOpen { add => spawnRandomOpen.Add(value); remove => spawnRandomOpen.Remove(value); }
+
+        public delegate void orig_SpawnAllOpen(global::RoR2.MasterSpawnSlotController self, global::UnityEngine.GameObject summonerBodyObject, global::RoR2.Xoroshiro128Plus rng, System.Action<global::RoR2.MasterSpawnSlotController.ISlot, global::RoR2.SpawnCard.SpawnResult> callback);
+        public delegate void hook_SpawnAllOpen(orig_SpawnAllOpen orig, global::RoR2.MasterSpawnSlotController self, global::UnityEngine.GameObject summonerBodyObject, global::RoR2.Xoroshiro128Plus rng, System.Action<global::RoR2.MasterSpawnSlotController.ISlot, global::RoR2.SpawnCard.SpawnResult> callback);
+        internal static readonly HookList<hook_SpawnAllOpen> spawnAllOpen = new HookList<hook_SpawnAllOpen>();
+        public static event hook_SpawnAllOpen SpawnAllOpen { add => spawnAllOpen.Add(value); remove => spawnAllOpen.Remove(value); }
+    }
+}
+
+namespace On.RoR2.Projectile
+{
+    public static class ThrownObjectProjectileController
+    {
+        public delegate void orig_EjectPassengerToFinalPosition(global::RoR2.Projectile.ThrownObjectProjectileController self);
+        public delegate void hook_EjectPassengerToFinalPosition(orig_EjectPassengerToFinalPosition orig, global::RoR2.Projectile.ThrownObjectProjectileController self);
+        internal static readonly HookList<hook_EjectPassengerToFinalPosition> ejectPassengerToFinalPosition = new HookList<hook_EjectPassengerToFinalPosition>();
+        public static event hook_EjectPassengerToFinalPosition EjectPassengerToFinalPosition { add => ejectPassengerToFinalPosition.Add(value); remove => ejectPassengerToFinalPosition.Remove(value); }
     }
 }

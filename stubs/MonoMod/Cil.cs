@@ -65,21 +65,29 @@ namespace MonoMod.Cil
 
         public ILCursor Clone() => new ILCursor(context) { index = index };
 
-        public bool TryGotoNext(params Func<Instruction, bool>[] matchers) => TryGotoNext(MoveType.Before, matchers);
-
-        // Moves before the first run of instructions, from Next on, that the matchers accept in turn,
-        // or after it.
-        public bool TryGotoNext(MoveType moveType, params Func<Instruction, bool>[] matchers)
+        // Moves before the first run of instructions, from Next on, that the matchers accept in turn.
+        public bool TryGotoNext(params Func<Instruction, bool>[] matchers)
         {
             for (int start = index; start + matchers.Length <= context.Instrs.Count; start++)
             {
                 if (matchers.Select((match, offset) => match(context.Instrs[start + offset])).All(matched => matched))
                 {
-                    index = moveType == MoveType.After ? start + matchers.Length : start;
+                    index = start;
                     return true;
                 }
             }
             return false;
+        }
+
+        // The same, then moves after the run when asked to.
+        public bool TryGotoNext(MoveType moveType, params Func<Instruction, bool>[] matchers)
+        {
+            bool found = TryGotoNext(matchers);
+            if (found && moveType == MoveType.After)
+            {
+                index += matchers.Length;
+            }
+            return found;
         }
 
         public ILLabel DefineLabel() => new ILLabel();
@@ -117,6 +125,8 @@ namespace MonoMod.Cil
     public static class ILPatternMatchingExt
     {
         public static bool MatchLdstr(this Instruction instr, string value) => instr.OpCode == OpCodes.Ldstr && (string)instr.Operand == value;
+
+        public static bool MatchLdcR4(this Instruction instr, float value) => instr.OpCode == OpCodes.Ldc_R4 && (float)instr.Operand == value;
 
         public static bool MatchLdarg(this Instruction instr, int value)
         {

@@ -1,9 +1,9 @@
 // Stand-in for the game's CharacterBody: a character's stats, recalculated from its base values
 // when marked dirty (through the RecalculateStats hook), its buff counts and timed buffs (each
 // stack runs out on its own; the buff list is what the server sends), and the parts it is made of
-// (its motor among them). Start announces it through onBodyStartGlobal. The motor moves the body
-// on a flat floor at y = 0: it falls, lands (telling GlobalEventManager), and jumps when its
-// InputBankTest asks, once more in the air for each Feather.
+// (its motor among them). Start announces it through onBodyStartGlobal and to its master. The
+// motor moves the body on a flat floor at y = 0: it falls, lands (telling its own listeners, then
+// GlobalEventManager), and jumps when its InputBankTest asks, once more in the air for each Feather.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -50,6 +50,7 @@ namespace RoR2
         public HurtBox mainHurtBox;
         public HullClassification hullClassification;
         public BodyFlags bodyFlags;
+        public bool isDrone;
 
         private const uint BuffsBit = 1u << 1;
 
@@ -76,9 +77,15 @@ namespace RoR2
         public SkillLocator skillLocator { get; private set; }
         public EquipmentSlot equipmentSlot { get; private set; }
         public CharacterMotor characterMotor { get; private set; }
+        public Rigidbody rigidbody { get; private set; }
+        public bool isSprinting;
+        public float sprintingSpeedMultiplier = 1.5f;
+        public bool isElite;
+        public VehicleSeat currentVehicle;
+        public bool isBoss => master && master.isBoss;
+        public bool IsDrone => isDrone;
         public Vector3 corePosition => transform.position + Vector3.up;
         public Vector3 footPosition => transform.position;
-        public bool isBoss => master && master.isBoss;
         public bool hasCloakBuff => HasBuff(RoR2Content.Buffs.Cloak);
 
         // A body stands two metres tall and one wide at scale 1, and grows with its scale.
@@ -93,6 +100,7 @@ namespace RoR2
             skillLocator = GetComponent<SkillLocator>();
             equipmentSlot = GetComponent<EquipmentSlot>();
             characterMotor = GetComponent<CharacterMotor>();
+            rigidbody = GetComponent<Rigidbody>();
             buffs = new int[BuffCatalog.buffCount];
         }
 
@@ -105,6 +113,10 @@ namespace RoR2
             RecalculateStats();
             healthComponent.health = maxHealth;
             onBodyStartGlobal?.Invoke(this);
+            if (master)
+            {
+                master.BodyStarted(this);
+            }
         }
 
         private void FixedUpdate()
@@ -122,12 +134,15 @@ namespace RoR2
 
         public void MarkAllStatsDirty() => statsDirty = true;
 
+        // A skill was used; the game's skills themselves are not rebuilt here.
+        public void OnSkillActivated(GenericSkill skill) => On.RoR2.CharacterBody.onSkillActivated.Chain<On.RoR2.CharacterBody.orig_OnSkillActivated>((self, s) => { }, (hook, next) => (self, s) => hook(next, self, s))(this, skill);
+
         public void RecalculateStats() => On.RoR2.CharacterBody.recalculateStats.Chain<On.RoR2.CharacterBody.orig_RecalculateStats>(RecalculateStatsFromBase, (hook, next) => self => hook(next, self))(this);
 
-        // Each BoostHp adds a tenth of the base health and CutHp divides it by one more than its
-        // count; the shield buff adds as much shield as the body has health. A higher maximum
-        // health adds its gain to a living body's health; health and shield stay as they are
-        // otherwise, unless the new maximum is lower.
+        // Each FlatHealth adds 25 health, each BoostHp a tenth of the base health, and CutHp
+        // divides it by one more than its count; the shield buff adds as much shield as the body
+        // has health. A higher maximum health adds its gain to a living body's health; health and
+        // shield stay as they are otherwise, unless the new maximum is lower.
         private static void RecalculateStatsFromBase(CharacterBody self)
         {
             self.statsDirty = false;
@@ -140,7 +155,10 @@ namespace RoR2
             Inventory inventory = self.inventory;
             if (inventory)
             {
+                self.maxHealth += 25f * inventory.GetItemCountEffective(RoR2Content.Items.FlatHealth);
                 self.maxHealth *= (1f + inventory.GetItemCountEffective(RoR2Content.Items.BoostHp) / 10f) / (1f + inventory.GetItemCountEffective(RoR2Content.Items.CutHp));
+                // Each ReduceDamage takes away a hundredth of the damage.
+                self.damage *= Mathf.Max(0f, 1f - inventory.GetItemCountEffective(DLC4Content.Items.ReduceDamage) / 100f);
                 // Each curse stack divides by one hundredth more.
                 self.maxHealth /= 1f + self.GetBuffCount(RoR2Content.Buffs.PermanentCurse) / 100f;
                 int scaleStacks = inventory.GetItemCountEffective(DLC4Content.Items.BoostCharacterScale) - inventory.GetItemCountEffective(DLC4Content.Items.ReduceCharacterScale);
@@ -153,7 +171,8 @@ namespace RoR2
                     skill.cooldownScale = 1f;
                 }
             }
-            self.maxShield = self.HasBuff(RoR2Content.Buffs.EngiShield) ? self.maxHealth : 0f;
+            // Each ShieldBooster gives a tenth of the health as shield.
+            self.maxShield = (self.HasBuff(RoR2Content.Buffs.EngiShield) ? self.maxHealth : 0f) + (inventory ? self.maxHealth * inventory.GetItemCountEffective(DLC3Content.Items.ShieldBooster) / 10f : 0f);
             if (oldMaxHealth > 0f && self.maxHealth > oldMaxHealth && self.healthComponent.alive)
             {
                 self.healthComponent.health += self.maxHealth - oldMaxHealth;
@@ -255,10 +274,15 @@ namespace RoR2
         BeetleQueen
     }
 
-    // Moves a body on the ground or, for a flyer, in the air; gravityScale scales its gravity.
-    public class CharacterMotor : MonoBehaviour
+    public interface IPhysMotor
     {
-        public const float gravity = 20f;
+        float mass { get; }
+    }
+
+    // Moves a body on the ground or, for a flyer, in the air; gravityScale scales its gravity. A
+    // push changes its velocity by the force over its mass.
+    public class CharacterMotor : MonoBehaviour, IPhysMotor
+    {
         private const float JumpSpeed = 12f;
 
         public struct HitGroundInfo
@@ -267,8 +291,14 @@ namespace RoR2
             public Vector3 position;
         }
 
+        public delegate void HitGroundDelegate(ref HitGroundInfo hitGroundInfo);
+
+        // Told of each landing, before the server is.
+        public event HitGroundDelegate onHitGroundAuthority;
+
         public bool isFlying;
         public float gravityScale = 1f;
+        public float mass = 100f;
         public Vector3 velocity;
         private int jumpCount;
         private CharacterBody body;
@@ -279,13 +309,21 @@ namespace RoR2
 
         public bool isGrounded => transform.position.y <= 0f && velocity.y <= 0f;
 
+        float IPhysMotor.mass => mass;
+
+        public void ApplyForce(Vector3 force, bool alwaysApply = false, bool disableAirControlUntilCollision = false) => velocity += force / mass;
+
+        public KinematicCharacterController.KinematicCharacterMotor Motor { get; private set; }
+
         private void Awake()
         {
             body = GetComponent<CharacterBody>();
             inputBank = GetComponent<InputBankTest>();
+            Motor = gameObject.EnsureComponent<KinematicCharacterController.KinematicCharacterMotor>();
         }
 
-        // A flyer stays at its height.
+        // A flyer stays at its height. Each step follows the arc exactly, and a landing puts the
+        // body where the arc meets the floor.
         private void FixedUpdate()
         {
             if (inputBank && inputBank.jump.down)
@@ -303,16 +341,21 @@ namespace RoR2
                 jumpCount = 0;
                 return;
             }
-            velocity += Vector3.down * gravity * gravityScale * Time.fixedDeltaTime;
-            Vector3 position = transform.position + velocity * Time.fixedDeltaTime;
+            float dt = Time.fixedDeltaTime;
+            Vector3 gravity = Physics.gravity * gravityScale;
+            Vector3 from = transform.position;
+            Vector3 position = from + velocity * dt + gravity * (0.5f * dt * dt);
+            velocity += gravity * dt;
             if (position.y > 0f)
             {
                 transform.position = position;
                 return;
             }
+            position = from.y > 0f ? Vector3.Lerp(from, position, from.y / (from.y - position.y)) : position;
             transform.position = new Vector3(position.x, 0f, position.z);
             var hitGroundInfo = new HitGroundInfo { velocity = velocity, position = transform.position };
             velocity = Vector3.zero;
+            onHitGroundAuthority?.Invoke(ref hitGroundInfo);
             GlobalEventManager.instance.OnCharacterHitGroundServer(body, hitGroundInfo);
         }
     }
@@ -344,6 +387,7 @@ namespace RoR2
     public class GenericSkill : MonoBehaviour
     {
         public float cooldownScale = 1f;
+        public bool isCombatSkill = true;
     }
 
     public class HurtBox : MonoBehaviour

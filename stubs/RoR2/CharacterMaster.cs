@@ -1,7 +1,7 @@
 // Stand-in for the game's masters: a CharacterMaster owns a team, an inventory, a loadout and the
 // body it spawns from its body prefab; a player's master also has a PlayerCharacterMasterController
 // with its client's connection. A monster's master goes when its body dies; a player's stays, and
-// may be revived. TeamManager keeps each team's level. An inventory keeps permanent, temporary and
+// may be revived. An inventory keeps permanent, temporary and
 // channeled (lent) stacks apart; an item's effective count is their sum. It also holds one
 // equipment, and its items may be transformed (a Delicate Watch breaks).
 using System;
@@ -48,6 +48,8 @@ namespace RoR2
             }
         }
 
+        public static TeamIndex GetObjectTeam(GameObject gameObject) => gameObject && gameObject.TryGetComponent(out TeamComponent teamComponent) ? teamComponent.teamIndex : TeamIndex.None;
+
         public static ReadOnlyCollection<TeamComponent> GetTeamMembers(TeamIndex teamIndex) => teamIndex >= 0 && teamIndex < TeamIndex.Count ? members[(int)teamIndex].AsReadOnly() : noMembers;
 
         private void OnEnable() => Join();
@@ -71,34 +73,6 @@ namespace RoR2
         }
     }
 
-    // Every team starts at level 1; a team's bodies take its level.
-    public class TeamManager : MonoBehaviour
-    {
-        private readonly uint[] levels = { 1, 1, 1, 1, 1 };
-
-        public static TeamManager instance { get; private set; }
-
-        private void Awake() => instance = this;
-
-        public uint GetTeamLevel(TeamIndex teamIndex) => levels[(int)teamIndex];
-
-        // A body that goes up a level is told so.
-        public void SetTeamLevel(TeamIndex teamIndex, uint newLevel)
-        {
-            levels[(int)teamIndex] = newLevel;
-            foreach (CharacterBody body in TeamComponent.GetTeamMembers(teamIndex).Select(member => member.body).Where(body => body).ToList())
-            {
-                bool levelUp = newLevel > body.level;
-                body.level = newLevel;
-                body.MarkAllStatsDirty();
-                if (levelUp)
-                {
-                    Items.WardOnLevelManager.OnCharacterLevelUp(body);
-                }
-            }
-        }
-    }
-
     public static class MasterCatalog
     {
         public enum MasterIndex
@@ -106,9 +80,14 @@ namespace RoR2
             none = -1
         }
 
-        internal static readonly List<GameObject> masterPrefabs = new List<GameObject>();
+        // Each body of the catalogue has its AI master.
+        public static MasterIndex FindAiMasterIndexForBody(BodyIndex bodyIndex)
+        {
+            GameObject body = BodyCatalog.GetBodyPrefab(bodyIndex);
+            return body ? GameContent.MasterPrefab(body, false).GetComponent<CharacterMaster>().masterIndex : MasterIndex.none;
+        }
 
-        public static GameObject GetMasterPrefab(MasterIndex index) => index >= 0 && (int)index < masterPrefabs.Count ? masterPrefabs[(int)index] : null;
+        public static GameObject GetMasterPrefab(MasterIndex masterIndex) => GameContent.MasterPrefab(masterIndex);
     }
 
     public class CharacterMaster : MonoBehaviour
@@ -159,7 +138,21 @@ namespace RoR2
         {
         }
 
+        public event Action<CharacterBody> onBodyStart;
+
         public CharacterBody GetBody() => body;
+
+        public GameObject GetBodyObject() => body ? body.gameObject : null;
+
+        internal void BodyStarted(CharacterBody started) => onBodyStart?.Invoke(started);
+
+        public void DestroyBody()
+        {
+            if (body)
+            {
+                Destroy(body.gameObject);
+            }
+        }
 
         public void SetLoadoutServer(Loadout newLoadout) => newLoadout.Copy(loadout);
 
@@ -201,11 +194,16 @@ namespace RoR2
             return body;
         }
 
+        private BodyIndex killerBodyIndex = BodyIndex.None;
+
+        public BodyIndex GetKillerBodyIndex() => killerBodyIndex;
+
         // A revive leaves the master; otherwise a monster's goes.
-        internal void OnBodyDeath(CharacterBody deadBody)
+        internal void OnBodyDeath(CharacterBody killer)
         {
-            deathPosition = deadBody.footPosition;
-            if (!TryReviveOnBodyDeath(deadBody) && !playerCharacterMasterController)
+            killerBodyIndex = killer ? killer.bodyIndex : BodyIndex.None;
+            deathPosition = body.footPosition;
+            if (!TryReviveOnBodyDeath(body) && !playerCharacterMasterController)
             {
                 Destroy(gameObject);
             }
@@ -280,6 +278,14 @@ namespace RoR2
         public EquipmentIndex currentEquipmentIndex { get; private set; } = EquipmentIndex.None;
 
         public EquipmentLocation activeEquipmentLocation { get; private set; }
+
+        public void AddItemsFrom(Inventory other)
+        {
+            foreach (KeyValuePair<ItemIndex, int> stack in other.permanentStacks.ToList())
+            {
+                GiveItemPermanent(stack.Key, stack.Value);
+            }
+        }
 
         public event Action onInventoryChanged;
 
@@ -363,17 +369,20 @@ namespace RoR2
 
         public void RemoveItemTemp(ItemIndex itemIndex, int count) => Add(tempStacks, itemIndex, -Math.Min(count, GetItemCountTemp(itemIndex)));
 
-        public void SetEquipmentIndex(EquipmentIndex equipmentIndex)
-        {
-            EquipmentLocation location = activeEquipmentLocation;
-            SetEquipmentIndex(equipmentIndex, ref location);
-        }
+        public void SetEquipmentIndex(EquipmentIndex equipmentIndex, EquipmentLocation location) => SetEquipmentIndex(equipmentIndex, ref location);
 
         public void SetEquipmentIndex(EquipmentIndex equipmentIndex, ref EquipmentLocation location)
         {
             currentEquipmentIndex = equipmentIndex;
             activeEquipmentLocation = location;
             onInventoryChanged?.Invoke();
+        }
+
+        // Into the slot in use.
+        public void SetEquipmentIndex(EquipmentIndex equipmentIndex)
+        {
+            EquipmentLocation location = activeEquipmentLocation;
+            SetEquipmentIndex(equipmentIndex, ref location);
         }
 
         // A negative count lends negative stacks, which take from the effective count.

@@ -2,8 +2,9 @@
 // classes the mod names, made by GameContent.Load and listed in the catalogues (items take
 // placeholder tiers in turn, but the used-up form of an item has none, and each has its pickup; an
 // elite brings its aspect equipment and buff), plus the body and master prefabs (blank placeholders
-// with the parts a character needs) and the drones among them, a survivor for each body the players
-// may take, and the stage's monsters. Whether a buff is a debuff is listed by name.
+// with the parts a character needs), a survivor for each body the players may take, the stage's
+// monsters, the drone kinds, and the parts of the prefabs the mod loads by path. Whether a buff is
+// a debuff is listed by name.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -108,12 +109,45 @@ namespace RoR2
         public static EliteDef GetEliteDefFromEquipmentIndex(EquipmentIndex index) => eliteDefs.Find(elite => elite.eliteEquipmentDef.equipmentIndex == index);
     }
 
+    // A kind of drone and the master it is made from.
+    public class ArtifactDef : ScriptableObject
+    {
+    }
+
+    public class DroneDef : ScriptableObject
+    {
+        public GameObject masterPrefab;
+
+        // No drone kind here needs an expansion.
+        public bool CheckRequiredExpansionEnabled(ExpansionDef[] extraExpansions) => true;
+    }
+
+    public enum DroneIndex
+    {
+        None = -1
+    }
+
+    // A broken drone that can be bought back.
+    public class DroneRepairMaster : MonoBehaviour
+    {
+    }
+
+    public static class DroneCatalog
+    {
+        internal static readonly List<DroneDef> droneDefs = new List<DroneDef>();
+
+        public static IEnumerable<DroneDef> allDroneDefs => droneDefs;
+
+        public static DroneIndex GetDroneIndexFromBodyIndex(BodyIndex bodyIndex) => (DroneIndex)droneDefs.FindIndex(drone => drone.masterPrefab && drone.masterPrefab.GetComponent<CharacterMaster>().bodyPrefab.GetComponent<CharacterBody>().bodyIndex == bodyIndex);
+    }
+
     public static class RoR2Content
     {
         public static class Items
         {
             public static ItemDef BoostHp;
             public static ItemDef CutHp;
+            public static ItemDef HealthDecay;
             public static ItemDef Feather;
             public static ItemDef Missile;
             public static ItemDef StickyBomb;
@@ -133,6 +167,28 @@ namespace RoR2
             public static ItemDef WardOnLevel;
         }
 
+        public static class Equipment
+        {
+            public static EquipmentDef BFG;
+            public static EquipmentDef Blackhole;
+            public static EquipmentDef CommandMissile;
+            public static EquipmentDef DeathProjectile;
+            public static EquipmentDef Fruit;
+            public static EquipmentDef GoldGat;
+            public static EquipmentDef LifestealOnHit;
+            public static EquipmentDef Lightning;
+            public static EquipmentDef Meteor;
+            public static EquipmentDef PassiveHealing;
+            public static EquipmentDef Saw;
+            public static EquipmentDef Scanner;
+        }
+
+        public static class DroneDefs
+        {
+            public static DroneDef EquipmentDrone;
+            public static DroneDef Turret1;
+        }
+
         public static class Buffs
         {
             public static BuffDef Slow50;
@@ -140,12 +196,23 @@ namespace RoR2
             public static BuffDef Slow80;
             public static BuffDef OnFire;
             public static BuffDef EngiShield;
+            public static BuffDef Immune;
+            public static BuffDef HiddenInvincibility;
+            public static BuffDef LunarDetonationCharge;
+            public static BuffDef AttackSpeedOnCrit;
             public static BuffDef Cloak;
+            public static BuffDef VoidFogMild;
             public static BuffDef Warbanner;
             public static BuffDef Entangle;
             public static BuffDef Nullified;
             public static BuffDef LunarSecondaryRoot;
             public static BuffDef PermanentCurse;
+            public static BuffDef LunarShell;
+        }
+
+        public static class Artifacts
+        {
+            public static ArtifactDef MonsterTeamGainsItems;
         }
 
         public static class Elites
@@ -156,6 +223,8 @@ namespace RoR2
 
     public static class DLC1Content
     {
+        public static ExpansionDef DLC1;
+
         public static class Items
         {
             public static ItemDef LunarSun;
@@ -167,6 +236,13 @@ namespace RoR2
         public static class Buffs
         {
             public static BuffDef PermanentDebuff;
+            public static BuffDef KillMoveSpeed;
+            public static BuffDef VoidSurvivorCorruptMode;
+        }
+
+        public static class Equipment
+        {
+            public static EquipmentDef Molotov;
         }
 
         public static class Elites
@@ -194,6 +270,7 @@ namespace RoR2
         public static class Items
         {
             public static ItemDef ExtraEquipment;
+            public static ItemDef ShieldBooster;
         }
 
         public static class Buffs
@@ -211,6 +288,8 @@ namespace RoR2
         {
             public static ItemDef BoostCharacterScale;
             public static ItemDef ReduceCharacterScale;
+            public static ItemDef ReduceDamage;
+            public static ItemDef Doppelganger;
             public static ItemDef VengefulSpirit;
             public static ItemDef VengefulSpiritRageMode;
             public static ItemDef RechargeableJump;
@@ -224,6 +303,8 @@ namespace RoR2
             public static BuffDef TeamInvisibility;
             public static BuffDef MalignantAttractionActive;
             public static BuffDef MinorArmorBuff;
+            public static BuffDef WakeTarget;
+            public static BuffDef Brutal;
         }
     }
 
@@ -307,7 +388,7 @@ namespace RoR2
             "SuperRoboBallBossBody", "MinorConstructBody", "MegaConstructBody", "UrchinTurretBody", "MiniLynxBody",
             "VengefulSpiritFollowerBody", "AffixEarthHealerBody", "HereticBody", "EngiTurretBody", "EngiWalkerTurretBody",
             "BackupDroneBody", "EquipmentDroneBody", "DroneCommanderBody", "DTGunnerDroneBody", "DTHaulerDroneBody",
-            "CopycatDroneBody"
+            "CopycatDroneBody", "TitanGoldBody", "PoltergeistBody", "TotemMergedBody"
         };
 
         private static readonly Dictionary<(string, GameObject), GameObject> masterPrefabs = new Dictionary<(string, GameObject), GameObject>();
@@ -380,6 +461,7 @@ namespace RoR2
             }
             CombatDirector.eliteTiers = new[] { new CombatDirector.EliteTierDef { costMultiplier = CombatDirector.baseEliteCostMultiplier, eliteTypes = EliteCatalog.eliteDefs.ToArray() } };
             UnityEngine.AddressableAssets.Addressables.prefabBuilders.Add(AddPrefabParts);
+            UnityEngine.AddressableAssets.Addressables.assetFinders.Add(FindGameAsset);
             foreach (ItemTier tier in placeholderTiers)
             {
                 ItemTierDef tierDef = ScriptableObject.CreateInstance<ItemTierDef>();
@@ -390,14 +472,17 @@ namespace RoR2
             {
                 BodyCatalog.bodyPrefabs.Add(MakeBodyPrefab(bodyName, (BodyIndex)BodyCatalog.bodyPrefabs.Count));
             }
-            foreach (GameObject drone in BodyCatalog.bodyPrefabs.Where(prefab => prefab.name.Contains("Drone")))
-            {
-                drone.AddComponent<EntityStateMachine>().deathStateType = typeof(EntityStates.Drone.DeathState);
-                DroneCatalog.allDroneDefs.Add(new DroneDef { bodyPrefab = drone, masterPrefab = MasterPrefab(drone, false) });
-            }
             foreach (string bodyName in survivorBodies)
             {
                 SurvivorCatalog.survivorDefs.Add(new SurvivorDef { bodyPrefab = BodyCatalog.FindBodyPrefab(bodyName) });
+            }
+            // A drone kind has a master when its body is one of the bodies above.
+            foreach (FieldInfo field in typeof(RoR2Content.DroneDefs).GetFields())
+            {
+                var drone = (DroneDef)field.GetValue(null);
+                GameObject body = BodyCatalog.FindBodyPrefab(drone.name + "Body");
+                drone.masterPrefab = body ? MasterPrefab(body, false) : null;
+                DroneCatalog.droneDefs.Add(drone);
             }
         }
 
@@ -419,6 +504,12 @@ namespace RoR2
             prefab.AddComponent<EquipmentSlot>();
             prefab.AddComponent<CharacterMotor>().isFlying = flyingBodies.Contains(bodyName);
             prefab.AddComponent<InputBankTest>();
+            prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
+            prefab.AddComponent<Interactor>();
+            var stateMachine = prefab.AddComponent<EntityStateMachine>();
+            stateMachine.customName = "Body";
+            stateMachine.initialStateType = stateMachine.mainStateType = typeof(EntityStates.EntityState);
+            body.isDrone = bodyName.Contains("Drone");
             body.hullClassification = golemHullBodies.Contains(bodyName) ? HullClassification.Golem : queenHullBodies.Contains(bodyName) ? HullClassification.BeetleQueen : HullClassification.Human;
             var skills = prefab.AddComponent<SkillLocator>();
             skills.primary = prefab.AddComponent<GenericSkill>();
@@ -429,19 +520,69 @@ namespace RoR2
             hurtBoxObject.transform.parent = prefab.transform;
             body.mainHurtBox = hurtBoxObject.AddComponent<HurtBox>();
             body.mainHurtBox.healthComponent = health;
+            if (bodyName == "PoltergeistBody")
+            {
+                prefab.GetComponent<CharacterMotor>().isFlying = true;
+                prefab.AddComponent<VehicleSeat>();
+                prefab.AddComponent<PassengerThrow>();
+                prefab.AddComponent<CharacterDeathBehavior>().deathState = typeof(EntityStates.Poltergeist.DeathState);
+            }
             return prefab;
         }
 
         // The parts of the networked objects the mod loads by path: the Fuel Array and the Milky
-        // Chrysalis wings, each attached to a body; and a projectile's controller.
+        // Chrysalis wings, each attached to a body; a projectile's controller; the Grandparent's
+        // sun; the tether origin of Shared Suffering; the Halcyon beacon; the dread fog zone; the
+        // Molotov's fire pool; the Captain's supply drops, whose kinds ("CaptainSupplyDrop,
+        // Kind") share their parts; and chests and barrels that can be bought or opened.
         private static void AddPrefabParts(GameObject prefab)
         {
+            if (prefab.name.Contains("Chest") || prefab.name.Contains("Barrel"))
+            {
+                prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
+                prefab.AddComponent<PurchaseInteraction>();
+                prefab.AddComponent<EntityStateMachine>();
+                if (prefab.name.Contains("Barrel"))
+                {
+                    prefab.AddComponent<BarrelInteraction>();
+                }
+                else
+                {
+                    prefab.AddComponent<ChestBehavior>();
+                }
+            }
             if (prefab.name.Contains("Projectile"))
             {
                 prefab.AddComponent<Projectile.ProjectileController>();
             }
             switch (prefab.name)
             {
+                case "GrandParentSun":
+                    prefab.AddComponent<GrandParentSunController>().buffApplyEffect = GameObject.CreatePrefab("GrandParentSunBuffApply");
+                    prefab.AddComponent<GenericOwnership>();
+                    prefab.AddComponent<TeamFilter>();
+                    break;
+                case "SharedSufferingTetherOrigin":
+                    prefab.AddComponent<NetworkedBodyAttachment>();
+                    prefab.AddComponent<SharedSufferingTetherManager>();
+                    break;
+                case "GoldshoresBeacon":
+                    prefab.AddComponent<PurchaseInteraction>();
+                    prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
+                    break;
+                case "DreadFogSafeZone":
+                    prefab.AddComponent<SphereZone>();
+                    break;
+                case "MolotovProjectileDotZone":
+                    prefab.AddComponent<Projectile.ProjectileDamage>().damage = 1f;
+                    prefab.AddComponent<Projectile.ProjectileDotZone>();
+                    prefab.AddComponent<TeamFilter>();
+                    break;
+                case string name when name.StartsWith("CaptainSupplyDrop"):
+                    prefab.AddComponent<TeamFilter>();
+                    prefab.AddComponent<GenericOwnership>();
+                    prefab.AddComponent<Projectile.ProjectileDamage>();
+                    break;
                 case "QuestVolatileBatteryAttachment":
                     prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
                     prefab.AddComponent<NetworkedBodyAttachment>();
@@ -455,11 +596,42 @@ namespace RoR2
             }
         }
 
+        // The game's own asset of that name: a body's or master's prefab (a master whose body is
+        // unknown has none, for its spawner to give it one), or the spawn card
+        // "csc<Name>" of the master of "<Name>Body" (an ally's card, "...Ally", that of the same
+        // body).
+        private static UnityEngine.Object FindGameAsset(string name, Type type)
+        {
+            if (type == typeof(CharacterSpawnCard) && name.StartsWith("csc"))
+            {
+                string bodyName = name.Substring(3);
+                GameObject cardBody = BodyCatalog.FindBodyPrefab((bodyName.EndsWith("Ally") ? bodyName.Substring(0, bodyName.Length - 4) : bodyName) + "Body");
+                if (!cardBody)
+                {
+                    return null;
+                }
+                var card = ScriptableObject.CreateInstance<CharacterSpawnCard>();
+                card.name = name;
+                card.prefab = MasterPrefab(cardBody, false);
+                return card;
+            }
+            bool master = name.EndsWith("Master");
+            GameObject body = type == typeof(GameObject) ? BodyCatalog.FindBodyPrefab(master ? name.Substring(0, name.Length - "Master".Length) + "Body" : name) : null;
+            if (master && type == typeof(GameObject))
+            {
+                return MasterPrefab(name, body, false);
+            }
+            return body;
+        }
+
         // The master a body is spawned from: monsters and allies get one each, players share the
         // player master with its controller.
-        public static GameObject MasterPrefab(GameObject bodyPrefab, bool player)
+        public static GameObject MasterPrefab(GameObject bodyPrefab, bool player) => MasterPrefab(player ? "PlayerMaster" : bodyPrefab.name.Replace("Body", "Master"), bodyPrefab, player);
+
+        internal static GameObject MasterPrefab(MasterCatalog.MasterIndex masterIndex) => masterPrefabs.Values.FirstOrDefault(prefab => prefab.GetComponent<CharacterMaster>().masterIndex == masterIndex);
+
+        private static GameObject MasterPrefab(string masterName, GameObject bodyPrefab, bool player)
         {
-            string masterName = player ? "PlayerMaster" : bodyPrefab.name.Replace("Body", "Master");
             if (masterPrefabs.TryGetValue((masterName, bodyPrefab), out GameObject existing))
             {
                 return existing;
@@ -467,10 +639,10 @@ namespace RoR2
             GameObject prefab = masterPrefabs[(masterName, bodyPrefab)] = GameObject.CreatePrefab(masterName);
             var master = prefab.AddComponent<CharacterMaster>();
             master.bodyPrefab = bodyPrefab;
-            master.masterIndex = (MasterCatalog.MasterIndex)MasterCatalog.masterPrefabs.Count;
-            MasterCatalog.masterPrefabs.Add(prefab);
+            master.masterIndex = (MasterCatalog.MasterIndex)(masterPrefabs.Count - 1);
             prefab.AddComponent<Inventory>();
             prefab.AddComponent<MinionOwnership>();
+            prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
             if (player)
             {
                 prefab.AddComponent<PlayerCharacterMasterController>();

@@ -1,8 +1,10 @@
 // Stand-in for the game's effects and the odds and ends around them. Effects and sounds are a
 // renderer's and a sound engine's job, so SpawnEffect and EmitSoundServer show nothing here;
 // InstanceTracker lists the live components of a kind. Projectiles carry their owner, team,
-// damage, velocity and the parts that steer them. The item-taken orb and the sun's burning are
-// left out too.
+// damage, velocity and the parts that steer them. The item-taken orb is left out too. The
+// Grandparent's sun burns the bodies of other teams in its reach until it has no owner. A
+// purchase interaction is bought once; the example's players use what they come within reach of,
+// so a living player that comes within reach of a free one buys it.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -16,8 +18,11 @@ namespace RoR2
         public float genericFloat;
         public HurtBox hurtBox;
         public float scale = 1f;
+        public GameObject networkedObject;
 
         public void SetHurtBoxReference(HurtBox hurtBox) => this.hurtBox = hurtBox;
+
+        public void SetNetworkedObjectReference(GameObject networkedObject) => this.networkedObject = networkedObject;
     }
 
     public static class EffectManager
@@ -51,8 +56,32 @@ namespace RoR2
 
     public class PurchaseInteraction : MonoBehaviour
     {
+        public class PurchaseEvent : UnityEngine.Events.UnityEvent<Interactor>
+        {
+        }
+
+        public CostTypeIndex costType = CostTypeIndex.Money;
+        public int cost = 25;
+        public bool available = true;
+        public float reach = 3f;
+        public PurchaseEvent onPurchase = new PurchaseEvent();
+
         public static void CreateItemTakenOrb(Vector3 effectOrigin, GameObject targetObject, ItemIndex itemIndex)
         {
+        }
+
+        // Each copy has listeners of its own, as Unity copies a serialized event.
+        private void Awake() => onPurchase = new PurchaseEvent();
+
+        private void FixedUpdate()
+        {
+            CharacterBody buyer = available && cost == 0 ? PlayerCharacterMasterController.instances.Select(player => player.master.GetBody())
+                .FirstOrDefault(body => body && body.healthComponent.alive && Vector3.Distance(body.footPosition, transform.position) <= reach) : null;
+            if (buyer)
+            {
+                available = false;
+                onPurchase.Invoke(buyer.GetComponent<Interactor>());
+            }
         }
     }
 
@@ -68,16 +97,44 @@ namespace RoR2
         public GameObject ownerObject;
     }
 
-    // A sun that burns the bodies it sees; only the hooks of its server update act here.
+    // A sun whose owner is gone goes out; else each cycle it burns the bodies of other teams
+    // within reach. Its server update runs through its hooks.
     public class GrandParentSunController : MonoBehaviour
     {
         public float cycleInterval = 1f;
         public float maxDistance = 100f;
+        public float burnDamage = 10f;
         public GameObject buffApplyEffect;
+
+        private float cycleTimer;
 
         private void FixedUpdate() => ServerFixedUpdate();
 
-        public void ServerFixedUpdate() => On.RoR2.GrandParentSunController.serverFixedUpdate.Chain<On.RoR2.GrandParentSunController.orig_ServerFixedUpdate>(self => { }, (hook, next) => self => hook(next, self))(this);
+        public void ServerFixedUpdate() => On.RoR2.GrandParentSunController.serverFixedUpdate.Chain<On.RoR2.GrandParentSunController.orig_ServerFixedUpdate>(self => self.Burn(), (hook, next) => self => hook(next, self))(this);
+
+        private void Burn()
+        {
+            GenericOwnership ownership = GetComponent<GenericOwnership>();
+            if (ownership && !ownership.ownerObject)
+            {
+                Destroy(gameObject);
+                return;
+            }
+            cycleTimer -= Time.fixedDeltaTime;
+            if (cycleTimer > 0f)
+            {
+                return;
+            }
+            cycleTimer = cycleInterval;
+            TeamFilter team = GetComponent<TeamFilter>();
+            foreach (CharacterBody body in CharacterBody.readOnlyInstancesList.ToList())
+            {
+                if (body && body.healthComponent.alive && (!team || body.teamComponent.teamIndex != team.teamIndex) && Vector3.Distance(body.corePosition, transform.position) <= maxDistance)
+                {
+                    body.healthComponent.TakeDamage(new DamageInfo { damage = burnDamage, inflictor = gameObject, position = body.corePosition });
+                }
+            }
+        }
     }
 
     public static class InstanceTracker
@@ -119,6 +176,9 @@ namespace RoR2.Projectile
     {
         public float damage;
         public bool crit;
+        public float force;
+        public DamageColorIndex damageColorIndex;
+        public DamageTypeCombo damageType;
     }
 
     public class ProjectileDotZone : MonoBehaviour
@@ -126,6 +186,18 @@ namespace RoR2.Projectile
     }
 
     public class ProjectileOverlapAttack : MonoBehaviour
+    {
+    }
+
+    public class ProjectileImpactExplosion : MonoBehaviour
+    {
+    }
+
+    public class ProjectileStickOnImpact : MonoBehaviour
+    {
+    }
+
+    public class ProjectileSimple : MonoBehaviour
     {
     }
 

@@ -1,9 +1,14 @@
 // Stand-in for the game's health and damage: HealthComponent takes damage (barrier, then shield,
-// then health, through the TakeDamage hook), heals, gains barrier, pushes its body, and kills it
-// at zero; a hit that leaves less than a quarter of the health breaks a Delicate Watch, and the
-// victim's SetStateOnHurt reacts to it. GlobalEventManager tells the listeners of each hit, each
-// death and each landing. DamageTypeCombo holds a hit's damage types and the skill it came from.
+// then health, through the TakeDamage hook), heals, gains barrier, pushes its body, executes a
+// frozen body at low health, lets a drone fall in its death state (any other body enters its own,
+// if it has one), decays a body's health by its decay items, and kills a body at zero, or at once
+// by suicide; a hit that leaves less than a quarter of the health breaks a Delicate Watch, and the
+// victim's SetStateOnHurt reacts to it. DotController keeps the damage over time on a body;
+// GlobalEventManager tells the listeners of each hit, each death and each landing.
+// DamageTypeCombo holds a hit's damage types and the skill it came from.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace RoR2
@@ -13,6 +18,10 @@ namespace RoR2
         public float health;
         public float shield;
         public float barrier;
+        public bool godMode;
+        public bool destroyModelOnDeath;
+        // A frozen body is executed once a hit leaves it below 30% health.
+        public bool isInFrozenState;
 
         // The counts of the items a hit reads.
         public struct ItemCounts
@@ -26,7 +35,13 @@ namespace RoR2
         public float combinedHealth => health + shield + barrier;
         public float fullCombinedHealth => fullHealth + fullShield;
         public bool alive => health > 0f;
+        public float combinedHealthFraction => combinedHealth / fullCombinedHealth;
         public GameObject lastHitAttacker { get; private set; }
+
+        public static class AssetReferences
+        {
+            public static readonly GameObject damageRejectedPrefab = GameObject.CreatePrefab("DamageRejected");
+        }
 
         public float Networkhealth
         {
@@ -38,6 +53,18 @@ namespace RoR2
         {
             get => shield;
             set => shield = value;
+        }
+
+        public float Networkbarrier
+        {
+            get => barrier;
+            set => barrier = value;
+        }
+
+        public bool NetworkdestroyModelOnDeath
+        {
+            get => destroyModelOnDeath;
+            set => destroyModelOnDeath = value;
         }
 
         private void Awake() => body = GetComponent<CharacterBody>();
@@ -78,9 +105,42 @@ namespace RoR2
             }
         }
 
+        // A push: the body's motor changes speed by the force over its mass.
+        public void TakeDamageForce(Vector3 force, bool alwaysApply = false, bool disableAirControlUntilCollision = false)
+        {
+            if (body.characterMotor)
+            {
+                body.characterMotor.ApplyForce(force, alwaysApply, disableAirControlUntilCollision);
+            }
+        }
+
+        // Kills at once, past every hook, credited to the killer.
+        public void Suicide(GameObject killerOverride = null, GameObject inflictorOverride = null)
+        {
+            ApplyDamage(new DamageInfo { attacker = killerOverride, inflictor = inflictorOverride, damage = combinedHealth, procCoefficient = 0f });
+        }
+
+        // Each decay item stack takes a second off the time in which health decays to nothing.
+        private void FixedUpdate()
+        {
+            int decay = body.inventory ? body.inventory.GetItemCountEffective(RoR2Content.Items.HealthDecay) : 0;
+            if (decay > 0 && alive && !godMode)
+            {
+                float loss = fullHealth / decay * Time.fixedDeltaTime;
+                if (loss < health)
+                {
+                    health -= loss;
+                }
+                else
+                {
+                    ApplyDamage(new DamageInfo { damage = health, procCoefficient = 0f });
+                }
+            }
+        }
+
         private void ApplyDamage(DamageInfo damageInfo)
         {
-            if (!alive || damageInfo.rejected)
+            if (!alive || damageInfo.rejected || godMode)
             {
                 return;
             }
@@ -94,6 +154,14 @@ namespace RoR2
             remaining -= fromShield;
             float fromHealth = Mathf.Min(health, remaining);
             health -= fromHealth;
+            if (isInFrozenState && health < fullHealth * 0.3f)
+            {
+                health = 0f;
+            }
+            if (damageInfo.force != Vector3.zero)
+            {
+                TakeDamageForce(damageInfo.force);
+            }
             var report = new DamageReport(damageInfo, this, fromBarrier + fromShield + fromHealth);
             GlobalEventManager.ServerDamageDealt(report);
             if (TryGetComponent(out SetStateOnHurt setStateOnHurt))
@@ -109,13 +177,17 @@ namespace RoR2
             {
                 GlobalEventManager.ServerCharacterDeath(report);
                 Artifacts.SacrificeArtifactManager.OnServerCharacterDeath(report);
-                if (TryGetComponent(out EntityStateMachine machine))
-                {
-                    machine.EnterDeathState();
-                }
                 if (body.master)
                 {
-                    body.master.OnBodyDeath(body);
+                    body.master.OnBodyDeath(report.attackerBody);
+                }
+                if (TryGetComponent(out CharacterDeathBehavior death))
+                {
+                    death.OnDeath();
+                }
+                if (body.IsDrone)
+                {
+                    EntityStates.Drone.DeathState.Fall(body);
                 }
                 Destroy(gameObject);
             }
@@ -128,8 +200,15 @@ namespace RoR2
         Generic = 0,
         BypassArmor = 1,
         BypassBlock = 2,
-        Stun1s = 4,
-        Shock5s = 8
+        BypassOneShotProtection = 4,
+        DoT = 8,
+        Stun1s = 16,
+        Shock5s = 32
+    }
+
+    public enum DamageTypeExtended : ulong
+    {
+        Generic = 0
     }
 
     // The skill a hit came from; none marks item and other damage.
@@ -147,26 +226,21 @@ namespace RoR2
     public struct DamageTypeCombo
     {
         public DamageType damageType;
+        public DamageTypeExtended damageTypeExtended;
         public DamageSource damageSource;
+
+        public DamageTypeCombo(DamageType damageType, DamageTypeExtended damageTypeExtended, DamageSource damageSource)
+        {
+            this.damageType = damageType;
+            this.damageTypeExtended = damageTypeExtended;
+            this.damageSource = damageSource;
+        }
 
         public static implicit operator DamageTypeCombo(DamageType damageType) => new DamageTypeCombo { damageType = damageType };
 
         public static DamageTypeCombo operator &(DamageTypeCombo combo, DamageType type) => new DamageTypeCombo { damageType = combo.damageType & type, damageSource = combo.damageSource };
 
         public static explicit operator ulong(DamageTypeCombo combo) => (ulong)combo.damageType;
-    }
-
-    public static class DotController
-    {
-        public enum DotIndex
-        {
-            None = -1,
-            Bleed,
-            Burn,
-            Poison,
-            Blight,
-            SuperBleed
-        }
     }
 
     // How a body reacts to hits: a stun, freeze or shock takes control away for a while, and a hit
@@ -221,12 +295,16 @@ namespace RoR2
         public bool respectKnockupImmune;
 
         public static PhysForceInfo Create() => new PhysForceInfo();
+
+        // Heavy bodies count as lighter than they are, so a push still moves them.
+        public static float GetSimplifiedMassCoefficient(float mass) => Mathf.Min(mass, 100f);
     }
 
     public enum DamageColorIndex
     {
         Default,
-        Item
+        Item,
+        Void
     }
 
     public class DamageInfo
@@ -241,8 +319,76 @@ namespace RoR2
         public ProcChainMask procChainMask;
         public bool rejected;
         public DamageTypeCombo damageType;
-        public DotController.DotIndex dotIndex = DotController.DotIndex.None;
         public DamageColorIndex damageColorIndex;
+        public DotController.DotIndex dotIndex = DotController.DotIndex.None;
+        public PhysForceFlags physForceFlags;
+    }
+
+    // The damage over time on one body: each dot deals its damage per second until it runs out.
+    public class DotController : MonoBehaviour
+    {
+        public enum DotIndex
+        {
+            None = -1,
+            StrongerBurn,
+            Poison,
+            Blight,
+            SuperBleed
+        }
+
+        private const float TickInterval = 0.2f;
+
+        private readonly List<(DotIndex dot, GameObject attacker, float damagePerSecond, float end)> dots = new List<(DotIndex, GameObject, float, float)>();
+        private float tickTimer;
+
+        public static void InflictDot(ref InflictDotInfo inflictDotInfo)
+        {
+            if (!inflictDotInfo.victimObject)
+            {
+                return;
+            }
+            CharacterBody attacker = inflictDotInfo.attackerObject ? inflictDotInfo.attackerObject.GetComponent<CharacterBody>() : null;
+            float damagePerSecond = inflictDotInfo.damageMultiplier * (attacker ? attacker.damage : 0f);
+            inflictDotInfo.victimObject.EnsureComponent<DotController>().dots.Add((inflictDotInfo.dotIndex, inflictDotInfo.attackerObject, damagePerSecond, Time.fixedTime + inflictDotInfo.duration));
+        }
+
+        public bool HasDotActive(DotIndex dotIndex) => dots.Any(entry => entry.dot == dotIndex && entry.end > Time.fixedTime);
+
+        private void FixedUpdate()
+        {
+            dots.RemoveAll(entry => entry.end <= Time.fixedTime);
+            tickTimer -= Time.fixedDeltaTime;
+            if (tickTimer > 0f)
+            {
+                return;
+            }
+            tickTimer = TickInterval;
+            HealthComponent health = GetComponent<HealthComponent>();
+            foreach ((DotIndex dot, GameObject attacker, float damagePerSecond, float _) in dots.ToList())
+            {
+                if (damagePerSecond > 0f && health)
+                {
+                    health.TakeDamage(new DamageInfo { damage = damagePerSecond * TickInterval, attacker = attacker, dotIndex = dot, damageType = DamageType.DoT, position = transform.position });
+                }
+            }
+        }
+    }
+
+    public struct InflictDotInfo
+    {
+        public GameObject victimObject;
+        public GameObject attackerObject;
+        public DotController.DotIndex dotIndex;
+        public float duration;
+        public float damageMultiplier;
+    }
+
+    [Flags]
+    public enum PhysForceFlags
+    {
+        None = 0,
+        IgnoreMass = 1,
+        SimplifiedMassCoefficient = 2
     }
 
     public class DamageReport

@@ -2,9 +2,11 @@
 // inventory that the monsters share under the artifact that gives them items (none while the
 // artifact is off), the artifact that makes the dead drop items (off in the example's run, so a
 // death drops nothing), the Enigma artifact's start of a player body (the artifact is never on
-// here) and the AI of a master with the enemy it is after; in RoR2.Items, the void items'
-// infection of their pure counterparts (no item has a void counterpart here); and the
+// here) and the AI of a monster's master (it keeps to the nearest enemy); in RoR2.Items, the void
+// items' infection of their pure counterparts (no item has a void counterpart here); and the
 // EnsureComponent extension.
+using System.Linq;
+
 namespace RoR2.Artifacts
 {
     public static class MonsterTeamGainsItemsArtifactManager
@@ -36,27 +38,116 @@ namespace RoR2.Items
 
 namespace RoR2.CharacterAI
 {
-    // The AI sets its body's inputs each fixed step; its own choices are not rebuilt here, so only
-    // the hooks of UpdateBodyInputs set any.
+    // Keeps its master's body on an enemy, the nearest living body of another team that a target
+    // search finds, until that one dies or its attention runs out; moves the body as its first
+    // skill driver says; and sets its body's inputs each fixed step. Its own choice of inputs is
+    // not rebuilt here, so only the hooks of UpdateBodyInputs set any.
     public class BaseAI : UnityEngine.MonoBehaviour
     {
-        public Target currentEnemy = new Target();
-        public float enemyAttention;
-
         public class Target
         {
-            public CharacterBody characterBody;
+            public UnityEngine.GameObject gameObject;
+            public HurtBox bestHurtBox;
 
-            public void Reset() => characterBody = null;
+            public CharacterBody characterBody => gameObject ? gameObject.GetComponent<CharacterBody>() : null;
+
+            public void Reset()
+            {
+                gameObject = null;
+                bestHurtBox = null;
+            }
         }
 
-        public CharacterBody body => GetComponent<CharacterMaster>().GetBody();
+        // Properties, so that a copy of a master gets targets of its own rather than its prefab's.
+        public Target currentEnemy { get; } = new Target();
+        public Target customTarget { get; } = new Target();
+        public float enemyAttention;
+        public float enemyAttentionDuration = 5f;
+        public AISkillDriver[] skillDrivers = new AISkillDriver[0];
+
+        public CharacterMaster master => GetComponent<CharacterMaster>();
+
+        public CharacterBody body => master.GetBody();
 
         public InputBankTest bodyInputBank => body ? body.GetComponent<InputBankTest>() : null;
 
-        private void FixedUpdate() => UpdateBodyInputs();
+        public void SetCustomTargetGameObject(UnityEngine.GameObject newTarget) => customTarget.gameObject = newTarget;
+
+        private void FixedUpdate() => ManagedFixedUpdate(UnityEngine.Time.fixedDeltaTime);
+
+        public void ManagedFixedUpdate(float deltaTime) => On.RoR2.CharacterAI.BaseAI.managedFixedUpdate.Chain<On.RoR2.CharacterAI.BaseAI.orig_ManagedFixedUpdate>((self, d) => self.Think(d), (hook, next) => (self, d) => hook(next, self, d))(this, deltaTime);
+
+        private void Think(float deltaTime)
+        {
+            UpdateTarget(deltaTime);
+            Chase(deltaTime);
+            UpdateBodyInputs();
+        }
+
+        private void UpdateTarget(float deltaTime)
+        {
+            CharacterBody self = body;
+            enemyAttention -= deltaTime;
+            CharacterBody enemy = currentEnemy.characterBody;
+            if (!self || (enemy && enemy.healthComponent.alive && enemyAttention > 0f))
+            {
+                return;
+            }
+            var search = new BullseyeSearch { teamMaskFilter = TeamMask.GetEnemyTeams(self.teamComponent.teamIndex), searchOrigin = self.corePosition };
+            search.RefreshCandidates();
+            search.FilterOutGameObject(self.gameObject);
+            HurtBox found = search.GetResults().FirstOrDefault();
+            currentEnemy.gameObject = found ? found.healthComponent.gameObject : null;
+            currentEnemy.bestHurtBox = found;
+            enemyAttention = enemyAttentionDuration;
+        }
+
+        // A driver that chases moves the body straight at its target on the ground, sprinting if
+        // it says so.
+        private void Chase(float deltaTime)
+        {
+            CharacterBody self = body;
+            AISkillDriver driver = skillDrivers.Length > 0 ? skillDrivers[0] : null;
+            UnityEngine.GameObject moveTarget = driver == null ? null : driver.moveTargetType == AISkillDriver.TargetType.Custom ? customTarget.gameObject : currentEnemy.gameObject;
+            if (!self || !self.healthComponent.alive || driver == null || driver.movementType != AISkillDriver.MovementType.ChaseMoveTarget || !moveTarget)
+            {
+                return;
+            }
+            float speed = self.moveSpeed * (driver.shouldSprint ? self.sprintingSpeedMultiplier : 1f);
+            UnityEngine.Vector3 goal = moveTarget.transform.position;
+            goal.y = self.transform.position.y;
+            self.transform.position = UnityEngine.Vector3.MoveTowards(self.transform.position, goal, speed * deltaTime);
+        }
 
         public void UpdateBodyInputs() => On.RoR2.CharacterAI.BaseAI.updateBodyInputs.Chain<On.RoR2.CharacterAI.BaseAI.orig_UpdateBodyInputs>(self => { }, (hook, next) => self => hook(next, self))(this);
+    }
+
+    public class AISkillDriver : UnityEngine.MonoBehaviour
+    {
+        public enum TargetType
+        {
+            CurrentEnemy,
+            Custom
+        }
+
+        public enum MovementType
+        {
+            Stop,
+            ChaseMoveTarget
+        }
+
+        public enum AimType
+        {
+            None,
+            AtMoveTarget
+        }
+
+        public string customName;
+        public SkillSlot skillSlot;
+        public TargetType moveTargetType;
+        public MovementType movementType;
+        public AimType aimType;
+        public bool shouldSprint;
     }
 }
 

@@ -1,10 +1,11 @@
 // Stand-in for the game's run: the Run (with every expansion enabled and every item available, its
 // timer and the items it drops by tier) and its Stage (each the one instance while it exists), the
-// Simulacrum's run and its wave credits, RoR2Application's update events and random generator, the
-// teleporter whose holdout zone charges while it is enabled and a living player stands in it (its
-// start asks the combat directors for a boss; it can be started while it is idle), and the Void
-// Fields mission whose cells are such zones. Small chests drop from the run's tiers, the commoner
-// the likelier. The void fog is not rebuilt.
+// Simulacrum's run with its wave credits, enemy items and safe ward, the run's artifacts,
+// RoR2Application's update events and random generator, the teleporter whose holdout zone charges
+// while it is enabled and a living player stands in it (its start asks the combat directors for a
+// boss; it can be started while it is idle), and the Void Fields mission whose cells are such zones
+// and whose monsters share items. Small chests drop from the run's tiers, the commoner the
+// likelier. The void fog is not rebuilt.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -72,6 +73,12 @@ namespace RoR2
 
         public bool IsExpansionEnabled(ExpansionDef expansionDef) => enabledExpansions.Contains(expansionDef);
 
+        public bool IsItemExpansionLocked(ItemIndex itemIndex)
+        {
+            ItemDef item = ItemCatalog.GetItemDef(itemIndex);
+            return item && item.requiredExpansion && !IsExpansionEnabled(item.requiredExpansion);
+        }
+
         private void FixedUpdate()
         {
             fixedTime += Time.fixedDeltaTime;
@@ -83,13 +90,15 @@ namespace RoR2
 
         protected virtual bool ShouldUpdateRunStopwatch() => On.RoR2.Run.shouldUpdateRunStopwatch.Chain<On.RoR2.Run.orig_ShouldUpdateRunStopwatch>(self => true, (hook, next) => self => hook(next, self))(this);
 
-        private static List<PickupIndex> DropList(ItemTier tier) => ItemCatalog.itemDefs.Where(item => item.tier == tier).Select(item => PickupCatalog.FindPickupIndex(item.itemIndex)).ToList();
+        private static List<PickupIndex> DropList(ItemTier tier) => ItemCatalog.itemDefs.Where(item => item.tier == tier && !item.hidden).Select(item => PickupCatalog.FindPickupIndex(item.itemIndex)).ToList();
     }
 
-    // The Simulacrum's run.
+    // The Simulacrum's run: its enemies share an inventory, and its safe ward holds the zone the
+    // players keep to.
     public class InfiniteTowerRun : Run
     {
         public InfiniteTowerWaveController waveController;
+        public Inventory enemyInventory;
         public InfiniteTowerSafeWardController safeWardController;
 
         protected override bool ShouldUpdateRunStopwatch() => On.RoR2.InfiniteTowerRun.shouldUpdateRunStopwatch.Chain<On.RoR2.InfiniteTowerRun.orig_ShouldUpdateRunStopwatch>(self => true, (hook, next) => self => hook(next, self))(this);
@@ -99,7 +108,12 @@ namespace RoR2
     {
         public HoldoutZoneController holdoutZoneController;
 
-        public HoldoutZoneController safeZone => holdoutZoneController;
+        public IZone safeZone => holdoutZoneController;
+    }
+
+    public interface IZone
+    {
+        bool IsInBounds(Vector3 position);
     }
 
     // A wave's credits are not spent here.
@@ -107,6 +121,12 @@ namespace RoR2
     {
         public float totalWaveCredits;
         public float creditsPerSecond;
+        public bool isFinished;
+        public bool isTimerActive;
+        public float progress;
+        public CombatSquad combatSquad;
+
+        public bool HasFullProgress() => progress >= 1f;
 
         private void FixedUpdate() => On.RoR2.InfiniteTowerWaveController.fixedUpdate.Chain<On.RoR2.InfiniteTowerWaveController.orig_FixedUpdate>(self => { }, (hook, next) => self => hook(next, self))(this);
     }
@@ -123,9 +143,35 @@ namespace RoR2
         Available
     }
 
-    // The one who uses an interactable.
-    public class Interactor : MonoBehaviour
+    public class CombatSquad : MonoBehaviour
     {
+        public readonly List<CharacterMaster> readOnlyMembersList = new List<CharacterMaster>();
+
+        public void AddMember(CharacterMaster memberMaster) => readOnlyMembersList.Add(memberMaster);
+    }
+
+    // The artifacts of the run.
+    public class RunArtifactManager : MonoBehaviour
+    {
+        public static RunArtifactManager instance { get; private set; }
+
+        private readonly HashSet<ArtifactDef> enabledArtifacts = new HashSet<ArtifactDef>();
+
+        private void Awake() => instance = this;
+
+        public bool IsArtifactEnabled(ArtifactDef artifactDef) => enabledArtifacts.Contains(artifactDef);
+
+        public void SetArtifactEnabled(ArtifactDef artifactDef, bool newEnabled)
+        {
+            if (newEnabled)
+            {
+                enabledArtifacts.Add(artifactDef);
+            }
+            else
+            {
+                enabledArtifacts.Remove(artifactDef);
+            }
+        }
     }
 
     public class Stage : MonoBehaviour
@@ -173,16 +219,19 @@ namespace RoR2
         }
     }
 
-    // Void Fields: its cells are holdout zones on the mission's object, charged one at a time.
+    // Void Fields: its cells are holdout zones on the mission's object, charged one at a time;
+    // its monsters share an inventory.
     public class ArenaMissionController : MonoBehaviour
     {
         public static ArenaMissionController instance { get; private set; }
+
+        public Inventory inventory;
 
         private void Awake() => instance = this;
     }
 
     // Charges only while enabled, and only while a living player stands within its radius.
-    public class HoldoutZoneController : MonoBehaviour
+    public class HoldoutZoneController : MonoBehaviour, IZone
     {
         public float currentRadius = 60f;
         public float chargeDuration = 90f;

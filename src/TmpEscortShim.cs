@@ -1,1 +1,0 @@
-namespace RandomEvents { public class EventDroneEscort { public class EscortDrone : UnityEngine.MonoBehaviour { } } }
