@@ -107,6 +107,7 @@ namespace RandomEvents.Tests
             game.Host.Hit(Player(game, 1), Player(game, 2), 90f);
             Assert.Equal(2, Player(game, 2).inventory.GetItemCountEffective(DLC1Content.Items.FragileDamageBonusConsumed));
             game.Host.Hit(Player(game, 2), drone, 500f);
+            Assert.DoesNotContain(Object.FindObjectsOfType<GameObject>(), thing => thing.name == "EquipmentDroneBroken");
             game.Run("stop_event Deathmatch");
             Assert.True(game.Said("Broken items and lost drones are restored."));
             Assert.Equal(2, Player(game, 2).inventory.GetItemCountEffective(DLC1Content.Items.FragileDamageBonus));
