@@ -47,6 +47,7 @@ namespace Example
             stage.AddComponent<CombatDirector>();
             stage.AddComponent<DirectorCore>();
             stage.AddComponent<SceneInfo>();
+            new GameObject("ProjectileManager").AddComponent<ProjectileManager>();
             // The first player is the host's own; the others play on clients, each over its connection.
             for (int i = 0; i < players; i++)
             {
@@ -147,6 +148,8 @@ namespace Example
                     return "The combat director spends its credits on the monster pool.";
                 case "teleporter":
                     return StartTeleporter();
+                case "fire":
+                    return Fire(Body(words[1]), words.Length > 2 ? int.Parse(words[2]) : 1);
                 case "status":
                     return Status();
                 default:
@@ -196,6 +199,45 @@ namespace Example
             teleporter.holdoutZoneController.enabled = true;
             return "The teleporter is charging.";
         }
+
+        // A monster attacks: its primary skill starts its attack state, one shot a fixed step.
+        // Returns the projectiles that spawned.
+        private string Fire(CharacterBody body, int shots)
+        {
+            Type attack = body.skillLocator.primary.skillFamily?.variants[0].skillDef.activationState.stateType ?? throw new ArgumentException($"{Plain(body.name)} has no attack.");
+            var before = new HashSet<ProjectileController>(Object.FindObjectsOfType<ProjectileController>());
+            for (int i = 0; i < shots; i++)
+            {
+                EntityStateMachine.FindByCustomName(body.gameObject, "Weapon").SetNextState(EntityStateCatalog.InstantiateState(attack));
+                Engine.Step();
+            }
+            IEnumerable<string> spawned = Object.FindObjectsOfType<ProjectileController>().Where(projectile => !before.Contains(projectile)).Select(Describe);
+            return $"{Plain(body.name)} attacked x{shots}; spawned: {Or(string.Join("; ", spawned))}.";
+        }
+
+        private static string Describe(ProjectileController projectile)
+        {
+            string text = FormattableString.Invariant($"{Plain(projectile.name)} of {(projectile.owner ? Plain(projectile.owner.name) : "nobody")}, damage {projectile.GetComponent<ProjectileDamage>().damage:0.#}");
+            if (projectile.TryGetComponent(out ProjectileSimple simple))
+            {
+                text += FormattableString.Invariant($", speed {simple.desiredForwardSpeed:0.#}");
+            }
+            if (projectile.TryGetComponent(out ProjectileFuse fuse))
+            {
+                text += FormattableString.Invariant($", fuse {fuse.fuse:0.#}");
+            }
+            if (projectile.TryGetComponent(out ProjectileImpactExplosion explosion))
+            {
+                text += FormattableString.Invariant($", explodes after {explosion.lifetime:0.#}");
+            }
+            if (projectile.TryGetComponent(out ProjectileDotZone zone))
+            {
+                text += FormattableString.Invariant($", lasts {zone.lifetime:0.#}");
+            }
+            return text;
+        }
+
+        private static string Plain(string name) => name.Replace("(Clone)", "");
 
         public string Status()
         {

@@ -388,6 +388,7 @@ namespace RoR2
     {
         public float cooldownScale = 1f;
         public bool isCombatSkill = true;
+        public Skills.SkillFamily skillFamily;
     }
 
     public class HurtBox : MonoBehaviour

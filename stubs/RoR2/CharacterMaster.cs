@@ -75,10 +75,15 @@ namespace RoR2
 
     public static class MasterCatalog
     {
+        // The master prefab of each monster and ally, as GameContent makes them.
+        internal static readonly List<CharacterMaster> aiMasters = new List<CharacterMaster>();
+
         public enum MasterIndex
         {
             none = -1
         }
+
+        public static IEnumerable<CharacterMaster> allAiMasters => aiMasters;
 
         // Each body of the catalogue has its AI master.
         public static MasterIndex FindAiMasterIndexForBody(BodyIndex bodyIndex)

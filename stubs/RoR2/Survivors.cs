@@ -32,6 +32,8 @@ namespace RoR2
 
         public static IEnumerable<SurvivorDef> orderedSurvivorDefs => survivorDefs;
 
+        public static SurvivorDef FindSurvivorDefFromBody(GameObject bodyPrefab) => survivorDefs.Find(survivor => survivor.bodyPrefab == bodyPrefab);
+
         public static SurvivorIndex GetSurvivorIndexFromBodyIndex(BodyIndex bodyIndex) => (SurvivorIndex)survivorDefs.FindIndex(survivor => BodyCatalog.FindBodyIndex(survivor.bodyPrefab) == bodyIndex);
     }
 

@@ -1,11 +1,13 @@
-// Stand-in for Unity's physics parts that the mod reads: a Rigidbody's velocity, mass and
-// kinematic flag, and a CapsuleCollider's size.
+// Stand-in for Unity's physics parts that the mod reads: a Rigidbody's velocity, mass, gravity and
+// kinematic flag (with Unity's defaults: it falls, and physics moves it), and a CapsuleCollider's
+// size.
 namespace UnityEngine
 {
     public class Rigidbody : Component
     {
         public Vector3 velocity;
         public float mass = 1f;
+        public bool useGravity = true;
         public bool isKinematic;
     }
 
