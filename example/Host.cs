@@ -9,6 +9,7 @@ using BepInEx.Bootstrap;
 using RoR2;
 using RoR2.Projectile;
 using UnityEngine;
+using UnityEngine.Networking;
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
 
@@ -47,11 +48,14 @@ namespace Example
             stage.AddComponent<DirectorCore>();
             stage.AddComponent<SceneInfo>();
             new GameObject("ProjectileManager").AddComponent<ProjectileManager>();
+            // The first player is the host's own; the others play on clients, each over its connection.
             for (int i = 0; i < players; i++)
             {
                 GameObject bodyPrefab = BodyCatalog.FindBodyPrefab(GameContent.survivorBodies[i % GameContent.survivorBodies.Length]);
-                CharacterBody player = Spawn(GameContent.MasterPrefab(bodyPrefab, true), TeamIndex.Player, new Vector3(2f * i, 0f, 0f));
-                player.master.playerCharacterMasterController.networkUser.userName = $"Player {i + 1}";
+                PlayerCharacterMasterController player = Spawn(GameContent.MasterPrefab(bodyPrefab, true), TeamIndex.Player, new Vector3(2f * i, 0f, 0f)).master.playerCharacterMasterController;
+                player.networkUser.userName = $"Player {i + 1}";
+                player.connectionToClient = new NetworkConnection { connectionId = i, isLocal = i == 0 };
+                NetworkServer.connections.Add(player.connectionToClient);
             }
             // The stage's teleporter waits, idle, until a player starts it.
             var teleporter = new GameObject("Teleporter");
@@ -72,15 +76,21 @@ namespace Example
 
         private Vector3 FirstPlayerPosition => Bodies.FirstOrDefault(body => body.isPlayerControlled)?.transform.position ?? Vector3.zero;
 
-        // Monsters appear 10 to 20 m from the first player, on the floor.
-        public List<CharacterBody> Spawn(string bodyName, int count = 1)
+        // Monsters appear 10 to 20 m from the first player, on the floor. With an owner, they are its
+        // minions instead, on its team and beside it.
+        public List<CharacterBody> Spawn(string bodyName, int count = 1, CharacterBody owner = null)
         {
             GameObject bodyPrefab = BodyCatalog.FindBodyPrefab(bodyName) ?? throw new ArgumentException($"No body is named {bodyName}.");
-            Vector3 center = FirstPlayerPosition;
+            Vector3 center = owner ? owner.transform.position : FirstPlayerPosition;
             var spawned = new List<CharacterBody>();
             for (int i = 0; i < count; i++)
             {
-                Vector3 offset = Quaternion.AngleAxis(Random.Range(0f, 360f), Vector3.up) * Vector3.forward * Random.Range(10f, 20f);
+                Vector3 offset = Quaternion.AngleAxis(Random.Range(0f, 360f), Vector3.up) * Vector3.forward * (owner ? 2f : Random.Range(10f, 20f));
+                if (owner)
+                {
+                    spawned.Add(new MasterSummon { masterPrefab = GameContent.MasterPrefab(bodyPrefab, false), position = center + offset, rotation = Quaternion.identity, summonerBodyObject = owner.gameObject }.Perform().GetBody());
+                    continue;
+                }
                 spawned.Add(Spawn(GameContent.MasterPrefab(bodyPrefab, false), TeamIndex.Monster, center + offset));
             }
             Engine.Step();
@@ -123,7 +133,7 @@ namespace Example
                     return "";
                 case "spawn":
                     int count = words.Length > 2 ? int.Parse(words[2]) : 1;
-                    return $"Spawned {Spawn(words[1], count).Count} {words[1]}.";
+                    return $"Spawned {Spawn(words[1], count, words.Length > 3 ? Body(words[3]) : null).Count} {words[1]}.";
                 case "hit":
                     Hit(Body(words[1]), Body(words[2]), Number(words[3]));
                     return "";
@@ -183,6 +193,10 @@ namespace Example
             {
                 return "The teleporter is already started.";
             }
+            if (teleporter.GetInteractability(null) != Interactability.Available)
+            {
+                return "The teleporter cannot be started now.";
+            }
             teleporter.transform.position = FirstPlayerPosition;
             teleporter.holdoutZoneController.enabled = true;
             return "The teleporter is charging.";
@@ -236,7 +250,7 @@ namespace Example
                 CharacterBody body = bodies[i];
                 Inventory inventory = body.inventory;
                 string items = inventory ? string.Join(", ", inventory.itemAcquisitionOrder.Select(item => $"{ItemCatalog.GetItemDef(item).name} x{inventory.GetItemCountEffective(item)}")) : "";
-                string buffs = string.Join(", ", Enumerable.Range(0, body.activeBuffsListCount).Select(j => body.activeBuffsList[j]).Select(buff => $"{BuffCatalog.GetBuffDef(buff).name} x{body.GetBuffCount(buff)}"));
+                string buffs = ServerBuffs(body);
                 string equipment = inventory ? EquipmentCatalog.GetEquipmentDef(inventory.currentEquipmentIndex)?.name : null;
                 if (equipment != null)
                 {
@@ -266,6 +280,20 @@ namespace Example
             {
                 lines.Add(TeleporterInteraction.instance.holdoutZoneController.enabled ? FormattableString.Invariant($"teleporter: {TeleporterInteraction.instance.holdoutZoneController.charge:0%} charged") : "teleporter: idle");
             }
+            lines.Add(FormattableString.Invariant($"run timer: {Run.instance.runStopwatch:0.0} s"));
+            // What each client was last sent of a body's buffs, where it differs from the server's.
+            foreach (NetworkConnection connection in NetworkServer.connections.Where(connection => !connection.isLocal))
+            {
+                for (int i = 0; i < bodies.Count; i++)
+                {
+                    CharacterBody body = bodies[i];
+                    string sent = connection.received.TryGetValue(body, out int[] state) ? BuffList(Enumerable.Range(0, state[0]).Select(j => ((BuffIndex)state[1 + 2 * j], state[2 + 2 * j]))) : null;
+                    if (sent != null && sent != ServerBuffs(body))
+                    {
+                        lines.Add($"client {connection.connectionId + 1} sees {i + 1} with buffs: {Or(sent)}");
+                    }
+                }
+            }
             // The things in the world that players use or keep to: interactables, zones, tethers
             // and what a body owns.
             foreach (PurchaseInteraction interactable in Object.FindObjectsOfType<PurchaseInteraction>())
@@ -287,6 +315,10 @@ namespace Example
             }
             return string.Join(Environment.NewLine, lines);
         }
+
+        private static string ServerBuffs(CharacterBody body) => BuffList(Enumerable.Range(0, body.activeBuffsListCount).Select(j => (body.activeBuffsList[j], body.GetBuffCount(body.activeBuffsList[j]))));
+
+        private static string BuffList(IEnumerable<(BuffIndex buff, int count)> buffs) => string.Join(", ", buffs.Select(buff => $"{BuffCatalog.GetBuffDef(buff.buff).name} x{buff.count}"));
 
         // Shield, armor, motion, attachments, a freeze and a burn, where a body has them.
         private static string Parts(CharacterBody body)

@@ -20,6 +20,12 @@ namespace RandomEvents
             return $"<color=#f4c05a>{name}</color>";
         }
 
+        public static string GetItemNames(PickupIndex pickup)
+        {
+            PickupDef pickupDef = PickupCatalog.GetPickupDef(pickup);
+            return pickupDef != null ? Language.GetString(pickupDef.nameToken) : "";
+        }
+
         // The text of a language token, as Language.GetString gives it.
         public static string Lang(this string token)
         {

@@ -53,6 +53,9 @@ namespace RandomEvents
             EventLoot.Hook();
             MonsterPool.Hook();
             Slowdown.Hook();
+            PlayerMatch.Hook();
+            OpponentMarks.Hook();
+            PerClientSync.Hook();
             HereticTransformation.Hook();
             ItemHandIn.Hook();
             DebugToolkitAutoComplete.Register(m_events);

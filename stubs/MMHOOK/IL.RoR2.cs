@@ -13,6 +13,16 @@ namespace IL
 
 namespace IL.RoR2
 {
+    public static class CharacterBody
+    {
+        public static event ILContext.Manipulator UpdateAllTemporaryVisualEffects { add => Manipulators.kept.Add(value); remove => Manipulators.kept.Remove(value); }
+    }
+
+    public static class HealthComponent
+    {
+        public static event ILContext.Manipulator TakeDamageProcess { add => Manipulators.kept.Add(value); remove => Manipulators.kept.Remove(value); }
+    }
+
     public static class CharacterMaster
     {
         public static event ILContext.Manipulator OnInventoryChanged { add => Manipulators.kept.Add(value); remove => Manipulators.kept.Remove(value); }

@@ -22,6 +22,17 @@ namespace On.EntityStates.Drone
     }
 }
 
+namespace On.EntityStates.Turret1
+{
+    public static class DeathState
+    {
+        public delegate void orig_OnEnter(global::EntityStates.Turret1.DeathState self);
+        public delegate void hook_OnEnter(orig_OnEnter orig, global::EntityStates.Turret1.DeathState self);
+        internal static readonly HookList<hook_OnEnter> onEnter = new HookList<hook_OnEnter>();
+        public static event hook_OnEnter OnEnter { add => onEnter.Add(value); remove => onEnter.Remove(value); }
+    }
+}
+
 namespace On.EntityStates.Poltergeist
 {
     public static class DeathState

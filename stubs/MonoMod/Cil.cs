@@ -10,6 +10,12 @@ using Mono.Collections.Generic;
 
 namespace MonoMod.Cil
 {
+    public enum MoveType
+    {
+        Before,
+        After
+    }
+
     public class ILContext
     {
         public delegate void Manipulator(ILContext il);
@@ -21,19 +27,15 @@ namespace MonoMod.Cil
 
         public MethodDefinition Method { get; }
 
-        internal Collection<Instruction> Instrs => Method.Body.Instructions;
-    }
+        public Mono.Cecil.Cil.MethodBody Body => Method.Body;
 
-    public enum MoveType
-    {
-        Before,
-        After
+        public Collection<Instruction> Instrs => Method.Body.Instructions;
     }
 
     // A place to branch to: the instruction it was marked before.
     public class ILLabel
     {
-        internal Instruction Target;
+        public Instruction Target;
     }
 
     // Stands before an instruction, its Next; emitted instructions go in before Next.
@@ -48,6 +50,18 @@ namespace MonoMod.Cil
         }
 
         public Instruction Next => index < context.Instrs.Count ? context.Instrs[index] : null;
+
+        public int Index
+        {
+            get => index;
+            set => index = value;
+        }
+
+        public ILCursor Goto(int newIndex)
+        {
+            index = newIndex;
+            return this;
+        }
 
         public ILCursor Clone() => new ILCursor(context) { index = index };
 
@@ -83,6 +97,9 @@ namespace MonoMod.Cil
         public void Remove() => context.Instrs.RemoveAt(index);
 
         public void Emit(OpCode opCode) => Insert(Instruction.Create(opCode));
+
+        // A local's number stands for that local.
+        public void Emit(OpCode opCode, int value) => Insert(opCode.OperandType == OperandType.InlineVar || opCode.OperandType == OperandType.ShortInlineVar ? Instruction.Create(opCode, context.Method.Body.Variables[value]) : Instruction.Create(opCode, value));
 
         // The label must be marked first.
         public void Emit(OpCode opCode, ILLabel label) => Insert(Instruction.Create(opCode, label.Target ?? throw new InvalidOperationException("The label is not marked yet.")));
@@ -121,6 +138,37 @@ namespace MonoMod.Cil
         public static bool MatchCall(this Instruction instr, Type type, string name) => instr.OpCode == OpCodes.Call && instr.Operand is MethodReference method && method.DeclaringType.FullName == type.FullName && method.Name == name;
 
         public static bool MatchCall<T>(this Instruction instr, string name) => instr.MatchCall(typeof(T), name);
+
+        public static bool MatchCallOrCallvirt<T>(this Instruction instr, string name) => (instr.OpCode == OpCodes.Call || instr.OpCode == OpCodes.Callvirt) && instr.Operand is MethodReference method && method.DeclaringType.FullName == typeof(T).FullName && method.Name == name;
+
+        public static bool MatchLdsfld(this Instruction instr, Type type, string name) => instr.OpCode == OpCodes.Ldsfld && instr.Operand is FieldReference field && field.DeclaringType.FullName == type.FullName.Replace('+', '/') && field.Name == name;
+
+        public static bool MatchLdfld<T>(this Instruction instr, string name) => instr.OpCode == OpCodes.Ldfld && instr.Operand is FieldReference field && field.DeclaringType.FullName == typeof(T).FullName.Replace('+', '/') && field.Name == name;
+
+        public static bool MatchBrtrue(this Instruction instr, out ILLabel label) => MatchBranch(instr, out label, OpCodes.Brtrue, OpCodes.Brtrue_S);
+
+        public static bool MatchBrfalse(this Instruction instr, out ILLabel label) => MatchBranch(instr, out label, OpCodes.Brfalse, OpCodes.Brfalse_S);
+
+        public static bool MatchLdloc(this Instruction instr, out int index) => MatchLocal(instr, out index, OpCodes.Ldloc, OpCodes.Ldloc_S, OpCodes.Ldloc_0, OpCodes.Ldloc_1, OpCodes.Ldloc_2, OpCodes.Ldloc_3);
+
+        public static bool MatchStloc(this Instruction instr, out int index) => MatchLocal(instr, out index, OpCodes.Stloc, OpCodes.Stloc_S, OpCodes.Stloc_0, OpCodes.Stloc_1, OpCodes.Stloc_2, OpCodes.Stloc_3);
+
+        private static bool MatchBranch(Instruction instr, out ILLabel label, params OpCode[] opCodes)
+        {
+            label = opCodes.Contains(instr.OpCode) ? new ILLabel { Target = (Instruction)instr.Operand } : null;
+            return label != null;
+        }
+
+        // The short forms name locals 0 to 3 by their opcode; the others carry the local.
+        private static bool MatchLocal(Instruction instr, out int index, OpCode longForm, OpCode shortForm, params OpCode[] numbered)
+        {
+            index = Array.IndexOf(numbered, instr.OpCode);
+            if (index < 0 && (instr.OpCode == longForm || instr.OpCode == shortForm))
+            {
+                index = ((VariableDefinition)instr.Operand).Index;
+            }
+            return index >= 0;
+        }
 
         public static bool MatchCallOrCallvirt(this Instruction instr, MethodBase called)
         {

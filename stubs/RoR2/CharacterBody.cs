@@ -1,7 +1,7 @@
 // Stand-in for the game's CharacterBody: a character's stats, recalculated from its base values
-// when marked dirty (through the RecalculateStats hook), its buff counts and timed buffs, and the
-// parts it is made of (its motor among them). Start announces it through onBodyStartGlobal and to
-// its master. The
+// when marked dirty (through the RecalculateStats hook), its buff counts and timed buffs (each
+// stack runs out on its own; the buff list is what the server sends), and the parts it is made of
+// (its motor among them). Start announces it through onBodyStartGlobal and to its master. The
 // motor moves the body on a flat floor at y = 0: it falls, lands (telling its own listeners, then
 // GlobalEventManager), and jumps when its InputBankTest asks, once more in the air for each Feather.
 using System;
@@ -9,10 +9,11 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.Networking;
 
 namespace RoR2
 {
-    public class CharacterBody : MonoBehaviour
+    public class CharacterBody : NetworkBehaviour
     {
         private static readonly List<CharacterBody> instances = new List<CharacterBody>();
 
@@ -54,7 +55,9 @@ namespace RoR2
         public bool isChampion;
         public float critMultiplier = 2f;
 
-        private int[] buffs = new int[0];
+        private const uint BuffsBit = 1u << 1;
+
+        public int[] buffs = new int[0];
         public BuffIndex[] activeBuffsList = new BuffIndex[0];
         public int activeBuffsListCount;
         private bool statsDirty;
@@ -89,6 +92,7 @@ namespace RoR2
         public bool IsDrone => isDrone;
         public Vector3 corePosition => transform.position + Vector3.up;
         public Vector3 footPosition => transform.position;
+        public bool hasCloakBuff => HasBuff(RoR2Content.Buffs.Cloak);
 
         // A body stands two metres tall and one wide at scale 1, and grows with its scale.
         public float radius => 0.5f * currentScale;
@@ -195,14 +199,54 @@ namespace RoR2
 
         public void AddBuff(BuffDef buffDef) => SetBuffCount(buffDef.buffIndex, GetBuffCount(buffDef.buffIndex) + 1);
 
-        // The buff is taken off again once the duration has passed.
-        public void AddTimedBuff(BuffDef buffDef, float duration)
+        public void RemoveBuff(BuffDef buffDef) => SetBuffCount(buffDef.buffIndex, Math.Max(0, GetBuffCount(buffDef.buffIndex) - 1));
+
+        // Each stack runs out on its own.
+        public void AddTimedBuff(BuffDef buffDef, float duration) => On.RoR2.CharacterBody.addTimedBuff_BuffDef_float.Chain<On.RoR2.CharacterBody.orig_AddTimedBuff_BuffDef_float>(AddTimedBuffStack, (hook, next) => (self, b, d) => hook(next, self, b, d))(this, buffDef, duration);
+
+        // With maxStacks stacks already, the oldest one makes room.
+        public void AddTimedBuff(BuffDef buffDef, float duration, int maxStacks) => On.RoR2.CharacterBody.addTimedBuff_BuffDef_float_int.Chain<On.RoR2.CharacterBody.orig_AddTimedBuff_BuffDef_float_int>((self, b, d, max) =>
         {
-            AddBuff(buffDef);
-            timedBuffs.Add((buffDef, Time.fixedTime + duration));
+            int oldest = self.timedBuffs.FindIndex(timed => timed.buff == b);
+            if (self.GetBuffCount(b) >= max && oldest >= 0)
+            {
+                self.timedBuffs.RemoveAt(oldest);
+                self.RemoveBuff(b);
+            }
+            AddTimedBuffStack(self, b, d);
+        }, (hook, next) => (self, b, d, max) => hook(next, self, b, d, max))(this, buffDef, duration, maxStacks);
+
+        private static void AddTimedBuffStack(CharacterBody self, BuffDef buffDef, float duration)
+        {
+            self.timedBuffs.Add((buffDef, Time.fixedTime + duration));
+            self.AddBuff(buffDef);
         }
 
-        public void RemoveBuff(BuffDef buffDef) => SetBuffCount(buffDef.buffIndex, Math.Max(0, GetBuffCount(buffDef.buffIndex) - 1));
+        // Cleansing takes the timed stacks off too.
+        internal void RemoveTimedBuffs(Func<BuffDef, bool> which)
+        {
+            foreach ((BuffDef buff, float endTime) in timedBuffs.Where(timed => which(timed.buff)).ToList())
+            {
+                timedBuffs.Remove((buff, endTime));
+                RemoveBuff(buff);
+            }
+        }
+
+        // The buff list: its length, then each buff and its count.
+        public override bool OnSerialize(NetworkWriter writer, bool initialState)
+        {
+            if (!initialState && (syncVarDirtyBits & BuffsBit) == 0)
+            {
+                return false;
+            }
+            writer.Write(activeBuffsListCount);
+            for (int i = 0; i < activeBuffsListCount; i++)
+            {
+                writer.Write((int)activeBuffsList[i]);
+                writer.Write(buffs[(int)activeBuffsList[i]]);
+            }
+            return true;
+        }
 
         public void AddUnmanagedBuff(BuffDef buffDef, int count) => SetBuffCount(buffDef.buffIndex, GetBuffCount(buffDef.buffIndex) + count);
 
@@ -226,6 +270,7 @@ namespace RoR2
                 activeBuffsList = active.ToArray();
                 activeBuffsListCount = active.Count;
             }
+            SetDirtyBit(BuffsBit);
             MarkAllStatsDirty();
         }
     }

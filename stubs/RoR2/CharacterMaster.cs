@@ -1,13 +1,15 @@
 // Stand-in for the game's masters: a CharacterMaster owns a team, an inventory, a loadout and the
-// body it spawns from its body prefab; a player's master also has a PlayerCharacterMasterController.
-// A monster's master goes when its body dies; a player's stays. An inventory keeps permanent,
-// temporary and channeled (lent) stacks apart; an item's effective count is their sum. It also
-// holds one equipment.
+// body it spawns from its body prefab; a player's master also has a PlayerCharacterMasterController
+// with its client's connection. A monster's master goes when its body dies; a player's stays, and
+// may be revived. An inventory keeps permanent, temporary and
+// channeled (lent) stacks apart; an item's effective count is their sum. It also holds one
+// equipment, and its items may be transformed (a Delicate Watch breaks).
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.Networking;
 
 namespace RoR2
 {
@@ -27,17 +29,18 @@ namespace RoR2
         private static readonly List<TeamComponent>[] members = { new List<TeamComponent>(), new List<TeamComponent>(), new List<TeamComponent>(), new List<TeamComponent>(), new List<TeamComponent>() };
         private static readonly ReadOnlyCollection<TeamComponent> noMembers = new List<TeamComponent>().AsReadOnly();
 
-        private TeamIndex team = TeamIndex.None;
+        // Set alone, it changes the team without moving the component between the member lists.
+        public TeamIndex _teamIndex = TeamIndex.None;
 
         public CharacterBody body => GetComponent<CharacterBody>();
 
         public TeamIndex teamIndex
         {
-            get => team;
+            get => _teamIndex;
             set
             {
                 Leave();
-                team = value;
+                _teamIndex = value;
                 if (isActiveAndEnabled)
                 {
                     Join();
@@ -55,17 +58,17 @@ namespace RoR2
 
         private void Join()
         {
-            if (team >= 0 && team < TeamIndex.Count && !members[(int)team].Contains(this))
+            if (_teamIndex >= 0 && _teamIndex < TeamIndex.Count && !members[(int)_teamIndex].Contains(this))
             {
-                members[(int)team].Add(this);
+                members[(int)_teamIndex].Add(this);
             }
         }
 
         private void Leave()
         {
-            if (team >= 0 && team < TeamIndex.Count)
+            if (_teamIndex >= 0 && _teamIndex < TeamIndex.Count)
             {
-                members[(int)team].Remove(this);
+                members[(int)_teamIndex].Remove(this);
             }
         }
     }
@@ -106,6 +109,7 @@ namespace RoR2
         public uint money;
 
         private CharacterBody body;
+        private Vector3 deathPosition;
 
         public Inventory inventory { get; private set; }
         public PlayerCharacterMasterController playerCharacterMasterController { get; private set; }
@@ -192,6 +196,10 @@ namespace RoR2
             body = Instantiate(bodyPrefab, position, rotation).GetComponent<CharacterBody>();
             body.master = this;
             body.teamComponent.teamIndex = teamIndex;
+            if (TeamManager.instance)
+            {
+                body.level = TeamManager.instance.GetTeamLevel(teamIndex);
+            }
             return body;
         }
 
@@ -199,25 +207,38 @@ namespace RoR2
 
         public BodyIndex GetKillerBodyIndex() => killerBodyIndex;
 
+        // A revive leaves the master; otherwise a monster's goes.
         internal void OnBodyDeath(CharacterBody killer)
         {
             killerBodyIndex = killer ? killer.bodyIndex : BodyIndex.None;
-            if (!playerCharacterMasterController)
+            deathPosition = body.footPosition;
+            if (!TryReviveOnBodyDeath(body) && !playerCharacterMasterController)
             {
                 Destroy(gameObject);
             }
         }
+
+        // The game's own ways back (extra lives and the like) are not rebuilt, so only a hook revives.
+        public bool TryReviveOnBodyDeath(CharacterBody deadBody) => On.RoR2.CharacterMaster.tryReviveOnBodyDeath.Chain<On.RoR2.CharacterMaster.orig_TryReviveOnBodyDeath>((self, b) => false, (hook, next) => (self, b) => hook(next, self, b))(this, deadBody);
+
+        public bool IsDeadAndOutOfLivesServer() => !(body && body.healthComponent.alive);
+
+        // Brings the body back where it died.
+        public void RespawnExtraLifeShrine() => SpawnBody(deathPosition, Quaternion.identity);
     }
 
     // The master that owns a minion (a drone, a turret), or null for a master of its own.
     public class MinionOwnership : MonoBehaviour
     {
         public CharacterMaster ownerMaster;
+
+        public void SetOwner(CharacterMaster newOwner) => ownerMaster = newOwner;
     }
 
     // Marks a master that an item or skill placed (a turret, a ward).
     public class Deployable : MonoBehaviour
     {
+        public CharacterMaster ownerMaster;
     }
 
     public enum DeployableSlot
@@ -233,7 +254,7 @@ namespace RoR2
         public float chargeFinishTime;
     }
 
-    public class PlayerCharacterMasterController : MonoBehaviour
+    public class PlayerCharacterMasterController : NetworkBehaviour
     {
         private static readonly List<PlayerCharacterMasterController> all = new List<PlayerCharacterMasterController>();
 
@@ -251,6 +272,21 @@ namespace RoR2
         private void OnEnable() => all.Add(this);
 
         private void OnDisable() => all.Remove(this);
+    }
+
+    // The host's own player, the one whose connection is local.
+    public static class LocalUserManager
+    {
+        public static LocalUser GetFirstLocalUser()
+        {
+            PlayerCharacterMasterController player = PlayerCharacterMasterController.instances.FirstOrDefault(p => p.connectionToClient != null && p.connectionToClient.isLocal);
+            return player ? new LocalUser { cachedMasterController = player } : null;
+        }
+    }
+
+    public class LocalUser
+    {
+        public PlayerCharacterMasterController cachedMasterController;
     }
 
     public class Inventory : MonoBehaviour
@@ -299,6 +335,49 @@ namespace RoR2
             foreach (KeyValuePair<ItemIndex, int> stack in permanentStacks)
             {
                 stacks[(int)stack.Key] = stack.Value;
+            }
+        }
+
+        // Turns every stack of one item into the other.
+        public struct ItemTransformation
+        {
+            public ItemIndex originalItemIndex;
+            public ItemIndex newItemIndex;
+
+            public struct ItemStackValues
+            {
+                public int permanentStacks;
+            }
+
+            public struct ItemAndStackValues
+            {
+                public ItemIndex itemIndex;
+                public ItemStackValues stackValues;
+            }
+
+            public struct TryTransformResult
+            {
+                public ItemAndStackValues takenItem;
+                public ItemAndStackValues givenItem;
+            }
+
+            public bool TryTransform(Inventory inventory, out TryTransformResult result) => On.RoR2.Inventory.ItemTransformation.tryTransform.Chain<On.RoR2.Inventory.ItemTransformation.orig_TryTransform>(Transform, (hook, next) => (ref ItemTransformation self, Inventory inv, out TryTransformResult r) => hook(next, ref self, inv, out r))(ref this, inventory, out result);
+
+            private static bool Transform(ref ItemTransformation self, Inventory inventory, out TryTransformResult result)
+            {
+                int count = inventory.GetItemCountPermanent(self.originalItemIndex);
+                result = new TryTransformResult
+                {
+                    takenItem = new ItemAndStackValues { itemIndex = self.originalItemIndex, stackValues = new ItemStackValues { permanentStacks = count } },
+                    givenItem = new ItemAndStackValues { itemIndex = self.newItemIndex, stackValues = new ItemStackValues { permanentStacks = count } }
+                };
+                if (count == 0)
+                {
+                    return false;
+                }
+                inventory.RemoveItemPermanent(self.originalItemIndex, count);
+                inventory.GiveItemPermanent(self.newItemIndex, count);
+                return true;
             }
         }
 
@@ -358,33 +437,6 @@ namespace RoR2
                 itemAcquisitionOrder.Add(itemIndex);
             }
             onInventoryChanged?.Invoke();
-        }
-
-        // ItemTransformation turns one item into another, such as a broken one.
-        public struct ItemTransformation
-        {
-            public ItemIndex originalItemIndex;
-            public ItemIndex newItemIndex;
-
-            public struct TryTransformResult
-            {
-                public int count;
-            }
-
-            public bool TryTransform(Inventory inventory, out TryTransformResult result) => On.RoR2.Inventory.ItemTransformation.tryTransform.Chain<On.RoR2.Inventory.ItemTransformation.orig_TryTransform>(PlainTryTransform, (hook, next) => (ref ItemTransformation self, Inventory inv, out TryTransformResult r) => hook(next, ref self, inv, out r))(ref this, inventory, out result);
-
-            // Every stack of the original item becomes the new one.
-            private static bool PlainTryTransform(ref ItemTransformation self, Inventory inventory, out TryTransformResult result)
-            {
-                result = new TryTransformResult { count = inventory.GetItemCountPermanent(self.originalItemIndex) };
-                if (result.count == 0)
-                {
-                    return false;
-                }
-                inventory.RemoveItemPermanent(self.originalItemIndex, result.count);
-                inventory.GiveItemPermanent(self.newItemIndex, result.count);
-                return true;
-            }
         }
     }
 

@@ -1,5 +1,6 @@
 // Stand-in for the game's monster spawning: the stage's monster pool (ClassicStageInfo, a weighted
-// selection of director cards) and the combat director. Each fixed update its money waves earn it
+// selection of director cards) and the combat director. Each fixed update (through the FixedUpdate
+// hook) its money waves earn it
 // credits (through the DirectorMoneyWave.Update hook), a credit a second at difficulty 1; once it
 // spawns monsters, it spends them on the card drawn from the pool, spawning each monster near a
 // living player. The teleporter's start asks it for a boss, drawn from the pool at that moment.
@@ -121,18 +122,18 @@ namespace RoR2
 
         private void OnDisable() => instances.Remove(this);
 
-        private void FixedUpdate()
+        private void FixedUpdate() => On.RoR2.CombatDirector.fixedUpdate.Chain<On.RoR2.CombatDirector.orig_FixedUpdate>(self =>
         {
             float difficulty = Run.instance ? Run.instance.difficultyCoefficient : 1f;
-            foreach (DirectorMoneyWave wave in moneyWaves)
+            foreach (DirectorMoneyWave wave in self.moneyWaves)
             {
-                monsterCredit += wave.Update(Time.fixedDeltaTime, difficulty);
+                self.monsterCredit += wave.Update(Time.fixedDeltaTime, difficulty);
             }
-            if (spawnsMonsters)
+            if (self.spawnsMonsters)
             {
-                Spend();
+                self.Spend();
             }
-        }
+        }, (hook, next) => self => hook(next, self))(this);
 
         // The card drawn from the pool is spawned once the credits pay for it, and the next one
         // is drawn then; a boss card goes first.

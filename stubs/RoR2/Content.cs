@@ -1,11 +1,12 @@
 // Stand-in for the game's content: a def for every item, buff, equipment and elite of the content
 // classes the mod names, made by GameContent.Load and listed in the catalogues (items take
-// placeholder tiers in turn, and each has its pickup; an elite brings its aspect equipment and
-// buff), plus the body and master prefabs (blank placeholders with the parts a character needs; a
-// monster's primary skill starts its attack state), a survivor for each body the players may
-// take, the stage's monsters, the drone kinds, the parts of the prefabs the mod loads by path, and
-// the monsters' projectile prefabs (placeholder assets with the parts that set how each moves). An
-// equipment requires the expansion of its content class.
+// placeholder tiers in turn, but the used-up form of an item has none, and each has its pickup; an
+// elite brings its aspect equipment and buff), plus the body and master prefabs (blank placeholders
+// with the parts a character needs; a monster's primary skill starts its attack state), a survivor
+// for each body the players may take, the stage's monsters, the drone kinds, the parts of the
+// prefabs the mod loads by path, and the monsters' projectile prefabs (placeholder assets with the
+// parts that set how each moves). Whether a buff is a debuff is listed by name. An equipment
+// requires the expansion of its content class.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -62,6 +63,8 @@ namespace RoR2
         public ItemIndex itemIndex = ItemIndex.None;
         public ItemTier tier = ItemTier.NoTier;
         public ItemTag[] tags = new ItemTag[0];
+        public bool isConsumed;
+        public string nameToken;
         public bool hidden;
         public ExpansionDef requiredExpansion;
 
@@ -87,6 +90,7 @@ namespace RoR2
     public class BuffDef : ScriptableObject
     {
         public BuffIndex buffIndex = BuffIndex.None;
+        public bool isDebuff;
     }
 
     public class EquipmentDef : ScriptableObject
@@ -126,11 +130,23 @@ namespace RoR2
         public bool CheckRequiredExpansionEnabled(ExpansionDef[] extraExpansions) => true;
     }
 
+    public enum DroneIndex
+    {
+        None = -1
+    }
+
+    // A broken drone that can be bought back.
+    public class DroneRepairMaster : MonoBehaviour
+    {
+    }
+
     public static class DroneCatalog
     {
         internal static readonly List<DroneDef> droneDefs = new List<DroneDef>();
 
         public static IEnumerable<DroneDef> allDroneDefs => droneDefs;
+
+        public static DroneIndex GetDroneIndexFromBodyIndex(BodyIndex bodyIndex) => (DroneIndex)droneDefs.FindIndex(drone => drone.masterPrefab && drone.masterPrefab.GetComponent<CharacterMaster>().bodyPrefab.GetComponent<CharacterBody>().bodyIndex == bodyIndex);
     }
 
     public static class RoR2Content
@@ -157,6 +173,7 @@ namespace RoR2
             public static ItemDef HeadHunter;
             public static ItemDef BarrierOnKill;
             public static ItemDef FlatHealth;
+            public static ItemDef WardOnLevel;
         }
 
         public static class Equipment
@@ -194,12 +211,15 @@ namespace RoR2
             public static BuffDef AttackSpeedOnCrit;
             public static BuffDef Cloak;
             public static BuffDef VoidFogMild;
+            public static BuffDef Warbanner;
+            public static BuffDef Entangle;
+            public static BuffDef Nullified;
+            public static BuffDef LunarSecondaryRoot;
             public static BuffDef PermanentCurse;
             public static BuffDef LunarShell;
             public static BuffDef LifeSteal;
             public static BuffDef NoCooldowns;
             public static BuffDef TonicBuff;
-            public static BuffDef Entangle;
             public static BuffDef Intangible;
         }
 
@@ -224,6 +244,8 @@ namespace RoR2
             public static ItemDef LunarSun;
             public static ItemDef FragileDamageBonus;
             public static ItemDef MoveSpeedOnKill;
+            public static ItemDef FragileDamageBonusConsumed;
+            public static ItemDef RegeneratingScrap;
         }
 
         public static class Buffs
@@ -301,6 +323,7 @@ namespace RoR2
         public static class Buffs
         {
             public static BuffDef TeamInvisibility;
+            public static BuffDef MalignantAttractionActive;
             public static BuffDef MinorArmorBuff;
             public static BuffDef WakeTarget;
             public static BuffDef Brutal;
@@ -317,6 +340,7 @@ namespace RoR2
 
         public static ItemDef GetItemDef(ItemIndex index) => index >= 0 && (int)index < itemDefs.Count ? itemDefs[(int)index] : null;
 
+        public static IEnumerable<ItemIndex> allItems => itemDefs.Select(item => item.itemIndex);
         public static ItemIndex FindItemIndex(string itemName) => (ItemIndex)itemDefs.FindIndex(item => item.name == itemName);
     }
 
@@ -445,6 +469,8 @@ namespace RoR2
             ("BeetleBody", 10, true), ("LemurianBody", 11, true), ("GolemBody", 40, true), ("WispBody", 10, false), ("JellyfishBody", 12, false)
         };
 
+        private static readonly string[] debuffs = { "Slow50", "Slow60", "Slow80", "Entangle", "Nullified", "LunarSecondaryRoot" };
+
         public static void Load()
         {
             if (BodyCatalog.bodyPrefabs.Count > 0)
@@ -459,12 +485,15 @@ namespace RoR2
                 {
                     case ItemDef item:
                         item.itemIndex = (ItemIndex)ItemCatalog.itemDefs.Count;
-                        item.tier = placeholderTiers[ItemCatalog.itemDefs.Count % placeholderTiers.Length];
+                        item.isConsumed = item.name.EndsWith("Consumed");
+                        item.tier = item.isConsumed ? ItemTier.NoTier : placeholderTiers[ItemCatalog.itemDefs.Count % placeholderTiers.Length];
+                        item.nameToken = item.name;
                         ItemCatalog.itemDefs.Add(item);
-                        PickupCatalog.pickupDefs.Add(new PickupDef { pickupIndex = new PickupIndex(PickupCatalog.pickupDefs.Count), itemIndex = item.itemIndex });
+                        PickupCatalog.pickupDefs.Add(new PickupDef { pickupIndex = new PickupIndex(PickupCatalog.pickupDefs.Count), itemIndex = item.itemIndex, nameToken = item.nameToken });
                         break;
                     case BuffDef buff:
                         buff.buffIndex = (BuffIndex)BuffCatalog.buffDefs.Count;
+                        buff.isDebuff = debuffs.Contains(buff.name);
                         BuffCatalog.buffDefs.Add(buff);
                         break;
                     case EquipmentDef equipment:

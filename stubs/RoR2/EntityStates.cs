@@ -6,8 +6,9 @@
 // freeze holds its body frozen for its duration, then the machine goes back to its main state; a
 // drone that dies falls in its death state and leaves a broken drone to repair unless one was
 // spawned already. A body's CharacterDeathBehavior puts its death state in when the body dies (the
-// Poltergeist's does nothing of its own, nor does an opened barrel's), through its OnDeath hook.
-// The gold gun's state fires bullets that cost its owner money.
+// Poltergeist's does nothing of its own, nor does an opened barrel's). A turret's death state
+// leaves its dead form, and a Captain's healing beacon has its zone. A body's
+// OnDeath runs through its hook; the gold gun's state fires bullets that cost its owner money.
 // The monsters' attack states fire a projectile, or bullets, at the nearest enemy as they start,
 // and name the projectile they fire in a field (or only its asset key); GameContent makes one
 // such state type for each monster that fires a projectile of its own.
@@ -328,6 +329,26 @@ namespace EntityStates.Captain.Weapon
     {
         public static float impactDamageCoefficient = 5f;
         public static float impactDamageForce = 2000f;
+    }
+}
+
+namespace EntityStates.Turret1
+{
+    // A turret dying, which leaves its dead form behind.
+    public class DeathState : EntityState
+    {
+        public UnityEngine.GameObject deadFormToSpawnOnDeath;
+
+        public override void OnEnter() => On.EntityStates.Turret1.DeathState.onEnter.Chain<On.EntityStates.Turret1.DeathState.orig_OnEnter>(self => { }, (hook, next) => self => hook(next, self))(this);
+    }
+}
+
+namespace EntityStates.CaptainSupplyDrop
+{
+    // A Captain's healing beacon, with its separate healing zone.
+    public class HealZoneMainState : EntityState
+    {
+        public UnityEngine.GameObject healZoneInstance;
     }
 }
 

@@ -1,10 +1,12 @@
 // Stand-in for the game's health and damage: HealthComponent takes damage (barrier, then shield,
-// then health, through the TakeDamage hook), heals, pushes its body, executes a frozen body at low
-// health, lets a drone fall in its death state (any other body enters its own, if it has one),
-// decays a body's health by its decay items, and kills a body at zero, or at once by suicide;
-// DotController keeps the damage over time on a body; GlobalEventManager tells the listeners of
-// each hit, each death and each landing; a BulletAttack hits the nearest enemy along each
-// bullet's line; blast attacks and stuns.
+// then health, through the TakeDamage hook), heals, gains barrier, pushes its body, executes a
+// frozen body at low health, lets a drone fall in its death state (any other body enters its own,
+// if it has one), decays a body's health by its decay items, and kills a body at zero, or at once
+// by suicide; a hit that leaves less than a quarter of the health breaks a Delicate Watch, and the
+// victim's SetStateOnHurt reacts to it. DotController keeps the damage over time on a body;
+// GlobalEventManager tells the listeners of each hit, each death and each landing; a BulletAttack
+// hits the nearest enemy along each bullet's line. DamageTypeCombo holds a hit's damage types and
+// the skill it came from. Blast attacks.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -21,6 +23,12 @@ namespace RoR2
         public bool destroyModelOnDeath;
         // A frozen body is executed once a hit leaves it below 30% health.
         public bool isInFrozenState;
+
+        // The counts of the items a hit reads.
+        public struct ItemCounts
+        {
+            public int goldOnHurt;
+        }
 
         public CharacterBody body { get; private set; }
         public float fullHealth => body.maxHealth;
@@ -70,16 +78,27 @@ namespace RoR2
         public float HealFraction(float fraction, ProcChainMask procChainMask) => Heal(fraction * fullHealth, procChainMask);
 
         // Returns how much was healed; the dead and full health heal nothing.
-        public float Heal(float amount, ProcChainMask procChainMask, bool nonRegen = true)
+        public float Heal(float amount, ProcChainMask procChainMask, bool nonRegen = true) => On.RoR2.HealthComponent.heal.Chain<On.RoR2.HealthComponent.orig_Heal>(HealPlain, (hook, next) => (self, a, p, n) => hook(next, self, a, p, n))(this, amount, procChainMask, nonRegen);
+
+        private static float HealPlain(HealthComponent self, float amount, ProcChainMask procChainMask, bool nonRegen)
         {
-            if (!alive || amount <= 0f)
+            if (!self.alive || amount <= 0f)
             {
                 return 0f;
             }
-            float healed = Mathf.Min(amount, fullHealth - health);
-            health += healed;
+            float healed = Mathf.Min(amount, self.fullHealth - self.health);
+            self.health += healed;
             return healed;
         }
+
+        // Barrier reaches the full combined health at most.
+        public void AddBarrier(float value) => On.RoR2.HealthComponent.addBarrier.Chain<On.RoR2.HealthComponent.orig_AddBarrier>((self, v) =>
+        {
+            if (self.alive)
+            {
+                self.barrier = Mathf.Clamp(self.barrier + v, 0f, self.fullCombinedHealth);
+            }
+        }, (hook, next) => (self, v) => hook(next, self, v))(this, value);
 
         public void TakeDamage(DamageInfo damageInfo) => On.RoR2.HealthComponent.takeDamage.Chain<On.RoR2.HealthComponent.orig_TakeDamage>((self, info) => self.ApplyDamage(info), (hook, next) => (self, info) => hook(next, self, info))(this, damageInfo);
 
@@ -151,9 +170,19 @@ namespace RoR2
             }
             var report = new DamageReport(damageInfo, this, fromBarrier + fromShield + fromHealth);
             GlobalEventManager.ServerDamageDealt(report);
+            if (TryGetComponent(out SetStateOnHurt setStateOnHurt))
+            {
+                setStateOnHurt.OnTakeDamageServer(report);
+            }
+            if (alive && health < fullHealth / 4f && body.inventory)
+            {
+                var breaking = new Inventory.ItemTransformation { originalItemIndex = DLC1Content.Items.FragileDamageBonus.itemIndex, newItemIndex = DLC1Content.Items.FragileDamageBonusConsumed.itemIndex };
+                breaking.TryTransform(body.inventory, out _);
+            }
             if (!alive)
             {
                 GlobalEventManager.ServerCharacterDeath(report);
+                Artifacts.SacrificeArtifactManager.OnServerCharacterDeath(report);
                 if (body.master)
                 {
                     body.master.OnBodyDeath(report.attackerBody);
@@ -168,6 +197,103 @@ namespace RoR2
                 }
                 Destroy(gameObject);
             }
+        }
+    }
+
+    [Flags]
+    public enum DamageType : ulong
+    {
+        Generic = 0,
+        BypassArmor = 1,
+        BypassBlock = 2,
+        BypassOneShotProtection = 4,
+        DoT = 8,
+        VoidDeath = 16,
+        Stun1s = 32,
+        Shock5s = 64,
+        Silent = 1UL << 31
+    }
+
+    public enum ProcType
+    {
+    }
+
+    public enum DamageTypeExtended : ulong
+    {
+        Generic = 0
+    }
+
+    // The skill a hit came from; none marks item and other damage.
+    [Flags]
+    public enum DamageSource
+    {
+        NoneSpecified = 0,
+        Primary = 1,
+        Secondary = 2,
+        Utility = 4,
+        Special = 8,
+        SkillMask = Primary | Secondary | Utility | Special,
+        Equipment = 1 << 5
+    }
+
+    public struct DamageTypeCombo
+    {
+        public DamageType damageType;
+        public DamageTypeExtended damageTypeExtended;
+        public DamageSource damageSource;
+
+        public DamageTypeCombo(DamageType damageType, DamageTypeExtended damageTypeExtended, DamageSource damageSource)
+        {
+            this.damageType = damageType;
+            this.damageTypeExtended = damageTypeExtended;
+            this.damageSource = damageSource;
+        }
+
+        public static implicit operator DamageTypeCombo(DamageType damageType) => new DamageTypeCombo { damageType = damageType };
+
+        public static DamageTypeCombo operator &(DamageTypeCombo combo, DamageType type) => new DamageTypeCombo { damageType = combo.damageType & type, damageSource = combo.damageSource };
+
+        public static DamageTypeCombo operator |(DamageTypeCombo combo, DamageType damageType) => new DamageTypeCombo(combo.damageType | damageType, combo.damageTypeExtended, combo.damageSource);
+
+        public static explicit operator ulong(DamageTypeCombo combo) => (ulong)combo.damageType;
+    }
+
+    // How a body reacts to hits: a stun, freeze or shock takes control away for a while, and a hit
+    // that stuns says so in its damage type. Only bodies that can be stunned are.
+    public class SetStateOnHurt : MonoBehaviour
+    {
+        public bool canBeStunned = true;
+
+        // The state a hit put the body in, and until when.
+        public string hurtState;
+        public float hurtStateEnd;
+
+        public void OnTakeDamageServer(DamageReport damageReport) => On.RoR2.SetStateOnHurt.onTakeDamageServer.Chain<On.RoR2.SetStateOnHurt.orig_OnTakeDamageServer>((self, report) =>
+        {
+            if ((report.damageInfo.damageType.damageType & DamageType.Shock5s) != 0)
+            {
+                self.SetShock(5f * report.damageInfo.procCoefficient);
+            }
+            else if ((report.damageInfo.damageType.damageType & DamageType.Stun1s) != 0 && self.canBeStunned)
+            {
+                self.SetStun(report.damageInfo.procCoefficient);
+            }
+        }, (hook, next) => (self, report) => hook(next, self, report))(this, damageReport);
+
+        public void SetStun(float duration) => On.RoR2.SetStateOnHurt.setStun.Chain<On.RoR2.SetStateOnHurt.orig_SetStun>((self, d) => self.EnterPlain("stun", d), (hook, next) => (self, d) => hook(next, self, d))(this, duration);
+
+        public void OverrideStun(float duration) => On.RoR2.SetStateOnHurt.overrideStun.Chain<On.RoR2.SetStateOnHurt.orig_OverrideStun>((self, d) => self.EnterPlain("stun", d), (hook, next) => (self, d) => hook(next, self, d))(this, duration);
+
+        public void SetFrozen(float duration) => On.RoR2.SetStateOnHurt.setFrozen.Chain<On.RoR2.SetStateOnHurt.orig_SetFrozen>((self, d) => self.EnterPlain("frozen", d), (hook, next) => (self, d) => hook(next, self, d))(this, duration);
+
+        public void SetShock(float duration) => On.RoR2.SetStateOnHurt.setShock.Chain<On.RoR2.SetStateOnHurt.orig_SetShock>((self, d) => self.EnterPlain("shock", d), (hook, next) => (self, d) => hook(next, self, d))(this, duration);
+
+        public void SetImmobilize(GameObject attacker, GameObject inflictor) => On.RoR2.SetStateOnHurt.setImmobilize.Chain<On.RoR2.SetStateOnHurt.orig_SetImmobilize>((self, a, i) => self.EnterPlain("immobilized", 2f), (hook, next) => (self, a, i) => hook(next, self, a, i))(this, attacker, inflictor);
+
+        private void EnterPlain(string state, float duration)
+        {
+            hurtState = state;
+            hurtStateEnd = Time.fixedTime + duration;
         }
     }
 
@@ -189,52 +315,6 @@ namespace RoR2
 
         // Heavy bodies count as lighter than they are, so a push still moves them.
         public static float GetSimplifiedMassCoefficient(float mass) => Mathf.Min(mass, 100f);
-    }
-
-    [Flags]
-    public enum DamageType : ulong
-    {
-        Generic = 0,
-        BypassArmor = 1,
-        BypassBlock = 2,
-        BypassOneShotProtection = 4,
-        DoT = 8,
-        VoidDeath = 16,
-        Shock5s = 1 << 24,
-        Silent = 1UL << 31
-    }
-
-    public enum ProcType
-    {
-    }
-
-    public enum DamageTypeExtended : ulong
-    {
-        Generic = 0
-    }
-
-    public enum DamageSource
-    {
-        NoneSpecified = 0,
-        Equipment = 1 << 5
-    }
-
-    public struct DamageTypeCombo
-    {
-        public DamageType damageType;
-        public DamageTypeExtended damageTypeExtended;
-        public DamageSource damageSource;
-
-        public DamageTypeCombo(DamageType damageType, DamageTypeExtended damageTypeExtended, DamageSource damageSource)
-        {
-            this.damageType = damageType;
-            this.damageTypeExtended = damageTypeExtended;
-            this.damageSource = damageSource;
-        }
-
-        public static implicit operator DamageTypeCombo(DamageType damageType) => new DamageTypeCombo { damageType = damageType };
-
-        public static DamageTypeCombo operator |(DamageTypeCombo combo, DamageType damageType) => new DamageTypeCombo(combo.damageType | damageType, combo.damageTypeExtended, combo.damageSource);
     }
 
     public enum DamageColorIndex
@@ -270,6 +350,8 @@ namespace RoR2
         {
             None = -1,
             StrongerBurn,
+            Poison,
+            Blight,
             SuperBleed
         }
 
@@ -517,15 +599,5 @@ namespace RoR2
     public static class PhysicsExtensions
     {
         public static void AddForceWithInfo(this Rigidbody rigidbody, PhysForceInfo info) => rigidbody.AddForce(info.force);
-    }
-
-    // Stuns its body: for as long as the stun lasts, the body's skills and motor are off.
-    public class SetStateOnHurt : MonoBehaviour
-    {
-        public float stunTimeLeft;
-
-        public void OverrideStun(float duration) => stunTimeLeft = Mathf.Max(stunTimeLeft, duration);
-
-        private void FixedUpdate() => stunTimeLeft = Mathf.Max(0f, stunTimeLeft - Time.fixedDeltaTime);
     }
 }

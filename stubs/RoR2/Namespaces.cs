@@ -1,8 +1,9 @@
 // Stand-in for odds and ends of the game: in RoR2.Artifacts and RoR2.CharacterAI, the team
 // inventory that the monsters share under the artifact that gives them items (none while the
-// artifact is off), the Enigma artifact's start of a player body (the artifact is never on here)
-// and the AI of a monster's master (it keeps to the nearest enemy); in RoR2.Items, the void items'
-// infection of their pure counterparts (no item has a void counterpart here); and the
+// artifact is off), the artifact that makes the dead drop items (off in the example's run, so a
+// death drops nothing), the Enigma artifact's start of a player body (the artifact is never on
+// here) and the AI of a monster's master (it keeps to the nearest enemy); in RoR2.Items, the void
+// items' infection of their pure counterparts (no item has a void counterpart here); and the
 // EnsureComponent extension.
 using System.Linq;
 
@@ -11,6 +12,11 @@ namespace RoR2.Artifacts
     public static class MonsterTeamGainsItemsArtifactManager
     {
         public static Inventory monsterTeamInventory;
+    }
+
+    public static class SacrificeArtifactManager
+    {
+        public static void OnServerCharacterDeath(DamageReport damageReport) => On.RoR2.Artifacts.SacrificeArtifactManager.onServerCharacterDeath.Chain<On.RoR2.Artifacts.SacrificeArtifactManager.orig_OnServerCharacterDeath>(report => { }, (hook, next) => report => hook(next, report))(damageReport);
     }
 
     public static class EnigmaArtifactManager

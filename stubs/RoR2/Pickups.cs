@@ -1,6 +1,6 @@
 // Stand-in for the game's pickups: a pickup for each item in PickupCatalog, droplets that fall to
-// the floor and become pickups there, pickups that grant their item to a body within reach, and
-// the command artifact's picker, which makes a pickup of the option chosen.
+// the floor and become pickups there, pickups that grant their item to a player-team body within
+// reach, and the command artifact's picker, which makes a pickup of the option chosen.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -21,6 +21,7 @@ namespace RoR2
     {
         public PickupIndex pickupIndex;
         public ItemIndex itemIndex = ItemIndex.None;
+        public string nameToken;
     }
 
     public static class PickupCatalog
@@ -139,7 +140,7 @@ namespace RoR2
         private static void PlainAttemptGrant(GenericPickupController self, CharacterBody body)
         {
             ItemIndex item = PickupCatalog.GetPickupDef(self.pickup.pickupIndex)?.itemIndex ?? ItemIndex.None;
-            if (self.consumed || !body.inventory || item == ItemIndex.None)
+            if (self.consumed || !body.inventory || item == ItemIndex.None || body.teamComponent.teamIndex != TeamIndex.Player)
             {
                 return;
             }

@@ -1,10 +1,12 @@
-// Stand-in for the game's run: the Run (with every expansion enabled and every item available)
-// and its Stage (each the one instance while it exists), the Simulacrum's run with its wave
-// credits, enemy items and safe ward, the run's artifacts, RoR2Application's update events and
-// random generator, the teleporter whose holdout zone charges while it is enabled and a living
-// player stands in it (its start asks the combat directors for a boss), and the Void Fields
-// mission whose cells are such zones and whose monsters share items. Small chests drop from the
-// run's tiers, the commoner the likelier. The out-of-map zone.
+// Stand-in for the game's run: the Run (with every expansion enabled and every item available, its
+// timer and the items it drops by tier) and its Stage (each the one instance while it exists), the
+// Simulacrum's run with its wave credits, enemy items and safe ward, the run's artifacts,
+// RoR2Application's update events and random generator, the teleporter whose holdout zone charges
+// while it is enabled and a living player stands in it (its start asks the combat directors for a
+// boss; it can be started while it is idle), and the Void Fields mission whose cells are such zones
+// and whose monsters share items. Small chests drop from the run's tiers, the commoner the
+// likelier. The void fog is not rebuilt. The out-of-map
+// zone.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -39,10 +41,18 @@ namespace RoR2
     {
         public static Run instance { get; private set; }
 
+        public static event Action<Run> onRunDestroyGlobal;
+
         public float fixedTime;
         public float difficultyCoefficient = 1f;
 
+        // The run's timer, which sets how hard the run is.
+        public float runStopwatch;
+
         public readonly HashSet<ExpansionDef> enabledExpansions = new HashSet<ExpansionDef>(GameContent.expansionDefs);
+
+        public List<PickupIndex> availableTier1DropList => DropList(ItemTier.Tier1);
+        public List<PickupIndex> availableTier2DropList => DropList(ItemTier.Tier2);
 
         public readonly HashSet<ItemIndex> availableItems = new HashSet<ItemIndex>();
 
@@ -60,6 +70,8 @@ namespace RoR2
             }
         }
 
+        private void OnDestroy() => onRunDestroyGlobal?.Invoke(this);
+
         public bool IsExpansionEnabled(ExpansionDef expansionDef) => enabledExpansions.Contains(expansionDef);
 
         public bool IsItemExpansionLocked(ItemIndex itemIndex)
@@ -68,7 +80,18 @@ namespace RoR2
             return item && item.requiredExpansion && !IsExpansionEnabled(item.requiredExpansion);
         }
 
-        private void FixedUpdate() => fixedTime += Time.fixedDeltaTime;
+        private void FixedUpdate()
+        {
+            fixedTime += Time.fixedDeltaTime;
+            if (ShouldUpdateRunStopwatch())
+            {
+                runStopwatch += Time.fixedDeltaTime;
+            }
+        }
+
+        protected virtual bool ShouldUpdateRunStopwatch() => On.RoR2.Run.shouldUpdateRunStopwatch.Chain<On.RoR2.Run.orig_ShouldUpdateRunStopwatch>(self => true, (hook, next) => self => hook(next, self))(this);
+
+        private static List<PickupIndex> DropList(ItemTier tier) => ItemCatalog.itemDefs.Where(item => item.tier == tier && !item.hidden).Select(item => PickupCatalog.FindPickupIndex(item.itemIndex)).ToList();
     }
 
     // The Simulacrum's run: its enemies share an inventory, and its safe ward holds the zone the
@@ -78,6 +101,8 @@ namespace RoR2
         public InfiniteTowerWaveController waveController;
         public Inventory enemyInventory;
         public InfiniteTowerSafeWardController safeWardController;
+
+        protected override bool ShouldUpdateRunStopwatch() => On.RoR2.InfiniteTowerRun.shouldUpdateRunStopwatch.Chain<On.RoR2.InfiniteTowerRun.orig_ShouldUpdateRunStopwatch>(self => true, (hook, next) => self => hook(next, self))(this);
     }
 
     public class InfiniteTowerSafeWardController : MonoBehaviour
@@ -92,6 +117,7 @@ namespace RoR2
         bool IsInBounds(Vector3 position);
     }
 
+    // A wave's credits are not spent here.
     public class InfiniteTowerWaveController : MonoBehaviour
     {
         public float totalWaveCredits;
@@ -102,6 +128,20 @@ namespace RoR2
         public CombatSquad combatSquad;
 
         public bool HasFullProgress() => progress >= 1f;
+
+        private void FixedUpdate() => On.RoR2.InfiniteTowerWaveController.fixedUpdate.Chain<On.RoR2.InfiniteTowerWaveController.orig_FixedUpdate>(self => { }, (hook, next) => self => hook(next, self))(this);
+    }
+
+    public class FogDamageController : MonoBehaviour
+    {
+        private void FixedUpdate() => On.RoR2.FogDamageController.fixedUpdate.Chain<On.RoR2.FogDamageController.orig_FixedUpdate>(self => { }, (hook, next) => self => hook(next, self))(this);
+    }
+
+    public enum Interactability
+    {
+        Disabled,
+        ConditionsNotMet,
+        Available
     }
 
     public class CombatSquad : MonoBehaviour
@@ -166,6 +206,8 @@ namespace RoR2
 
         public bool isCharged => holdoutZoneController.charge >= 1f;
 
+        // An idle teleporter can be started.
+        public Interactability GetInteractability(Interactor activator) => On.RoR2.TeleporterInteraction.getInteractability.Chain<On.RoR2.TeleporterInteraction.orig_GetInteractability>((self, a) => self.holdoutZoneController.enabled ? Interactability.Disabled : Interactability.Available, (hook, next) => (self, a) => hook(next, self, a))(this, activator);
         // The stand-in's teleporter goes from idle straight to charging.
         public bool isIdleToCharging => false;
 

@@ -1,6 +1,7 @@
 // Stand-in for the game's objects in the world: what a character uses interactables with, sphere
-// zones, team levels, Shared Suffering's tethers and friendly fire.
+// zones, team levels (a body spawns at its team's), Shared Suffering's tethers and friendly fire.
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace RoR2
@@ -44,6 +45,22 @@ namespace RoR2
         private void Awake() => instance = this;
 
         public uint GetTeamLevel(TeamIndex teamIndex) => teamIndex >= 0 && teamIndex < TeamIndex.Count ? levels[(int)teamIndex] : 0;
+
+        // The team's bodies take the level; one that goes up is told so.
+        public void SetTeamLevel(TeamIndex teamIndex, uint newLevel)
+        {
+            levels[(int)teamIndex] = newLevel;
+            foreach (CharacterBody body in TeamComponent.GetTeamMembers(teamIndex).Select(member => member.body).Where(body => body).ToList())
+            {
+                bool levelUp = newLevel > body.level;
+                body.level = newLevel;
+                body.MarkAllStatsDirty();
+                if (levelUp)
+                {
+                    Items.WardOnLevelManager.OnCharacterLevelUp(body);
+                }
+            }
+        }
     }
 
     // Draws a tether from its object to each afflicted body.

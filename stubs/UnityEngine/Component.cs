@@ -59,6 +59,8 @@ namespace UnityEngine
         internal bool awoken;
         internal bool started;
 
+        // Calls the method of that name after the delay, in seconds.
+        public void Invoke(string methodName, float time) => Engine.Invoke(this, methodName, time);
         // Runs the routine up to its first yield now, and on from there in the frames that follow
         // (see Engine); it ends with its game object.
         public Coroutine StartCoroutine(System.Collections.IEnumerator routine)

@@ -1,6 +1,7 @@
 // Stand-in for Unity's player loop. The host (the example or a test) steps the frames; each
-// frame runs Start, FixedUpdate and Update on the live behaviours and then the destroys that are
-// due. Exceptions from messages are logged and kept, and the loop goes on, as in Unity.
+// frame runs Start, FixedUpdate and Update on the live behaviours, the Invoke calls that are due,
+// the server's sends and then the destroys that are due. Exceptions from messages are logged and
+// kept, and the loop goes on, as in Unity.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -14,6 +15,7 @@ namespace UnityEngine
         internal static readonly List<GameObject> sceneObjects = new List<GameObject>();
         private static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         private static readonly List<(Object obj, float time)> pendingDestroys = new List<(Object, float)>();
+        private static readonly List<(MonoBehaviour behaviour, string method, float time)> pendingInvokes = new List<(MonoBehaviour, string, float)>();
         private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
         private static readonly List<(MonoBehaviour owner, IEnumerator routine, float resumeAt)> coroutines = new List<(MonoBehaviour, IEnumerator, float)>();
 
@@ -43,6 +45,15 @@ namespace UnityEngine
                     }
                 }
             }
+            foreach ((MonoBehaviour behaviour, string method, float time) in pendingInvokes.Where(entry => entry.time <= Time.time).ToList())
+            {
+                pendingInvokes.Remove((behaviour, method, time));
+                if (!behaviour.destroyed)
+                {
+                    Send(behaviour, method);
+                }
+            }
+            Networking.NetworkServer.Update();
             ResumeCoroutines();
             DestroyDue();
         }
@@ -64,6 +75,8 @@ namespace UnityEngine
                 DestroyNow(go);
             }
             pendingDestroys.Clear();
+            pendingInvokes.Clear();
+            Networking.NetworkServer.connections.Clear();
             coroutines.Clear();
             exceptions.Clear();
             Time.time = 0f;
@@ -101,6 +114,7 @@ namespace UnityEngine
             }
         }
 
+        internal static void Invoke(MonoBehaviour behaviour, string method, float delay) => pendingInvokes.Add((behaviour, method, Time.time + delay));
         internal static void StartCoroutine(MonoBehaviour owner, IEnumerator routine) => Resume(owner, routine);
 
         // The routines that are due, as they stood at the start of the frame; one started or
