@@ -9,19 +9,11 @@ using static RoR2.CombatDirector;
 namespace RandomEvents
 {
 	/// <summary>
-	/// Halves gravity for non-player, non-neutral bodies and gives player bodies TeamInvisibility
-	/// plus extra armor-debuff and slow stacks, undoing all of it in Stop.
+	/// Halves gravity for every non-neutral body, players included, undoing it in Stop.
 	/// </summary>
 	public class EventReducedGravity : AbstractEvent
 	{
-		private const int ArmorDebuffStacks = 100;
-		private const int SlowStacks = 8;
 		private const float GravityScale = 0.5f;
-		/// <summary>
-		/// Records players that already got their stacks, so a body reached by both Start and
-		/// onBodyStartGlobal is only debuffed once.
-		/// </summary>
-		private readonly HashSet<CharacterBody> cloaked = new HashSet<CharacterBody>();
 		/// <summary>
 		/// Keeps each motor's own scale so Stop restores it exactly, even if it was not 1.
 		/// </summary>
@@ -91,18 +83,7 @@ namespace RandomEvents
 			{
 				return;
 			}
-			if (body.isPlayerControlled)
-			{
-				if (cloaked.Add(body))
-				{
-					body.AddBuff(DLC4Content.Buffs.TeamInvisibility);
-					// Adds to the existing counts instead of overwriting them, so stacks from
-					// other sources survive; Stop subtracts the same amounts.
-					body.SetBuffCount(DLC1Content.Buffs.PermanentDebuff.buffIndex, body.GetBuffCount(DLC1Content.Buffs.PermanentDebuff) + ArmorDebuffStacks);
-					body.SetBuffCount(DLC3Content.Buffs.Slow10Stacking.buffIndex, body.GetBuffCount(DLC3Content.Buffs.Slow10Stacking) + SlowStacks);
-				}
-			}
-			else if (!gravityScales.ContainsKey(movement))
+			if (!gravityScales.ContainsKey(movement))
 			{
 				// The original is stored before scaling, and the ContainsKey check stops a second
 				// halving (1 to 0.5 to 0.25).
@@ -118,7 +99,6 @@ namespace RandomEvents
 		public override void Start(List<AbstractEvent> activeOtherEvents)
 		{
 			// Drops records from a previous run before the current bodies are processed.
-			cloaked.Clear();
 			gravityScales.Clear();
 			foreach (CharacterBody body in CharacterBody.readOnlyInstancesList)
 			{
@@ -128,23 +108,6 @@ namespace RandomEvents
 
 		public override void Stop()
 		{
-			foreach (CharacterBody body in cloaked)
-			{
-				// Destroyed Unity objects compare equal to null and are skipped.
-				if (body == null)
-				{
-					continue;
-				}
-				if (body.HasBuff(DLC4Content.Buffs.TeamInvisibility))
-				{
-					body.RemoveBuff(DLC4Content.Buffs.TeamInvisibility);
-				}
-				// Clamped so the count never goes negative if stacks were already removed
-				// elsewhere.
-				body.SetBuffCount(DLC1Content.Buffs.PermanentDebuff.buffIndex, Mathf.Max(0, body.GetBuffCount(DLC1Content.Buffs.PermanentDebuff) - ArmorDebuffStacks));
-				body.SetBuffCount(DLC3Content.Buffs.Slow10Stacking.buffIndex, Mathf.Max(0, body.GetBuffCount(DLC3Content.Buffs.Slow10Stacking) - SlowStacks));
-			}
-			cloaked.Clear();
 			foreach ((CharacterMotor movement, float gravityScale) in gravityScales)
 			{
 				if (movement != null)

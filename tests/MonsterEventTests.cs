@@ -221,17 +221,17 @@ namespace RandomEvents.Tests
         }
 
         [Fact]
-        public void ReducedGravityHalvesTheMonstersGravityUntilItStops()
+        public void ReducedGravityHalvesEveryonesGravityUntilItStops()
         {
             using Game game = Game.Started();
             CharacterBody beetle = game.Host.Spawn("BeetleBody").Single();
+            CharacterBody player = game.Host.Bodies[0];
             game.Run("start_event ReducedGravity");
             CharacterBody late = game.Host.Spawn("LemurianBody").Single();
-            Assert.Equal(0.5f, beetle.characterMotor.gravityScale);
-            Assert.Equal(0.5f, late.characterMotor.gravityScale);
+            Assert.All(new[] { beetle, late, player }, body => Assert.Equal(0.5f, body.characterMotor.gravityScale));
+            Assert.Equal(0, player.activeBuffsListCount);
             game.Run("stop_event ReducedGravity");
-            Assert.Equal(1f, beetle.characterMotor.gravityScale);
-            Assert.Equal(1f, late.characterMotor.gravityScale);
+            Assert.All(new[] { beetle, late, player }, body => Assert.Equal(1f, body.characterMotor.gravityScale));
         }
 
         [Fact]

@@ -322,7 +322,6 @@ namespace RoR2
 
         public static class Buffs
         {
-            public static BuffDef TeamInvisibility;
             public static BuffDef MalignantAttractionActive;
             public static BuffDef MinorArmorBuff;
             public static BuffDef WakeTarget;
