@@ -307,10 +307,13 @@ namespace RandomEvents
                 healthComponent.Suicide(healed.gameObject, healed.gameObject);
                 return;
             }
-            // Barrier absorbs the loss first; the rest comes from health.
+            // Barrier absorbs the loss first, then shield; the rest comes from health.
             float fromBarrier = Mathf.Min(damage, healthComponent.barrier);
             healthComponent.Networkbarrier = healthComponent.barrier - fromBarrier;
             damage -= fromBarrier;
+            float fromShield = Mathf.Min(damage, healthComponent.shield);
+            healthComponent.Networkshield = healthComponent.shield - fromShield;
+            damage -= fromShield;
             healthComponent.Networkhealth = healthComponent.health - damage;
         }
 

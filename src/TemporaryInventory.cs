@@ -4,8 +4,9 @@ using UnityEngine;
 
 namespace RandomEvents
 {
-    // Items one event lends a body: they go into the body's inventory, the counts given are kept,
-    // and all of them are taken back when the component is destroyed.
+    // Items one event lends a body: they go into the body's inventory as channeled stacks (so that
+    // handing items in does not count them), the counts given are kept, and all of them are taken
+    // back when the component is destroyed.
     public class TemporaryInventory : MonoBehaviour
     {
         public readonly Dictionary<ItemIndex, int> temporaryItems = new Dictionary<ItemIndex, int>();
@@ -26,7 +27,7 @@ namespace RandomEvents
             {
                 return;
             }
-            inventory.GiveItemPermanent(item, count);
+            inventory.GiveItemChanneled(item, count);
             temporaryItems[item] = temporaryItems.GetValueOrDefault(item) + count;
         }
 
@@ -38,7 +39,7 @@ namespace RandomEvents
             {
                 return;
             }
-            inventory.RemoveItemPermanent(item, count);
+            inventory.RemoveItemChanneled(item, count);
             if (temporaryItems[item] == count)
             {
                 temporaryItems.Remove(item);

@@ -188,6 +188,8 @@ namespace RandomEvents.Tests
             ItemIndex item = PickupCatalog.GetPickupDef(pickup.pickup.pickupIndex).itemIndex;
             player.inventory.GiveItemPermanent(item, 2);
             Assert.Equal(3, player.inventory.GetItemCountEffective(item));
+            // The event's copy is only lent, so handing items in counts the player's own two.
+            Assert.Equal(2, player.inventory.GetItemCountPermanent(ItemCatalog.GetItemDef(item)));
             // A plain drop of another item, picked up during the event, is the player's to keep.
             ItemDef other = ItemCatalog.allItemDefs.First(def => def.itemIndex != item && def.tier == ItemTier.Tier1);
             DropPlainly(other, player.transform.position);

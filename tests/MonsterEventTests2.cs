@@ -222,6 +222,15 @@ namespace RandomEvents.Tests
             float health = mirror.healthComponent.health;
             game.Run("wait 3");
             Assert.Equal(health - 5f, mirror.healthComponent.health, 0);
+            // With less health than a hit costs, the shield pays its share, and the next hit kills.
+            CharacterBody other = game.Host.Bodies.First(body => IsMirrored(body) && body != mirror);
+            other.healthComponent.health = 20f;
+            other.healthComponent.Networkshield = 10f;
+            game.Host.Hit(other, player, 20f);
+            Assert.Equal(0f, other.healthComponent.shield, 3);
+            Assert.Equal(8f, other.healthComponent.health, 3);
+            game.Host.Hit(other, player, 20f);
+            Assert.False(other.healthComponent.alive);
             game.Run("stop_event MirroredEnemies");
             game.Run("wait 0.1");
             Assert.DoesNotContain(game.Host.Bodies, IsMirrored);
