@@ -528,10 +528,7 @@ namespace RoR2
             onCharacterDeathGlobal?.Invoke(report);
         }
     }
-}
 
-namespace RoR2
-{
     public enum AttackerFiltering
     {
         Default,
