@@ -6,7 +6,7 @@ namespace RandomEvents
 {
     // Replaces the body's equipment for as long as it lives: the new one comes fully charged,
     // recharges in cooldownScale of its usual time, and the original goes back on destroy, unless a
-// newer one has taken over.
+    // newer one has taken over.
     public class TemporaryEquipment : MonoBehaviour
     {
         public float cooldownScale = 1f;
