@@ -187,7 +187,7 @@ namespace RandomEvents
         // The text goes in as an argument, so that braces in it are never read as a format.
         private static void Broadcast(string text)
         {
-            Chat.SendBroadcastChat(new Chat.SimpleChatMessage { baseToken = "{0}", paramTokens = new[] { text } });
+            ChatHelper.SendEventMessage("{0}", text);
         }
 
         // The event named by the command's argument, by id or config name, or null after saying
