@@ -11,9 +11,7 @@ namespace RandomEvents.Tests
         // Rounds of 20 s, and no event starts on its own meanwhile.
         private const string ShortRounds = "[Main]\nTime Between Events = 1000\nEvent Duration = 20\n";
 
-        private static CharacterBody Player(Game game, int number) => PlayerCharacterMasterController.instances[number - 1].master.GetBody();
-
-        private static TeamIndex Team(Game game, int number) => Player(game, number).teamComponent.teamIndex;
+        private static TeamIndex Team(Game game, int number) => game.Player(number).teamComponent.teamIndex;
 
         [Fact]
         public void PlayersFightScoreReviveAndTheWinnerIsRewardedWhenTheRoundEnds()
@@ -30,25 +28,25 @@ namespace RandomEvents.Tests
             // The second player's client is sent the brand on the first player, not on its own body; the
             // server's body has none.
             game.Run("wait 1");
-            int[] sent = NetworkServer.connections[1].received[Player(game, 1)];
+            int[] sent = NetworkServer.connections[1].received[game.Player(1)];
             Assert.Equal((int)DLC4Content.Buffs.MalignantAttractionActive.buffIndex, sent[1]);
-            Assert.Equal(0, Player(game, 1).activeBuffsListCount);
-            Assert.Equal(0, NetworkServer.connections[1].received[Player(game, 2)][0]);
+            Assert.Equal(0, game.Player(1).activeBuffsListCount);
+            Assert.Equal(0, NetworkServer.connections[1].received[game.Player(2)][0]);
 
-            game.Host.Hit(Player(game, 1), Player(game, 2), 500f);
+            game.Host.Hit(game.Player(1), game.Player(2), 500f);
             Assert.True(game.Said("Player 1</color> killed <color=#f4c05a>Player 2</color>. <color=#f4c05a>Player 1</color> has 1 kills."));
-            Assert.False(Player(game, 2).healthComponent.alive);
+            Assert.False(game.Player(2).healthComponent.alive);
             game.Run("wait 4");
-            Assert.True(Player(game, 2).healthComponent.alive);
+            Assert.True(game.Player(2).healthComponent.alive);
             Assert.Equal(credit, Object.FindObjectsOfType<CombatDirector>().Single().monsterCredit);
 
             game.Run("wait 20");
             Assert.True(game.Said("Player 1</color> wins with 1 kills and gets"));
             Assert.Empty(game.Plugin.m_activeEvents);
-            Assert.Equal(1, Player(game, 1).inventory.itemAcquisitionOrder.Count(item => ItemCatalog.GetItemDef(item).tier == ItemTier.Tier2));
+            Assert.Equal(1, game.Player(1).inventory.itemAcquisitionOrder.Count(item => ItemCatalog.GetItemDef(item).tier == ItemTier.Tier2));
             Assert.Equal(TeamIndex.Player, Team(game, 2));
             Assert.Equal(1u, TeamManager.instance.GetTeamLevel(TeamIndex.Neutral));
-            Assert.DoesNotContain((int)DLC4Content.Buffs.MalignantAttractionActive.buffIndex, NetworkServer.connections[1].received[Player(game, 1)]);
+            Assert.DoesNotContain((int)DLC4Content.Buffs.MalignantAttractionActive.buffIndex, NetworkServer.connections[1].received[game.Player(1)]);
             Assert.True(Object.FindObjectsOfType<CombatDirector>().Single().monsterCredit > credit);
         }
 
@@ -70,14 +68,14 @@ namespace RandomEvents.Tests
         {
             using Game game = Game.Started(config: ShortRounds);
             game.Run("start_event Deathmatch");
-            game.Host.Hit(Player(game, 1), Player(game, 2), 500f);
+            game.Host.Hit(game.Player(1), game.Player(2), 500f);
             game.Run("wait 4");
-            game.Host.Hit(Player(game, 2), Player(game, 1), 500f);
+            game.Host.Hit(game.Player(2), game.Player(1), 500f);
             game.Run("wait 20");
             Assert.True(game.Said("Draw between"));
             foreach (int number in new[] { 1, 2 })
             {
-                Assert.Equal(ItemTier.Tier1, ItemCatalog.GetItemDef(Player(game, number).inventory.itemAcquisitionOrder.Single()).tier);
+                Assert.Equal(ItemTier.Tier1, ItemCatalog.GetItemDef(game.Player(number).inventory.itemAcquisitionOrder.Single()).tier);
             }
         }
 
@@ -102,18 +100,18 @@ namespace RandomEvents.Tests
         {
             using Game game = Game.Started(config: ShortRounds);
             game.Run("give 2 FragileDamageBonus 2");
-            CharacterBody drone = game.Host.Spawn("EquipmentDroneBody", 1, Player(game, 1)).Single();
+            CharacterBody drone = game.Host.Spawn("EquipmentDroneBody", 1, game.Player(1)).Single();
             game.Run("start_event Deathmatch");
-            game.Host.Hit(Player(game, 1), Player(game, 2), 90f);
-            Assert.Equal(2, Player(game, 2).inventory.GetItemCountEffective(DLC1Content.Items.FragileDamageBonusConsumed));
-            game.Host.Hit(Player(game, 2), drone, 500f);
+            game.Host.Hit(game.Player(1), game.Player(2), 90f);
+            Assert.Equal(2, game.Player(2).inventory.GetItemCountEffective(DLC1Content.Items.FragileDamageBonusConsumed));
+            game.Host.Hit(game.Player(2), drone, 500f);
             Assert.DoesNotContain(Object.FindObjectsOfType<GameObject>(), thing => thing.name == "EquipmentDroneBroken");
             game.Run("stop_event Deathmatch");
             Assert.True(game.Said("Broken items and lost drones are restored."));
-            Assert.Equal(2, Player(game, 2).inventory.GetItemCountEffective(DLC1Content.Items.FragileDamageBonus));
-            Assert.Equal(0, Player(game, 2).inventory.GetItemCountEffective(DLC1Content.Items.FragileDamageBonusConsumed));
+            Assert.Equal(2, game.Player(2).inventory.GetItemCountEffective(DLC1Content.Items.FragileDamageBonus));
+            Assert.Equal(0, game.Player(2).inventory.GetItemCountEffective(DLC1Content.Items.FragileDamageBonusConsumed));
             CharacterMaster back = CharacterMaster.readOnlyInstancesList.Single(master => master.GetBody() && master.GetBody().name.StartsWith("EquipmentDroneBody"));
-            Assert.Equal(Player(game, 1).master, back.minionOwnership.ownerMaster);
+            Assert.Equal(game.Player(1).master, back.minionOwnership.ownerMaster);
             Assert.Equal(TeamIndex.Player, back.teamIndex);
         }
 
@@ -123,10 +121,10 @@ namespace RandomEvents.Tests
             using Game game = Game.Started(config: ShortRounds);
             game.Run("start_event Deathmatch");
             var pickup = new GameObject("Pickup");
-            pickup.transform.position = Player(game, 2).transform.position + Vector3.right;
+            pickup.transform.position = game.Player(2).transform.position + Vector3.right;
             pickup.AddComponent<GenericPickupController>().pickup = new UniquePickup { pickupIndex = PickupCatalog.FindPickupIndex(RoR2Content.Items.Feather.itemIndex) };
             game.Run("wait 1");
-            Assert.Equal(1, Player(game, 2).inventory.GetItemCountEffective(RoR2Content.Items.Feather));
+            Assert.Equal(1, game.Player(2).inventory.GetItemCountEffective(RoR2Content.Items.Feather));
             Assert.Equal(TeamIndex.Neutral, Team(game, 2));
         }
 
@@ -136,11 +134,11 @@ namespace RandomEvents.Tests
             using Game game = Game.Started(config: ShortRounds);
             game.Run("start_event Deathmatch");
             game.Run("stop_event Deathmatch");
-            game.Host.Hit(Player(game, 1), Player(game, 2), 10f);
-            Assert.Equal(100f, Player(game, 2).healthComponent.health);
+            game.Host.Hit(game.Player(1), game.Player(2), 10f);
+            Assert.Equal(100f, game.Player(2).healthComponent.health);
             game.Run("wait 10");
-            game.Host.Hit(Player(game, 1), Player(game, 2), 10f);
-            Assert.Equal(90f, Player(game, 2).healthComponent.health);
+            game.Host.Hit(game.Player(1), game.Player(2), 10f);
+            Assert.Equal(90f, game.Player(2).healthComponent.health);
         }
     }
 }

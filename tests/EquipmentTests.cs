@@ -13,8 +13,6 @@ namespace RandomEvents.Tests
 
         private static EventExperimentalEquipment Event(Game game) => (EventExperimentalEquipment)game.Event("ExperimentalEquipment");
 
-        private static CharacterBody Player(Game game, int index = 0) => game.Host.Bodies.Where(body => body.isPlayerControlled).ElementAt(index);
-
         // Starts the event until its Prepare picks the variant of that equipment; the
         // announcement names it.
         private static void StartVariant(Game game, EquipmentDef equipment)
@@ -25,7 +23,7 @@ namespace RandomEvents.Tests
                 if (Event(game).Current.EquipmentDef == equipment)
                 {
                     Assert.True(game.Said($"everyone gets an experimental {equipment.name}."));
-                    Assert.Equal(equipment.equipmentIndex, Player(game).inventory.currentEquipmentIndex);
+                    Assert.Equal(equipment.equipmentIndex, game.Player(1).inventory.currentEquipmentIndex);
                     return;
                 }
                 game.Run("stop_event ExperimentalEquipment");
@@ -115,13 +113,13 @@ namespace RandomEvents.Tests
         public void SuperMassiveLeechMakesHitsBleed()
         {
             using Game game = Fired(() => RoR2Content.Equipment.LifestealOnHit, 10f, out CharacterBody beetle);
-            Assert.True(Player(game).HasBuff(RoR2Content.Buffs.LifeSteal));
-            game.Host.Hit(Player(game), beetle, 24f);
+            Assert.True(game.Player(1).HasBuff(RoR2Content.Buffs.LifeSteal));
+            game.Host.Hit(game.Player(1), beetle, 24f);
             Assert.True(beetle.GetComponent<DotController>().HasDotActive(DotController.DotIndex.SuperBleed));
             game.Run("wait 1");
             Assert.Equal(100f - 24f - 2 * 12f, Health(beetle), 0);
             game.Run("wait 8");
-            Assert.False(Player(game).HasBuff(RoR2Content.Buffs.LifeSteal));
+            Assert.False(game.Player(1).HasBuff(RoR2Content.Buffs.LifeSteal));
             Stop(game);
         }
 
@@ -143,13 +141,13 @@ namespace RandomEvents.Tests
             CharacterBody beetle = BeetleAhead(game, 15f);
             StartVariant(game, RoR2Content.Equipment.GoldGat);
             game.Run("wait 0.1");
-            Assert.Equal(1u, Player(game).master.money);
+            Assert.Equal(1u, game.Player(1).master.money);
             Use(game);
             game.Run("wait 0.3");
             Assert.True(beetle.transform.position.y > 1f);
             Assert.True(beetle.characterMotor.gravityScale < 1f);
             Assert.True(beetle.HasBuff(DLC2Content.Buffs.KnockUpHitEnemiesJuggleCount));
-            Assert.Equal(1u, Player(game).master.money);
+            Assert.Equal(1u, game.Player(1).master.money);
             Stop(game);
             Assert.Equal(1f, beetle.characterMotor.gravityScale);
         }
@@ -185,7 +183,7 @@ namespace RandomEvents.Tests
         public void ForeignFruitHealsAndGrowsForAWhileAndStacks()
         {
             using Game game = Game.Started(config: HandStarted);
-            CharacterBody player = Player(game);
+            CharacterBody player = game.Player(1);
             player.healthComponent.health = 10f;
             StartVariant(game, RoR2Content.Equipment.Fruit);
             Use(game);
@@ -235,7 +233,7 @@ namespace RandomEvents.Tests
         public void GnarledWoodspriteBoostsThePlayerItIsSentTo()
         {
             using Game game = Fired(() => RoR2Content.Equipment.PassiveHealing, 50f, out _);
-            CharacterBody other = Player(game, 1);
+            CharacterBody other = game.Player(2);
             game.Run("wait 0.1");
             Assert.True(other.HasBuff(RoR2Content.Buffs.NoCooldowns));
             Assert.True(other.HasBuff(RoR2Content.Buffs.TonicBuff));
@@ -263,7 +261,7 @@ namespace RandomEvents.Tests
         {
             using Game game = Game.Started(config: HandStarted);
             game.Host.Spawn("BeetleBody");
-            CharacterBody player = Player(game);
+            CharacterBody player = game.Player(1);
             var own = new EquipmentState { equipmentIndex = RoR2Content.Equipment.Fruit.equipmentIndex, charges = 1, chargeFinishTime = float.PositiveInfinity };
             player.inventory.SetEquipment(own);
             StartVariant(game, RoR2Content.Equipment.Scanner);
@@ -347,8 +345,8 @@ namespace RandomEvents.Tests
             }
             while (Event(game).Current.EquipmentDef != RoR2Content.Equipment.GoldGat);
             game.Run("wait 0.1");
-            Assert.Equal(1u, Player(game).master.money);
-            Assert.Equal(EquipmentIndex.None, Player(game).inventory.currentEquipmentIndex);
+            Assert.Equal(1u, game.Player(1).master.money);
+            Assert.Equal(EquipmentIndex.None, game.Player(1).inventory.currentEquipmentIndex);
         }
 
         [Fact]
@@ -357,11 +355,11 @@ namespace RandomEvents.Tests
             using Game game = Game.Started(config: HandStarted);
             CharacterBody beetle = BeetleAhead(game, 15f);
             StartVariant(game, RoR2Content.Equipment.Scanner);
-            Player(game).equipmentSlot.equipmentDisabled = true;
+            game.Player(1).equipmentSlot.equipmentDisabled = true;
             Assert.Contains("nothing to fire", game.Run("use 1"));
             game.Run("wait 1");
             Assert.Equal(100f, Health(beetle));
-            Player(game).equipmentSlot.equipmentDisabled = false;
+            game.Player(1).equipmentSlot.equipmentDisabled = false;
             game.Run("stop_event ExperimentalEquipment");
             StartVariant(game, RoR2Content.Equipment.GoldGat);
             Use(game);

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using Example;
 using RandomEvents;
+using RoR2;
 using UnityEngine;
 using Xunit;
 
@@ -39,6 +40,9 @@ namespace RandomEvents.Tests
         public static Game Started(int players = 2, string config = null, params string[] with) => new Game().Start(players, config, with);
 
         public RandomEvents Plugin => RandomEvents.instance;
+
+        // The body of the player with that number, counted from 1 as the host names them.
+        public CharacterBody Player(int number) => PlayerCharacterMasterController.instances[number - 1].master.GetBody();
 
         public AbstractEvent Event(string name) => Plugin.m_events.Single(ev => ev.GetEventConfigName() == name);
 
