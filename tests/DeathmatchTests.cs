@@ -24,7 +24,7 @@ namespace RandomEvents.Tests
             Assert.NotEqual(Team(game, 1), Team(game, 2));
             Assert.Equal(3u, TeamManager.instance.GetTeamLevel(Team(game, 2)));
             Assert.Equal(2, game.Host.Bodies.Count);
-            float credit = Object.FindObjectsOfType<CombatDirector>().Single().monsterCredit;
+            float credit = game.Credits;
             // The second player's client is sent the brand on the first player, not on its own body; the
             // server's body has none.
             game.Run("wait 1");
@@ -38,7 +38,7 @@ namespace RandomEvents.Tests
             Assert.False(game.Player(2).healthComponent.alive);
             game.Run("wait 4");
             Assert.True(game.Player(2).healthComponent.alive);
-            Assert.Equal(credit, Object.FindObjectsOfType<CombatDirector>().Single().monsterCredit);
+            Assert.Equal(credit, game.Credits);
 
             game.Run("wait 20");
             Assert.True(game.Said("Player 1</color> wins with 1 kills and gets"));
@@ -47,7 +47,7 @@ namespace RandomEvents.Tests
             Assert.Equal(TeamIndex.Player, Team(game, 2));
             Assert.Equal(1u, TeamManager.instance.GetTeamLevel(TeamIndex.Neutral));
             Assert.DoesNotContain((int)DLC4Content.Buffs.MalignantAttractionActive.buffIndex, NetworkServer.connections[1].received[game.Player(1)]);
-            Assert.True(Object.FindObjectsOfType<CombatDirector>().Single().monsterCredit > credit);
+            Assert.True(game.Credits > credit);
         }
 
         [Fact]

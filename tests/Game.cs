@@ -44,6 +44,9 @@ namespace RandomEvents.Tests
         // The body of the player with that number, counted from 1 as the host names them.
         public CharacterBody Player(int number) => PlayerCharacterMasterController.instances[number - 1].master.GetBody();
 
+        // The combat director's credits.
+        public float Credits => UnityEngine.Object.FindObjectsOfType<CombatDirector>().Single().monsterCredit;
+
         public AbstractEvent Event(string name) => Plugin.m_events.Single(ev => ev.GetEventConfigName() == name);
 
         public string Run(string line) => Host.Execute(line);

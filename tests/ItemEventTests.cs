@@ -88,10 +88,9 @@ namespace RandomEvents.Tests
             Assert.All(new[] { beetle, late }, monster => Assert.NotNull(EliteCatalog.GetEliteDefFromEquipmentIndex(monster.inventory.currentEquipmentIndex)));
             Assert.Equal(1, Count(player, RoR2Content.Items.HeadHunter));
             // 51 steps at a credit a second, three quarters of it.
-            CombatDirector director = Object.FindObjectsOfType<CombatDirector>().Single();
-            float credits = director.monsterCredit;
+            float credits = game.Credits;
             game.Run("wait 1");
-            Assert.Equal(0.765f, director.monsterCredit - credits, 3);
+            Assert.Equal(0.765f, game.Credits - credits, 3);
             game.Run("stop_event EliteSurge");
             Assert.Equal(0, Count(player, RoR2Content.Items.HeadHunter));
         }

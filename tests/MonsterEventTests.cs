@@ -11,8 +11,6 @@ namespace RandomEvents.Tests
     {
         private static bool IsShielded(CharacterBody body) => body.HasBuff(DLC3Content.Buffs.SolusWingInvulnerability) && body.HasBuff(DLC2Content.Buffs.BeadArmor);
 
-        private static float Credits() => Object.FindObjectsOfType<CombatDirector>().Single().monsterCredit;
-
         private static string Attached(CharacterBody body) => string.Join(",", body.GetComponentsInChildren<NetworkedBodyAttachment>().Select(attachment => attachment.name));
 
         [Fact]
@@ -79,9 +77,9 @@ namespace RandomEvents.Tests
             CharacterBody late = game.Host.Spawn("GolemBody").Single();
             Assert.All(monsters.Append(late), body => Assert.Equal(1, body.inventory.GetItemCountEffective(DLC4Content.Items.VengefulSpirit)));
             Assert.All(new[] { minion, follower, game.Host.Bodies[0] }, body => Assert.Equal(0, body.inventory.GetItemCountEffective(DLC4Content.Items.VengefulSpirit)));
-            float before = Credits();
+            float before = game.Credits;
             game.Run("wait 10");
-            Assert.Equal(7.5f, Credits() - before, 1);
+            Assert.Equal(7.5f, game.Credits - before, 1);
             monsters[0].inventory.RemoveItemPermanent(DLC4Content.Items.VengefulSpirit);
             monsters[0].inventory.GiveItemPermanent(DLC4Content.Items.VengefulSpiritRageMode);
             game.Run("stop_event VengefulSpirits");
@@ -136,9 +134,9 @@ namespace RandomEvents.Tests
             Assert.Equal(12f * 0.15f, beetle.damage, 1);
             Assert.Equal(7f * 0.33f, beetle.moveSpeed, 2);
             Assert.Equal(-40f, beetle.armor);
-            float before = Credits();
+            float before = game.Credits;
             game.Run("wait 10");
-            Assert.Equal(20f, Credits() - before, 1);
+            Assert.Equal(20f, game.Credits - before, 1);
             CharacterBody player = game.Host.Bodies[0];
             player.transform.position = beetle.transform.position;
             game.Run("wait 1");
