@@ -69,7 +69,7 @@ namespace RoR2
 
         public static EntityStateMachine FindByCustomName(GameObject gameObject, string customName) => gameObject.GetComponents<EntityStateMachine>().FirstOrDefault(machine => machine.customName == customName);
 
-        public void SetNextStateToMain() => SetNextState((EntityStates.EntityState)Activator.CreateInstance(mainStateType));
+        public void SetNextStateToMain() => SetNextState(EntityStateCatalog.InstantiateState(mainStateType));
 
         // The state comes in at once, whatever the current one is doing.
         public void SetInterruptState(EntityStates.EntityState newNextState, EntityStates.InterruptPriority interruptPriority) => SetNextState(newNextState);
@@ -78,7 +78,7 @@ namespace RoR2
         {
             if (initialStateType != null && state == null)
             {
-                SetNextState((EntityStates.EntityState)Activator.CreateInstance(initialStateType));
+                SetNextState(EntityStateCatalog.InstantiateState(initialStateType));
             }
         }
 
@@ -103,7 +103,7 @@ namespace RoR2
         {
             if (self.deathState != null)
             {
-                self.gameObject.EnsureComponent<EntityStateMachine>().SetNextState((EntityStates.EntityState)Activator.CreateInstance(self.deathState));
+                self.gameObject.EnsureComponent<EntityStateMachine>().SetNextState(EntityStateCatalog.InstantiateState(self.deathState));
             }
         }
     }
