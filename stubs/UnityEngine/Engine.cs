@@ -45,9 +45,8 @@ namespace UnityEngine
                     }
                 }
             }
-            foreach ((MonoBehaviour behaviour, string method, float time) in pendingInvokes.Where(entry => entry.time <= Time.time).ToList())
+            foreach ((MonoBehaviour behaviour, string method, float _) in TakeDue(pendingInvokes, entry => entry.time))
             {
-                pendingInvokes.Remove((behaviour, method, time));
                 if (!behaviour.destroyed)
                 {
                     Send(behaviour, method);
@@ -121,9 +120,7 @@ namespace UnityEngine
         // resumed now waits at least for the next frame.
         private static void ResumeCoroutines()
         {
-            List<(MonoBehaviour owner, IEnumerator routine, float resumeAt)> due = coroutines.Where(entry => entry.resumeAt <= Time.time).ToList();
-            coroutines.RemoveAll(entry => entry.resumeAt <= Time.time);
-            foreach ((MonoBehaviour owner, IEnumerator routine, float _) in due)
+            foreach ((MonoBehaviour owner, IEnumerator routine, float _) in TakeDue(coroutines, entry => entry.resumeAt))
             {
                 if (owner && owner.gameObject)
                 {
@@ -155,12 +152,18 @@ namespace UnityEngine
 
         private static void DestroyDue()
         {
-            List<(Object obj, float time)> due = pendingDestroys.Where(entry => entry.time <= Time.time).ToList();
-            pendingDestroys.RemoveAll(entry => entry.time <= Time.time);
-            foreach ((Object obj, float _) in due)
+            foreach ((Object obj, float _) in TakeDue(pendingDestroys, entry => entry.time))
             {
                 DestroyNow(obj);
             }
+        }
+
+        // Takes the entries whose time has come out of the list, as they stand now.
+        private static List<T> TakeDue<T>(List<T> pending, Func<T, float> time)
+        {
+            List<T> due = pending.Where(entry => time(entry) <= Time.time).ToList();
+            pending.RemoveAll(entry => time(entry) <= Time.time);
+            return due;
         }
 
         private static void DestroyNow(Object obj)
