@@ -25,19 +25,17 @@ namespace UnityEngine.AddressableAssets
             if (!assets.TryGetValue((key, typeof(T)), out object asset))
             {
                 string name = Path.GetFileNameWithoutExtension(key.ToString());
-                Object found = assetFinders.Select(find => find(name, typeof(T))).FirstOrDefault(known => known);
-                if (found)
+                Object loaded = assetFinders.Select(find => find(name, typeof(T))).FirstOrDefault(known => known);
+                if (!loaded)
                 {
-                    assets[(key, typeof(T))] = asset = found;
-                    return new AsyncOperationHandle<T>((T)asset);
+                    loaded = typeof(T) == typeof(GameObject) ? GameObject.CreatePrefab(name) : (Object)ScriptableObject.CreateInstance(typeof(T));
+                    loaded.name = name;
+                    if (loaded is GameObject prefab)
+                    {
+                        prefabBuilders.ForEach(build => build(prefab));
+                    }
                 }
-                Object placeholder = typeof(T) == typeof(GameObject) ? GameObject.CreatePrefab(name) : (Object)ScriptableObject.CreateInstance(typeof(T));
-                placeholder.name = name;
-                if (placeholder is GameObject prefab)
-                {
-                    prefabBuilders.ForEach(build => build(prefab));
-                }
-                assets[(key, typeof(T))] = asset = placeholder;
+                assets[(key, typeof(T))] = asset = loaded;
             }
             return new AsyncOperationHandle<T>((T)asset);
         }
