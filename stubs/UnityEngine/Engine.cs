@@ -98,7 +98,7 @@ namespace UnityEngine
                 behaviours.Add(behaviour);
                 behaviour.awoken = true;
                 Send(behaviour, "Awake");
-                if (behaviour.enabled && !behaviour.destroyed)
+                if (IsRunning(behaviour))
                 {
                     Send(behaviour, "OnEnable");
                 }
