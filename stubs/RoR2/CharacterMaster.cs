@@ -183,10 +183,7 @@ namespace RoR2
         // to its original body.
         public CharacterBody Respawn(Vector3 position, Quaternion rotation, bool wasRevivedMidStage)
         {
-            if (body)
-            {
-                Destroy(body.gameObject);
-            }
+            DestroyBody();
             RestoreOriginalBodyPrefab();
             return SpawnBody(position, rotation);
         }
