@@ -256,7 +256,7 @@ namespace RoR2
         {
             bool playerInside = PlayerCharacterMasterController.instances
                 .Select(player => player.master.GetBody())
-                .Any(body => body && body.healthComponent.alive && Vector3.Distance(body.transform.position, transform.position) <= currentRadius);
+                .Any(body => body && body.healthComponent.alive && IsInBounds(body.transform.position));
             if (playerInside)
             {
                 charge = Mathf.Min(1f, charge + Time.fixedDeltaTime / chargeDuration);
