@@ -451,7 +451,7 @@ namespace RoR2
         // Bodies of the golem and the beetle queen hull; the others have the human hull.
         private static readonly string[] golemHullBodies = { "BeetleGuardBody", "LemurianBruiserBody", "GolemBody", "LunarGolemBody", "ClayBruiserBody", "NullifierBody", "GreaterWispBody" };
         private static readonly string[] queenHullBodies = { "BeetleQueen2Body", "TitanBody", "VagrantBody", "ImpBossBody", "ClayBossBody", "VoidMegaCrabBody", "RoboBallBossBody", "SuperRoboBallBossBody", "MegaConstructBody" };
-        private static readonly string[] flyingBodies = { "WispBody", "GreaterWispBody", "LunarWispBody", "JellyfishBody", "VagrantBody", "RoboBallMiniBody", "RoboBallBossBody", "SuperRoboBallBossBody" };
+        private static readonly string[] flyingBodies = { "WispBody", "GreaterWispBody", "LunarWispBody", "JellyfishBody", "VagrantBody", "RoboBallMiniBody", "RoboBallBossBody", "SuperRoboBallBossBody", "PoltergeistBody" };
 
         private static readonly Type[] holders = { typeof(RoR2Content), typeof(DLC1Content), typeof(DLC2Content), typeof(DLC3Content), typeof(DLC4Content) };
 
@@ -651,7 +651,6 @@ namespace RoR2
             body.mainHurtBox.healthComponent = health;
             if (bodyName == "PoltergeistBody")
             {
-                prefab.GetComponent<CharacterMotor>().isFlying = true;
                 prefab.AddComponent<VehicleSeat>();
                 prefab.AddComponent<PassengerThrow>();
                 prefab.AddComponent<CharacterDeathBehavior>().deathState = typeof(EntityStates.Poltergeist.DeathState);
