@@ -129,11 +129,7 @@ namespace RoR2
 
         private void FixedUpdate()
         {
-            foreach ((BuffDef buff, float endTime) in timedBuffs.Where(timed => timed.endTime <= Time.fixedTime).ToList())
-            {
-                timedBuffs.Remove((buff, endTime));
-                RemoveBuff(buff);
-            }
+            RemoveTimedStacks(timed => timed.endTime <= Time.fixedTime);
             if (statsDirty)
             {
                 RecalculateStats();
@@ -223,9 +219,11 @@ namespace RoR2
         }
 
         // Cleansing takes the timed stacks off too.
-        internal void RemoveTimedBuffs(Func<BuffDef, bool> which)
+        internal void RemoveTimedBuffs(Func<BuffDef, bool> which) => RemoveTimedStacks(timed => which(timed.buff));
+
+        private void RemoveTimedStacks(Func<(BuffDef buff, float endTime), bool> which)
         {
-            foreach ((BuffDef buff, float endTime) in timedBuffs.Where(timed => which(timed.buff)).ToList())
+            foreach ((BuffDef buff, float endTime) in timedBuffs.Where(which).ToList())
             {
                 timedBuffs.Remove((buff, endTime));
                 RemoveBuff(buff);
