@@ -66,7 +66,7 @@ namespace RoR2
             availableItems.UnionWith(ItemCatalog.allItemDefs.Select(item => item.itemIndex));
             foreach ((ItemTier tier, float weight) in new[] { (ItemTier.Tier1, 0.8f), (ItemTier.Tier2, 0.2f), (ItemTier.Tier3, 0.01f) })
             {
-                smallChestDropTierSelector.AddChoice(ItemCatalog.allItemDefs.Where(item => item.tier == tier).Select(item => PickupCatalog.FindPickupIndex(item.itemIndex)).ToList(), weight);
+                smallChestDropTierSelector.AddChoice(DropList(tier), weight);
             }
         }
 
