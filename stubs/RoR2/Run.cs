@@ -63,7 +63,7 @@ namespace RoR2
         private void Awake()
         {
             instance = this;
-            availableItems.UnionWith(ItemCatalog.allItemDefs.Select(item => item.itemIndex));
+            availableItems.UnionWith(ItemCatalog.allItems);
             foreach ((ItemTier tier, float weight) in new[] { (ItemTier.Tier1, 0.8f), (ItemTier.Tier2, 0.2f), (ItemTier.Tier3, 0.01f) })
             {
                 smallChestDropTierSelector.AddChoice(DropList(tier), weight);
