@@ -781,13 +781,13 @@ namespace RoR2
                 card.prefab = MasterPrefab(cardBody, false);
                 return card;
             }
-            bool master = name.EndsWith("Master");
-            GameObject body = type == typeof(GameObject) ? BodyCatalog.FindBodyPrefab(master ? name.Substring(0, name.Length - "Master".Length) + "Body" : name) : null;
-            if (master && type == typeof(GameObject))
+            if (type != typeof(GameObject))
             {
-                return MasterPrefab(name, body, false);
+                return null;
             }
-            return body;
+            bool master = name.EndsWith("Master");
+            GameObject body = BodyCatalog.FindBodyPrefab(master ? name.Substring(0, name.Length - "Master".Length) + "Body" : name);
+            return master ? MasterPrefab(name, body, false) : body;
         }
 
         // The master a body is spawned from: monsters and allies get one each, players share the
