@@ -63,10 +63,10 @@ namespace RoR2
         private void Awake()
         {
             instance = this;
-            availableItems.UnionWith(ItemCatalog.allItemDefs.Select(item => item.itemIndex));
+            availableItems.UnionWith(ItemCatalog.allItems);
             foreach ((ItemTier tier, float weight) in new[] { (ItemTier.Tier1, 0.8f), (ItemTier.Tier2, 0.2f), (ItemTier.Tier3, 0.01f) })
             {
-                smallChestDropTierSelector.AddChoice(ItemCatalog.allItemDefs.Where(item => item.tier == tier).Select(item => PickupCatalog.FindPickupIndex(item.itemIndex)).ToList(), weight);
+                smallChestDropTierSelector.AddChoice(DropList(tier), weight);
             }
         }
 
@@ -256,7 +256,7 @@ namespace RoR2
         {
             bool playerInside = PlayerCharacterMasterController.instances
                 .Select(player => player.master.GetBody())
-                .Any(body => body && body.healthComponent.alive && Vector3.Distance(body.transform.position, transform.position) <= currentRadius);
+                .Any(body => body && body.healthComponent.alive && IsInBounds(body.transform.position));
             if (playerInside)
             {
                 charge = Mathf.Min(1f, charge + Time.fixedDeltaTime / chargeDuration);
