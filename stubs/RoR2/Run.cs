@@ -5,8 +5,8 @@
 // while it is enabled and a living player stands in it (its start asks the combat directors for a
 // boss; it can be started while it is idle), and the Void Fields mission whose cells are such zones
 // and whose monsters share items. Small chests drop from the run's tiers, the commoner the
-// likelier. The void fog is not rebuilt. The out-of-map
-// zone.
+// likelier. The out-of-map zone asks its hook whether a body may be teleported back. The void
+// fog is not rebuilt.
 using System;
 using System.Collections.Generic;
 using System.Linq;
