@@ -4,8 +4,8 @@ using UnityEngine;
 
 namespace RandomEvents
 {
-    // Replaces the body's equipment for as long as it lives: the new one comes fully charged,
-    // recharges in cooldownScale of its usual time, and the original goes back on destroy, unless a
+    // Replaces the body's equipment for as long as it lives: the new one comes fully charged when
+    // refillCharges is set, recharges in cooldownScale of its usual time, and the original goes back on destroy, unless a
     // newer one has taken over.
     public class TemporaryEquipment : MonoBehaviour
     {

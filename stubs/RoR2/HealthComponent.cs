@@ -258,8 +258,9 @@ namespace RoR2
         public static explicit operator ulong(DamageTypeCombo combo) => (ulong)combo.damageType;
     }
 
-    // How a body reacts to hits: a stun, freeze or shock takes control away for a while, and a hit
-    // that stuns says so in its damage type. Only bodies that can be stunned are.
+    // How a body reacts to hits: a stun, freeze or shock puts it in that state for a while (kept
+    // here; the stand-in takes no control away), and a hit that stuns says so in its damage type.
+    // Only bodies that can be stunned are.
     public class SetStateOnHurt : MonoBehaviour
     {
         public bool canBeStunned = true;
