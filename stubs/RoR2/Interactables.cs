@@ -43,7 +43,7 @@ namespace RoR2
             VehicleSeat seat = GetComponent<VehicleSeat>();
             CharacterBody body = GetComponent<CharacterBody>();
             BaseAI ai = body && body.master ? body.master.GetComponent<BaseAI>() : null;
-            GameObject target = ai ? ai.customTarget.gameObject ?? ai.currentEnemy.gameObject : null;
+            GameObject target = !ai ? null : ai.customTarget.gameObject ? ai.customTarget.gameObject : ai.currentEnemy.gameObject;
             held = seat && seat.hasPassenger && target ? held + Time.fixedDeltaTime : 0f;
             if (held < HoldTime)
             {
