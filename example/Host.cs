@@ -304,6 +304,14 @@ namespace Example
             {
                 lines.Add(FormattableString.Invariant($"{zone.gameObject.name} at {zone.transform.position}: radius {zone.radius:0.0}"));
             }
+            foreach (VerticalTubeZone zone in Object.FindObjectsOfType<VerticalTubeZone>())
+            {
+                lines.Add(FormattableString.Invariant($"{zone.gameObject.name} at {zone.transform.position}: radius {zone.radius:0.0}"));
+            }
+            foreach (PressurePlateController plate in Object.FindObjectsOfType<PressurePlateController>())
+            {
+                lines.Add(FormattableString.Invariant($"{plate.gameObject.name} at {plate.transform.position}"));
+            }
             foreach (SharedSufferingTetherManager tethers in Object.FindObjectsOfType<SharedSufferingTetherManager>().Where(tethers => tethers.afflicted.Count > 0))
             {
                 string from = BodyCatalog.GetBodyName(tethers.GetComponentInParent<CharacterBody>().bodyIndex);

@@ -257,9 +257,9 @@ namespace RandomEvents
 
             // Counts in ticks: an interval of 2 gives an affliction every second tick. It starts
             // at 0, so the first tick gives one.
-            this.afflictionTimer--;
             bool giveAffliction = this.afflictionTimer <= 0f;
             if (giveAffliction) this.afflictionTimer += Mathf.Max(1f, AfflictionInterval);
+            this.afflictionTimer--;
 
             foreach (CharacterBody body in Helper.GetLivingPlayerBodies())
             {

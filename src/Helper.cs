@@ -61,7 +61,13 @@ namespace RandomEvents
         public static Vector3? FindGroundPositionNear(Vector3 position, float min, float max)
         {
             Vector3 offset = Quaternion.AngleAxis(Random.Range(0f, 360f), Vector3.up) * Vector3.forward * Random.Range(min, max);
-            return Physics.Raycast(position + offset + Vector3.up * 10f, Vector3.down, out RaycastHit hit, 30f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore) ? hit.point : null;
+            return RaycastToFloor(position + offset);
+        }
+
+        // The floor below the position (or a little above it), or null when it is out of reach.
+        public static Vector3? RaycastToFloor(Vector3 position)
+        {
+            return Physics.Raycast(position + Vector3.up * 10f, Vector3.down, out RaycastHit hit, 30f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore) ? hit.point : null;
         }
 
         // Damage from the world rather than from a character.

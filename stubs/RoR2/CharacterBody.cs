@@ -35,6 +35,7 @@ namespace RoR2
         public static class CommonAssets
         {
             public static GameObject knockbackFinEffect;
+            public static NetworkSoundEventDef nullifiedBuffAppliedSound;
         }
 
         public BodyIndex bodyIndex = BodyIndex.None;
@@ -53,6 +54,8 @@ namespace RoR2
         public bool isDrone;
         public HurtBoxGroup hurtBoxGroup;
         public bool isChampion;
+        // What the director paid for the body; 0 where it was not bought.
+        public float cost;
         public float critMultiplier = 2f;
 
         private const uint BuffsBit = 1u << 1;
@@ -93,6 +96,8 @@ namespace RoR2
         public Vector3 corePosition => transform.position + Vector3.up;
         public Vector3 footPosition => transform.position;
         public bool hasCloakBuff => HasBuff(RoR2Content.Buffs.Cloak);
+        // The example is the server and hosts every client, so it moves every body.
+        public bool hasEffectiveAuthority => true;
 
         // A body stands two metres tall and one wide at scale 1, and grows with its scale.
         public float radius => 0.5f * currentScale;

@@ -1,7 +1,7 @@
 // Stand-in for the game's masters: a CharacterMaster owns a team, an inventory, a loadout and the
 // body it spawns from its body prefab; a player's master also has a PlayerCharacterMasterController
-// with its client's connection. A monster's master goes when its body dies; a player's stays, and
-// may be revived. An inventory keeps permanent, temporary and
+// with its client's connection. A monster's master goes a second after its body dies; a player's
+// stays, and may be revived. An inventory keeps permanent, temporary and
 // channeled (lent) stacks apart; an item's effective count is their sum. It also holds one
 // equipment, and its items may be transformed (a Delicate Watch breaks).
 using System;
@@ -204,14 +204,15 @@ namespace RoR2
 
         public BodyIndex GetKillerBodyIndex() => killerBodyIndex;
 
-        // A revive leaves the master; otherwise a monster's goes.
+        // A revive leaves the master; otherwise a monster's goes a second after its body, so that
+        // what holds the master finds it with a dead body first.
         internal void OnBodyDeath(CharacterBody killer)
         {
             killerBodyIndex = killer ? killer.bodyIndex : BodyIndex.None;
             deathPosition = body.footPosition;
             if (!TryReviveOnBodyDeath(body) && !playerCharacterMasterController)
             {
-                Destroy(gameObject);
+                Destroy(gameObject, 1f);
             }
         }
 

@@ -3,7 +3,8 @@
 // hook) its money waves earn it
 // credits (through the DirectorMoneyWave.Update hook), a credit a second at difficulty 1; once it
 // spawns monsters, it spends them on the card drawn from the pool, spawning each monster near a
-// living player. The teleporter's start asks it for a boss, drawn from the pool at that moment.
+// living player; a manual wave spawns a given card's monsters at once. The teleporter's start asks
+// it for a boss, drawn from the pool at that moment.
 using System.Collections.Generic;
 using System.Linq;
 using RoR2.Navigation;
@@ -70,6 +71,13 @@ namespace RoR2
         public SpawnCard spawnCard;
 
         public int cost => spawnCard.directorCreditCost;
+
+        public SpawnCard GetSpawnCard() => spawnCard;
+
+        // No card here waits for an unlock or a stage.
+        public bool IsAvailable() => true;
+
+        public bool CardIsValid() => spawnCard && spawnCard.prefab;
     }
 
     // The stage's monster pool, made from the stand-in content's stage monsters.
@@ -104,6 +112,8 @@ namespace RoR2
         private static readonly List<CombatDirector> instances = new List<CombatDirector>();
 
         public float monsterCredit;
+        // The squad its monsters join; the stage's director keeps none.
+        public CombatSquad combatSquad;
         public DirectorMoneyWave[] moneyWaves = { new DirectorMoneyWave() };
         // Off until the host lets the director spawn: it only earns credits.
         public bool spawnsMonsters;
@@ -111,6 +121,11 @@ namespace RoR2
         private DirectorCard bossCard;
 
         public static List<CombatDirector> instancesList => instances;
+
+        // The cards it draws from: the stage's monster pool.
+        public WeightedSelection<DirectorCard> finalMonsterCardsSelection => ClassicStageInfo.instance ? ClassicStageInfo.instance.monsterSelection : null;
+
+        private static CharacterBody LivingPlayer => PlayerCharacterMasterController.instances.Select(p => p.master.GetBody()).FirstOrDefault(body => body && body.healthComponent.alive);
 
         public class EliteTierDef
         {
@@ -139,19 +154,16 @@ namespace RoR2
         // is drawn then; a boss card goes first.
         private void Spend()
         {
-            WeightedSelection<DirectorCard> pool = ClassicStageInfo.instance ? ClassicStageInfo.instance.monsterSelection : null;
+            WeightedSelection<DirectorCard> pool = finalMonsterCardsSelection;
             nextCard ??= pool != null && pool.Count > 0 ? pool.Evaluate(Random.value) : null;
             DirectorCard card = bossCard ?? nextCard;
-            CharacterBody player = PlayerCharacterMasterController.instances.Select(p => p.master.GetBody()).FirstOrDefault(body => body && body.healthComponent.alive);
+            CharacterBody player = LivingPlayer;
             if (card == null || monsterCredit < card.cost || !player)
             {
                 return;
             }
             monsterCredit -= card.cost;
-            var master = Instantiate(card.spawnCard.prefab).GetComponent<CharacterMaster>();
-            master.isBoss = card == bossCard;
-            Vector3 offset = Quaternion.AngleAxis(Random.Range(0f, 360f), Vector3.up) * Vector3.forward * Random.Range(10f, 20f);
-            master.SpawnBody(player.transform.position + offset, Quaternion.identity);
+            SpawnNear(player, card, card == bossCard);
             if (card == bossCard)
             {
                 bossCard = null;
@@ -159,6 +171,26 @@ namespace RoR2
             else
             {
                 nextCard = null;
+            }
+        }
+
+        // A card's monster 10 to 20 m from the player, costing the card's credits.
+        private static void SpawnNear(CharacterBody player, DirectorCard card, bool boss)
+        {
+            var master = Instantiate(card.spawnCard.prefab).GetComponent<CharacterMaster>();
+            master.isBoss = boss;
+            Vector3 offset = Quaternion.AngleAxis(Random.Range(0f, 360f), Vector3.up) * Vector3.forward * Random.Range(10f, 20f);
+            master.SpawnBody(player.transform.position + offset, Quaternion.identity).cost = card.cost;
+        }
+
+        // A wave beside the credits it earns: as many of the card's monsters as the wave's credits
+        // pay for come at once near a living player, whatever the delay.
+        public void StartManualMonsterWave(int monsterCredit, DirectorCard monsterCard, float delay)
+        {
+            CharacterBody player = LivingPlayer;
+            for (int i = 0; player && i < monsterCredit / monsterCard.cost; i++)
+            {
+                SpawnNear(player, monsterCard, false);
             }
         }
 

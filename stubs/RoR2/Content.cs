@@ -174,6 +174,11 @@ namespace RoR2
             public static ItemDef BarrierOnKill;
             public static ItemDef FlatHealth;
             public static ItemDef WardOnLevel;
+            public static ItemDef FireRing;
+            public static ItemDef IceRing;
+            public static ItemDef TonicAffliction;
+            public static ItemDef ShinyPearl;
+            public static ItemDef AlienHead;
         }
 
         public static class Equipment
@@ -221,6 +226,7 @@ namespace RoR2
             public static BuffDef NoCooldowns;
             public static BuffDef TonicBuff;
             public static BuffDef Intangible;
+            public static BuffDef TeamWarCry;
         }
 
         public static class Artifacts
@@ -663,10 +669,11 @@ namespace RoR2
         // Chrysalis wings, each attached to a body; a projectile's controller; the Grandparent's
         // sun; the tether origin of Shared Suffering; the Halcyon beacon; the dread fog zone; the
         // Molotov's fire pool; the Captain's supply drops, whose kinds ("CaptainSupplyDrop,
-        // Kind") share their parts; and chests and barrels that can be bought or opened.
+        // Kind") share their parts; the pressure plate, the chest scanner, the void safe ward and
+        // the boss squad; and chests and barrels that can be bought or opened.
         private static void AddPrefabParts(GameObject prefab)
         {
-            if (prefab.name.Contains("Chest") || prefab.name.Contains("Barrel"))
+            if ((prefab.name.Contains("Chest") && prefab.name != "ChestScanner") || prefab.name.Contains("Barrel"))
             {
                 prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
                 prefab.AddComponent<PurchaseInteraction>();
@@ -732,6 +739,23 @@ namespace RoR2
                     prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
                     prefab.AddComponent<NetworkedBodyAttachment>();
                     prefab.AddComponent<EntityStateMachine>().initialStateType = typeof(EntityStates.QuestVolatileBattery.Monitor);
+                    break;
+                case "GLPressurePlate":
+                    prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
+                    prefab.AddComponent<PressurePlateController>();
+                    break;
+                case "ChestScanner":
+                    prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
+                    prefab.AddComponent<ChestRevealer>();
+                    break;
+                case "VoidRaidSafeWard":
+                    prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
+                    prefab.AddComponent<VerticalTubeZone>();
+                    break;
+                case "BossCombatSquad":
+                    prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
+                    prefab.AddComponent<CombatSquad>();
+                    prefab.AddComponent<BossGroup>();
                     break;
                 case "JetpackController":
                     prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();

@@ -37,6 +37,15 @@ namespace RoR2
         public static void SpawnEffect(GameObject effectPrefab, EffectData effectData, bool transmit)
         {
         }
+
+        public static void SimpleSoundEffect(Audio.NetworkSoundEventIndex soundEventIndex, Vector3 soundPosition, bool transmit)
+        {
+        }
+    }
+
+    public class NetworkSoundEventDef : ScriptableObject
+    {
+        public Audio.NetworkSoundEventIndex index = Audio.NetworkSoundEventIndex.Invalid;
     }
 
     public static class EntitySoundManager
@@ -53,6 +62,9 @@ namespace RoR2
 
     public static class Util
     {
+        // The network user of the player whose body it is; null for any other body.
+        public static NetworkUser LookUpBodyNetworkUser(CharacterBody body) => body.master && body.master.playerCharacterMasterController ? body.master.playerCharacterMasterController.networkUser : null;
+
         public static string GetBestBodyName(GameObject bodyObject) => bodyObject && bodyObject.TryGetComponent(out CharacterBody body) ? BodyCatalog.GetBodyName(body.bodyIndex) : "???";
 
         // Takes off the timed debuffs or buffs the flags name; the rest of a cleanse is not rebuilt.
@@ -495,10 +507,5 @@ namespace RoR2.Audio
     public enum NetworkSoundEventIndex
     {
         Invalid = -1
-    }
-
-    public class NetworkSoundEventDef : ScriptableObject
-    {
-        public NetworkSoundEventIndex index = NetworkSoundEventIndex.Invalid;
     }
 }

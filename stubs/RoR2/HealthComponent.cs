@@ -1,7 +1,7 @@
 // Stand-in for the game's health and damage: HealthComponent takes damage (barrier, then shield,
-// then health, through the TakeDamage hook), heals, gains barrier, pushes its body, executes a
-// frozen body at low health, lets a drone fall in its death state (any other body enters its own,
-// if it has one), decays a body's health by its decay items, and kills a body at zero, or at once
+// then health, through the TakeDamage hook; none while the body is immune), heals, gains barrier,
+// pushes its body, executes a frozen body at low health, lets a drone fall in its death state
+// (any other body enters its own, if it has one), decays a body's health by its decay items, and kills a body at zero, or at once
 // by suicide; a hit that leaves less than a quarter of the health breaks a Delicate Watch, and the
 // victim's SetStateOnHurt reacts to it. DotController keeps the damage over time on a body;
 // GlobalEventManager tells the listeners of each hit, each death and each landing; a BulletAttack
@@ -146,7 +146,7 @@ namespace RoR2
 
         private void ApplyDamage(DamageInfo damageInfo)
         {
-            if (!alive || damageInfo.rejected || godMode)
+            if (!alive || damageInfo.rejected || godMode || body.HasBuff(RoR2Content.Buffs.Immune))
             {
                 return;
             }

@@ -39,6 +39,13 @@ namespace RoR2
         public PickupIndex pickupIndex;
         public int decayValue;
         public bool isTempItem;
+
+        public UniquePickup(PickupIndex pickupIndex)
+        {
+            this.pickupIndex = pickupIndex;
+            decayValue = 0;
+            isTempItem = false;
+        }
     }
 
     public class PickupDropletController : MonoBehaviour

@@ -98,6 +98,7 @@ namespace RoR2
     // players keep to.
     public class InfiniteTowerRun : Run
     {
+        public int waveIndex;
         public InfiniteTowerWaveController waveController;
         public Inventory enemyInventory;
         public InfiniteTowerSafeWardController safeWardController;
@@ -147,8 +148,15 @@ namespace RoR2
     public class CombatSquad : MonoBehaviour
     {
         public readonly List<CharacterMaster> readOnlyMembersList = new List<CharacterMaster>();
+        public bool delayDefeat;
 
         public void AddMember(CharacterMaster memberMaster) => readOnlyMembersList.Add(memberMaster);
+    }
+
+    // A boss squad's reward, dropped where the drop position is; its health bar is the renderer's.
+    public class BossGroup : MonoBehaviour
+    {
+        public Transform dropPosition;
     }
 
     // The artifacts of the run.

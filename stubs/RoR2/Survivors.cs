@@ -1,10 +1,13 @@
 // Stand-in for the game's survivors and what a player picks for them: the survivor catalogue (one
 // survivor for each body the example's players may take), loadouts (the skill variant picked for
 // each slot of each body), body handling configs, the network user that stands for a connected
-// player, and the expansion a body may require (none does here).
+// player (with its connection, and how long a message takes to it and back: no time, as the
+// example hosts every client in its own process), and the expansion a body may require (none
+// does here).
 using System.Collections.Generic;
 using RoR2.ExpansionManagement;
 using UnityEngine;
+using UnityEngine.Networking;
 
 namespace RoR2
 {
@@ -42,6 +45,9 @@ namespace RoR2
     {
         public string userName = "";
         public List<UnlockableDef> unlockables = new List<UnlockableDef>();
+
+        // The user sits on its player's master, beside the player's controller.
+        public NetworkConnection connectionToClient => GetComponent<PlayerCharacterMasterController>().connectionToClient;
     }
 
     public class Loadout
@@ -77,6 +83,20 @@ namespace RoR2
             this.bodyIndex = bodyIndex;
             this.presetIndex = presetIndex;
         }
+    }
+}
+
+namespace RoR2.Networking
+{
+    public static class RttManager
+    {
+        public static float GetConnectionRTT(NetworkConnection connection) => 0f;
+    }
+
+    // Smooths a body's position on the clients; no body here has one.
+    public class CharacterNetworkTransform : MonoBehaviour
+    {
+        public float interpolationDelay;
     }
 }
 

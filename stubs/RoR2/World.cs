@@ -1,5 +1,7 @@
 // Stand-in for the game's objects in the world: what a character uses interactables with, sphere
-// zones, team levels (a body spawns at its team's), Shared Suffering's tethers and friendly fire.
+// and tube zones, pressure plates, the chest scanner (its reveal is the renderer's part; it is
+// gone once the reveal ends), team levels (a body spawns at its team's), Shared Suffering's
+// tethers and friendly fire.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -33,6 +35,41 @@ namespace RoR2
         }
 
         public bool IsInBounds(Vector3 position) => Vector3.Distance(position, transform.position) <= radius;
+    }
+
+    // An upright tube whose radius the server sets: its height does not bound it.
+    public class VerticalTubeZone : MonoBehaviour, IZone
+    {
+        public float radius;
+
+        public float Networkradius
+        {
+            get => radius;
+            set => radius = value;
+        }
+
+        public bool IsInBounds(Vector3 position) => Vector2.Distance(new Vector2(position.x, position.z), new Vector2(transform.position.x, transform.position.z)) <= radius;
+    }
+
+    // A plate that a body stands on within the radius.
+    public class PressurePlateController : MonoBehaviour
+    {
+        public float overlapSphereRadius = 2f;
+    }
+
+    // Reveals the interactables within its radius until the reveal ends.
+    public class ChestRevealer : MonoBehaviour
+    {
+        public float radius;
+        public float revealDuration = 10f;
+
+        public float Networkradius
+        {
+            get => radius;
+            set => radius = value;
+        }
+
+        private void Start() => Destroy(gameObject, revealDuration);
     }
 
     // Each team's level.
