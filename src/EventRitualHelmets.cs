@@ -1,5 +1,4 @@
 using BepInEx.Configuration;
-using Events;
 using RoR2;
 using RoR2.Navigation;
 using System;

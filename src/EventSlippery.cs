@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using BepInEx.Configuration;
 using RoR2;
-using RoR2.UI;
 using UnityEngine;
 using UnityEngine.Networking;
 using static RandomEvents.Log;
@@ -85,7 +84,7 @@ namespace RandomEvents
             {
                 // The inventory comes from EventLoot for this event. Stop hands the same event to
                 // EventLoot.Clear.
-                Inventory inventory = EventLoot.GetInventory(this, body);
+                TemporaryInventory inventory = EventLoot.GetInventory(this, body);
                 inventory.GiveTemporaryItem(DLC4Content.Items.SlipperyGround.itemIndex, Hexes);
                 // The flying item orb is only a visual, so only player-controlled bodies show it.
                 if (body.isPlayerControlled)

@@ -10,9 +10,9 @@ namespace RandomEvents.Tests
     // The events that hand out items, and the item layer and monster pool they rest on.
     public class ItemEventTests
     {
-        private static int Count(CharacterBody body, ItemDef item) => body.inventory.GetItemCountEffective(item);
+        internal static int Count(CharacterBody body, ItemDef item) => body.inventory.GetItemCountEffective(item);
 
-        private static int TotalItems(CharacterBody body) => body.inventory.itemAcquisitionOrder.Sum(item => body.inventory.GetItemCountEffective(item));
+        internal static int TotalItems(CharacterBody body) => body.inventory.itemAcquisitionOrder.Sum(item => body.inventory.GetItemCountEffective(item));
 
         private static List<string> Pool() => MonsterPool.GetChoices().Select(choice => choice.value.spawnCard.name).ToList();
 
@@ -21,7 +21,7 @@ namespace RandomEvents.Tests
         private static string PickupItem(GenericPickupController pickup) => ItemCatalog.GetItemDef(PickupCatalog.GetPickupDef(pickup.pickup.pickupIndex).itemIndex).name;
 
         // A game with a beetle about and the event started; player is the first player.
-        private static Game StartedWithABeetle(string eventName, out CharacterBody beetle, out CharacterBody player)
+        internal static Game StartedWithABeetle(string eventName, out CharacterBody beetle, out CharacterBody player)
         {
             Game game = Game.Started();
             beetle = game.Host.Spawn("BeetleBody").Single();

@@ -346,6 +346,14 @@ namespace On.RoR2
         internal static readonly HookList<hook_SpawnAllOpen> spawnAllOpen = new HookList<hook_SpawnAllOpen>();
         public static event hook_SpawnAllOpen SpawnAllOpen { add => spawnAllOpen.Add(value); remove => spawnAllOpen.Remove(value); }
     }
+
+    public static class DeathRewards
+    {
+        public delegate void orig_OnKilledServer(global::RoR2.DeathRewards self, global::RoR2.DamageReport damageReport);
+        public delegate void hook_OnKilledServer(orig_OnKilledServer orig, global::RoR2.DeathRewards self, global::RoR2.DamageReport damageReport);
+        internal static readonly HookList<hook_OnKilledServer> onKilledServer = new HookList<hook_OnKilledServer>();
+        public static event hook_OnKilledServer OnKilledServer { add => onKilledServer.Add(value); remove => onKilledServer.Remove(value); }
+    }
 }
 
 namespace On.RoR2.Projectile

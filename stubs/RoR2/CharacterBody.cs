@@ -161,8 +161,19 @@ namespace RoR2
             {
                 self.maxHealth += 25f * inventory.GetItemCountEffective(RoR2Content.Items.FlatHealth);
                 self.maxHealth *= (1f + inventory.GetItemCountEffective(RoR2Content.Items.BoostHp) / 10f) / (1f + inventory.GetItemCountEffective(RoR2Content.Items.CutHp));
+                // The drone upgrade triples the health and doubles the damage.
+                if (inventory.GetItemCountEffective(DLC3Content.Items.DroneUpgradeHidden) > 0)
+                {
+                    self.maxHealth *= 3f;
+                    self.damage *= 2f;
+                }
                 // Each ReduceDamage takes away a hundredth of the damage.
                 self.damage *= Mathf.Max(0f, 1f - inventory.GetItemCountEffective(DLC4Content.Items.ReduceDamage) / 100f);
+                // The Ritual Helmet's charges go with the helmet.
+                if (inventory.GetItemCountEffective(DLC4Content.Items.SprintDamage) == 0 && self.HasBuff(DLC4Content.Buffs.SprintDamageReady))
+                {
+                    self.SetBuffCount(DLC4Content.Buffs.SprintDamageReady.buffIndex, 0);
+                }
                 // Each curse stack divides by one hundredth more.
                 self.maxHealth /= 1f + self.GetBuffCount(RoR2Content.Buffs.PermanentCurse) / 100f;
                 int scaleStacks = inventory.GetItemCountEffective(DLC4Content.Items.BoostCharacterScale) - inventory.GetItemCountEffective(DLC4Content.Items.ReduceCharacterScale);
@@ -382,6 +393,8 @@ namespace RoR2
 
         public Vector3 moveVector;
         public ButtonState jump;
+        public ButtonState sprint;
+        public ButtonState rawSprintInput;
         public ButtonState skill1;
         public ButtonState skill2;
         public ButtonState skill3;
@@ -422,6 +435,11 @@ namespace RoR2
     public class ModelLocator : MonoBehaviour
     {
         public Transform modelTransform;
+    }
+
+    // The segments of a worm's body; no body here is a worm.
+    public class WormBodyPositions2 : MonoBehaviour
+    {
     }
 
     // The size of the launch effect for each hull, and the knock-up's other values; all are the

@@ -417,7 +417,7 @@ namespace RoR2
         }
 
         // A negative count lends negative stacks, which take from the effective count.
-        public void GiveItemChanneled(ItemIndex itemIndex, int count) => Add(channeledStacks, itemIndex, count);
+        public void GiveItemChanneled(ItemIndex itemIndex, int count = 1) => Add(channeledStacks, itemIndex, count);
 
         private static int Count(Dictionary<ItemIndex, int> stacks, ItemIndex itemIndex) => stacks.TryGetValue(itemIndex, out int count) ? count : 0;
 

@@ -6,7 +6,8 @@
 // for each body the players may take, the stage's monsters, the drone kinds, the parts of the
 // prefabs the mod loads by path, and the monsters' projectile prefabs (placeholder assets with the
 // parts that set how each moves). Whether a buff is a debuff is listed by name. An equipment
-// requires the expansion of its content class.
+// requires the expansion of its content class. The items that the mod names only in its kit
+// strings have defs as well.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -174,6 +175,8 @@ namespace RoR2
             public static ItemDef BarrierOnKill;
             public static ItemDef FlatHealth;
             public static ItemDef WardOnLevel;
+            public static ItemDef FireRing;
+            public static ItemDef IceRing;
         }
 
         public static class Equipment
@@ -272,6 +275,7 @@ namespace RoR2
         {
             public static ItemDef ExtraStatsOnLevelUp;
             public static ItemDef KnockBackHitEnemies;
+            public static ItemDef StunAndPierce;
         }
 
         public static class Buffs
@@ -291,6 +295,8 @@ namespace RoR2
         {
             public static ItemDef ExtraEquipment;
             public static ItemDef ShieldBooster;
+            public static ItemDef SharedSuffering;
+            public static ItemDef DroneUpgradeHidden;
         }
 
         public static class Buffs
@@ -318,6 +324,11 @@ namespace RoR2
             public static ItemDef KnockBackHitEnemiesNoCooldown;
             public static ItemDef BarrierEnemiesOnKill;
             public static ItemDef RoamingItemDisable;
+            public static ItemDef WispOnKill;
+            public static ItemDef DreamDemon;
+            public static ItemDef CausticPheromones;
+            public static ItemDef SprintDamage;
+            public static ItemDef SlipperyGround;
         }
 
         public static class Buffs
@@ -326,6 +337,7 @@ namespace RoR2
             public static BuffDef MinorArmorBuff;
             public static BuffDef WakeTarget;
             public static BuffDef Brutal;
+            public static BuffDef SprintDamageReady;
         }
     }
 
@@ -468,6 +480,14 @@ namespace RoR2
             ("BeetleBody", 10, true), ("LemurianBody", 11, true), ("GolemBody", 40, true), ("WispBody", 10, false), ("JellyfishBody", 12, false)
         };
 
+        // The items the mod names only in the strings of its item kits.
+        private static readonly string[] kitItems =
+        {
+            "LunarDagger", "CritGlasses", "BleedOnHitAndExplode", "JumpBoost", "FallBoots", "IgniteOnKill", "Hoof",
+            "SprintBonus", "Syringe", "Bear", "ArmorPlate", "Knurl", "FireballsOnHit", "LightningStrikeOnHit", "Behemoth",
+            "ExplodeOnDeath", "ExplodeOnDeathVoid"
+        };
+
         private static readonly string[] debuffs = { "Slow50", "Slow60", "Slow80", "Entangle", "Nullified", "LunarSecondaryRoot" };
 
         public static void Load()
@@ -483,12 +503,7 @@ namespace RoR2
                 switch (def)
                 {
                     case ItemDef item:
-                        item.itemIndex = (ItemIndex)ItemCatalog.itemDefs.Count;
-                        item.isConsumed = item.name.EndsWith("Consumed");
-                        item.tier = item.isConsumed ? ItemTier.NoTier : placeholderTiers[ItemCatalog.itemDefs.Count % placeholderTiers.Length];
-                        item.nameToken = item.name;
-                        ItemCatalog.itemDefs.Add(item);
-                        PickupCatalog.pickupDefs.Add(new PickupDef { pickupIndex = new PickupIndex(PickupCatalog.pickupDefs.Count), itemIndex = item.itemIndex, nameToken = item.nameToken });
+                        AddItem(item);
                         break;
                     case BuffDef buff:
                         buff.buffIndex = (BuffIndex)BuffCatalog.buffDefs.Count;
@@ -516,6 +531,10 @@ namespace RoR2
                         break;
                 }
                 field.SetValue(null, def);
+            }
+            foreach (string itemName in kitItems)
+            {
+                AddItem(AddDef<ItemDef>(itemName));
             }
             CombatDirector.eliteTiers = new[] { new CombatDirector.EliteTierDef { costMultiplier = CombatDirector.baseEliteCostMultiplier, eliteTypes = EliteCatalog.eliteDefs.ToArray() } };
             UnityEngine.AddressableAssets.Addressables.prefabBuilders.Add(AddPrefabParts);
@@ -545,6 +564,16 @@ namespace RoR2
                 DroneCatalog.droneDefs.Add(drone);
             }
             MasterCatalog.aiMasters.AddRange(otherBodies.Select(bodyName => MasterPrefab(BodyCatalog.FindBodyPrefab(bodyName), false).GetComponent<CharacterMaster>()));
+        }
+
+        private static void AddItem(ItemDef item)
+        {
+            item.itemIndex = (ItemIndex)ItemCatalog.itemDefs.Count;
+            item.isConsumed = item.name.EndsWith("Consumed");
+            item.tier = item.isConsumed ? ItemTier.NoTier : placeholderTiers[ItemCatalog.itemDefs.Count % placeholderTiers.Length];
+            item.nameToken = item.name;
+            ItemCatalog.itemDefs.Add(item);
+            PickupCatalog.pickupDefs.Add(new PickupDef { pickupIndex = new PickupIndex(PickupCatalog.pickupDefs.Count), itemIndex = item.itemIndex, nameToken = item.nameToken });
         }
 
         private static T AddDef<T>(string name) where T : ScriptableObject
@@ -621,9 +650,12 @@ namespace RoR2
             prefab.AddComponent<InputBankTest>();
             prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
             prefab.AddComponent<Interactor>();
+            prefab.AddComponent<DeathRewards>();
             var stateMachine = prefab.AddComponent<EntityStateMachine>();
             stateMachine.customName = "Body";
-            stateMachine.initialStateType = stateMachine.mainStateType = typeof(EntityStates.EntityState);
+            // A walker's main state is the one that reads the sprint input.
+            stateMachine.initialStateType = flyingBodies.Contains(bodyName) ? typeof(EntityStates.EntityState) : typeof(EntityStates.GenericCharacterMain);
+            stateMachine.mainStateType = new EntityStates.SerializableEntityStateType(stateMachine.initialStateType);
             body.isDrone = bodyName.Contains("Drone");
             body.hullClassification = golemHullBodies.Contains(bodyName) ? HullClassification.Golem : queenHullBodies.Contains(bodyName) ? HullClassification.BeetleQueen : HullClassification.Human;
             var skills = prefab.AddComponent<SkillLocator>();

@@ -62,14 +62,14 @@ namespace RoR2
     public class EntityStateMachine : MonoBehaviour
     {
         public Type initialStateType;
-        public Type mainStateType;
+        public EntityStates.SerializableEntityStateType mainStateType;
         public string customName;
 
         public EntityStates.EntityState state { get; private set; }
 
         public static EntityStateMachine FindByCustomName(GameObject gameObject, string customName) => gameObject.GetComponents<EntityStateMachine>().FirstOrDefault(machine => machine.customName == customName);
 
-        public void SetNextStateToMain() => SetNextState(EntityStateCatalog.InstantiateState(mainStateType));
+        public void SetNextStateToMain() => SetNextState(EntityStateCatalog.InstantiateState(mainStateType.stateType));
 
         // The state comes in at once, whatever the current one is doing.
         public void SetInterruptState(EntityStates.EntityState newNextState, EntityStates.InterruptPriority interruptPriority) => SetNextState(newNextState);
@@ -280,6 +280,20 @@ namespace EntityStates
     public class MidasTouchFrozenState : FrozenState
     {
     }
+
+    // The main state of a body that walks, the one that reads the sprint input.
+    public class GenericCharacterMain : EntityState
+    {
+    }
+}
+
+namespace EntityStates.SprintDamage
+{
+    // The Ritual Helmet's idle state; the count of its charges is the stand-in's own.
+    public class Inactive : EntityState
+    {
+        public static int maxCharges = 3;
+    }
 }
 
 namespace EntityStates.Barrel
@@ -447,7 +461,8 @@ namespace EntityStates.GoldGat
         private void Awake()
         {
             var stateMachine = gameObject.AddComponent<EntityStateMachine>();
-            stateMachine.initialStateType = stateMachine.mainStateType = typeof(GoldGatFire);
+            stateMachine.initialStateType = typeof(GoldGatFire);
+            stateMachine.mainStateType = new SerializableEntityStateType(typeof(GoldGatFire));
         }
 
         private void FixedUpdate()

@@ -182,6 +182,10 @@ namespace RoR2
             if (!alive)
             {
                 GlobalEventManager.ServerCharacterDeath(report);
+                if (TryGetComponent(out DeathRewards rewards))
+                {
+                    rewards.OnKilledServer(report);
+                }
                 Artifacts.SacrificeArtifactManager.OnServerCharacterDeath(report);
                 if (body.master)
                 {
@@ -323,7 +327,19 @@ namespace RoR2
         Default,
         Item,
         Void,
-        Bleed
+        Bleed,
+        Blight,
+        DeathMark,
+        DoppelgangerRoyalHoof,
+        Error,
+        FallDamage,
+        GravitationalAnomaly,
+        Heavybody,
+        Poison,
+        ProcBonusCoefficient,
+        ProcFruit,
+        Stack,
+        WormAfterburner
     }
 
     public class DamageInfo

@@ -1,5 +1,5 @@
 // Stand-in for the game's spawning beside the director: a summoner's spawn slots, and the rewards
-// a body gives its killer.
+// a body gives its killer (its gold goes to the killer's master when it dies).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -34,7 +34,16 @@ namespace RoR2
 
     public class DeathRewards : MonoBehaviour
     {
-        public uint goldReward;
+        // A placeholder bounty, the stand-in's own.
+        public uint goldReward = 10;
         public uint expReward;
+
+        public void OnKilledServer(DamageReport damageReport) => On.RoR2.DeathRewards.onKilledServer.Chain<On.RoR2.DeathRewards.orig_OnKilledServer>((self, report) =>
+        {
+            if (report.attackerMaster)
+            {
+                report.attackerMaster.money += self.goldReward;
+            }
+        }, (hook, next) => (self, report) => hook(next, self, report))(this, damageReport);
     }
 }
