@@ -331,7 +331,7 @@ namespace Example
                 parts += FormattableString.Invariant($"; gravity {body.characterMotor.gravityScale:0.00}{(body.characterMotor.isFlying ? ", flying" : "")}");
             }
             string attached = string.Join(", ", body.GetComponentsInChildren<NetworkedBodyAttachment>().Select(attachment => Plain(attachment.name)));
-            parts += body.GetComponent<EntityStateMachine>()?.state is EntityStates.FrozenState ? "; frozen" : "";
+            parts += body.GetComponent<EntityStateMachine>()?.state is EntityStates.FrozenState frozen ? (frozen is EntityStates.MidasTouchFrozenState ? "; frozen in gold" : "; frozen") : "";
             parts += body.GetComponent<DotController>() is DotController dots && dots.HasDotActive(DotController.DotIndex.StrongerBurn) ? "; burning" : "";
             return parts + (attached.Length > 0 ? $"; attached: {attached}" : "");
         }

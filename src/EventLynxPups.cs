@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Configuration;
-using HGUnityUtils;
 using RoR2;
 using UnityEngine;
 using UnityEngine.AddressableAssets;

@@ -9,7 +9,7 @@ using UnityEngine.ResourceManagement.AsyncOperations;
 namespace RandomEvents;
 
 // every monster that spawns brings an armed swarm along
-public partial class EventSwarmQueen : AbstractEvent
+public class EventSwarmQueen : AbstractEvent
 {
     // how far from the spawner the swarm appears
     private const float SpreadRadius = 3f;
@@ -126,4 +126,7 @@ public partial class EventSwarmQueen : AbstractEvent
 
     // how many swarms each kind of body brought along this run
     private readonly Dictionary<BodyIndex, int> swarmsPerBody = new Dictionary<BodyIndex, int>();
+
+    // a monster brought along by this event; it brings no swarm of its own
+    public class SwarmMember : MonoBehaviour { }
 }

@@ -125,6 +125,12 @@ namespace RandomEvents
             return master;
         }
 
+        // The first combat director at work on the stage, or null when there is none.
+        public static CombatDirector FindCombatDirector()
+        {
+            return CombatDirector.instancesList.FirstOrDefault();
+        }
+
         // The zone the players must hold: the Simulacrum's safe ward, a charging Void Fields cell
         // or the charging teleporter's zone, with its radius.
         public static bool TryGetArena(out Vector3 center, out float radius)

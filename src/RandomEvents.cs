@@ -58,6 +58,7 @@ namespace RandomEvents
             PerClientSync.Hook();
             HereticTransformation.Hook();
             ItemHandIn.Hook();
+            ScaledMonsterAi.Hook();
             DebugToolkitAutoComplete.Register(m_events);
             if (ModCompatibilityInLobbyConfig.enabled)
             {

@@ -44,6 +44,8 @@ namespace IL.RoR2.CharacterAI
 {
     public static class BaseAI
     {
+        public static event ILContext.Manipulator GameObjectPassesSkillDriverFilters { add => Manipulators.kept.Add(value); remove => Manipulators.kept.Remove(value); }
+
         public static class Target
         {
             public static event ILContext.Manipulator GetBullseyePosition { add => Manipulators.kept.Add(value); remove => Manipulators.kept.Remove(value); }

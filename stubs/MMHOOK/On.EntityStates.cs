@@ -19,6 +19,10 @@ namespace On.EntityStates.Drone
         public delegate void hook_OnEnter(orig_OnEnter orig, global::EntityStates.Drone.DeathState self);
         internal static readonly HookList<hook_OnEnter> onEnter = new HookList<hook_OnEnter>();
         public static event hook_OnEnter OnEnter { add => onEnter.Add(value); remove => onEnter.Remove(value); }
+        public delegate void orig_OnImpactServer(global::EntityStates.Drone.DeathState self, global::UnityEngine.Vector3 contactPoint);
+        public delegate void hook_OnImpactServer(orig_OnImpactServer orig, global::EntityStates.Drone.DeathState self, global::UnityEngine.Vector3 contactPoint);
+        internal static readonly HookList<hook_OnImpactServer> onImpactServer = new HookList<hook_OnImpactServer>();
+        public static event hook_OnImpactServer OnImpactServer { add => onImpactServer.Add(value); remove => onImpactServer.Remove(value); }
     }
 }
 

@@ -139,6 +139,8 @@ namespace MonoMod.Cil
 
         public static bool MatchCall<T>(this Instruction instr, string name) => instr.MatchCall(typeof(T), name);
 
+        public static bool MatchCallvirt<T>(this Instruction instr, string name) => instr.OpCode == OpCodes.Callvirt && instr.Operand is MethodReference method && method.DeclaringType.FullName == typeof(T).FullName && method.Name == name;
+
         public static bool MatchCallOrCallvirt<T>(this Instruction instr, string name) => (instr.OpCode == OpCodes.Call || instr.OpCode == OpCodes.Callvirt) && instr.Operand is MethodReference method && method.DeclaringType.FullName == typeof(T).FullName && method.Name == name;
 
         public static bool MatchLdsfld(this Instruction instr, Type type, string name) => instr.OpCode == OpCodes.Ldsfld && instr.Operand is FieldReference field && field.DeclaringType.FullName == type.FullName.Replace('+', '/') && field.Name == name;

@@ -70,6 +70,7 @@ namespace RoR2
         public float moveSpeed { get; set; }
         public float attackSpeed { get; set; }
         public float armor { get; set; }
+        public float crit { get; set; }
         public float currentScale { get; set; } = 1f;
         public float desiredScale { get; private set; } = 1f;
 
@@ -98,6 +99,9 @@ namespace RoR2
         public float radius => 0.5f * currentScale;
         public float height => 2f * currentScale;
         public float bestFitRadius => Mathf.Max(radius, height / 2f);
+        public float invCurrentScale => 1f / currentScale;
+        // A body with no motor flies, as does one whose motor flies.
+        public bool isFlying => !characterMotor || characterMotor.isFlying;
 
         private void Awake()
         {
@@ -156,6 +160,8 @@ namespace RoR2
             self.moveSpeed = self.baseMoveSpeed;
             self.attackSpeed = self.baseAttackSpeed;
             self.armor = self.baseArmor;
+            // FullCrit makes every hit a crit.
+            self.crit = self.critChance + (self.HasBuff(RoR2Content.Buffs.FullCrit) ? 100f : 0f);
             Inventory inventory = self.inventory;
             if (inventory)
             {
@@ -185,7 +191,7 @@ namespace RoR2
             self.healthComponent.shield = Mathf.Min(self.healthComponent.shield, self.maxShield);
         }
 
-        public bool RollCrit() => UnityEngine.Random.Range(0f, 100f) < critChance;
+        public bool RollCrit() => UnityEngine.Random.Range(0f, 100f) < crit;
 
         public int GetBuffCount(BuffDef buffDef) => GetBuffCount(buffDef.buffIndex);
 

@@ -3,7 +3,7 @@
 // with its client's connection. A monster's master goes when its body dies; a player's stays, and
 // may be revived. An inventory keeps permanent, temporary and
 // channeled (lent) stacks apart; an item's effective count is their sum. It also holds one
-// equipment, and its items may be transformed (a Delicate Watch breaks).
+// equipment, and its items may be transformed (a Delicate Watch breaks) or copied from another.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -93,6 +93,8 @@ namespace RoR2
         }
 
         public static GameObject GetMasterPrefab(MasterIndex masterIndex) => GameContent.MasterPrefab(masterIndex);
+
+        public static GameObject FindMasterPrefab(string name) => aiMasters.Find(master => master.name == name)?.gameObject;
     }
 
     public class CharacterMaster : MonoBehaviour
@@ -307,6 +309,16 @@ namespace RoR2
                 GiveItemPermanent(stack.Key, stack.Value);
             }
         }
+
+        // Its own items give way to the other's.
+        public void CopyItemsFrom(Inventory other)
+        {
+            permanentStacks.Keys.ToList().ForEach(item => RemoveItemPermanent(item, Count(permanentStacks, item)));
+            AddItemsFrom(other);
+        }
+
+        // The stand-in has one slot, so there is no other slot to copy.
+        public void CopyEquipmentFrom(Inventory other, bool allSlots) => SetEquipment(other.currentEquipmentState);
 
         public event Action onInventoryChanged;
 

@@ -2,8 +2,8 @@
 // selection of director cards) and the combat director. Each fixed update (through the FixedUpdate
 // hook) its money waves earn it
 // credits (through the DirectorMoneyWave.Update hook), a credit a second at difficulty 1; once it
-// spawns monsters, it spends them on the card drawn from the pool, spawning each monster near a
-// living player. The teleporter's start asks it for a boss, drawn from the pool at that moment.
+// spawns monsters, it spends them on the card drawn from the pool (drawn again when the pool no
+// longer holds it), spawning each monster near a living player. The teleporter's start asks it for a boss, drawn from the pool at that moment.
 using System.Collections.Generic;
 using System.Linq;
 using RoR2.Navigation;
@@ -68,6 +68,8 @@ namespace RoR2
     public class DirectorCard
     {
         public SpawnCard spawnCard;
+        public int selectionWeight;
+        public DirectorCore.MonsterSpawnDistance spawnDistance;
 
         public int cost => spawnCard.directorCreditCost;
     }
@@ -104,6 +106,8 @@ namespace RoR2
         private static readonly List<CombatDirector> instances = new List<CombatDirector>();
 
         public float monsterCredit;
+        // The squad its spawns join; the stage's director has none.
+        public CombatSquad combatSquad;
         public DirectorMoneyWave[] moneyWaves = { new DirectorMoneyWave() };
         // Off until the host lets the director spawn: it only earns credits.
         public bool spawnsMonsters;
@@ -140,6 +144,11 @@ namespace RoR2
         private void Spend()
         {
             WeightedSelection<DirectorCard> pool = ClassicStageInfo.instance ? ClassicStageInfo.instance.monsterSelection : null;
+            // A card that the pool no longer holds, after an event changed the pool, is drawn again.
+            if (nextCard != null && (pool == null || !Enumerable.Range(0, pool.Count).Any(i => pool.GetChoice(i).value == nextCard)))
+            {
+                nextCard = null;
+            }
             nextCard ??= pool != null && pool.Count > 0 ? pool.Evaluate(Random.value) : null;
             DirectorCard card = bossCard ?? nextCard;
             CharacterBody player = PlayerCharacterMasterController.instances.Select(p => p.master.GetBody()).FirstOrDefault(body => body && body.healthComponent.alive);

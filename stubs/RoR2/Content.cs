@@ -125,9 +125,18 @@ namespace RoR2
     public class DroneDef : ScriptableObject
     {
         public GameObject masterPrefab;
+        public DroneType droneType;
+        public ItemTier tier;
 
         // No drone kind here needs an expansion.
         public bool CheckRequiredExpansionEnabled(ExpansionDef[] extraExpansions) => true;
+    }
+
+    public enum DroneType
+    {
+        Drone,
+        Turret,
+        Beetle
     }
 
     public enum DroneIndex
@@ -221,12 +230,17 @@ namespace RoR2
             public static BuffDef NoCooldowns;
             public static BuffDef TonicBuff;
             public static BuffDef Intangible;
+            public static BuffDef FullCrit;
         }
 
         public static class Artifacts
         {
             public static ArtifactDef MonsterTeamGainsItems;
             public static ArtifactDef Enigma;
+            public static ArtifactDef SingleMonsterType;
+
+            // The same artifact under a second name.
+            public static ArtifactDef monsterTeamGainsItemsArtifactDef => MonsterTeamGainsItems;
         }
 
         public static class Elites
@@ -299,6 +313,13 @@ namespace RoR2
             public static BuffDef Slow10Stacking;
             public static BuffDef HealNovaRegen;
             public static BuffDef NoGravity;
+            public static BuffDef ShieldTankDamage;
+        }
+
+        public static class DroneDefs
+        {
+            public static DroneDef JunkDrone;
+            public static DroneDef CleanupDrone;
         }
     }
 
@@ -765,12 +786,12 @@ namespace RoR2
         // The game's own asset of that name: a body's or master's prefab (a master whose body is
         // unknown has none, for its spawner to give it one), or the spawn card
         // "csc<Name>" of the master of "<Name>Body" (an ally's card, "...Ally", that of the same
-        // body).
+        // body; the lesser wisp's card, that of "WispBody").
         private static UnityEngine.Object FindGameAsset(string name, Type type)
         {
             if (type == typeof(CharacterSpawnCard) && name.StartsWith("csc"))
             {
-                string bodyName = name.Substring(3);
+                string bodyName = name.Substring(3).Replace("LesserWisp", "Wisp");
                 GameObject cardBody = BodyCatalog.FindBodyPrefab((bodyName.EndsWith("Ally") ? bodyName.Substring(0, bodyName.Length - 4) : bodyName) + "Body");
                 if (!cardBody)
                 {

@@ -17,6 +17,9 @@ namespace RoR2
 
     public class CharacterSpawnCard : SpawnCard
     {
+        public bool sendOverNetwork;
+        public HullClassification hullSize;
+        public Navigation.NodeFlags forbiddenFlags;
     }
 
     public class DirectorPlacementRule
@@ -63,6 +66,11 @@ namespace RoR2
 
     public class DirectorCore : MonoBehaviour
     {
+        public enum MonsterSpawnDistance
+        {
+            Standard
+        }
+
         public static DirectorCore instance { get; private set; }
 
         private void Awake() => instance = this;

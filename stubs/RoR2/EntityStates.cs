@@ -4,8 +4,8 @@
 // attachment: Monitor waits until its carrier is at half health or less, then CountDown (through
 // its OnEnter hook) blows up after three seconds, hurting every body within reach, and is gone; a
 // freeze holds its body frozen for its duration, then the machine goes back to its main state; a
-// drone that dies falls in its death state and leaves a broken drone to repair unless one was
-// spawned already. A body's CharacterDeathBehavior puts its death state in when the body dies (the
+// drone that dies falls in its death state and, where it lands (the impact's hook), leaves a broken
+// drone to repair unless one was spawned already. A body's CharacterDeathBehavior puts its death state in when the body dies (the
 // Poltergeist's does nothing of its own, nor does an opened barrel's). A turret's death state
 // leaves its dead form, and a Captain's healing beacon has its zone. A body's
 // OnDeath runs through its hook; the gold gun's state fires bullets that cost its owner money.
@@ -307,18 +307,21 @@ namespace EntityStates.Drone
         {
         }
 
-        // The drone's fall: the hooks of OnEnter run, then it lands and leaves a broken drone
-        // that can be repaired, unless one was spawned already.
+        // The drone's fall: the hooks of OnEnter run, then it lands (the hooks of OnImpactServer
+        // run) and leaves a broken drone that can be repaired, unless one was spawned already.
         internal static void Fall(CharacterBody body)
         {
             var state = new DeathState { outer = body.GetComponent<EntityStateMachine>() };
             On.EntityStates.Drone.DeathState.onEnter.Chain<On.EntityStates.Drone.DeathState.orig_OnEnter>(self => self.OnEnterPlain(), (hook, next) => self => hook(next, self))(state);
-            if (!state.spawnedRepairObject)
+            On.EntityStates.Drone.DeathState.onImpactServer.Chain<On.EntityStates.Drone.DeathState.orig_OnImpactServer>((self, contactPoint) =>
             {
-                var broken = new GameObject(BodyCatalog.GetBodyName(body.bodyIndex).Replace("Body", "Broken"));
-                broken.transform.position = body.footPosition;
-                broken.AddComponent<PurchaseInteraction>();
-            }
+                if (!self.spawnedRepairObject)
+                {
+                    var broken = new GameObject(BodyCatalog.GetBodyName(body.bodyIndex).Replace("Body", "Broken"));
+                    broken.transform.position = contactPoint;
+                    broken.AddComponent<PurchaseInteraction>();
+                }
+            }, (hook, next) => (self, contactPoint) => hook(next, self, contactPoint))(state, body.footPosition);
         }
     }
 }
