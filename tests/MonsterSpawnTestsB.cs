@@ -27,8 +27,8 @@ namespace RandomEvents.Tests
             return Monsters(game);
         }
 
-        // The event starts and the director spends on its pool; the spawns of that body, none
-        // left out of the event's pool, are returned.
+        // Starts the event, whose card joins the pool, lets the director spend on that pool, and
+        // stops the event, whose card leaves it; returns the spawned bodies of that name.
         private static List<CharacterBody> SpawnedUnder(Game game, string eventName, string bodyName, string card)
         {
             game.Run("start_event " + eventName);
