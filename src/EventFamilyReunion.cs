@@ -9,7 +9,6 @@ using UnityEngine.Networking;
 using System.Linq;
 using UnityEngine.AddressableAssets;
 using UnityEngine.ResourceManagement.AsyncOperations;
-using UnityEngine.SceneManagement;
 namespace RandomEvents;
 /// <summary>
 /// Replaces the monster pool with shrunken, weakened final bosses while the event runs.

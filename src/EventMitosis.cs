@@ -8,7 +8,7 @@ using UnityEngine.Networking;
 namespace RandomEvents
 {
     /// <summary>Monsters only spawn species that divide into a weaker variant when they die.</summary>
-    public partial class EventMitosis : AbstractEvent
+    public class EventMitosis : AbstractEvent
     {
         /// <summary>
         /// Upper bound on copies per death, whatever the health ratio; the lower bound is always 2.
@@ -229,6 +229,11 @@ namespace RandomEvents
             // Undoes the filter made in Start.
             MonsterPool.Restore(this);
             splits.Clear();
+        }
+
+        /// <summary>Marks the monsters created by splitting.</summary>
+        public class MitosisSplit : MonoBehaviour
+        {
         }
     }
 }

@@ -125,6 +125,14 @@ namespace RandomEvents
             return master;
         }
 
+        // The credits the combat directors have, and what their money waves pay them at the
+        // current difficulty over one event's duration.
+        public static float ExpectedMonsterCredits()
+        {
+            float difficulty = Run.instance ? Run.instance.difficultyCoefficient : 1f;
+            return CombatDirector.instancesList.Sum(director => director.monsterCredit + director.moneyWaves.Sum(wave => wave.multiplier) * difficulty * ModConfig.EventDuration.Value);
+        }
+
         // The zone the players must hold: the Simulacrum's safe ward, a charging Void Fields cell
         // or the charging teleporter's zone, with its radius.
         public static bool TryGetArena(out Vector3 center, out float radius)

@@ -5,7 +5,6 @@ using EntityStates;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using RoR2;
-using RoR2.UI;
 using RoR2.CharacterAI;
 
 namespace RandomEvents

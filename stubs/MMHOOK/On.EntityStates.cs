@@ -54,3 +54,36 @@ namespace On.EntityStates.GoldGat
         public static event hook_FireBullet FireBullet { add => fireBullet.Add(value); remove => fireBullet.Remove(value); }
     }
 }
+
+namespace On.EntityStates
+{
+    public static class GenericCharacterDeath
+    {
+        public delegate void orig_DestroyBodyAsapServer(global::EntityStates.GenericCharacterDeath self);
+        public delegate void hook_DestroyBodyAsapServer(orig_DestroyBodyAsapServer orig, global::EntityStates.GenericCharacterDeath self);
+        internal static readonly HookList<hook_DestroyBodyAsapServer> destroyBodyAsapServer = new HookList<hook_DestroyBodyAsapServer>();
+        public static event hook_DestroyBodyAsapServer DestroyBodyAsapServer { add => destroyBodyAsapServer.Add(value); remove => destroyBodyAsapServer.Remove(value); }
+    }
+}
+
+namespace On.EntityStates.Mimic.Chest
+{
+    public static class Idle
+    {
+        public delegate void orig_OnEnter(global::EntityStates.Mimic.Chest.Idle self);
+        public delegate void hook_OnEnter(orig_OnEnter orig, global::EntityStates.Mimic.Chest.Idle self);
+        internal static readonly HookList<hook_OnEnter> onEnter = new HookList<hook_OnEnter>();
+        public static event hook_OnEnter OnEnter { add => onEnter.Add(value); remove => onEnter.Remove(value); }
+    }
+}
+
+namespace On.EntityStates.Providence
+{
+    public static class SpawnState
+    {
+        public delegate void orig_OnEnter(global::EntityStates.Providence.SpawnState self);
+        public delegate void hook_OnEnter(orig_OnEnter orig, global::EntityStates.Providence.SpawnState self);
+        internal static readonly HookList<hook_OnEnter> onEnter = new HookList<hook_OnEnter>();
+        public static event hook_OnEnter OnEnter { add => onEnter.Add(value); remove => onEnter.Remove(value); }
+    }
+}

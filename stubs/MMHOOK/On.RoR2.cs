@@ -31,6 +31,11 @@ namespace On.RoR2
         public delegate void hook_OnSkillActivated(orig_OnSkillActivated orig, global::RoR2.CharacterBody self, global::RoR2.GenericSkill skill);
         internal static readonly HookList<hook_OnSkillActivated> onSkillActivated = new HookList<hook_OnSkillActivated>();
         public static event hook_OnSkillActivated OnSkillActivated { add => onSkillActivated.Add(value); remove => onSkillActivated.Remove(value); }
+
+        public delegate void orig_SetBuffCount(global::RoR2.CharacterBody self, global::RoR2.BuffIndex buffType, int newCount);
+        public delegate void hook_SetBuffCount(orig_SetBuffCount orig, global::RoR2.CharacterBody self, global::RoR2.BuffIndex buffType, int newCount);
+        internal static readonly HookList<hook_SetBuffCount> setBuffCount = new HookList<hook_SetBuffCount>();
+        public static event hook_SetBuffCount SetBuffCount { add => setBuffCount.Add(value); remove => setBuffCount.Remove(value); }
     }
 
     public static class EquipmentSlot
@@ -139,6 +144,22 @@ namespace On.RoR2
             internal static readonly HookList<hook_Update> update = new HookList<hook_Update>();
             public static event hook_Update Update { add => update.Add(value); remove => update.Remove(value); }
         }
+    }
+
+    public static class CharacterSpawnCard
+    {
+        public delegate global::System.Action<global::RoR2.CharacterMaster> orig_GetPreSpawnSetupCallback(global::RoR2.CharacterSpawnCard self);
+        public delegate global::System.Action<global::RoR2.CharacterMaster> hook_GetPreSpawnSetupCallback(orig_GetPreSpawnSetupCallback orig, global::RoR2.CharacterSpawnCard self);
+        internal static readonly HookList<hook_GetPreSpawnSetupCallback> getPreSpawnSetupCallback = new HookList<hook_GetPreSpawnSetupCallback>();
+        public static event hook_GetPreSpawnSetupCallback GetPreSpawnSetupCallback { add => getPreSpawnSetupCallback.Add(value); remove => getPreSpawnSetupCallback.Remove(value); }
+    }
+
+    public static class GivePickupsOnStart
+    {
+        public delegate void orig_Start(global::RoR2.GivePickupsOnStart self);
+        public delegate void hook_Start(orig_Start orig, global::RoR2.GivePickupsOnStart self);
+        internal static readonly HookList<hook_Start> start = new HookList<hook_Start>();
+        public static event hook_Start Start { add => start.Add(value); remove => start.Remove(value); }
     }
 
     public static class InfiniteTowerWaveController

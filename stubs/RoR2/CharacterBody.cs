@@ -95,6 +95,8 @@ namespace RoR2
         public bool hasCloakBuff => HasBuff(RoR2Content.Buffs.Cloak);
 
         // A body stands two metres tall and one wide at scale 1, and grows with its scale.
+        public bool isFlying => characterMotor && characterMotor.isFlying;
+
         public float radius => 0.5f * currentScale;
         public float height => 2f * currentScale;
         public float bestFitRadius => Mathf.Max(radius, height / 2f);
@@ -250,8 +252,10 @@ namespace RoR2
 
         public void RemoveUnmanagedBuff(BuffDef buffDef, int count) => SetBuffCount(buffDef.buffIndex, Math.Max(0, GetBuffCount(buffDef.buffIndex) - count));
 
+        public void SetBuffCount(BuffIndex buffIndex, int count) => On.RoR2.CharacterBody.setBuffCount.Chain<On.RoR2.CharacterBody.orig_SetBuffCount>((self, b, c) => self.SetBuffCountPlain(b, c), (hook, next) => (self, b, c) => hook(next, self, b, c))(this, buffIndex, count);
+
         // activeBuffsList holds the buffs with a count above zero, in index order.
-        public void SetBuffCount(BuffIndex buffIndex, int count)
+        private void SetBuffCountPlain(BuffIndex buffIndex, int count)
         {
             bool wasActive = buffs[(int)buffIndex] > 0;
             buffs[(int)buffIndex] = count;

@@ -3,7 +3,8 @@
 // with its client's connection. A monster's master goes when its body dies; a player's stays, and
 // may be revived. An inventory keeps permanent, temporary and
 // channeled (lent) stacks apart; an item's effective count is their sum. It also holds one
-// equipment, and its items may be transformed (a Delicate Watch breaks).
+// equipment, and its items may be transformed (a Delicate Watch breaks). GivePickupsOnStart gives
+// a master its starting items.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -93,6 +94,8 @@ namespace RoR2
         }
 
         public static GameObject GetMasterPrefab(MasterIndex masterIndex) => GameContent.MasterPrefab(masterIndex);
+
+        public static GameObject FindMasterPrefab(string name) => aiMasters.FirstOrDefault(master => master.name == name)?.gameObject;
     }
 
     public class CharacterMaster : MonoBehaviour
@@ -284,6 +287,14 @@ namespace RoR2
     public class LocalUser
     {
         public PlayerCharacterMasterController cachedMasterController;
+    }
+
+    // Gives its master's inventory the items, one of each, as the master starts.
+    public class GivePickupsOnStart : MonoBehaviour
+    {
+        public ItemDef[] items = new ItemDef[0];
+
+        private void Start() => On.RoR2.GivePickupsOnStart.start.Chain<On.RoR2.GivePickupsOnStart.orig_Start>(self => Array.ForEach(self.items, item => self.GetComponent<Inventory>().GiveItemPermanent(item, 1)), (hook, next) => self => hook(next, self))(this);
     }
 
     public class Inventory : MonoBehaviour

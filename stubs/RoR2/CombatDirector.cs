@@ -3,7 +3,7 @@
 // hook) its money waves earn it
 // credits (through the DirectorMoneyWave.Update hook), a credit a second at difficulty 1; once it
 // spawns monsters, it spends them on the card drawn from the pool, spawning each monster near a
-// living player. The teleporter's start asks it for a boss, drawn from the pool at that moment.
+// living player (a character card's setup callback prepares the master first). The teleporter's start asks it for a boss, drawn from the pool at that moment.
 using System.Collections.Generic;
 using System.Linq;
 using RoR2.Navigation;
@@ -68,6 +68,8 @@ namespace RoR2
     public class DirectorCard
     {
         public SpawnCard spawnCard;
+        public int selectionWeight;
+        public DirectorCore.MonsterSpawnDistance spawnDistance;
 
         public int cost => spawnCard.directorCreditCost;
     }
@@ -150,6 +152,7 @@ namespace RoR2
             monsterCredit -= card.cost;
             var master = Instantiate(card.spawnCard.prefab).GetComponent<CharacterMaster>();
             master.isBoss = card == bossCard;
+            (card.spawnCard as CharacterSpawnCard)?.GetPreSpawnSetupCallback()?.Invoke(master);
             Vector3 offset = Quaternion.AngleAxis(Random.Range(0f, 360f), Vector3.up) * Vector3.forward * Random.Range(10f, 20f);
             master.SpawnBody(player.transform.position + offset, Quaternion.identity);
             if (card == bossCard)

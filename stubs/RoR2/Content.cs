@@ -174,6 +174,7 @@ namespace RoR2
             public static ItemDef BarrierOnKill;
             public static ItemDef FlatHealth;
             public static ItemDef WardOnLevel;
+            public static ItemDef AdaptiveArmor;
         }
 
         public static class Equipment
@@ -227,6 +228,7 @@ namespace RoR2
         {
             public static ArtifactDef MonsterTeamGainsItems;
             public static ArtifactDef Enigma;
+            public static ArtifactDef SingleMonsterType;
         }
 
         public static class Elites
@@ -420,7 +422,8 @@ namespace RoR2
             "SuperRoboBallBossBody", "MinorConstructBody", "MegaConstructBody", "UrchinTurretBody", "MiniLynxBody",
             "VengefulSpiritFollowerBody", "AffixEarthHealerBody", "HereticBody", "EngiTurretBody", "EngiWalkerTurretBody",
             "BackupDroneBody", "EquipmentDroneBody", "DroneCommanderBody", "DTGunnerDroneBody", "DTHaulerDroneBody",
-            "CopycatDroneBody", "TitanGoldBody", "PoltergeistBody", "TotemMergedBody", "SolusMineBody"
+            "CopycatDroneBody", "TitanGoldBody", "PoltergeistBody", "TotemMergedBody", "SolusMineBody", "MimicBody",
+            "ITBrotherBody", "FalseSonBossBody", "ProvidenceBody"
         };
 
         // The state each monster's primary skill starts: its attack. Load adds a state of its own
@@ -451,6 +454,8 @@ namespace RoR2
         // Bodies of the golem and the beetle queen hull; the others have the human hull.
         private static readonly string[] golemHullBodies = { "BeetleGuardBody", "LemurianBruiserBody", "GolemBody", "LunarGolemBody", "ClayBruiserBody", "NullifierBody", "GreaterWispBody" };
         private static readonly string[] queenHullBodies = { "BeetleQueen2Body", "TitanBody", "VagrantBody", "ImpBossBody", "ClayBossBody", "VoidMegaCrabBody", "RoboBallBossBody", "SuperRoboBallBossBody", "MegaConstructBody" };
+        private static readonly string[] finalBossBodies = { "ITBrotherBody", "FalseSonBossBody", "ProvidenceBody" };
+        private static readonly string[] corpseBodies = { "BeetleBody", "BeetleGuardBody", "LemurianBody", "LemurianBruiserBody", "GolemBody" };
         private static readonly string[] flyingBodies = { "WispBody", "GreaterWispBody", "LunarWispBody", "JellyfishBody", "VagrantBody", "RoboBallMiniBody", "RoboBallBossBody", "SuperRoboBallBossBody", "PoltergeistBody" };
 
         private static readonly Type[] holders = { typeof(RoR2Content), typeof(DLC1Content), typeof(DLC2Content), typeof(DLC3Content), typeof(DLC4Content) };
@@ -465,7 +470,7 @@ namespace RoR2
         // The stage's monsters: body, director cost, and whether it walks (else it flies).
         internal static readonly (string body, int cost, bool walks)[] stageMonsters =
         {
-            ("BeetleBody", 10, true), ("LemurianBody", 11, true), ("GolemBody", 40, true), ("WispBody", 10, false), ("JellyfishBody", 12, false)
+            ("BeetleBody", 10, true), ("LemurianBody", 11, true), ("GolemBody", 40, true), ("WispBody", 10, false), ("GreaterWispBody", 40, false)
         };
 
         private static readonly string[] debuffs = { "Slow50", "Slow60", "Slow80", "Entangle", "Nullified", "LunarSecondaryRoot" };
@@ -653,7 +658,29 @@ namespace RoR2
             {
                 prefab.AddComponent<VehicleSeat>();
                 prefab.AddComponent<PassengerThrow>();
-                prefab.AddComponent<CharacterDeathBehavior>().deathState = typeof(EntityStates.Poltergeist.DeathState);
+                prefab.AddComponent<CharacterDeathBehavior>().deathState = new EntityStates.SerializableEntityStateType(typeof(EntityStates.Poltergeist.DeathState));
+            }
+            // The monsters that die the generic death leave their model behind as a corpse.
+            if (corpseBodies.Contains(bodyName))
+            {
+                GameObject model = GameObject.CreatePrefab("Model");
+                model.transform.parent = prefab.transform;
+                prefab.AddComponent<ModelLocator>().modelTransform = model.transform;
+                prefab.AddComponent<CharacterDeathBehavior>().deathState = new EntityStates.SerializableEntityStateType(typeof(EntityStates.GenericCharacterDeath));
+            }
+            if (bodyName == "FalseSonBossBody")
+            {
+                prefab.AddComponent<CharacterDeathBehavior>().deathState = new EntityStates.SerializableEntityStateType(typeof(EntityStates.FalseSonBoss.CrystalDeathState));
+            }
+            // A mimic starts disguised as a chest, and Providence with its entrance.
+            if (bodyName == "MimicBody")
+            {
+                prefab.AddComponent<MimicController>();
+                stateMachine.initialStateType = typeof(EntityStates.Mimic.Chest.Idle);
+            }
+            if (bodyName == "ProvidenceBody")
+            {
+                stateMachine.initialStateType = typeof(EntityStates.Providence.SpawnState);
             }
             prefab.EnsureComponent<CharacterDeathBehavior>();
             return prefab;
@@ -817,6 +844,12 @@ namespace RoR2
             else
             {
                 prefab.AddComponent<CharacterAI.BaseAI>();
+            }
+            // The final bosses start with adaptive armor, and their AI may use their special skill.
+            if (bodyPrefab && finalBossBodies.Contains(bodyPrefab.name))
+            {
+                prefab.AddComponent<GivePickupsOnStart>().items = new[] { RoR2Content.Items.AdaptiveArmor };
+                prefab.AddComponent<CharacterAI.AISkillDriver>().skillSlot = SkillSlot.Special;
             }
             return prefab;
         }

@@ -1,4 +1,5 @@
-// Stand-in for the game's spawning: spawn cards name the master they make, the director core
+// Stand-in for the game's spawning: spawn cards name the master they make (a character's card may
+// give a setup callback for the master, through its hook), the director core
 // spawns a card's master and body at a spot its placement rule picks on the floor, and MasterSummon
 // makes a minion with a copy of its summoner's items, or a master of a given team. RoR2.Navigation
 // holds the node flags (the node graphs are in Navigation.cs).
@@ -15,8 +16,15 @@ namespace RoR2
         BeetleQueen = 4
     }
 
+    // A card for a character; the setup callback (none here) prepares its master before the body
+    // spawns.
     public class CharacterSpawnCard : SpawnCard
     {
+        public bool sendOverNetwork;
+        public HullClassification hullSize;
+        public Navigation.NodeFlags forbiddenFlags;
+
+        public Action<CharacterMaster> GetPreSpawnSetupCallback() => On.RoR2.CharacterSpawnCard.getPreSpawnSetupCallback.Chain<On.RoR2.CharacterSpawnCard.orig_GetPreSpawnSetupCallback>(self => null, (hook, next) => self => hook(next, self))(this);
     }
 
     public class DirectorPlacementRule
@@ -64,6 +72,13 @@ namespace RoR2
     public class DirectorCore : MonoBehaviour
     {
         public static DirectorCore instance { get; private set; }
+
+        public enum MonsterSpawnDistance
+        {
+            Standard,
+            Close,
+            Far
+        }
 
         private void Awake() => instance = this;
 

@@ -59,6 +59,8 @@ namespace RoR2
         public static void CleanseBody(CharacterBody characterBody, bool removeDebuffs, bool removeBuffs, bool removeCooldownBuffs, bool removeDots, bool removeStun, bool removeNearbyProjectiles) => characterBody.RemoveTimedBuffs(buff => buff.isDebuff ? removeDebuffs : removeBuffs);
 
         public static Quaternion QuaternionSafeLookRotation(Vector3 forward) => forward == Vector3.zero ? Quaternion.identity : Quaternion.LookRotation(forward);
+
+        public static Quaternion QuaternionSafeLookRotation(Vector3 forward, Vector3 upwards) => forward == Vector3.zero ? Quaternion.identity : Quaternion.LookRotation(forward, upwards);
     }
 
     public class PurchaseInteraction : MonoBehaviour

@@ -11,7 +11,9 @@
 // OnDeath runs through its hook; the gold gun's state fires bullets that cost its owner money.
 // The monsters' attack states fire a projectile, or bullets, at the nearest enemy as they start,
 // and name the projectile they fire in a field (or only its asset key); GameContent makes one
-// such state type for each monster that fires a projectile of its own.
+// such state type for each monster that fires a projectile of its own. The generic death destroys
+// its body as soon as its hook lets it, leaving a corpse until then; a mimic waits disguised until
+// its controller drops the disguise; Providence's entrance lasts its duration and end lag.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -31,6 +33,9 @@ namespace RoR2.Skills
     public class SkillFamily : ScriptableObject
     {
         public Variant[] variants = new Variant[0];
+
+        // The first variant is the default one.
+        public SkillDef defaultSkillDef => variants[0].skillDef;
 
         public struct Variant
         {
@@ -95,17 +100,23 @@ namespace RoR2
 
     public class CharacterDeathBehavior : MonoBehaviour
     {
-        public Type deathState;
+        public EntityStates.SerializableEntityStateType deathState;
 
         public void OnDeath() => On.RoR2.CharacterDeathBehavior.onDeath.Chain<On.RoR2.CharacterDeathBehavior.orig_OnDeath>(EnterDeathState, (hook, next) => self => hook(next, self))(this);
 
         private static void EnterDeathState(CharacterDeathBehavior self)
         {
-            if (self.deathState != null)
+            if (self.deathState.stateType != null)
             {
-                self.gameObject.EnsureComponent<EntityStateMachine>().SetNextState(EntityStateCatalog.InstantiateState(self.deathState));
+                self.gameObject.EnsureComponent<EntityStateMachine>().SetNextState(EntityStateCatalog.InstantiateState(self.deathState.stateType));
             }
         }
+    }
+
+    // A mimic's disguise: dropping it puts the body in its main state.
+    public class MimicController : MonoBehaviour
+    {
+        public void ForceUndisguiseStateServer() => EntityStateMachine.FindByCustomName(gameObject, "Body").SetNextStateToMain();
     }
 }
 
@@ -278,6 +289,75 @@ namespace EntityStates
     }
 
     public class MidasTouchFrozenState : FrozenState
+    {
+    }
+}
+
+namespace EntityStates
+{
+    // A body's death that leaves its corpse in the world: it asks, each fixed step from its start,
+    // for the body to be destroyed as soon as may be, and the plain answer does so at once.
+    public class GenericCharacterDeath : EntityState
+    {
+        public static float maxFallDuration = 4f;
+
+        public bool isPlayerDeath;
+        public bool isVoidDeath;
+        public bool destroyModelOnDeath;
+        public Transform cachedModelTransform;
+        public float fallingStopwatch;
+
+        public override void OnEnter()
+        {
+            isPlayerDeath = characterBody.isPlayerControlled;
+            destroyModelOnDeath = characterBody.healthComponent.destroyModelOnDeath;
+            cachedModelTransform = characterBody.modelLocator ? characterBody.modelLocator.modelTransform : null;
+            DestroyBodyAsapServer();
+        }
+
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            DestroyBodyAsapServer();
+        }
+
+        public void DestroyBodyAsapServer() => On.EntityStates.GenericCharacterDeath.destroyBodyAsapServer.Chain<On.EntityStates.GenericCharacterDeath.orig_DestroyBodyAsapServer>(self => UnityEngine.Object.Destroy(self.gameObject), (hook, next) => self => hook(next, self))(this);
+    }
+}
+
+namespace EntityStates.Mimic.Chest
+{
+    // A mimic disguised as a chest, until its controller drops the disguise.
+    public class Idle : EntityState
+    {
+        public override void OnEnter() => On.EntityStates.Mimic.Chest.Idle.onEnter.Chain<On.EntityStates.Mimic.Chest.Idle.orig_OnEnter>(self => { }, (hook, next) => self => hook(next, self))(this);
+    }
+}
+
+namespace EntityStates.Providence
+{
+    // Providence's entrance: the body goes on to its main state once duration and endLag are over.
+    public class SpawnState : EntityState
+    {
+        public float duration = 3f;
+        public float endLag = 1f;
+
+        public override void OnEnter() => On.EntityStates.Providence.SpawnState.onEnter.Chain<On.EntityStates.Providence.SpawnState.orig_OnEnter>(self => { }, (hook, next) => self => hook(next, self))(this);
+
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            if (fixedAge >= duration + endLag)
+            {
+                outer.SetNextStateToMain();
+            }
+        }
+    }
+}
+
+namespace EntityStates.FalseSonBoss
+{
+    public class CrystalDeathState : EntityState
     {
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for the game's health and damage: HealthComponent takes damage (barrier, then shield,
 // then health, through the TakeDamage hook), heals, gains barrier, pushes its body, executes a
 // frozen body at low health, lets a drone fall in its death state (any other body enters its own,
-// if it has one), decays a body's health by its decay items, and kills a body at zero, or at once
+// if it has one; the generic death destroys the body itself), decays a body's health by its decay items, and kills a body at zero, or at once
 // by suicide; a hit that leaves less than a quarter of the health breaks a Delicate Watch, and the
 // victim's SetStateOnHurt reacts to it. DotController keeps the damage over time on a body;
 // GlobalEventManager tells the listeners of each hit, each death and each landing; a BulletAttack
@@ -195,7 +195,11 @@ namespace RoR2
                 {
                     EntityStates.Drone.DeathState.Fall(body);
                 }
-                Destroy(gameObject);
+                // The generic death destroys the body itself, or leaves its corpse.
+                if (!(GetComponent<EntityStateMachine>()?.state is EntityStates.GenericCharacterDeath))
+                {
+                    Destroy(gameObject);
+                }
             }
         }
     }
@@ -377,6 +381,13 @@ namespace RoR2
         public static void InflictDot(GameObject victimObject, GameObject attackerObject, HurtBox hitHurtBox, ProcChainMask procChainMask, DotIndex dotIndex, float duration)
         {
             var inflictDotInfo = new InflictDotInfo { victimObject = victimObject, attackerObject = attackerObject, hitHurtBox = hitHurtBox, dotIndex = dotIndex, duration = duration, damageMultiplier = 1f };
+            InflictDot(ref inflictDotInfo);
+        }
+
+        // A dot that deals the multiplier times the attacker's damage each second.
+        public static void InflictDot(GameObject victimObject, GameObject attackerObject, DotIndex dotIndex, float duration, float damageMultiplier)
+        {
+            var inflictDotInfo = new InflictDotInfo { victimObject = victimObject, attackerObject = attackerObject, dotIndex = dotIndex, duration = duration, damageMultiplier = damageMultiplier };
             InflictDot(ref inflictDotInfo);
         }
 
