@@ -267,8 +267,10 @@ namespace RoR2
 
         public void RemoveUnmanagedBuff(BuffDef buffDef, int count) => SetBuffCount(buffDef.buffIndex, Math.Max(0, GetBuffCount(buffDef.buffIndex) - count));
 
+        public void SetBuffCount(BuffIndex buffIndex, int count) => On.RoR2.CharacterBody.setBuffCount.Chain<On.RoR2.CharacterBody.orig_SetBuffCount>((self, b, c) => self.SetBuffCountPlain(b, c), (hook, next) => (self, b, c) => hook(next, self, b, c))(this, buffIndex, count);
+
         // activeBuffsList holds the buffs with a count above zero, in index order.
-        public void SetBuffCount(BuffIndex buffIndex, int count)
+        private void SetBuffCountPlain(BuffIndex buffIndex, int count)
         {
             bool wasActive = buffs[(int)buffIndex] > 0;
             buffs[(int)buffIndex] = count;

@@ -4,6 +4,7 @@
 // may be revived. An inventory keeps permanent, temporary and
 // channeled (lent) stacks apart; an item's effective count is their sum. It also holds one
 // equipment, and its items may be transformed (a Delicate Watch breaks) or copied from another.
+// GivePickupsOnStart gives a master its starting items.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -286,6 +287,14 @@ namespace RoR2
     public class LocalUser
     {
         public PlayerCharacterMasterController cachedMasterController;
+    }
+
+    // Gives its master's inventory the items, one of each, as the master starts.
+    public class GivePickupsOnStart : MonoBehaviour
+    {
+        public ItemDef[] items = new ItemDef[0];
+
+        private void Start() => On.RoR2.GivePickupsOnStart.start.Chain<On.RoR2.GivePickupsOnStart.orig_Start>(self => Array.ForEach(self.items, item => self.GetComponent<Inventory>().GiveItemPermanent(item, 1)), (hook, next) => self => hook(next, self))(this);
     }
 
     public class Inventory : MonoBehaviour

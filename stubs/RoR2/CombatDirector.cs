@@ -3,7 +3,8 @@
 // hook) its money waves earn it
 // credits (through the DirectorMoneyWave.Update hook), a credit a second at difficulty 1; once it
 // spawns monsters, it spends them on the card drawn from the pool (drawn again when the pool no
-// longer holds it), spawning each monster near a living player. The teleporter's start asks it for a boss, drawn from the pool at that moment.
+// longer holds it), spawning each monster near a living player (a character card's setup callback
+// prepares the master first). The teleporter's start asks it for a boss, drawn from the pool at that moment.
 using System.Collections.Generic;
 using System.Linq;
 using RoR2.Navigation;
@@ -159,6 +160,7 @@ namespace RoR2
             monsterCredit -= card.cost;
             var master = Instantiate(card.spawnCard.prefab).GetComponent<CharacterMaster>();
             master.isBoss = card == bossCard;
+            (card.spawnCard as CharacterSpawnCard)?.GetPreSpawnSetupCallback()?.Invoke(master);
             Vector3 offset = Quaternion.AngleAxis(Random.Range(0f, 360f), Vector3.up) * Vector3.forward * Random.Range(10f, 20f);
             master.SpawnBody(player.transform.position + offset, Quaternion.identity);
             if (card == bossCard)
