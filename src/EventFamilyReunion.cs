@@ -198,7 +198,7 @@ public class EventFamilyReunion : AbstractEvent {
         if(!NetworkServer.active || body.master == null || body.master.GetComponent<MiniFinalBoss>() == null) {
             return;
         }
-        Slowdown.Apply(body, AttackSpeedMultiplier, MoveSpeedMultiplier);
+        Slowdown.Apply(body, DamageMultiplier, MoveSpeedMultiplier);
         if(body.TryGetComponent<CharacterDeathBehavior>(out CharacterDeathBehavior deathBehavior)
             && deathBehavior.deathState.stateType == typeof(EntityStates.FalseSonBoss.CrystalDeathState)) {
             // Marked False Son bosses use the generic death in place of the crystal death.
