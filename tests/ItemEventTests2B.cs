@@ -101,8 +101,8 @@ namespace RandomEvents.Tests
         {
             using Game game = StartedWithABeetle("TheAlpha", out CharacterBody beetle, out CharacterBody player);
             game.Run("wait 0.5");
-            CharacterBody alpha = game.Host.Bodies.Single(body => BodyCatalog.GetBodyName(body.bodyIndex) == "GolemBody");
-            Assert.True(game.Said("GolemBody is the alpha!"));
+            CharacterBody alpha = game.Host.Bodies.Single(body => !body.isPlayerControlled && body != beetle);
+            Assert.True(game.Said($"{BodyCatalog.GetBodyName(alpha.bodyIndex)} is the alpha!"));
             Assert.Equal(1000f, alpha.maxHealth);
             Assert.Equal(2f, alpha.currentScale);
             Assert.Contains(alpha.master, Object.FindObjectsOfType<CombatSquad>().Single().readOnlyMembersList);
@@ -121,7 +121,7 @@ namespace RandomEvents.Tests
         {
             using Game game = StartedWithABeetle("TheAlpha", out CharacterBody beetle, out CharacterBody player);
             game.Run("wait 0.5");
-            CharacterBody alpha = game.Host.Bodies.Single(body => BodyCatalog.GetBodyName(body.bodyIndex) == "GolemBody");
+            CharacterBody alpha = game.Host.Bodies.Single(body => !body.isPlayerControlled && body != beetle);
             game.Host.Hit(player, alpha, 10000f);
             game.Run("wait 5");
             Assert.True(game.Said("The alpha has fallen!"));

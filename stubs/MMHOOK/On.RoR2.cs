@@ -31,6 +31,11 @@ namespace On.RoR2
         public delegate void hook_OnSkillActivated(orig_OnSkillActivated orig, global::RoR2.CharacterBody self, global::RoR2.GenericSkill skill);
         internal static readonly HookList<hook_OnSkillActivated> onSkillActivated = new HookList<hook_OnSkillActivated>();
         public static event hook_OnSkillActivated OnSkillActivated { add => onSkillActivated.Add(value); remove => onSkillActivated.Remove(value); }
+
+        public delegate void orig_SetBuffCount(global::RoR2.CharacterBody self, global::RoR2.BuffIndex buffType, int newCount);
+        public delegate void hook_SetBuffCount(orig_SetBuffCount orig, global::RoR2.CharacterBody self, global::RoR2.BuffIndex buffType, int newCount);
+        internal static readonly HookList<hook_SetBuffCount> setBuffCount = new HookList<hook_SetBuffCount>();
+        public static event hook_SetBuffCount SetBuffCount { add => setBuffCount.Add(value); remove => setBuffCount.Remove(value); }
     }
 
     public static class EquipmentSlot
@@ -139,6 +144,22 @@ namespace On.RoR2
             internal static readonly HookList<hook_Update> update = new HookList<hook_Update>();
             public static event hook_Update Update { add => update.Add(value); remove => update.Remove(value); }
         }
+    }
+
+    public static class CharacterSpawnCard
+    {
+        public delegate global::System.Action<global::RoR2.CharacterMaster> orig_GetPreSpawnSetupCallback(global::RoR2.CharacterSpawnCard self);
+        public delegate global::System.Action<global::RoR2.CharacterMaster> hook_GetPreSpawnSetupCallback(orig_GetPreSpawnSetupCallback orig, global::RoR2.CharacterSpawnCard self);
+        internal static readonly HookList<hook_GetPreSpawnSetupCallback> getPreSpawnSetupCallback = new HookList<hook_GetPreSpawnSetupCallback>();
+        public static event hook_GetPreSpawnSetupCallback GetPreSpawnSetupCallback { add => getPreSpawnSetupCallback.Add(value); remove => getPreSpawnSetupCallback.Remove(value); }
+    }
+
+    public static class GivePickupsOnStart
+    {
+        public delegate void orig_Start(global::RoR2.GivePickupsOnStart self);
+        public delegate void hook_Start(orig_Start orig, global::RoR2.GivePickupsOnStart self);
+        internal static readonly HookList<hook_Start> start = new HookList<hook_Start>();
+        public static event hook_Start Start { add => start.Add(value); remove => start.Remove(value); }
     }
 
     public static class InfiniteTowerWaveController
@@ -345,6 +366,14 @@ namespace On.RoR2
         public delegate void hook_SpawnAllOpen(orig_SpawnAllOpen orig, global::RoR2.MasterSpawnSlotController self, global::UnityEngine.GameObject summonerBodyObject, global::RoR2.Xoroshiro128Plus rng, System.Action<global::RoR2.MasterSpawnSlotController.ISlot, global::RoR2.SpawnCard.SpawnResult> callback);
         internal static readonly HookList<hook_SpawnAllOpen> spawnAllOpen = new HookList<hook_SpawnAllOpen>();
         public static event hook_SpawnAllOpen SpawnAllOpen { add => spawnAllOpen.Add(value); remove => spawnAllOpen.Remove(value); }
+    }
+
+    public static class DeathRewards
+    {
+        public delegate void orig_OnKilledServer(global::RoR2.DeathRewards self, global::RoR2.DamageReport damageReport);
+        public delegate void hook_OnKilledServer(orig_OnKilledServer orig, global::RoR2.DeathRewards self, global::RoR2.DamageReport damageReport);
+        internal static readonly HookList<hook_OnKilledServer> onKilledServer = new HookList<hook_OnKilledServer>();
+        public static event hook_OnKilledServer OnKilledServer { add => onKilledServer.Add(value); remove => onKilledServer.Remove(value); }
     }
 }
 

@@ -73,6 +73,7 @@ namespace RoR2
         public float moveSpeed { get; set; }
         public float attackSpeed { get; set; }
         public float armor { get; set; }
+        public float crit { get; set; }
         public float currentScale { get; set; } = 1f;
         public float desiredScale { get; private set; } = 1f;
 
@@ -103,6 +104,9 @@ namespace RoR2
         public float radius => 0.5f * currentScale;
         public float height => 2f * currentScale;
         public float bestFitRadius => Mathf.Max(radius, height / 2f);
+        public float invCurrentScale => 1f / currentScale;
+        // A body with no motor flies, as does one whose motor flies.
+        public bool isFlying => !characterMotor || characterMotor.isFlying;
 
         private void Awake()
         {
@@ -161,13 +165,26 @@ namespace RoR2
             self.moveSpeed = self.baseMoveSpeed;
             self.attackSpeed = self.baseAttackSpeed;
             self.armor = self.baseArmor;
+            // FullCrit makes every hit a crit.
+            self.crit = self.critChance + (self.HasBuff(RoR2Content.Buffs.FullCrit) ? 100f : 0f);
             Inventory inventory = self.inventory;
             if (inventory)
             {
                 self.maxHealth += 25f * inventory.GetItemCountEffective(RoR2Content.Items.FlatHealth);
                 self.maxHealth *= (1f + inventory.GetItemCountEffective(RoR2Content.Items.BoostHp) / 10f) / (1f + inventory.GetItemCountEffective(RoR2Content.Items.CutHp));
+                // The drone upgrade triples the health and doubles the damage.
+                if (inventory.GetItemCountEffective(DLC3Content.Items.DroneUpgradeHidden) > 0)
+                {
+                    self.maxHealth *= 3f;
+                    self.damage *= 2f;
+                }
                 // Each ReduceDamage takes away a hundredth of the damage.
                 self.damage *= Mathf.Max(0f, 1f - inventory.GetItemCountEffective(DLC4Content.Items.ReduceDamage) / 100f);
+                // The Ritual Helmet's charges go with the helmet.
+                if (inventory.GetItemCountEffective(DLC4Content.Items.SprintDamage) == 0 && self.HasBuff(DLC4Content.Buffs.SprintDamageReady))
+                {
+                    self.SetBuffCount(DLC4Content.Buffs.SprintDamageReady.buffIndex, 0);
+                }
                 // Each curse stack divides by one hundredth more.
                 self.maxHealth /= 1f + self.GetBuffCount(RoR2Content.Buffs.PermanentCurse) / 100f;
                 int scaleStacks = inventory.GetItemCountEffective(DLC4Content.Items.BoostCharacterScale) - inventory.GetItemCountEffective(DLC4Content.Items.ReduceCharacterScale);
@@ -190,7 +207,7 @@ namespace RoR2
             self.healthComponent.shield = Mathf.Min(self.healthComponent.shield, self.maxShield);
         }
 
-        public bool RollCrit() => UnityEngine.Random.Range(0f, 100f) < critChance;
+        public bool RollCrit() => UnityEngine.Random.Range(0f, 100f) < crit;
 
         public int GetBuffCount(BuffDef buffDef) => GetBuffCount(buffDef.buffIndex);
 
@@ -255,8 +272,10 @@ namespace RoR2
 
         public void RemoveUnmanagedBuff(BuffDef buffDef, int count) => SetBuffCount(buffDef.buffIndex, Math.Max(0, GetBuffCount(buffDef.buffIndex) - count));
 
+        public void SetBuffCount(BuffIndex buffIndex, int count) => On.RoR2.CharacterBody.setBuffCount.Chain<On.RoR2.CharacterBody.orig_SetBuffCount>((self, b, c) => self.SetBuffCountPlain(b, c), (hook, next) => (self, b, c) => hook(next, self, b, c))(this, buffIndex, count);
+
         // activeBuffsList holds the buffs with a count above zero, in index order.
-        public void SetBuffCount(BuffIndex buffIndex, int count)
+        private void SetBuffCountPlain(BuffIndex buffIndex, int count)
         {
             bool wasActive = buffs[(int)buffIndex] > 0;
             buffs[(int)buffIndex] = count;
@@ -387,6 +406,8 @@ namespace RoR2
 
         public Vector3 moveVector;
         public ButtonState jump;
+        public ButtonState sprint;
+        public ButtonState rawSprintInput;
         public ButtonState skill1;
         public ButtonState skill2;
         public ButtonState skill3;
@@ -427,6 +448,11 @@ namespace RoR2
     public class ModelLocator : MonoBehaviour
     {
         public Transform modelTransform;
+    }
+
+    // The segments of a worm's body; no body here is a worm.
+    public class WormBodyPositions2 : MonoBehaviour
+    {
     }
 
     // The size of the launch effect for each hull, and the knock-up's other values; all are the

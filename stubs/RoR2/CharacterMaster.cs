@@ -3,7 +3,8 @@
 // with its client's connection. A monster's master goes a second after its body dies; a player's
 // stays, and may be revived. An inventory keeps permanent, temporary and
 // channeled (lent) stacks apart; an item's effective count is their sum. It also holds one
-// equipment, and its items may be transformed (a Delicate Watch breaks).
+// equipment, and its items may be transformed (a Delicate Watch breaks) or copied from another.
+// GivePickupsOnStart gives a master its starting items.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -93,6 +94,8 @@ namespace RoR2
         }
 
         public static GameObject GetMasterPrefab(MasterIndex masterIndex) => GameContent.MasterPrefab(masterIndex);
+
+        public static GameObject FindMasterPrefab(string name) => aiMasters.Find(master => master.name == name)?.gameObject;
     }
 
     public class CharacterMaster : MonoBehaviour
@@ -287,6 +290,14 @@ namespace RoR2
         public PlayerCharacterMasterController cachedMasterController;
     }
 
+    // Gives its master's inventory the items, one of each, as the master starts.
+    public class GivePickupsOnStart : MonoBehaviour
+    {
+        public ItemDef[] items = new ItemDef[0];
+
+        private void Start() => On.RoR2.GivePickupsOnStart.start.Chain<On.RoR2.GivePickupsOnStart.orig_Start>(self => Array.ForEach(self.items, item => self.GetComponent<Inventory>().GiveItemPermanent(item, 1)), (hook, next) => self => hook(next, self))(this);
+    }
+
     public class Inventory : MonoBehaviour
     {
         private readonly Dictionary<ItemIndex, int> permanentStacks = new Dictionary<ItemIndex, int>();
@@ -308,6 +319,16 @@ namespace RoR2
                 GiveItemPermanent(stack.Key, stack.Value);
             }
         }
+
+        // Its own items give way to the other's.
+        public void CopyItemsFrom(Inventory other)
+        {
+            permanentStacks.Keys.ToList().ForEach(item => RemoveItemPermanent(item, Count(permanentStacks, item)));
+            AddItemsFrom(other);
+        }
+
+        // The stand-in has one slot, so there is no other slot to copy.
+        public void CopyEquipmentFrom(Inventory other, bool allSlots) => SetEquipment(other.currentEquipmentState);
 
         public event Action onInventoryChanged;
 
@@ -418,7 +439,7 @@ namespace RoR2
         }
 
         // A negative count lends negative stacks, which take from the effective count.
-        public void GiveItemChanneled(ItemIndex itemIndex, int count) => Add(channeledStacks, itemIndex, count);
+        public void GiveItemChanneled(ItemIndex itemIndex, int count = 1) => Add(channeledStacks, itemIndex, count);
 
         private static int Count(Dictionary<ItemIndex, int> stacks, ItemIndex itemIndex) => stacks.TryGetValue(itemIndex, out int count) ? count : 0;
 

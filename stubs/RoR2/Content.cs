@@ -6,7 +6,8 @@
 // for each body the players may take, the stage's monsters, the drone kinds, the parts of the
 // prefabs the mod loads by path, and the monsters' projectile prefabs (placeholder assets with the
 // parts that set how each moves). Whether a buff is a debuff is listed by name. An equipment
-// requires the expansion of its content class.
+// requires the expansion of its content class. The items that the mod names only in its kit
+// strings have defs as well.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -125,9 +126,18 @@ namespace RoR2
     public class DroneDef : ScriptableObject
     {
         public GameObject masterPrefab;
+        public DroneType droneType;
+        public ItemTier tier;
 
         // No drone kind here needs an expansion.
         public bool CheckRequiredExpansionEnabled(ExpansionDef[] extraExpansions) => true;
+    }
+
+    public enum DroneType
+    {
+        Drone,
+        Turret,
+        Beetle
     }
 
     public enum DroneIndex
@@ -179,6 +189,7 @@ namespace RoR2
             public static ItemDef TonicAffliction;
             public static ItemDef ShinyPearl;
             public static ItemDef AlienHead;
+            public static ItemDef AdaptiveArmor;
         }
 
         public static class Equipment
@@ -227,12 +238,17 @@ namespace RoR2
             public static BuffDef TonicBuff;
             public static BuffDef Intangible;
             public static BuffDef TeamWarCry;
+            public static BuffDef FullCrit;
         }
 
         public static class Artifacts
         {
             public static ArtifactDef MonsterTeamGainsItems;
             public static ArtifactDef Enigma;
+            public static ArtifactDef SingleMonsterType;
+
+            // The same artifact under a second name.
+            public static ArtifactDef monsterTeamGainsItemsArtifactDef => MonsterTeamGainsItems;
         }
 
         public static class Elites
@@ -278,6 +294,7 @@ namespace RoR2
         {
             public static ItemDef ExtraStatsOnLevelUp;
             public static ItemDef KnockBackHitEnemies;
+            public static ItemDef StunAndPierce;
         }
 
         public static class Buffs
@@ -297,6 +314,8 @@ namespace RoR2
         {
             public static ItemDef ExtraEquipment;
             public static ItemDef ShieldBooster;
+            public static ItemDef SharedSuffering;
+            public static ItemDef DroneUpgradeHidden;
         }
 
         public static class Buffs
@@ -305,6 +324,13 @@ namespace RoR2
             public static BuffDef Slow10Stacking;
             public static BuffDef HealNovaRegen;
             public static BuffDef NoGravity;
+            public static BuffDef ShieldTankDamage;
+        }
+
+        public static class DroneDefs
+        {
+            public static DroneDef JunkDrone;
+            public static DroneDef CleanupDrone;
         }
     }
 
@@ -324,6 +350,11 @@ namespace RoR2
             public static ItemDef KnockBackHitEnemiesNoCooldown;
             public static ItemDef BarrierEnemiesOnKill;
             public static ItemDef RoamingItemDisable;
+            public static ItemDef WispOnKill;
+            public static ItemDef DreamDemon;
+            public static ItemDef CausticPheromones;
+            public static ItemDef SprintDamage;
+            public static ItemDef SlipperyGround;
         }
 
         public static class Buffs
@@ -332,6 +363,7 @@ namespace RoR2
             public static BuffDef MinorArmorBuff;
             public static BuffDef WakeTarget;
             public static BuffDef Brutal;
+            public static BuffDef SprintDamageReady;
         }
     }
 
@@ -426,7 +458,8 @@ namespace RoR2
             "SuperRoboBallBossBody", "MinorConstructBody", "MegaConstructBody", "UrchinTurretBody", "MiniLynxBody",
             "VengefulSpiritFollowerBody", "AffixEarthHealerBody", "HereticBody", "EngiTurretBody", "EngiWalkerTurretBody",
             "BackupDroneBody", "EquipmentDroneBody", "DroneCommanderBody", "DTGunnerDroneBody", "DTHaulerDroneBody",
-            "CopycatDroneBody", "TitanGoldBody", "PoltergeistBody", "TotemMergedBody", "SolusMineBody"
+            "CopycatDroneBody", "TitanGoldBody", "PoltergeistBody", "TotemMergedBody", "SolusMineBody", "MimicBody",
+            "ITBrotherBody", "FalseSonBossBody", "ProvidenceBody"
         };
 
         // The state each monster's primary skill starts: its attack. Load adds a state of its own
@@ -457,6 +490,8 @@ namespace RoR2
         // Bodies of the golem and the beetle queen hull; the others have the human hull.
         private static readonly string[] golemHullBodies = { "BeetleGuardBody", "LemurianBruiserBody", "GolemBody", "LunarGolemBody", "ClayBruiserBody", "NullifierBody", "GreaterWispBody" };
         private static readonly string[] queenHullBodies = { "BeetleQueen2Body", "TitanBody", "VagrantBody", "ImpBossBody", "ClayBossBody", "VoidMegaCrabBody", "RoboBallBossBody", "SuperRoboBallBossBody", "MegaConstructBody" };
+        private static readonly string[] finalBossBodies = { "ITBrotherBody", "FalseSonBossBody", "ProvidenceBody" };
+        private static readonly string[] corpseBodies = { "BeetleBody", "BeetleGuardBody", "LemurianBody", "LemurianBruiserBody", "GolemBody" };
         private static readonly string[] flyingBodies = { "WispBody", "GreaterWispBody", "LunarWispBody", "JellyfishBody", "VagrantBody", "RoboBallMiniBody", "RoboBallBossBody", "SuperRoboBallBossBody", "PoltergeistBody" };
 
         private static readonly Type[] holders = { typeof(RoR2Content), typeof(DLC1Content), typeof(DLC2Content), typeof(DLC3Content), typeof(DLC4Content) };
@@ -471,7 +506,15 @@ namespace RoR2
         // The stage's monsters: body, director cost, and whether it walks (else it flies).
         internal static readonly (string body, int cost, bool walks)[] stageMonsters =
         {
-            ("BeetleBody", 10, true), ("LemurianBody", 11, true), ("GolemBody", 40, true), ("WispBody", 10, false), ("JellyfishBody", 12, false)
+            ("BeetleBody", 10, true), ("LemurianBody", 11, true), ("GolemBody", 40, true), ("WispBody", 10, false), ("GreaterWispBody", 40, false)
+        };
+
+        // The items the mod names only in the strings of its item kits.
+        private static readonly string[] kitItems =
+        {
+            "LunarDagger", "CritGlasses", "BleedOnHitAndExplode", "JumpBoost", "FallBoots", "IgniteOnKill", "Hoof",
+            "SprintBonus", "Syringe", "Bear", "ArmorPlate", "Knurl", "FireballsOnHit", "LightningStrikeOnHit", "Behemoth",
+            "ExplodeOnDeath", "ExplodeOnDeathVoid"
         };
 
         private static readonly string[] debuffs = { "Slow50", "Slow60", "Slow80", "Entangle", "Nullified", "LunarSecondaryRoot" };
@@ -489,12 +532,7 @@ namespace RoR2
                 switch (def)
                 {
                     case ItemDef item:
-                        item.itemIndex = (ItemIndex)ItemCatalog.itemDefs.Count;
-                        item.isConsumed = item.name.EndsWith("Consumed");
-                        item.tier = item.isConsumed ? ItemTier.NoTier : placeholderTiers[ItemCatalog.itemDefs.Count % placeholderTiers.Length];
-                        item.nameToken = item.name;
-                        ItemCatalog.itemDefs.Add(item);
-                        PickupCatalog.pickupDefs.Add(new PickupDef { pickupIndex = new PickupIndex(PickupCatalog.pickupDefs.Count), itemIndex = item.itemIndex, nameToken = item.nameToken });
+                        AddItem(item);
                         break;
                     case BuffDef buff:
                         buff.buffIndex = (BuffIndex)BuffCatalog.buffDefs.Count;
@@ -522,6 +560,10 @@ namespace RoR2
                         break;
                 }
                 field.SetValue(null, def);
+            }
+            foreach (string itemName in kitItems)
+            {
+                AddItem(AddDef<ItemDef>(itemName));
             }
             CombatDirector.eliteTiers = new[] { new CombatDirector.EliteTierDef { costMultiplier = CombatDirector.baseEliteCostMultiplier, eliteTypes = EliteCatalog.eliteDefs.ToArray() } };
             UnityEngine.AddressableAssets.Addressables.prefabBuilders.Add(AddPrefabParts);
@@ -551,6 +593,16 @@ namespace RoR2
                 DroneCatalog.droneDefs.Add(drone);
             }
             MasterCatalog.aiMasters.AddRange(otherBodies.Select(bodyName => MasterPrefab(BodyCatalog.FindBodyPrefab(bodyName), false).GetComponent<CharacterMaster>()));
+        }
+
+        private static void AddItem(ItemDef item)
+        {
+            item.itemIndex = (ItemIndex)ItemCatalog.itemDefs.Count;
+            item.isConsumed = item.name.EndsWith("Consumed");
+            item.tier = item.isConsumed ? ItemTier.NoTier : placeholderTiers[ItemCatalog.itemDefs.Count % placeholderTiers.Length];
+            item.nameToken = item.name;
+            ItemCatalog.itemDefs.Add(item);
+            PickupCatalog.pickupDefs.Add(new PickupDef { pickupIndex = new PickupIndex(PickupCatalog.pickupDefs.Count), itemIndex = item.itemIndex, nameToken = item.nameToken });
         }
 
         private static T AddDef<T>(string name) where T : ScriptableObject
@@ -627,9 +679,12 @@ namespace RoR2
             prefab.AddComponent<InputBankTest>();
             prefab.AddComponent<UnityEngine.Networking.NetworkIdentity>();
             prefab.AddComponent<Interactor>();
+            prefab.AddComponent<DeathRewards>();
             var stateMachine = prefab.AddComponent<EntityStateMachine>();
             stateMachine.customName = "Body";
-            stateMachine.initialStateType = stateMachine.mainStateType = typeof(EntityStates.EntityState);
+            // A walker's main state is the one that reads the sprint input.
+            stateMachine.initialStateType = flyingBodies.Contains(bodyName) ? typeof(EntityStates.EntityState) : typeof(EntityStates.GenericCharacterMain);
+            stateMachine.mainStateType = new EntityStates.SerializableEntityStateType(stateMachine.initialStateType);
             body.isDrone = bodyName.Contains("Drone");
             body.hullClassification = golemHullBodies.Contains(bodyName) ? HullClassification.Golem : queenHullBodies.Contains(bodyName) ? HullClassification.BeetleQueen : HullClassification.Human;
             var skills = prefab.AddComponent<SkillLocator>();
@@ -659,7 +714,29 @@ namespace RoR2
             {
                 prefab.AddComponent<VehicleSeat>();
                 prefab.AddComponent<PassengerThrow>();
-                prefab.AddComponent<CharacterDeathBehavior>().deathState = typeof(EntityStates.Poltergeist.DeathState);
+                prefab.AddComponent<CharacterDeathBehavior>().deathState = new EntityStates.SerializableEntityStateType(typeof(EntityStates.Poltergeist.DeathState));
+            }
+            // The monsters that die the generic death leave their model behind as a corpse.
+            if (corpseBodies.Contains(bodyName))
+            {
+                GameObject model = GameObject.CreatePrefab("Model");
+                model.transform.parent = prefab.transform;
+                prefab.AddComponent<ModelLocator>().modelTransform = model.transform;
+                prefab.AddComponent<CharacterDeathBehavior>().deathState = new EntityStates.SerializableEntityStateType(typeof(EntityStates.GenericCharacterDeath));
+            }
+            if (bodyName == "FalseSonBossBody")
+            {
+                prefab.AddComponent<CharacterDeathBehavior>().deathState = new EntityStates.SerializableEntityStateType(typeof(EntityStates.FalseSonBoss.CrystalDeathState));
+            }
+            // A mimic starts disguised as a chest, and Providence with its entrance.
+            if (bodyName == "MimicBody")
+            {
+                prefab.AddComponent<MimicController>();
+                stateMachine.initialStateType = typeof(EntityStates.Mimic.Chest.Idle);
+            }
+            if (bodyName == "ProvidenceBody")
+            {
+                stateMachine.initialStateType = typeof(EntityStates.Providence.SpawnState);
             }
             prefab.EnsureComponent<CharacterDeathBehavior>();
             return prefab;
@@ -789,12 +866,12 @@ namespace RoR2
         // The game's own asset of that name: a body's or master's prefab (a master whose body is
         // unknown has none, for its spawner to give it one), or the spawn card
         // "csc<Name>" of the master of "<Name>Body" (an ally's card, "...Ally", that of the same
-        // body).
+        // body; the lesser wisp's card, that of "WispBody").
         private static UnityEngine.Object FindGameAsset(string name, Type type)
         {
             if (type == typeof(CharacterSpawnCard) && name.StartsWith("csc"))
             {
-                string bodyName = name.Substring(3);
+                string bodyName = name.Substring(3).Replace("LesserWisp", "Wisp");
                 GameObject cardBody = BodyCatalog.FindBodyPrefab((bodyName.EndsWith("Ally") ? bodyName.Substring(0, bodyName.Length - 4) : bodyName) + "Body");
                 if (!cardBody)
                 {
@@ -841,6 +918,12 @@ namespace RoR2
             else
             {
                 prefab.AddComponent<CharacterAI.BaseAI>();
+            }
+            // The final bosses start with adaptive armor, and their AI may use their special skill.
+            if (bodyPrefab && finalBossBodies.Contains(bodyPrefab.name))
+            {
+                prefab.AddComponent<GivePickupsOnStart>().items = new[] { RoR2Content.Items.AdaptiveArmor };
+                prefab.AddComponent<CharacterAI.AISkillDriver>().skillSlot = SkillSlot.Special;
             }
             return prefab;
         }

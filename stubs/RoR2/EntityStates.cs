@@ -4,14 +4,16 @@
 // attachment: Monitor waits until its carrier is at half health or less, then CountDown (through
 // its OnEnter hook) blows up after three seconds, hurting every body within reach, and is gone; a
 // freeze holds its body frozen for its duration, then the machine goes back to its main state; a
-// drone that dies falls in its death state and leaves a broken drone to repair unless one was
-// spawned already. A body's CharacterDeathBehavior puts its death state in when the body dies (the
+// drone that dies falls in its death state and, where it lands (the impact's hook), leaves a broken
+// drone to repair unless one was spawned already. A body's CharacterDeathBehavior puts its death state in when the body dies (the
 // Poltergeist's does nothing of its own, nor does an opened barrel's). A turret's death state
 // leaves its dead form, and a Captain's healing beacon has its zone. A body's
 // OnDeath runs through its hook; the gold gun's state fires bullets that cost its owner money.
 // The monsters' attack states fire a projectile, or bullets, at the nearest enemy as they start,
 // and name the projectile they fire in a field (or only its asset key); GameContent makes one
-// such state type for each monster that fires a projectile of its own.
+// such state type for each monster that fires a projectile of its own. The generic death destroys
+// its body as soon as its hook lets it, leaving a corpse until then; a mimic waits disguised until
+// its controller drops the disguise; Providence's entrance lasts its duration and end lag.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -31,6 +33,9 @@ namespace RoR2.Skills
     public class SkillFamily : ScriptableObject
     {
         public Variant[] variants = new Variant[0];
+
+        // The first variant is the default one.
+        public SkillDef defaultSkillDef => variants[0].skillDef;
 
         public struct Variant
         {
@@ -62,14 +67,14 @@ namespace RoR2
     public class EntityStateMachine : MonoBehaviour
     {
         public Type initialStateType;
-        public Type mainStateType;
+        public EntityStates.SerializableEntityStateType mainStateType;
         public string customName;
 
         public EntityStates.EntityState state { get; private set; }
 
         public static EntityStateMachine FindByCustomName(GameObject gameObject, string customName) => gameObject.GetComponents<EntityStateMachine>().FirstOrDefault(machine => machine.customName == customName);
 
-        public void SetNextStateToMain() => SetNextState(EntityStateCatalog.InstantiateState(mainStateType));
+        public void SetNextStateToMain() => SetNextState(EntityStateCatalog.InstantiateState(mainStateType.stateType));
 
         // The state comes in at once, whatever the current one is doing.
         public void SetInterruptState(EntityStates.EntityState newNextState, EntityStates.InterruptPriority interruptPriority) => SetNextState(newNextState);
@@ -95,17 +100,23 @@ namespace RoR2
 
     public class CharacterDeathBehavior : MonoBehaviour
     {
-        public Type deathState;
+        public EntityStates.SerializableEntityStateType deathState;
 
         public void OnDeath() => On.RoR2.CharacterDeathBehavior.onDeath.Chain<On.RoR2.CharacterDeathBehavior.orig_OnDeath>(EnterDeathState, (hook, next) => self => hook(next, self))(this);
 
         private static void EnterDeathState(CharacterDeathBehavior self)
         {
-            if (self.deathState != null)
+            if (self.deathState.stateType != null)
             {
-                self.gameObject.EnsureComponent<EntityStateMachine>().SetNextState(EntityStateCatalog.InstantiateState(self.deathState));
+                self.gameObject.EnsureComponent<EntityStateMachine>().SetNextState(EntityStateCatalog.InstantiateState(self.deathState.stateType));
             }
         }
+    }
+
+    // A mimic's disguise: dropping it puts the body in its main state.
+    public class MimicController : MonoBehaviour
+    {
+        public void ForceUndisguiseStateServer() => EntityStateMachine.FindByCustomName(gameObject, "Body").SetNextStateToMain();
     }
 }
 
@@ -280,6 +291,89 @@ namespace EntityStates
     public class MidasTouchFrozenState : FrozenState
     {
     }
+
+    // The main state of a body that walks, the one that reads the sprint input.
+    public class GenericCharacterMain : EntityState
+    {
+    }
+}
+
+namespace EntityStates.SprintDamage
+{
+    // The Ritual Helmet's idle state; the count of its charges is the stand-in's own.
+    public class Inactive : EntityState
+    {
+        public static int maxCharges = 3;
+    }
+}
+
+namespace EntityStates
+{
+    // A body's death that leaves its corpse in the world: it asks, each fixed step from its start,
+    // for the body to be destroyed as soon as may be, and the plain answer does so at once.
+    public class GenericCharacterDeath : EntityState
+    {
+        public static float maxFallDuration = 4f;
+
+        public bool isPlayerDeath;
+        public bool isVoidDeath;
+        public bool destroyModelOnDeath;
+        public Transform cachedModelTransform;
+        public float fallingStopwatch;
+
+        public override void OnEnter()
+        {
+            isPlayerDeath = characterBody.isPlayerControlled;
+            destroyModelOnDeath = characterBody.healthComponent.destroyModelOnDeath;
+            cachedModelTransform = characterBody.modelLocator ? characterBody.modelLocator.modelTransform : null;
+            DestroyBodyAsapServer();
+        }
+
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            DestroyBodyAsapServer();
+        }
+
+        public void DestroyBodyAsapServer() => On.EntityStates.GenericCharacterDeath.destroyBodyAsapServer.Chain<On.EntityStates.GenericCharacterDeath.orig_DestroyBodyAsapServer>(self => UnityEngine.Object.Destroy(self.gameObject), (hook, next) => self => hook(next, self))(this);
+    }
+}
+
+namespace EntityStates.Mimic.Chest
+{
+    // A mimic disguised as a chest, until its controller drops the disguise.
+    public class Idle : EntityState
+    {
+        public override void OnEnter() => On.EntityStates.Mimic.Chest.Idle.onEnter.Chain<On.EntityStates.Mimic.Chest.Idle.orig_OnEnter>(self => { }, (hook, next) => self => hook(next, self))(this);
+    }
+}
+
+namespace EntityStates.Providence
+{
+    // Providence's entrance: the body goes on to its main state once duration and endLag are over.
+    public class SpawnState : EntityState
+    {
+        public float duration = 3f;
+        public float endLag = 1f;
+
+        public override void OnEnter() => On.EntityStates.Providence.SpawnState.onEnter.Chain<On.EntityStates.Providence.SpawnState.orig_OnEnter>(self => { }, (hook, next) => self => hook(next, self))(this);
+
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            if (fixedAge >= duration + endLag)
+            {
+                outer.SetNextStateToMain();
+            }
+        }
+    }
+}
+
+namespace EntityStates.FalseSonBoss
+{
+    public class CrystalDeathState : EntityState
+    {
+    }
 }
 
 namespace EntityStates.Barrel
@@ -307,18 +401,21 @@ namespace EntityStates.Drone
         {
         }
 
-        // The drone's fall: the hooks of OnEnter run, then it lands and leaves a broken drone
-        // that can be repaired, unless one was spawned already.
+        // The drone's fall: the hooks of OnEnter run, then it lands (the hooks of OnImpactServer
+        // run) and leaves a broken drone that can be repaired, unless one was spawned already.
         internal static void Fall(CharacterBody body)
         {
             var state = new DeathState { outer = body.GetComponent<EntityStateMachine>() };
             On.EntityStates.Drone.DeathState.onEnter.Chain<On.EntityStates.Drone.DeathState.orig_OnEnter>(self => self.OnEnterPlain(), (hook, next) => self => hook(next, self))(state);
-            if (!state.spawnedRepairObject)
+            On.EntityStates.Drone.DeathState.onImpactServer.Chain<On.EntityStates.Drone.DeathState.orig_OnImpactServer>((self, contactPoint) =>
             {
-                var broken = new GameObject(BodyCatalog.GetBodyName(body.bodyIndex).Replace("Body", "Broken"));
-                broken.transform.position = body.footPosition;
-                broken.AddComponent<PurchaseInteraction>();
-            }
+                if (!self.spawnedRepairObject)
+                {
+                    var broken = new GameObject(BodyCatalog.GetBodyName(body.bodyIndex).Replace("Body", "Broken"));
+                    broken.transform.position = contactPoint;
+                    broken.AddComponent<PurchaseInteraction>();
+                }
+            }, (hook, next) => (self, contactPoint) => hook(next, self, contactPoint))(state, body.footPosition);
         }
     }
 }
@@ -447,7 +544,8 @@ namespace EntityStates.GoldGat
         private void Awake()
         {
             var stateMachine = gameObject.AddComponent<EntityStateMachine>();
-            stateMachine.initialStateType = stateMachine.mainStateType = typeof(GoldGatFire);
+            stateMachine.initialStateType = typeof(GoldGatFire);
+            stateMachine.mainStateType = new SerializableEntityStateType(typeof(GoldGatFire));
         }
 
         private void FixedUpdate()
