@@ -153,7 +153,8 @@ namespace RoR2
         public void AddMember(CharacterMaster memberMaster) => readOnlyMembersList.Add(memberMaster);
     }
 
-    // A boss squad's reward, dropped where the drop position is; its health bar is the renderer's.
+    // Where a boss squad's reward drops; no squad here drops one, and its health bar is the
+    // renderer's.
     public class BossGroup : MonoBehaviour
     {
         public Transform dropPosition;
