@@ -11,11 +11,11 @@ namespace RandomEvents.Tests
     {
         private static readonly string[] StagePool = { "cscBeetle", "cscLemurian", "cscGolem", "cscWisp", "cscGreaterWisp" };
 
-        private static List<string> CardNames() => MonsterPool.GetChoices().Select(choice => choice.value.spawnCard.name).ToList();
+        internal static List<string> CardNames() => MonsterPool.GetChoices().Select(choice => choice.value.spawnCard.name).ToList();
 
         private static List<CharacterBody> Named(Game game, string bodyName) => game.Host.Bodies.Where(body => BodyCatalog.GetBodyName(body.bodyIndex) == bodyName).ToList();
 
-        private static void SetCredits(float credits) => Object.FindObjectsOfType<CombatDirector>().Single().monsterCredit = credits;
+        internal static void SetCredits(float credits) => Object.FindObjectsOfType<CombatDirector>().Single().monsterCredit = credits;
 
         // The stage's pool, with only the cards named, each of that weight.
         private static void SetPool(params (string card, float weight)[] cards)

@@ -4,6 +4,7 @@ using RoR2;
 using RoR2.CharacterAI;
 using UnityEngine;
 using Xunit;
+using static RandomEvents.Tests.MonsterSpawnTestsA;
 
 namespace RandomEvents.Tests
 {
@@ -12,8 +13,6 @@ namespace RandomEvents.Tests
         // No event starts on its own while a test runs.
         private const string HandStarted = "[Main]\nTime Between Events = 1000\nEvent Duration = 1000\n";
 
-        private static List<string> Pool() => MonsterPool.GetChoices().Select(choice => choice.value.spawnCard.name).ToList();
-
         private static string Name(CharacterBody body) => BodyCatalog.GetBodyName(body.bodyIndex);
 
         private static List<CharacterBody> Monsters(Game game) => game.Host.Bodies.Where(body => !body.isPlayerControlled).ToList();
@@ -21,7 +20,7 @@ namespace RandomEvents.Tests
         // The combat director gets the credits and spends them on the pool for half a second.
         private static List<CharacterBody> DirectorSpawns(Game game, float credits)
         {
-            Object.FindObjectsOfType<CombatDirector>().Single().monsterCredit = credits;
+            SetCredits(credits);
             game.Run("director");
             game.Run("wait 0.5");
             return Monsters(game);
@@ -32,11 +31,11 @@ namespace RandomEvents.Tests
         private static List<CharacterBody> SpawnedUnder(Game game, string eventName, string bodyName, string card)
         {
             game.Run("start_event " + eventName);
-            Assert.Equal(card, Pool().Last());
+            Assert.Equal(card, CardNames().Last());
             List<CharacterBody> spawned = DirectorSpawns(game, 200f).Where(body => Name(body) == bodyName).ToList();
             Assert.NotEmpty(spawned);
             game.Run("stop_event " + eventName);
-            Assert.DoesNotContain(card, Pool());
+            Assert.DoesNotContain(card, CardNames());
             return spawned;
         }
 
@@ -45,7 +44,7 @@ namespace RandomEvents.Tests
         {
             using Game game = Game.Started(config: HandStarted);
             game.Run("start_event DroneUprising");
-            Assert.All(Pool(), card => Assert.StartsWith("cscHostile", card));
+            Assert.All(CardNames(), card => Assert.StartsWith("cscHostile", card));
             List<CharacterBody> drones = DirectorSpawns(game, 100f);
             Assert.NotEmpty(drones);
             Assert.All(drones, drone => Assert.NotNull(drone.GetComponent<EventDroneUprising.HostileDrone>()));
@@ -55,8 +54,8 @@ namespace RandomEvents.Tests
             game.Run("stop_event DroneUprising");
             game.Run("wait 0.1");
             Assert.Empty(Monsters(game));
-            Assert.Equal(5, Pool().Count);
-            Assert.DoesNotContain(Pool(), card => card.StartsWith("cscHostile"));
+            Assert.Equal(5, CardNames().Count);
+            Assert.DoesNotContain(CardNames(), card => card.StartsWith("cscHostile"));
         }
 
         [Fact]
@@ -97,7 +96,7 @@ namespace RandomEvents.Tests
         {
             using Game game = Game.Started(config: HandStarted);
             game.Run("start_event Statues");
-            Assert.Equal(new[] { "cscBeetle", "cscLemurian", "cscGolem" }, Pool());
+            Assert.Equal(new[] { "cscBeetle", "cscLemurian", "cscGolem" }, CardNames());
             CharacterBody statue = game.Host.Spawn("BeetleBody").Single();
             game.Run("wait 1");
             Assert.Equal(2f, statue.currentScale);
@@ -113,7 +112,7 @@ namespace RandomEvents.Tests
             Assert.All(burst, beetle => Assert.Equal(1f, beetle.currentScale));
             Assert.All(burst, beetle => Assert.True(beetle.HasBuff(RoR2Content.Buffs.Immune)));
             game.Run("stop_event Statues");
-            Assert.Equal(5, Pool().Count);
+            Assert.Equal(5, CardNames().Count);
         }
 
         [Fact]
@@ -124,7 +123,7 @@ namespace RandomEvents.Tests
             var pool = new WeightedSelection<DirectorCard>();
             MonsterPool.GetChoices().Where(choice => choice.value.spawnCard.nodeGraphType == RoR2.Navigation.MapNodeGroup.GraphType.Air).ToList().ForEach(pool.AddChoice);
             ClassicStageInfo.instance.monsterSelection = pool;
-            Assert.NotEmpty(Pool());
+            Assert.NotEmpty(CardNames());
             game.Run("start_event Statues");
             Assert.True(game.Said("Statues cannot start"));
             Assert.Empty(game.Plugin.m_activeEvents);
