@@ -9,7 +9,7 @@ namespace RandomEvents.Tests
     public class EquipmentTests
     {
         // No event starts or stops on its own.
-        private const string HandStarted = "[Main]\nTime Between Events = 1000\nEvent Duration = 1000\n";
+        internal const string HandStarted = "[Main]\nTime Between Events = 1000\nEvent Duration = 1000\n";
 
         private static EventExperimentalEquipment Event(Game game) => (EventExperimentalEquipment)game.Event("ExperimentalEquipment");
 

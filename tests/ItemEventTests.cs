@@ -14,7 +14,7 @@ namespace RandomEvents.Tests
 
         internal static int TotalItems(CharacterBody body) => body.inventory.itemAcquisitionOrder.Sum(item => body.inventory.GetItemCountEffective(item));
 
-        private static List<string> Pool() => MonsterPool.GetChoices().Select(choice => choice.value.spawnCard.name).ToList();
+        internal static List<string> Pool() => MonsterPool.GetChoices().Select(choice => choice.value.spawnCard.name).ToList();
 
         private static List<GenericPickupController> Pickups() => InstanceTracker.GetInstancesList<GenericPickupController>();
 

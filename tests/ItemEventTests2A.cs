@@ -60,7 +60,7 @@ namespace RandomEvents.Tests
             game.Run("wait 0.5");
             Assert.Equal(1, Count(beetle, DLC4Content.Items.SprintDamage));
             Assert.Equal(EntityStates.SprintDamage.Inactive.maxCharges, beetle.GetBuffCount(DLC4Content.Buffs.SprintDamageReady));
-            Assert.Equal(new[] { "cscBeetle", "cscLemurian", "cscGolem" }, MonsterPool.GetChoices().Select(choice => choice.value.spawnCard.name));
+            Assert.Equal(new[] { "cscBeetle", "cscLemurian", "cscGolem" }, Pool());
             // 0.34 of 50 damage is left.
             game.Host.Hit(beetle, player, 50f);
             Assert.Equal(83f, player.healthComponent.health);
@@ -68,7 +68,7 @@ namespace RandomEvents.Tests
             game.Run("wait 0.1");
             Assert.Equal(0, TotalItems(beetle));
             Assert.False(beetle.HasBuff(DLC4Content.Buffs.SprintDamageReady));
-            Assert.Equal(5, MonsterPool.GetChoices().Count());
+            Assert.Equal(5, Pool().Count);
         }
 
         [Fact]

@@ -9,7 +9,7 @@ namespace RandomEvents.Tests
 {
     public class MonsterEventTests2
     {
-        private static List<CharacterBody> Named(Game game, string bodyName) => game.Host.Bodies.Where(body => BodyCatalog.GetBodyName(body.bodyIndex) == bodyName).ToList();
+        internal static List<CharacterBody> Named(Game game, string bodyName) => game.Host.Bodies.Where(body => BodyCatalog.GetBodyName(body.bodyIndex) == bodyName).ToList();
 
         [Fact]
         public void TeleportingMonstersBlinkToTheGroundNearby()

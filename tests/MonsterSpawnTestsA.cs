@@ -11,10 +11,6 @@ namespace RandomEvents.Tests
     {
         private static readonly string[] StagePool = { "cscBeetle", "cscLemurian", "cscGolem", "cscWisp", "cscGreaterWisp" };
 
-        internal static List<string> CardNames() => MonsterPool.GetChoices().Select(choice => choice.value.spawnCard.name).ToList();
-
-        private static List<CharacterBody> Named(Game game, string bodyName) => game.Host.Bodies.Where(body => BodyCatalog.GetBodyName(body.bodyIndex) == bodyName).ToList();
-
         internal static void SetCredits(float credits) => Object.FindObjectsOfType<CombatDirector>().Single().monsterCredit = credits;
 
         // The stage's pool, with only the cards named, each of that weight.
@@ -34,7 +30,7 @@ namespace RandomEvents.Tests
             using Game game = Game.Started();
             CharacterBody player = game.Host.Bodies[0];
             game.Run("start_event BlightedCorpses");
-            Assert.Equal(new[] { "cscBeetle", "cscLemurian", "cscGolem" }, CardNames());
+            Assert.Equal(new[] { "cscBeetle", "cscLemurian", "cscGolem" }, ItemEventTests.Pool());
             CharacterBody beetle = game.Host.Spawn("BeetleBody").Single();
             game.Host.Hit(player, beetle, 10000f);
             player.transform.position = beetle.transform.position;
@@ -44,7 +40,7 @@ namespace RandomEvents.Tests
             Assert.True(player.healthComponent.health < player.healthComponent.fullHealth);
             game.Run("stop_event BlightedCorpses");
             Assert.False(beetle);
-            Assert.Equal(StagePool, CardNames());
+            Assert.Equal(StagePool, ItemEventTests.Pool());
         }
 
         [Fact]
@@ -52,13 +48,13 @@ namespace RandomEvents.Tests
         {
             using Game game = Game.Started();
             game.Run("start_event ChestMimics");
-            Assert.Equal(StagePool.Append("cscMimic"), CardNames());
+            Assert.Equal(StagePool.Append("cscMimic"), ItemEventTests.Pool());
             // Five cards of weight 1: a mimic weight of 5 / 3 is a quarter of the whole.
             Assert.Equal(5f / 3f, MonsterPool.GetChoices().Last().weight, 3);
             CharacterBody mimic = game.Host.Spawn("MimicBody").Single();
             Assert.IsNotType<EntityStates.Mimic.Chest.Idle>(EntityStateMachine.FindByCustomName(mimic.gameObject, "Body").state);
             game.Run("stop_event ChestMimics");
-            Assert.Equal(StagePool, CardNames());
+            Assert.Equal(StagePool, ItemEventTests.Pool());
         }
 
         [Fact]
@@ -81,7 +77,7 @@ namespace RandomEvents.Tests
                 Assert.False(boss.HasBuff(RoR2Content.Buffs.Immune));
             }
             game.Run("stop_event FamilyReunion");
-            Assert.Equal(StagePool, CardNames());
+            Assert.Equal(StagePool, ItemEventTests.Pool());
         }
 
         [Fact]
@@ -90,17 +86,17 @@ namespace RandomEvents.Tests
             using Game game = Game.Started();
             SetCredits(40f);
             game.Run("start_event Mitosis");
-            Assert.Equal(new[] { "cscGreaterWisp" }, CardNames());
+            Assert.Equal(new[] { "cscGreaterWisp" }, ItemEventTests.Pool());
             game.Run("director");
             game.Run("wait 0.1");
-            CharacterBody greaterWisp = Named(game, "GreaterWispBody").Single();
+            CharacterBody greaterWisp = MonsterEventTests2.Named(game, "GreaterWispBody").Single();
             game.Host.Hit(game.Host.Bodies[0], greaterWisp, 10000f);
             game.Run("wait 0.1");
-            List<CharacterBody> wisps = Named(game, "WispBody");
+            List<CharacterBody> wisps = MonsterEventTests2.Named(game, "WispBody");
             Assert.Equal(2, wisps.Count);
             Assert.All(wisps, wisp => Assert.True(wisp.HasBuff(RoR2Content.Buffs.Immune)));
             game.Run("stop_event Mitosis");
-            Assert.Equal(StagePool, CardNames());
+            Assert.Equal(StagePool, ItemEventTests.Pool());
         }
 
         [Fact]
@@ -112,11 +108,11 @@ namespace RandomEvents.Tests
                 SetCredits(40f);
                 game.Run("start_event ChestMimics");
                 game.Run("start_event Mitosis");
-                Assert.Equal(new[] { "cscGreaterWisp" }, CardNames());
+                Assert.Equal(new[] { "cscGreaterWisp" }, ItemEventTests.Pool());
                 game.Run($"stop_event {firstToStop}");
-                Assert.Equal(firstToStop == "Mitosis" ? StagePool.Append("cscMimic") : new[] { "cscGreaterWisp" }, CardNames());
+                Assert.Equal(firstToStop == "Mitosis" ? StagePool.Append("cscMimic") : new[] { "cscGreaterWisp" }, ItemEventTests.Pool());
                 game.Run("stop_event all");
-                Assert.Equal(StagePool, CardNames());
+                Assert.Equal(StagePool, ItemEventTests.Pool());
             }
         }
 

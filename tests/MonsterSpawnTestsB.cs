@@ -11,8 +11,6 @@ namespace RandomEvents.Tests
     public class MonsterSpawnTestsB
     {
         // No event starts on its own while a test runs.
-        private const string HandStarted = "[Main]\nTime Between Events = 1000\nEvent Duration = 1000\n";
-
         private static string Name(CharacterBody body) => BodyCatalog.GetBodyName(body.bodyIndex);
 
         private static List<CharacterBody> Monsters(Game game) => game.Host.Bodies.Where(body => !body.isPlayerControlled).ToList();
@@ -31,20 +29,20 @@ namespace RandomEvents.Tests
         private static List<CharacterBody> SpawnedUnder(Game game, string eventName, string bodyName, string card)
         {
             game.Run("start_event " + eventName);
-            Assert.Equal(card, CardNames().Last());
+            Assert.Equal(card, ItemEventTests.Pool().Last());
             List<CharacterBody> spawned = DirectorSpawns(game, 200f).Where(body => Name(body) == bodyName).ToList();
             Assert.NotEmpty(spawned);
             game.Run("stop_event " + eventName);
-            Assert.DoesNotContain(card, CardNames());
+            Assert.DoesNotContain(card, ItemEventTests.Pool());
             return spawned;
         }
 
         [Fact]
         public void DroneUprisingSpawnsHostileDronesThatTakeFourTimesTheDamage()
         {
-            using Game game = Game.Started(config: HandStarted);
+            using Game game = Game.Started(config: EquipmentTests.HandStarted);
             game.Run("start_event DroneUprising");
-            Assert.All(CardNames(), card => Assert.StartsWith("cscHostile", card));
+            Assert.All(ItemEventTests.Pool(), card => Assert.StartsWith("cscHostile", card));
             List<CharacterBody> drones = DirectorSpawns(game, 100f);
             Assert.NotEmpty(drones);
             Assert.All(drones, drone => Assert.NotNull(drone.GetComponent<EventDroneUprising.HostileDrone>()));
@@ -54,14 +52,14 @@ namespace RandomEvents.Tests
             game.Run("stop_event DroneUprising");
             game.Run("wait 0.1");
             Assert.Empty(Monsters(game));
-            Assert.Equal(5, CardNames().Count);
-            Assert.DoesNotContain(CardNames(), card => card.StartsWith("cscHostile"));
+            Assert.Equal(5, ItemEventTests.Pool().Count);
+            Assert.DoesNotContain(ItemEventTests.Pool(), card => card.StartsWith("cscHostile"));
         }
 
         [Fact]
         public void AHostileDronesHitsAreRationedByItsCostAndItLeavesNoBrokenDrone()
         {
-            using Game game = Game.Started(config: HandStarted);
+            using Game game = Game.Started(config: EquipmentTests.HandStarted);
             game.Run("start_event DroneUprising");
             CharacterBody drone = game.Host.Spawn("BackupDroneBody").Single();
             CharacterBody player = game.Player(1);
@@ -81,7 +79,7 @@ namespace RandomEvents.Tests
         [Fact]
         public void LynxPupsMakeHalfTheSpawnsAndEveryPupGrowsAndAttacksSlowly()
         {
-            using Game game = Game.Started(config: HandStarted);
+            using Game game = Game.Started(config: EquipmentTests.HandStarted);
             float poolWeight = MonsterPool.GetChoices().Sum(choice => choice.weight);
             List<CharacterBody> pups = SpawnedUnder(game, "LynxPups", "MiniLynxBody", "cscGiantMiniLynx");
             Assert.All(pups, pup => Assert.Equal(1.5f, pup.currentScale));
@@ -94,9 +92,9 @@ namespace RandomEvents.Tests
         [Fact]
         public void StatuesAreGiantGoldenWalkersThatBurstIntoThreeRealMonsters()
         {
-            using Game game = Game.Started(config: HandStarted);
+            using Game game = Game.Started(config: EquipmentTests.HandStarted);
             game.Run("start_event Statues");
-            Assert.Equal(new[] { "cscBeetle", "cscLemurian", "cscGolem" }, CardNames());
+            Assert.Equal(new[] { "cscBeetle", "cscLemurian", "cscGolem" }, ItemEventTests.Pool());
             CharacterBody statue = game.Host.Spawn("BeetleBody").Single();
             game.Run("wait 1");
             Assert.Equal(2f, statue.currentScale);
@@ -112,18 +110,18 @@ namespace RandomEvents.Tests
             Assert.All(burst, beetle => Assert.Equal(1f, beetle.currentScale));
             Assert.All(burst, beetle => Assert.True(beetle.HasBuff(RoR2Content.Buffs.Immune)));
             game.Run("stop_event Statues");
-            Assert.Equal(5, CardNames().Count);
+            Assert.Equal(5, ItemEventTests.Pool().Count);
         }
 
         [Fact]
         public void StatuesRefuseAStageWhosePoolHasNoWalkers()
         {
-            using Game game = Game.Started(config: HandStarted);
+            using Game game = Game.Started(config: EquipmentTests.HandStarted);
             // Only the flyers are left: the pool has monsters, but none that walks.
             var pool = new WeightedSelection<DirectorCard>();
             MonsterPool.GetChoices().Where(choice => choice.value.spawnCard.nodeGraphType == RoR2.Navigation.MapNodeGroup.GraphType.Air).ToList().ForEach(pool.AddChoice);
             ClassicStageInfo.instance.monsterSelection = pool;
-            Assert.NotEmpty(CardNames());
+            Assert.NotEmpty(ItemEventTests.Pool());
             game.Run("start_event Statues");
             Assert.True(game.Said("Statues cannot start"));
             Assert.Empty(game.Plugin.m_activeEvents);
@@ -132,7 +130,7 @@ namespace RandomEvents.Tests
         [Fact]
         public void VoidInfectionSpawnsVoidInfestorsOnTheVoidTeam()
         {
-            using Game game = Game.Started(config: HandStarted);
+            using Game game = Game.Started(config: EquipmentTests.HandStarted);
             List<CharacterBody> infestors = SpawnedUnder(game, "VoidInfection", "VoidInfestorBody", "cscVoidInfestor");
             Assert.All(infestors, infestor => Assert.Equal(TeamIndex.Void, infestor.teamComponent.teamIndex));
             Assert.All(infestors, infestor => Assert.Equal(TeamIndex.Void, infestor.master.teamIndex));
@@ -141,7 +139,7 @@ namespace RandomEvents.Tests
         [Fact]
         public void SwarmQueenSendsBeetlesWithWalkersAndWispsWithFlyers()
         {
-            using Game game = Game.Started(config: HandStarted);
+            using Game game = Game.Started(config: EquipmentTests.HandStarted);
             game.Run("start_event SwarmQueen");
             game.Host.Spawn("LemurianBody");
             game.Host.Spawn("WispBody");
