@@ -255,7 +255,7 @@ namespace Example
                 if (equipment != null)
                 {
                     EquipmentState state = inventory.currentEquipmentState;
-                    equipment += float.IsPositiveInfinity(state.chargeFinishTime) ? $" ({state.charges} charges)" : FormattableString.Invariant($" ({state.charges} charges, next in {state.chargeFinishTime - Time.fixedTime:0.0} s)");
+                    equipment += state.chargeFinishTime.isPositiveInfinity ? $" ({state.charges} charges)" : FormattableString.Invariant($" ({state.charges} charges, next in {state.chargeFinishTime.timeUntil:0.0} s)");
                 }
                 string player = body.isPlayerControlled ? $" ({body.master.playerCharacterMasterController.GetDisplayName()}, {body.master.money} gold)" : "";
                 lines.Add(FormattableString.Invariant($"{i + 1} {BodyCatalog.GetBodyName(body.bodyIndex)}{player} {body.teamComponent.teamIndex} health {body.healthComponent.health:0}/{body.healthComponent.fullHealth:0} scale {body.currentScale:0.00} at {body.transform.position}") +

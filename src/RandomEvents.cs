@@ -64,7 +64,7 @@ namespace RandomEvents
             {
                 ModCompatibilityInLobbyConfig.CreateFromBepInExConfigFile(Config, "Random Events");
             }
-            Language.AddLanguageFolder(Path.Combine(Path.GetDirectoryName(typeof(RandomEvents).Assembly.Location), "Language"));
+            Language.collectLanguageRootFolders += folders => folders.Add(Path.Combine(Path.GetDirectoryName(typeof(RandomEvents).Assembly.Location), "Language"));
         }
 
         private void FixedUpdate()

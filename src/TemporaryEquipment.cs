@@ -6,16 +6,17 @@ namespace RandomEvents
 {
     // Replaces the body's equipment for as long as it lives: the new one comes fully charged when
     // refillCharges is set, recharges in cooldownScale of its usual time, and the original goes back on destroy, unless a
-    // newer one has taken over.
+    // newer one has taken over or the slot holds another equipment by then.
     public class TemporaryEquipment : MonoBehaviour
     {
         public float cooldownScale = 1f;
         public bool refillCharges;
 
         private Inventory inventory;
+        private EquipmentLocation location;
         private EquipmentState original;
         private EquipmentIndex temporary = EquipmentIndex.None;
-        private float scaledFinishTime;
+        private Run.FixedTimeStamp scaledFinishTime;
 
         public void SetTemporaryEquipment(EquipmentIndex equipmentIndex)
         {
@@ -25,45 +26,41 @@ namespace RandomEvents
             {
                 return;
             }
+            location = inventory.activeEquipmentLocation;
             // One that is still on its way out hands on the original it keeps.
             if (temporary == EquipmentIndex.None)
             {
                 TemporaryEquipment older = GetComponents<TemporaryEquipment>().FirstOrDefault(other => other != this);
-                original = older ? older.original : inventory.currentEquipmentState;
+                original = older ? older.original : inventory.GetEquipment(location);
             }
             temporary = equipmentIndex;
-            EquipmentState state = inventory.currentEquipmentState;
-            state.equipmentIndex = equipmentIndex;
-            if (refillCharges)
-            {
-                state.charges = inventory.GetEquipmentSlotMaxCharges();
-                state.chargeFinishTime = float.PositiveInfinity;
-            }
-            inventory.SetEquipment(state);
+            EquipmentState state = inventory.GetEquipment(location);
+            inventory.SetEquipment(refillCharges
+                ? new EquipmentState(equipmentIndex, Run.FixedTimeStamp.positiveInfinity, inventory.GetEquipmentSlotMaxCharges())
+                : new EquipmentState(equipmentIndex, state.chargeFinishTime, state.charges), location);
         }
 
         private void FixedUpdate()
         {
             // A recharge that the slot started at the full cooldown is shortened once, when it is
             // first seen.
-            if (!inventory || inventory.currentEquipmentIndex != temporary)
+            if (!inventory || inventory.GetEquipment(location).equipmentIndex != temporary)
             {
                 return;
             }
-            EquipmentState state = inventory.currentEquipmentState;
-            if (!float.IsPositiveInfinity(state.chargeFinishTime) && state.chargeFinishTime != scaledFinishTime)
+            EquipmentState state = inventory.GetEquipment(location);
+            if (!state.chargeFinishTime.isPositiveInfinity && state.chargeFinishTime != scaledFinishTime)
             {
-                state.chargeFinishTime = Time.fixedTime + (state.chargeFinishTime - Time.fixedTime) * cooldownScale;
-                scaledFinishTime = state.chargeFinishTime;
-                inventory.SetEquipment(state);
+                scaledFinishTime = Run.FixedTimeStamp.now + state.chargeFinishTime.timeUntil * cooldownScale;
+                inventory.SetEquipment(new EquipmentState(temporary, scaledFinishTime, state.charges), location);
             }
         }
 
         private void OnDestroy()
         {
-            if (inventory && temporary != EquipmentIndex.None && GetComponents<TemporaryEquipment>().All(other => other == this))
+            if (inventory && temporary != EquipmentIndex.None && inventory.GetEquipment(location).equipmentIndex == temporary && GetComponents<TemporaryEquipment>().All(other => other == this))
             {
-                inventory.SetEquipment(original);
+                inventory.SetEquipment(original, location);
             }
         }
     }

@@ -191,7 +191,7 @@ namespace RandomEvents.Tests
             Assert.Equal(player.healthComponent.fullHealth, player.healthComponent.health);
             Assert.Equal(1.5f, player.currentScale, 2);
             Assert.Equal(10, player.inventory.GetItemCountEffective(RoR2Content.Items.BoostDamage));
-            player.inventory.SetEquipment(new EquipmentState { equipmentIndex = RoR2Content.Equipment.Fruit.equipmentIndex, charges = 1, chargeFinishTime = float.PositiveInfinity });
+            player.inventory.SetEquipment(new EquipmentState(RoR2Content.Equipment.Fruit.equipmentIndex, Run.FixedTimeStamp.positiveInfinity, 1), player.inventory.activeEquipmentLocation);
             Use(game);
             game.Run("wait 0.1");
             Assert.Equal(30, player.inventory.GetItemCountEffective(RoR2Content.Items.BoostDamage));
@@ -262,13 +262,13 @@ namespace RandomEvents.Tests
             using Game game = Game.Started(config: HandStarted);
             game.Host.Spawn("BeetleBody");
             CharacterBody player = game.Player(1);
-            var own = new EquipmentState { equipmentIndex = RoR2Content.Equipment.Fruit.equipmentIndex, charges = 1, chargeFinishTime = float.PositiveInfinity };
-            player.inventory.SetEquipment(own);
+            var own = new EquipmentState(RoR2Content.Equipment.Fruit.equipmentIndex, Run.FixedTimeStamp.positiveInfinity, 1);
+            player.inventory.SetEquipment(own, player.inventory.activeEquipmentLocation);
             StartVariant(game, RoR2Content.Equipment.Scanner);
             Use(game);
             game.Run("wait 0.1");
             // A quarter of the 60 s cooldown.
-            Assert.Equal(15f, player.inventory.currentEquipmentState.chargeFinishTime - Time.fixedTime, 0);
+            Assert.Equal(15f, player.inventory.currentEquipmentState.chargeFinishTime.timeUntil, 0);
             Assert.Contains("nothing to fire", game.Run("use 1"));
             game.Run("wait 15");
             Use(game);
@@ -278,10 +278,12 @@ namespace RandomEvents.Tests
             joined.SpawnBody(Vector3.zero, Quaternion.identity);
             game.Run("wait 0.1");
             Assert.Equal(RoR2Content.Equipment.Scanner.equipmentIndex, joined.inventory.currentEquipmentIndex);
+            // One who picks up another equipment meanwhile keeps it.
+            joined.inventory.SetEquipmentIndex(RoR2Content.Equipment.Fruit.equipmentIndex);
             game.Run("stop_event ExperimentalEquipment");
             game.Run("wait 0.1");
             Assert.Equal(own, player.inventory.currentEquipmentState);
-            Assert.Equal(EquipmentIndex.None, joined.inventory.currentEquipmentIndex);
+            Assert.Equal(RoR2Content.Equipment.Fruit.equipmentIndex, joined.inventory.currentEquipmentIndex);
         }
 
         // Picks the variants of many starts.

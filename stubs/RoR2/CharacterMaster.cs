@@ -248,11 +248,18 @@ namespace RoR2
     }
 
     // The equipment in a slot, its charges, and when the next charge is ready (never while full).
-    public struct EquipmentState
+    public readonly struct EquipmentState
     {
-        public EquipmentIndex equipmentIndex;
-        public byte charges;
-        public float chargeFinishTime;
+        public readonly EquipmentIndex equipmentIndex;
+        public readonly Run.FixedTimeStamp chargeFinishTime;
+        public readonly byte charges;
+
+        public EquipmentState(EquipmentIndex equipmentIndex, Run.FixedTimeStamp chargeFinishTime, byte charges)
+        {
+            this.equipmentIndex = equipmentIndex;
+            this.chargeFinishTime = chargeFinishTime;
+            this.charges = charges;
+        }
     }
 
     public class PlayerCharacterMasterController : NetworkBehaviour
@@ -306,7 +313,7 @@ namespace RoR2
 
         public readonly List<ItemIndex> itemAcquisitionOrder = new List<ItemIndex>();
 
-        public EquipmentState currentEquipmentState { get; private set; } = new EquipmentState { equipmentIndex = EquipmentIndex.None, chargeFinishTime = float.PositiveInfinity };
+        public EquipmentState currentEquipmentState { get; private set; } = new EquipmentState(EquipmentIndex.None, Run.FixedTimeStamp.positiveInfinity, 0);
 
         public EquipmentIndex currentEquipmentIndex => currentEquipmentState.equipmentIndex;
 
@@ -328,7 +335,7 @@ namespace RoR2
         }
 
         // The stand-in has one slot, so there is no other slot to copy.
-        public void CopyEquipmentFrom(Inventory other, bool allSlots) => SetEquipment(other.currentEquipmentState);
+        public void CopyEquipmentFrom(Inventory other, bool allSlots) => SetEquipment(other.currentEquipmentState, activeEquipmentLocation);
 
         public event Action onInventoryChanged;
 
@@ -418,10 +425,13 @@ namespace RoR2
         public void SetEquipmentIndex(EquipmentIndex equipmentIndex, ref EquipmentLocation location)
         {
             activeEquipmentLocation = location;
-            SetEquipment(new EquipmentState { equipmentIndex = equipmentIndex, charges = GetEquipmentSlotMaxCharges(), chargeFinishTime = float.PositiveInfinity });
+            SetEquipment(new EquipmentState(equipmentIndex, Run.FixedTimeStamp.positiveInfinity, GetEquipmentSlotMaxCharges()), location);
         }
 
-        public void SetEquipment(EquipmentState equipmentState)
+        // The stand-in has one slot, wherever the location points.
+        public EquipmentState GetEquipment(EquipmentLocation location) => currentEquipmentState;
+
+        public void SetEquipment(EquipmentState equipmentState, EquipmentLocation location)
         {
             currentEquipmentState = equipmentState;
             onInventoryChanged?.Invoke();

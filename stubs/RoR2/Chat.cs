@@ -1,14 +1,14 @@
 // Stand-in for the game's chat, language and console. Chat keeps every broadcast line and tells
-// its listeners; Language reads the strings of the folders it is given (a <language>.json object
-// of token to text in each) and formats them; Console runs the [ConCommand] methods of the loaded
-// assemblies that build on the game.
+// its listeners; Language reads the strings of the root folders its handlers add (each
+// <root>/<language>/*.json holds a "strings" object of token to text) and formats them; Console
+// runs the [ConCommand] methods of the loaded assemblies that build on the game.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 
 namespace RoR2
@@ -47,20 +47,43 @@ namespace RoR2
     public static class Language
     {
         private static readonly Dictionary<string, string> strings = new Dictionary<string, string>();
+        private static Action<List<string>> loadedFrom;
 
         public static string currentLanguageName { get; set; } = "en";
 
-        public static void AddLanguageFolder(string folder)
+        // Each handler adds a root folder of its own; the strings are read from every *.json file
+        // in the root's folder for the current language, from its "strings" object.
+        public static event Action<List<string>> collectLanguageRootFolders;
+
+        // The roots are gathered anew when the handlers have changed since the last lookup.
+        private static void LoadIfChanged()
         {
-            string path = Path.Combine(folder, currentLanguageName + ".json");
-            foreach (KeyValuePair<string, string> pair in JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(path)))
+            if (collectLanguageRootFolders == loadedFrom)
             {
-                strings[pair.Key] = pair.Value;
+                return;
+            }
+            loadedFrom = collectLanguageRootFolders;
+            strings.Clear();
+            var roots = new List<string>();
+            collectLanguageRootFolders?.Invoke(roots);
+            foreach (string folder in roots.Select(root => Path.Combine(root, currentLanguageName)).Where(Directory.Exists))
+            {
+                foreach (string file in Directory.GetFiles(folder, "*.json"))
+                {
+                    foreach (KeyValuePair<string, JToken> pair in (JObject)JObject.Parse(File.ReadAllText(file))["strings"])
+                    {
+                        strings[pair.Key] = (string)pair.Value;
+                    }
+                }
             }
         }
 
         // A token with no string stands for itself.
-        public static string GetString(string token) => strings.TryGetValue(token, out string text) ? text : token;
+        public static string GetString(string token)
+        {
+            LoadIfChanged();
+            return strings.TryGetValue(token, out string text) ? text : token;
+        }
 
         public static string GetStringFormatted(string token, params object[] args) => string.Format(GetString(token), args);
     }

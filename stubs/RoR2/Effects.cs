@@ -226,12 +226,8 @@ namespace RoR2
                 return false;
             }
             EquipmentState state = inventory.currentEquipmentState;
-            state.charges--;
-            if (float.IsPositiveInfinity(state.chargeFinishTime))
-            {
-                state.chargeFinishTime = Time.fixedTime + equipment.cooldown;
-            }
-            inventory.SetEquipment(state);
+            Run.FixedTimeStamp finish = state.chargeFinishTime.isPositiveInfinity ? Run.FixedTimeStamp.now + equipment.cooldown : state.chargeFinishTime;
+            inventory.SetEquipment(new EquipmentState(state.equipmentIndex, finish, (byte)(state.charges - 1)), inventory.activeEquipmentLocation);
             return true;
         }
 
@@ -240,12 +236,12 @@ namespace RoR2
             subcooldownTimer = Mathf.Max(0f, subcooldownTimer - Time.fixedDeltaTime);
             Inventory inventory = characterBody.inventory;
             EquipmentState state = inventory ? inventory.currentEquipmentState : default;
-            if (inventory && Time.fixedTime >= state.chargeFinishTime)
+            if (inventory && state.chargeFinishTime.hasPassed)
             {
-                state.charges++;
+                byte charges = (byte)(state.charges + 1);
                 EquipmentDef equipment = EquipmentCatalog.GetEquipmentDef(state.equipmentIndex);
-                state.chargeFinishTime = state.charges < inventory.GetEquipmentSlotMaxCharges() && equipment != null ? state.chargeFinishTime + equipment.cooldown : float.PositiveInfinity;
-                inventory.SetEquipment(state);
+                Run.FixedTimeStamp finish = charges < inventory.GetEquipmentSlotMaxCharges() && equipment != null ? state.chargeFinishTime + equipment.cooldown : Run.FixedTimeStamp.positiveInfinity;
+                inventory.SetEquipment(new EquipmentState(state.equipmentIndex, finish, charges), inventory.activeEquipmentLocation);
             }
         }
 

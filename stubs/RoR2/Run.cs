@@ -92,6 +92,36 @@ namespace RoR2
         protected virtual bool ShouldUpdateRunStopwatch() => On.RoR2.Run.shouldUpdateRunStopwatch.Chain<On.RoR2.Run.orig_ShouldUpdateRunStopwatch>(self => true, (hook, next) => self => hook(next, self))(this);
 
         private static List<PickupIndex> DropList(ItemTier tier) => ItemCatalog.itemDefs.Where(item => item.tier == tier && !item.hidden).Select(item => PickupCatalog.FindPickupIndex(item.itemIndex)).ToList();
+
+        // A moment on the run's fixed clock; positive infinity stands for never.
+        public readonly struct FixedTimeStamp : IEquatable<FixedTimeStamp>
+        {
+            public readonly float t;
+
+            public FixedTimeStamp(float t) => this.t = t;
+
+            public static FixedTimeStamp now => new FixedTimeStamp(instance ? instance.fixedTime : 0f);
+
+            public static readonly FixedTimeStamp positiveInfinity = new FixedTimeStamp(float.PositiveInfinity);
+
+            public bool isPositiveInfinity => float.IsPositiveInfinity(t);
+
+            public bool hasPassed => t <= now.t;
+
+            public float timeUntil => t - now.t;
+
+            public static FixedTimeStamp operator +(FixedTimeStamp a, float b) => new FixedTimeStamp(a.t + b);
+
+            public static bool operator ==(FixedTimeStamp a, FixedTimeStamp b) => a.Equals(b);
+
+            public static bool operator !=(FixedTimeStamp a, FixedTimeStamp b) => !a.Equals(b);
+
+            public bool Equals(FixedTimeStamp other) => t.Equals(other.t);
+
+            public override bool Equals(object obj) => obj is FixedTimeStamp other && Equals(other);
+
+            public override int GetHashCode() => t.GetHashCode();
+        }
     }
 
     // The Simulacrum's run: its enemies share an inventory, and its safe ward holds the zone the
