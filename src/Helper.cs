@@ -49,11 +49,11 @@ namespace RandomEvents
             return prefab.GetComponent<NetworkIdentity>() != null;
         }
 
-        // A Void Fields cell is a holdout zone of the arena's mission, while it charges.
+        // A Void Fields cell is one of the arena mission's null wards, while its holdout zone charges.
         public static bool TryGetVoidFieldsCell(out HoldoutZoneController cell)
         {
-            cell = ArenaMissionController.instance ? ArenaMissionController.instance.GetComponent<HoldoutZoneController>() : null;
-            return cell && cell.enabled;
+            cell = ArenaMissionController.instance ? ArenaMissionController.instance.nullWards.Where(ward => ward).Select(ward => ward.GetComponent<HoldoutZoneController>()).FirstOrDefault(zone => zone && zone.enabled) : null;
+            return cell;
         }
 
         // A spot on the ground between min and max metres from the position, or null when the

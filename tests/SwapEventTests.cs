@@ -101,6 +101,14 @@ namespace RandomEvents.Tests
             Assert.Equal(1, Count(second, RoR2Content.Items.Missile));
             game.Run("stop_event ShrineOfOrder");
             Assert.Equal(own, Items(first));
+            // Nor while a Void Fields cell charges, whichever of the arena's wards it is.
+            var arena = new UnityEngine.GameObject("Arena").AddComponent<ArenaMissionController>();
+            arena.nullWards = new[] { new UnityEngine.GameObject("Idle"), new UnityEngine.GameObject("Charging") };
+            arena.nullWards[0].AddComponent<HoldoutZoneController>().enabled = false;
+            arena.nullWards[1].AddComponent<HoldoutZoneController>();
+            game.Run("start_event ShrineOfOrder");
+            Assert.False(game.Event("ShrineOfOrder").IsActive());
+            arena.nullWards[1].GetComponent<HoldoutZoneController>().enabled = false;
             game.Run("teleporter");
             game.Run("start_event ShrineOfOrder");
             Assert.False(game.Event("ShrineOfOrder").IsActive());

@@ -279,6 +279,9 @@ namespace RoR2
 
         public Inventory inventory;
 
+        // The arena's cells, each with a holdout zone of its own that charges while enabled.
+        public GameObject[] nullWards = new GameObject[0];
+
         private void Awake() => instance = this;
     }
 
