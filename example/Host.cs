@@ -54,8 +54,8 @@ namespace Example
                 GameObject bodyPrefab = BodyCatalog.FindBodyPrefab(GameContent.survivorBodies[i % GameContent.survivorBodies.Length]);
                 PlayerCharacterMasterController player = Spawn(GameContent.MasterPrefab(bodyPrefab, true), TeamIndex.Player, new Vector3(2f * i, 0f, 0f)).master.playerCharacterMasterController;
                 player.networkUser.userName = $"Player {i + 1}";
-                player.connectionToClient = new NetworkConnection { connectionId = i, isLocal = i == 0 };
-                NetworkServer.connections.Add(player.connectionToClient);
+                player.networkUser.connectionToClient = new NetworkConnection { connectionId = i, isLocal = i == 0 };
+                NetworkServer.connections.Add(player.networkUser.connectionToClient);
             }
             // The stage's teleporter waits, idle, until a player starts it.
             var teleporter = new GameObject("Teleporter");

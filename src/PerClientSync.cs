@@ -14,27 +14,52 @@ namespace RandomEvents
     {
         public static void Hook()
         {
-            On.UnityEngine.Networking.NetworkServer.SendBehaviourTo += NetworkServer_SendBehaviourTo;
+            On.UnityEngine.Networking.NetworkIdentity.UNetUpdate += NetworkIdentity_UNetUpdate;
         }
 
-        private static void NetworkServer_SendBehaviourTo(On.UnityEngine.Networking.NetworkServer.orig_SendBehaviourTo orig, NetworkBehaviour behaviour, NetworkConnection client)
+        /// <summary>
+        /// Where a viewed component has changed, each observer is sent the object's update on its own, serialized with the views applied for it,
+        /// in place of the one update that the object would send to all of them.
+        /// </summary>
+        private static void NetworkIdentity_UNetUpdate(On.UnityEngine.Networking.NetworkIdentity.orig_UNetUpdate orig, NetworkIdentity self)
         {
-            List<View> views = behaviour.GetComponents<View>().Where(view => view.enabled && view.Synced == behaviour).ToList();
-            foreach (View view in views)
+            List<View> views = self.GetComponents<View>().Where(view => view.enabled && view.Synced && view.Synced.syncVarDirtyBits != 0).ToList();
+            if (views.Count == 0)
             {
-                view.ApplyFor(client);
+                orig(self);
+                return;
             }
-            try
+            NetworkBehaviour[] behaviours = self.GetComponents<NetworkBehaviour>();
+            foreach (NetworkConnection client in self.observers)
             {
-                orig(behaviour, client);
-            }
-            finally
-            {
-                // In reverse order, so each view puts back the state it found.
-                for (int i = views.Count - 1; i >= 0; i--)
+                foreach (View view in views)
                 {
-                    views[i].RestoreAfter();
+                    view.ApplyFor(client);
                 }
+                try
+                {
+                    var writer = new NetworkWriter();
+                    writer.StartMessage(MsgType.UpdateVars);
+                    writer.Write(self.netId);
+                    foreach (NetworkBehaviour behaviour in behaviours)
+                    {
+                        behaviour.OnSerialize(writer, false);
+                    }
+                    writer.FinishMessage();
+                    client.SendWriter(writer, views[0].Synced.GetNetworkChannel());
+                }
+                finally
+                {
+                    // In reverse order, so each view puts back the state it found.
+                    for (int i = views.Count - 1; i >= 0; i--)
+                    {
+                        views[i].RestoreAfter();
+                    }
+                }
+            }
+            foreach (NetworkBehaviour behaviour in behaviours)
+            {
+                behaviour.ClearAllDirtyBits();
             }
         }
 
@@ -89,7 +114,7 @@ namespace RandomEvents
             /// </summary>
             public static PlayerCharacterMasterController GetPlayer(NetworkConnection client)
             {
-                return PlayerCharacterMasterController.instances.FirstOrDefault(player => player.connectionToClient == client);
+                return PlayerCharacterMasterController.instances.FirstOrDefault(player => player.networkUser && player.networkUser.connectionToClient == client);
             }
         }
     }

@@ -252,12 +252,16 @@ namespace RoR2
             }
         }
 
-        // The buff list: its length, then each buff and its count.
+        // The dirty bits, then the buff list: its length, then each buff and its count.
         public override bool OnSerialize(NetworkWriter writer, bool initialState)
         {
-            if (!initialState && (syncVarDirtyBits & BuffsBit) == 0)
+            if (!initialState)
             {
-                return false;
+                writer.WritePackedUInt32(syncVarDirtyBits);
+                if ((syncVarDirtyBits & BuffsBit) == 0)
+                {
+                    return false;
+                }
             }
             writer.Write(activeBuffsListCount);
             for (int i = 0; i < activeBuffsListCount; i++)
@@ -266,6 +270,21 @@ namespace RoR2
                 writer.Write(buffs[(int)activeBuffsList[i]]);
             }
             return true;
+        }
+
+        // A client would take the buff list read as its body's own; the clients here have no
+        // bodies of their own, so the list is only read past, and their connection keeps it.
+        public override void OnDeserialize(NetworkReader reader, bool initialState)
+        {
+            if (!initialState && (reader.ReadPackedUInt32() & BuffsBit) == 0)
+            {
+                return;
+            }
+            for (int count = reader.ReadInt32(); count > 0; count--)
+            {
+                reader.ReadInt32();
+                reader.ReadInt32();
+            }
         }
 
         public void AddUnmanagedBuff(BuffDef buffDef, int count) => SetBuffCount(buffDef.buffIndex, GetBuffCount(buffDef.buffIndex) + count);

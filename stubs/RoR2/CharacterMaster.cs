@@ -287,7 +287,7 @@ namespace RoR2
     {
         public static LocalUser GetFirstLocalUser()
         {
-            PlayerCharacterMasterController player = PlayerCharacterMasterController.instances.FirstOrDefault(p => p.connectionToClient != null && p.connectionToClient.isLocal);
+            PlayerCharacterMasterController player = PlayerCharacterMasterController.instances.FirstOrDefault(p => p.networkUser && p.networkUser.connectionToClient != null && p.networkUser.connectionToClient.isLocal);
             return player ? new LocalUser { cachedMasterController = player } : null;
         }
     }

@@ -41,13 +41,12 @@ namespace RoR2
     }
 
     // A player's connection: its name and the unlockables it has.
-    public class NetworkUser : MonoBehaviour
+    // The user sits on its player's master, beside the player's controller, and holds the
+    // player's connection.
+    public class NetworkUser : NetworkBehaviour
     {
         public string userName = "";
         public List<UnlockableDef> unlockables = new List<UnlockableDef>();
-
-        // The user sits on its player's master, beside the player's controller.
-        public NetworkConnection connectionToClient => GetComponent<PlayerCharacterMasterController>().connectionToClient;
     }
 
     public class Loadout
