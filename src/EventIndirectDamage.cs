@@ -23,6 +23,7 @@ namespace RandomEvents
             DamageColorIndex.FallDamage,
             DamageColorIndex.GravitationalAnomaly,
             DamageColorIndex.Heavybody,
+            DamageColorIndex.Item,
             DamageColorIndex.Poison,
             DamageColorIndex.ProcBonusCoefficient,
             DamageColorIndex.ProcFruit,
@@ -129,7 +130,7 @@ namespace RandomEvents
         /// A direct hit is one the player landed with their own attack - not a proc chain, a DoT or a hit
         /// with an indirect damage colour.
         /// </summary>
-        private static bool IsDirect(DamageInfo damageInfo)
+        internal static bool IsDirect(DamageInfo damageInfo)
         {
             return damageInfo.procChainMask.mask == 0
                 && damageInfo.dotIndex == DotController.DotIndex.None

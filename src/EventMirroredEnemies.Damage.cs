@@ -8,8 +8,9 @@ namespace RandomEvents
         // A mirrored monster's hit on the players' side heals instead of hurting, and costs the
         // monster a fifth of its health. A player's direct hit on a mirrored monster leaves the
         // monster whole and hurts the player by the hit's share of the player's health, within the
-        // bounds of GetReflectedFraction. Damage with no attacker, as from the fog, only hastens a
-        // mirrored monster's decay.
+        // bounds of GetReflectedFraction; other damage credited to a player (blasts, damage over
+        // time, procs) reaches the monster as usual. Damage with no attacker, as from the fog, only
+        // hastens a mirrored monster's decay.
         private void HealthComponent_TakeDamage(On.RoR2.HealthComponent.orig_TakeDamage orig, HealthComponent self, DamageInfo damageInfo)
         {
             CharacterBody attacker = damageInfo.attacker != null ? damageInfo.attacker.GetComponent<CharacterBody>() : null;
@@ -34,7 +35,7 @@ namespace RandomEvents
                 orig(self, damageInfo);
                 return;
             }
-            if (attacker != null && attacker.isPlayerControlled && attacker.healthComponent != null && attacker.healthComponent.alive)
+            if (attacker != null && attacker.isPlayerControlled && attacker.healthComponent != null && attacker.healthComponent.alive && EventIndirectDamage.IsDirect(damageInfo))
             {
                 Shatter(victim, damageInfo.position);
                 HealthComponent player = attacker.healthComponent;

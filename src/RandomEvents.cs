@@ -131,7 +131,7 @@ namespace RandomEvents
             return candidates.LastOrDefault();
         }
 
-        // Why the event may not start now, or null when it may.
+        // Why the event may not start now (the caller ends it with a period), or null when it may.
         private string CannotStartBecause(AbstractEvent ev)
         {
             if (ev.IsActive() || m_upcomingEvents.Contains(ev))
@@ -145,7 +145,7 @@ namespace RandomEvents
             }
             if (!ev.Condition(m_activeEvents.ToList()))
             {
-                return $"it needs: {ev.GetConditionDescription()}";
+                return $"it needs: {ev.GetConditionDescription().TrimEnd('.')}";
             }
             return null;
         }

@@ -213,7 +213,7 @@ namespace RandomEvents.Tests
             Assert.All(Pickups(), pickup => Assert.Equal(kept, PickupItem(pickup)));
             game.Start(config: $"[Main]\nUnsafe Items = {others},{kept.ToLowerInvariant()}\n");
             game.Run("start_event ItemRush");
-            Assert.True(game.Said("ItemRush cannot start: it needs: At least one item is not in the setting Unsafe Items.."));
+            Assert.True(game.Said("ItemRush cannot start: it needs: At least one item is not in the setting Unsafe Items."));
         }
 
         [Fact]
@@ -223,8 +223,8 @@ namespace RandomEvents.Tests
             Run.instance.enabledExpansions.Remove(DLC4Content.DLC4);
             game.Run("start_event CursedSpoils");
             game.Run("start_event Ossification");
-            Assert.True(game.Said("CursedSpoils cannot start: it needs: Hallowed Concepts is enabled.."));
-            Assert.True(game.Said("Ossification cannot start: it needs: Hallowed Concepts is enabled.."));
+            Assert.Contains(game.Output, line => line.EndsWith("CursedSpoils cannot start: it needs: Hallowed Concepts is enabled."));
+            Assert.Contains(game.Output, line => line.EndsWith("Ossification cannot start: it needs: Hallowed Concepts is enabled."));
             // Bouncy still has the fins, but no walking monster to let spawn.
             var flyers = new WeightedSelection<DirectorCard>();
             foreach (WeightedSelection<DirectorCard>.ChoiceInfo choice in MonsterPool.GetChoices().Where(choice => choice.value.spawnCard.nodeGraphType != RoR2.Navigation.MapNodeGroup.GraphType.Ground))

@@ -263,5 +263,18 @@ namespace RandomEvents.Tests
             game.Host.Hit(player, mirror, 10f);
             Assert.Equal(70f, player.healthComponent.health, 3);
         }
+
+        [Fact]
+        public void ABlastCreditedToAPlayerHurtsAMirroredMonsterAndSparesThePlayer()
+        {
+            using Game game = Game.Started();
+            CharacterBody mirror = FirstMirror(game);
+            CharacterBody player = game.Host.Bodies[0];
+            float before = mirror.healthComponent.combinedHealth;
+            // As a falling totem's blast is credited to the nearest player.
+            mirror.healthComponent.TakeDamage(new DamageInfo { attacker = player.gameObject, damage = 30f, procCoefficient = 0f, damageColorIndex = DamageColorIndex.Item });
+            Assert.Equal(before - 30f, mirror.healthComponent.combinedHealth, 3);
+            Assert.Equal(100f, player.healthComponent.health, 3);
+        }
     }
 }

@@ -619,13 +619,15 @@ namespace RoR2
         {
             foreach ((string name, float speed) in new[] { ("LemurianBolt", 60f), ("WispSpark", 30f), ("VagrantSeeker", 20f), ("RoboBallSeeker", 35f), ("HermitCrabMortar", 25f), ("NullifierVoidBomb", 15f) })
             {
-                var simple = AddProjectile(name).AddComponent<ProjectileSimple>();
+                GameObject prefab = AddProjectile(name);
+                var simple = prefab.AddComponent<ProjectileSimple>();
                 simple.desiredForwardSpeed = speed;
                 simple.lifetime = 5f;
+                // Its rigidbody carries it at the speed its ProjectileSimple sets; only the mortar's falls.
+                prefab.AddComponent<Rigidbody>().useGravity = name == "HermitCrabMortar";
             }
             Projectile("VagrantSeeker").AddComponent<ProjectileSteerTowardTarget>();
             Projectile("RoboBallSeeker").AddComponent<ProjectileSteerTowardTarget>();
-            Projectile("HermitCrabMortar").AddComponent<Rigidbody>();
             GameObject spit = AddProjectile("BeetleQueenSpit");
             spit.AddComponent<Rigidbody>();
             spit.AddComponent<ApplyForceOnStart>();
@@ -652,12 +654,14 @@ namespace RoR2
         // The projectile a made attack state fires, or null for a state written by hand.
         internal static GameObject ProjectileFiredBy(Type state) => projectilesByState.TryGetValue(state, out string name) ? Projectile(name) : null;
 
-        // Every projectile has a controller and deals damage, and is listed in ProjectileCatalog.
+        // Every projectile has a controller, deals damage, takes its owner's team, and is listed in
+        // ProjectileCatalog.
         private static GameObject AddProjectile(string name)
         {
             GameObject prefab = Projectile(name);
             prefab.AddComponent<ProjectileController>();
             prefab.AddComponent<ProjectileDamage>();
+            prefab.AddComponent<TeamFilter>();
             ProjectileCatalog.projectilePrefabs.Add(prefab);
             return prefab;
         }

@@ -365,7 +365,7 @@ namespace RoR2.Projectile
     {
     }
 
-    // Flies forward at its speed for its lifetime.
+    // Flies forward at its speed for its lifetime: it sets its rigidbody's velocity, which moves it.
     public class ProjectileSimple : MonoBehaviour
     {
         public float desiredForwardSpeed;
@@ -373,7 +373,13 @@ namespace RoR2.Projectile
 
         private void Start() => ProjectileController.DestroyAfter(this, lifetime);
 
-        private void FixedUpdate() => transform.position += transform.forward * (desiredForwardSpeed * Time.fixedDeltaTime);
+        private void FixedUpdate()
+        {
+            if (TryGetComponent(out Rigidbody rigidbody))
+            {
+                rigidbody.velocity = transform.forward * desiredForwardSpeed;
+            }
+        }
     }
 
     // What a projectile is fired with. Setting a speed or a fuse turns its override on, and -1
