@@ -269,7 +269,7 @@ namespace Example
             List<ProjectileController> projectiles = InstanceTracker.GetInstancesList<ProjectileController>();
             if (projectiles.Count > 0)
             {
-                lines.Add("projectiles: " + string.Join(", ", projectiles.GroupBy(projectile => projectile.name).Select(group => $"{group.Key} x{group.Count()}")));
+                lines.Add("projectiles: " + string.Join(", ", projectiles.GroupBy(projectile => $"{projectile.name} of {(projectile.owner ? Plain(projectile.owner.name) : "nobody")}").Select(group => $"{group.Key} x{group.Count()}")));
             }
             List<GenericPickupController> pickups = InstanceTracker.GetInstancesList<GenericPickupController>();
             if (pickups.Count > 0)
