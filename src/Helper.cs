@@ -137,12 +137,15 @@ namespace RandomEvents
             return CombatDirector.instancesList.FirstOrDefault();
         }
 
-        // The credits the combat directors have, and what their money waves pay them at the
-        // current difficulty over one event's duration.
+        // The credits the combat directors have, and what their money waves pay them over one
+        // event's duration at the current difficulty and player count: each interval a wave pays
+        // interval × multiplier × (1 + 0.4 × difficulty) × (0.5 + 0.5 × players).
         public static float ExpectedMonsterCredits()
         {
             float difficulty = Run.instance ? Run.instance.difficultyCoefficient : 1f;
-            return CombatDirector.instancesList.Sum(director => director.monsterCredit + director.moneyWaves.Sum(wave => wave.multiplier) * difficulty * ModConfig.EventDuration.Value);
+            int players = Run.instance ? Run.instance.participatingPlayerCount : 0;
+            float perMultiplier = (1f + 0.4f * difficulty) * (0.5f + 0.5f * players) * ModConfig.EventDuration.Value;
+            return CombatDirector.instancesList.Sum(director => director.monsterCredit + director.moneyWaves.Sum(wave => wave.multiplier) * perMultiplier);
         }
 
         // The zone the players must hold: the Simulacrum's safe ward, a charging Void Fields cell
@@ -158,20 +161,25 @@ namespace RandomEvents
             return zone;
         }
 
-        // One spot per living player: in the held zone when there is one, else near the player.
-        // Spots keep minSpacing apart and pass the filter; a player with no such spot gets none.
+        // One spot per living player, a ground node that fits the hull: in the held zone when
+        // there is one, else near the player. Spots keep minSpacing apart and pass the filter; a
+        // player with no such spot gets none.
         public static IEnumerable<Vector3> FindSpotsInZoneOrNearPlayers(float minSpacing, float minPlayerDistance, float maxPlayerDistance, HullMask hull, Func<Vector3, bool> filter)
         {
             bool inZone = TryGetArena(out Vector3 center, out float radius);
             var spots = new List<Vector3>();
             foreach (CharacterBody player in GetLivingPlayerBodies())
             {
-                for (int attempt = 0; attempt < 10; attempt++)
+                // Characters stand on these spots, so nodes where none may spawn are left out.
+                List<Vector3> nodes = inZone
+                    ? FindNodePositions(center, 0f, radius, MapNodeGroup.GraphType.Ground, hull, NodeFlags.None, NodeFlags.NoCharacterSpawn, false)
+                    : FindNodePositions(player.footPosition, minPlayerDistance, maxPlayerDistance, MapNodeGroup.GraphType.Ground, hull, NodeFlags.None, NodeFlags.NoCharacterSpawn, false);
+                for (int attempt = 0; attempt < 10 && nodes.Count > 0; attempt++)
                 {
-                    Vector3? spot = inZone ? FindGroundPositionNear(center, 0f, radius) : FindGroundPositionNear(player.footPosition, minPlayerDistance, maxPlayerDistance);
-                    if (spot.HasValue && spots.All(other => Vector3.Distance(other, spot.Value) >= minSpacing) && (filter == null || filter(spot.Value)))
+                    Vector3 spot = nodes[Random.Range(0, nodes.Count)];
+                    if (spots.All(other => Vector3.Distance(other, spot) >= minSpacing) && (filter == null || filter(spot)))
                     {
-                        spots.Add(spot.Value);
+                        spots.Add(spot);
                         break;
                     }
                 }
@@ -179,23 +187,43 @@ namespace RandomEvents
             return spots;
         }
 
-        // Copies of the prefab on the ground between the distances from the center, each set up
-        // before it is spawned.
-        public static List<GameObject> ApproximatePlacement(GameObject prefab, Vector3 center, float minDistance, float maxDistance, int count, MapNodeGroup.GraphType graphType, HullClassification hull, bool firstFlag, NodeFlags requiredFlags, NodeFlags forbiddenFlags, bool secondFlag, Action<GameObject> setup)
+        // Copies of the prefab, each on a node of its own between the distances from the center
+        // that fits the hull and the flags, each set up before it is spawned. The callers differ
+        // on firstFlag; nothing here reads it.
+        public static List<GameObject> ApproximatePlacement(GameObject prefab, Vector3 center, float minDistance, float maxDistance, int count, MapNodeGroup.GraphType graphType, HullClassification hull, bool firstFlag, NodeFlags requiredFlags, NodeFlags forbiddenFlags, bool preventOverhead, Action<GameObject> setup)
         {
+            List<Vector3> nodes = FindNodePositions(center, minDistance, maxDistance, graphType, (HullMask)(1 << (int)hull), requiredFlags, forbiddenFlags, preventOverhead);
             var placed = new List<GameObject>();
-            for (int i = 0; i < count; i++)
+            for (int i = 0; i < count && nodes.Count > 0; i++)
             {
-                Vector3? spot = FindGroundPositionNear(center, minDistance, maxDistance);
-                if (spot.HasValue)
-                {
-                    GameObject instance = Object.Instantiate(prefab, spot.Value, Quaternion.identity);
-                    setup?.Invoke(instance);
-                    NetworkServer.Spawn(instance);
-                    placed.Add(instance);
-                }
+                int chosen = Random.Range(0, nodes.Count);
+                GameObject instance = Object.Instantiate(prefab, nodes[chosen], Quaternion.identity);
+                nodes.RemoveAt(chosen);
+                setup?.Invoke(instance);
+                NetworkServer.Spawn(instance);
+                placed.Add(instance);
             }
             return placed;
+        }
+
+        // The positions of the nodes of the scene's graph of that type between the distances from
+        // the position that fit the hull and the flags; none when the scene has no such graph.
+        private static List<Vector3> FindNodePositions(Vector3 position, float minDistance, float maxDistance, MapNodeGroup.GraphType graphType, HullMask hull, NodeFlags requiredFlags, NodeFlags forbiddenFlags, bool preventOverhead)
+        {
+            NodeGraph graph = SceneInfo.instance ? SceneInfo.instance.GetNodeGraph(graphType) : null;
+            var positions = new List<Vector3>();
+            if (graph == null)
+            {
+                return positions;
+            }
+            foreach (NodeGraph.NodeIndex node in graph.FindNodesInRangeWithFlagConditions(position, minDistance, maxDistance, hull, requiredFlags, forbiddenFlags, preventOverhead))
+            {
+                if (graph.GetNodePosition(node, out Vector3 nodePosition))
+                {
+                    positions.Add(nodePosition);
+                }
+            }
+            return positions;
         }
 
         // A master and its body with no AI. beforeSpawn sets the master up, its items for

@@ -87,10 +87,11 @@ namespace RandomEvents.Tests
             CharacterBody late = game.Host.Spawn("LemurianBody").Single();
             Assert.All(new[] { beetle, late }, monster => Assert.NotNull(EliteCatalog.GetEliteDefFromEquipmentIndex(monster.inventory.currentEquipmentIndex)));
             Assert.Equal(1, Count(player, RoR2Content.Items.HeadHunter));
-            // 51 steps at a credit a second, three quarters of it.
+            // One payment in 51 steps: 2 whole credits of the 2.1 a second that two players earn,
+            // three quarters of it.
             float credits = game.Credits;
             game.Run("wait 1");
-            Assert.Equal(0.765f, game.Credits - credits, 3);
+            Assert.Equal(1.5f, game.Credits - credits, 3);
             game.Run("stop_event EliteSurge");
             Assert.Equal(0, Count(player, RoR2Content.Items.HeadHunter));
         }

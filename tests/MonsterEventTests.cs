@@ -77,9 +77,11 @@ namespace RandomEvents.Tests
             CharacterBody late = game.Host.Spawn("GolemBody").Single();
             Assert.All(monsters.Append(late), body => Assert.Equal(1, body.inventory.GetItemCountEffective(DLC4Content.Items.VengefulSpirit)));
             Assert.All(new[] { minion, follower, game.Host.Bodies[0] }, body => Assert.Equal(0, body.inventory.GetItemCountEffective(DLC4Content.Items.VengefulSpirit)));
+            // Two players at difficulty 1 earn 2.1 credits a second, paid whole: 20 in these 10 s,
+            // three quarters of it.
             float before = game.Credits;
             game.Run("wait 10");
-            Assert.Equal(7.5f, game.Credits - before, 1);
+            Assert.Equal(15f, game.Credits - before, 1);
             monsters[0].inventory.RemoveItemPermanent(DLC4Content.Items.VengefulSpirit);
             monsters[0].inventory.GiveItemPermanent(DLC4Content.Items.VengefulSpiritRageMode);
             game.Run("stop_event VengefulSpirits");
@@ -134,9 +136,10 @@ namespace RandomEvents.Tests
             Assert.Equal(12f * 0.15f, beetle.damage, 1);
             Assert.Equal(7f * 0.33f, beetle.moveSpeed, 2);
             Assert.Equal(-40f, beetle.armor);
+            // Twice the 21 whole credits that 10 s pay at 2.1 a second.
             float before = game.Credits;
             game.Run("wait 10");
-            Assert.Equal(20f, game.Credits - before, 1);
+            Assert.Equal(42f, game.Credits - before, 1);
             CharacterBody player = game.Host.Bodies[0];
             player.transform.position = beetle.transform.position;
             game.Run("wait 1");

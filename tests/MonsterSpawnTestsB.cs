@@ -100,8 +100,8 @@ namespace RandomEvents.Tests
             Assert.Equal(2f, statue.currentScale);
             Assert.IsType<EntityStates.MidasTouchFrozenState>(statue.GetComponent<EntityStateMachine>().state);
             Assert.False(statue.master.GetComponent<BaseAI>().enabled);
-            // Twice the credits: two a second.
-            Assert.InRange(game.Credits, 2f, 2.2f);
+            // Twice the credits: the one payment so far, 2 whole credits of 2.1, is doubled.
+            Assert.Equal(4f, game.Credits);
             game.Host.Hit(game.Player(1), statue, 100000f);
             game.Run("wait 0.1");
             List<CharacterBody> burst = Monsters(game);

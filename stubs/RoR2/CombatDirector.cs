@@ -1,7 +1,7 @@
 // Stand-in for the game's monster spawning: the stage's monster pool (ClassicStageInfo, a weighted
 // selection of director cards) and the combat director. Each fixed update (through the FixedUpdate
 // hook) its money waves earn it
-// credits (through the DirectorMoneyWave.Update hook), a credit a second at difficulty 1; once it
+// credits (through the DirectorMoneyWave.Update hook), paid out every interval; once it
 // spawns monsters, it spends them on the card drawn from the pool (drawn again when the pool no
 // longer holds it), spawning each monster near a living player (a character card's setup callback
 // prepares the master first); a manual wave spawns a given card's monsters at once. The
@@ -205,11 +205,30 @@ namespace RoR2
 
         public void SetNextSpawnAsBoss() => On.RoR2.CombatDirector.setNextSpawnAsBoss.Chain<On.RoR2.CombatDirector.orig_SetNextSpawnAsBoss>(self => self.bossCard = ClassicStageInfo.instance.monsterSelection.Evaluate(Random.value), (hook, next) => self => hook(next, self))(this);
 
+        // Every interval it earns interval × multiplier × (1 + 0.4 × difficulty) × (0.5 + 0.5 ×
+        // players) credits, and pays out the whole credits it has earned.
         public class DirectorMoneyWave
         {
+            public float interval = 1f;
             public float multiplier = 1f;
+            private float timer;
+            private float earned;
 
-            public float Update(float deltaTime, float difficultyCoefficient) => On.RoR2.CombatDirector.DirectorMoneyWave.update.Chain<On.RoR2.CombatDirector.DirectorMoneyWave.orig_Update>((self, time, difficulty) => time * self.multiplier * difficulty, (hook, next) => (self, time, difficulty) => hook(next, self, time, difficulty))(this, deltaTime, difficultyCoefficient);
+            public float Update(float deltaTime, float difficultyCoefficient) => On.RoR2.CombatDirector.DirectorMoneyWave.update.Chain<On.RoR2.CombatDirector.DirectorMoneyWave.orig_Update>((self, time, difficulty) => self.Pay(time, difficulty), (hook, next) => (self, time, difficulty) => hook(next, self, time, difficulty))(this, deltaTime, difficultyCoefficient);
+
+            private float Pay(float deltaTime, float difficultyCoefficient)
+            {
+                timer += deltaTime;
+                if (timer < interval)
+                {
+                    return 0f;
+                }
+                timer -= interval;
+                earned += interval * multiplier * (1f + 0.4f * difficultyCoefficient) * (0.5f + 0.5f * Run.instance.participatingPlayerCount);
+                float paid = Mathf.FloorToInt(earned);
+                earned -= paid;
+                return paid;
+            }
         }
     }
 }

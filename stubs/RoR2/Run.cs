@@ -46,6 +46,9 @@ namespace RoR2
         public float fixedTime;
         public float difficultyCoefficient = 1f;
 
+        // Every player of the run takes part.
+        public int participatingPlayerCount => PlayerCharacterMasterController.instances.Count;
+
         // The run's timer, which sets how hard the run is.
         public float runStopwatch;
 
