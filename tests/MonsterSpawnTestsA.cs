@@ -61,10 +61,14 @@ namespace RandomEvents.Tests
         public void FamilyReunionSpawnsWeakMiniFinalBossesOnceTheCreditsPayForThree()
         {
             using Game game = Game.Started();
+            // Over the event's 90 s the waves pay 90 × (1 + 0.4) × (0.5 + 0.5 × 2) = 189 credits
+            // for two players at difficulty 1: 450 in all needs 261 more.
+            SetCredits(260f);
             game.Run("start_event FamilyReunion");
             Assert.True(game.Said("FamilyReunion cannot start"));
-            SetCredits(450f);
+            SetCredits(262f);
             game.Run("start_event FamilyReunion");
+            SetCredits(450f);
             game.Run("director");
             game.Run("wait 0.1");
             List<CharacterBody> bosses = game.Host.Bodies.Where(body => body.master.GetComponent<EventFamilyReunion.MiniFinalBoss>()).ToList();

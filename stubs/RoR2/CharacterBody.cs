@@ -312,7 +312,8 @@ namespace RoR2
     }
 
     // Moves a body on the ground or, for a flyer, in the air; gravityScale scales its gravity. A
-    // push changes its velocity by the force over its mass.
+    // push changes its velocity by the force over its mass, or by the force where mass counts as
+    // one.
     public class CharacterMotor : MonoBehaviour, IPhysMotor
     {
         private const float JumpSpeed = 12f;
@@ -343,7 +344,9 @@ namespace RoR2
 
         float IPhysMotor.mass => mass;
 
-        public void ApplyForceImpulse(ref PhysForceInfo forceInfo) => ApplyForce(forceInfo.force);
+        // With massIsOne the force is the change of velocity itself. Nothing holds a grounded motor
+        // to the floor here and none steers in the air, so the other flags change nothing.
+        public void ApplyForceImpulse(ref PhysForceInfo forceInfo) => velocity += forceInfo.massIsOne ? forceInfo.force : forceInfo.force / mass;
 
         public void ApplyForce(Vector3 force, bool alwaysApply = false, bool disableAirControlUntilCollision = false) => velocity += force / mass;
 

@@ -319,6 +319,7 @@ namespace RoR2
         public Vector3 force;
         public bool massIsOne;
         public bool ignoreGroundStick;
+        public bool disableAirControlUntilCollision;
         public bool respectKnockupImmune;
 
         public static PhysForceInfo Create() => new PhysForceInfo();
