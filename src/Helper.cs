@@ -170,10 +170,9 @@ namespace RandomEvents
             var spots = new List<Vector3>();
             foreach (CharacterBody player in GetLivingPlayerBodies())
             {
-                // Characters stand on these spots, so nodes where none may spawn are left out.
                 List<Vector3> nodes = inZone
-                    ? FindNodePositions(center, 0f, radius, MapNodeGroup.GraphType.Ground, hull, NodeFlags.None, NodeFlags.NoCharacterSpawn, false)
-                    : FindNodePositions(player.footPosition, minPlayerDistance, maxPlayerDistance, MapNodeGroup.GraphType.Ground, hull, NodeFlags.None, NodeFlags.NoCharacterSpawn, false);
+                    ? FindNodePositions(center, 0f, radius, MapNodeGroup.GraphType.Ground, hull, NodeFlags.None, NodeFlags.None, false)
+                    : FindNodePositions(player.footPosition, minPlayerDistance, maxPlayerDistance, MapNodeGroup.GraphType.Ground, hull, NodeFlags.None, NodeFlags.None, false);
                 for (int attempt = 0; attempt < 10 && nodes.Count > 0; attempt++)
                 {
                     Vector3 spot = nodes[Random.Range(0, nodes.Count)];
