@@ -166,13 +166,12 @@ namespace RandomEvents
         // player with no such spot gets none.
         public static IEnumerable<Vector3> FindSpotsInZoneOrNearPlayers(float minSpacing, float minPlayerDistance, float maxPlayerDistance, HullMask hull, Func<Vector3, bool> filter)
         {
-            bool inZone = TryGetArena(out Vector3 center, out float radius);
+            // The zone's nodes are the same for every player, so they are found once.
+            List<Vector3> zoneNodes = TryGetArena(out Vector3 center, out float radius) ? FindNodePositions(center, 0f, radius, MapNodeGroup.GraphType.Ground, hull, NodeFlags.None, NodeFlags.None, false) : null;
             var spots = new List<Vector3>();
             foreach (CharacterBody player in GetLivingPlayerBodies())
             {
-                List<Vector3> nodes = inZone
-                    ? FindNodePositions(center, 0f, radius, MapNodeGroup.GraphType.Ground, hull, NodeFlags.None, NodeFlags.None, false)
-                    : FindNodePositions(player.footPosition, minPlayerDistance, maxPlayerDistance, MapNodeGroup.GraphType.Ground, hull, NodeFlags.None, NodeFlags.None, false);
+                List<Vector3> nodes = zoneNodes ?? FindNodePositions(player.footPosition, minPlayerDistance, maxPlayerDistance, MapNodeGroup.GraphType.Ground, hull, NodeFlags.None, NodeFlags.None, false);
                 for (int attempt = 0; attempt < 10 && nodes.Count > 0; attempt++)
                 {
                     Vector3 spot = nodes[Random.Range(0, nodes.Count)];

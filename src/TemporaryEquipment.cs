@@ -44,11 +44,11 @@ namespace RandomEvents
         {
             // A recharge that the slot started at the full cooldown is shortened once, when it is
             // first seen.
-            if (!inventory || inventory.GetEquipment(location).equipmentIndex != temporary)
+            EquipmentState state = inventory ? inventory.GetEquipment(location) : default;
+            if (!inventory || state.equipmentIndex != temporary)
             {
                 return;
             }
-            EquipmentState state = inventory.GetEquipment(location);
             if (!state.chargeFinishTime.isPositiveInfinity && state.chargeFinishTime != scaledFinishTime)
             {
                 scaledFinishTime = Run.FixedTimeStamp.now + state.chargeFinishTime.timeUntil * cooldownScale;

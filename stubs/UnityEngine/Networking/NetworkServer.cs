@@ -76,6 +76,7 @@ namespace UnityEngine.Networking
         public virtual bool SendWriter(NetworkWriter writer, int channelId)
         {
             var reader = new NetworkReader(writer);
+            int[] message = writer.ToArray();
             GameObject target = !isLocal && reader.ReadInt16() == MsgType.UpdateVars ? NetworkServer.FindLocalObject(reader.ReadNetworkId()) : null;
             foreach (NetworkBehaviour behaviour in target ? target.GetComponents<NetworkBehaviour>() : new NetworkBehaviour[0])
             {
@@ -83,7 +84,7 @@ namespace UnityEngine.Networking
                 behaviour.OnDeserialize(reader, false);
                 if (reader.Position > start + 1)
                 {
-                    received[behaviour] = writer.ToArray()[(start + 1)..(int)reader.Position];
+                    received[behaviour] = message[(start + 1)..(int)reader.Position];
                 }
             }
             return true;
