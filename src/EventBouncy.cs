@@ -271,7 +271,11 @@ namespace RandomEvents
                 return;
             }
             inventory.GiveTemporaryItem(DLC2Content.Items.KnockBackHitEnemies.itemIndex, 1);
-            inventory.GiveTemporaryItem(DLC4Content.Items.KnockBackHitEnemiesNoCooldown.itemIndex, 1);
+            // The fin without cooldown comes from the newer expansion, so it needs that one on too.
+            if (VesselsAvailable())
+            {
+                inventory.GiveTemporaryItem(DLC4Content.Items.KnockBackHitEnemiesNoCooldown.itemIndex, 1);
+            }
             ItemOrb.Fly(body.corePosition, body.gameObject, DLC2Content.Items.KnockBackHitEnemies.itemIndex);
         }
 

@@ -17,6 +17,8 @@ namespace RandomEvents {
         };
 
         private WeightedSelection<EquipmentDef> aspects;
+        // The Simulacrum wave whose credits Start scaled, so Stop can scale them back.
+        private InfiniteTowerWaveController scaledWave;
 
         public override EventTags Tags {
             get {
@@ -207,6 +209,7 @@ namespace RandomEvents {
                 float multiplier = Mathf.Max(0, SpawnRate);
                 infiniteTower.waveController.totalWaveCredits *= multiplier;
                 infiniteTower.waveController.creditsPerSecond *= multiplier;
+                scaledWave = infiniteTower.waveController;
             }
         }
 
@@ -214,6 +217,12 @@ namespace RandomEvents {
             // With aspects null, MakeElite returns early.
             aspects = null;
             EventLoot.Clear(this);
+            // The wave scaled at start gets its credits back, unless it has ended since.
+            if (scaledWave != null) {
+                scaledWave.totalWaveCredits /= SpawnRate;
+                scaledWave.creditsPerSecond /= SpawnRate;
+            }
+            scaledWave = null;
         }
     }
 }

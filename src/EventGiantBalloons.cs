@@ -24,6 +24,8 @@ namespace RandomEvents
         private readonly List<Balloon> balloons = new List<Balloon>();
 
         private float updateTimer;
+        // The Simulacrum wave whose credits Start scaled, so Stop can scale them back.
+        private InfiniteTowerWaveController scaledWave;
 
         public override EventTags Tags => EventTags.OnlyAffectsMonsters | EventTags.ChangesMonsterSize;
         public override EventTags ExcludedTags => EventTags.ChangesMonsterSize;
@@ -145,6 +147,7 @@ namespace RandomEvents
             {
                 infinityRun.waveController.totalWaveCredits *= Mathf.Max(0f, SpawnRate);
                 infinityRun.waveController.creditsPerSecond *= Mathf.Max(0f, SpawnRate);
+                scaledWave = infinityRun.waveController;
             }
 
             foreach (var body in CharacterBody.readOnlyInstancesList)
@@ -160,6 +163,13 @@ namespace RandomEvents
                     balloon.SetInflation(0);
             }
             balloons.Clear();
+            // The wave scaled at start gets its credits back, unless it has ended since.
+            if (scaledWave != null)
+            {
+                scaledWave.totalWaveCredits /= SpawnRate;
+                scaledWave.creditsPerSecond /= SpawnRate;
+            }
+            scaledWave = null;
         }
 
         /// <summary>

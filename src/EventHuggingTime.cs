@@ -180,14 +180,16 @@ namespace RandomEvents
             Vector3 planar = new Vector3(direction.x, 0f, direction.z);
             // If the victim is straight above or below the attacker, there is no horizontal
             // direction, so the spot behind the attacker is used.
-            planar = planar.sqrMagnitude > 1e-4f ? planar.normalized : -attacker.transform.forward;
+            bool overhead = planar.sqrMagnitude <= 1e-4f;
+            planar = overhead ? -attacker.transform.forward : planar.normalized;
             // The target spot is just outside both bodies. With radii 1 and 1 and a gap of 0.5, it
             // is 2.5 from the attacker's feet along that direction.
             Vector3 delta = attacker.footPosition + planar * (attacker.radius + body.radius + Gap) - body.footPosition;
 
             // A non-negative dot means the spot is not nearer the attacker, so moving there would
-            // push the victim outward.
-            if (Vector3.Dot(delta, planar) >= 0f)
+            // push the victim outward. A victim straight above or below is always moved to its
+            // spot, which the dot would never allow.
+            if (!overhead && Vector3.Dot(delta, planar) >= 0f)
             {
                 // Already close to the attacker.
                 return;

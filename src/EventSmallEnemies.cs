@@ -34,6 +34,8 @@ namespace RandomEvents
 
         private readonly Dictionary<CharacterBody, Shrink> shrunk = new();
         private readonly Dictionary<(CharacterBody, CharacterBody), float> lastTrample = new();
+        // The Simulacrum wave whose credits Start scaled, so Stop can scale them back.
+        private InfiniteTowerWaveController scaledWave;
         
         private class Shrink
         {
@@ -115,6 +117,7 @@ namespace RandomEvents
                 float multiplier = Mathf.Max(0, CreditMultiplier);
                 towerRun.waveController.totalWaveCredits *= multiplier;
                 towerRun.waveController.creditsPerSecond *= multiplier;
+                scaledWave = towerRun.waveController;
             }
             foreach (CharacterBody body in CharacterBody.readOnlyInstancesList.ToList())
             {
@@ -145,6 +148,13 @@ namespace RandomEvents
             }
             shrunk.Clear();
             lastTrample.Clear();
+            // The wave scaled at start gets its credits back, unless it has ended since.
+            if (scaledWave != null)
+            {
+                scaledWave.totalWaveCredits /= CreditMultiplier;
+                scaledWave.creditsPerSecond /= CreditMultiplier;
+            }
+            scaledWave = null;
         }
         
         private float SizeShare

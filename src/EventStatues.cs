@@ -33,6 +33,8 @@ namespace RandomEvents
         private const float CreditMultiplier = 2f;
 
         private AsyncOperationHandle<GameObject> ShatterEffect;
+        // The Simulacrum wave whose credits Start scaled, so Stop can scale them back.
+        private InfiniteTowerWaveController scaledWave;
 
         public override EventTags Tags => EventTags.OnlyAffectsMonsters | EventTags.ChangesMonsterSpawns | EventTags.ChangesMonsterSize;
 
@@ -96,12 +98,20 @@ namespace RandomEvents
                 float factor = Mathf.Max(0f, CreditMultiplier);
                 run.waveController.totalWaveCredits *= factor;
                 run.waveController.creditsPerSecond *= factor;
+                scaledWave = run.waveController;
             }
         }
 
         public override void Stop()
         {
             MonsterPool.Restore(this);
+            // The wave scaled at start gets its credits back, unless it has ended since.
+            if (scaledWave != null)
+            {
+                scaledWave.totalWaveCredits /= CreditMultiplier;
+                scaledWave.creditsPerSecond /= CreditMultiplier;
+            }
+            scaledWave = null;
         }
 
         private static bool IsWalking(WeightedSelection<DirectorCard>.ChoiceInfo choice)
@@ -303,10 +313,10 @@ namespace RandomEvents
         public class Statue : MonoBehaviour
         {
             /// <summary>
-            /// Counts how many stacks of each item have been removed so far. Repeated calls then
-            /// remove only team stacks added since the last call.
+            /// Counts how many stacks of each item have been removed so far for each team
+            /// inventory. Repeated calls then remove only team stacks added since the last call.
             /// </summary>
-            private readonly Dictionary<ItemIndex, int> takenTeamItems = new Dictionary<ItemIndex, int>();
+            private readonly Dictionary<(Inventory, ItemIndex), int> takenTeamItems = new Dictionary<(Inventory, ItemIndex), int>();
 
             private FrozenStatue frozenStatue;
 
@@ -338,14 +348,14 @@ namespace RandomEvents
                     // Iterates over a copy of the acquisition order.
                     foreach (ItemIndex itemIndex in teamInventory.itemAcquisitionOrder.ToList())
                     {
-                        takenTeamItems.TryGetValue(itemIndex, out int takenAlready);
+                        takenTeamItems.TryGetValue((teamInventory, itemIndex), out int takenAlready);
                         // Example: the team holds 3, 2 were already taken and the statue holds 5,
                         // so 1 is removed. Min keeps the removal within what the statue holds.
                         int amount = Mathf.Min(teamInventory.GetItemCountPermanent(itemIndex) - takenAlready, inventory.GetItemCountPermanent(itemIndex));
                         if (amount > 0)
                         {
                             inventory.RemoveItemPermanent(itemIndex, amount);
-                            takenTeamItems[itemIndex] = takenAlready + amount;
+                            takenTeamItems[(teamInventory, itemIndex)] = takenAlready + amount;
                         }
                     }
                 }

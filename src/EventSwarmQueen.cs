@@ -21,8 +21,7 @@ public class EventSwarmQueen : AbstractEvent
     private AsyncOperationHandle<CharacterSpawnCard> LesserWisp;
 
     public override EventTags Tags => EventTags.OnlyAffectsMonsters
-            | EventTags.SpawnsExtraMonsters
-            | EventTags.ChangesMonsterSize;
+            | EventTags.SpawnsExtraMonsters;
 
     // growing on top of everything else is what kills a run
     public override EventTags ExcludedTags => EventTags.ChangesMonsterSize;

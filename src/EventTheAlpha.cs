@@ -57,6 +57,9 @@ public class EventTheAlpha : AbstractEvent
 
     private bool alphaFallen;
 
+    // the Simulacrum wave whose credits Start cut, so Stop can give them back
+    private InfiniteTowerWaveController scaledWave;
+
     private float updateTimer;
     private float waitTimer;
 
@@ -149,8 +152,9 @@ public class EventTheAlpha : AbstractEvent
         waitTimer -= UpdateInterval;
 
         // alpha is null both before the first pick and after it fell. alphaFallen keeps a second
-        // alpha from being chosen while the event runs.
-        if (alpha == null)
+        // alpha from being chosen while the event runs. An alpha whose master was destroyed is not
+        // null here, so its fall is still handled below.
+        if (alpha is null)
         {
             // choose the alpha once, and give it to the boss squad
             if (!alphaFallen)
@@ -317,6 +321,7 @@ public class EventTheAlpha : AbstractEvent
             // Applied once per start: 100 wave credits become 75.
             infiniteRun.waveController.totalWaveCredits *= rate;
             infiniteRun.waveController.creditsPerSecond *= rate;
+            scaledWave = infiniteRun.waveController;
         }
     }
 
@@ -392,5 +397,12 @@ public class EventTheAlpha : AbstractEvent
         }
 
         alpha = null;
+        // The wave scaled at start gets its credits back, unless it has ended since.
+        if (scaledWave != null)
+        {
+            scaledWave.totalWaveCredits /= SpawnRate;
+            scaledWave.creditsPerSecond /= SpawnRate;
+        }
+        scaledWave = null;
     }
 }

@@ -94,6 +94,8 @@ namespace RandomEvents
 
         // Extra shots waiting to be fired, with their owner's core position when they were queued.
         readonly List<(float fireAt, FireProjectileInfo info, CharacterBody owner, Vector3 core)> pending = new List<(float, FireProjectileInfo, CharacterBody, Vector3)>();
+        // The Simulacrum wave whose credits Start scaled, so Stop can scale them back.
+        InfiniteTowerWaveController scaledWave;
 
         private void DeathRewards_OnKilledServer(On.RoR2.DeathRewards.orig_OnKilledServer orig, DeathRewards self, DamageReport damageReport)
         {
@@ -218,6 +220,7 @@ namespace RandomEvents
                 var factor = Mathf.Max(0, SpawnRate);
                 (Run.instance as InfiniteTowerRun).waveController.totalWaveCredits *= factor;
                 (Run.instance as InfiniteTowerRun).waveController.creditsPerSecond *= factor;
+                scaledWave = (Run.instance as InfiniteTowerRun).waveController;
             }
 
             // Bodies alive before the event started get no start hook, so they are upgraded here.
@@ -230,6 +233,13 @@ namespace RandomEvents
             // does not check IsActive.
             pending.Clear();
             EventLoot.Clear(this);
+            // The wave scaled at start gets its credits back, unless it has ended since.
+            if (scaledWave != null)
+            {
+                scaledWave.totalWaveCredits /= SpawnRate;
+                scaledWave.creditsPerSecond /= SpawnRate;
+            }
+            scaledWave = null;
         }
     }
 }

@@ -435,6 +435,9 @@ namespace RandomEvents
                 swallowed.Clear();
                 hidden.Clear();
                 shrinks.Clear();
+                // Destroy waits for the end of the frame, and another physics step may run first;
+                // disabled, the altar bursts only once.
+                enabled = false;
                 Destroy(gameObject);
             }
 

@@ -40,8 +40,9 @@ namespace RandomEvents
             views.RemoveAll(view => !view);
             foreach (CharacterBody body in CharacterBody.readOnlyInstancesList)
             {
-                // The GetComponent check keeps a body at one view across repeated calls.
-                if (body.master && body.master.playerCharacterMasterController && !body.GetComponent<MarkView>())
+                // Checking the list keeps a body at one view across repeated calls. A view that Hide
+                // is still destroying is no longer in it, so the body gets a new one.
+                if (body.master && body.master.playerCharacterMasterController && !views.Exists(view => view.Component == body))
                 {
                     MarkView view = body.gameObject.AddComponent<MarkView>();
                     views.Add(view);

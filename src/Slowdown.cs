@@ -62,7 +62,7 @@ namespace RandomEvents
             
             foreach (GenericSkill skill in new[]
             {
-                self.skillLocator.primary,
+                self.skillLocator.primaryBonusStockSkill,
                 self.skillLocator.secondaryBonusStockSkill,
                 self.skillLocator.utilityBonusStockSkill,
                 self.skillLocator.specialBonusStockSkill

@@ -60,6 +60,10 @@ namespace RandomEvents.Tests
             Assert.Equal(0, TotalItems(player));
             Assert.Equal(0, TotalItems(beetle));
             Assert.Equal(5, Pool().Count);
+            // Without the newer expansion a player gets the fin alone.
+            Run.instance.enabledExpansions.Remove(DLC4Content.DLC4);
+            game.Run("start_event Bouncy");
+            Assert.Equal(1, TotalItems(player));
         }
 
         [Fact]

@@ -443,6 +443,7 @@ namespace RoR2
         public GenericSkill utility;
         public GenericSkill special;
 
+        public GenericSkill primaryBonusStockSkill => primary;
         public GenericSkill secondaryBonusStockSkill => secondary;
         public GenericSkill utilityBonusStockSkill => utility;
         public GenericSkill specialBonusStockSkill => special;

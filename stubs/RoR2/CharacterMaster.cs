@@ -4,7 +4,8 @@
 // stays, and may be revived. An inventory keeps permanent, temporary and
 // channeled (lent) stacks apart; an item's effective count is their sum. It also holds one
 // equipment, and its items may be transformed (a Delicate Watch breaks) or copied from another.
-// GivePickupsOnStart gives a master its starting items.
+// GivePickupsOnStart gives a master its starting items. A master counts the deployables added to it,
+// while they live, against a limit per slot.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -151,8 +152,16 @@ namespace RoR2
 
         public CharacterBody GetBody() => body;
 
-        // Nothing here deploys through a master, so no slot is ever full.
-        public bool IsDeployableLimited(DeployableSlot slot) => false;
+        // A slot is full once it holds this many live deployables (the stand-in's own limit).
+        public bool IsDeployableLimited(DeployableSlot slot) => deployables.Count(entry => entry.slot == slot && entry.deployable) >= 3;
+
+        public void AddDeployable(Deployable deployable, DeployableSlot slot)
+        {
+            deployable.ownerMaster = this;
+            deployables.Add((deployable, slot));
+        }
+
+        private readonly List<(Deployable deployable, DeployableSlot slot)> deployables = new List<(Deployable, DeployableSlot)>();
 
         public GameObject GetBodyObject() => body ? body.gameObject : null;
 
