@@ -217,12 +217,7 @@ namespace RandomEvents {
             // With aspects null, MakeElite returns early.
             aspects = null;
             EventLoot.Clear(this);
-            // The wave scaled at start gets its credits back, unless it has ended since.
-            if (scaledWave != null) {
-                scaledWave.totalWaveCredits /= SpawnRate;
-                scaledWave.creditsPerSecond /= SpawnRate;
-            }
-            scaledWave = null;
+            Helper.RestoreWaveCredits(ref scaledWave, SpawnRate);
         }
     }
 }

@@ -163,13 +163,7 @@ namespace RandomEvents
                     balloon.SetInflation(0);
             }
             balloons.Clear();
-            // The wave scaled at start gets its credits back, unless it has ended since.
-            if (scaledWave != null)
-            {
-                scaledWave.totalWaveCredits /= SpawnRate;
-                scaledWave.creditsPerSecond /= SpawnRate;
-            }
-            scaledWave = null;
+            Helper.RestoreWaveCredits(ref scaledWave, SpawnRate);
         }
 
         /// <summary>

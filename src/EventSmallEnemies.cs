@@ -148,13 +148,7 @@ namespace RandomEvents
             }
             shrunk.Clear();
             lastTrample.Clear();
-            // The wave scaled at start gets its credits back, unless it has ended since.
-            if (scaledWave != null)
-            {
-                scaledWave.totalWaveCredits /= CreditMultiplier;
-                scaledWave.creditsPerSecond /= CreditMultiplier;
-            }
-            scaledWave = null;
+            Helper.RestoreWaveCredits(ref scaledWave, CreditMultiplier);
         }
         
         private float SizeShare

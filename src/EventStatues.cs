@@ -105,13 +105,7 @@ namespace RandomEvents
         public override void Stop()
         {
             MonsterPool.Restore(this);
-            // The wave scaled at start gets its credits back, unless it has ended since.
-            if (scaledWave != null)
-            {
-                scaledWave.totalWaveCredits /= CreditMultiplier;
-                scaledWave.creditsPerSecond /= CreditMultiplier;
-            }
-            scaledWave = null;
+            Helper.RestoreWaveCredits(ref scaledWave, CreditMultiplier);
         }
 
         private static bool IsWalking(WeightedSelection<DirectorCard>.ChoiceInfo choice)

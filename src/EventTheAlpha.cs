@@ -397,12 +397,6 @@ public class EventTheAlpha : AbstractEvent
         }
 
         alpha = null;
-        // The wave scaled at start gets its credits back, unless it has ended since.
-        if (scaledWave != null)
-        {
-            scaledWave.totalWaveCredits /= SpawnRate;
-            scaledWave.creditsPerSecond /= SpawnRate;
-        }
-        scaledWave = null;
+        Helper.RestoreWaveCredits(ref scaledWave, SpawnRate);
     }
 }

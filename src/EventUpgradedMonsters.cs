@@ -233,13 +233,7 @@ namespace RandomEvents
             // does not check IsActive.
             pending.Clear();
             EventLoot.Clear(this);
-            // The wave scaled at start gets its credits back, unless it has ended since.
-            if (scaledWave != null)
-            {
-                scaledWave.totalWaveCredits /= SpawnRate;
-                scaledWave.creditsPerSecond /= SpawnRate;
-            }
-            scaledWave = null;
+            Helper.RestoreWaveCredits(ref scaledWave, SpawnRate);
         }
     }
 }

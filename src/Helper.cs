@@ -137,6 +137,18 @@ namespace RandomEvents
             return CombatDirector.instancesList.FirstOrDefault();
         }
 
+        // Gives the Simulacrum wave that an event's start scaled by factor its credits back, unless
+        // the wave has ended since, and forgets it.
+        public static void RestoreWaveCredits(ref InfiniteTowerWaveController wave, float factor)
+        {
+            if (wave != null)
+            {
+                wave.totalWaveCredits /= factor;
+                wave.creditsPerSecond /= factor;
+            }
+            wave = null;
+        }
+
         // The credits the combat directors have, and what their money waves pay them over one
         // event's duration at the current difficulty and player count: each interval a wave pays
         // interval × multiplier × (1 + 0.4 × difficulty) × (0.5 + 0.5 × players).
