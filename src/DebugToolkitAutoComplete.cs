@@ -20,9 +20,9 @@ namespace RandomEvents {
                 var debugToolkit = plugin.Instance.GetType().Assembly;
                 // Passing true makes a missing type throw, which the catch below turns into a
                 // warning.
-                var autoCompleteParserType = debugToolkit.GetType($"DebugToolkit.AutoCompleteParser", true);
-                var autoCompleteAttributeType = debugToolkit.GetType($"DebugToolkit.AutoCompleteAttribute", true);
-                var autoCompleteManagerType = debugToolkit.GetType($"DebugToolkit.AutoCompleteManager", true);
+                var autoCompleteParserType = debugToolkit.GetType("DebugToolkit.AutoCompleteParser", true);
+                var autoCompleteAttributeType = debugToolkit.GetType("DebugToolkit.AutoCompleteAttribute", true);
+                var autoCompleteManagerType = debugToolkit.GetType("DebugToolkit.AutoCompleteManager", true);
 
                 var parser = Activator.CreateInstance(autoCompleteParserType);
                 var registerStaticVariable = autoCompleteParserType.GetMethod("RegisterStaticVariable", new[] { typeof(string), typeof(IEnumerable<string>), typeof(int) });
