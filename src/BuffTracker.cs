@@ -24,8 +24,8 @@ namespace RandomEvents {
         }
         public void Remove(CharacterBody body) {
             // Copies the matches first because Remove edits the list during the loop.
-            foreach (var x in added.Where(entry => entry.body == body).ToList())
-                Remove(body, x.Item2);
+            foreach (var tracked in added.Where(entry => entry.body == body).ToList())
+                Remove(body, tracked.buff);
         }
         public void RemoveAll() {
             foreach ((var body, var buff) in added) {
