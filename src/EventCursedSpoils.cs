@@ -37,7 +37,7 @@ namespace RandomEvents
 		{
 			// The content reference is checked before asking the run whether that expansion is
 			// enabled.
-			return RoR2.DLC4Content.DLC4 != null && Run.instance != null && Run.instance.IsExpansionEnabled(RoR2.DLC4Content.DLC4);
+			return DLC4Content.DLC4 != null && Run.instance != null && Run.instance.IsExpansionEnabled(DLC4Content.DLC4);
 		}
 
 		public override string GetEventConfigName()
@@ -47,7 +47,7 @@ namespace RandomEvents
 
 		public override string GetAnnouncement()
 		{
-			return RoR2.Language.GetStringFormatted("ANNOUNCE_EVENT_CURSED_SPOILS", Array.Empty<object>());
+			return Language.GetStringFormatted("ANNOUNCE_EVENT_CURSED_SPOILS");
 		}
 
 		public override string GetDescription()
@@ -147,12 +147,12 @@ namespace RandomEvents
 
 			if (hexesToGive > 0)
 			{
-				EventLoot.GetInventory(this, victimBody).GiveTemporaryItem(RoR2.DLC4Content.Items.RoamingItemDisable.itemIndex, hexesToGive);
+				EventLoot.GetInventory(this, victimBody).GiveTemporaryItem(DLC4Content.Items.RoamingItemDisable.itemIndex, hexesToGive);
 				// Without an attacker body, the orbs start just above the victim.
 				Vector3 flyFrom = damageReport.attackerBody != null ? damageReport.attackerBody.corePosition : victimBody.corePosition + Vector3.up * 4f;
 				for (int i = 0; i < hexesToGive; i++)
 				{
-					ItemOrb.FlySilently(flyFrom, victimBody.gameObject, RoR2.DLC4Content.Items.RoamingItemDisable.itemIndex);
+					ItemOrb.FlySilently(flyFrom, victimBody.gameObject, DLC4Content.Items.RoamingItemDisable.itemIndex);
 				}
 			}
 		}
