@@ -89,7 +89,7 @@ namespace RandomEvents
         {
             // Tier 3 costs 120, tier 2 costs 40 and any other tier 15; turrets, beetles, junk and
             // cleanup drones are left out.
-            List<(GameObject masterPrefab, int cost)> candidates = DroneCatalog.allDroneDefs.Where(droneDef => droneDef != null && droneDef.masterPrefab != null && droneDef.CheckRequiredExpansionEnabled(null) && droneDef.droneType != DroneType.Turret && droneDef.droneType != DroneType.Beetle && droneDef != DLC3Content.DroneDefs.JunkDrone && droneDef != DLC3Content.DroneDefs.CleanupDrone).Select(droneDef => ((GameObject masterPrefab, int cost))(droneDef.masterPrefab, droneDef.tier == ItemTier.Tier3 ? 120 : droneDef.tier == ItemTier.Tier2 ? 40 : 15)).ToList();
+            List<(GameObject masterPrefab, int cost)> candidates = DroneCatalog.allDroneDefs.Where(droneDef => droneDef != null && droneDef.masterPrefab != null && droneDef.CheckRequiredExpansionEnabled(null) && droneDef.droneType != DroneType.Turret && droneDef.droneType != DroneType.Beetle && droneDef != DLC3Content.DroneDefs.JunkDrone && droneDef != DLC3Content.DroneDefs.CleanupDrone).Select(droneDef => (droneDef.masterPrefab, droneDef.tier == ItemTier.Tier3 ? 120 : droneDef.tier == ItemTier.Tier2 ? 40 : 15)).ToList();
             foreach (string bodyName in SummonedBodies)
             {
                 BodyIndex bodyIndex = BodyCatalog.FindBodyIndex(bodyName);
@@ -103,7 +103,7 @@ namespace RandomEvents
             }
             // Grouping keeps the first entry per master prefab, so a catalog drone keeps its tier
             // cost over a summoned listing.
-            return candidates.Where(candidate => candidate.masterPrefab.GetComponent<CharacterMaster>()?.bodyPrefab?.name != FreezeDroneBody).GroupBy(candidate => candidate.masterPrefab, candidate => candidate).Select(group => group.First()).ToList();
+            return candidates.Where(candidate => candidate.masterPrefab.GetComponent<CharacterMaster>()?.bodyPrefab?.name != FreezeDroneBody).GroupBy(candidate => candidate.masterPrefab).Select(group => group.First()).ToList();
         }
 
         static bool IsExpansionEnabled(GameObject prefab)
