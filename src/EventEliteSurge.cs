@@ -88,10 +88,10 @@ namespace RandomEvents {
             }
 
             WeightedSelection<EquipmentDef> selection = new(8);
-            foreach (var (value, cost) in aspects) {
+            foreach (var (aspect, cost) in aspects) {
                 // Weight is the inverse of cost, so cheaper aspects come up more often: an aspect
                 // costing 3 is picked twice as often as one costing 6.
-                selection.AddChoice(value, 1 / cost);
+                selection.AddChoice(aspect, 1 / cost);
             }
             return selection;
         }

@@ -39,7 +39,7 @@ namespace RandomEvents {
         }
 
         public override bool Condition(List<AbstractEvent> activeOtherEvents) {
-            return !RunArtifactManager.enabledArtifactsEnumerable.Any(e => e == RoR2Content.Artifacts.Enigma)
+            return !RunArtifactManager.enabledArtifactsEnumerable.Any(artifact => artifact == RoR2Content.Artifacts.Enigma)
               && !Helper.IsBossFight();
         }
 
