@@ -276,9 +276,9 @@ namespace RandomEvents
 
         private void ChooseMode()
         {
-            int players = ConnectedPlayers().Count;
+            int playerCount = ConnectedPlayers().Count;
             //With more players than fight alone, they are split into two teams
-            teamMode = players > MaxPlayersAlone;
+            teamMode = playerCount > MaxPlayersAlone;
             modeChosen = true;
         }
 
@@ -545,14 +545,14 @@ namespace RandomEvents
                     damageInfo.rejected = true;
                 }
             }
-            CharacterMaster by = Pausing && damageInfo != null && body != null && body.isPlayerControlled ? GetPlayer(damageInfo.attacker) : null;
-            if (by == null)
+            CharacterMaster attackingPlayer = Pausing && damageInfo != null && body != null && body.isPlayerControlled ? GetPlayer(damageInfo.attacker) : null;
+            if (attackingPlayer == null)
             {
                 orig(self, damageInfo);
                 return;
             }
             //A player's own minions can't hurt them, only their own body can
-            if (by == body.master)
+            if (attackingPlayer == body.master)
             {
                 if (damageInfo.attacker != body.gameObject)
                 {
@@ -592,7 +592,7 @@ namespace RandomEvents
 
             //Whoever a player last took a hit from gets the kill credit, even if that hit didn't finish them and the kill is done
             //by something else, like a wisp's explosion
-            lastHits[body.master] = (by, now);
+            lastHits[body.master] = (attackingPlayer, now);
             float before = self.combinedHealth;
             bool item = IsItemDamage(damageInfo);
             // The entry only lives while orig runs, and finally removes it even if orig throws.
@@ -791,8 +791,8 @@ namespace RandomEvents
             }
             float now = Time.fixedTime;
             float limit = Mathf.Max(0.001f, HealingLimit);
-            healthHealed.TryGetValue(self, out (float, float) earlier);
-            float healedBefore = Mathf.Max(0f, earlier.Item2 - limit * (now - earlier.Item1));
+            healthHealed.TryGetValue(self, out (float time, float gained) earlier);
+            float healedBefore = Mathf.Max(0f, earlier.gained - limit * (now - earlier.time));
             float share = amount / self.fullHealth;
             // Healing follows the same curve as damage. A heal of 20% of full health, with nothing
             // healed recently, becomes 0.2 × (1 − e^−1) ≈ 12.6%. The total healed recently never
@@ -813,8 +813,8 @@ namespace RandomEvents
             }
             float now = Time.fixedTime;
             float limit = Mathf.Max(0.001f, HealingLimit);
-            barrierGained.TryGetValue(self, out (float, float) earlier);
-            float gainedBefore = Mathf.Max(0f, earlier.Item2 - limit * (now - earlier.Item1));
+            barrierGained.TryGetValue(self, out (float time, float gained) earlier);
+            float gainedBefore = Mathf.Max(0f, earlier.gained - limit * (now - earlier.time));
             float before = self.barrier;
             // Here the cap is measured against full combined health rather than full health. The
             // real rise in barrier is recorded, not the value asked for.
@@ -1069,7 +1069,7 @@ namespace RandomEvents
                 ChatHelper.SendEventMessage("EVENT_DEATHMATCH_NO_WINNER");
                 return;
             }
-            List<(CharacterMaster, PickupIndex)> rewards = PlayerMatch.Reward(winners, draw);
+            List<(CharacterMaster master, PickupIndex pickup)> rewards = PlayerMatch.Reward(winners, draw);
             string rewardList = PlayerMatch.RewardList(rewards);
             string names = string.Join(", ", winners.Select(PlayerMatch.PlayerName));
             if (teamMode)
@@ -1091,7 +1091,7 @@ namespace RandomEvents
                 }
                 else
                 {
-                    ChatHelper.SendEventMessage("EVENT_DEATHMATCH_WINNER", names, best, rewards.Count > 0 ? ChatHelper.GetItemNames(rewards[0].Item2) : "");
+                    ChatHelper.SendEventMessage("EVENT_DEATHMATCH_WINNER", names, best, rewards.Count > 0 ? ChatHelper.GetItemNames(rewards[0].pickup) : "");
                 }
             }
         }
