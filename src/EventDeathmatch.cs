@@ -743,20 +743,19 @@ namespace RandomEvents
         //How much of the health a single hit can take: more for hits far stronger than the attacker's damage
         private float BurstLimit(DamageInfo damageInfo)
         {
-            const float burstPercentage = HealthLossBurstLimit;
-            int bigPercentage = 40;
+            int bigHitMultiple = 40;
             CharacterBody attacker = damageInfo.attacker != null ? damageInfo.attacker.GetComponent<CharacterBody>() : null;
             // Without an attacking body, or with no positive damage stat to compare against, the
             // plain burst of 0.5 is used.
-            if (bigPercentage <= 0 || attacker == null || attacker.damage <= 0f)
+            if (bigHitMultiple <= 0 || attacker == null || attacker.damage <= 0f)
             {
-                return burstPercentage;
+                return HealthLossBurstLimit;
             }
             // The hit is compared to the attacker's damage stat as a multiple. Up to 10 times (40
             // × 0.25), the burst stays at 0.5. From 40 times on, it is 1. In between, it grows
             // linearly, so a hit of 25 times gives 0.75.
-            float burst = Mathf.InverseLerp(bigPercentage * ItemHealthLossBurstLimit, bigPercentage, damageInfo.damage / attacker.damage);
-            return Mathf.Lerp(burstPercentage, Mathf.Max(burstPercentage, 1f), burst);
+            float burst = Mathf.InverseLerp(bigHitMultiple * ItemHealthLossBurstLimit, bigHitMultiple, damageInfo.damage / attacker.damage);
+            return Mathf.Lerp(HealthLossBurstLimit, Mathf.Max(HealthLossBurstLimit, BigHitBurstLimit), burst);
         }
 
         //The health the limits are measured against: the base health for the level and part of what items add on top
