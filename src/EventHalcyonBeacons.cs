@@ -173,7 +173,7 @@ namespace RandomEvents
             lit = 0;
             titan = null;
 
-            if (!Helper.TryGetArena(out Vector3 arena, out float diameter))
+            if (!Helper.TryGetArena(out Vector3 arena, out float arenaRadius))
             {
                 return;
             }
@@ -181,8 +181,8 @@ namespace RandomEvents
             beacons.AddRange(Helper.ApproximatePlacement(
                 BeaconPrefab.WaitForCompletion(),
                 arena,
-                diameter * 0.3f,
-                diameter * 0.8f,
+                arenaRadius * 0.3f,
+                arenaRadius * 0.8f,
                 BeaconCount,
                 MapNodeGroup.GraphType.Ground,
                 HullClassification.Human,
