@@ -89,7 +89,7 @@ namespace RandomEvents
         private void AddArmor(CharacterBody body)
         {
             // 60 / 20 gives 3 buffs. A negative count gives none.
-            for (int i = Mathf.Max(0, Mathf.RoundToInt(Armor / (float)ArmorPerBuff)), index = 0; index < i; index++)
+            for (int buffCount = Mathf.Max(0, Mathf.RoundToInt(Armor / (float)ArmorPerBuff)), index = 0; index < buffCount; index++)
             {
                 buffs.Add(body, DLC4Content.Buffs.MinorArmorBuff);
             }
