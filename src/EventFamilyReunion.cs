@@ -156,13 +156,13 @@ public class EventFamilyReunion : AbstractEvent {
         // For a multiplier of 1/3 this gives 2 CutHp stacks and 0 BoostHp. For 0.4 it gives 2
         // CutHp and 2 BoostHp. Subtracting 0.001 keeps a float error like 3.0000001 from rounding
         // up to 3 stacks.
-        int health = Mathf.CeilToInt(1f / healthMultiplier - 0.001f) - 1;
-        int healthBonus = Mathf.RoundToInt((healthMultiplier * (health + 1) - 1f) * 10f);
-        if(health > 0) inventory.GiveItemPermanent(RoR2Content.Items.CutHp, health);
-        if(healthBonus > 0) inventory.GiveItemPermanent(RoR2Content.Items.BoostHp, healthBonus);
+        int cutHpStacks = Mathf.CeilToInt(1f / healthMultiplier - 0.001f) - 1;
+        int boostHpStacks = Mathf.RoundToInt((healthMultiplier * (cutHpStacks + 1) - 1f) * 10f);
+        if(cutHpStacks > 0) inventory.GiveItemPermanent(RoR2Content.Items.CutHp, cutHpStacks);
+        if(boostHpStacks > 0) inventory.GiveItemPermanent(RoR2Content.Items.BoostHp, boostHpStacks);
         // A multiplier of 0.36 gives 64 ReduceDamage stacks.
-        int damage = Mathf.RoundToInt((1f - Mathf.Clamp01(DamageMultiplier)) * 100f);
-        if(damage > 0) inventory.GiveItemPermanent(DLC4Content.Items.ReduceDamage, damage);
+        int reduceDamageStacks = Mathf.RoundToInt((1f - Mathf.Clamp01(DamageMultiplier)) * 100f);
+        if(reduceDamageStacks > 0) inventory.GiveItemPermanent(DLC4Content.Items.ReduceDamage, reduceDamageStacks);
         // The target size is 40% of the scale the inventory already gives.
         int shrink = Helper.ShrinkStacks(inventory, Helper.ItemScale(inventory) * Mathf.Clamp(SizeMultiplier, 0.1f, 1f));
         if(shrink > 0) inventory.GiveItemPermanent(DLC4Content.Items.ReduceCharacterScale, shrink);

@@ -96,9 +96,9 @@ namespace RandomEvents
 
             stacks[body] = 0;
             // (20 - 1) * 10 = 190 BoostHp, each adding a tenth of base health, gives 20x health.
-            int health = Mathf.RoundToInt((HealthMultiplier - 1f) * 10f);
-            if (health > 0)
-                EventLoot.GetInventory(this, body).GiveTemporaryItem(RoR2Content.Items.BoostHp.itemIndex, health);
+            int boostHpStacks = Mathf.RoundToInt((HealthMultiplier - 1f) * 10f);
+            if (boostHpStacks > 0)
+                EventLoot.GetInventory(this, body).GiveTemporaryItem(RoR2Content.Items.BoostHp.itemIndex, boostHpStacks);
         }
 
         private void HealthComponent_TakeDamage(On.RoR2.HealthComponent.orig_TakeDamage orig, HealthComponent self, DamageInfo damageInfo)
