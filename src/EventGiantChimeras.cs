@@ -294,7 +294,7 @@ namespace RandomEvents
             GameObject owner = attacker != null && attacker.healthComponent != null && attacker.healthComponent.alive && Helper.IsPlayersSide(attacker)
                 ? attacker.gameObject
                 : null;
-            var nuke = EventHotPotato.Nuke(position, 40f, 0.02f, owner, DamageSource.NoneSpecified);
+            var nuke = EventHotPotato.Nuke(position, EventHotPotato.NukeRadius, EventHotPotato.PlayerDamage, owner, DamageSource.NoneSpecified);
             float commandoDamage = Helper.CommandoDamageAtPlayerLevel();
             // Keeps the nuke's own damage when no Commando damage value is available.
             if (commandoDamage > 0)
