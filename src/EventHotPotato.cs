@@ -181,9 +181,9 @@ namespace RandomEvents
             var instance = Object.Instantiate(Beeper.WaitForCompletion(), position, Quaternion.identity);
             // The sticky bomb is for show only. Its projectile behaviours, colliders, physics and
             // damage are switched off before spawning, and it lasts 0.3 s.
-            foreach (var behaviour in new[] { instance.GetComponent <RoR2.Projectile.ProjectileImpactExplosion >() as Behaviour, instance.GetComponent <RoR2.Projectile.ProjectileStickOnImpact>() as
-           Behaviour, instance.GetComponent<RoR2.Projectile.ProjectileSimple>() as Behaviour }) { if (behaviour != null) behaviour.enabled = false; }
-            foreach (var collider in instance.GetComponents<Collider >()) collider.enabled = false;
+            foreach (var behaviour in new[] { instance.GetComponent<RoR2.Projectile.ProjectileImpactExplosion>() as Behaviour, instance.GetComponent<RoR2.Projectile.ProjectileStickOnImpact>() as Behaviour,
+                instance.GetComponent<RoR2.Projectile.ProjectileSimple>() as Behaviour }) { if (behaviour != null) behaviour.enabled = false; }
+            foreach (var collider in instance.GetComponents<Collider>()) collider.enabled = false;
             if (instance.TryGetComponent(out Rigidbody rigidbody)) rigidbody.isKinematic = true;
             if (instance.TryGetComponent(out RoR2.Projectile.ProjectileDamage projectileDamage)) projectileDamage.damage = 0f;
             NetworkServer.Spawn(instance);
