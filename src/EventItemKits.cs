@@ -35,8 +35,8 @@ namespace RandomEvents
         /// runs.
         /// </summary>
         public override string GetAnnouncement() => Language.GetStringFormatted("ANNOUNCE_EVENT_ITEM_KITS", kit?.name ?? DefaultKits[0].Item1);
-        public override string GetDescription() => $"All players and monsters get the same random item kit, e.g. Glass Cannon. Monsters deal less damage, depending on the kit.";
-        public override string GetPopupDescription() => $"You and the monsters get this kit's items.";
+        public override string GetDescription() => "All players and monsters get the same random item kit, e.g. Glass Cannon. Monsters deal less damage, depending on the kit.";
+        public override string GetPopupDescription() => "You and the monsters get this kit's items.";
         public override string GetConditionDescription() => "At least one kit has items.";
 
         protected override void AddConfig(ConfigFile config)

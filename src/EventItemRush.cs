@@ -48,8 +48,8 @@ namespace RandomEvents
 
         public override string GetEventConfigName() => "ItemRush";
         public override string GetAnnouncement() => Language.GetStringFormatted("ANNOUNCE_EVENT_ITEM_RUSH");
-        public override string GetDescription() => $"Items appear around the players. Monsters nearby take them too, so grab them first.";
-        public override string GetPopupDescription() => $"Items appear around you. Grab them before the monsters do!";
+        public override string GetDescription() => "Items appear around the players. Monsters nearby take them too, so grab them first.";
+        public override string GetPopupDescription() => "Items appear around you. Grab them before the monsters do!";
         public override string GetConditionDescription() => "At least one item is not in the setting Unsafe Items.";
 
         protected override void AddConfig(ConfigFile config)
