@@ -41,9 +41,9 @@ namespace RandomEvents
 
         protected override void AddConfig(ConfigFile config)
         {
-            foreach ((string n, string i, float d) in DefaultKits)
+            foreach ((string name, string items, float monsterDamage) in DefaultKits)
             {
-                kits.Add(new Kit() { name = n, items = i, monsterDamage = d });
+                kits.Add(new Kit() { name = name, items = items, monsterDamage = monsterDamage });
             }
         }
 
@@ -108,9 +108,9 @@ namespace RandomEvents
 
         public override void Prepare()
         {
-            var kits = GetKits();
+            var usableKits = GetKits();
             // Picks uniformly among usable kits; kit stays null when none exist.
-            kit = kits.Count > 0 ? kits[RoR2Application.rng.RangeInt(0, kits.Count)] : null;
+            kit = usableKits.Count > 0 ? usableKits[RoR2Application.rng.RangeInt(0, usableKits.Count)] : null;
             kitItemIndices.Clear();
             if (kit != null)
             {
