@@ -122,20 +122,18 @@ namespace RandomEvents
                 body.teamComponent.teamIndex != TeamIndex.Neutral).ToList();
             if (monsters.Count == 0) return;
 
-            foreach ((var goLocal, var timeLocal) in pickups)
+            foreach ((var pickup, var age) in pickups)
             {
-                var go = goLocal;
-                var time = timeLocal;
-                Vector3 position = go.transform.position;
+                Vector3 position = pickup.transform.position;
                 // First is safe here because the monster list is not empty. One monster can take
                 // several pickups in one check.
                 CharacterBody closestMonster = monsters.OrderBy(body => (body.corePosition - position).sqrMagnitude).First();
                 float distance = (closestMonster.corePosition - position).magnitude;
                 // Once a pickup's time reaches StealTime (10), the nearest monster within 30 units
                 // takes it. Before that, it must be within 5 units.
-                bool stealTime = time >= StealTime && distance <= StealRange;
+                bool stealTime = age >= StealTime && distance <= StealRange;
                 if (distance > MonsterGrabRadius && !stealTime) continue;
-                EventLoot.GiveToMonster(go, closestMonster);
+                EventLoot.GiveToMonster(pickup, closestMonster);
             }
         }
 
