@@ -106,7 +106,7 @@ namespace RandomEvents
 
                 ItemIndex item = items[RoR2Application.rng.RangeInt(0, items.Count)];
                 // Dropped 2 units above the chosen ground spot and launched upward.
-                EventLoot.Drop(this, PickupCatalog.FindPickupIndex(item), position.Value + Vector3.up * 2f, Vector3.up * StealTime, true);
+                EventLoot.Drop(this, PickupCatalog.FindPickupIndex(item), position.Value + Vector3.up * 2f, Vector3.up * 10f, true);
             }
         }
 
@@ -143,7 +143,7 @@ namespace RandomEvents
             {
                 // Without a safe ward, items land on ground between 10 and 40 units from the
                 // player.
-                return Helper.FindGroundPositionNear(player.footPosition, min: StealTime, max: StealRange + 10f);
+                return Helper.FindGroundPositionNear(player.footPosition, min: 10f, max: 40f);
             }
 
             InfiniteTowerSafeWardController safeWardController = infiniteTowerRun.safeWardController;
