@@ -123,10 +123,10 @@ namespace RandomEvents
 
             // A new fire is skipped while the previous one still exists and is within 3 m. The
             // squared distance is compared with 3² = 9.
-            if (lastFires.TryGetValue(body, out var value) && value.Fire != null)
+            if (lastFires.TryGetValue(body, out var lastFire) && lastFire.Fire != null)
             {
-                float sampleDelta = (value.Position - point).sqrMagnitude;
-                if (sampleDelta < FireSpacing * FireSpacing) return;
+                float sqrDistance = (lastFire.Position - point).sqrMagnitude;
+                if (sqrDistance < FireSpacing * FireSpacing) return;
             }
 
             GameObject fire = UnityEngine.Object.Instantiate(FireEffects.FirePool.WaitForCompletion(), point, Quaternion.identity);
