@@ -60,10 +60,10 @@ namespace RandomEvents
         public override bool Condition(List<AbstractEvent> activeOtherEvents)
         {
             // This is 0 when no pair is in the pool, which the > 0 test rejects.
-            int weakestWasteOfTime = CheapestCost(FindSplits());
+            int cheapestCost = CheapestCost(FindSplits());
             // With a cheapest cost of 40 and MinSpawns 3, at least 120 expected credits are
             // needed.
-            return !Helper.IsBossFight() && weakestWasteOfTime > 0 && Helper.ExpectedMonsterCredits() >= weakestWasteOfTime * Mathf.Max(0, MinSpawns);
+            return !Helper.IsBossFight() && cheapestCost > 0 && Helper.ExpectedMonsterCredits() >= cheapestCost * Mathf.Max(0, MinSpawns);
         }
 
         public override string GetEventConfigName()
