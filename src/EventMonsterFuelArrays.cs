@@ -121,9 +121,9 @@ namespace RandomEvents
             orig.Invoke(self);
             // Runs after orig so the state is set up; only batteries from this event set their
             // carrier on fire.
-            if (NetworkServer.active && self.outer.GetComponent<MonsterFuelArray>() != null && self is QuestVolatileBatteryBaseState st && st.networkedBodyAttachment != null && st.networkedBodyAttachment.attachedBody != null)
+            if (NetworkServer.active && self.outer.GetComponent<MonsterFuelArray>() != null && self is QuestVolatileBatteryBaseState batteryState && batteryState.networkedBodyAttachment != null && batteryState.networkedBodyAttachment.attachedBody != null)
             {
-                st.networkedBodyAttachment.attachedBody.AddTimedBuff(RoR2Content.Buffs.OnFire, CountDownDuration);
+                batteryState.networkedBodyAttachment.attachedBody.AddTimedBuff(RoR2Content.Buffs.OnFire, CountDownDuration);
             }
         }
 
