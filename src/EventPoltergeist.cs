@@ -181,18 +181,18 @@ namespace RandomEvents
         // step where a wave begins.
         private float NextHaunt(float now)
         {
-            float base_ = now + NextInterval(now);
+            float normalHaunt = now + NextInterval(now);
             // Without this, a long interval could skip past a wave's start. At 9 s elapsed with a
             // 10 s interval, the steps 9.5, 10, 10.5 and 11 are checked and the haunt moves from
             // 19 s to 11 s. Inside a wave the short interval is kept.
-            for (float t = now + 0.5f; t < base_; t += 0.5f)
+            for (float t = now + 0.5f; t < normalHaunt; t += 0.5f)
             {
                 if (IsInWave(t) && !IsInWave(now))
                 {
                     return t;
                 }
             }
-            return base_;
+            return normalHaunt;
         }
 
         private void RoR2Application_onFixedUpdate()
@@ -232,8 +232,8 @@ namespace RandomEvents
         private void Haunt(CharacterBody player)
         {
             GameObject prefab = interactablePrefabs[RoR2Application.rng.RangeInt(0, interactablePrefabs.Count)].WaitForCompletion();
-            GameObject master = PoltergeistMaster.WaitForCompletion();
-            if (prefab == null || master == null || !Helper.CanSpawnOnClients(prefab) || !Helper.CanSpawnOnClients(master)) return;
+            GameObject masterPrefab = PoltergeistMaster.WaitForCompletion();
+            if (prefab == null || masterPrefab == null || !Helper.CanSpawnOnClients(prefab) || !Helper.CanSpawnOnClients(masterPrefab)) return;
 
             List<GameObject> placements = Helper.ApproximatePlacement(prefab, player.footPosition, MinDistance, MaxDistance, 1, MapNodeGroup.GraphType.Ground, HullClassification.Human, false, NodeFlags.None, NodeFlags.NoCharacterSpawn, true,
                 SetUsed);
@@ -254,23 +254,23 @@ namespace RandomEvents
 
             // Spawned 2 m above the object on the monster team. The team member limit is ignored,
             // so a full monster team does not block the haunt.
-            CharacterMaster master_ = new MasterSummon
+            CharacterMaster master = new MasterSummon
             {
-                masterPrefab = master,
+                masterPrefab = masterPrefab,
                 position = prefabInstance.transform.position + Vector3.up * 2.0f,
                 rotation = Quaternion.identity,
                 teamIndexOverride = TeamIndex.Monster,
                 ignoreTeamMemberLimit = true,
                 useAmbientLevel = true
             }.Perform();
-            if (master_ == null) return;
+            if (master == null) return;
 
-            if (master_.TryGetComponent(out BaseAI baseAI))
+            if (master.TryGetComponent(out BaseAI baseAI))
             {
                 baseAI.SetCustomTargetGameObject(player.gameObject);
             }
 
-            GameObject body = master_.GetBodyObject();
+            GameObject body = master.GetBodyObject();
             if (body != null && body.TryGetComponent(out VehicleSeat seat))
             {
                 // Seating the object is what lets the Poltergeist throw it. Without a seat the
