@@ -282,19 +282,19 @@ namespace RandomEvents
         /// <summary>
         /// Makes a placed object unbuyable and marks it opened, so players get no loot from it.
         /// </summary>
-        private static void SetUsed(GameObject obj)
+        private static void SetUsed(GameObject interactable)
         {
-            if (obj.TryGetComponent(out PurchaseInteraction purchaseInteraction))
+            if (interactable.TryGetComponent(out PurchaseInteraction purchaseInteraction))
             {
                 purchaseInteraction.available = false;
             }
 
-            if (obj.TryGetComponent(out ChestBehavior chestBehavior))
+            if (interactable.TryGetComponent(out ChestBehavior chestBehavior))
             {
                 chestBehavior.isChestOpened = true;
             }
 
-            if (obj.TryGetComponent(out BarrelInteraction barrelInteraction))
+            if (interactable.TryGetComponent(out BarrelInteraction barrelInteraction))
             {
                 barrelInteraction.opened = true;
             }
