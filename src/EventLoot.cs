@@ -103,9 +103,9 @@ namespace RandomEvents
             }
         }
 
-        private static void Mark(GameObject obj, AbstractEvent owner, bool monstersCanPickUp)
+        private static void Mark(GameObject gameObject, AbstractEvent owner, bool monstersCanPickUp)
         {
-            var marker = obj.AddComponent<EventLootMarker>();
+            var marker = gameObject.AddComponent<EventLootMarker>();
             marker.owner = owner;
             marker.monstersCanPickUp = monstersCanPickUp;
             marker.createdTime = Time.fixedTime;
