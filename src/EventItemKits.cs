@@ -35,15 +35,15 @@ namespace RandomEvents
         /// runs.
         /// </summary>
         public override string GetAnnouncement() => Language.GetStringFormatted("ANNOUNCE_EVENT_ITEM_KITS", kit?.name ?? DefaultKits[0].Item1);
-        public override string GetDescription() => $"All players and monsters get the same random item kit, e.g. Glass Cannon. Monsters deal less damage, depending on the kit.";
-        public override string GetPopupDescription() => $"You and the monsters get this kit's items.";
+        public override string GetDescription() => "All players and monsters get the same random item kit, e.g. Glass Cannon. Monsters deal less damage, depending on the kit.";
+        public override string GetPopupDescription() => "You and the monsters get this kit's items.";
         public override string GetConditionDescription() => "At least one kit has items.";
 
         protected override void AddConfig(ConfigFile config)
         {
-            foreach ((string n, string i, float d) in DefaultKits)
+            foreach ((string name, string items, float monsterDamage) in DefaultKits)
             {
-                kits.Add(new Kit() { name = n, items = i, monsterDamage = d });
+                kits.Add(new Kit() { name = name, items = items, monsterDamage = monsterDamage });
             }
         }
 
@@ -108,9 +108,9 @@ namespace RandomEvents
 
         public override void Prepare()
         {
-            var kits = GetKits();
+            var usableKits = GetKits();
             // Picks uniformly among usable kits; kit stays null when none exist.
-            kit = kits.Count > 0 ? kits[RoR2Application.rng.RangeInt(0, kits.Count)] : null;
+            kit = usableKits.Count > 0 ? usableKits[RoR2Application.rng.RangeInt(0, usableKits.Count)] : null;
             kitItemIndices.Clear();
             if (kit != null)
             {

@@ -48,8 +48,8 @@ namespace RandomEvents
 
         public override string GetEventConfigName() => "ItemRush";
         public override string GetAnnouncement() => Language.GetStringFormatted("ANNOUNCE_EVENT_ITEM_RUSH");
-        public override string GetDescription() => $"Items appear around the players. Monsters nearby take them too, so grab them first.";
-        public override string GetPopupDescription() => $"Items appear around you. Grab them before the monsters do!";
+        public override string GetDescription() => "Items appear around the players. Monsters nearby take them too, so grab them first.";
+        public override string GetPopupDescription() => "Items appear around you. Grab them before the monsters do!";
         public override string GetConditionDescription() => "At least one item is not in the setting Unsafe Items.";
 
         protected override void AddConfig(ConfigFile config)
@@ -106,7 +106,7 @@ namespace RandomEvents
 
                 ItemIndex item = items[RoR2Application.rng.RangeInt(0, items.Count)];
                 // Dropped 2 units above the chosen ground spot and launched upward.
-                EventLoot.Drop(this, PickupCatalog.FindPickupIndex(item), position.Value + Vector3.up * 2f, Vector3.up * StealTime, true);
+                EventLoot.Drop(this, PickupCatalog.FindPickupIndex(item), position.Value + Vector3.up * 2f, Vector3.up * 10f, true);
             }
         }
 
@@ -122,20 +122,18 @@ namespace RandomEvents
                 body.teamComponent.teamIndex != TeamIndex.Neutral).ToList();
             if (monsters.Count == 0) return;
 
-            foreach ((var goLocal, var timeLocal) in pickups)
+            foreach ((var pickup, var age) in pickups)
             {
-                var go = goLocal;
-                var time = timeLocal;
-                Vector3 position = go.transform.position;
+                Vector3 position = pickup.transform.position;
                 // First is safe here because the monster list is not empty. One monster can take
                 // several pickups in one check.
                 CharacterBody closestMonster = monsters.OrderBy(body => (body.corePosition - position).sqrMagnitude).First();
                 float distance = (closestMonster.corePosition - position).magnitude;
                 // Once a pickup's time reaches StealTime (10), the nearest monster within 30 units
                 // takes it. Before that, it must be within 5 units.
-                bool stealTime = time >= StealTime && distance <= StealRange;
+                bool stealTime = age >= StealTime && distance <= StealRange;
                 if (distance > MonsterGrabRadius && !stealTime) continue;
-                EventLoot.GiveToMonster(go, closestMonster);
+                EventLoot.GiveToMonster(pickup, closestMonster);
             }
         }
 
@@ -145,7 +143,7 @@ namespace RandomEvents
             {
                 // Without a safe ward, items land on ground between 10 and 40 units from the
                 // player.
-                return Helper.FindGroundPositionNear(player.footPosition, min: StealTime, max: StealRange + 10f);
+                return Helper.FindGroundPositionNear(player.footPosition, min: 10f, max: 40f);
             }
 
             InfiniteTowerSafeWardController safeWardController = infiniteTowerRun.safeWardController;
