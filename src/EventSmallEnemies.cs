@@ -280,10 +280,10 @@ namespace RandomEvents
             {
                 return false;
             }
-            float playerHeight = monsterCapsule != null ? monsterCapsule.height : monster.height;
+            float monsterHeight = monsterCapsule != null ? monsterCapsule.height : monster.height;
             // The player's feet must sit between TrampleReach below the monster's feet and
             // TrampleReach above the taller of body height and capsule height.
-            return delta.y >= -TrampleReach && delta.y <= Mathf.Max(monster.height, playerHeight) + TrampleReach;
+            return delta.y >= -TrampleReach && delta.y <= Mathf.Max(monster.height, monsterHeight) + TrampleReach;
         }
 
         private void Trample(CharacterBody player, CharacterBody monster)
