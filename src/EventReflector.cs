@@ -82,7 +82,7 @@ namespace RandomEvents
 
 		private static bool IsMonster(CharacterBody body)
 		{
-			return body != null && body.master != null && body.healthComponent != null && body.healthComponent.alive && body.teamComponent != null && body.teamComponent.teamIndex != TeamIndex.Neutral && (int)body.teamComponent.teamIndex != -1 && !Helper.IsPlayersSide(body);
+			return body != null && body.master != null && body.healthComponent != null && body.healthComponent.alive && body.teamComponent != null && body.teamComponent.teamIndex != TeamIndex.Neutral && body.teamComponent.teamIndex != TeamIndex.None && !Helper.IsPlayersSide(body);
 		}
 
 		/// <summary>
