@@ -37,8 +37,8 @@ namespace RandomEvents
             // warning is not repeated.
             if (NetworkServer.active && self.inventory != null && Helper.ItemScale(self.inventory) <= 0f && shrunkTooFar.Add(self))
             {
-                shrunkTooFar.RemoveWhere((CharacterBody body) => body == null);
-                string events = RandomEvents.instance != null ? string.Join(", ", RandomEvents.instance.m_activeEvents.Select((AbstractEvent ev) => ev.GetEventConfigName())) : "";
+                shrunkTooFar.RemoveWhere(body => body == null);
+                string events = RandomEvents.instance != null ? string.Join(", ", RandomEvents.instance.m_activeEvents.Select(ev => ev.GetEventConfigName())) : "";
                 Log.LogWarning($"{BodyCatalog.GetBodyName(self.bodyIndex)} shrank to nothing: {self.inventory.GetItemCountEffective(DLC4Content.Items.ReduceCharacterScale)} shrink items, " +
                                $"{self.inventory.GetItemCountEffective(DLC4Content.Items.BoostCharacterScale)} growth items. Active events: {events}.");
             }
@@ -70,12 +70,12 @@ namespace RandomEvents
 
             nextLog = Time.unscaledTime + Interval;
 
-            List<CharacterBody> bodies = CharacterBody.readOnlyInstancesList.Where((CharacterBody body) => body != null && body.teamComponent != null).ToList();
+            List<CharacterBody> bodies = CharacterBody.readOnlyInstancesList.Where(body => body != null && body.teamComponent != null).ToList();
 
-            string teams = string.Join(", ", bodies.GroupBy((CharacterBody body) => body.teamComponent.teamIndex).OrderByDescending((IGrouping<TeamIndex, CharacterBody> group) => group.Count()).Select((IGrouping<TeamIndex, CharacterBody> group) => $"{group.Key} {group.Count()}"));
+            string teams = string.Join(", ", bodies.GroupBy(body => body.teamComponent.teamIndex).OrderByDescending(group => group.Count()).Select(group => $"{group.Key} {group.Count()}"));
             // Everything not on the Player team counts here, neutral bodies included.
-            List<CharacterBody> monsters = bodies.Where((CharacterBody body) => body.teamComponent.teamIndex != TeamIndex.Player).ToList();
-            string topMonsters = string.Join(", ", monsters.GroupBy((CharacterBody body) => body.bodyIndex).OrderByDescending((IGrouping<BodyIndex, CharacterBody> group) => group.Count()).Take(6).Select((IGrouping<BodyIndex, CharacterBody> group) => $"{BodyCatalog.GetBodyName(group.Key)} {group.Count()}"));
+            List<CharacterBody> monsters = bodies.Where(body => body.teamComponent.teamIndex != TeamIndex.Player).ToList();
+            string topMonsters = string.Join(", ", monsters.GroupBy(body => body.bodyIndex).OrderByDescending(group => group.Count()).Take(6).Select(group => $"{BodyCatalog.GetBodyName(group.Key)} {group.Count()}"));
             int projectiles = InstanceTracker.GetInstancesList<ProjectileController>().Count;
             // Example: 600 frames over 10 seconds gives 60 fps. With no elapsed time it reports 0.
             float fps = sinceLog > 0f ? frames / sinceLog : 0f;
