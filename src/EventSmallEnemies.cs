@@ -272,7 +272,7 @@ namespace RandomEvents
         // The player's feet are at or within the monster's body cylinder, within reach
         private static bool IsUnderfoot(CharacterBody player, CharacterBody monster)
         {
-            float monsterRadius = monster.TryGetComponent<CapsuleCollider>(out CapsuleCollider monsterCapsule) ? monsterCapsule.radius : monster.radius;
+            float monsterRadius = monster.TryGetComponent(out CapsuleCollider monsterCapsule) ? monsterCapsule.radius : monster.radius;
             // For a monster radius of 0.5 and a player radius of 0.5, reach is 1.3.
             float reach = Mathf.Max(monster.radius, monsterRadius) + player.radius + TrampleReach;
             Vector3 delta = player.footPosition - monster.footPosition;
