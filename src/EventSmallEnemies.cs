@@ -272,7 +272,7 @@ namespace RandomEvents
         // The player's feet are at or within the monster's body cylinder, within reach
         private static bool IsUnderfoot(CharacterBody player, CharacterBody monster)
         {
-            float monsterRadius = monster.TryGetComponent<CapsuleCollider>(out CapsuleCollider monsterCapsule) ? monsterCapsule.radius : monster.radius;
+            float monsterRadius = monster.TryGetComponent(out CapsuleCollider monsterCapsule) ? monsterCapsule.radius : monster.radius;
             // For a monster radius of 0.5 and a player radius of 0.5, reach is 1.3.
             float reach = Mathf.Max(monster.radius, monsterRadius) + player.radius + TrampleReach;
             Vector3 delta = player.footPosition - monster.footPosition;
@@ -280,10 +280,10 @@ namespace RandomEvents
             {
                 return false;
             }
-            float playerHeight = monsterCapsule != null ? monsterCapsule.height : monster.height;
+            float monsterHeight = monsterCapsule != null ? monsterCapsule.height : monster.height;
             // The player's feet must sit between TrampleReach below the monster's feet and
             // TrampleReach above the taller of body height and capsule height.
-            return delta.y >= -TrampleReach && delta.y <= Mathf.Max(monster.height, playerHeight) + TrampleReach;
+            return delta.y >= -TrampleReach && delta.y <= Mathf.Max(monster.height, monsterHeight) + TrampleReach;
         }
 
         private void Trample(CharacterBody player, CharacterBody monster)
