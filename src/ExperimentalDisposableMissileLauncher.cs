@@ -216,7 +216,7 @@ namespace RandomEvents {
                     teamIndex = owner.teamComponent.teamIndex,
                     attacker = owner.gameObject,
                     bouncedObjects = [],
-                    procCoefficient = LaunchInterval,
+                    procCoefficient = 0.2f,
                     lightningType = LightningOrb.LightningType.Ukulele,
                     damageColorIndex = DamageColorIndex.Bleed
                 };

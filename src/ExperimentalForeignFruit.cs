@@ -46,7 +46,7 @@ namespace RandomEvents
                 body = GetComponent<CharacterBody>();
                 // Damage doubles with each active stack: nth 1 gives 10, 2 gives 20, 3 gives 40.
                 // The shift is capped at 20.
-                damageStacks = DamageStacks << Mathf.Min(nth - 1, HealthStacks);
+                damageStacks = DamageStacks << Mathf.Min(nth - 1, 20);
                 // The first use gives 10 health items and later uses give 20.
                 healthStacks = nth == 1 ? FirstHealthStacks : HealthStacks;
                 inventory = body.inventory;

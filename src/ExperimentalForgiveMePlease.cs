@@ -37,7 +37,7 @@ namespace RandomEvents
             // almost no horizontal length, so the body's forward is used instead.
             Vector3 aim = slot.GetAimRay().direction;
             Vector3 direction = new(aim.x, 0, aim.z);
-            direction = direction.sqrMagnitude > DollPlayerShare ? direction.normalized : owner.transform.forward;
+            direction = direction.sqrMagnitude > .001f ? direction.normalized : owner.transform.forward;
             // The doll is placed 1.5 units ahead of the owner's feet along the flattened aim and 1
             // unit up.
             var doll = UnityEngine.Object.Instantiate(Doll.WaitForCompletion(), owner.footPosition + (direction * 1.5f) + Vector3.up, Quaternion.LookRotation(direction));
@@ -107,9 +107,9 @@ namespace RandomEvents
                     // between 0.5 and 0.75 above it, peaking each time lift crosses zero.
                     position.y = floor.point.y + .5f + ((1 - Mathf.Abs(lift)) * .25f);
                 }
-                else position.y -= DollFuse * Time.fixedDeltaTime;
+                else position.y -= 10 * Time.fixedDeltaTime;
 
-                var roll = Mathf.Sin(age * StepRate * 2) * DollFuse;
+                var roll = Mathf.Sin(age * StepRate * 2) * 10;
                 var forward = Quaternion.LookRotation(Vector3.up, -direction);
                 var side = Vector3.Cross(Vector3.up, direction);
                 transform.SetPositionAndRotation(position, Quaternion.AngleAxis(lift * 15, direction) * Quaternion.AngleAxis(roll, side) * forward);

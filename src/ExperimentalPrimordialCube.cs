@@ -363,7 +363,7 @@ namespace RandomEvents
                 // 100, 60 and 50. The radius reaches its cap of 100 at power 32400, and the force
                 // its cap of 80 at 40000.
                 float radius = Mathf.Clamp(10f + scale * 0.5f, 10f, PullRadius);
-                float force = Mathf.Clamp(20f + scale * DamageShare, 20f, 80f);
+                float force = Mathf.Clamp(20f + scale * 0.3f, 20f, 80f);
                 if (power > 0f)
                 {
                     EffectManager.SpawnEffect(Nova.WaitForCompletion(), new EffectData
