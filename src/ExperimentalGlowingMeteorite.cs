@@ -159,19 +159,19 @@ namespace RandomEvents
             private void MeasureShape()
             {
                 if (shapeSettled) return;
-                bool first = false;
+                bool hasBounds = false;
                 Bounds bounds = new();
                 foreach (var renderer in renderers)
                 {
                     if (renderer == null || !renderer.enabled) continue;
-                    if (first) bounds.Encapsulate(renderer.bounds);
+                    if (hasBounds) bounds.Encapsulate(renderer.bounds);
                     else
                     {
                         bounds = renderer.bounds;
-                        first = true;
+                        hasBounds = true;
                     }
                 }
-                if (first && bounds.extents.sqrMagnitude > .01f)
+                if (hasBounds && bounds.extents.sqrMagnitude > .01f)
                 {
                     offset = bounds.center - transform.position;
                     radius = Mathf.Clamp((bounds.extents.x + bounds.extents.y + bounds.extents.z) / 3, .5f, maxRadius);

@@ -144,18 +144,18 @@ namespace RandomEvents
 
             // The still bomb uses ImplosionDamage and ImplosionRadius, smaller than the hunting
             // bombs.
-            var explosionPrefab = Object.Instantiate(StillBomb.WaitForCompletion(), position, Quaternion.identity);
-            if (explosionPrefab.TryGetComponent<ProjectileImpactExplosion>(out var explosion))
+            var bomb = Object.Instantiate(StillBomb.WaitForCompletion(), position, Quaternion.identity);
+            if (bomb.TryGetComponent<ProjectileImpactExplosion>(out var explosion))
             {
                 explosion.lifetime = 6.833333f;
                 explosion.blastRadius = ImplosionRadius;
                 explosion.blastAttackerFiltering = AttackerFiltering.NeverHitSelf;
             }
-            if (explosionPrefab.TryGetComponent<ProjectileController>(out var controller))
+            if (bomb.TryGetComponent<ProjectileController>(out var controller))
                 controller.owner = owner.gameObject;
-            if (explosionPrefab.TryGetComponent<TeamFilter>(out var teamFilter))
+            if (bomb.TryGetComponent<TeamFilter>(out var teamFilter))
                 teamFilter.teamIndex = owner.teamComponent.teamIndex;
-            if (explosionPrefab.TryGetComponent<ProjectileDamage>(out var damage))
+            if (bomb.TryGetComponent<ProjectileDamage>(out var damage))
             {
                 damage.damage = owner.damage * ImplosionDamage;
                 damage.damageType.damageSource = DamageSource.Equipment;
@@ -163,8 +163,8 @@ namespace RandomEvents
                 damage.damageColorIndex = DamageColorIndex.Item;
             }
 
-            NetworkServer.Spawn(explosionPrefab);
-            return explosionPrefab;
+            NetworkServer.Spawn(bomb);
+            return bomb;
         }
 
         /// <summary>
@@ -202,22 +202,22 @@ namespace RandomEvents
         /// </summary>
         static GameObject LaunchBomb(CharacterBody owner, Vector3 position, Vector3 direction, CharacterBody target)
         {
-            var bombPrefab = Object.Instantiate(Bomb.WaitForCompletion(), position, Util.QuaternionSafeLookRotation(direction));
+            var bomb = Object.Instantiate(Bomb.WaitForCompletion(), position, Util.QuaternionSafeLookRotation(direction));
             // The bomb's own target search is turned off, so the target comes only from Hunter.
-            if (bombPrefab.TryGetComponent<ProjectileSphereTargetFinder>(out var targetFinder))
+            if (bomb.TryGetComponent<ProjectileSphereTargetFinder>(out var targetFinder))
                 targetFinder.enabled = false;
-            if (bombPrefab.TryGetComponent<ProjectileSimple>(out var simple))
+            if (bomb.TryGetComponent<ProjectileSimple>(out var simple))
                 simple.desiredForwardSpeed = BombSpeed;
-            if (bombPrefab.TryGetComponent<ProjectileImpactExplosion>(out var explosion))
+            if (bomb.TryGetComponent<ProjectileImpactExplosion>(out var explosion))
             {
                 explosion.lifetime = 5.333333f;
                 explosion.blastAttackerFiltering = AttackerFiltering.NeverHitSelf;
             }
-            if (bombPrefab.TryGetComponent<ProjectileController>(out var controller))
+            if (bomb.TryGetComponent<ProjectileController>(out var controller))
                 controller.owner = owner.gameObject;
-            if (bombPrefab.TryGetComponent<TeamFilter>(out var teamFilter))
+            if (bomb.TryGetComponent<TeamFilter>(out var teamFilter))
                 teamFilter.teamIndex = owner.teamComponent.teamIndex;
-            if (bombPrefab.TryGetComponent<ProjectileDamage>(out var damage))
+            if (bomb.TryGetComponent<ProjectileDamage>(out var damage))
             {
                 damage.damage = owner.damage * BombDamage;
                 damage.damageType.damageSource = DamageSource.Equipment;
@@ -227,12 +227,12 @@ namespace RandomEvents
 
             // AddComponent runs Hunter's Awake at once, so its components are cached before the
             // target is set and before the bomb spawns.
-            var hunter = bombPrefab.AddComponent<Hunter>();
+            var hunter = bomb.AddComponent<Hunter>();
             hunter.owner = owner;
             hunter.SetTarget(target);
 
-            NetworkServer.Spawn(bombPrefab);
-            return bombPrefab;
+            NetworkServer.Spawn(bomb);
+            return bomb;
         }
 
         /// <summary>

@@ -175,12 +175,12 @@ namespace RandomEvents
                         continue;
                     }
                     // Squared distance, compared with squared radii, which avoids a square root.
-                    float distance = (body.corePosition - center).sqrMagnitude;
-                    if (distance <= (SwallowRadius + body.radius) * (SwallowRadius + body.radius))
+                    float sqrDistance = (body.corePosition - center).sqrMagnitude;
+                    if (sqrDistance <= (SwallowRadius + body.radius) * (SwallowRadius + body.radius))
                     {
                         Eat(body);
                     }
-                    else if (distance <= PullRadius * PullRadius)
+                    else if (sqrDistance <= PullRadius * PullRadius)
                     {
                         Pull(body);
                     }

@@ -57,7 +57,7 @@ namespace RandomEvents
                 origin = attacker != null ? attacker.corePosition : transform.position;
                 // The origin is fixed here, so the wave does not follow the user. The rings look
                 // up to 50 m down and start at the user when nothing is below.
-                Vector3 landing = Physics.Raycast(origin, Vector3.down, out RaycastHit hit, 50f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore) ? hit.point : origin;
+                Vector3 landing = Physics.Raycast(origin, Vector3.down, out RaycastHit ground, 50f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore) ? ground.point : origin;
                 // A ring of shockwave effects in every direction.
                 for (int i = 0; i < WaveEffects; i++)
                 {

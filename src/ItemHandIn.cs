@@ -26,16 +26,16 @@ namespace RandomEvents
         {
             var getItemCountEffective = typeof(Inventory).GetMethod(nameof(Inventory.GetItemCountEffective), new Type[] { typeof(ItemIndex) });
             ILCursor c = new ILCursor(il);
-            int cursorCount = 0;
+            int replacedCount = 0;
             while (c.TryGotoNext(x => x.MatchCallOrCallvirt(getItemCountEffective)))
             {
                 // The delegate takes the same Inventory and ItemIndex from the stack, so swapping
                 // the call in place keeps the stack balanced.
                 c.Remove();
                 c.EmitDelegate<Func<Inventory, ItemIndex, int>>(GetOwnItemCount);
-                cursorCount++;
+                replacedCount++;
             }
-            if (cursorCount == 0)
+            if (replacedCount == 0)
             {
                 Log.LogError("ItemHandIn: no item count found in " + il.Method.FullName);
             }
