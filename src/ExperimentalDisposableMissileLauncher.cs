@@ -263,8 +263,7 @@ namespace RandomEvents {
                     hurtbox = target.hurtBoxGroup.hurtBoxes[UnityEngine.Random.Range(0, target.hurtBoxGroup.hurtBoxes.Length)];
                 var mask = new ProcChainMask();
                 mask.AddProc((ProcType)18);
-                var orbManager = OrbManager.instance;
-                orbManager.AddOrb(new SimpleLightningStrikeOrb
+                OrbManager.instance.AddOrb(new SimpleLightningStrikeOrb
                 {
                     attacker = owner.gameObject,
                     damageColorIndex = DamageColorIndex.Bleed,

@@ -24,7 +24,7 @@ namespace RandomEvents {
         /// Reference comparison: only the variant the event is currently running counts as active,
         /// on the server only.
         /// </summary>
-        protected bool IsActive() => ModConfig.Enabled.Value && NetworkServer.active && Event != null && Event.IsActive() && (object)Event.Current == this;
+        protected bool IsActive() => ModConfig.Enabled.Value && NetworkServer.active && Event != null && Event.IsActive() && Event.Current == this;
         /// <summary>
         /// Bodies count as experimental only while they carry the event's marker component.
         /// </summary>

@@ -84,7 +84,7 @@ namespace RandomEvents
             {
                 summoned.inventory.GiveItemPermanent(DLC4Content.Items.Doppelganger, 1);
                 summoned.inventory.GiveItemPermanent(RoR2Content.Items.HealthDecay, Lifetime);
-                summoned.inventory.GiveItemPermanent(DLC4Content.Items.BoostCharacterScale, Mathf.RoundToInt(900));
+                summoned.inventory.GiveItemPermanent(DLC4Content.Items.BoostCharacterScale, 900);
             }, true);
             CharacterBody ballBody = ball != null ? ball.GetBody() : null;
             if (ballBody == null) return false;

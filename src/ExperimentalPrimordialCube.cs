@@ -167,8 +167,7 @@ namespace RandomEvents
                 }
                 // The loop runs over a copy, since bodies can be created or destroyed while it
                 // runs.
-                var snapshot = CharacterBody.readOnlyInstancesList.ToList();
-                foreach (CharacterBody body in snapshot)
+                foreach (CharacterBody body in CharacterBody.readOnlyInstancesList.ToList())
                 {
                     if (!CanSwallow(body))
                     {

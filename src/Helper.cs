@@ -112,7 +112,7 @@ namespace RandomEvents
         // null when the card makes none.
         public static CharacterMaster SpawnMonster(SpawnCard card, Vector3 position, EliteDef elite = null)
         {
-            CharacterMaster master = new MasterSummon
+            return new MasterSummon
             {
                 masterPrefab = card.prefab,
                 position = position,
@@ -128,7 +128,6 @@ namespace RandomEvents
                     }
                 }
             }.Perform();
-            return master;
         }
 
         // The first combat director at work on the stage, or null when there is none.
