@@ -167,20 +167,19 @@ namespace RandomEvents
                 }
                 // The loop runs over a copy, since bodies can be created or destroyed while it
                 // runs.
-                var snapshot = CharacterBody.readOnlyInstancesList.ToList();
-                foreach (CharacterBody body in snapshot)
+                foreach (CharacterBody body in CharacterBody.readOnlyInstancesList.ToList())
                 {
                     if (!CanSwallow(body))
                     {
                         continue;
                     }
                     // Squared distance, compared with squared radii, which avoids a square root.
-                    float distance = (body.corePosition - center).sqrMagnitude;
-                    if (distance <= (SwallowRadius + body.radius) * (SwallowRadius + body.radius))
+                    float sqrDistance = (body.corePosition - center).sqrMagnitude;
+                    if (sqrDistance <= (SwallowRadius + body.radius) * (SwallowRadius + body.radius))
                     {
                         Eat(body);
                     }
-                    else if (distance <= PullRadius * PullRadius)
+                    else if (sqrDistance <= PullRadius * PullRadius)
                     {
                         Pull(body);
                     }
@@ -363,7 +362,7 @@ namespace RandomEvents
                 // 100, 60 and 50. The radius reaches its cap of 100 at power 32400, and the force
                 // its cap of 80 at 40000.
                 float radius = Mathf.Clamp(10f + scale * 0.5f, 10f, PullRadius);
-                float force = Mathf.Clamp(20f + scale * DamageShare, 20f, 80f);
+                float force = Mathf.Clamp(20f + scale * 0.3f, 20f, 80f);
                 if (power > 0f)
                 {
                     EffectManager.SpawnEffect(Nova.WaitForCompletion(), new EffectData
