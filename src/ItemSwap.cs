@@ -43,10 +43,10 @@ namespace RandomEvents
 
                     // Example: a "XConsumed" item also keeps "X", if an item with that name
                     // exists.
-                    ItemIndex consumedItemIndex = ItemCatalog.FindItemIndex(itemDef.name.Substring(0, itemDef.name.Length - "Consumed".Length));
-                    if (consumedItemIndex != ItemIndex.None)
+                    ItemIndex unconsumedItemIndex = ItemCatalog.FindItemIndex(itemDef.name.Substring(0, itemDef.name.Length - "Consumed".Length));
+                    if (unconsumedItemIndex != ItemIndex.None)
                     {
-                        kept.Add(consumedItemIndex);
+                        kept.Add(unconsumedItemIndex);
                     }
                 }
                 //and the memory pages
