@@ -82,16 +82,16 @@ namespace RandomEvents
         {
             // Only permanent stacks are read, so items already channeled to a character are never
             // lent on again.
-            int[] array = new int[ItemCatalog.itemCount];
-            inventory.WriteAllPermanentItemStacks(array);
-            for (int i = 0; i < array.Length; i++)
+            int[] stacks = new int[ItemCatalog.itemCount];
+            inventory.WriteAllPermanentItemStacks(stacks);
+            for (int i = 0; i < stacks.Length; i++)
             {
                 if (!IsSwappable((ItemIndex)i))
                 {
-                    array[i] = 0;
+                    stacks[i] = 0;
                 }
             }
-            return array;
+            return stacks;
         }
 
         //temporary items which swap inventories with another character
