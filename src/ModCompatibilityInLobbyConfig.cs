@@ -52,9 +52,9 @@ namespace RandomEvents
                         sectionEnabled.Add(configField);
                     }
                 }
-                foreach (IConfigField configField2 in sectionEnabled)
+                foreach (IConfigField configField in sectionEnabled)
                 {
-                    (section.Value as List<IConfigField>).Remove(configField2);
+                    (section.Value as List<IConfigField>).Remove(configField);
                 }
             }
 
