@@ -38,9 +38,9 @@ namespace RandomEvents
 
         public void Clear()
         {
-            foreach (var tether in tethers.Keys.ToList())
+            foreach (var body in tethers.Keys.ToList())
             {
-                RemoveTethers(tether);
+                RemoveTethers(body);
             }
             tethers.Clear();
             links.Clear();
