@@ -44,8 +44,7 @@ namespace RandomEvents
                 // is still destroying is no longer in it, so the body gets a new one.
                 if (body.master && body.master.playerCharacterMasterController && !views.Exists(view => view.Component == body))
                 {
-                    MarkView view = body.gameObject.AddComponent<MarkView>();
-                    views.Add(view);
+                    views.Add(body.gameObject.AddComponent<MarkView>());
                 }
             }
 
