@@ -112,14 +112,14 @@ public class EventTheAlpha : AbstractEvent
     {
         // orig always runs first. Its result is only scaled on the server while the event is
         // active.
-        float spawnedSoFar = orig(self, deltaTime, difficultyCoefficient);
+        float credits = orig(self, deltaTime, difficultyCoefficient);
 
         if (!NetworkServer.active || !IsActive())
-            return spawnedSoFar;
+            return credits;
 
         // With 0.75, a tick that earned 4 credits yields 3. The clamp keeps the income from going
         // negative.
-        return spawnedSoFar * Mathf.Max(0f, SpawnRate);
+        return credits * Mathf.Max(0f, SpawnRate);
     }
 
     private void GlobalEventManager_onCharacterDeathServer(DamageReport damageReport)
@@ -334,16 +334,16 @@ public class EventTheAlpha : AbstractEvent
         // A director without a combat squad of its own is preferred. Otherwise the first active
         // one is used.
         CombatDirector director = directors.FirstOrDefault(d => d.combatSquad == null) ?? directors.FirstOrDefault();
-        WeightedSelection<DirectorCard> category = director?.finalMonsterCardsSelection;
-        if (category is null)
+        WeightedSelection<DirectorCard> monsterCards = director?.finalMonsterCardsSelection;
+        if (monsterCards is null)
             return;
 
         // the director's own available cards with their weights,
         // leaving out the champions
         List<(DirectorCard card, float weight)> choices = new List<(DirectorCard card, float weight)>();
-        for (int i = 0; i < category.Count; i++)
+        for (int i = 0; i < monsterCards.Count; i++)
         {
-            WeightedSelection<DirectorCard>.ChoiceInfo choice = category.GetChoice(i);
+            WeightedSelection<DirectorCard>.ChoiceInfo choice = monsterCards.GetChoice(i);
             DirectorCard card = choice.value;
             if (card is null || !card.IsAvailable() || !card.CardIsValid())
                 continue;
