@@ -180,12 +180,12 @@ namespace RandomEvents
         {
             // The dictionary key is the thief's master. Its body, if still there, is where the
             // return orbs start.
-            foreach ((CharacterMaster victim, List<(CharacterMaster, ItemIndex)> stolen) in loot)
+            foreach ((CharacterMaster thief, List<(CharacterMaster, ItemIndex)> stolen) in loot)
             {
-                CharacterBody body = victim != null ? victim.GetBody() : null;
+                CharacterBody body = thief != null ? thief.GetBody() : null;
 
-                foreach ((CharacterMaster master, ItemIndex itemIndex) in stolen)
-                    GiveBack(master, itemIndex, body != null ? body.corePosition : (Vector3?)null, silently: true);
+                foreach ((CharacterMaster victim, ItemIndex itemIndex) in stolen)
+                    GiveBack(victim, itemIndex, body != null ? body.corePosition : (Vector3?)null, silently: true);
             }
 
             loot.Clear();
