@@ -171,13 +171,13 @@ namespace RandomEvents
             pool.ExceptWith(FasterAttackItems.Select(ItemCatalog.FindItemIndex));
 
 
-            var tierList = ParseItems().Where(pool.Contains).ToList();
+            var listedItems = ParseItems().Where(pool.Contains).ToList();
             
             foreach (var (tier, count) in counts)
             {
                 // The counts are keyed by the regular tiers, so hunters only ever get regular-tier
                 // items, never void ones.
-                var items = tierList.Where(itemIndex => ItemCatalog.GetItemDef(itemIndex).tier == tier).ToList();
+                var items = listedItems.Where(itemIndex => ItemCatalog.GetItemDef(itemIndex).tier == tier).ToList();
 
                 // No items of this rarity in the pool, fall back to anything available.
                 if (items.Count == 0)
@@ -231,13 +231,13 @@ namespace RandomEvents
                 if (master == null)
                     continue;
 
-                int flatHealth = Mathf.RoundToInt((HealthMultiplier - 1f) * 10f);
-                if (flatHealth > 0)
-                    master.inventory.GiveItemPermanent(RoR2Content.Items.BoostHp, flatHealth);
+                int boostHp = Mathf.RoundToInt((HealthMultiplier - 1f) * 10f);
+                if (boostHp > 0)
+                    master.inventory.GiveItemPermanent(RoR2Content.Items.BoostHp, boostHp);
 
-                int damageUp = Mathf.RoundToInt((1f - Mathf.Clamp01(DamageMultiplier)) * 100f);
-                if (damageUp > 0)
-                    master.inventory.GiveItemPermanent(DLC4Content.Items.ReduceDamage, damageUp);
+                int reduceDamage = Mathf.RoundToInt((1f - Mathf.Clamp01(DamageMultiplier)) * 100f);
+                if (reduceDamage > 0)
+                    master.inventory.GiveItemPermanent(DLC4Content.Items.ReduceDamage, reduceDamage);
 
 
                 GiveItems(master.inventory, CountItemsPerTier(playerBody.inventory));
