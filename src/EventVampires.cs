@@ -104,7 +104,7 @@ namespace RandomEvents
             if (bleedNow) bleedTimer = BleedInterval;
 
             // Compared against squared distances between cores.
-            var radiusSqr = 30f * 30f;
+            var radiusSqr = EnemyRadius * EnemyRadius;
 
             foreach (var player in Helper.GetLivingPlayerBodies())
             {
