@@ -156,10 +156,10 @@ namespace RandomEvents
 
                 foreach (CharacterBody member in cluster)
                 {
-                    int[] count = itemCounts[member];
+                    int[] counts = itemCounts[member];
 
                     for (int id = 0; id < total.Length; id++)
-                        total[id] += count[id];
+                        total[id] += counts[id];
                 }
 
                 foreach (CharacterBody member in cluster)
