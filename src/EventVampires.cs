@@ -170,11 +170,11 @@ namespace RandomEvents
                 {
                     if (member.body == null || member.body.healthComponent == null || !member.body.healthComponent.alive) continue;
 
-                    var distance = (member.body.corePosition - body.corePosition).sqrMagnitude;
-                    if (distance <= best)
+                    var distanceSqr = (member.body.corePosition - body.corePosition).sqrMagnitude;
+                    if (distanceSqr <= best)
                     {
                         result = member.body;
-                        best = distance;
+                        best = distanceSqr;
                     }
                 }
             }
