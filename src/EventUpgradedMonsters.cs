@@ -61,11 +61,11 @@ namespace RandomEvents
 
         public override string GetAnnouncement() => Language.GetStringFormatted("ANNOUNCE_EVENT_UPGRADED_MONSTERS");
 
-        public override string GetDescription() => $"All monsters get the drone upgrade: three times the health, a quarter more damage and shorter cooldowns, and fire every projectile three times. Half as many monsters spawn, and each gives twice the gold.";
+        public override string GetDescription() => "All monsters get the drone upgrade: three times the health, a quarter more damage and shorter cooldowns, and fire every projectile three times. Half as many monsters spawn, and each gives twice the gold.";
 
-        public override string GetPopupDescription() => $"The monsters are upgraded, but fewer spawn.";
+        public override string GetPopupDescription() => "The monsters are upgraded, but fewer spawn.";
 
-        public override string GetConditionDescription() => $"Alloyed Collective is enabled. Not during a boss fight.";
+        public override string GetConditionDescription() => "Alloyed Collective is enabled. Not during a boss fight.";
 
         protected override void AddConfig(ConfigFile config)
         {

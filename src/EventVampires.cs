@@ -53,11 +53,11 @@ namespace RandomEvents
 
         public override string GetAnnouncement() => Language.GetStringFormatted("ANNOUNCE_EVENT_VAMPIRES");
 
-        public override string GetDescription() => $"Players heal by a fifth of the damage they deal, but lose health while monsters are near.";
+        public override string GetDescription() => "Players heal by a fifth of the damage they deal, but lose health while monsters are near.";
 
         public override string GetPopupDescription() => $"Monsters within {EnemyRadius:0} m drain your health. Hurt them to heal.";
 
-        public override string GetConditionDescription() => $"";
+        public override string GetConditionDescription() => "";
 
         protected override void AddConfig(ConfigFile config)
         {

@@ -30,11 +30,11 @@ namespace RandomEvents
 
         public override string GetAnnouncement() => Language.GetStringFormatted("ANNOUNCE_EVENT_VENGEFUL_SPIRITS");
 
-        public override string GetDescription() => $"All monsters get a Vengeful Spirit, but a quarter fewer spawn.";
+        public override string GetDescription() => "All monsters get a Vengeful Spirit, but a quarter fewer spawn.";
 
-        public override string GetPopupDescription() => $"All monsters get a Vengeful Spirit, but fewer spawn.";
+        public override string GetPopupDescription() => "All monsters get a Vengeful Spirit, but fewer spawn.";
 
-        public override string GetConditionDescription() => $"Hallowed Concepts is enabled. Not during a boss fight.";
+        public override string GetConditionDescription() => "Hallowed Concepts is enabled. Not during a boss fight.";
 
         protected override void AddConfig(ConfigFile config)
         {

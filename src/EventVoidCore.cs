@@ -53,11 +53,11 @@ namespace RandomEvents
 
         public override string GetAnnouncement() => Language.GetStringFormatted("ANNOUNCE_EVENT_VOID_CORE");
 
-        public override string GetDescription() => $"Void fog fills the middle half of the zone the players hold, so only its outer ring is safe.";
+        public override string GetDescription() => "Void fog fills the middle half of the zone the players hold, so only its outer ring is safe.";
 
-        public override string GetPopupDescription() => $"Void fog is spreading from the center. Stay in the outer ring!";
+        public override string GetPopupDescription() => "Void fog is spreading from the center. Stay in the outer ring!";
 
-        public override string GetConditionDescription() => $"In the Simulacrum, in Void Fields, or while the teleporter charges.";
+        public override string GetConditionDescription() => "In the Simulacrum, in Void Fields, or while the teleporter charges.";
 
         protected override void AddConfig(ConfigFile config)
         {
