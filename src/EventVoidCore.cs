@@ -44,9 +44,8 @@ namespace RandomEvents
 
         public override bool Condition(List<AbstractEvent> activeOtherEvents)
         {
-            float radius;
             // Only whether the arena exists matters here; its position and size are ignored.
-            return Helper.TryGetArena(out _, out radius);
+            return Helper.TryGetArena(out _, out _);
         }
 
         public override string GetEventConfigName() => "VoidCore";
