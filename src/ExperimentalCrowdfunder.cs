@@ -88,7 +88,7 @@ namespace RandomEvents {
             // so keep that check ahead of the team comparison. Only hits from an entity in a gold
             // gat state count.
             if (damageInfo.rejected || victim == null || damageInfo.inflictor == null || !IsExperimental(attacker)
-            || !damageInfo.inflictor.TryGetComponent(out EntityStateMachine bullet) || !(bullet.state is BaseGoldGatState)
+            || !damageInfo.inflictor.TryGetComponent(out EntityStateMachine stateMachine) || !(stateMachine.state is BaseGoldGatState)
             || !victim.TryGetComponent(out CharacterBody body) || body.teamComponent.teamIndex == attacker.teamComponent.teamIndex)
                 return;
             Launch(attacker, body);
