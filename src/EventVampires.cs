@@ -53,11 +53,11 @@ namespace RandomEvents
 
         public override string GetAnnouncement() => Language.GetStringFormatted("ANNOUNCE_EVENT_VAMPIRES");
 
-        public override string GetDescription() => $"Players heal by a fifth of the damage they deal, but lose health while monsters are near.";
+        public override string GetDescription() => "Players heal by a fifth of the damage they deal, but lose health while monsters are near.";
 
         public override string GetPopupDescription() => $"Monsters within {EnemyRadius:0} m drain your health. Hurt them to heal.";
 
-        public override string GetConditionDescription() => $"";
+        public override string GetConditionDescription() => "";
 
         protected override void AddConfig(ConfigFile config)
         {
@@ -104,7 +104,7 @@ namespace RandomEvents
             if (bleedNow) bleedTimer = BleedInterval;
 
             // Compared against squared distances between cores.
-            var radiusSqr = 30f * 30f;
+            var radiusSqr = EnemyRadius * EnemyRadius;
 
             foreach (var player in Helper.GetLivingPlayerBodies())
             {
@@ -170,11 +170,11 @@ namespace RandomEvents
                 {
                     if (member.body == null || member.body.healthComponent == null || !member.body.healthComponent.alive) continue;
 
-                    var distance = (member.body.corePosition - body.corePosition).sqrMagnitude;
-                    if (distance <= best)
+                    var distanceSqr = (member.body.corePosition - body.corePosition).sqrMagnitude;
+                    if (distanceSqr <= best)
                     {
                         result = member.body;
-                        best = distance;
+                        best = distanceSqr;
                     }
                 }
             }

@@ -44,20 +44,19 @@ namespace RandomEvents
 
         public override bool Condition(List<AbstractEvent> activeOtherEvents)
         {
-            float radius;
             // Only whether the arena exists matters here; its position and size are ignored.
-            return Helper.TryGetArena(out _, out radius);
+            return Helper.TryGetArena(out _, out _);
         }
 
         public override string GetEventConfigName() => "VoidCore";
 
         public override string GetAnnouncement() => Language.GetStringFormatted("ANNOUNCE_EVENT_VOID_CORE");
 
-        public override string GetDescription() => $"Void fog fills the middle half of the zone the players hold, so only its outer ring is safe.";
+        public override string GetDescription() => "Void fog fills the middle half of the zone the players hold, so only its outer ring is safe.";
 
-        public override string GetPopupDescription() => $"Void fog is spreading from the center. Stay in the outer ring!";
+        public override string GetPopupDescription() => "Void fog is spreading from the center. Stay in the outer ring!";
 
-        public override string GetConditionDescription() => $"In the Simulacrum, in Void Fields, or while the teleporter charges.";
+        public override string GetConditionDescription() => "In the Simulacrum, in Void Fields, or while the teleporter charges.";
 
         protected override void AddConfig(ConfigFile config)
         {
