@@ -85,7 +85,7 @@ namespace RandomEvents
             if (players.Count == 0) return;
 
             recentDrops.RemoveAll(drop => Time.fixedTime - drop.time > RecentDropTime);
-            List<Vector3> spawnedPositions = EventLoot.GetPickups(this).Select(pickup => pickup.go.transform.position)
+            List<Vector3> spawnedPositions = EventLoot.GetPickups(this).Select(entry => entry.pickup.transform.position)
                 .Concat(recentDrops.Select(drop => drop.position)).ToList();
             for (int i = 0; i < ItemsPerSpawn; i++)
             {
@@ -112,7 +112,7 @@ namespace RandomEvents
 
         private void LetMonstersTakeItems()
         {
-            List<(GenericPickupController go, float time)> pickups = EventLoot.GetPickups(this);
+            List<(GenericPickupController pickup, float age)> pickups = EventLoot.GetPickups(this);
             if (pickups.Count == 0) return;
 
             List<CharacterBody> monsters = CharacterBody.readOnlyInstancesList.Where(body =>

@@ -112,7 +112,7 @@ namespace RandomEvents
             markers.Add(marker);
         }
 
-        public static List<(GenericPickupController go, float time)> GetPickups(AbstractEvent owner)
+        public static List<(GenericPickupController pickup, float age)> GetPickups(AbstractEvent owner)
         {
             List<(GenericPickupController, float)> result = [];
             foreach (EventLootMarker marker in markers)

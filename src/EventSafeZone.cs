@@ -175,11 +175,11 @@ namespace RandomEvents
             // distance is 0.
             float distance = Mathf.Max(0f, arenaRadius - radius);
             Vector3? position = null;
-            // Makes up to MaxPearls attempts and keeps the last one in range. It stops early at
+            // Makes up to 10 attempts and keeps the last one in range. It stops early at
             // the first position at least one radius away horizontally from the current ward. If
             // no attempt succeeds, it falls back to the floor below the center, which may also be
             // null.
-            for (int i = 0; i < MaxPearls; i++)
+            for (int i = 0; i < 10; i++)
             {
                 Vector3? candidate = Helper.FindGroundPositionNear(center, 0f, distance);
                 if (candidate == null || HorizontalDistance(candidate.Value, center) > distance) continue;
