@@ -94,6 +94,8 @@ namespace RandomEvents
             spirited.Add(master);
         }
         readonly List<CharacterMaster> spirited = new List<CharacterMaster>();
+        // The Simulacrum wave whose credits Start cut, so Stop can give them back.
+        InfiniteTowerWaveController scaledWave;
 
         // The bodies that are spawned along with another monster.
         private static readonly HashSet<string> HelperBodies = new HashSet<string>
@@ -120,6 +122,7 @@ namespace RandomEvents
                 var factor = Mathf.Max(0, SpawnRate);
                 (Run.instance as InfiniteTowerRun).waveController.totalWaveCredits *= factor;
                 (Run.instance as InfiniteTowerRun).waveController.creditsPerSecond *= factor;
+                scaledWave = (Run.instance as InfiniteTowerRun).waveController;
             }
 
             // Bodies alive before the event started get no start hook, so they are given spirits
@@ -142,6 +145,7 @@ namespace RandomEvents
                 else if (inventory.GetItemCountPermanent(DLC4Content.Items.VengefulSpiritRageMode) > 0) inventory.RemoveItemPermanent(DLC4Content.Items.VengefulSpiritRageMode, 1);
             }
             spirited.Clear();
+            Helper.RestoreWaveCredits(ref scaledWave, SpawnRate);
         }
     }
 }
