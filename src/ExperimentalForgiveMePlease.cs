@@ -60,7 +60,7 @@ namespace RandomEvents
             if (doll.TryGetComponent<TeamFilter>(out var teamFilter)) teamFilter.teamIndex = owner.teamComponent.teamIndex;
             if (doll.TryGetComponent<TeamComponent>(out var teamComponent)) teamComponent.teamIndex = owner.teamComponent.teamIndex;
             // Counted in the owner's slot while it lives, so the check above limits the dolls.
-            owner.master.AddDeployable(doll.TryGetComponent<Deployable>(out var deployable) ? deployable : doll.AddComponent<Deployable>(), DeployableSlot.DeathProjectile);
+            owner.master.AddDeployable(doll.EnsureComponent<Deployable>(), DeployableSlot.DeathProjectile);
             var walker = doll.AddComponent<WalkingDoll>();
             walker.owner = owner;
             walker.direction = direction;
